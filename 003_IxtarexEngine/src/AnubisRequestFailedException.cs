@@ -1,0 +1,25 @@
+using System;
+using Newtonsoft.Json.Linq;
+
+namespace Ixtarex.Engine
+{
+    /// <summary>
+    /// Request failure carrying the request and response JSON for diagnosis; Reason is always
+    /// "Failed".
+    /// </summary>
+    public class AnubisRequestFailedException : Exception, IAnubisRequestException
+    {
+
+        public AnubisRequestFailedException(string message, JObject response = null, JObject request = null, Exception innerException = null)
+                                : base(message, innerException)
+        {
+            this.Response = response;
+            this.Request = request;
+            this.Reason = "Failed";
+        }
+
+        public JObject Request { get; private set; }
+        public JObject Response { get; private set; }
+        public string Reason { get; private set; }
+    }
+}

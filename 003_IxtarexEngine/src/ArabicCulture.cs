@@ -1,0 +1,17 @@
+using System.Globalization;
+
+namespace Ixtarex.Engine
+{
+	public class ArabicCulture : System.Globalization.CultureInfo
+	{
+		/// <summary>
+		/// The culture is Modern Standard Arabic, with its date formatting driven by the given
+		/// calendar.
+		/// </summary>
+		public ArabicCulture(System.Globalization.Calendar calendar)
+			: base(LanguageInfo.ArabicModernStandard.LanguageCode)
+		{
+			DateTimeFormat.Calendar = calendar;
+		}
+	}
+}

@@ -1,0 +1,18 @@
+namespace Ixtarex.Engine
+{
+    public class SocialBaseComponent : UserComponentBase
+    {
+        /// <summary>
+        /// True only while a session is attached; the service calls below depend on it.
+        /// </summary>
+        public bool IsConnected => Session != null;
+
+        protected override void OnCreate()
+        {
+            // Manager must be set before base.OnCreate runs, since the base creation works with
+            // it.
+            Manager = World.Social;
+            base.OnCreate();
+        }
+    }
+}

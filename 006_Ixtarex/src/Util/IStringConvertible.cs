@@ -1,0 +1,13 @@
+namespace Ixtarex.Util
+{
+    /// <summary>
+    /// Text round trip; FromString reports whether parsing succeeded.
+    /// </summary>
+    public interface IStringConvertible<T>
+    {
+
+        bool FromString(string str);
+
+        string ToString();
+    }
+}

@@ -1,0 +1,14 @@
+namespace Ixtarex.Util
+{
+    public enum RoutingStrategy
+    {
+        Bubble,
+        Tunnel,
+        Direct
+    }
+
+    /// <summary>
+    /// Contravariant in T, so a handler written for a base args type also handles derived args.
+    /// </summary>
+    public delegate void RoutedEventHandler<in T>(IRoutedEventNode sender, T e) where T : RoutedEventArgs;
+}
