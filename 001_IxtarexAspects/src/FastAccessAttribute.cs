@@ -5,7 +5,7 @@ namespace Ixtarex.Aspects
     /// <summary>
     /// If applied to a type it adds support for fast member access.
     /// </summary>
-    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct)]
+    [AttributeUsage(AttributeTargets.Class | AttributeTargets.Struct | AttributeTargets.Field | AttributeTargets.Property)]
     public class FastAccessAttribute : Attribute
     {
         /// <summary>
