@@ -2,19 +2,6 @@ using System;
 using System.Collections.Generic;
 
 namespace Ixtarex.Collections{
-public interface ITrackingComparer<T> : IComparer<T>
-{
-    void SetTrackedItem(T value);
-
-    void ClearTrackedItem();
-
-    bool HasLower {get;}
-
-    T LastLower{ get; }
-
-}
-
-
 /// <summary>
 /// IComparer that, while an item is tracked, records the last element compared as lower than it.
 /// </summary>

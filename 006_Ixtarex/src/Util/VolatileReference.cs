@@ -1,16 +1,5 @@
 namespace Ixtarex.Util
 {
-    /// <summary>
-    /// An object that can announce a replacement for itself, so holders can switch to the new
-    /// instance.
-    /// </summary>
-    public interface IVolatileObject
-    {
-        event ValueChangedEventHandler<object> ReferenceChanged;
-
-        void OnReferenceChanged(object newReference);
-    }
-
     public static class VolatileReference
     {
         public static VolatileReference<T> Create<T>(T reference) where T : class
