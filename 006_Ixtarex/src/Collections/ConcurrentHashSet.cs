@@ -18,9 +18,8 @@ public class ConcurrentHashSet<T> : IEnumerable<T>
 
     public ConcurrentHashSet (IEnumerable<T> range)
     {
-        // Duplicates in range make the ConcurrentDictionary constructor throw rather than being
-        // collapsed.
-        dictionary = new ConcurrentDictionary<T, bool> (range.Select (r => new KeyValuePair<T,bool> (r, true)));
+        // Duplicates in range are collapsed, as TryAdd would.
+        dictionary = new ConcurrentDictionary<T, bool> (range.Distinct ().Select (r => new KeyValuePair<T,bool> (r, true)));
     }
 
     public bool Contains(T item)

@@ -74,10 +74,9 @@ public class OrderedSet<T> : IEnumerable<T>
         nextNodes = new LinkedList<LinkedListNode<T>>();
         previousNodes = new LinkedList<LinkedListNode<T>> ();
 
-        // The list is built in the order of items, not sorted order, and ToDictionary throws if
-        // items holds duplicates.
+        // The list is built from the sorted set, so it starts in sorted order without duplicates.
         components = new SortedSet<T>(items, comparer);
-        list = new LinkedList<T>(items);
+        list = new LinkedList<T>(components);
         componentNodes = OrderedSet<T>.EnumerateLinkedListNodes(list).ToDictionary(n => n.Value);
     }
 

@@ -745,10 +745,10 @@ namespace Ixtarex.Util
         private static ConcurrentDictionary<Type, string> shortAssemblyQualifiedName = new ConcurrentDictionary<Type, string>();
         private static Func<Type, string> getShortAssemblyQualifiedName = type =>
         {
-            // Types from the core library or from this assembly get no assembly suffix; all other
-            // types are written with their short assembly name.
+            // Types from the core library get no assembly suffix; all other types are written
+            // with their short assembly name.
             var intAssembly = typeof(int).Assembly();
-            var needsAssebmlyName = type.Assembly() != intAssembly && type.Assembly != System.Reflection.Assembly.GetExecutingAssembly();
+            var needsAssebmlyName = type.Assembly() != intAssembly;
 
             return type.GetShortAssemblyQualifiedName(needsAssebmlyName);
         };
@@ -778,15 +778,15 @@ namespace Ixtarex.Util
             // type adds its own suffix.
             string name = type.DeclaringType != null ? type.DeclaringType.GetShortAssemblyQualifiedName(false) + "+" + type.Name : type.Namespace + "." + type.Name;
 
+            // Each generic argument is wrapped in brackets, for example
+            // "Ns.Box`1[[System.Int32]],Asm". Open generic definitions get no argument list.
+            if (type.IsConstructedGenericType)
+                name = name + "[" + string.Join(",", type.GetGenericArguments().Select(t => "[" + t.GetShortAssemblyQualifiedName() + "]")) + "]";
+
             // Only the simple assembly name is added, with no version, culture or public key
             // token, so loading resolves against whichever assembly with that name is available.
             if (assembly)
                 name = name + "," + type.Assembly().GetName().Name;
-
-            // Each generic argument is wrapped in brackets, for example
-            // "Ns.Box`1,Asm[[System.Int32]]". Open generic definitions get no argument list.
-            if (type.IsConstructedGenericType)
-                name = name + "[" + string.Join(",", type.GetGenericArguments().Select(t => "[" + t.GetShortAssemblyQualifiedName() + "]")) + "]";
 
             return name;
         }

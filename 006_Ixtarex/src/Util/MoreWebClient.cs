@@ -30,11 +30,10 @@ namespace Ixtarex.Util
             public Parameters() { }
             public Parameters(Dictionary<string, string> dict) { dict.ForEach(x => base.Add(x.Key, x.Value)); }
             /// <summary>
-            /// Joined as key=value pairs with '&amp;', then escaped as a whole, so '&amp;' or '='
-            /// inside a value is not escaped and splits the pair. Example: {a:"1 2"} gives
-            /// "a=1%202".
+            /// Joined as key=value pairs with '&amp;', each key and value escaped on its own, so
+            /// '&amp;' or '=' inside a value stays part of it. Example: {a:"1 2"} gives "a=1%202".
             /// </summary>
-            public string EncodedString { get { return Uri.EscapeUriString(string.Join("&", this.Select(param => param.Key + "=" + param.Value))); } }
+            public string EncodedString { get { return string.Join("&", this.Select(param => Uri.EscapeDataString(param.Key) + "=" + Uri.EscapeDataString(param.Value))); } }
         }
 
         /// <summary>
@@ -394,6 +393,7 @@ namespace Ixtarex.Util
         private HttpWebResponse response;
 
         private StringBuilder responseBuilder;
+        private Decoder decoder = Encoding.UTF8.GetDecoder();
 
         public RequestHandler(CancellationTokenSource cancellationToken = null)
         {
@@ -417,9 +417,10 @@ namespace Ixtarex.Util
 
         public virtual void DataReceived(int bytesRead, byte[] data)
         {
-            // Each chunk is decoded separately, so a multi-byte character split across two reads
-            // is garbled.
-            responseBuilder.Append(Encoding.UTF8.GetString(data, 0, bytesRead));
+            // The decoder keeps the bytes of a multi-byte character split across two reads.
+            var chars = new char[decoder.GetCharCount(data, 0, bytesRead)];
+            decoder.GetChars(data, 0, bytesRead, chars, 0);
+            responseBuilder.Append(chars);
         }
 
         protected virtual void ExceptionReceived()

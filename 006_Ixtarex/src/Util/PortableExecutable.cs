@@ -6,10 +6,10 @@ namespace Ixtarex.Util
 	[System.Diagnostics.CodeAnalysis.SuppressMessage("ReSharper", "InconsistentNaming")]
 	public class PortableExecutable
 	{
-		private const uint MagicDos = 0x54AD;
+		private const uint MagicDos = 0x5A4D; // "MZ"
 		private const int NewHeaderOffsetOffset = 0x3C;
-		private const int ComDataOffset32 = 0x0208; // 520
-		private const int ComDataOffset64 = 0x0224; // 548
+		private const int ComDataOffset32 = 208;
+		private const int ComDataOffset64 = 224;
 		private const uint NtSignature = 0x00004550;   // "PE\0\0"
 		private const ushort OptionMagic32 = 0x010b;
 		private const ushort OptionMagic64 = 0x020b;
@@ -26,6 +26,7 @@ namespace Ixtarex.Util
 				{
 					header = new byte[4096];
 					stream.Read(header, 0, 4096);
+					stream.Position = 0;
 					Valid = ParseHeader(reader);
 				}
 				catch
@@ -48,7 +49,7 @@ namespace Ixtarex.Util
 			int newHeaderOffset = reader.ReadInt32();
 			// Skips to the read offset. With 0x80 that is 0x80 - 0x3C - 4 = 64 bytes.
 			reader.ReadBytes(newHeaderOffset - NewHeaderOffsetOffset - sizeof(int));
-			if (reader.ReadUInt16() != NtSignature)
+			if (reader.ReadUInt32() != NtSignature)
 			{
 				return false;
 			}
@@ -62,7 +63,7 @@ namespace Ixtarex.Util
 			switch (optionMagic)
 			{
 				case OptionMagic32:
-					// Skips 516 bytes for PE32 and 544 for PE32+, which is each constant minus 4.
+					// Skips 204 bytes for PE32 and 220 for PE32+, which is each constant minus 4.
 					reader.ReadBytes(ComDataOffset32 - sizeof(ushort) * 2);
 					break;
 				case OptionMagic64:

@@ -93,7 +93,7 @@ namespace Ixtarex.Util
         public object GetLocalValue( object instance )
         {
             var provider = instance as IPropertyProvider;
-            if ( IsProvided )
+            if ( IsProvidedBy( provider ) )
                 return provider.GetPropertyValue( Name );
             else if ( fastToken != 0 && instance is Aspects.IFastAccess )
                 return GetFastValue( fastToken, (Aspects.IFastAccess) instance );
@@ -117,7 +117,7 @@ namespace Ixtarex.Util
         public void SetLocalValue( object instance, object value )
         {
             var provider = instance as IPropertyProvider;
-            if ( IsProvided )
+            if ( IsProvidedBy( provider ) )
                 provider.SetPropertyValue( Name, value );
             else if ( !IsResolved )
                 throw new InvalidOperationException( "Property reference not resolved" );
@@ -515,7 +515,8 @@ namespace Ixtarex.Util
         /// A provider claims a name either explicitly or, when it provides all unknown properties,
         /// only if no reflected member matched.
         /// </summary>
-        public bool IsProvided { get { return PropertyProvider != null && ( PropertyProvider.ProvidesAllUnknownProperties() && MemberInfo == null || PropertyProvider.HasProperty( Name ) ); } }
+        public bool IsProvided { get { return IsProvidedBy( PropertyProvider ); } }
+        private bool IsProvidedBy( IPropertyProvider provider ) { return provider != null && ( provider.ProvidesAllUnknownProperties() && MemberInfo == null || provider.HasProperty( Name ) ); }
         public bool IsResolved { get { return memberInfo != null || IsProvided; } }
         public bool IsRoot { get { return Parent == null; } }
         public bool IsFast { get { return fastToken != 0; } }

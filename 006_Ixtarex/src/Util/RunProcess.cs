@@ -16,11 +16,13 @@ namespace Ixtarex.Util
         private bool saveOutput;
         /// <summary>
         /// Splits at the first space: the text before it is the program path and the rest are its
-        /// arguments. A command with no space makes IndexOf return -1 and Substring throw.
+        /// arguments. A command with no space is a program path with no arguments.
         /// </summary>
         public RunProcess(string command)
         {
             int index = command.IndexOf(' ');
+            if (index < 0)
+                index = command.Length;
             string processPath = command.Substring(0, index).Trim();
             string arguments = command.Substring(index, command.Length - index).Trim();
             Init(processPath, arguments);
@@ -68,9 +70,9 @@ namespace Ixtarex.Util
             this.outputConsole = outputConsole;
             this.saveOutput = saveOutput;
 
-            // The using block disposes the new process when Run returns, so a non-blocking run
-            // cannot be waited on or killed through this object later.
-            using (Process newProcess = Process.Start(info))
+            // The process is kept in the field, so a non-blocking run can be killed through this
+            // object later; it is disposed by Kill, DisposeProcess or the next Run.
+            Process newProcess = process = Process.Start(info);
             {
                 if (newProcess != null)
                 {

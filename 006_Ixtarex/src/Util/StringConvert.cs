@@ -43,9 +43,11 @@ namespace Ixtarex.Util
                 IStringConvertible<T> stringConvertible = value as IStringConvertible<T>;
                 if (stringConvertible != null)
                 {
-                    // FromString is expected to fill in the instance itself. value is not
-                    // reassigned here.
-                    return stringConvertible.FromString(stringValue);
+                    // FromString fills in the instance itself; for a struct that is a boxed
+                    // copy, so value is assigned back from it.
+                    bool parsed = stringConvertible.FromString(stringValue);
+                    value = (T)stringConvertible;
+                    return parsed;
                 }
 
                 TypeConverter converter = TypeDescriptor.GetConverter(type);

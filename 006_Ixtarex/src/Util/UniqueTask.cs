@@ -21,20 +21,21 @@ namespace Ixtarex.Util
         }
         
         /// <summary>
-        /// Each run first cancels the source of any earlier run. The finally block clears it again
-        /// even when func throws.
+        /// Each run first cancels the source of any earlier run. The finally block clears its own
+        /// source again even when func throws, but leaves a later run's source alone.
         /// </summary>
         public async Task RunTask(Func<CancellationToken, Task> func, CancellationToken ct)
         {
             Cancel();
+            var source = cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             try
             {
-                cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-                await func(ct);
+                await func(source.Token);
             }
             finally
             {
-                Cancel();
+                if (cts == source)
+                    Cancel();
             }
         }
     }

@@ -133,8 +133,8 @@ namespace Ixtarex.Util
                 return true;
             }
 
-            // This range includes 0xED without narrowing its second byte, so encoded surrogates
-            // U+D800 to U+DFFF are accepted.
+            // After 0xED the second byte must be at most 0x9F, which rules out the encoded
+            // surrogates U+D800 to U+DFFF.
             if (ch >= 225 && ch <= 239)
             {
                 if (position > length - 3)
@@ -143,7 +143,7 @@ namespace Ixtarex.Util
                     return false;
                 }
 
-                if (buffer[position + 1] < 128 || buffer[position + 1] > 191 ||
+                if (buffer[position + 1] < 128 || buffer[position + 1] > (ch == 237 ? 159 : 191) ||
                     buffer[position + 2] < 128 || buffer[position + 2] > 191)
                 {
                     bytes = 0;
