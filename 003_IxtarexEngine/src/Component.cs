@@ -1324,5 +1324,94 @@ namespace Ixtarex.Engine
         internal void InitTemplate() {
         }
         #endregion
+
+        #region Fast Access
+        static Dictionary<FastTokenKey, int> fastTokens;
+
+        /// <summary>
+        /// Component's token map: its own fields and properties in declaration order, token 1
+        /// upward, with the level in the top byte; a key it does not know gives token 0. The
+        /// other names are the ones the subclasses' maps hand unknown keys on to.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
+        protected static int GetComponentFastToken(FastTokenKey fastTokenKey, int level) {
+            if (fastTokens == null) {
+                var members = FastAccessChain.Members(typeof(Component));
+                var tokens = new Dictionary<FastTokenKey, int>(members.Length);
+                for (int i = 0; i < members.Length; i++) {
+                    tokens[FastAccessChain.Key(typeof(Component), members[i].Name)] = i + 1;
+                }
+                fastTokens = tokens;
+            }
+            fastTokens.TryGetValue(fastTokenKey, out int token);
+            return token | (level << 24);
+        }
+
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int GetFastToken2(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int FastGetTokenInternal(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int FastTokenAccess(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int ResolveFastToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int FastTokenFactory_GetFieldToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int __NameToNum(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int bro(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int exm(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int ekl(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+
+        /// <summary>
+        /// Reached when the object's own type does not implement IFastAccess itself: the level
+        /// counts from the object's type.
+        /// </summary>
+        void IFastAccess.SetFastValue(int token, int level, object value) {
+            FastAccessChain.Reach(this, typeof(Component), level, token, true, value);
+        }
+
+        object IFastAccess.GetFastValue(int token, int level) {
+            return FastAccessChain.Reach(this, typeof(Component), level, token, false, null);
+        }
+
+        /// <summary>
+        /// The base helpers a subclass calls, under each of the names the subclasses write, with
+        /// the level counted from the class above the caller.
+        /// </summary>
+        protected void SetFastValue(int token, int level, object value) => SetFastValueFrom(nameof(SetFastValue), token, level, value);
+        protected void SetFastValueAtLevel(int token, int level, object value) => SetFastValueFrom(nameof(SetFastValueAtLevel), token, level, value);
+        protected void SetFastValueInternal(int token, int level, object value) => SetFastValueFrom(nameof(SetFastValueInternal), token, level, value);
+        protected void Set_FastValue(int token, int level, object value) => SetFastValueFrom(nameof(Set_FastValue), token, level, value);
+        protected void __n93c51a8a61f0a7dde6eca4fe(int token, int level, object value) => SetFastValueFrom(nameof(__n93c51a8a61f0a7dde6eca4fe), token, level, value);
+        protected void __n93c51a8a61f0a7dde6eca4fea1526aee(int token, int level, object value) => SetFastValueFrom(nameof(__n93c51a8a61f0a7dde6eca4fea1526aee), token, level, value);
+        protected object GetFastValue(int token, int level) => GetFastValueFrom(nameof(GetFastValue), token, level);
+        protected object GetFastValueAtLevel(int token, int level) => GetFastValueFrom(nameof(GetFastValueAtLevel), token, level);
+        protected object GetFastValueInternal(int token, int level) => GetFastValueFrom(nameof(GetFastValueInternal), token, level);
+        protected object __n7e112281d370f3d69a0cd4d1(int token, int level) => GetFastValueFrom(nameof(__n7e112281d370f3d69a0cd4d1), token, level);
+        protected object __n7e112281d370f3d69a0cd4d194826927(int token, int level) => GetFastValueFrom(nameof(__n7e112281d370f3d69a0cd4d194826927), token, level);
+
+        /// <summary>
+        /// The same base helpers reached as base.FastAccess.SetFastValue / GetFastValue.
+        /// </summary>
+        protected FastAccessHelpers FastAccess => new FastAccessHelpers(this);
+
+        protected struct FastAccessHelpers {
+            readonly Component component;
+
+            internal FastAccessHelpers(Component component) {
+                this.component = component;
+            }
+
+            public void SetFastValue(int token, int level, object value) => component.SetFastValueFrom("get_FastAccess", token, level, value);
+
+            public object GetFastValue(int token, int level) => component.GetFastValueFrom("get_FastAccess", token, level);
+        }
+
+        void SetFastValueFrom(string helper, int token, int level, object value) {
+            var chain = FastAccessChain.Chain(GetType());
+            FastAccessChain.Reach(this, typeof(Component), FastAccessChain.CallerIndex(chain, typeof(Component), helper) + 1 + level, token, true, value);
+        }
+
+        object GetFastValueFrom(string helper, int token, int level) {
+            var chain = FastAccessChain.Chain(GetType());
+            return FastAccessChain.Reach(this, typeof(Component), FastAccessChain.CallerIndex(chain, typeof(Component), helper) + 1 + level, token, false, null);
+        }
+        #endregion
     }
 }

@@ -11,7 +11,7 @@ namespace Ixtarex.Engine
         /// </summary>
         public bool Keep {get; private set;}
 
-        public KeepInHeadlessModeAttribute(bool keep) {
+        public KeepInHeadlessModeAttribute(bool keep = true) {
             Keep = keep;
         }
     }
@@ -32,15 +32,19 @@ namespace Ixtarex.Engine
         public string CategoryAndName { get; private set; }
         public bool Hidden { get; private set; }
         public string DefaultIcon { get; private set; }
+        public bool Exposed { get; private set; }
+        public bool SortComponents { get; private set; }
 
         /// <summary>
         /// The category and name are stored as one string; hidden defaults to false, so components
         /// are shown unless they opt out.
         /// </summary>
-        public ComponentAttribute(string categoryAndName, bool hidden = false)
+        public ComponentAttribute(string categoryAndName, bool hidden = false, bool exposed = false, bool sortComponents = true)
         {
             this.CategoryAndName = categoryAndName;
             this.Hidden = hidden;
+            this.Exposed = exposed;
+            this.SortComponents = sortComponents;
         }
     }
 

@@ -583,5 +583,47 @@ namespace Ixtarex.Engine
             return fastToken;
         }
         #endregion
+
+        /// <summary>
+        /// The tokens of this class's own fast-access members, in the order its map lists them.
+        /// </summary>
+        static class __Tok
+        {
+            internal enum M0_TO
+            {
+                dlcSlot = 1,
+                self = 2,
+                Disposing = 3,
+                autoDestroy = 4,
+                disposed = 5,
+                ClientID_PID = 6,
+                ClientID_GGI = 7,
+                ClientID_Version = 8,
+                ClientID_Platform = 9,
+                ClientID_Store = 10,
+                GameName = 11,
+                GameProfileSelector = 12,
+                DlcSlot = 13,
+                PreviousDlcSlot = 14,
+                FramerateLimit = 15,
+                EditorFramerateLimit = 16,
+                LoadingFramerateLimit = 17,
+                HeadlessFramerateLimit = 18,
+                PhysicsFramerate = 19,
+                PhysicsMultithreaded = 20,
+                PhysicsMaxFramesPerUpdate = 21,
+                SkipRenderFrames = 22,
+                UseObfuscatedFileSystem = 23,
+                SplashScreenFilename = 24,
+                HeadlessLayersToExclude = 25,
+                HeadlessInhibitCollada = 26,
+                Self = 27,
+                GameCode = 28,
+                Version = 29,
+                BundleId = 30,
+                ClientID = 31,
+                Revision = 32
+            }
+        }
     }
 }

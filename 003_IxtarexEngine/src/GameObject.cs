@@ -2748,6 +2748,24 @@ namespace Ixtarex.Engine
 		}
 		private static Dictionary<FastTokenKey, int> fastAccessTokens;
 
+		/// <summary>
+		/// GameObject has no base with fast access, so only level 0 is its own; the member is the
+		/// one its token map gives the token.
+		/// </summary>
+		void IFastAccess.SetFastValue(int token, int level, object value)
+		{
+			if(level != 0)
+				throw new FastAccessException(token);
+			FastAccessChain.Own(this, typeof(GameObject), token, true, value);
+		}
+
+		object IFastAccess.GetFastValue(int token, int level)
+		{
+			if(level != 0)
+				throw new FastAccessException(token);
+			return FastAccessChain.Own(this, typeof(GameObject), token, false, null);
+		}
+
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)] private static extern void GameObject_Destruct(IntPtr self);
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)] private static extern IntPtr GameObject_Construct();
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)] private static extern void GameObject_BindToExistingSceneNode_private(IntPtr self, IntPtr sceneNode, [MarshalAs(UnmanagedType.U1)] bool keepChildren);

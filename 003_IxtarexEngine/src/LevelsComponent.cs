@@ -89,5 +89,16 @@ namespace Ixtarex.Engine
             return fastToken;
         }
 
+
+        /// <summary>
+        /// The tokens of this class's own fast-access members, in the order its map lists them.
+        /// </summary>
+        static class __Tok
+        {
+            internal enum M0_TO
+            {
+                Levels = 1
+            }
+        }
     }
 }

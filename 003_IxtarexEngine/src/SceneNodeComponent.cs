@@ -358,6 +358,32 @@ namespace Ixtarex.Engine
                 throw new Aspects.FastAccessException(token);
             }
         }
+        object Aspects.IFastAccess.GetFastValue(int token, int level)
+        {
+            if(level != 0)
+                return base.GetFastValue(token, level - 1);
+
+            switch(token)
+            {
+                case 1: return userData;
+                case 2: return SceneNodeBound;
+                case 3: return self;
+                case 4: return Disposing;
+                case 5: return autoDestroy;
+                case 6: return disposed;
+                case 7: return UserData;
+                case 8: return CullMode;
+                case 9: return WorldBoundingBox;
+                case 10: return SceneNode;
+                case 11: return ((INativeReference)this).Self;
+                case 12: return LocalBoundingBox;
+                case 13: return RenderingLayer;
+                case 15: return UserData_private;
+                case 16: return WorldBoundingBox_private;
+                default: throw new Aspects.FastAccessException(token);
+            }
+        }
+
         /// <summary>
         /// The lock on the type makes the lazy table set-up happen only once when several threads
         /// resolve tokens.
@@ -404,6 +430,9 @@ namespace Ixtarex.Engine
             return result | (level << 24);
         }
 
+
+        protected static int ery(Aspects.FastTokenKey fastTokenKey, int level) => ResolveFastToken(fastTokenKey, level);
+        protected new static int GetFastToken(Aspects.FastTokenKey fastTokenKey, int level) => ResolveFastToken(fastTokenKey, level);
         #endregion
 
         

@@ -84,6 +84,10 @@ namespace Ixtarex.Engine
 			}
 			return token;
         }
+
+		static new protected int ResolveFastToken(FastTokenKey fastTokenKey, int level) => FastGetTokenInternal(fastTokenKey, level);
+		static protected int frn(FastTokenKey fastTokenKey, int level) => FastGetTokenInternal(fastTokenKey, level);
+		static protected int agkFastAccessTokenKeyHashGet(FastTokenKey fastTokenKey, int level) => FastGetTokenInternal(fastTokenKey, level);
         #endregion
     }
 }
