@@ -135,7 +135,7 @@ namespace Ixtarex.Engine
             if (World.IsServer == false)
             {
                 if (!string.IsNullOrEmpty(Subdirectory))
-                    Directory.CreateDirectory(Path.Combine(GlfStream.CachePath, Subdirectory));
+                    Directory.CreateDirectory(System.IO.Path.Combine(GlfStream.CachePath, Subdirectory));
                 else if (!Directory.Exists(GlfStream.CachePath))
                     Directory.CreateDirectory(GlfStream.CachePath);
             }
@@ -154,7 +154,7 @@ namespace Ixtarex.Engine
             {
                 // The write is skipped silently if the cache stream cannot be opened, yet the
                 // downloaded bytes are still returned.
-                using (var destCacheStream = CacheStream.OpenWrite(Path.Combine(Subdirectory, assetName)))
+                using (var destCacheStream = CacheStream.OpenWrite(System.IO.Path.Combine(Subdirectory, assetName)))
                 {
                     if (destCacheStream.IsOpen && destCacheStream.CanWrite)
                         destCacheStream.Write(currentAsset, 0, currentAsset.Length);
@@ -169,7 +169,7 @@ namespace Ixtarex.Engine
                 throw new InvalidOperationException("Cannot download asset server side");
 
             // With no cached file there is nothing to compare, so the asset is fetched directly.
-            if (!CacheStream.Exists(Path.Combine(Subdirectory, assetName)))
+            if (!CacheStream.Exists(System.IO.Path.Combine(Subdirectory, assetName)))
             {
                 var assetData = await RetrieveRemoteAsset(assetName, session, ct);
                 return assetData;
@@ -177,7 +177,7 @@ namespace Ixtarex.Engine
 
             // The read stream is disposed before any re-download, so the cache file is not held
             // open while it is rewritten.
-            using (var stream = CacheStream.OpenRead(Path.Combine(Subdirectory, assetName)))
+            using (var stream = CacheStream.OpenRead(System.IO.Path.Combine(Subdirectory, assetName)))
             using (var sha256 = new SHA256Managed())
             {
                 byte[] hash = sha256.ComputeHash(stream);
@@ -190,7 +190,7 @@ namespace Ixtarex.Engine
                 // On a match the file is read a second time because the hashing consumed the
                 // stream.
                 if(Json.LoadObject(hashRemoteJson)["hash"].ToString() == hashLocalStr)
-                    return CacheStream.ReadAllBytes(Path.Combine(Subdirectory, assetName));
+                    return CacheStream.ReadAllBytes(System.IO.Path.Combine(Subdirectory, assetName));
             }
 
             var assetData_2 = await RetrieveRemoteAsset(assetName, session, ct);
@@ -213,7 +213,7 @@ namespace Ixtarex.Engine
             Canceled
         }
 
-        [Templates.TemplateIgnore(false)]
+        [Ixtarex.Templates.TemplateIgnore(false)]
         List<string> claimedCoupons = new List<string>();
 
         [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]

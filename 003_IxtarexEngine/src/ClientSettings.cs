@@ -3,7 +3,7 @@ namespace Ixtarex.Engine
     using System.Collections.Generic;
     using System.ComponentModel;
     using OnlinePlatform;
-    using Templates;
+    using Ixtarex.Templates;
     using Util;
     using System.Linq;
 

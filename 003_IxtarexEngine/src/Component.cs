@@ -144,9 +144,11 @@ namespace Ixtarex.Engine
         [PassCheckSum]
         public ComponentLog Log {
             get {
-                return null;
+                return log ?? (log = new ComponentLog(this));
             }
         }
+
+        ComponentLog log;
 
         public class ComponentLog {
             object dataRef;

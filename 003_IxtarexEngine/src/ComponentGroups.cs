@@ -31,8 +31,8 @@ namespace Ixtarex.Engine
         /// </summary>
         static List<MethodInfo> validComponentMethods = null;
 
-        HashSet<ComponentGroup> existingGroups;
-        HashSet<ComponentGroup> potentialGroups;
+        Collections.HashSet<ComponentGroup> existingGroups;
+        Collections.HashSet<ComponentGroup> potentialGroups;
 
         /// <summary>
         /// The existing groups which are in both the group list and potential group list aka. all the groups that exist and this type is part of them.
@@ -47,7 +47,7 @@ namespace Ixtarex.Engine
             var interfaceGroups = from i in type.GetInterfaces() select ComponentGroup.FromType(i);
             // The comparer makes groups equal by key and ActiveOnly, so the same interface or type
             // is never added twice.
-            potentialGroups = new HashSet<ComponentGroup>(interfaceGroups, new ComponentGroup.EqualityComparer());
+            potentialGroups = new Collections.HashSet<ComponentGroup>(interfaceGroups, new ComponentGroup.EqualityComparer());
 
             // For each type in the hierarchy...
             for (var typeInHierarchy = type; typeInHierarchy != null && typeInHierarchy != typeof(object); typeInHierarchy = typeInHierarchy.BaseType)
@@ -98,7 +98,7 @@ namespace Ixtarex.Engine
 
         void UpdateExistingGroups()
         {
-            HashSet<ComponentGroup> newGroups = new HashSet<ComponentGroup>(potentialGroups);
+            Collections.HashSet<ComponentGroup> newGroups = new Collections.HashSet<ComponentGroup>(potentialGroups);
 
             // Keeps only the groups some manager has registered, so ExistingGroups never lists
             // groups nobody listens to.

@@ -1,3 +1,4 @@
+using Ixtarex.Logs;
 using Ixtarex.Templates;
 using System;
 using System.Collections.Generic;
@@ -125,8 +126,21 @@ namespace Ixtarex.Engine
 		}
 	}
 
-	public class Crashlytics : IDisposable, INativeReference
+	public class Crashlytics : ILogger, IDisposable, INativeReference
 	{
+		/// <summary>
+		/// As the crash-report logger, every entry goes into the crash log, and an entry's
+		/// exception is recorded with its stack.
+		/// </summary>
+		void ILogger.EntryAdded(LogEntry entry)
+		{
+			Log(entry.Message);
+			if (entry.Exception != null)
+			{
+				LogManagedException(entry.Exception);
+			}
+		}
+
 		[TemplateIgnore(true)]
 		private IntPtr self;
 

@@ -140,7 +140,7 @@ namespace Ixtarex.Engine
 		{
 			// The extension follows the configured path, so changing a path can change the
 			// extension seen here.
-			return Path.GetExtension(GetFilePath(id));
+			return System.IO.Path.GetExtension(GetFilePath(id));
 		}
 	}
 }

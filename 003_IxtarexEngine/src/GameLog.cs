@@ -8,7 +8,7 @@ namespace Ixtarex.Engine
     /// </summary>
     internal static class GameLog
     {
-        private static CrashlyticsLogger crashlyticsLogger;
+        private static Crashlytics crashlyticsLogger;
 
         private static ConsoleLogger consoleLogger;
         private static DeviceLogger deviceLogger;
@@ -32,7 +32,7 @@ namespace Ixtarex.Engine
 
         private static void AddDiagnosticLoggers()
         {
-            crashlyticsLogger = new CrashlyticsLogger();
+            crashlyticsLogger = new Crashlytics();
             Log.Settings.AddLogger(crashlyticsLogger);
         }
 

@@ -282,7 +282,7 @@ namespace Ixtarex.Engine
 		}
 		[TemplateIgnore(true), Browsable(false)] ITemplateConverter ITemplatable.TemplateConverter { get; set; }
 
-		private HashSet<TName> overrides;
+		private Collections.HashSet<TName> overrides;
 
 		/// <summary>
 		/// The override set is created lazily and dropped again once it is empty. Changed is raised
@@ -293,7 +293,7 @@ namespace Ixtarex.Engine
 			if(value)
 			{
 				if(overrides == null)
-					overrides = new HashSet<TName>();
+					overrides = new Collections.HashSet<TName>();
 				if(overrides.Add(name))
 					OnChanged();
 			}

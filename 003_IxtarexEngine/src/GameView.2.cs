@@ -2,7 +2,7 @@ namespace Ixtarex.Engine
 {
 	using System.Runtime.InteropServices;
 	using System;
-	using Templates;
+	using Ixtarex.Templates;
 
 	public partial class GameView
 	{

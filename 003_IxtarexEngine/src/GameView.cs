@@ -1,7 +1,7 @@
 namespace Ixtarex.Engine
 {
 	using System;
-	using Templates;
+	using Ixtarex.Templates;
 	public partial class GameView : IDisposable, INativeReference
 	{
 		private bool autoDestroy = true;

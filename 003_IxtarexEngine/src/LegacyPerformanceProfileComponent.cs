@@ -4,7 +4,6 @@ using System.Linq;
 
 using Ixtarex.Util;
 using Ixtarex.Aspects;
-using Ixtarex.Engine.Runtime;
 
 namespace Ixtarex.Engine
 {

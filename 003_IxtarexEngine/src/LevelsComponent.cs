@@ -31,7 +31,7 @@ namespace Ixtarex.Engine
         {
             // Throws if Levels is null, since the constructor leaves it unset, or if i is out of
             // range. For example, "Levels/Town.level" gives "Town".
-            return Path.GetFileNameWithoutExtension(Levels[i]);
+            return System.IO.Path.GetFileNameWithoutExtension(Levels[i]);
         }
 
         /// <summary>

@@ -9,7 +9,6 @@ namespace Ixtarex.Engine {
     using System.Threading.Tasks;
     using Ixtarex.Aspects;
     using Ixtarex.Logs;
-    using Ixtarex.Logs.Debug;
     using Ixtarex.OnlinePlatform;
     using Ixtarex.Templates;
     using Ixtarex.Util;
@@ -333,7 +332,6 @@ namespace Ixtarex.Engine {
     using System;
     using System.Collections.Generic;
     using System.Threading.Tasks;
-    using Ixtarex.Logs.Cheating;
     using Ixtarex.Templates;
     using Ixtarex.Util;
     using Newtonsoft.Json;

@@ -114,7 +114,7 @@ namespace Ixtarex.Engine
                 {
                     // The loader gets the absolute file path, built from the application data path
                     // plus the relative SequencePath.
-                    sequence = SequenceLoader.FromXml(xml, null, true, false, false, true, Path.GetFullPath(Path.Combine(GameApplication.Instance.DataPath, SequencePath)));
+                    sequence = SequenceLoader.FromXml(xml, null, true, false, false, true, System.IO.Path.GetFullPath(System.IO.Path.Combine(GameApplication.Instance.DataPath, SequencePath)));
                 }
             }
             catch (Exception exception)

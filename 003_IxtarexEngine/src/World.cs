@@ -11,7 +11,6 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixtarex.Collections;
-using Ixtarex.Engine.Math;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.Sequences;
 using Ixtarex.Templates;
@@ -245,7 +244,7 @@ namespace Ixtarex.Engine {
         Dictionary<ComponentGroup, List<Action<Component, ComponentGroup>>> groupAddedHandlers = new Dictionary<ComponentGroup, List<Action<Component, ComponentGroup>>>();
         Dictionary<ComponentGroup, List<Action<Component, ComponentGroup>>> groupRemovedHandlers = new Dictionary<ComponentGroup, List<Action<Component, ComponentGroup>>>();
         SemaphoreSlim levelLoading = new SemaphoreSlim(1);
-        HashSet<Task> objectCreationTasks = new HashSet<Task>();
+        Collections.HashSet<Task> objectCreationTasks = new Collections.HashSet<Task>();
         List<Component> componentsToRenderOnLoad = new List<Component>();
 
         public event ExceptionOccuredEventHandler ExceptionOccured;
@@ -2023,7 +2022,7 @@ namespace Ixtarex.Engine {
             }
         }
 
-        HashSet<ObjectRootInfo> unrootedObjects = new HashSet<ObjectRootInfo>();
+        Collections.HashSet<ObjectRootInfo> unrootedObjects = new Collections.HashSet<ObjectRootInfo>();
 
         bool started;
         public bool Started { get { return started; } }
