@@ -124,11 +124,11 @@ namespace Ixtarex.Tests.Sequences
             public readonly Sequence Sequence;
             public readonly List<string> Entered = new List<string>();
 
-            public Running(string xml, bool debug = false, bool anyEvent = false)
+            public Running(string xml, bool debug = false, bool anyEvent = false, bool profile = false)
             {
                 StateMachine = new StateMachine(Owner);
                 StateMachine.EnterState += (sender, e) => Entered.Add(e.NewState);
-                Sequence = SequenceLoader.FromXml(XDocument.Parse(xml), null, true, debug, anyEvent, false, "test.seq");
+                Sequence = SequenceLoader.FromXml(XDocument.Parse(xml), null, true, debug, anyEvent, profile, "test.seq");
                 Host = new SequenceHost(Owner, StateMachine);
                 Sequence.Init(Host);
                 Host.SetSequence(Sequence);
@@ -238,6 +238,28 @@ namespace Ixtarex.Tests.Sequences
             run.Host.Update(0.1f);
             Assert.Equal(4, run.Owner.Said.Count);
             Assert.False(run.Host.Step());
+        }
+
+        [Fact]
+        public void ProfiledBlockRunsPushTheirNativeNameMadeOnce()
+        {
+            var events = new List<string>();
+            Profiler.CreateNativeStringCallback = name => { events.Add("create " + name); return new IntPtr(7); };
+            Profiler.PushEventNativeStringCallback = pointer => events.Add("push " + pointer);
+            Profiler.PopEventCallback = () => events.Add("pop");
+            try
+            {
+                var run = new Running(Doorbell, profile: true);
+                run.Owner.Knock();
+                run.Host.Update(0.1f);
+            }
+            finally
+            {
+                Profiler.CreateNativeStringCallback = null;
+                Profiler.PushEventNativeStringCallback = null;
+                Profiler.PopEventCallback = null;
+            }
+            Assert.Equal(new[] { "create SayBlock", "push 7", "pop", "push 7", "pop", "push 7", "pop" }, events);
         }
     }
 }

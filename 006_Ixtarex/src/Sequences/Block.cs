@@ -26,6 +26,10 @@ namespace Ixtarex.Sequences
 
         public event EventHandler Changed;
 
+        /// <summary>
+        /// Port types, optional and visible describe the block to an editor; running does not
+        /// check them.
+        /// </summary>
         protected Connection AddParameter(string name, Type type, bool optional)
         {
             return Add(new Connection(this, name, ConnectionKind.Parameter));
