@@ -25,7 +25,7 @@ namespace Ixtarex.OnlinePlatform
             return new AuthenticationHeaderValue("Basic", Convert.ToBase64String(bytes));
         }
  
-        public static FedRequestMessage CreateCampaign(Session session, string credential, string password, string comment, JArray users, JToken actions, BanToolAction action, BanToolReason reason, bool processAllFoundAccounts = false)
+        public static FedRequestMessage CreateCampaign(Session session, string credential, string password, string comment, JArray users, JToken actions, BanToolAction action = null, BanToolReason reason = null, bool processAllFoundAccounts = false)
         {
             // Every ban tool call goes to this fixed base URL, not through a Session service
             // lookup.
@@ -40,9 +40,9 @@ namespace Ixtarex.OnlinePlatform
             request.Parameters.TryAdd("comment", comment);
             request.Parameters.TryAdd("credentials", users);
             request.Parameters.TryAdd("actionParams", actions);
-            // Ids are sent, not names or codes; both arguments must be non-null.
-            request.Parameters.TryAdd("actionId", action.Id);
-            request.Parameters.TryAdd("reasonId", reason.Id);
+            // Ids are sent, not names or codes; a campaign made without them sends null.
+            request.Parameters.TryAdd("actionId", action?.Id);
+            request.Parameters.TryAdd("reasonId", reason?.Id);
             request.Parameters.TryAdd("processAllFoundAccounts", processAllFoundAccounts);
             request.BasicAuthCredential = GetBanToolCredentialHeader(credential, password);
             request.Method = HttpMethod.Post;

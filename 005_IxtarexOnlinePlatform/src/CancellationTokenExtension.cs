@@ -21,7 +21,7 @@ namespace Ixtarex.OnlinePlatform
             if (token.IsCancellationRequested)
             {
                 Log.Error($"[{request.Session?.FedId}] Request {request.RequestUri} cancelled", "Online");
-                throw new OnlineRequestCanceledException($"Request {request.RequestUri} cancelled", null, request);
+                throw new OnlineRequestCanceledException($"Request {request.RequestUri} cancelled", (System.Net.Http.HttpResponseMessage)null, request);
             }
         }
     }

@@ -246,6 +246,11 @@ namespace Ixtarex.OnlinePlatform
             return new Credential(credential);
         }
 
+        public static implicit operator JToken(Credential credential)
+        {
+            return (string)credential;
+        }
+
         public override string ToString()
         {
             // Goes through the implicit string conversion.

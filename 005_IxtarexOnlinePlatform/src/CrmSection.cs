@@ -47,7 +47,7 @@ namespace Ixtarex.OnlinePlatform
 				if(string.IsNullOrEmpty(responseText))
 				{
 					throw new OnlineRequestFailedException(string.Format("[{0}] SendRequest failed: [{1}]/{2} with parameters {3}",
-						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), null, request, null);
+						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), (HttpResponseMessage)null, request, null);
 				}
 				// Config and ETag are set together so the next Load sends the tag that matches the
 				// stored config.
@@ -69,7 +69,7 @@ namespace Ixtarex.OnlinePlatform
 		/// </summary>
 		public static async Task<JToken> GetCrmConfig(Session session, string selector, CancellationToken ct)
 		{
-			using(var request = CrmApi.GetConfigRequest(session, selector))
+			using(var request = CrmApi.GetConfigRequest(session, selector, null))
 			{
 				var response		= await session.Federation.SendRequest(request, ct);
 				ct.ThrowIfCancellationRequested();
@@ -78,7 +78,7 @@ namespace Ixtarex.OnlinePlatform
 				if(string.IsNullOrEmpty(responseText))
 				{
 					throw new OnlineRequestFailedException(string.Format("[{0}] SendRequest failed: [{1}]/{2} with parameters {3}",
-						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), null, request, null);
+						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), (HttpResponseMessage)null, request, null);
 				}
 				var configuration	= Json.Load(responseText);
 				return configuration;

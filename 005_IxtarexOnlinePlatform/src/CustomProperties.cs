@@ -205,21 +205,15 @@ namespace Ixtarex.OnlinePlatform
         }
 
         /// <summary>
-        /// Round-trips through BinaryFormatter, so every stored value must be serializable or this
-        /// throws.
+        /// Copies each value through JSON into a new object of the value's own type.
         /// </summary>
         public CustomProperties DeepCopy()
         {
             CustomProperties clone = new CustomProperties();
 
-            using (Stream stream = new MemoryStream())
+            foreach (var item in customProperties)
             {
-                BinaryFormatter binaryFormatter = new BinaryFormatter();
-
-                binaryFormatter.Serialize(stream, customProperties);
-                stream.Seek(0, SeekOrigin.Begin);
-
-                clone.customProperties = (Dictionary<string, object>)binaryFormatter.Deserialize(stream);
+                clone.customProperties[item.Key] = item.Value == null ? null : JToken.FromObject(item.Value).ToObject(item.Value.GetType());
             }
 
             return clone;

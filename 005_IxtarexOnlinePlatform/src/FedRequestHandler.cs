@@ -59,7 +59,7 @@ namespace Ixtarex.OnlinePlatform
                     Log.Error($"{nameof(SendAsync)} {fedRequest} timeout");
                     // The timeout keeps the cancellation as its inner exception and carries no
                     // response.
-                    throw new OnlineRequestTimeout($"{nameof(SendAsync)} {fedRequest} timeout",  null, fedRequest, realE);
+                    throw new OnlineRequestTimeout($"{nameof(SendAsync)} {fedRequest} timeout", (HttpResponseMessage)null, fedRequest, realE);
                 }
             }
         }

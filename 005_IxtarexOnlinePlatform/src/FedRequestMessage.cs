@@ -90,7 +90,7 @@ namespace Ixtarex.OnlinePlatform
             this.Session = session;
             this.Path = path;
             this.Scopes = scopes;
-            this.Protocol = Protocol.Unspecified;
+            this.Protocol = Federation.Protocol.Unspecified;
             // The header is added once here, so the same request object keeps it across every
             // retry.
             this.Headers.Add("Cache-Control", "NO-CACHE");

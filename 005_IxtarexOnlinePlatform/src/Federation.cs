@@ -242,7 +242,7 @@ namespace Ixtarex.OnlinePlatform
                         }
 
                         Log.Error($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", "Online", null, e, file, member, line);
-                        throw new OnlineRequestFailedException($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", null, requestMessage, e);
+                        throw new OnlineRequestFailedException($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", (HttpResponseMessage)null, requestMessage, e);
                     }
 
                     // Cancellation is checked again after the send, so a token cancelled while the

@@ -218,7 +218,7 @@ namespace Ixtarex.OnlinePlatform
                         {
                             throw;
                         }
-                        throw new OnlineRequestTimeout("CreateAlias timeout", null, request, null);
+                        throw new OnlineRequestTimeout("CreateAlias timeout", (HttpResponseMessage)null, request, null);
                     }
                 }
             }
@@ -238,7 +238,7 @@ namespace Ixtarex.OnlinePlatform
             {
                 if (ct.IsCancellationRequested)
                 {
-                    throw new OnlineRequestCanceledException("Already canceled, can't proceed with the request", null, null, null);
+                    throw new OnlineRequestCanceledException("Already canceled, can't proceed with the request", (HttpResponseMessage)null, null, null);
                 }
                 // The session token and the caller's token are linked, so Close cancels every
                 // request in flight as well as the caller's own ct.
@@ -290,12 +290,12 @@ namespace Ixtarex.OnlinePlatform
                 Log.Error(string.Format("[{0}] Send request [{1}] failed.", Credential, request.RequestUri), "Online");
                 // Timeouts and HTTP errors are wrapped in OnlineRequestFailedException, so callers
                 // handle one failure type.
-                throw new OnlineRequestFailedException("JsonRequest request failed", null, null, e);
+                throw new OnlineRequestFailedException("JsonRequest request failed", (HttpResponseMessage)null, null, e);
             }
             catch (HttpRequestException e)
             {
                 Log.Error(string.Format("[{0}] Send request [{1}] failed: {2}", Credential, request.RequestUri, e.Message), "Online");
-                throw new OnlineRequestFailedException(string.Format("JsonRequest request failed: {0}", e.Message), null, null, e);
+                throw new OnlineRequestFailedException(string.Format("JsonRequest request failed: {0}", e.Message), (HttpResponseMessage)null, null, e);
             }
         }
         public async Task<bool> CloseAsync(CancellationToken ct)
@@ -655,7 +655,7 @@ namespace Ixtarex.OnlinePlatform
                         {
                             throw;
                         }
-                        throw new OnlineRequestTimeout("AuthorizeTransferCode timeout", null, request, null);
+                        throw new OnlineRequestTimeout("AuthorizeTransferCode timeout", (HttpResponseMessage)null, request, null);
                     }
                 }
             }
@@ -679,7 +679,7 @@ namespace Ixtarex.OnlinePlatform
                     }
                     catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                     {
-                        throw new OnlineRequestTimeout("AuthorizeTransferCode timeout", null, request, null);
+                        throw new OnlineRequestTimeout("AuthorizeTransferCode timeout", (HttpResponseMessage)null, request, null);
                     }
                 }
             }
@@ -708,7 +708,7 @@ namespace Ixtarex.OnlinePlatform
                         // Rethrows as cancellation when the caller cancelled. The next line is
                         // reached only when the timer fired.
                         ct.ThrowIfCancellationRequested();
-                        throw new OnlineRequestTimeout("CreateAlias timeout", null, request, null);
+                        throw new OnlineRequestTimeout("CreateAlias timeout", (HttpResponseMessage)null, request, null);
                     }
                 }
             }
@@ -730,7 +730,7 @@ namespace Ixtarex.OnlinePlatform
                     }
                     catch (OperationCanceledException) when (!ct.IsCancellationRequested)
                     {
-                        throw new OnlineRequestTimeout("CreateAlias timeout", null, request, null);
+                        throw new OnlineRequestTimeout("CreateAlias timeout", (HttpResponseMessage)null, request, null);
                     }
                 }
             }

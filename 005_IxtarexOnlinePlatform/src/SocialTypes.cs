@@ -564,7 +564,7 @@ namespace Ixtarex.OnlinePlatform
         /// </summary>
         /// <param name="dataString">The string to escape.</param>
         /// <returns>Escaped string.</returns>
-        public static string EscapeLongDataString(string dataString)
+        public static string EscapeLongDataString(this string dataString)
         {
             // Inputs longer than this are escaped in chunks of 4096 characters and joined. For
             // example, a 10000-character string gives loops = 2: chunks at 0 and 4096 of 4096

@@ -11,8 +11,8 @@ namespace Ixtarex.OnlinePlatform
     /// </summary>
     public class StandardCrm : CrmSection
     {
-        public StandardCrm() : base(null) { }
-        public StandardCrm(Crm conf) : base(conf) { }
+        public StandardCrm() : base(null, null) { }
+        public StandardCrm(Crm conf) : base(conf, null) { }
 
         public Data GetReader()
         {

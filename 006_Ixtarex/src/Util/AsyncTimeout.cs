@@ -7,6 +7,8 @@ namespace Ixtarex.Util
     {
         private TimeSpan timeSpan;
 
+        public static AsyncTimeout NoTimeout => new AsyncTimeout(System.Threading.Timeout.InfiniteTimeSpan);
+
         /// <summary>
         /// A process-wide switch. When off, every instance reports -1 ms, which Task.Delay and
         /// WaitAsync treat as an infinite wait.

@@ -104,11 +104,14 @@ namespace Ixtarex.Util
                     switch (dateTimeFormat)
                     {
                         case DateTimeFormat.ISO8601 :
+                        case DateTimeFormat.UTC:
                             return DateTimeUtil.FromISO8601(dateStr);
                         case DateTimeFormat.Epoch:
                             // Epoch values are read as a string, then parsed to Int64 with the
                             // invariant culture.
                             return DateTimeUtil.FromEpoch(Convert.ToInt64(dateStr, CultureInfo.InvariantCulture));
+                        case DateTimeFormat.Millisecond:
+                            return DateTimeUtil.Epoch.AddMilliseconds(Convert.ToInt64(dateStr, CultureInfo.InvariantCulture));
                     }
                 }
                 catch (Exception)
@@ -130,7 +133,9 @@ namespace Ixtarex.Util
         public enum DateTimeFormat
         {
             ISO8601,
-            Epoch
+            Epoch,
+            UTC,
+            Millisecond
         };
 
     }

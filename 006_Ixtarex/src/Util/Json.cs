@@ -65,7 +65,7 @@ namespace Ixtarex.Util
                 }
         }
 
-        public static JObject LoadObject(string jsonStr)
+        public static JObject LoadObject(this string jsonStr)
         {
             using (TextReader tr = new StringReader(jsonStr))
                 using (var jsonReader = new JsonTextReader(tr))
@@ -101,6 +101,11 @@ namespace Ixtarex.Util
         public static string ToCompactString(this JObject json)
         {
             return ((JToken) json).ToString(Formatting.None);
+        }
+
+        public static string ToCompactString<T>(this T json) where T : JToken
+        {
+            return json.ToString(Formatting.None);
         }
 
         public static string ToLogFriendlyString(this JObject json)
