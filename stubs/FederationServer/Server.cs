@@ -1,0 +1,180 @@
+// Stand-in for the online platform's servers: the HTTP loop, the request shape and the accounts
+// that every service shares. Each service is one file that registers the first path segments it
+// answers; every service is reached at the root of this one address.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Threading.Tasks;
+using System.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace FederationServer
+{
+    public class Account
+    {
+        public string FedId;
+        public Dictionary<string, string> Passwords = new Dictionary<string, string>();
+        public List<string> Credentials = new List<string>();
+        public HashSet<string> Devices = new HashSet<string>();
+        public JObject DeviceInfo = new JObject();
+        public JObject Ban;
+        public string Alias;
+    }
+
+    /// <summary>One request: its method, path segments, parameters (query, form or JSON body) and the caller's account.</summary>
+    public class Call
+    {
+        public string Method;
+        public string[] Path;
+        public Dictionary<string, string> Params = new Dictionary<string, string>();
+        public Dictionary<string, string> Headers = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public string Host;
+        public Account Account;
+        public string ClientId;
+        public int Status = 200;
+        public byte[] Body = new byte[0];
+        public string ContentType = "application/json";
+        public Dictionary<string, string> ReplyHeaders = new Dictionary<string, string>();
+
+        public string Param(string name, string defaultValue = null) => Params.TryGetValue(name, out var v) ? v : defaultValue;
+
+        public void Reply(int status, string text, string contentType = "application/json")
+        {
+            Status = status;
+            Body = Encoding.UTF8.GetBytes(text ?? "");
+            ContentType = contentType;
+        }
+
+        public void Json(JToken token, int status = 200) => Reply(status, token.ToString(Formatting.None));
+
+        public void Error(int status, string message) => Json(new JObject { ["error"] = message }, status);
+    }
+
+    public class Server
+    {
+        readonly HttpListener listener = new HttpListener();
+        readonly Dictionary<string, Action<Call>> routes = new Dictionary<string, Action<Call>>();
+        readonly Random random = new Random();
+
+        public int Port { get; }
+        public string Url => $"http://127.0.0.1:{Port}/";
+
+        public Dictionary<string, Account> AccountsByCredential = new Dictionary<string, Account>();
+        public Dictionary<string, Account> AccountsByToken = new Dictionary<string, Account>();
+
+        public Config Config { get; }
+        public Auth Auth { get; }
+        public Storage Storage { get; }
+        public Leaderboards Leaderboards { get; }
+        public Assets Assets { get; }
+
+        public Server(int port)
+        {
+            Port = port;
+            Config = new Config(this);
+            Auth = new Auth(this);
+            Storage = new Storage(this);
+            Leaderboards = new Leaderboards(this);
+            Assets = new Assets(this);
+        }
+
+        /// <summary>Sends every request whose first path segment is one of the given names to the handler.</summary>
+        public void Route(Action<Call> handler, params string[] firstSegments)
+        {
+            foreach (var segment in firstSegments)
+                routes[segment] = handler;
+        }
+
+        public string NewId(int length = 16)
+        {
+            const string chars = "abcdefghijklmnopqrstuvwxyz0123456789";
+            return new string(Enumerable.Range(0, length).Select(_ => chars[random.Next(chars.Length)]).ToArray());
+        }
+
+        /// <summary>The account a credential in a path names: "me" is the caller, "fed_id:X" the account X.</summary>
+        public Account FindAccount(Call call, string credential)
+        {
+            if (credential == "me")
+                return call.Account;
+            if (credential.StartsWith("fed_id:"))
+                return AccountsByCredential.Values.FirstOrDefault(a => a.FedId == credential.Substring(7));
+            return AccountsByCredential.TryGetValue(credential, out var account) ? account : null;
+        }
+
+        public void Start()
+        {
+            listener.Prefixes.Add(Url);
+            listener.Start();
+            Task.Run(Loop);
+        }
+
+        public void Stop() => listener.Close();
+
+        async Task Loop()
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = await listener.GetContextAsync(); }
+                catch (Exception) { return; }
+                _ = Task.Run(() => Handle(context));
+            }
+        }
+
+        void Handle(HttpListenerContext context)
+        {
+            var request = context.Request;
+            var call = new Call { Method = request.HttpMethod, Host = request.Url.Authority };
+            try
+            {
+                call.Path = request.Url.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries).Select(Uri.UnescapeDataString).ToArray();
+                foreach (string key in request.Headers.AllKeys)
+                    call.Headers[key] = request.Headers[key];
+                ReadParams(call, HttpUtility.ParseQueryString(request.Url.Query));
+                string body = new StreamReader(request.InputStream, Encoding.UTF8).ReadToEnd();
+                if ((request.ContentType ?? "").StartsWith("application/json") && body.Length > 0)
+                {
+                    foreach (var property in JObject.Parse(body).Properties())
+                        call.Params[property.Name] = property.Value.Type == JTokenType.String ? (string)property.Value : property.Value.ToString(Formatting.None);
+                }
+                else if (body.Length > 0)
+                    ReadParams(call, HttpUtility.ParseQueryString(body));
+                call.ClientId = call.Param("client_id");
+
+                lock (this)
+                {
+                    string token = call.Param("access_token");
+                    if (token != null && !AccountsByToken.TryGetValue(token, out call.Account))
+                        call.Error(401, "invalid access token");
+                    else if (call.Path.Length == 0 || !routes.TryGetValue(call.Path[0], out var handler))
+                        call.Error(404, "no such service");
+                    else
+                        handler(call);
+                }
+            }
+            catch (Exception e)
+            {
+                call.Error(500, e.Message);
+            }
+            var response = context.Response;
+            response.StatusCode = call.Status;
+            response.ContentType = call.ContentType;
+            foreach (var header in call.ReplyHeaders)
+                response.Headers[header.Key] = header.Value;
+            response.ContentLength64 = call.Body.Length;
+            response.OutputStream.Write(call.Body, 0, call.Body.Length);
+            response.Close();
+        }
+
+        static void ReadParams(Call call, System.Collections.Specialized.NameValueCollection values)
+        {
+            foreach (string key in values.AllKeys)
+                if (key != null)
+                    call.Params[key] = values[key];
+        }
+    }
+}
