@@ -608,7 +608,7 @@ namespace Ixtarex.OnlinePlatform
             {
                 // Only timeouts and network-level failures are retried; any other exception is
                 // rethrown at once.
-                if (!(exception is TimeoutException || exception is WebException))
+                if (!(exception is TimeoutException || exception is WebException || exception is HttpRequestException))
                 {
                     return InspectionResult.ThrowException;
                 }
@@ -685,7 +685,7 @@ namespace Ixtarex.OnlinePlatform
             // one written wins.
             if (!services.ContainsKey(typeof(T)))
             {
-                services[typeof(T)] = SuperActivator.CreateInstance(typeof(T), new object[] { this }) as Service;
+                services[typeof(T)] = SuperActivator.CreateInstance(typeof(T), new object[] { }) as Service;
             }
 
             return (services[typeof(T)] as T);

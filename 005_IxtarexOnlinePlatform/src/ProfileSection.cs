@@ -375,18 +375,16 @@ namespace Ixtarex.OnlinePlatform
 						}
 						node = child as JObject;
 					}
-					// Replace swaps the placeholder JObject for the section's own object, so a
-					// later section whose selector passes through this path attaches to that
-					// object rather than to a detached placeholder.
-					node.Replace(section.JsonProfile);
+					// A section without include fields is saved whole: Replace swaps the
+					// placeholder JObject for the section's own object. Otherwise only its
+					// writable fields are written below, into the placeholder.
+					if (section.IncludeFields.Count == 0)
+						node.Replace(section.JsonProfile);
 				}
 				var includedFields = section.IncludeFields
 					.Where(x => !x.ReadOnly)
 					.Select(x => x.FieldName);
 
-				// When a selector is set, node still points at the replaced placeholder, so these
-				// field writes land outside data and do not reach the request; with an empty
-				// selector they go to the root.
 				foreach (var field in includedFields)
 				{
 					node[field] = section.JsonProfile[field];

@@ -486,7 +486,7 @@ namespace Ixtarex.OnlinePlatform
                         string accessToken = body["access_token"].ToString();
                         // Checks that the granted scope list matches the requested set exactly.
                         // Its order is a space-separated list, compared after conversion to sets.
-                        Log.Assert(body["scope"].ToString().Split(' ').ToHashSet().SequenceEqual(scopes.ToHashSet()));
+                        Log.Assert(body["scope"].ToString().Split(' ').ToHashSet().SetEquals(scopes));
                         return accessToken;
                     }
                     catch (Exception e) when (Log.InfoWhen(e is IOnlineRequestException, String.Format("[{0}] Authorize for scopes [{1}]. {2}", Credential, FormatScopes(scopes), (e as IOnlineRequestException)?.Reason), "Online"))
