@@ -949,7 +949,7 @@ namespace Ixtarex.Engine
         {
             try
             {
-                Task<string> task = base.Session.Federation.LocateService(OnlineService.AdsAgency, Federation.Protocol.Https, ct);
+                Task<string> task = base.Session.Federation.LocateService(OnlineService.AdsAgency, Federation.Protocol.HTTPS, ct);
                 string url = await task;
                 ct.ThrowIfCancellationRequested();
                 string datacenter = base.Session.Federation.DatacenterName;

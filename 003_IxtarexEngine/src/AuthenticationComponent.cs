@@ -8,11 +8,12 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixtarex.OnlinePlatform;
-using Ixtarex.OnlinePlatform.Configuration;
+using static Ixtarex.OnlinePlatform.Configuration;
 using Ixtarex.Templates;
 using Ixtarex.Util;
 using Newtonsoft.Json.Linq;
 using Ixtarex.Aspects;
+using GL.Online.Base.Data;
 
 namespace Ixtarex.Engine
 {
@@ -49,7 +50,7 @@ namespace Ixtarex.Engine
 
 		[TemplateIgnore]
 		[Browsable(true)]
-		public Credential AnonymousCredential { get { return (Credential)(GameApplication.Instance.Args.Credential ?? (string)new Credential(CredentialType.Username, AnonymousUsername)); } }
+		public Credential AnonymousCredential { get { return (Credential)(GameApplication.Instance.Args.Credential ?? (string)new Credential(CredentialType.anonymous, AnonymousUsername)); } }
 
 		[TemplateIgnore]
 		[Browsable(true)]

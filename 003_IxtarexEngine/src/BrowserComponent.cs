@@ -237,7 +237,7 @@ namespace Ixtarex.Engine
                 {
                     // The result is stored before the cancellation check, so a located URL is kept
                     // even when the caller has already cancelled.
-                    MarketingUrl = await World.OnlinePlatform.Federation.LocateService(OnlineService.Marketing, Federation.Protocol.Http, ct);
+                    MarketingUrl = await World.OnlinePlatform.Federation.LocateService(OnlineService.Marketing, Federation.Protocol.HTTP, ct);
                     ct.ThrowIfCancellationRequested();
 
                     // The base URL is only pushed if the native browser is already initialised.

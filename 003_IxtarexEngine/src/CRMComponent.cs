@@ -11,7 +11,7 @@ using Ixtarex.Engine;
 using Ixtarex.Templates;
 using Ixtarex.Aspects;
 using Ixtarex.OnlinePlatform;
-using Ixtarex.OnlinePlatform.StandardCrm;
+using static Ixtarex.OnlinePlatform.StandardCrm;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using JsonNET = Newtonsoft.Json.Linq;
@@ -388,7 +388,7 @@ namespace Ixtarex.Engine
         {
             var overrideTables = CrmConfig?.RawGameParameters?["_OverrideTables"];
             if (overrideTables != null)
-                return overrideTables[Path.GetFileNameWithoutExtension(dbPath)] as JObject;
+                return overrideTables[System.IO.Path.GetFileNameWithoutExtension(dbPath)] as JObject;
             return new JObject();
         }
 
@@ -435,7 +435,7 @@ namespace Ixtarex.Engine
         /// Server only, and paused while the config is expired. Each call counts every queued
         /// pointcut down by one and fires those that reach zero, in queue order.
         /// </summary>
-        protected void TryTriggerPendingPointcuts()
+        protected internal void TryTriggerPendingPointcuts()
         {
             if (World.IsServer() && !ConfigExpired && delayedPointcuts.Any())
             {

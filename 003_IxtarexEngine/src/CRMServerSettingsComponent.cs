@@ -106,7 +106,7 @@ namespace Ixtarex.Engine
 
             if (openSuccessfull.Result && serverSession != null && !ct.IsCancellationRequested)
             {
-                using (var crmConfigRequest = CrmApi.GetConfigRequest(World.Authentication.Session, "game"))
+                using (var crmConfigRequest = CrmApi.GetConfigRequest(World.Authentication.Session, "game", null))
                 {
                     try
                     {

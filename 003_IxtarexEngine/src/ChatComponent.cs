@@ -3,14 +3,12 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Threading;
 
-using Ixtarex.Engine.Math;
 
 using Ixtarex.Util;
 
 namespace Ixtarex.Engine
 {
     using Ixtarex.OnlinePlatform;
-    using Ixtarex.OnlinePlatform.Internal;
     using Ixtarex.Templates;
 
     [Component("Online Platform/Social/Chat", true)]
@@ -134,7 +132,7 @@ namespace Ixtarex.Engine
 
             // Runs on every constant update while Failed, so a restart is started on each tick
             // until StopServer moves the state back to None and a new connect begins.
-            if (World.IsServer == true && chatRoomStateServer == ChatRoomState.Failed)
+            if (World.IsServer == true && chatRoomStateServer == ChatRoomState.DisconnectedReplacedConnection)
             {
                 // Retry connection from time to time
                 MoreAsync.FireAndForgetTask(RestartServer(World.LevelCancellationToken));
@@ -236,7 +234,7 @@ namespace Ixtarex.Engine
         {
             // Checked before routing, against the local copy of the state. The state field has no
             // sync attribute, so on a client it may not match the server's state.
-            if (chatRoomStateServer != ChatRoomState.Disconnected)
+            if (chatRoomStateServer != ChatRoomState.DisconnectedIdleRoom)
             {
                 return ChatOperationResult.Failed;
             }
@@ -262,7 +260,7 @@ namespace Ixtarex.Engine
         {
             // Only starts from None. After StopServer this is None, which is why RestartServer
             // calls StopServer first.
-            if (chatRoomStateServer == ChatRoomState.None)
+            if (chatRoomStateServer == ChatRoomState.Idle)
             {
                 // A new sender is created for each start; StopServer nulls it, and the
                 // profile-update handler then does nothing.
@@ -289,7 +287,7 @@ namespace Ixtarex.Engine
 
             // Assigns the field directly, so no property-change notification or sync request is
             // raised.
-            chatRoomStateServer = ChatRoomState.None;
+            chatRoomStateServer = ChatRoomState.Idle;
         }
 
         public async Task RestartServer(CancellationToken ct)
@@ -346,7 +344,7 @@ namespace Ixtarex.Engine
                 if (ChatRoom == null)
                 {
                     // The connection failed, we don't have a chat room ready to use!
-                    chatRoomStateServer = ChatRoomState.None;
+                    chatRoomStateServer = ChatRoomState.Idle;
                     OnChatConnectionError();
                     return;
                 }
@@ -362,7 +360,7 @@ namespace Ixtarex.Engine
                 ChatRoom.ChatMessageReceived += ServerSideChatRoom_ChatMessageReceived;
                 // This goes through the property setter, so the Joined state is synchronized; the
                 // direct field writes elsewhere are not.
-                ChatRoomState = ChatRoomState.Joined;
+                ChatRoomState = ChatRoomState.Listening;
 
                 OnChatConnectionSuccess();
 
@@ -378,7 +376,7 @@ namespace Ixtarex.Engine
                 // A cancelled connect leaves the state at Disconnected rather than None, so
                 // StartServer will not reconnect by itself until StopServer resets it;
                 // RepairConnection only proceeds from this state.
-                chatRoomStateServer = ChatRoomState.Disconnected;
+                chatRoomStateServer = ChatRoomState.DisconnectedIdleRoom;
             }
         }
 

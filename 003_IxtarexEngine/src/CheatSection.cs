@@ -1,5 +1,5 @@
 using Ixtarex.OnlinePlatform;
-using Ixtarex.OnlinePlatform.StorageApi;
+using static Ixtarex.OnlinePlatform.StorageApi;
 
 namespace Ixtarex.Engine
 {

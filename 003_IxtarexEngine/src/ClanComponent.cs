@@ -155,7 +155,7 @@ namespace Ixtarex.Engine
             if (World.IsServer == true && IsInitialized)
             {
                 StopListenToAlertsServer();
-                SendWallNotificationServer(CancellationToken, ClanNotifictionType.Leaved).FireAndForgetTask();
+                SendWallNotificationServer(CancellationToken, ClanNotifictionType.LoggedOut).FireAndForgetTask();
                 Clan = null;
             }
         }
@@ -697,7 +697,7 @@ namespace Ixtarex.Engine
                     LastReloadClan = DateTime.UtcNow;
                     if (newClanLoaded)
                     {
-                        await SendWallNotificationServer(ct, ClanNotifictionType.LoginNotification);
+                        await SendWallNotificationServer(ct, ClanNotifictionType.LoggedIn);
                         ct.ThrowIfCancellationRequested();
                     }
 
@@ -911,7 +911,7 @@ namespace Ixtarex.Engine
                         ct.ThrowIfCancellationRequested();
                     }
 
-                    await SendWallNotificationServer(ct, ClanNotifictionType.MemberLeaved);
+                    await SendWallNotificationServer(ct, ClanNotifictionType.LeftClan);
                 }
             }
             catch (Exception e)
@@ -981,7 +981,7 @@ namespace Ixtarex.Engine
                 var clanChat = GetComponent<ChatComponent>();
                 if (clanChat != null)
                 {
-                    if (clanChat.ChatRoomState != ChatRoomState.Joined)
+                    if (clanChat.ChatRoomState != ChatRoomState.Listening)
                     {
                         ChatComponent.ChatRoomJoinedHandler handler = null;
                         handler = (ChatComponent sender, ChatRoom room, ChatOperationResult res) =>
@@ -1001,7 +1001,7 @@ namespace Ixtarex.Engine
                     }
                 }
 
-                SendWallNotificationServer(ct, ClanNotifictionType.MemberJoined).FireAndForgetTask();
+                SendWallNotificationServer(ct, ClanNotifictionType.JoinedClan).FireAndForgetTask();
             }
             catch (Exception e)
             {
@@ -1080,7 +1080,7 @@ namespace Ixtarex.Engine
             {
                 await Clan.DeleteMember(memberCredential, ct);
                 ct.ThrowIfCancellationRequested();
-                await SendWallNotificationServer(ct, ClanNotifictionType.MemberKicked);
+                await SendWallNotificationServer(ct, ClanNotifictionType.KickedMember);
                 ct.ThrowIfCancellationRequested();
 
                 result = ClanOperationResult.Success;
@@ -1096,7 +1096,7 @@ namespace Ixtarex.Engine
             CancellationToken ct,
             ClanMember member,
             CustomProperties NewProperties,
-            ClanNotifictionType? notification = ClanNotifictionType.MemberUpdated)
+            ClanNotifictionType? notification = ClanNotifictionType.ClanMemberChanged)
         {
             var result = ClanOperationResult.Failed;
             if (Clan == null || member == null)
@@ -1203,7 +1203,7 @@ namespace Ixtarex.Engine
                 }
             }
 
-            SendWallNotificationServer(ct, ClanNotifictionType.MembersScoreUpdated).FireAndForgetTask();
+            SendWallNotificationServer(ct, ClanNotifictionType.ScoreUpdated).FireAndForgetTask();
 
             return ClanOperationResult.Success;
         }
@@ -1408,8 +1408,10 @@ namespace Ixtarex.Engine
 
                 var isPostTargetedToMe = post.ExtraFields?.Receiver?.FedId == Session.FedId;
 
-                if (post.ExtraFields.Type >= ClanNotifictionType.MemberJoined &&
-                    post.ExtraFields.Type <= ClanNotifictionType.MembersScoreUpdated)
+                // Logins and logouts sit inside this range in the enum but change nothing to reload.
+                if (post.ExtraFields.Type >= ClanNotifictionType.JoinedClan &&
+                    post.ExtraFields.Type <= ClanNotifictionType.ScoreUpdated &&
+                    post.ExtraFields.Type != ClanNotifictionType.LoggedIn && post.ExtraFields.Type != ClanNotifictionType.LoggedOut)
                 {
                     ReloadClanServer(ct, isPostTargetedToMe).FireAndForgetTask();
                     AlertReceived(post);
@@ -1443,7 +1445,7 @@ namespace Ixtarex.Engine
                 alertsComponent.Targets.Clear();
                 if (Clan != null)
                 {
-                    var clanCredential = new Credential(CredentialType.ClanId, Clan.Id);
+                    var clanCredential = new Credential(CredentialType.group, Clan.Id);
                     alertsComponent.Targets.Add(clanCredential);
                 }
             }

@@ -40,7 +40,7 @@ namespace Ixtarex.Engine
                     // The server has no "me" of its own.
                     throw new InvalidOperationException("Fed id must be specified server side.");
                 }
-            } else if (resolved.CredentialType != CredentialType.Anonymous) {
+            } else if (resolved.CredentialType != CredentialType.anonymous) {
                 // Looking the credential up on the live connection yields a fully populated fed
                 // id; when no connection is found, the input is kept.
                 var connection = world.Server.Connections.ByCredential(resolved);

@@ -1,6 +1,6 @@
 using Ixtarex.Aspects;
 using Ixtarex.OnlinePlatform;
-using Ixtarex.OnlinePlatform.StandardCrm;
+using static Ixtarex.OnlinePlatform.StandardCrm;
 using Ixtarex.Templates;
 using Ixtarex.Util;
 using Newtonsoft.Json;
@@ -264,11 +264,11 @@ namespace Ixtarex.Engine
                     break;
                 case 17:  
                     // setter for property LimitExpiration
-                    base.LimitExpiration = (DateTime)value;
+                    this.LimitExpiration = (DateTime)value;
                     break;
                 case 18:  
                     // setter for property PendingPurchaseCompletedArgs
-                    base.PendingPurchaseCompletedArgs = (IapStoreComponent.PurchaseCompletedArgs)value;
+                    this.PendingPurchaseCompletedArgs = (IapStoreComponent.PurchaseCompletedArgs)value;
                     break;
                 default:
                     throw new FastAccessException(token);
@@ -745,10 +745,10 @@ namespace Ixtarex.Engine
         {
             
             Federation federation = this.Session?.Federation ?? this.World.OnlinePlatform.Federation;
-            string ecommUrl = await federation.LocateService(OnlineService.Ecommerce, Federation.Protocol.Http, ct);
+            string ecommUrl = await federation.LocateService(OnlineService.Ecommerce, Federation.Protocol.HTTP, ct);
             ct.ThrowIfCancellationRequested();
 
-            string crmIapUrl = await federation.LocateService(OnlineService.CrmIap, Federation.Protocol.Http, ct);
+            string crmIapUrl = await federation.LocateService(OnlineService.CrmIap, Federation.Protocol.HTTP, ct);
             ct.ThrowIfCancellationRequested();
 
             string datacenter = federation.DatacenterName;
@@ -977,7 +977,7 @@ namespace Ixtarex.Engine
                 }
                 ct.ThrowIfCancellationRequested();
                 Dictionary<string, int> diff = new Dictionary<string, int>();
-                using (Dictionary<string, JToken>.Enumerator enumerator = systemInventory.JsonProfile.GetEnumerator())
+                using (IEnumerator<KeyValuePair<string, JToken>> enumerator = systemInventory.JsonProfile.GetEnumerator())
                 {
                     while (enumerator.MoveNext())
                     {

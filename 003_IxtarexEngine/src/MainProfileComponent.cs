@@ -8,7 +8,6 @@ using Ixtarex.Logs;
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Threading;
-using Ixtarex.Engine.IO;
 
 namespace Ixtarex.Engine
 {

@@ -8,7 +8,7 @@ using Ixtarex.OnlinePlatform;
 using Ixtarex.Templates;
 using Ixtarex.Util;
 using Newtonsoft.Json.Linq;
-using NotificationType = Ixtarex.OnlinePlatform.NotificationType;
+using NotificationType = Ixtarex.Engine.NotificationType;
 
 namespace Ixtarex.Engine
 {

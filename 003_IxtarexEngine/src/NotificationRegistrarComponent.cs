@@ -7,8 +7,8 @@ using Ixtarex.Util;
 using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
-using Aspect = Ixtarex.Aspects.AspectAttribute;
-using Component = Ixtarex.Aspects.ComponentAttribute;
+using Aspect = Ixtarex.Aspects.Aspect;
+using Component = Ixtarex.Engine.ComponentAttribute;
 using Ixtarex.Aspects;
 
 namespace Ixtarex.Engine

@@ -271,7 +271,7 @@ namespace Ixtarex.Engine
                 // Scoped access token passed to the native popup. A failed token request silently
                 // drops this popup.
                 string token =
-                    await World.Authentication.Session.GetAccessToken(new[] {"auth"}, cancellationToken: ct);
+                    await World.Authentication.Session.GetAccessToken(new[] {"auth"}, ct: ct);
                 ct.ThrowIfCancellationRequested();
                 this.ShowPopup_private(action.PopupId, value.ToString(), token);
             }

@@ -14,13 +14,13 @@ namespace Ixtarex.Engine{
         public static CredentialType ToCredentialType(this Sns sns){
             switch (sns) {
             case Sns.Facebook:
-                return CredentialType.Facebook;
+                return CredentialType.facebook;
             case Sns.GameCenter:
-                return CredentialType.GameCenter;
+                return CredentialType.gamecenter;
             case Sns.GooglePlayGames:
-                return CredentialType.GooglePlayGames;
+                return CredentialType.googleplaygames;
             case Sns.Msn:
-                return CredentialType.Msn;
+                return CredentialType.msnlive;
             default:
                 throw new InvalidCastException("Unavailable Sns to CredentialType conversion");
             }
@@ -33,13 +33,13 @@ namespace Ixtarex.Engine{
         {
             switch (credentialType)
             {
-                case CredentialType.Facebook:
+                case CredentialType.facebook:
                     return Sns.Facebook;
-                case CredentialType.GameCenter:
+                case CredentialType.gamecenter:
                     return Sns.GameCenter;
-                case CredentialType.GooglePlayGames:
+                case CredentialType.googleplaygames:
                     return Sns.GooglePlayGames;
-                case CredentialType.Msn:
+                case CredentialType.msnlive:
                     return Sns.Msn;
                 default:
                     throw new InvalidCastException("Unavailable Sns to CredentialType conversion");

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Threading.Tasks;
-using GGS.CLD;
 using Ixtarex.Logs;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.Util;

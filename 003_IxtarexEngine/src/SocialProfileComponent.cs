@@ -3,8 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ixtarex.OnlinePlatform;
 using Newtonsoft.Json;
-using Ixtarex.OnlinePlatform.SocialApi;
-using GGS.CLD;
+using static Ixtarex.OnlinePlatform.SocialApi;
 
 namespace Ixtarex.Engine
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using GGS.CLD;
 using Ixtarex.Logs;
 using Ixtarex.OnlinePlatform;
 using Newtonsoft.Json;

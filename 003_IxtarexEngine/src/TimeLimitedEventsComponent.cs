@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 namespace Ixtarex.Engine
 {
     using OnlinePlatform;
-    using OnlinePlatform.StandardCrm;
+    using static OnlinePlatform.StandardCrm;
     using Aspects;
     using Templates;
     using Util;

@@ -388,7 +388,7 @@ namespace Ixtarex.Engine
             HttpResponseMessage response = null;
             try
             {
-                package.Protocol = Federation.Protocol.SSL;
+                package.Protocol = Federation.Protocol.HTTPS;
                 response = await federation.SendRequest(package, ct);
             }
             catch (OnlineRequestFailedException requestException)
@@ -908,7 +908,7 @@ namespace Ixtarex.Engine
                 if (!e.AutoLogin)//no need to track auto login
                 {
                     // Anonymous credentials are reported with username "0".
-                    string username = (e.Credential.CredentialType == Ixtarex.OnlinePlatform.CredentialType.Anonymous) ? "0" : e.Credential.Username;
+                    string username = (e.Credential.CredentialType == Ixtarex.OnlinePlatform.CredentialType.anonymous) ? "0" : e.Credential.Username;
                     TrackConnectToSocialNetwork((e.Result == SnsResult.Connected) ? BaseConnectionState.SUCCESSFUL : BaseConnectionState.FAILED, GetSocialNetworkFromSns(e.Sns), username);
                     if ((int)e.Result == (int)SnsResult.Connected) // track inventory after connection successful
                         TrackInventoryStatus(nextInventoryStatus != 0 ? (BaseInventoryTrigger)nextInventoryStatus : BaseInventoryTrigger.CONNECT_TO_SNS);
@@ -967,7 +967,7 @@ namespace Ixtarex.Engine
             BaseCredentialType result;
             if (Enum.TryParse(type.ToString().ToUpper(), out result))
                 return result;
-            if (type == CredentialType.Android || type == CredentialType.Anonymous)
+            if (type == CredentialType.android || type == CredentialType.anonymous)
                 return BaseCredentialType.ANONYMOUS;
             return 0;
         }

@@ -534,22 +534,22 @@ namespace Ixtarex.Engine
                 // of one type, the later one wins.
                 switch (_Credential.CredentialType)
                 {
-                    case OnlinePlatform.CredentialType.Facebook:
+                    case OnlinePlatform.CredentialType.facebook:
                         GameApplication.Instance.Facebook = _Credential;
                         break;
-                    case OnlinePlatform.CredentialType.GameCenter:
+                    case OnlinePlatform.CredentialType.gamecenter:
                         GameApplication.Instance.GameCenter = _Credential;
                         break;
-                    case OnlinePlatform.CredentialType.GLLive:
+                    case OnlinePlatform.CredentialType.gllive:
                         GameApplication.Instance.GLLive = _Credential;
                         break;
-                    case OnlinePlatform.CredentialType.GameApi:
+                    case OnlinePlatform.CredentialType.gameapi:
                         GameApplication.Instance.GameApi = _Credential;
                         break;
-                    case OnlinePlatform.CredentialType.GameCircle:
+                    case OnlinePlatform.CredentialType.gamecircle:
                         GameApplication.Instance.GameCircle = _Credential;
                         break;
-                    case OnlinePlatform.CredentialType.Msn:
+                    case OnlinePlatform.CredentialType.msnlive:
                         GameApplication.Instance.Msn = _Credential;
                         break;
                 }

@@ -20,7 +20,8 @@ namespace Ixtarex.OnlinePlatform
             OptionalWithWifi,
             Required,
             UpgradeRequired,
-            UpgradeRequiredWithWifi
+            UpgradeRequiredWithWifi,
+            MandatoryUpdate
         }
 
         public Configuration(string eveConfig)
@@ -79,6 +80,8 @@ namespace Ixtarex.OnlinePlatform
                     return ConfigStatus.UpgradeRequired;
                 case "upgrade_required_with_wifi":
                     return ConfigStatus.UpgradeRequiredWithWifi;
+                case "mandatory_update":
+                    return ConfigStatus.MandatoryUpdate;
 
             }
             throw new FormatException(string.Format("Invalid status format : {0}", status));

@@ -19,6 +19,8 @@ namespace Ixtarex.OnlinePlatform
 		ghost,
 		xboxlive,
 		msnlive,
-		group
+		group,
+		android,
+		gameapi
 	}
 }

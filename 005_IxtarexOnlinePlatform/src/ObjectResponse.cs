@@ -1,3 +1,4 @@
+using System.Net.Http.Headers;
 using Newtonsoft.Json;
 
 namespace Ixtarex.OnlinePlatform
@@ -8,9 +9,11 @@ namespace Ixtarex.OnlinePlatform
     public class ObjectResponse<T>
     {
         public T Value { get; private set; }
+        public EntityTagHeaderValue Etag { get; private set; }
 
         public ObjectResponse(JsonResponse response)
         {
+            Etag = response.ETag;
             if (response.Token != null)
                 Value = response.Token.ToObject<T>(JsonSerializer.Create(new FederationJsonSerializerSettings()));
         }

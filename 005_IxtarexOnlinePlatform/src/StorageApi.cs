@@ -9,11 +9,11 @@ namespace Ixtarex.OnlinePlatform
     {
         public enum Operation
         {
-            Set, Add, Increment, Append, Merge, BatchSet, Delete, BatchDelete
+            Set, Add, Increment, Append, Merge, BatchSet, Delete, BatchDelete, Index
         }
         public enum Visibility
         {
-            Private, Public, PublicWrite, Restricted, PrivateRestricted, Hidden
+            Private, Public, PublicWrite, Restricted, PrivateRestricted, Hidden, Protected
         }
 
         /// <summary>
@@ -31,6 +31,7 @@ namespace Ixtarex.OnlinePlatform
                 {Operation.BatchSet, "batch_set"},
                 {Operation.Delete, "delete"},
                 {Operation.BatchDelete, "batch_delete"},
+                {Operation.Index, "index"},
             };
 
         /// <summary>
@@ -46,6 +47,7 @@ namespace Ixtarex.OnlinePlatform
                 {Visibility.Restricted, "restricted"},
                 {Visibility.PrivateRestricted, "private_restricted"},
                 {Visibility.Hidden, "hidden"},
+                {Visibility.Protected, "protected"},
             };
 
         /// <summary>

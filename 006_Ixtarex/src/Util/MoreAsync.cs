@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Ixtarex.Logs;
@@ -38,11 +39,11 @@ namespace Ixtarex.Util
         }
 
         /// <summary>
-        /// Lets a task run on unobserved; a failure other than a cancellation is logged.
+        /// Lets a task run on unobserved; a failure other than a cancellation is logged at the caller.
         /// </summary>
-        public static Task FireAndForgetTask(this Task task)
+        public static Task FireAndForgetTask(this Task task, [CallerFilePath] string file = "", [CallerMemberName] string member = "", [CallerLineNumber] int line = 0)
         {
-            task.ContinueWith(t => Log.Error("Fire and forget task failed", "Task", null, t.Exception.GetBaseException()),
+            task.ContinueWith(t => Log.Error("Fire and forget task failed", "Task", null, t.Exception.GetBaseException(), file, member, line),
                 TaskContinuationOptions.OnlyOnFaulted | TaskContinuationOptions.ExecuteSynchronously);
             return task;
         }
