@@ -43,7 +43,7 @@ namespace Ixtarex.Engine
                         if (Enum.TryParse(transportAsString, out MessagingTransportType transport))
                         {
                             await messagingSession.GetTransport(transport)
-                                .PostMessage(credential, message, pushNotification: false, store: false, after: delay, type: type, replaceMatchingType: replaceMatchingType, ct: ct);
+                                .PostMessage(credential, message, alertKairos: true, isGift: false, delay: delay, label: type, replaceMatchingLabel: replaceMatchingType, ct: ct);
 
                             ct.ThrowIfCancellationRequested();
                         }
