@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Concurrent;
+using System.Linq;
 using System.ComponentModel;
 using System.Reflection;
 
@@ -107,9 +108,13 @@ namespace Ixtarex.Aspects
 
         private static MethodInfo GetFastTokenMethodInternal(Type type)
         {
-            // Looks for an explicit interface implementation declared on the type itself, so an
-            // inherited one on a base type is not found.
-            return type.GetMethod(@"Ixtarex.Aspects.IFastAccess.GetFastToken", BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Static);
+            // The token map is found by its form, not its name (the generated maps carry names such
+            // as "av" or "eqo"): the one non-public static method declared on the type itself as
+            // int Name(FastTokenKey fastTokenKey, int level). It returns the member index with the
+            // level in the top byte, or hands an unknown key to its base type's map with level + 1.
+            // An inherited map on a base type is not found.
+            return Array.Find(type.GetMethods(BindingFlags.DeclaredOnly | BindingFlags.NonPublic | BindingFlags.Static),
+                m => m.ReturnType == typeof(int) && m.GetParameters().Select(p => p.ParameterType).SequenceEqual(new[] { typeof(FastTokenKey), typeof(int) }));
         }
 
         /// <summary>

@@ -8,7 +8,7 @@ namespace Ixtarex.Engine
 	/// Encapsulates the description of an angle.
 	/// </summary>
 	[FastAccess]
-	public struct Angle : IFastAccess
+	public partial struct Angle : IFastAccess
 	{
 		/// <summary>
 		/// Zero angle.
@@ -18,12 +18,12 @@ namespace Ixtarex.Engine
 		/// <summary>
 		/// The Pi angle.
 		/// </summary>
-		public static readonly Angle Pi = FromRadians(GameMath.PIf);
+		public static readonly Angle Pi = FromRadians(GameMath.Pi);
 
 		/// <summary>
 		/// The Tau angle.
 		/// </summary>
-		public static readonly Angle Tau = FromRadians(GameMath.PI2f);
+		public static readonly Angle Tau = FromRadians(GameMath.Tau);
 
 		/// <summary>
 		/// Stored in radians. Degree getters and setters convert on every call, so values read back
@@ -46,7 +46,7 @@ namespace Ixtarex.Engine
 		/// <param name="degrees">An angle in degrees unit.</param>
 		public static Angle FromDegrees(float degrees)
 		{
-			return new Angle(degrees * GameMath.DEG_2_RADf);
+			return new Angle(degrees * GameMath.Deg2Rad);
 		}
 
 		/// <summary>
@@ -58,13 +58,13 @@ namespace Ixtarex.Engine
 			switch (mode)
 			{
 				case AngleNormalizeMode.AroundZero:
-					return Normalize(-GameMath.PIf, GameMath.PIf);
+					return Normalize(-GameMath.Pi, GameMath.Pi);
 				case AngleNormalizeMode.PositiveTurn:
-					return Normalize(0.0f, GameMath.PI2f);
+					return Normalize(0.0f, GameMath.Tau);
 				case AngleNormalizeMode.NegativeTurn:
-					return Normalize(-GameMath.PI2f, 0.0f);
+					return Normalize(-GameMath.Tau, 0.0f);
 				default:
-					return Normalize(-GameMath.PIf, GameMath.PIf);
+					return Normalize(-GameMath.Pi, GameMath.Pi);
 			}
 		}
 
@@ -94,8 +94,8 @@ namespace Ixtarex.Engine
 		/// <returns>The angle in degree form.</returns>
 		public float Degrees
 		{
-			get { return GameMath.RAD_2_DEGf * radians; }
-			set { radians = GameMath.DEG_2_RADf * value; }
+			get { return GameMath.Rad2Deg * radians; }
+			set { radians = GameMath.Deg2Rad * value; }
 		}
 
 		/// <summary>
@@ -324,10 +324,10 @@ namespace Ixtarex.Engine
 			float result = radians;
 
 			while (result < min)
-				result += GameMath.PI2f;
+				result += GameMath.Tau;
 
 			while (result > max)
-				result -= GameMath.PI2f;
+				result -= GameMath.Tau;
 
 			return new Angle(result);
 		}

@@ -9,7 +9,7 @@ namespace Ixtarex.Engine
 	/// Axis aligned box.
 	/// </summary>
 	[FastAccess]
-	public struct AxisBox2 : IFastAccess
+	public partial struct AxisBox2 : IFastAccess
 	{
 		/// <summary>
 		/// Factory method to get a bounding box of a vectors.

@@ -9,7 +9,7 @@ namespace Ixtarex.Engine
     /// Represents an axis-aligned box in 3D space. Immutable value type.
     /// </summary>
     [FastAccess]
-    public struct AxisBox3 : IFastAccess
+    public partial struct AxisBox3 : IFastAccess
     {
         /// <summary>
         /// Initializes a new instance of the <see cref="AxisBox3"/> struct.

@@ -34,6 +34,29 @@ namespace Ixtarex.Engine {
 			// Unknown keys leave ret at 0; the level occupies the top byte above the member index.
 			ret |= level << 24;
             return ret;
-        }  
+        }
+
+        void IFastAccess.SetFastValue(int token, int level, object value) {
+            switch (token) {
+                case 1: R = (float)value; break;
+                case 2: G = (float)value; break;
+                case 3: B = (float)value; break;
+                case 4: A = (float)value; break;
+                // Luminosity is read-only, so setting it does nothing.
+                case 5: break;
+                default: throw new FastAccessException(token);
+            }
+        }
+
+        object IFastAccess.GetFastValue(int token, int level) {
+            switch (token) {
+                case 1: return R;
+                case 2: return G;
+                case 3: return B;
+                case 4: return A;
+                case 5: return Luminosity;
+                default: throw new FastAccessException(token);
+            }
+        }
     }
 }

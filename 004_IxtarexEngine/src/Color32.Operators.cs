@@ -11,6 +11,12 @@ namespace Ixtarex.Engine
         }
 
         /// <summary>
+        /// The hook a further part of this partial struct may implement; without one the call
+        /// above is left out.
+        /// </summary>
+        static partial void Init_ColorExtension();
+
+        /// <summary>
         /// Divides by 255, so 255 maps to 1.0 and 128 maps to about 0.502. Converting back through
         /// the rounding explicit operator returns the same byte.
         /// </summary>

@@ -26,5 +26,12 @@ namespace Ixtarex.Engine
         /// Unknown marks a layout that matches none of the listed ones.
         /// </summary>
         Unknown,
+
+        // The short names 003 uses; Texture.cs maps them to the same native formats.
+        RGBA8 = R8G8B8A8,
+        RGBA8_SRGB = R8G8B8A8_SRGB,
+        BGRA8 = B8G8R8A8,
+        BGRX8 = B8G8R8X8,
+        BGR8 = B8G8R8,
     }
 }

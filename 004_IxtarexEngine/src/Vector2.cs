@@ -7,7 +7,7 @@ namespace Ixtarex.Engine
     /// Represents a vector with two coordinates.
     /// </summary>
     [FastAccess()]
-    public struct Vector2
+    public partial struct Vector2
         : IEquatable<Vector2>, Ixtarex.Aspects.IFastAccess
     {
 #pragma warning disable 1591
