@@ -158,7 +158,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
 		BillboardComponent_Update_private(self);
 	}
 
-	public  unsafe Ixtarex.Vector3 Front
+	public  unsafe Vector3 Front
 	{
 		get
 		{
@@ -169,7 +169,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
 			}
 			// The struct is zeroed and then filled in place through its stack address. Native code
 			// writes directly into it, so the struct layout must match the native vector.
-			Ixtarex.Vector3 ret = default(Ixtarex.Vector3);
+			Vector3 ret = default(Vector3);
 			BillboardComponent_GetFront(self,(System.IntPtr)(&ret));
 			return ret;
 		}
@@ -187,7 +187,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
 		}
 	}
 
-	public  unsafe Ixtarex.Vector3 Up
+	public  unsafe Vector3 Up
 	{
 		get
 		{
@@ -196,7 +196,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
 			{
 				throw new System.ObjectDisposedException("BillboardComponent", "Failed to call BillboardComponent_GetUp. BillboardComponent is disposed.");
 			}
-			Ixtarex.Vector3 ret = default(Ixtarex.Vector3);
+			Vector3 ret = default(Vector3);
 			BillboardComponent_GetUp(self,(System.IntPtr)(&ret));
 			return ret;
 		}
@@ -242,10 +242,10 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
                 this.Orientation = (Ixtarex.Engine.BillboardOrientation) value;
                 break;
             case 5: // Front
-                this.Front = (Ixtarex.Vector3) value;
+                this.Front = (Vector3) value;
                 break;
             case 6: // Up
-                this.Up = (Ixtarex.Vector3) value;
+                this.Up = (Vector3) value;
                 break;
             // An unknown token at level 0 throws. A token is never passed up the hierarchy from
             // here.

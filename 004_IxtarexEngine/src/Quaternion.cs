@@ -113,6 +113,34 @@ namespace Ixtarex.Engine
         }
 
         /// <summary>
+        /// The opposite rotation (the conjugate, as this is a unit quaternion).
+        /// </summary>
+        public Quaternion Inverse()
+        {
+            return new Quaternion(-X, -Y, -Z, W);
+        }
+
+        public static bool operator ==(Quaternion lhs, Quaternion rhs)
+        {
+            return lhs.Equals(rhs);
+        }
+
+        public static bool operator !=(Quaternion lhs, Quaternion rhs)
+        {
+            return !lhs.Equals(rhs);
+        }
+
+        public override bool Equals(object other)
+        {
+            return other is Quaternion q && X == q.X && Y == q.Y && Z == q.Z && W == q.W;
+        }
+
+        public override int GetHashCode()
+        {
+            return HashCode.Combine(X, Y, Z, W);
+        }
+
+        /// <summary>
         /// Composes two rotations: the result applies <paramref name="rhs"/> first, then
         /// <paramref name="lhs"/>.
         /// </summary>

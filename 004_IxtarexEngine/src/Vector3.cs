@@ -101,6 +101,12 @@ namespace Ixtarex.Engine
             get { return float.IsNaN(X) || float.IsNaN(Y) || float.IsNaN(Z); }
         }
 
+        /// <summary>True when no component is NaN or infinite.</summary>
+        public bool IsValid
+        {
+            get { return float.IsFinite(X) && float.IsFinite(Y) && float.IsFinite(Z); }
+        }
+
         public static bool operator ==(Vector3 lhs, Vector3 rhs) { return lhs.Equals(rhs); }
         public static bool operator !=(Vector3 lhs, Vector3 rhs) { return !lhs.Equals(rhs); }
         public static Vector3 operator +(Vector3 lhs, Vector3 rhs) { return new Vector3(lhs.X + rhs.X, lhs.Y + rhs.Y, lhs.Z + rhs.Z); }

@@ -12,6 +12,17 @@ namespace Ixtarex.Engine
 		private string[] propertyNames;
 
 		/// <summary>
+		/// The vector types register their converters in their static constructors; running those
+		/// when the module loads lets text parse before any member of a type was touched.
+		/// </summary>
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void RegisterConverters()
+		{
+			foreach (var vectorType in new[] { typeof(Vector2), typeof(Vector3), typeof(Vector4), typeof(Quaternion), typeof(Color) })
+				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(vectorType.TypeHandle);
+		}
+
+		/// <summary>
 		/// Names are matched in order against comma-separated text, so their order is the text
 		/// layout.
 		/// </summary>
