@@ -295,9 +295,9 @@ namespace Ixtarex.Engine
                     if (t1 > t2) { float tmp = t1; t1 = t2; t2 = tmp; }
                     if (t1 > tmin) tmin = t1;
                     if (t2 < tmax) tmax = t2;
-                    // Either the ranges no longer overlap or the overlap ends before Start (tmax <
-                    // 0). In both cases there is no hit and the remaining axes are not checked.
-                    if (tmin > tmax || tmax < 0.0f) return false;
+                    // The ranges no longer overlap, so there is no hit and the remaining axes are not
+                    // checked. A range behind Start is left to the callers' [min, max].
+                    if (tmin > tmax) return false;
                 }
                 else if (box_max - xyzorg < 0.0f || box_min - xyzorg > 0.0f)
                 {

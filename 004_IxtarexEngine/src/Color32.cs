@@ -247,6 +247,12 @@ namespace Ixtarex.Engine
         public static bool TryParseHex(string hexColor, out Color32 color)
         {
             hexColor = hexColor.TrimStart('#');
+            // Anything but hex digits is refused like a wrong length.
+            if (!uint.TryParse(hexColor, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out _))
+            {
+                color = Black;
+                return false;
+            }
             if (hexColor.Length == 3)
             {
                 int r = int.Parse(hexColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);

@@ -224,6 +224,13 @@ namespace Ixtarex.Engine
 
         private static float SolveQuadratic(float a, float b, float c)
         {
+            // With no square term either the equation is linear, as for x1 = 1/3 and x2 = 2/3.
+            if (GameMath.FPEqual(a, 0, CubicBezier.Epsilon))
+            {
+                float tl = -c / b;
+                return (tl >= 0 && tl <= 1) ? tl : Single.NaN;
+            }
+
             // A negative discriminant makes Sqrt return NaN, every range test then fails, and NaN
             // is returned.
             float t = (-b + (float)Math.Sqrt(Squared(b) - 4f * a * c)) / (2f * a);

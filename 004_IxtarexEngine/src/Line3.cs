@@ -69,9 +69,9 @@ namespace Ixtarex.Engine
             }
             else
             {
-                // Parallel case: the distance from line1.Start to a point on line2 stands in for
-                // the constant gap between the lines.
-                return Vector3.DistanceSq(line1.Start, line2.Start + lineDirection1 * (dotC2 / dot12));
+                // Parallel case: the gap is the distance from line1.Start to its projection on
+                // line2.
+                return Vector3.DistanceSq(line1.Start, line2.Start - lineDirection1 * (dotC2 / dot11));
             }
         }
 

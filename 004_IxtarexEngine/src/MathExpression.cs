@@ -10,11 +10,11 @@ namespace Ixtarex.Engine
         public delegate bool GetNamedConstantValueDelegate(string identifier, out float value);
 
         /// <summary>
-        /// A '-' immediately followed by a digit is read as a sign. So "3-2" lexes as 3 and -2 and
-        /// evaluation fails, while "3 - 2" works. Characters that match no group are skipped
-        /// silently.
+        /// A '-' is read as a sign only where no operand precedes it, so "3-2" is 3 minus 2 and
+        /// "2*-3" is 2 times -3; a sign before '(' or a name is "neg". Characters that match no
+        /// group are skipped silently.
         /// </summary>
-        public static Regex TokenRegex = new Regex(@"(?<num>-?(\d+\.?\d*)|(\.\d+))|(?<op>[\+\-\*/])|(?<pr>[\(\)])|(?<id>[a-zA-Z_][a-zA-Z_0-9]*)", RegexOptions.Compiled);
+        public static Regex TokenRegex = new Regex(@"(?<num>(?:(?<![\w.)]\s*)-)?(\d+\.?\d*)|(\.\d+))|(?<neg>(?<![\w.)]\s*)-(?=\s*[\(a-zA-Z_]))|(?<op>[\+\-\*/])|(?<pr>[\(\)])|(?<id>[a-zA-Z_][a-zA-Z_0-9]*)", RegexOptions.Compiled);
 
         public static bool ParseAndEvaluate(string expr, GetNamedConstantValueDelegate GetNamedConstantValue, out float result)
         {
@@ -31,6 +31,7 @@ namespace Ixtarex.Engine
                 switch (op)
                 {
                     case '*':
+                    case '~':
                         res = left * right;
                         break;
                     case '/':
@@ -52,6 +53,13 @@ namespace Ixtarex.Engine
                 if (match.Groups["num"].Captures.Count > 0)
                 {
                     outputStack.Push(float.Parse(match.Value, CultureInfo.InvariantCulture));
+                    continue;
+                }
+                if (match.Groups["neg"].Captures.Count > 0)
+                {
+                    // A sign multiplies what follows by -1, binding tighter than any operator.
+                    outputStack.Push(-1);
+                    operatorStack.Push('~');
                     continue;
                 }
                 if (match.Groups["op"].Captures.Count > 0)
@@ -163,6 +171,8 @@ namespace Ixtarex.Engine
         {
             switch (op)
             {
+                case '~':
+                    return 4;
                 case '*':
                 case '/':
                     return 3;

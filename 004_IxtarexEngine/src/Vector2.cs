@@ -636,14 +636,13 @@ namespace Ixtarex.Engine
 
         public Vector2 FromBarycentric(Vector2 p1, Vector2 p2, Vector2 p3)
         {
-            // X and Y are used here as weights along the edges p1→p2 and p1→p3, which is the edge
-            // form of the weights, not the p1 and p2 weights that ToBarycentric returns.
-            return p1 + X * (p2 - p1) + Y * (p3 - p1);
+            // X and Y are the weights of p1 and p2 that ToBarycentric returns; p3 takes the rest.
+            return p3 + X * (p1 - p3) + Y * (p2 - p3);
         }
 
         public Vector3 FromBarycentric(Vector3 p1, Vector3 p2, Vector3 p3)
         {
-            return p1 + X * (p2 - p1) + Y * (p3 - p1);
+            return p3 + X * (p1 - p3) + Y * (p2 - p3);
         }
         
 

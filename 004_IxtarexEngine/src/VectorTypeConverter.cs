@@ -139,9 +139,8 @@ namespace Ixtarex.Engine
 			if (destinationType != typeof(string))
 				return base.ConvertTo(context, culture, value, destinationType);
 
-			// Each component is formatted with the current culture, unlike parsing, which uses the
-			// invariant culture.
-			return string.Join(", ", propertyNames.Select(p => string.Format("{0}", Get(value, p))));
+			// Each component is formatted with the invariant culture, as parsing reads it.
+			return string.Join(", ", propertyNames.Select(p => string.Format(CultureInfo.InvariantCulture, "{0}", Get(value, p))));
 		}
 		
 		public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext context,
