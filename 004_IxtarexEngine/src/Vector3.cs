@@ -30,8 +30,10 @@ namespace Ixtarex.Engine
         /// <summary>As in Vector2, RIGHT is (-1,0,0) and LEFT is (1,0,0).</summary>
         public static readonly Vector3 Right = new Vector3(-1, 0, 0);
         public static readonly Vector3 Left = new Vector3(1, 0, 0);
-        public static readonly Vector3 Front = new Vector3(0, 0, 1);
-        public static readonly Vector3 Back = new Vector3(0, 0, -1);
+
+        /// <summary>FRONT is -Z, as TargetControllerComponent measures yaw from it.</summary>
+        public static readonly Vector3 Front = new Vector3(0, 0, -1);
+        public static readonly Vector3 Back = new Vector3(0, 0, 1);
 
 #pragma warning restore 1591
 
