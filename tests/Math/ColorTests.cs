@@ -2,7 +2,7 @@ using Ixtarex.Engine;
 using Ixtarex.Imaging;
 using Xunit;
 
-namespace Ixtarex.Tests.Math
+namespace Ixtarex.Tests.EngineMath
 {
     public class ColorTests
     {

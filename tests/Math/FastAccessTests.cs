@@ -2,7 +2,7 @@ using Ixtarex.Aspects;
 using Ixtarex.Engine;
 using Xunit;
 
-namespace Ixtarex.Tests.Math
+namespace Ixtarex.Tests.EngineMath
 {
     public class FastAccessTests
     {

@@ -3,7 +3,7 @@ using System.Globalization;
 using Ixtarex.Engine;
 using Xunit;
 
-namespace Ixtarex.Tests.Math
+namespace Ixtarex.Tests.EngineMath
 {
     public class ParsingTests
     {

@@ -1,7 +1,7 @@
 using Ixtarex.Engine;
 using Xunit;
 
-namespace Ixtarex.Tests.Math
+namespace Ixtarex.Tests.EngineMath
 {
     public class VectorMathTests
     {
