@@ -37,7 +37,7 @@ namespace Ixtarex.Templates
 
         public string Path
         {
-            get { return Parent == null ? Name.ToString() : Parent.Path + "/" + Name; }
+            get { return Parent == null ? Name.ToString() : string.IsNullOrEmpty(Parent.Path) ? Name.ToString() : Parent.Path + "/" + Name; }
         }
 
         /// <summary>
