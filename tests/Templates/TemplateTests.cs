@@ -89,6 +89,7 @@ namespace Ixtarex.Tests.Templates
             var thing = derived.ToObject<Thing>();
 
             Assert.Equal(9, thing.Speed);
+            Assert.Equal("base", derived.Node("Label").GetValue<string>());
             Assert.Equal("base", thing.Label);
             Assert.Equal(2, thing.Child("Child").Speed);
             Assert.Equal("changed", thing.Child("Child").Label);
