@@ -10,6 +10,7 @@ namespace Ixtarex.Engine
 {
     using Ixtarex.OnlinePlatform;
     using Ixtarex.Templates;
+    using Ixtarex.Aspects;
 
     [Component("Online Platform/Social/Chat", true)]
     [SynchronizedAspect]

@@ -628,10 +628,10 @@ namespace Ixtarex.Engine
 			IapStoreComponentV2.instances.Remove(this.selfId);
 		}
 		
-		[Templates.TemplateIgnore(true)]
+		[TemplateIgnore(true)]
 		private IntPtr self;
 		
-		[Templates.TemplateIgnore(true)]
+		[TemplateIgnore(true)]
 		IntPtr INativeReference.Self
 		{
 			get { return this.self; }

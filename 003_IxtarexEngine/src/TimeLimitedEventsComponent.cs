@@ -9,7 +9,7 @@ namespace Ixtarex.Engine
     using OnlinePlatform;
     using static OnlinePlatform.StandardCrm;
     using Aspects;
-    using Templates;
+    using Ixtarex.Templates;
     using Util;
 
     /// <summary>
