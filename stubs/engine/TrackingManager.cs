@@ -70,6 +70,15 @@ namespace Ixtarex.Engine
             getIapGameParameters = callback;
         }
 
+        /// <summary>
+        /// What the game answers when the tracker asks for its purchase parameters; null without a
+        /// callback.
+        /// </summary>
+        public static string GetIapGameParameters()
+        {
+            return getIapGameParameters?.Invoke();
+        }
+
         public static bool IsGeolocationEnabled()
         {
             return GeolocationAllowed;
