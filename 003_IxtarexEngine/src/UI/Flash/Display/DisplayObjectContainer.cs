@@ -3,7 +3,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using System.Drawing.Design;
 
 namespace Ixtarex.Engine.UI.Flash.Display
 {
@@ -505,7 +504,7 @@ namespace Ixtarex.Engine.UI.Flash.Display
         /// <summary>
         /// Search topMost object, which matchs the position described by ray, from children recursively.
         /// </summary>
-        internal override DisplayObject GetTopMost(Matrix matrix, Line3 ray, bool mask)
+        internal override DisplayObject GetTopMost(Matrix matrix, Line3 ray, bool mask = false)
         {
             if (!Visible)
                 return null;
@@ -607,8 +606,9 @@ namespace Ixtarex.Engine.UI.Flash.Display
 
             foreach (var child in Children)
             {
-                if (child.WorldBounds.IsValid)
-                    ret.Expand(child.WorldBounds);
+                Rectangle childBounds = TransformBounds(child.LocalBounds, child.Matrix);
+                if (childBounds.IsValid)
+                    ret.Expand(childBounds);
             }
 
             return ret;

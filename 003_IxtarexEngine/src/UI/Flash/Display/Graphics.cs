@@ -5,7 +5,6 @@ using Ixtarex.Engine.UI.Flash.Geom;
 
 using Ixtarex.Util;
 using System.ComponentModel;
-using System.Drawing.Design;
 namespace Ixtarex.Engine.UI.Flash.Display
 {
     [TypeConverter(typeof(ExpandableObjectConverter))]
