@@ -1,0 +1,143 @@
+// Stand-in for the host audio layer's sound emitter: it keeps the label, position, distances,
+// volume and play state, and reports state changes and disposal as the audio device would. It
+// plays nothing; a label is valid once a sound pack is loaded (VoxManager).
+using System;
+
+namespace Ixtarex.Engine
+{
+    public class SoundEmitter : IDisposable
+    {
+        public enum SoundEmitterStateType
+        {
+            Uninitialized,
+            Initialized,
+            Playing,
+            Stopped,
+            Error
+        }
+
+        public class SoundEmitterStateChangeEventArgs : EventArgs
+        {
+            public SoundEmitterStateType State { get; private set; }
+
+            public SoundEmitterStateChangeEventArgs(SoundEmitterStateType state)
+            {
+                State = state;
+            }
+        }
+
+        /// <summary>
+        /// Ties a construction to its Initialize call.
+        /// </summary>
+        public class EmitterCreationToken
+        {
+        }
+
+        public static EmitterCreationToken GetEmitterCreationToken()
+        {
+            return new EmitterCreationToken();
+        }
+
+        private EmitterCreationToken token;
+        private bool disposed;
+
+        public World World { get; private set; }
+        public string Label { get; private set; }
+        public Vector3 Position { get; private set; }
+        public float ReferenceDistance { get; private set; }
+        public float MaxDistance { get; private set; }
+        public float Delay { get; private set; }
+        public float Volume { get; private set; } = 1f;
+        public float PlayTime { get; private set; }
+        public SoundEmitterStateType State { get; private set; }
+
+        /// <summary>
+        /// A negative max distance is a 2D sound.
+        /// </summary>
+        public bool Is3D { get { return MaxDistance > 0; } }
+
+        public event Action Disposed;
+        public event EventHandler<SoundEmitterStateChangeEventArgs> StateChanged;
+
+        public SoundEmitter(World world, EmitterCreationToken token, string label, Vector3 position, float refDistance, float maxDistance, float delay, bool async)
+        {
+            World = world;
+            this.token = token;
+            Label = label;
+            Position = position;
+            ReferenceDistance = refDistance;
+            MaxDistance = maxDistance;
+            Delay = delay;
+        }
+
+        public void Initialize(EmitterCreationToken token)
+        {
+            if (token != this.token)
+                throw new ArgumentException("The creation token is not the one this emitter was made with.", "token");
+            SetState(!string.IsNullOrEmpty(Label) && VoxManager.HasLoadedPacks ? SoundEmitterStateType.Initialized : SoundEmitterStateType.Error);
+        }
+
+        public bool IsValid()
+        {
+            return !disposed && State != SoundEmitterStateType.Error && State != SoundEmitterStateType.Uninitialized;
+        }
+
+        public void Play()
+        {
+            Play(0f);
+        }
+
+        public void Play(float fadeIn)
+        {
+            PlayAt(0f);
+        }
+
+        public void PlayAt(float time)
+        {
+            if (!IsValid())
+                return;
+            PlayTime = time;
+            SetState(SoundEmitterStateType.Playing);
+        }
+
+        public void Stop()
+        {
+            Stop(0f);
+        }
+
+        public void Stop(float fadeOut)
+        {
+            if (State == SoundEmitterStateType.Playing)
+                SetState(SoundEmitterStateType.Stopped);
+        }
+
+        public void SetVolume(float volume)
+        {
+            SetVolume(volume, 0f);
+        }
+
+        public void SetVolume(float volume, float time)
+        {
+            Volume = volume;
+        }
+
+        public void SetPosition(Vector3 position)
+        {
+            Position = position;
+        }
+
+        private void SetState(SoundEmitterStateType state)
+        {
+            State = state;
+            StateChanged?.Invoke(this, new SoundEmitterStateChangeEventArgs(state));
+        }
+
+        public void Dispose()
+        {
+            if (disposed)
+                return;
+            disposed = true;
+            Disposed?.Invoke();
+        }
+    }
+}

@@ -1,0 +1,118 @@
+// Stand-in for the host audio layer's manager: it keeps the loaded sound packs, the group
+// snapshot stack, the reverb preset, the listener and the mute reasons, as the audio device
+// would. It plays nothing; the host reports whether the user's own music plays.
+using System;
+using System.Collections.Generic;
+
+namespace Ixtarex.Engine
+{
+    public static class VoxManager
+    {
+        public enum DeviceLevel
+        {
+            Low,
+            Medium,
+            High
+        }
+
+        private static readonly HashSet<string> packs = new HashSet<string>();
+        private static readonly List<string> snapshots = new List<string>();
+        private static readonly HashSet<string> soundMutes = new HashSet<string>();
+        private static readonly HashSet<string> musicMutes = new HashSet<string>();
+        private static bool userMusicPlaying;
+
+        public static DeviceLevel deviceLevel;
+
+        public static string MasterGroupName { get; set; }
+        public static string ReverbPreset { get; private set; }
+        public static float MusicVolume { get; private set; } = 1f;
+        public static Vector3 ListenerPosition { get; private set; }
+        public static Vector3 ListenerFront { get; private set; }
+        public static Vector3 ListenerUp { get; private set; }
+
+        public static event Action<bool> UserMusicStateChanged;
+
+        public static bool HasLoadedPacks { get { return packs.Count > 0; } }
+        public static IEnumerable<string> GroupSnapshots { get { return snapshots; } }
+        public static bool SoundsMuted { get { return soundMutes.Count > 0; } }
+        public static bool MusicMuted { get { return musicMutes.Count > 0; } }
+
+        public static void LoadPack(string pack)
+        {
+            packs.Add(pack);
+        }
+
+        public static void UnloadPack(string pack)
+        {
+            packs.Remove(pack);
+        }
+
+        public static void PushGroupSnapshot(string name)
+        {
+            snapshots.Add(name);
+        }
+
+        /// <summary>
+        /// Removes the most recent push of that snapshot.
+        /// </summary>
+        public static void PopGroupSnapshot(string name)
+        {
+            int index = snapshots.LastIndexOf(name);
+            if (index >= 0)
+                snapshots.RemoveAt(index);
+        }
+
+        public static void ChangeReverbPreset(string name, float time)
+        {
+            ReverbPreset = name;
+        }
+
+        public static void UpdateListener(Vector3 position, Vector3 front, Vector3 up)
+        {
+            ListenerPosition = position;
+            ListenerFront = front;
+            ListenerUp = up;
+        }
+
+        /// <summary>
+        /// Sounds stay muted while any reason holds.
+        /// </summary>
+        public static void MuteAllSounds(string reason, float fadeTime = 0f)
+        {
+            soundMutes.Add(reason);
+        }
+
+        public static void UnmuteAllSounds(string reason, float fadeTime = 0f)
+        {
+            soundMutes.Remove(reason);
+        }
+
+        public static void MuteAllMusic(string reason)
+        {
+            musicMutes.Add(reason);
+        }
+
+        public static void UnmuteAllMusic(string reason, float volume)
+        {
+            musicMutes.Remove(reason);
+            MusicVolume = volume;
+        }
+
+        public static bool IsUserMusicPlaying()
+        {
+            return userMusicPlaying;
+        }
+
+        /// <summary>
+        /// Called by the host when the user's own music starts or stops.
+        /// </summary>
+        public static void SetUserMusicPlaying(bool playing)
+        {
+            if (userMusicPlaying != playing)
+            {
+                userMusicPlaying = playing;
+                UserMusicStateChanged?.Invoke(playing);
+            }
+        }
+    }
+}
