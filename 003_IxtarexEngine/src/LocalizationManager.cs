@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
-using Ixtarex.Engine.Errors;
 using Ixtarex.Logs;
 
 namespace Ixtarex.Engine

@@ -237,13 +237,13 @@ namespace Ixtarex.Engine {
 
 		private void DeviceEventDispatcher_KeyboardWillShow(DeviceEventDispatcherComponent sender, KeyboardEventArgs e)
 		{
-			LogGeneric(null, null);
+			LogGeneric();
 			DispatchEvent("KEYBOARD_WILL_SHOW", e);
 		}
 
 		private void DeviceEventDispatcher_KeyboardWillHide(DeviceEventDispatcherComponent sender, KeyboardEventArgs e)
 		{
-			LogGeneric(null, null);
+			LogGeneric();
 			DispatchEvent("KEYBOARD_WILL_HIDE", e);
 		}
 
@@ -894,7 +894,7 @@ namespace Ixtarex.Engine {
 					catch (Exception e)
 					{
 						var info = new ComponentExceptionInfo(nativeEventOrFunction.Owner, ComponentEventType.Other, e);
-						Log.Fatal("MenuComponent.OnInvokeDelegate : An exception has occured.", exception:e,context:info);
+						Ixtarex.Logs.Log.Fatal("MenuComponent.OnInvokeDelegate : An exception has occured.", exception:e,data:info);
 						throw;
 					}
 				}

@@ -393,7 +393,7 @@ namespace Ixtarex.Engine
                         // includes .mtf and .dtf.
                         foreach (string file in TalrolinStream.EnumerateFiles("Menus", "*.*tf"))//NOTE: Ths should always refer to the Menu directory.
                         {
-                            string font = Path.GetFileNameWithoutExtension(file);
+                            string font = System.IO.Path.GetFileNameWithoutExtension(file);
                             // Add throws ArgumentException if two files share a base name, for
                             // example "Title.mtf" and "Title.dtf".
                             names.Add(font, font);
@@ -445,6 +445,54 @@ namespace Ixtarex.Engine
             }
         }
         #endregion
+
+        /// <summary>
+        /// Fills nativeStruct (a FontParamsMarshall) for the virtual font name at the given size:
+        /// the concrete font of the current language (or of "*") whose size range holds size, and
+        /// the settings of the FontParam with that name. Returns 1 when a concrete font was found,
+        /// else 0 with nativeStruct untouched.
+        /// </summary>
+        public int GetFontParams(string name, int size, System.IntPtr nativeStruct)
+        {
+            string lang = World?.Localization?.Language?.LanguageCode ?? LanguageInfo.DefaultLanguage.LanguageCode;
+            string concrete = null;
+            foreach (var virtualFont in VirtualFonts)
+            {
+                if (virtualFont.VirtualName != name || virtualFont.ConcreteFonts == null)
+                    continue;
+                foreach (var font in virtualFont.ConcreteFonts)
+                {
+                    if (font.IsMatch(lang, size))
+                    {
+                        concrete = font.ConcreteName;
+                        break;
+                    }
+                    if (concrete == null && font.IsMatch(WILDCARD_STR, size))
+                        concrete = font.ConcreteName;
+                }
+            }
+            if (concrete == null)
+                return 0;
+
+            FontParamsMarshall* result = (FontParamsMarshall*)nativeStruct;
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(concrete);
+            int length = System.Math.Min(bytes.Length, 255);
+            for (int i = 0; i < length; i++)
+                result->concreteFontName[i] = bytes[i];
+            result->concreteFontName[length] = 0;
+            foreach (var param in FontParams)
+            {
+                if (param.Name == name)
+                {
+                    result->height = param.Height;
+                    result->ascent = param.Ascent;
+                    result->descent = param.Descent;
+                    result->size = param.Size;
+                    result->disableEffects = param.DisableEffects;
+                }
+            }
+            return 1;
+        }
 
         /// <summary>
         /// Initializes a new instance of the <see cref="MenuConfiguratorComponent"/> class.

@@ -1,5 +1,5 @@
 using Ixtarex.Engine.UI.Controls;
-using Ixtarex.Engine.UI.Flash.Events;
+using Ixtarex.Engine.UI.Flash.Display;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
