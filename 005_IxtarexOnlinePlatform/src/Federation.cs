@@ -242,7 +242,7 @@ namespace Ixtarex.OnlinePlatform
                         }
 
                         Log.Error($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", "Online", null, e, file, member, line);
-                        throw new OnlineRequestFailedException($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", null, requestMessage, e);
+                        throw new OnlineRequestFailedException($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", (HttpResponseMessage)null, requestMessage, e);
                     }
 
                     // Cancellation is checked again after the send, so a token cancelled while the
@@ -608,7 +608,7 @@ namespace Ixtarex.OnlinePlatform
             {
                 // Only timeouts and network-level failures are retried; any other exception is
                 // rethrown at once.
-                if (!(exception is TimeoutException || exception is WebException))
+                if (!(exception is TimeoutException || exception is WebException || exception is HttpRequestException))
                 {
                     return InspectionResult.ThrowException;
                 }
@@ -685,7 +685,7 @@ namespace Ixtarex.OnlinePlatform
             // one written wins.
             if (!services.ContainsKey(typeof(T)))
             {
-                services[typeof(T)] = SuperActivator.CreateInstance(typeof(T), new object[] { this }) as Service;
+                services[typeof(T)] = SuperActivator.CreateInstance(typeof(T), new object[] { }) as Service;
             }
 
             return (services[typeof(T)] as T);
