@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.IO;
-using RenderSequence = Ixtarex.Sequences.SequenceOld;
 
 namespace Ixtarex.Engine
 {

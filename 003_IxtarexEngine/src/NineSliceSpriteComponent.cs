@@ -1,5 +1,4 @@
 using Ixtarex.Aspects;
-using Ixtarex.Engine.Math.Function;
 using Ixtarex.Util;
 
 namespace Ixtarex.Engine
