@@ -69,9 +69,10 @@ namespace Ixtarex.Engine.UI.Flash.Display
             Stage old = stage;
             if (old != null)
             {
-                stage = null;
+                // Handlers still see the stage they are leaving.
                 RemovedFromStage?.Invoke(this, EventArgs.Empty);
                 old.OnHierarchyChanged(this, false);
+                stage = null;
             }
 
             stage = value;
