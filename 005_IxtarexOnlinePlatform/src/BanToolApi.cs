@@ -11,7 +11,8 @@ namespace Ixtarex.OnlinePlatform
 {
     public static class BanToolApi
     {
-        public const string BanToolStagingUrl = "https://bantoolv3.example";
+        /// <summary>The ban tool's base address; a run or a test points it at another server.</summary>
+        public static string BanToolStagingUrl = "https://bantoolv3.example";
  
         /// <summary>
         /// Builds an HTTP Basic header: base64 of UTF-8 "credential:password". A colon inside

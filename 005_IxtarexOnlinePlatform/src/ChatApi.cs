@@ -10,6 +10,9 @@ namespace Ixtarex.OnlinePlatform
     /// </summary>
     public static class ChatApi
     {
+        /// <summary>Where user reports go; a run or a test points it at another server.</summary>
+        public static string ReportUrl = "https://chatreports.example:443/api/index.php";
+
         /// <summary>
         /// Generates a federation request that allows the authenticated user to subscribe himself to a certain channel and receive updates about messages being sent.
         /// </summary>
@@ -156,9 +159,9 @@ namespace Ixtarex.OnlinePlatform
         /// <returns>A federation request configured to issue a report action.</returns>
         public static FedRequestMessage ReportUser(Session session, ChatUser sender, ChatUser reported, string clientId, string language, ChannelType channelType, string channelName, ReportType reportType, string reportDescription, Ixtarex.Collections.SortedSet<ChatMessage> history)
         {
-            // The report endpoint is an absolute URL, fixed in code, that is passed where the
-            // other methods pass a relative path.
-            var reportUrl = "https://chatreports.example:443/api/index.php";
+            // The report endpoint is an absolute URL (ReportUrl), passed where the other methods
+            // pass a relative path.
+            var reportUrl = ReportUrl;
 
             // Enum values are sent as their integer codes, so reordering or renumbering
             // ChannelType or ReportType changes what the server receives.

@@ -78,6 +78,22 @@ namespace FederationServer
                 call.Error(404, "unknown leaderboard path");
         }
 
+        /// <summary>Deletes every entry of an account.</summary>
+        public void Remove(Account account)
+        {
+            foreach (var board in boards.Values)
+                board.RemoveAll(e => e.Account == account);
+        }
+
+        /// <summary>An account's place on a board ("asc/NAME" or "desc/NAME"), from 1; 0 when it has no entry.</summary>
+        public int Rank(string key, Account account)
+        {
+            if (!boards.TryGetValue(key, out var board))
+                return 0;
+            Sort(board, key.Split('/')[0]);
+            return board.FindIndex(e => e.Account == account) + 1;
+        }
+
         void Post(Call call, List<Entry> board, int mine, string sort)
         {
             long score = long.Parse(call.Param("score"));

@@ -1,6 +1,10 @@
 // Stand-in for the online platform's servers (configuration, discovery, auth, storage,
-// leaderboards, assets): a plain HTTP server on 127.0.0.1 that keeps its state in memory.
-// Usage: FederationServer PORT [ASSETS_FOLDER]   (assets are read from ASSETS_FOLDER/CLIENT_ID/NAME)
+// leaderboards, assets and coupons, groups, chat, social, walls, messages, alerts, CRM
+// configuration, matchmaker, game portal, game stats, ban tool): a plain HTTP server on 127.0.0.1
+// that keeps its state in memory.
+// Usage: FederationServer PORT [ASSETS_FOLDER] [--coupons FILE] [--config FILE]
+//   assets are read from ASSETS_FOLDER/CLIENT_ID/NAME, coupons from {"CLIENT_ID": {"CODE": reward}},
+//   the CRM standard configuration every user gets from the JSON file given with --config.
 using System;
 using System.Threading;
 
@@ -12,16 +16,28 @@ namespace FederationServer
         {
             int port = 0;
             if (args.Length < 1 || !int.TryParse(args[0], out port))
-            {
-                Console.Error.WriteLine("usage: FederationServer PORT [ASSETS_FOLDER]");
-                Environment.Exit(2);
-            }
+                Usage();
             var server = new Server(port);
-            if (args.Length > 1)
-                server.Assets.LoadFolder(args[1]);
+            for (int i = 1; i < args.Length; i++)
+            {
+                if (args[i] == "--coupons" && i + 1 < args.Length)
+                    server.Assets.LoadCoupons(args[++i]);
+                else if (args[i] == "--config" && i + 1 < args.Length)
+                    server.Configs.LoadFile(args[++i]);
+                else if (i == 1 && !args[i].StartsWith("--"))
+                    server.Assets.LoadFolder(args[i]);
+                else
+                    Usage();
+            }
             server.Start();
             Console.WriteLine($"Federation stand-in listening on {server.Url}");
             Thread.Sleep(Timeout.Infinite);
+        }
+
+        static void Usage()
+        {
+            Console.Error.WriteLine("usage: FederationServer PORT [ASSETS_FOLDER] [--coupons FILE] [--config FILE]");
+            Environment.Exit(2);
         }
     }
 }

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web;
 using Newtonsoft.Json;
@@ -39,6 +40,8 @@ namespace FederationServer
         public byte[] Body = new byte[0];
         public string ContentType = "application/json";
         public Dictionary<string, string> ReplyHeaders = new Dictionary<string, string>();
+        /// <summary>Set by a service that answers with a stream: the lines it gives are sent as they come, until it ends.</summary>
+        public IEnumerable<string> Lines;
 
         public string Param(string name, string defaultValue = null) => Params.TryGetValue(name, out var v) ? v : defaultValue;
 
@@ -52,6 +55,18 @@ namespace FederationServer
         public void Json(JToken token, int status = 200) => Reply(status, token.ToString(Formatting.None));
 
         public void Error(int status, string message) => Json(new JObject { ["error"] = message }, status);
+
+        /// <summary>A parameter as JSON: custom fields come as "_json_:" followed by JSON, other values as plain text.</summary>
+        public static JToken Value(string text) => text != null && text.StartsWith("_json_:") ? JToken.Parse(text.Substring(7)) : text;
+
+        /// <summary>The custom fields sent (parameters starting with "_"), read as JSON.</summary>
+        public JObject CustomFields()
+        {
+            var fields = new JObject();
+            foreach (var param in Params.Where(p => p.Key.StartsWith("_")))
+                fields[param.Key] = Value(param.Value);
+            return fields;
+        }
     }
 
     public class Server
@@ -59,6 +74,7 @@ namespace FederationServer
         readonly HttpListener listener = new HttpListener();
         readonly Dictionary<string, Action<Call>> routes = new Dictionary<string, Action<Call>>();
         readonly Random random = new Random();
+        readonly CancellationTokenSource stopping = new CancellationTokenSource();
 
         public int Port { get; }
         public string Url => $"http://127.0.0.1:{Port}/";
@@ -71,6 +87,21 @@ namespace FederationServer
         public Storage Storage { get; }
         public Leaderboards Leaderboards { get; }
         public Assets Assets { get; }
+        public Groups Groups { get; }
+        public Chat Chat { get; }
+        public Social Social { get; }
+        public Messages Messages { get; }
+        public Configs Configs { get; }
+        public Rooms Rooms { get; }
+        public GamePortal GamePortal { get; }
+        public GameStats GameStats { get; }
+        public BanTool BanTool { get; }
+
+        /// <summary>Ends when the server stops; streams end with it.</summary>
+        public CancellationToken Stopping => stopping.Token;
+
+        /// <summary>Called with every request once it is answered.</summary>
+        public event Action<Call> Answered;
 
         public Server(int port)
         {
@@ -80,6 +111,15 @@ namespace FederationServer
             Storage = new Storage(this);
             Leaderboards = new Leaderboards(this);
             Assets = new Assets(this);
+            Groups = new Groups(this);
+            Chat = new Chat(this);
+            Social = new Social(this);
+            Messages = new Messages(this);
+            Configs = new Configs(this);
+            Rooms = new Rooms(this);
+            GamePortal = new GamePortal(this);
+            GameStats = new GameStats(this);
+            BanTool = new BanTool(this);
         }
 
         /// <summary>Sends every request whose first path segment is one of the given names to the handler.</summary>
@@ -112,7 +152,11 @@ namespace FederationServer
             Task.Run(Loop);
         }
 
-        public void Stop() => listener.Close();
+        public void Stop()
+        {
+            stopping.Cancel();
+            listener.Close();
+        }
 
         async Task Loop()
         {
@@ -160,14 +204,35 @@ namespace FederationServer
             {
                 call.Error(500, e.Message);
             }
+            Answered?.Invoke(call);
             var response = context.Response;
             response.StatusCode = call.Status;
             response.ContentType = call.ContentType;
             foreach (var header in call.ReplyHeaders)
                 response.Headers[header.Key] = header.Value;
-            response.ContentLength64 = call.Body.Length;
-            response.OutputStream.Write(call.Body, 0, call.Body.Length);
-            response.Close();
+            try
+            {
+                if (call.Lines != null && call.Status == 200)
+                {
+                    response.SendChunked = true;
+                    foreach (var line in call.Lines)
+                    {
+                        byte[] bytes = Encoding.UTF8.GetBytes(line + "\n");
+                        response.OutputStream.Write(bytes, 0, bytes.Length);
+                        response.OutputStream.Flush();
+                    }
+                }
+                else
+                {
+                    response.ContentLength64 = call.Body.Length;
+                    response.OutputStream.Write(call.Body, 0, call.Body.Length);
+                }
+                response.Close();
+            }
+            catch (Exception)
+            {
+                response.Abort();
+            }
         }
 
         static void ReadParams(Call call, System.Collections.Specialized.NameValueCollection values)

@@ -1,0 +1,79 @@
+// Stand-in for the matchmaker: "rooms/{clientId}" rooms per client and server type. Quick launch
+// puts the caller in the first open room of the server type or in a new one; automatch does the
+// same among the rooms of that automatcher whose filters match; find lists the rooms of a server
+// type whose filters match. A room is full at Capacity members.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Web;
+using Newtonsoft.Json.Linq;
+
+namespace FederationServer
+{
+    public class Rooms
+    {
+        readonly Server server;
+        readonly List<JObject> rooms = new List<JObject>();
+
+        /// <summary>The number of members a new room takes.</summary>
+        public int Capacity = 4;
+
+        public Rooms(Server server)
+        {
+            this.server = server;
+            server.Route(Handle, "rooms");
+        }
+
+        void Handle(Call call)
+        {
+            var path = call.Path;
+            if (call.Account == null || path.Length < 2)
+            {
+                call.Error(call.Account == null ? 401 : 404, "access token and client id required");
+                return;
+            }
+            var filters = call.CustomFields();
+            if (call.Param("filter") is string filter)
+                foreach (var param in HttpUtility.ParseQueryString(filter).AllKeys.Where(k => k != null))
+                    filters[param] = HttpUtility.ParseQueryString(filter)[param];
+            var matching = rooms.Where(r => (string)r["client_id"] == path[1] && (string)r["server_type"] == call.Param("server_type")
+                                          && filters.Properties().All(f => JToken.DeepEquals(r["filters"][f.Name], f.Value)));
+            if (path.Length == 2 && call.Method == "GET")
+                call.Json(new JArray(matching.Take(int.Parse(call.Param("limit", "100")))));
+            else if ((path.Length == 3 && path[2] == "quick_launch") || (path.Length == 4 && path[2] == "automatch"))
+            {
+                string automatcher = path.Length == 4 ? path[3] : null;
+                var room = matching.FirstOrDefault(r => !(bool)r["full"] && (string)r["automatcher"] == automatcher);
+                if (room == null)
+                    rooms.Add(room = New(call, path[1], automatcher, filters));
+                var member = call.Param("user") is string user ? JObject.Parse(user) : new JObject();
+                member["credential"] = call.Account.Credentials.First();
+                member["fed_id"] = call.Account.FedId;
+                ((JArray)room["members"]).Add(member);
+                room["full"] = ((JArray)room["members"]).Count >= (int)room["capacity"];
+                room["available_slots"] = (int)room["capacity"] - ((JArray)room["members"]).Count;
+                call.Json(room);
+            }
+            else
+                call.Error(404, "unknown rooms path");
+        }
+
+        JObject New(Call call, string clientId, string automatcher, JObject filters) => new JObject
+        {
+            ["id"] = server.NewId(12),
+            ["client_id"] = clientId,
+            ["server_type"] = call.Param("server_type"),
+            ["automatcher"] = automatcher,
+            ["filters"] = filters,
+            ["lobby_host"] = "127.0.0.1",
+            ["lobby_tcp_port"] = server.Port,
+            ["controller_host"] = "127.0.0.1",
+            ["controller_tcp_port"] = server.Port,
+            ["owner"] = new JObject { ["credential"] = call.Account.Credentials.First(), ["fed_id"] = call.Account.FedId },
+            ["members"] = new JArray(),
+            ["capacity"] = Capacity,
+            ["full"] = false,
+            ["created"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ")
+        };
+    }
+}
