@@ -39,9 +39,9 @@ namespace Ixtarex.OnlinePlatform
         }
 
         /// <summary>
-        /// Nothing is returned; this only issues the query, and any failure is logged and rethrown.
+        /// Returns the campaigns the server answered, as indented JSON; any failure is logged and rethrown.
         /// </summary>
-        public async Task RetrieveCampaigns(CancellationToken ct, int page, string id = null, string creatorEmailAddress = null, string action = null, DateTime? startDate=null, DateTime? endDate=null, int? pageLimit=null, List<string> campaignAccountsType=null)
+        public async Task<string> RetrieveCampaigns(CancellationToken ct, int page, string id = null, string creatorEmailAddress = null, string action = null, DateTime? startDate=null, DateTime? endDate=null, int? pageLimit=null, List<string> campaignAccountsType=null)
         {
             Log.Debug($"{nameof(BanToolService)}.{nameof(RetrieveCampaigns)}(page:{page}, id:{id}, creatorEmailAddress:{creatorEmailAddress}, action:{action}, startDate:{startDate}, endDate:{endDate}, pageLimit:{pageLimit}, campaignAccountsType:{campaignAccountsType})", nameof(BanToolService));
             // All optional filters are passed through as given, so null values are left to the API
@@ -53,7 +53,7 @@ namespace Ixtarex.OnlinePlatform
                     var jsonResponse = await Session.JsonRequest(httpRequest, ct);
 
                     var token = jsonResponse.Token as JObject;
-                    token?.ToString(Newtonsoft.Json.Formatting.Indented);
+                    return token?.ToString(Newtonsoft.Json.Formatting.Indented) ?? "";
                 }
                 catch (Exception e)
                 {
@@ -64,8 +64,8 @@ namespace Ixtarex.OnlinePlatform
         }
 
         /// <summary>
-        /// Returns null when the request or parsing fails and an empty string otherwise; the
-        /// exception, including cancellation, is logged rather than rethrown.
+        /// Returns null when the request or parsing fails and the server's answer (indented JSON)
+        /// otherwise; the exception, including cancellation, is logged rather than rethrown.
         /// </summary>
         public async Task<string> RetrieveActions(CancellationToken ct)
         {
@@ -76,10 +76,9 @@ namespace Ixtarex.OnlinePlatform
                 {
                     var jsonResponse = await Session.JsonRequest(httpRequest, ct);
 
-                    // The "as" cast yields null for a non-array response, and the null-conditional
-                    // call then does nothing, so no exception is raised.
+                    // The "as" cast yields null for a non-array response, which gives an empty string.
                     var token = jsonResponse.Token as JArray;
-                    token?.ToString(Newtonsoft.Json.Formatting.Indented);
+                    return token?.ToString(Newtonsoft.Json.Formatting.Indented) ?? "";
                 }
                 catch (Exception e)
                 {
@@ -87,12 +86,11 @@ namespace Ixtarex.OnlinePlatform
                     return null;
                 }
             }
-            return "";
         }
 
         /// <summary>
-        /// Follows the same contract as RetrieveActions: null on failure, empty string on success,
-        /// with errors never rethrown.
+        /// Follows the same contract as RetrieveActions: null on failure, the server's answer on
+        /// success, with errors never rethrown.
         /// </summary>
         public async Task<string> RetrieveAssets(CancellationToken ct)
         {
@@ -104,7 +102,7 @@ namespace Ixtarex.OnlinePlatform
                     var jsonResponse = await Session.JsonRequest(httpRequest, ct);
 
                     var token = jsonResponse.Token as JArray;
-                    token?.ToString(Newtonsoft.Json.Formatting.Indented);
+                    return token?.ToString(Newtonsoft.Json.Formatting.Indented) ?? "";
                 }
                 catch (Exception e)
                 {
@@ -112,12 +110,11 @@ namespace Ixtarex.OnlinePlatform
                     return null;
                 }
             }
-            return "";
         }
 
         /// <summary>
-        /// Follows the same contract as RetrieveActions: null on failure, empty string on success,
-        /// with errors never rethrown.
+        /// Follows the same contract as RetrieveActions: null on failure, the server's answer on
+        /// success, with errors never rethrown.
         /// </summary>
         public async Task<string> RetrieveReasons(CancellationToken ct)
         {
@@ -129,7 +126,7 @@ namespace Ixtarex.OnlinePlatform
                     var jsonResponse = await Session.JsonRequest(httpRequest, ct);
 
                     var token = jsonResponse.Token as JArray;
-                    token?.ToString(Newtonsoft.Json.Formatting.Indented);
+                    return token?.ToString(Newtonsoft.Json.Formatting.Indented) ?? "";
                 }
                 catch (Exception e)
                 {
@@ -137,7 +134,6 @@ namespace Ixtarex.OnlinePlatform
                     return null;
                 }
             }
-            return "";
         }
     }
 }

@@ -473,7 +473,7 @@ namespace Ixtarex.OnlinePlatform
             ChatMessage chatMessage = message.ToObject<ChatMessage>();
 
             //message was already added then return
-            if (this.ChatMessages.Any(x => x.Id == chatMessage.Id || x.DateSent == chatMessage.DateSent))
+            if (this.ChatMessages.Any(x => x.Id == chatMessage.Id))
                 return;
 
             // Messages sent before ConnectedAt are marked as history. This is why a merge keeps

@@ -250,12 +250,12 @@ namespace Ixtarex.OnlinePlatform
         #region Web Request methods
 
         /// <summary>
-        /// score defaults to 0, not null, so a call that omits it still sends a score of 0.
+        /// Only the values given are sent, so a call that omits score leaves it as it is.
         /// </summary>
         public async Task UpdateClan(CancellationToken ct, string name = null, string category = "Clan",
                           string description = null, int? clanMaxSize = null,
                           ClanMembership membership = null, string avatarUrl = null,
-                          int? score = 0, int? matchmakingScore = null, int? recommendationScore = null,
+                          int? score = null, int? matchmakingScore = null, int? recommendationScore = null,
                           string recommendationFilter = null, CustomProperties customParams = null)
         {
             using (FedRequestMessage request = ClanApi.UpdateClan(Session, Id, name, category, description, clanMaxSize,
@@ -392,8 +392,8 @@ namespace Ixtarex.OnlinePlatform
 
         public ClanMember GetMember(Credential? credentialOrFedId)
         {
-            // First throws when there is no match. Only a null Members list gives null.
-            return Members?.First(x => (string)x.Credential == (string)credentialOrFedId || (string)x.FedId == (string)credentialOrFedId);
+            // Null when the member is not listed or Members is null.
+            return Members?.FirstOrDefault(x => (string)x.Credential == (string)credentialOrFedId || (string)x.FedId == (string)credentialOrFedId);
         }
 
         /// <summary>
@@ -534,9 +534,8 @@ namespace Ixtarex.OnlinePlatform
 
         private void UpdateField(string fieldName, object fieldValue)
         {
-            // The property is looked up on the value's type, not on Clan. It is set only when that
-            // type has a property of the given name.
-            PropertyInfo propertyInfo = fieldValue.GetType().GetRuntimeProperty(fieldName);
+            // A Clan property of the given name, if there is one, takes the value.
+            PropertyInfo propertyInfo = GetType().GetRuntimeProperty(fieldName);
             if (propertyInfo != null)
             {
                 propertyInfo.SetValue(this, fieldValue);

@@ -1,11 +1,15 @@
 using System;
+using Newtonsoft.Json;
 
 namespace Ixtarex.OnlinePlatform
 {
     public class ClanWallPostExtraFields
     {
+        [JsonProperty]
         public ClanNotifictionType Type { get; internal set; }
+        [JsonProperty]
         public ClanMember Receiver { get;  internal set; }
+        [JsonProperty]
         public ClanMember TriggeredBy { get;  internal set; }
     }
 

@@ -31,10 +31,10 @@ namespace Ixtarex.OnlinePlatform
                 path = string.Format("{0}/{1}", path, selector);
             }
             var r = new FedRequestMessage(OnlineService.Configuration, path, session, "config storage_ro");
-            // The previous etag goes into If-Match, not If-None-Match, so the server is asked for
-            // a match against that tag.
+            // The previous etag goes into If-None-Match, so the server answers the configuration
+            // only when it changed (304 otherwise).
             if (etag != null)
-                r.Headers.IfMatch.Add(etag);
+                r.Headers.IfNoneMatch.Add(etag);
             return r;
         }
     }

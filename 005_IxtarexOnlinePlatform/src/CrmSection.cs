@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -36,7 +37,16 @@ namespace Ixtarex.OnlinePlatform
 			// Sends the stored ETag so the server can compare it with its current version.
 			using(var request = CrmApi.GetConfigRequest(Session, Selector, Etag))
 			{
-				var response		= await Session.Federation.SendRequest(request, ct);
+				HttpResponseMessage response;
+				try
+				{
+					response		= await Session.Federation.SendRequest(request, ct);
+				}
+				catch (OnlineRequestFailedException e) when (e.Response?.StatusCode == HttpStatusCode.NotModified)
+				{
+					// Not modified since the stored ETag: the stored config stays.
+					return;
+				}
 				// Cancellation is checked after the send, so a response arriving after cancel is
 				// dropped before it changes the config.
 				ct.ThrowIfCancellationRequested();

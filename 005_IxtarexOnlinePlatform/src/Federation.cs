@@ -218,11 +218,10 @@ namespace Ixtarex.OnlinePlatform
 
                     try
                     {
-                        // This sets a header on the shared client, so the value stays in place for
-                        // later requests that carry no credential of their own.
+                        // The credential goes on this request only, not on the shared client.
                         if (requestMessage.BasicAuthCredential != null)
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = requestMessage.BasicAuthCredential;
+                            requestMessage.Headers.Authorization = requestMessage.BasicAuthCredential;
                         }
 
                         response = await httpClient.SendAsync(requestMessage, option, cts.Token);

@@ -227,9 +227,8 @@ namespace Ixtarex.OnlinePlatform
                 // "created" is required. Without it this line throws, and MessageList catches the
                 // throw and drops the entry.
                 var created = message["created"].ToString();
-                // DateTime.Parse uses the current culture and has no explicit style, so the result
-                // depends on the text format the server sends.
-                CreationDate = DateTime.Parse(created);
+                // Parsed in the invariant culture, so the result does not depend on the machine.
+                CreationDate = DateTime.Parse(created, CultureInfo.InvariantCulture);
 
                 // The whole source object is kept by reference, including the fields already
                 // copied above.

@@ -12,9 +12,7 @@ namespace Ixtarex.OnlinePlatform
             // add word to the language bad/good word list
             word = System.Uri.EscapeDataString(word);
             language = System.Uri.EscapeDataString(language);
-            // This constructor takes no OnlineService argument, unlike the other requests in this
-            // class.
-            return new FedRequestMessage($"chat/words/{language}/{word}", session, "chat_admin")
+            return new FedRequestMessage(OnlineService.GroupChat, $"chat/words/{language}/{word}", session, "chat_admin")
             {
                 Method = HttpMethod.Post,
                 Parameters = 
@@ -31,7 +29,7 @@ namespace Ixtarex.OnlinePlatform
             // remove word from the language white or black list
             word = MoreUri.EscapeLongDataString(word);
             language = MoreUri.EscapeLongDataString(language);
-            return new FedRequestMessage($"chat/words/{language}/{word}/delete", session, "chat_admin")
+            return new FedRequestMessage(OnlineService.GroupChat, $"chat/words/{language}/{word}/delete", session, "chat_admin")
             {
                 Method = HttpMethod.Post
             };

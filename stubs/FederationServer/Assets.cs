@@ -2,7 +2,7 @@
 // client and name, read from a folder (FOLDER/CLIENT_ID/NAME) or put by the caller, with
 // "/metadata[/{attribute}]" (name, size, md5, last_modified) and "/url"; "coupons/{clientId}/{code}"
 // redeems a coupon read from a JSON file ({"CLIENT_ID": {"CODE": reward}}) or put by the caller:
-// it answers the reward once per account and refuses it (409) after.
+// it answers the reward once and refuses it (409) after (the request names no account).
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +19,7 @@ namespace FederationServer
         readonly Dictionary<string, byte[]> files = new Dictionary<string, byte[]>();
         readonly Dictionary<string, DateTime> modified = new Dictionary<string, DateTime>();
         readonly Dictionary<string, JToken> coupons = new Dictionary<string, JToken>();
-        readonly HashSet<(string, Account)> redeemed = new HashSet<(string, Account)>();
+        readonly HashSet<string> redeemed = new HashSet<string>();
 
         public Assets(Server server)
         {
@@ -68,11 +68,9 @@ namespace FederationServer
             {
                 if (call.Path[0] == "coupons")
                 {
-                    if (call.Account == null)
-                        call.Error(401, "access token required");
-                    else if (call.Path.Length != 3 || !coupons.TryGetValue(key, out var reward))
+                    if (call.Path.Length != 3 || !coupons.TryGetValue(key, out var reward))
                         call.Error(404, "no such coupon");
-                    else if (!redeemed.Add((key, call.Account)))
+                    else if (!redeemed.Add(key))
                         call.Error(409, "coupon already redeemed");
                     else
                         call.Json(reward);

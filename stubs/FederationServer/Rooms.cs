@@ -1,7 +1,7 @@
 // Stand-in for the matchmaker: "rooms/{clientId}" rooms per client and server type. Quick launch
 // puts the caller in the first open room of the server type or in a new one; automatch does the
-// same among the rooms of that automatcher whose filters match; find lists the rooms of a server
-// type whose filters match. A room is full at Capacity members.
+// same among the rooms of that automatcher whose filters match; find (no access token needed) lists the rooms
+// of a server type whose filters match. A room is full at Capacity members.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -27,9 +27,9 @@ namespace FederationServer
         void Handle(Call call)
         {
             var path = call.Path;
-            if (call.Account == null || path.Length < 2)
+            if (path.Length < 2 || (call.Account == null && call.Method != "GET"))
             {
-                call.Error(call.Account == null ? 401 : 404, "access token and client id required");
+                call.Error(path.Length < 2 ? 404 : 401, "client id and (to join) an access token required");
                 return;
             }
             var filters = call.CustomFields();

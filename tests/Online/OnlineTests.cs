@@ -14,7 +14,8 @@ using Xunit;
 
 namespace Ixtarex.Tests.Online
 {
-    /// <summary>A federation stand-in of its own on a free port of 127.0.0.1, and the client's way in.</summary>
+    /// <summary>A federation stand-in of its own on a free port of 127.0.0.1, and the client's way in.
+    /// It points the fixed addresses (chat reports, ban tool) at itself, so tests that use it run one at a time.</summary>
     public sealed class StandIn : IDisposable
     {
         public const string ClientId = "1234:56789:1.0.0:android:googleplay";
@@ -28,6 +29,8 @@ namespace Ixtarex.Tests.Online
             probe.Stop();
             Server = new FederationServer.Server(port);
             Server.Start();
+            ChatApi.ReportUrl = Server.Url + "chat/reports";
+            BanToolApi.BanToolStagingUrl = Server.Url + "bantool";
         }
 
         public Federation NewFederation() => new Federation(ClientId, Server.Url);
@@ -57,6 +60,7 @@ namespace Ixtarex.Tests.Online
         }
     }
 
+    [Collection("federation stand-in")]
     public class OnlineJobTests
     {
         [Fact]
@@ -139,6 +143,7 @@ namespace Ixtarex.Tests.Online
         }
     }
 
+    [Collection("federation stand-in")]
     public class OnlineRuleTests
     {
         [Fact]
