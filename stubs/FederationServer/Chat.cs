@@ -148,8 +148,6 @@ namespace FederationServer
         {
             ["type"] = "room_info",
             ["num_members"] = room.Listeners.Values.Select(l => l.Account).Distinct().Count(),
-            ["send_quota"] = 10,
-            ["quota_period"] = 10,
             ["reconnect_key"] = key
         };
 

@@ -1,7 +1,7 @@
 // Stand-in for the matchmaker: "rooms/{clientId}" rooms per client and server type. Quick launch
 // puts the caller in the first open room of the server type or in a new one; automatch does the
-// same among the rooms of that automatcher whose filters match; find (no access token needed) lists the rooms
-// of a server type whose filters match. A room is full at Capacity members.
+// same among the rooms of that automatcher whose filters match; find (no access token needed)
+// lists the rooms of a server type whose filters match. A room is full at Capacity members.
 using System;
 using System.Collections.Generic;
 using System.Linq;
