@@ -27,8 +27,8 @@ namespace Ixtarex.OnlinePlatform
 
         /// <summary>
         /// Posts a wall entry whose message is the JSON of the extra fields, so GetLastAlerts can
-        /// read it back. The sender is looked up in Members, so the caller must already be loaded
-        /// there.
+        /// read it back. The sender is looked up in Members; a caller not listed there posts with
+        /// no sender.
         /// </summary>
         public async Task SendNotification(
             CancellationToken ct, ClanNotifictionType type,
@@ -314,7 +314,7 @@ namespace Ixtarex.OnlinePlatform
                 JObject token = response.Token as JObject;
                 // The local entry is removed before the response is applied. That keeps
                 // Members.Count below the new MemberCount, which would otherwise stop the refill.
-                // GetMember throws if the credential isn't listed.
+                // A credential that isn't listed removes nothing.
                 Members.Remove(GetMember(memberToDelete));
 
                 token.Populate(this);
