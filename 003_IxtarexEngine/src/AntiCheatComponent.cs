@@ -7,7 +7,7 @@ using Ixtarex.Aspects;
 
 namespace Ixtarex.Engine
 {
-	public class AntiCheatComponent : Component, IFastAccess
+	public class AntiCheatComponent : AntiCheatManagerComponent, IFastAccess
 	{
 		private static Dictionary<FastTokenKey, int> typeTokenMap;
 

@@ -52,7 +52,7 @@ namespace Ixtarex.Engine
         /// StreamCompare lets synchronization detect changes to the timestamp, so clients see each
         /// refresh even when the config content is unchanged.
         /// </summary>
-        [SyncReliable(SyncAttribute.DirtyAttributeMode.StreamCompare)]
+        [SyncReliable(mode: SyncAttribute.DirtyAttributeMode.StreamCompare)]
         public DateTime ConfigTimestamp
         {
             get { return configTimestamp; }
@@ -79,7 +79,7 @@ namespace Ixtarex.Engine
         /// string is ignored, so the same JSON arriving again never rebuilds Data or raises
         /// CrmDataSet.
         /// </summary>
-        [SyncReliable(SyncAttribute.DirtyAttributeMode.Manual)]
+        [SyncReliable(mode: SyncAttribute.DirtyAttributeMode.Manual)]
         protected string CrmJsonString { get => CrmConfig?.JsonConfigStr; set
             {
                 if(value == null)

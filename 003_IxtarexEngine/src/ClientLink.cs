@@ -310,7 +310,7 @@ namespace Ixtarex.Engine
             LobbySocket = new AnubisClientSocket(Authentication.Session);
             // The lobby address is located through the federation service here, whereas JoinRoom
             // uses LobbyHost and LobbyPort from Settings.
-            var url = await Authentication.Session.Federation.LocateService(OnlineService.Lobby, Ixtarex.OnlinePlatform.Federation.Protocol.Tcp, ct);
+            var url = await Authentication.Session.Federation.LocateService(OnlineService.Lobby, Ixtarex.OnlinePlatform.Federation.Protocol.Unspecified, ct);
             ct.ThrowIfCancellationRequested();
             var uri = new Uri(url);
             await LobbySocket.Login(uri.Host, uri.Port, Settings.RoomUser, ct);

@@ -70,7 +70,7 @@ namespace Ixtarex.Engine {
             [CallerFilePath]string file = "",
             [CallerMemberName]string member = "",
             [CallerLineNumber]int line = 0) {
-            return new RemoteCallContext(component, queue, name, command: false,file: file,member: member,line: line);
+            return new RemoteCallContext(component, queue, name, isCommand: false,file: file,member: member,line: line);
         }
 
         public static RemoteCallContext RemoteCommand(
@@ -80,7 +80,7 @@ namespace Ixtarex.Engine {
             [CallerMemberName]string member = "",
             [CallerLineNumber]int line = 0) {
 
-            return new RemoteCallContext(component, true, name, command: true, file: file, member: member, line: line);
+            return new RemoteCallContext(component, true, name, isCommand: true, file: file, member: member, line: line);
         }
 
         public static RemoteRequestContext RemoteRequest(

@@ -43,7 +43,7 @@ namespace Ixtarex.Engine
             if (ct.IsCancellationRequested)
                 return;
 
-            ServerScene.Server.StartEmbeddedServer(port: Link.Settings.ServerPort, maxPendingConnections: Link.Settings.MaxConnections);
+            ServerScene.Server.StartEmbeddedServer(port: Link.Settings.ServerPort, backlog: Link.Settings.MaxConnections);
             // Clients connect over loopback to the port the embedded server actually bound.
             ControllerHost = "127.0.0.1";
             ControllerPort = ServerScene.Server.GetEmbededServerPort();

@@ -12,7 +12,7 @@ namespace Ixtarex.Engine
     /// ScoreMaxRange 100, other numbers 0, flags false.
     /// </summary>
     [Component("Network/Matchmaking")]
-    [KeepInHeadlessMode]
+    [KeepInHeadlessMode(true)]
     public class MatchmakingComponent : Component
     {
         public event EventHandler StarAutomatch;

@@ -48,7 +48,7 @@ namespace Ixtarex.Engine
             }
         }
 
-        private void Server_ConnectionOpened(object sender, Ixtarex.OnlinePlatform.Room.Connection arg)
+        private void Server_ConnectionOpened(object sender, Connection arg)
         {
             MessagingSessionComponent session = CreateUserObject(arg.Session).GetComponent<MessagingSessionComponent>();
             // Raised after the component is fetched; handlers may receive null if the user object
@@ -56,7 +56,7 @@ namespace Ixtarex.Engine
             SessionCreated?.Invoke(this, session);
         }
 
-        private void Server_ConnectionClosed(object sender, Ixtarex.OnlinePlatform.Room.Connection arg)
+        private void Server_ConnectionClosed(object sender, Connection arg)
         {
             // Lookup is by federated id; a connection with no user object is ignored.
             GetUserGameObject(arg.FedId)?.Destroy();

@@ -98,7 +98,7 @@ namespace Ixtarex.Engine
                 await Manager.Manager.World.Synchronization.AwaitPredicate<bool>("IsSynchronizationPaused", x => !x, ct);
                 ct.ThrowIfCancellationRequested();
 
-                messages = await messaging.RetrieveMessages(token: ct);
+                messages = await messaging.RetrieveMessages(ct: ct);
                 ct.ThrowIfCancellationRequested();
             }
             catch (OnlineRequestFailedException)
@@ -138,7 +138,7 @@ namespace Ixtarex.Engine
             {
                 try
                 {
-                    await messaging.DeleteMessages(token: ct, messageIds: toDelete);
+                    await messaging.DeleteMessages(ct: ct, toDelete: toDelete);
                 }
                 catch (Exception e)
                 {
@@ -174,7 +174,7 @@ namespace Ixtarex.Engine
                 replaceMatchingLabel,
                 rollover: rollover,
                 customArgs: customArgs,
-                token: ct);
+                ct: ct);
         }
     }
 }

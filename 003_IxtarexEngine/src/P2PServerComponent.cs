@@ -47,7 +47,7 @@ namespace Ixtarex.Engine
 			{
 				var player = Environment.MachineName;
 				var room = new OnlinePlatform.Room(host: LocalAdress.ToString(), port: port,
-					name: $"P2P:{player}", description: player);
+					name: $"P2P:{player}") { ["description"] = player };
 
 				// Copied to an array because the connection set may change while the reply is
 				// built.

@@ -70,7 +70,7 @@ namespace Ixtarex.Engine
 
                 // A world that is not a server slave counts as server, so standalone play acts as
                 // the server.
-                RemoteAttribute.Permission currentExecutor = component.World.IsServer() || !synchro.IsServerSlave ? RemoteAttribute.Permission.SERVER : RemoteAttribute.Permission.CLIENT;
+                RemoteAttribute.Permission currentExecutor = component.World.IsServer() || !synchro.IsServerSlave ? RemoteAttribute.Permission.Server : RemoteAttribute.Permission.Client;
 
                 // If this side is exactly the callee, run locally and send nothing.
                 if (remoteAttribute.Callee == currentExecutor)
@@ -336,7 +336,7 @@ namespace Ixtarex.Engine
                     {
                         // The transport is chosen per RPC. Unreliable calls may be lost or arrive
                         // out of order.
-                        sync.SendPacket(packet, rpc.Reliable ? TransportProtocol.RELIABLE_ORDERED : TransportProtocol.UNRELIABLE);
+                        sync.SendPacket(packet, rpc.Reliable ? TransportProtocol.Reliable : TransportProtocol.Unreliable);
                     }
                 }
             }
