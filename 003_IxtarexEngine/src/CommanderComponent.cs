@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Ixtarex.Aspects;
-using Ixtarex.Component;
 using System.Threading;
 using Ixtarex.Sequences;
-using Ixtarex.Expressions;
 
 namespace Ixtarex.Engine
 {

@@ -1,4 +1,3 @@
-using Ixtarex.Engine.Serialization;
 using Debug = Ixtarex.Logs.Log;
 using System.Reflection;
 using System;
@@ -8,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
-using Ixtarex.OnlinePlatform.Networking;
 using Ixtarex.Util;
 using System.Collections.Concurrent;
 
