@@ -773,8 +773,8 @@ namespace Ixtarex.Engine
         public virtual async Task FindRooms(ClientLink link, CancellationToken ct)
         {
             // The filter value is the current tick count, so the filter set differs on every call.
-            // It uses notContains, so rooms are not actually narrowed by it.
-            link.Settings.FindRoomFilters["randomPseudoFilter"] = new RoomFilter(DateTime.Now.Ticks.ToString(), RoomFilter.OperatorEnum.notContains);
+            // It uses NotEqual, so rooms are not actually narrowed by it.
+            link.Settings.FindRoomFilters["randomPseudoFilter"] = new RoomFilter(DateTime.Now.Ticks.ToString(), RoomFilter.OperatorEnum.NotEqual);
             var rooms = await Authentication.Session.GetService<MatchmakerService>().FindRooms(link.Settings.ServerType, link.Settings.FindRoomFilters, link.Settings.FindRoomLimit, ct);
             ct.ThrowIfCancellationRequested();
             link.AvailableRooms = rooms;

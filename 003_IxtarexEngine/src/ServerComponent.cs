@@ -13,6 +13,7 @@ using Newtonsoft.Json.Linq;
 using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using Ixtarex.OnlinePlatform;
+using Lobby = Ixtarex.OnlinePlatform.Lobby;
 
 namespace Ixtarex.Engine
 {
@@ -558,7 +559,7 @@ namespace Ixtarex.Engine
                                                {
                                                    Slot = this.EmbeddedSlotId,
                                                    Credential = anubisSocket.Credential.ToString(),
-                                                   FedId = new Credential( CredentialType.Internal, anubisSocket.FedId)
+                                                   FedId = new Credential( CredentialType.fed_id, anubisSocket.FedId)
                                                },
                                                anubisSocket,
                                                ct);
@@ -677,7 +678,7 @@ namespace Ixtarex.Engine
 
                     var roomFilters = new Dictionary<string, object?>
                     {
-                        { "id", new RoomFilter(roomId, RoomFilter.OperatorEnum.EqualTo) }
+                        { "id", new RoomFilter(roomId, RoomFilter.OperatorEnum.Equal) }
                     };
 
                     // Asks for at most one room, filtered by id equal to roomId.
@@ -692,7 +693,7 @@ namespace Ixtarex.Engine
                 }
                 catch (Exception e)
                 {
-                    Log.Error?.Exception(e, $"[Matchmaker] Error getting the room Information GsId : {this.World.Authentication.Session.PlayerForService.Gsid} serverType : {serverType} roomId : {roomId}", "DSHandler");
+                    Log.Error?.Exception(e, $"[Matchmaker] Error getting the room Information GsId : {this.World.Authentication.Session.FedId} serverType : {serverType} roomId : {roomId}", "DSHandler");
                     return null;
                 }
                 finally
@@ -746,7 +747,7 @@ namespace Ixtarex.Engine
                 }
                 catch (Exception e)
                 {
-                    Log.Error?.Exception(e, $"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.PlayerForService.Gsid} serverType : {this.ServerType} roomId : {room?.Id}", strSM); 
+                    Log.Error?.Exception(e, $"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {room?.Id}", strSM); 
                     return null;
                 }
                 finally
@@ -792,7 +793,7 @@ namespace Ixtarex.Engine
                 }
                 catch (Exception e)
                 {
-                    Log.Error?.Exception(e, $"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.PlayerForService.Gsid} serverType : {this.ServerType} roomId : {room.Id}", strSM);
+                    Log.Error?.Exception(e, $"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {room.Id}", strSM);
                     return null;
                 }
                 finally
@@ -837,7 +838,7 @@ namespace Ixtarex.Engine
             }
             catch (Exception e)
             {
-                Log.Error?.Exception(e, $"[{strAM}] Error updating the Room Information GsId : {this.World.Authentication.Session.PlayerForService.Gsid} serverType : {this.ServerType} roomId : {this.Room?.Id}", strSM);
+                Log.Error?.Exception(e, $"[{strAM}] Error updating the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {this.Room?.Id}", strSM);
                 return;
             }
             finally
