@@ -1,4 +1,3 @@
-using Ixtarex.Engine.Serialization;
 using Debug = Ixtarex.Logs.Log;
 using System.Reflection;
 using System;
@@ -8,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
-using Ixtarex.OnlinePlatform.Networking;
 using Ixtarex.Util;
 using System.Collections.Concurrent;
 
@@ -43,7 +41,7 @@ namespace Ixtarex.Engine
             if (ct.IsCancellationRequested)
                 return;
 
-            ServerScene.Server.StartEmbeddedServer(port: Link.Settings.ServerPort, maxPendingConnections: Link.Settings.MaxConnections);
+            ServerScene.Server.StartEmbeddedServer(port: Link.Settings.ServerPort, backlog: Link.Settings.MaxConnections);
             // Clients connect over loopback to the port the embedded server actually bound.
             ControllerHost = "127.0.0.1";
             ControllerPort = ServerScene.Server.GetEmbededServerPort();
