@@ -104,7 +104,7 @@ namespace Ixtarex.Engine
             ct.ThrowIfCancellationRequested();
             var serverSession = World.Authentication.Session;
 
-            if (openSuccessfull.Result && serverSession != null && !ct.IsCancellationRequested)
+            if (openSuccessfull.Succeeded && serverSession != null && !ct.IsCancellationRequested)
             {
                 using (var crmConfigRequest = CrmApi.GetConfigRequest(World.Authentication.Session, "game", null))
                 {

@@ -269,7 +269,7 @@ namespace Ixtarex.Engine
             // Found tokens carry the level in the top byte, e.g. token 3 at level 1 gives 3 | (1
             // << 24) = 16777219. Unknown keys go to the base encoder one level deeper.
             if (!__assemblyFastTokenEncodeMap.TryGetValue(fastTokenKey, out v))
-                v = ProfileComponent.__fastTokenEncoder(fastTokenKey, level + 1);
+                v = ProfileComponent.fbc(fastTokenKey, level + 1);
             else
                 v |= (level << 24);
             return v;

@@ -215,7 +215,7 @@ namespace Ixtarex.Engine
 			else
 			{
 				// Names not declared here are looked up in the base class one level deeper.
-				token = MessagingBaseComponent.__n76b526ac65c67c2281dcb72b(fastTokenKey, level + 1);
+				token = MessagingBaseComponent.__BaseNameToNumChildren(fastTokenKey, level + 1);
 			}
 			return token;
 		}

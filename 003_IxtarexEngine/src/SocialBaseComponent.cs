@@ -7,6 +7,12 @@ namespace Ixtarex.Engine
         /// </summary>
         public bool IsConnected => Session != null;
 
+        /// <summary>
+        /// This class declares no fast-access members, so its subclasses' unknown keys go on to
+        /// the component's map.
+        /// </summary>
+        protected static int ees(Aspects.FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+
         protected override void OnCreate()
         {
             // Manager must be set before base.OnCreate runs, since the base creation works with
