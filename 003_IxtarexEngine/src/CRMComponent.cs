@@ -11,7 +11,7 @@ using Ixtarex.Engine;
 using Ixtarex.Templates;
 using Ixtarex.Aspects;
 using Ixtarex.OnlinePlatform;
-using Ixtarex.OnlinePlatform.StandardCrm;
+using static Ixtarex.OnlinePlatform.StandardCrm;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using JsonNET = Newtonsoft.Json.Linq;
@@ -52,7 +52,7 @@ namespace Ixtarex.Engine
         /// StreamCompare lets synchronization detect changes to the timestamp, so clients see each
         /// refresh even when the config content is unchanged.
         /// </summary>
-        [SyncReliable(SyncAttribute.DirtyAttributeMode.StreamCompare)]
+        [SyncReliable(mode: SyncAttribute.DirtyAttributeMode.StreamCompare)]
         public DateTime ConfigTimestamp
         {
             get { return configTimestamp; }
@@ -79,7 +79,7 @@ namespace Ixtarex.Engine
         /// string is ignored, so the same JSON arriving again never rebuilds Data or raises
         /// CrmDataSet.
         /// </summary>
-        [SyncReliable(SyncAttribute.DirtyAttributeMode.Manual)]
+        [SyncReliable(mode: SyncAttribute.DirtyAttributeMode.Manual)]
         protected string CrmJsonString { get => CrmConfig?.JsonConfigStr; set
             {
                 if(value == null)
@@ -388,7 +388,7 @@ namespace Ixtarex.Engine
         {
             var overrideTables = CrmConfig?.RawGameParameters?["_OverrideTables"];
             if (overrideTables != null)
-                return overrideTables[Path.GetFileNameWithoutExtension(dbPath)] as JObject;
+                return overrideTables[System.IO.Path.GetFileNameWithoutExtension(dbPath)] as JObject;
             return new JObject();
         }
 
@@ -435,7 +435,7 @@ namespace Ixtarex.Engine
         /// Server only, and paused while the config is expired. Each call counts every queued
         /// pointcut down by one and fires those that reach zero, in queue order.
         /// </summary>
-        protected void TryTriggerPendingPointcuts()
+        protected internal void TryTriggerPendingPointcuts()
         {
             if (World.IsServer() && !ConfigExpired && delayedPointcuts.Any())
             {

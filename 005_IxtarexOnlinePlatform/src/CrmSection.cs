@@ -1,4 +1,5 @@
 using System;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -36,7 +37,16 @@ namespace Ixtarex.OnlinePlatform
 			// Sends the stored ETag so the server can compare it with its current version.
 			using(var request = CrmApi.GetConfigRequest(Session, Selector, Etag))
 			{
-				var response		= await Session.Federation.SendRequest(request, ct);
+				HttpResponseMessage response;
+				try
+				{
+					response		= await Session.Federation.SendRequest(request, ct);
+				}
+				catch (OnlineRequestFailedException e) when (e.Response?.StatusCode == HttpStatusCode.NotModified)
+				{
+					// Not modified since the stored ETag: the stored config stays.
+					return;
+				}
 				// Cancellation is checked after the send, so a response arriving after cancel is
 				// dropped before it changes the config.
 				ct.ThrowIfCancellationRequested();
@@ -47,7 +57,7 @@ namespace Ixtarex.OnlinePlatform
 				if(string.IsNullOrEmpty(responseText))
 				{
 					throw new OnlineRequestFailedException(string.Format("[{0}] SendRequest failed: [{1}]/{2} with parameters {3}",
-						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), null, request, null);
+						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), (HttpResponseMessage)null, request, null);
 				}
 				// Config and ETag are set together so the next Load sends the tag that matches the
 				// stored config.
@@ -69,7 +79,7 @@ namespace Ixtarex.OnlinePlatform
 		/// </summary>
 		public static async Task<JToken> GetCrmConfig(Session session, string selector, CancellationToken ct)
 		{
-			using(var request = CrmApi.GetConfigRequest(session, selector))
+			using(var request = CrmApi.GetConfigRequest(session, selector, null))
 			{
 				var response		= await session.Federation.SendRequest(request, ct);
 				ct.ThrowIfCancellationRequested();
@@ -78,7 +88,7 @@ namespace Ixtarex.OnlinePlatform
 				if(string.IsNullOrEmpty(responseText))
 				{
 					throw new OnlineRequestFailedException(string.Format("[{0}] SendRequest failed: [{1}]/{2} with parameters {3}",
-						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), null, request, null);
+						request?.Session?.Credential, request?.Service, request?.Path, request?.Parameters?.ToString()), (HttpResponseMessage)null, request, null);
 				}
 				var configuration	= Json.Load(responseText);
 				return configuration;
