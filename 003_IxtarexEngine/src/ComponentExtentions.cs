@@ -56,7 +56,7 @@ namespace Ixtarex.Engine {
                     // arguments are also passed along.
                     synchronization.QueueRPC(new RPC("ServerCommandResponse", (Component)component.World.Synchronization, 
                         new RPC(name, component, serverDatas.ToArray()),
-                        args));
+                        args), null);
                     return true;
                 }
             }

@@ -85,7 +85,7 @@ namespace Ixtarex.Engine
 
         private static JsonTextWriter CreateJsonWriter(string relativePath)
         {
-	    return new CustomJsonTextWriter(new StreamWriter(AssetStream.OpenWrite(relativePath, false))) { Formatting = Formatting.Indented, Indentation = 4, QuoteChar = '\"', IndentChar = ' ' };
+	    return new JsonTextWriter(new StreamWriter(AssetStream.OpenWrite(relativePath, false))) { Formatting = Formatting.Indented, Indentation = 4, QuoteChar = '\"', IndentChar = ' ' };
         }
 
 	/// <summary>

@@ -603,6 +603,27 @@ namespace Ixtarex.Engine
 			return await CreateAsync(world, template, parent: parent, name: name, position: position, rotation: rotation, options: options, cancellationToken: cancellationToken);
 		}
 
+		public static GameObject CreateFromFile(World world, string path, GameObject parent = null, string name = null,
+		                                        Vector3? position = null, Quaternion? rotation = null, CreateOptions options = CreateOptions.None)
+		{
+			return Create(world, world.LoadTemplateObject(path), default(IntPtr), parent, name, position, rotation, options);
+		}
+
+		public static GameObject CreateFromStream(World world, Stream stream, string sourceName, GameObject parent = null, string name = null,
+		                                          Vector3? position = null, Quaternion? rotation = null, CreateOptions options = CreateOptions.None)
+		{
+			return Create(world, world.CreateTemplateObjectFromStream(stream, sourceName), default(IntPtr), parent, name, position, rotation, options);
+		}
+
+		/// <summary>
+		/// Adds a child built from the template, an empty one for none.
+		/// </summary>
+		public GameObject AddGameObject(TObject template = null, string name = null,
+		                                Vector3? position = null, Quaternion? rotation = null, CreateOptions options = CreateOptions.None)
+		{
+			return Create(World, template, default(IntPtr), this, name, position, rotation, options);
+		}
+
 		public async Task<GameObject> AddGameObjectAsync(TObject template = null, string name = null,
 		                                                 Vector3? position = null, Quaternion? rotation = null,
 		                                                 CreateOptions options = CreateOptions.None, IProgress<float> progress = null, 

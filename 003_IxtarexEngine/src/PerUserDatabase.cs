@@ -28,11 +28,11 @@ namespace Ixtarex.Engine
         }
 
         /// <summary>
-        /// Suffix test on the key's text. For example, "save.db@u1" belongs to credential "u1".
+        /// The key's credential part. For example, "save.db@u1" belongs to credential "u1".
         /// </summary>
         static bool BelongsToUser(string key, Credential credential)
         {
-            return key.EndsWith((string)credential);
+            return key.EndsWith("@" + (string)credential);
         }
 
         /// <summary>

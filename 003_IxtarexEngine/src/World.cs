@@ -406,9 +406,11 @@ namespace Ixtarex.Engine {
             var menu = LoadingMenu;
             if (menu == null) {
                 menu = Root.AddGameObjectFromFile(file, "Loading Menu").AllComponents.OfType<ILoadingScreenProvider>().FirstOrDefault();
-                menu.GameObject.KeepOnLoad = true;
-                menu.GameObject.CanSave = false;
-                menu.UpdateOnLoad = true;
+                if (menu != null) {
+                    menu.GameObject.KeepOnLoad = true;
+                    menu.GameObject.CanSave = false;
+                    menu.UpdateOnLoad = true;
+                }
             }
             return menu;
         }
@@ -730,14 +732,14 @@ namespace Ixtarex.Engine {
         public void World_Disposing() {
             try {
                 Stop();
-                MoreAsync.CancelAndRenew(ref levelCancellationTokenSource, TimeSpan.Zero);
+                MoreAsync.CancelAndRenew(ref levelCancellationTokenSource);
                 // Each task removes itself when done, so this loop ends once every pending
                 // creation has finished.
                 while (objectCreationTasks.Any()) {
                     objectCreationTasks.First().WaitLoading();
                 }
                 // The world token is cancelled only after pending creations have completed.
-                MoreAsync.CancelAndRenew(ref cancellationTokenSource, TimeSpan.Zero);
+                MoreAsync.CancelAndRenew(ref cancellationTokenSource);
 
                 // Unload, pool teardown and root destruction run under the world's Context.
                 // Context itself is disposed afterwards.
