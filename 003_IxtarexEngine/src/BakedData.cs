@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using Ixtarex.Engine.Math;
 using Ixtarex.Util;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,5 +1,4 @@
 using Ixtarex.Util;
-using Ixtarex.Util.Serialization;
 
 namespace Ixtarex.Engine
 {

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 #if ASPECTS
 using Ixtarex.Aspects;
 #endif
-using Ixtarex.Engine.Attributes;
 using Ixtarex.Templates;
 using Ixtarex.Util;
 

@@ -57,7 +57,7 @@ namespace Ixtarex.Engine
 				{
 					// Each step draws into a fresh pooled target sized like the first table, so
 					// every table is sampled at that resolution.
-					var newTarget = RenderTarget.GetPooledTarget(accTexture.Width, accTexture.Height, PixelFormat.RGBA_8);
+					var newTarget = RenderTarget.GetPooledTarget(accTexture.Width, accTexture.Height, PixelFormat.RGBA8);
 
 					colorTableMaterial.GetParameter("amount").SetValue(1f);
 					newTarget.BlitTexture(accTexture, colorTables[i].Texture, colorTableMaterial);

@@ -1,8 +1,7 @@
 #if ASPECTS
 using Ixtarex.Aspects;
 #endif
-using Ixtarex.Engine.Attributes;
-using ComponentAttribute = Ixtarex.Engine.Attributes.ComponentAttribute;
+using ComponentAttribute = Ixtarex.Engine.ComponentAttribute;
 
 namespace Ixtarex.Engine
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Ixtarex.Util;
-using Ixtarex.Util.Serialization;
 using Ixtarex.Aspects;
 
 namespace Ixtarex.Engine
@@ -99,7 +98,7 @@ namespace Ixtarex.Engine
                 // One texel per colour in a single row, so the qualitative map is 10x1 and the
                 // diverging map below is 11x1; clamping keeps lookups at the edges from wrapping
                 // to the opposite end.
-                qualitativeTexture = Texture2D.FromGenerator(colorMap.Count, 1, (x, y) => colorMap[x], PixelFormat.Rgba);
+                qualitativeTexture = Texture2D.FromGenerator(colorMap.Count, 1, (x, y) => colorMap[x], PixelFormat.RGBA8);
                 qualitativeTexture.WrapMode = TextureWrap.Clamp;
             }
             {
@@ -116,7 +115,7 @@ namespace Ixtarex.Engine
                     "#081d58",
                     "#040729",
                 }.Select(Color32.ParseHex).ToList();
-                sequentialTexture = Texture2D.FromGenerator(colorMap.Count, 1, (x, y) => colorMap[x], PixelFormat.Rgba);
+                sequentialTexture = Texture2D.FromGenerator(colorMap.Count, 1, (x, y) => colorMap[x], PixelFormat.RGBA8);
                 sequentialTexture.WrapMode = TextureWrap.Clamp;
             }
             {
@@ -134,7 +133,7 @@ namespace Ixtarex.Engine
                     "#4575b4",
                     "#313695",
                 }.Select(Color32.ParseHex).ToList();
-                divergingTexture = Texture2D.FromGenerator(colorMap.Count, 1, (x, y) => colorMap[x], PixelFormat.Rgba);
+                divergingTexture = Texture2D.FromGenerator(colorMap.Count, 1, (x, y) => colorMap[x], PixelFormat.RGBA8);
                 divergingTexture.WrapMode = TextureWrap.Clamp;
             }
         }

@@ -120,7 +120,7 @@ namespace Ixtarex.Engine
 
                 envMapBlendTargets.Clear();
 
-                RenderTarget cubeMap = new RenderTarget( blendedEnvMapSize, blendedEnvMapSize, PixelFormat.HalfARGB, DepthFormat.None, RenderTargetOptions.CubeMap | RenderTargetOptions.Mipmaps );
+                RenderTarget cubeMap = new RenderTarget( blendedEnvMapSize, blendedEnvMapSize, PixelFormat.RGBA16F, DepthFormat.None, RenderTargetOptions.CubeMap | RenderTargetOptions.Mipmaps );
                 if ( cubeMap.ColorTexture != null )
                 {
                     cubeMap.ColorTexture.Filter = TextureFilter.Linear;

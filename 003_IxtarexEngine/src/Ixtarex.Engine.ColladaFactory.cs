@@ -67,9 +67,9 @@ namespace Ixtarex.Engine
 		[System.Runtime.InteropServices.DllImport( "nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl )]
 		private static extern void ColladaFactory_resetTransformSceneNodeFlags();
 
-		[Templates.TemplateIgnore( true )]
+		[Ixtarex.Templates.TemplateIgnore( true )]
 		System.IntPtr INativeReference.Self { get { return self; } }
-		[Templates.TemplateIgnore( true )]
+		[Ixtarex.Templates.TemplateIgnore( true )]
 		System.IntPtr self = System.IntPtr.Zero;
 
 		bool disposed = false;

@@ -24,9 +24,9 @@ namespace Ixtarex.Engine
 		[System.Runtime.InteropServices.DllImport( "nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl )]
 		private static extern void MaterialUserData_SetSortByMaterial( System.IntPtr self, [System.Runtime.InteropServices.MarshalAs( System.Runtime.InteropServices.UnmanagedType.U1 )] bool sortByMaterial );
 
-		[Templates.TemplateIgnore( true )]
+		[Ixtarex.Templates.TemplateIgnore( true )]
 		System.IntPtr INativeReference.Self { get { return self; } }
-		[Templates.TemplateIgnore( true )]
+		[Ixtarex.Templates.TemplateIgnore( true )]
 		System.IntPtr self = System.IntPtr.Zero;
 
 		bool disposed = false;

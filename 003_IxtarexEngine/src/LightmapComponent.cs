@@ -265,7 +265,7 @@ namespace Ixtarex.Engine {
             return lightComponents;
         }
 
-        [Templates.TemplateIgnore(true)]
+        [Ixtarex.Templates.TemplateIgnore(true)]
         [Browsable(false)]
         public string Status {
             get { return progressString; }
@@ -290,7 +290,7 @@ namespace Ixtarex.Engine {
         /// </summary>
         public bool IsDirty { get { return false; } }
 
-        [Templates.TemplateIgnore(true)]
+        [Ixtarex.Templates.TemplateIgnore(true)]
         [Browsable(false)]
         public TextureCube EnvMap {
             get { return envMap; }
@@ -1348,12 +1348,12 @@ namespace Ixtarex.Engine {
 
         #region Native Reference
 
-        [Templates.TemplateIgnore(true)]
+        [Ixtarex.Templates.TemplateIgnore(true)]
         private IntPtr self;
         private bool disposed;
         private bool autoDestroy = true;
 
-        [Templates.TemplateIgnore(true)]
+        [Ixtarex.Templates.TemplateIgnore(true)]
         IntPtr INativeReference.Self {
             get { return self; }
         }

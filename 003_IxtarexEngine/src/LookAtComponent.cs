@@ -2,7 +2,6 @@ using System;
 #if ASPECTS
 using Ixtarex.Aspects;
 #endif
-using Ixtarex.Engine.Attributes;
 using Ixtarex.Sequences;
 
 namespace Ixtarex.Engine

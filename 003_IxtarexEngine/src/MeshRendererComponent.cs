@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Ixtarex.Templates;
 using Ixtarex.Util;
-using Ixtarex.Util.Serialization;
 
 namespace Ixtarex.Engine
 {

@@ -21,7 +21,7 @@ namespace Ixtarex.Engine
 
         public static float RenderTargetSizeScale { get; set; } = 1;
         public static int RenderTargetCount { get; set; } = 2;
-        public static PixelFormat RenderTargetPixelFormat { get; set; } = PixelFormat.RGB16;
+        public static PixelFormat RenderTargetPixelFormat { get; set; } = PixelFormat.RGB16F;
         public static bool EnableDepthTextureUsage { get; set; } = true;
         public static AntialiasingSetting RenderTargetAntialiasingSetting { get; set; } = AntialiasingSetting.None;
 

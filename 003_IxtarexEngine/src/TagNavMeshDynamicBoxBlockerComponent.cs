@@ -2,10 +2,8 @@ using System;
 #if ASPECTS
 using Ixtarex.Aspects;
 #endif
-using Ixtarex.Engine.Attributes;
-using Ixtarex.Engine.Math;
 using Ixtarex.Util;
-using ComponentAttribute = Ixtarex.Engine.Attributes.ComponentAttribute;
+using ComponentAttribute = Ixtarex.Engine.ComponentAttribute;
 
 namespace Ixtarex.Engine
 {

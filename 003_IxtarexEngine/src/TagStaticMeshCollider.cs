@@ -1,4 +1,3 @@
-using Ixtarex.Design;
 namespace Ixtarex.Engine
 {
     using Ixtarex.Aspects;

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
 using System.IO;
-using Ixtarex.Math;
 using Ixtarex.Templates;
 
 namespace Ixtarex.Engine
@@ -22,6 +21,7 @@ namespace Ixtarex.Engine
             None = 0,
             CreateMipmaps = 1,
             SRGB = 1 << 1,
+            MipmapLevelsLimit = CreateMipmaps | 1 << 2, // mipmaps down to the native lowest size only
 
             Default = CreateMipmaps,
         }
