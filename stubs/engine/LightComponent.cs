@@ -1,0 +1,110 @@
+// Stand-in for the renderer's light scene node: the light's type, colour, intensity, shape and
+// lighting flags, kept in managed fields on a scene node made through SceneNodeComponent. The
+// renderer and the lightmap baker would read them; nothing is lit here.
+global using LightUsage = Ixtarex.Engine.LightComponent.Usage;
+using System;
+using Ixtarex.Aspects;
+
+namespace Ixtarex.Engine
+{
+    public enum LightType { Directional, Point, Spot, Area }
+
+    public abstract class LightComponent : SceneNodeComponent
+    {
+        public enum Usage { Static, Dynamic, Regular }
+
+        LightType lightType;
+        Color lightColor = Color.White;
+        float lightIntensity = 1, pointRadius, coneAngle, innerConeAngle, areaWidth, areaHeight;
+        bool disableDirectLighting, generateLightMask;
+
+        protected LightComponent(IntPtr sceneNode) : base(sceneNode) { }
+
+        public LightType LightType { get { return lightType; } }
+        public Usage LightUsage { get; set; } = Usage.Regular;
+        public bool HasPriority { get; set; }
+        public bool DisableDirectLighting { get { return disableDirectLighting; } }
+        public bool GenerateLightMask { get { return generateLightMask; } }
+
+        public virtual Color LightColor { get { return GetLightColor(); } set { SetLightColor(value); } }
+        public virtual float LightIntensity { get { return GetLightIntensity(); } set { SetLightIntensity(value); } }
+
+        protected void SetLightType_private(LightType value) { lightType = value; }
+        public void SetDisableDirectLighting(bool value) { disableDirectLighting = value; }
+        public void SetGenerateLightMask(bool value) { generateLightMask = value; }
+        protected Color GetLightColor() { return lightColor; }
+        protected void SetLightColor(Color value) { lightColor = value; }
+        protected float GetLightIntensity() { return lightIntensity; }
+        protected void SetLightIntensity(float value) { lightIntensity = value; }
+        protected float GetPointRadius() { return pointRadius; }
+        protected void SetPointRadius(float value) { pointRadius = value; }
+        protected float GetConeAngle() { return coneAngle; }
+        protected void SetConeAngle(float value) { coneAngle = value; }
+        protected float GetInnerConeAngle() { return innerConeAngle; }
+        protected void SetInnerConeAngle(float value) { innerConeAngle = value; }
+        protected float GetAreaWidth() { return areaWidth; }
+        protected void SetAreaWidth(float value) { areaWidth = value; }
+        protected float GetAreaHeight() { return areaHeight; }
+        protected void SetAreaHeight(float value) { areaHeight = value; }
+
+        // This level declares no fast-access members: tokens and values pass to the base class.
+        protected static int est(FastTokenKey fastTokenKey, int level)
+        {
+            return SceneNodeComponent.ery(fastTokenKey, level + 1);
+        }
+
+        protected new void __n93c51a8a61f0a7dde6eca4fe(int token, int level, object value)
+        {
+            if (level == 0)
+                throw new FastAccessException(token);
+            base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+        }
+
+        protected new object __n7e112281d370f3d69a0cd4d1(int token, int level)
+        {
+            if (level == 0)
+                throw new FastAccessException(token);
+            return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+        }
+    }
+
+    public class DirectionalLightComponent : LightComponent
+    {
+        public DirectionalLightComponent(IntPtr sceneNode) : base(sceneNode)
+        {
+            SetLightType_private(LightType.Directional);
+        }
+
+        /// <summary>
+        /// The direction the light shines in: the game object's front.
+        /// </summary>
+        public Vector3 Direction { get { return GameObject.Front; } }
+
+        protected static int esv(FastTokenKey fastTokenKey, int level)
+        {
+            return LightComponent.est(fastTokenKey, level + 1);
+        }
+
+        protected new void __n93c51a8a61f0a7dde6eca4fe(int token, int level, object value)
+        {
+            if (level == 0)
+                throw new FastAccessException(token);
+            base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+        }
+
+        protected new object __n7e112281d370f3d69a0cd4d1(int token, int level)
+        {
+            if (level == 0)
+                throw new FastAccessException(token);
+            return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+        }
+    }
+
+    /// <summary>
+    /// A light that a loaded scene file already holds; the component binds to its node.
+    /// </summary>
+    public class EmbeddedLightComponent : LightComponent
+    {
+        public EmbeddedLightComponent(IntPtr sceneNode) : base(sceneNode) { }
+    }
+}
