@@ -1,0 +1,79 @@
+// Stand-in for the physics engine's bodies and materials: a body is a scene node that the physics
+// component maps back from its handle in query results; a rigid body keeps its mass, velocity and
+// centre of mass in managed fields and takes impulses there. Nothing is simulated.
+using System;
+
+namespace Ixtarex.Engine
+{
+    public abstract class PhysicsObjectComponent : SceneNodeComponent, ICollider
+    {
+        protected PhysicsObjectComponent() : base(IntPtr.Zero) { }
+
+        protected override void OnCreate()
+        {
+            base.OnCreate();
+            PhysicsComponent.Register(this);
+        }
+
+        protected override void OnDestroy()
+        {
+            PhysicsComponent.Unregister(this);
+            base.OnDestroy();
+        }
+    }
+
+    [Component("Physics/Rigid Body")]
+    public class RigidBodyComponent : PhysicsObjectComponent
+    {
+        public float Mass { get; set; } = 1;
+        public Vector3 CenterOfMass { get; set; }
+        public Vector3 LinearVelocity { get; set; }
+
+        /// <summary>
+        /// Frozen bodies do not move.
+        /// </summary>
+        public bool Frozen { get; set; }
+
+        /// <summary>
+        /// Hard-animated bodies follow their animation, not forces.
+        /// </summary>
+        public bool HardAnimated { get; set; }
+
+        public Vector3 WorldCenterOfMass
+        {
+            get { return GameObject.WorldPosition + GameObject.WorldRotation * CenterOfMass; }
+        }
+
+        /// <summary>
+        /// Changes the velocity by impulse / mass.
+        /// </summary>
+        public void ApplyLinearImpulse(Vector3 impulse)
+        {
+            if (!Frozen && !HardAnimated)
+                LinearVelocity += impulse * (1f / Mass);
+        }
+    }
+
+    /// <summary>
+    /// A surface kind, registered with the world's physics component under MaterialId while it
+    /// exists; its Color shows in the physics debug view.
+    /// </summary>
+    [Component("Physics/Physics Material")]
+    public class PhysicsMaterialComponent : Component
+    {
+        public int MaterialId { get; set; }
+        public Color Color { get; set; } = Color.White;
+
+        protected override void OnCreate()
+        {
+            base.OnCreate();
+            World.Physics?.RegisterPhysicsMaterial(this);
+        }
+
+        protected override void OnDestroy()
+        {
+            World.Physics?.UnregisterPhysicsMaterial(this);
+            base.OnDestroy();
+        }
+    }
+}
