@@ -42,7 +42,7 @@ namespace Ixtarex.Engine {
         /// </summary>
         void field_Changed(object sender, EventArgs e) {
             if (this.Created)
-                this.SetPropertyOverriden("SerializationData", true);
+                this.SetTemplateOverride("SerializationData", true);
         }
         
         public virtual string GetValueName(T value) {

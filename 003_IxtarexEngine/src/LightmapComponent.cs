@@ -198,7 +198,7 @@ namespace Ixtarex.Engine {
             var taggedMeshes = World.Root.AllActiveComponents.OfType<TagLightmapComponent>().SelectMany((t) => t.MeshComponents);
             hashsum.Append(HashSum.FromEnumerable(taggedMeshes, (m) => HashSum.FromObjects(m.GetGeometryHash())));
 
-            return hashsum;
+            return (int)hashsum;
         }
 
         /// <summary>
@@ -232,7 +232,7 @@ namespace Ixtarex.Engine {
             var precompParamComps = World.Root.AllActiveComponents.OfType<LightmapParametersComponent>();
             hashsum.Append(HashSum.FromEnumerable(precompParamComps, (p) => HashSum.FromObjects(p.ChartsScale, p.TransparencyColor)));
 
-            return hashsum;
+            return (int)hashsum;
         }
 
         [Category("050.Baker")]
