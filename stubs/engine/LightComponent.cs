@@ -47,24 +47,11 @@ namespace Ixtarex.Engine
         protected float GetAreaHeight() { return areaHeight; }
         protected void SetAreaHeight(float value) { areaHeight = value; }
 
-        // This level declares no fast-access members: tokens and values pass to the base class.
+        // Token map of a class with no fast-access members of its own: keys pass to the base class
+        // one level up.
         protected static int est(FastTokenKey fastTokenKey, int level)
         {
             return SceneNodeComponent.ery(fastTokenKey, level + 1);
-        }
-
-        protected new void __n93c51a8a61f0a7dde6eca4fe(int token, int level, object value)
-        {
-            if (level == 0)
-                throw new FastAccessException(token);
-            base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
-        }
-
-        protected new object __n7e112281d370f3d69a0cd4d1(int token, int level)
-        {
-            if (level == 0)
-                throw new FastAccessException(token);
-            return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
         }
     }
 
@@ -83,20 +70,6 @@ namespace Ixtarex.Engine
         protected static int esv(FastTokenKey fastTokenKey, int level)
         {
             return LightComponent.est(fastTokenKey, level + 1);
-        }
-
-        protected new void __n93c51a8a61f0a7dde6eca4fe(int token, int level, object value)
-        {
-            if (level == 0)
-                throw new FastAccessException(token);
-            base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
-        }
-
-        protected new object __n7e112281d370f3d69a0cd4d1(int token, int level)
-        {
-            if (level == 0)
-                throw new FastAccessException(token);
-            return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
         }
     }
 

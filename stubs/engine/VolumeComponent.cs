@@ -69,7 +69,7 @@ namespace Ixtarex.Engine
         /// <summary>
         /// The box in the game object's space.
         /// </summary>
-        public AxisBox3 Box { get; set; } = new AxisBox3(new Vector3(-1, -1, -1), new Vector3(1, 1, 1));
+        public AxisBox3 Box { get; set; } = AxisBox3.FromPointSize(Vector3.Zero, 2);
 
         protected override float GetSignedDistance(Vector3 p)
         {
@@ -79,24 +79,11 @@ namespace Ixtarex.Engine
             return inside <= 0 ? inside : new Vector3(Math.Max(outside.X, 0), Math.Max(outside.Y, 0), Math.Max(outside.Z, 0)).Length;
         }
 
-        // This level declares no fast-access members: tokens and values pass to the base class.
+        // Token map of a class with no fast-access members of its own: keys pass to the base class
+        // one level up.
         protected static int ell(FastTokenKey fastTokenKey, int level)
         {
             return Component.bro(fastTokenKey, level + 1);
-        }
-
-        protected new void __n93c51a8a61f0a7dde6eca4fe(int token, int level, object value)
-        {
-            if (level == 0)
-                throw new FastAccessException(token);
-            base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
-        }
-
-        protected new object __n7e112281d370f3d69a0cd4d1(int token, int level)
-        {
-            if (level == 0)
-                throw new FastAccessException(token);
-            return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
         }
     }
 }
