@@ -8,7 +8,7 @@ using System.Runtime.InteropServices;
 
 namespace Ixtarex.Engine
 {
-    public partial class AnimationCullerComponent : INativeReference
+    public partial class AnimationCullerComponent : INativeReference, IDisposable
     {
         [TemplateIgnore( true )]
         private IntPtr self;

@@ -111,5 +111,10 @@ namespace Ixtarex.Engine
     public class TextureCube : Texture
     {
         public TextureCube(IntPtr glitchTexture, bool autoRelease) : base(glitchTexture, autoRelease) { }
+
+        public TextureCube(int width, int height, PixelFormat format, bool mipmaps) : base(format)
+        {
+            InitHandle(CreateGlitchTextureCube_private(GetNextName(), width, height, ToGlitchFormat(format), mipmaps), true);
+        }
     }
 }
