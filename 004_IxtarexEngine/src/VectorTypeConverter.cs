@@ -12,6 +12,17 @@ namespace Ixtarex.Engine
 		private string[] propertyNames;
 
 		/// <summary>
+		/// The vector types register their converters in their static constructors; running those
+		/// when the module loads lets text parse before any member of a type was touched.
+		/// </summary>
+		[System.Runtime.CompilerServices.ModuleInitializer]
+		internal static void RegisterConverters()
+		{
+			foreach (var vectorType in new[] { typeof(Vector2), typeof(Vector3), typeof(Vector4), typeof(Quaternion), typeof(Color) })
+				System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(vectorType.TypeHandle);
+		}
+
+		/// <summary>
 		/// Names are matched in order against comma-separated text, so their order is the text
 		/// layout.
 		/// </summary>
@@ -128,9 +139,8 @@ namespace Ixtarex.Engine
 			if (destinationType != typeof(string))
 				return base.ConvertTo(context, culture, value, destinationType);
 
-			// Each component is formatted with the current culture, unlike parsing, which uses the
-			// invariant culture.
-			return string.Join(", ", propertyNames.Select(p => string.Format("{0}", Get(value, p))));
+			// Each component is formatted with the invariant culture, as parsing reads it.
+			return string.Join(", ", propertyNames.Select(p => string.Format(CultureInfo.InvariantCulture, "{0}", Get(value, p))));
 		}
 		
 		public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext context,

@@ -218,11 +218,10 @@ namespace Ixtarex.OnlinePlatform
 
                     try
                     {
-                        // This sets a header on the shared client, so the value stays in place for
-                        // later requests that carry no credential of their own.
+                        // The credential goes on this request only, not on the shared client.
                         if (requestMessage.BasicAuthCredential != null)
                         {
-                            httpClient.DefaultRequestHeaders.Authorization = requestMessage.BasicAuthCredential;
+                            requestMessage.Headers.Authorization = requestMessage.BasicAuthCredential;
                         }
 
                         response = await httpClient.SendAsync(requestMessage, option, cts.Token);
@@ -242,7 +241,7 @@ namespace Ixtarex.OnlinePlatform
                         }
 
                         Log.Error($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", "Online", null, e, file, member, line);
-                        throw new OnlineRequestFailedException($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", null, requestMessage, e);
+                        throw new OnlineRequestFailedException($"[{requestMessage?.Session?.Credential}] SendRequest failed: [{requestMessage?.Service}]/{requestMessage?.Path} with parameters {requestMessage?.Parameters}", (HttpResponseMessage)null, requestMessage, e);
                     }
 
                     // Cancellation is checked again after the send, so a token cancelled while the
@@ -608,7 +607,7 @@ namespace Ixtarex.OnlinePlatform
             {
                 // Only timeouts and network-level failures are retried; any other exception is
                 // rethrown at once.
-                if (!(exception is TimeoutException || exception is WebException))
+                if (!(exception is TimeoutException || exception is WebException || exception is HttpRequestException))
                 {
                     return InspectionResult.ThrowException;
                 }
@@ -685,7 +684,7 @@ namespace Ixtarex.OnlinePlatform
             // one written wins.
             if (!services.ContainsKey(typeof(T)))
             {
-                services[typeof(T)] = SuperActivator.CreateInstance(typeof(T), new object[] { this }) as Service;
+                services[typeof(T)] = SuperActivator.CreateInstance(typeof(T), new object[] { }) as Service;
             }
 
             return (services[typeof(T)] as T);
