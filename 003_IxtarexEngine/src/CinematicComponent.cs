@@ -3,6 +3,7 @@ namespace Ixtarex.Engine
 {
     using Ixtarex.Aspects;
     using Ixtarex.Sequences;
+    using Ixtarex.Templates;
     using Ixtarex.Util;
     using System;
     using System.Collections.Generic;

@@ -11,5 +11,15 @@ namespace Ixtarex.Util
         {
             return File.Exists(path) ? File.ReadAllBytes(path) : null;
         }
+
+        public static Stream ReadAsStream(string path)
+        {
+            return File.OpenRead(path);
+        }
+
+        public static FileStream FileStream(this string path, FileMode mode)
+        {
+            return new FileStream(path, mode);
+        }
     }
 }

@@ -110,31 +110,4 @@ namespace Ixtarex.Engine
             return GetEnumerator();
         }
     }
-
-    public static class RunLengthEncoding
-    {
-        /// <summary>
-        /// Each run of equal values as (value, count): a, a, b gives (a, 2), (b, 1).
-        /// </summary>
-        public static IEnumerable<Tuple<T, int>> RunLengthEncode<T>(this IEnumerable<T> values)
-        {
-            var comparer = EqualityComparer<T>.Default;
-            T current = default(T);
-            int count = 0;
-            foreach (var value in values)
-            {
-                if (count > 0 && comparer.Equals(value, current))
-                {
-                    count++;
-                    continue;
-                }
-                if (count > 0)
-                    yield return Tuple.Create(current, count);
-                current = value;
-                count = 1;
-            }
-            if (count > 0)
-                yield return Tuple.Create(current, count);
-        }
-    }
 }

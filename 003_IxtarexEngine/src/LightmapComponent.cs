@@ -374,7 +374,7 @@ namespace Ixtarex.Engine {
                 meshInfo.InstanceInfos.Add(instInfo);
             }
 
-            using (Stream stream = AssetStream.OpenWrite(Path.Combine(GetCacheDirPath(), Path.GetFileName(lightmapFilePath)))) {
+            using (Stream stream = AssetStream.OpenWrite(System.IO.Path.Combine(GetCacheDirPath(), System.IO.Path.GetFileName(lightmapFilePath)))) {
                 using (BinaryWriter writer = new BinaryWriter(stream)) {
                     writer.Write(fileCode);
                     writer.Write(fileVersion);
@@ -703,7 +703,7 @@ namespace Ixtarex.Engine {
         /// sequence.
         /// </summary>
         private void WritePrecomputeFile(int precomputeHash) {
-            using (Stream stream = AssetStream.OpenWrite(Path.Combine(GetCacheDirPath(), "precompute.bin"))) {
+            using (Stream stream = AssetStream.OpenWrite(System.IO.Path.Combine(GetCacheDirPath(), "precompute.bin"))) {
                 using (BinaryWriter writer = new BinaryWriter(stream)) {
                     writer.Write(precomputeHash);
 
@@ -731,7 +731,7 @@ namespace Ixtarex.Engine {
         /// current precompute hash.
         /// </summary>
         private bool ReadPrecomputeFile(int precomputeHash) {
-            var precompilePath = Path.Combine(GetCacheDirPath(), "precompute.bin");
+            var precompilePath = System.IO.Path.Combine(GetCacheDirPath(), "precompute.bin");
 
             if (TalrolinStream.Exists(precompilePath)) {
                 using (var ms = new MemoryStream(AssetStream.ReadAllBytes(precompilePath))) {
@@ -1034,7 +1034,7 @@ namespace Ixtarex.Engine {
         /// chart count, and four floats per chart giving the min X, min Y, max X and max Y.
         /// </summary>
         private void WritePrebakeFile(int prebakeHash) {
-            using (Stream stream = AssetStream.OpenWrite(Path.Combine(GetCacheDirPath(), "prebake.bin"))) {
+            using (Stream stream = AssetStream.OpenWrite(System.IO.Path.Combine(GetCacheDirPath(), "prebake.bin"))) {
                 using (BinaryWriter writer = new BinaryWriter(stream)) {
                     writer.Write(prebakeHash);
 
@@ -1065,7 +1065,7 @@ namespace Ixtarex.Engine {
         /// the file is missing.
         /// </summary>
         private bool ReadPrebakeFile(out int hash, out List<PrebakeInstInfo> prebakeInstInfos) {
-            var prebakePath = Path.Combine(GetCacheDirPath(), "prebake.bin");
+            var prebakePath = System.IO.Path.Combine(GetCacheDirPath(), "prebake.bin");
 
             hash = 0;
             prebakeInstInfos = null;
@@ -1188,7 +1188,7 @@ namespace Ixtarex.Engine {
 
                 Status = "Creating bake input systems";
                 // The output prefix is the file name only, not its directory.
-                CreateBakeInputSystems_private(Path.GetFileName(lightmapFilePath));
+                CreateBakeInputSystems_private(System.IO.Path.GetFileName(lightmapFilePath));
 
                 WritePrebakeFile(prebakeHash);
                 // The lightmap mapping file is written only when the prebake is regenerated. With

@@ -602,7 +602,7 @@ namespace Ixtarex.Engine
                 {
                     // The path's extension is replaced with a per-node suffix. For example,
                     // "level.StaticGeo" with node 2 becomes "level.StaticGeo.Layer2".
-                    var p = Path.ChangeExtension(path, string.Format("{0}.Layer{1}", Ext, i2));
+                    var p = System.IO.Path.ChangeExtension(path, string.Format("{0}.Layer{1}", Ext, i2));
                     // The array is pinned only for the duration of the native call. It is freed in
                     // finally so an exception does not leak the handle.
                     var renderLayers = GCHandle.Alloc(i.RenderLayers, GCHandleType.Pinned);

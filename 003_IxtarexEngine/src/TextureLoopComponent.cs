@@ -150,13 +150,13 @@ namespace Ixtarex.Engine
 			textures.Clear();
 
 			// Pick first texture and get the name pattern
-			var dir = Path.GetDirectoryName(textureFileName);
-			var name = Path.GetFileNameWithoutExtension(textureFileName);
-			var ext = Path.GetExtension(textureFileName);
+			var dir = System.IO.Path.GetDirectoryName(textureFileName);
+			var name = System.IO.Path.GetFileNameWithoutExtension(textureFileName);
+			var ext = System.IO.Path.GetExtension(textureFileName);
 			// Only the first run of digits becomes the index slot; with no digits the empty match
 			// at the end adds it after the name.
 			var pattern = regex.Replace(name, "{0}", 1);
-			pattern = Path.Combine(dir, pattern + ext);
+			pattern = System.IO.Path.Combine(dir, pattern + ext);
 
 			// Load textures
 			LoadTextures(pattern);

@@ -123,7 +123,7 @@ namespace Ixtarex.Engine
 				// ContributionFileName is "maps/a.pvs.cache".
 				string path = this.ResolvedFileName;
 				if (!string.IsNullOrEmpty(path))
-					return Path.Combine(Path.GetDirectoryName(path), Path.GetFileNameWithoutExtension(path));
+					return System.IO.Path.Combine(System.IO.Path.GetDirectoryName(path), System.IO.Path.GetFileNameWithoutExtension(path));
 				return path;
 			}
 		}

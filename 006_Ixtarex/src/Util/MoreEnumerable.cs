@@ -16,5 +16,13 @@ namespace Ixtarex.Util
         {
             return items ?? Enumerable.Empty<T>();
         }
+
+        /// <summary>
+        /// True when no item matches (the opposite of Any).
+        /// </summary>
+        public static bool None<T>(this IEnumerable<T> items, Func<T, bool> predicate)
+        {
+            return !items.Any(predicate);
+        }
     }
 }

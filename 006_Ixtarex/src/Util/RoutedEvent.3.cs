@@ -4,7 +4,11 @@ namespace Ixtarex.Util
     {
         Bubble,
         Tunnel,
-        Direct
+        Direct,
+        /// <summary>
+        /// Only the topmost ancestor of the source handles the event.
+        /// </summary>
+        Root
     }
 
     /// <summary>

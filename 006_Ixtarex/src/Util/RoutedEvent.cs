@@ -31,6 +31,16 @@ namespace Ixtarex.Util
                 BubbleRaise( args );
             else if ( strategy == RoutingStrategy.Tunnel )
                 TunnelRaise( args.Source, args );
+            else if ( strategy == RoutingStrategy.Root )
+                RootRaise( args );
+        }
+
+        private void RootRaise( T args )
+        {
+            var node = args.Source;
+            for ( var parent = findNextNode( args, node ); parent != null; parent = findNextNode( args, parent ) )
+                node = parent;
+            HandleNode( node, args );
         }
 
         private void DirectRaise( T args )
