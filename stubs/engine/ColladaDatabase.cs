@@ -10,6 +10,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml;
 using System.Xml.Linq;
+using Ixtarex.Util;
 
 namespace Ixtarex.Engine
 {
@@ -75,7 +76,7 @@ namespace Ixtarex.Engine
 
         public static IntPtr ConstructScene(string fileName, World world, GameObject parent)
         {
-            return Construct(fileName, SceneNodeType.SceneNode, !IrrFactory.SkipColladaRootNodeChildren);
+            return Construct(fileName, SceneNodeType.Node, !IrrFactory.SkipColladaRootNodeChildren);
         }
 
         public static void ReleaseScene(IntPtr node)
@@ -123,7 +124,7 @@ namespace Ixtarex.Engine
         {
             foreach (var child in element.Elements().Where(e => e.Name.LocalName == "node"))
             {
-                var childNode = NewNode((string)child.Attribute("id"), (string)child.Attribute("name"), SceneNodeType.SceneNode);
+                var childNode = NewNode((string)child.Attribute("id"), (string)child.Attribute("name"), SceneNodeType.Node);
                 lock (nodeChildren)
                 {
                     if (!nodeChildren.ContainsKey(node))

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using Ixtarex.Util;
 
 namespace Ixtarex.Engine.Irradiance
 {
