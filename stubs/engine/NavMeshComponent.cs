@@ -9,7 +9,7 @@ using Ixtarex.Util;
 
 namespace Ixtarex.Engine
 {
-    [Component("AI/Navigation/Navigation Mesh", true)]
+    [Component("AI/Navigation/Navigation Mesh")]
     public class NavMeshComponent : Component
     {
         public struct NavMeshCounters
