@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Ixtarex.Aspects;
+using Ixtarex.Util;
 
 namespace Ixtarex.Engine
 {

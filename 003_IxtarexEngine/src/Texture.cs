@@ -2,6 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.IO;
 using Ixtarex.Templates;
+using Ixtarex.Util;
 
 namespace Ixtarex.Engine
 {

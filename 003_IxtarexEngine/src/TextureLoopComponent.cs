@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using System.Text.RegularExpressions;
+using Ixtarex.Util;
 
 namespace Ixtarex.Engine
 {

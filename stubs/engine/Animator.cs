@@ -25,6 +25,14 @@ namespace Ixtarex.Engine
         protected BaseAnimatorComponent() : this(IntPtr.Zero) { }
         protected BaseAnimatorComponent(IntPtr sceneNode) : base(sceneNode) { }
 
+        /// <summary>
+        /// The native animator this component wraps (set through InitSelf by ConstructNative).
+        /// </summary>
+        protected IntPtr Self
+        {
+            get { return ((INativeReference)this).Self; }
+        }
+
         public static event EventHandler<AnimatorEventArgs> GlobalEventHandler;
         public event EventHandler<AnimatorEventArgs> EventHandlers;
 
