@@ -10,25 +10,4 @@ namespace Ixtarex.Engine
         void Play(float absoluteTime, float relativeTime);
         void EndPlay();
     }
-
-    /// <summary>
-    /// Marks a component that animates its game object's hierarchy.
-    /// </summary>
-    public interface IAnimator
-    {
-    }
-
-    /// <summary>
-    /// A component whose data is computed ahead of time into a file under Baked/ (see
-    /// BakeableExtension.GetBakedDataPath).
-    /// </summary>
-    public interface IBakeable
-    {
-        /// <summary>
-        /// Name the baked file after the level's base template rather than the level itself.
-        /// </summary>
-        bool UseBaseFileName { get; }
-        bool IsDirty { get; }
-        void Bake();
-    }
 }

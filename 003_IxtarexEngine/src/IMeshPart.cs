@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 
 namespace Ixtarex.Engine
 {
@@ -28,43 +27,5 @@ namespace Ixtarex.Engine
     public interface IMeshPart<T> : IMeshPart where T : struct
     {
         void SetVertices(T[] vertices);
-    }
-
-    /// <summary>
-    /// A component that renders with materials and says when its set of materials changes.
-    /// </summary>
-    public interface IMaterialProvider
-    {
-        IEnumerable<Material> Materials { get; }
-        event EventHandler OnMaterialsChanged;
-    }
-
-    public interface IBounded
-    {
-        AxisBox3 WorldBoundingBox { get; }
-    }
-
-    public enum BillboardOrientation
-    {
-        ParallelToCameraAxis,
-    }
-
-    public static class GeometryFactory
-    {
-        /// <summary>
-        /// Makes the mesh a custom mesh with no parts yet, ready for AddPart.
-        /// </summary>
-        public static void CreateEmpty(MeshComponent mesh)
-        {
-            mesh.ClearParts();
-        }
-
-        /// <summary>
-        /// Gives the mesh one empty part of vertex type T, to be filled later.
-        /// </summary>
-        public static IMeshPart<T> CreateEmpty<T>(MeshComponent mesh) where T : struct
-        {
-            return mesh.AddPart<T>(PrimitiveType.IndexedTriangleList, 0, 0, null, MeshOptions.DynamicVertex | MeshOptions.DynamicIndex);
-        }
     }
 }
