@@ -7,9 +7,9 @@ using System.Threading.Tasks;
 namespace Ixtarex.Engine
 {
     using OnlinePlatform;
-    using OnlinePlatform.StandardCrm;
+    using static OnlinePlatform.StandardCrm;
     using Aspects;
-    using Templates;
+    using Ixtarex.Templates;
     using Util;
 
     /// <summary>
