@@ -209,7 +209,7 @@ namespace Ixtarex.Engine
 		public string GGI { get { return Definition?.ClientID_GGI; } }
 		public string Pid { get { return Definition?.ClientID_PID; } }
 
-		readonly HashSet<string> dlcFeatures = new HashSet<string>();
+		readonly System.Collections.Generic.HashSet<string> dlcFeatures = new System.Collections.Generic.HashSet<string>();
 
 		/// <summary>
 		/// DLC features the game turns on by default, for example "lowres" on small devices.

@@ -108,7 +108,7 @@ namespace Ixtarex.Engine {
                 // When retrieveDataCenter is true, the federation is created with a null
                 // datacenter instead of the cached one. Its entry in Federations is then reused
                 // for that clientId on later calls, whatever flag they pass.
-                fedFor = new Ixtarex.OnlinePlatform.Federation(clientId, OnlineLibsSettingsComponent.EnvironmentSwitcherUrl, (retrieveDataCenter ? null : this.Datacenter));
+                fedFor = new Ixtarex.OnlinePlatform.Federation(clientId, this.EnvironmentSwitcher, (retrieveDataCenter ? null : this.Datacenter));
                 this.Federations.Add(fedFor);
             }
             await fedFor.GetConfig(ct);
@@ -119,7 +119,7 @@ namespace Ixtarex.Engine {
             base.OnCreate();
             // Datacenter is read before Federation is assigned here, so during construction it
             // always comes from the local fallback.
-            this.Federation = new Ixtarex.OnlinePlatform.Federation(GameApplication.Instance.ClientId, OnlineLibsSettingsComponent.EnvironmentSwitcherUrl, this.Datacenter);
+            this.Federation = new Ixtarex.OnlinePlatform.Federation(GameApplication.Instance.ClientId, this.EnvironmentSwitcher, this.Datacenter);
             // With no datacenter known yet, native startup waits until the federation raises
             // DatacenterChanged.
             if ((false == String.IsNullOrEmpty(this.Datacenter))) {

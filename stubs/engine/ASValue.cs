@@ -181,16 +181,4 @@ namespace Ixtarex.Engine
             members = null;
         }
     }
-
-    public static class MoreMarshal
-    {
-        /// <summary>
-        /// A copy of the string in native memory (malloc), which the native side frees; null gives
-        /// a null pointer.
-        /// </summary>
-        public static IntPtr CreateNativeString(string str)
-        {
-            return Marshal.StringToCoTaskMemUTF8(str);
-        }
-    }
 }

@@ -1,0 +1,133 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Ixtarex.Templates;
+
+namespace Ixtarex.Engine
+{
+	/// <summary>
+	/// Starts the engine and runs its frames on the application thread until Stop.
+	/// </summary>
+	public static class MainLoop
+	{
+		/// <summary>
+		/// What the host is doing when it starts the engine.
+		/// </summary>
+		public enum ModeType
+		{
+			OnActivityCreate,
+		}
+
+		/// <summary>
+		/// The program's file; the engine's base folder is two levels above it.
+		/// </summary>
+		public static string Executable { get { return Assembly.GetEntryAssembly()?.Location ?? Environment.ProcessPath; } }
+
+		public static bool IsEditor { get; private set; }
+
+		static volatile bool stopping;
+		static World settingsWorld;
+
+		/// <summary>
+		/// Starts the application thread and returns; the host's thread stays free. args[0] is
+		/// the engine's base folder, the rest the command line (GameApplication.Arguments).
+		/// </summary>
+		public static void Start(ModeType mode, string[] args, bool isEditor)
+		{
+			IsEditor = isEditor;
+			stopping = false;
+			new Thread(() => Run(args)) { Name = "GameApplication" }.Start();
+		}
+
+		/// <summary>
+		/// Ends the frames after the current one. The loading threads end too, as they would
+		/// keep the process alive.
+		/// </summary>
+		public static void Stop()
+		{
+			stopping = true;
+			GameApplication.LoadingThreadPool?.Dispose();
+		}
+
+		static void Run(string[] args)
+		{
+			GameLog.AddLoggers();
+			var app = new GameApplication(GameApplication.Arguments.Parse(args));
+			// Templates, levels and data files are named relative to the data folder.
+			Directory.SetCurrentDirectory(app.DataPath);
+
+			TemplateManager.Default.ErrorHandler = new Templates.ErrorHandler(false);
+			TemplateManager.Default.Converters.AddRange(new ITemplateConverter[]
+			{
+				new Templates.CinematicConverter(),
+				new Templates.Vector2Converter(),
+				new Templates.Vector3Converter(),
+				new Templates.ColorConverter(),
+				new Templates.Color32Converter(),
+				new Templates.AngleConverter(),
+				new Templates.TimeConverter(),
+				new Templates.GameObjectConverter(),
+				new Templates.ComponentConverter(),
+			});
+
+			// The settings and the game definition are objects too, so they live in a world of
+			// their own that is made before the game's worlds, which read them as they are made.
+			settingsWorld = new World(createSceneComponents: false);
+			app.Settings = settingsWorld.CreateObjectFromFile("Settings.tx", "Settings");
+			app.GameDefinition = settingsWorld.CreateObjectFromFile("GameDefinition.tx", "Game Definition");
+
+			GameApplication.LoadingThreadPool = new Util.ThreadPool(GameApplication.ThreadPoolSize);
+
+			var world = new World(headless: app.Args.Headless);
+			app.Worlds.Add(world);
+			app.World = world;
+			world.LoadLevel(string.IsNullOrEmpty(app.Args.Level) ? LevelArguments.FromIndex(0) : LevelArguments.FromFile(app.Args.Level));
+
+			var definition = app.GameDefinition.GetComponent<GameDefinitionComponent>();
+			var clock = Stopwatch.StartNew();
+			var frame = 0L;
+			while(!stopping)
+			{
+				var elapsed = clock.Elapsed;
+				clock.Restart();
+				app.ApplicationDeltaTime = Time.FromSeconds((float)elapsed.TotalSeconds);
+
+				app.Context.ExecuteItems();
+				app.PackManager.Update();
+				foreach(var w in app.Worlds.ToList())
+				{
+					app.World = w;
+					w.Update(elapsed.TotalSeconds);
+				}
+				app.World = world;
+
+				if(frame++ % (app.SkipRenderFrames + 1) == 0)
+				{
+					app.BeginScene();
+					foreach(var w in app.Worlds.Where(w => !w.Headless).ToList())
+						w.Render(RenderTarget.ScreenRenderTarget, w.MainCamera);
+					app.EndScene();
+				}
+
+				var limit = world.PlayMode == PlayMode.Loading ? definition.LoadingFramerateLimit
+					: app.Args.Headless ? definition.HeadlessFramerateLimit
+					: IsEditor ? definition.EditorFramerateLimit
+					: definition.FramerateLimit;
+				var rest = limit > 0 ? TimeSpan.FromSeconds(1 / limit) - clock.Elapsed : TimeSpan.Zero;
+				if(rest > TimeSpan.Zero)
+					Thread.Sleep(rest);
+			}
+
+			foreach(var w in app.Worlds.ToList())
+			{
+				app.Worlds.Remove(w);
+				w.Dispose();
+			}
+			settingsWorld.Dispose();
+			GameLog.RemoveLoggers();
+		}
+	}
+}
