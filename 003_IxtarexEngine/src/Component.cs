@@ -173,6 +173,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Assert(test, text, null, file, member, line);
             }
             #endregion
 
@@ -184,6 +185,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Debug(message, category, data, exception, file, member, line);
             }
 
             [Conditional("ENABLE_LOGGER")]
@@ -193,6 +195,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Debug(message, category ?? typeof(T).Name, data, exception, file, member, line);
             }
 
             #endregion
@@ -205,6 +208,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Write(LogLevel.Notice, message, category, data, exception, file, member, line);
             }
 
             [Conditional("ENABLE_LOGGER")]
@@ -214,6 +218,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Write(LogLevel.Notice, message, category ?? typeof(T).Name, data, exception, file, member, line);
             }
 
             #endregion
@@ -226,6 +231,7 @@ namespace Ixtarex.Engine
                [CallerFilePath] string file = "",
                [CallerMemberName] string member = "",
                [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Info(message, category, data, exception, file, member, line);
             }
 
             [Conditional("ENABLE_LOGGER")]
@@ -235,6 +241,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Info(message, category ?? typeof(T).Name, data, exception, file, member, line);
             }
             #endregion
 
@@ -246,6 +253,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Warning(message, category, data, exception, file, member, line);
             }
 
             [Conditional("ENABLE_LOGGER")]
@@ -255,6 +263,7 @@ namespace Ixtarex.Engine
                [CallerFilePath] string file = "",
                [CallerMemberName] string member = "",
                [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Warning(message, category ?? typeof(T).Name, data, exception, file, member, line);
             }
 
             #endregion
@@ -268,6 +277,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Error(message, category, data, exception, file, member, line);
             }
 
             [Conditional("ENABLE_LOGGER")]
@@ -277,6 +287,7 @@ namespace Ixtarex.Engine
                 [CallerFilePath] string file = "",
                 [CallerMemberName] string member = "",
                 [CallerLineNumber] int line = 0) {
+                Ixtarex.Log.Error(message, category ?? typeof(T).Name, data, exception, file, member, line);
             }
 
             /// <summary>
@@ -1359,6 +1370,7 @@ namespace Ixtarex.Engine
         protected static int bro(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int exm(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int ekl(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int GetFastAccessToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
 
         /// <summary>
         /// Reached when the object's own type does not implement IFastAccess itself: the level

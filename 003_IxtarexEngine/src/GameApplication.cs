@@ -40,6 +40,8 @@ namespace Ixtarex.Engine
 			public ClientComponent.ClientMode ClientMode;
 			public string RemoteIp;
 			public int? Port;
+			public string UnixDomainSocketPath;
+			public bool Tunneling;
 
 			public static Arguments Parse(string[] args)
 			{

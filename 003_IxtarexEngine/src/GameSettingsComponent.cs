@@ -1,15 +1,11 @@
-using System.Collections.Generic;
-
 namespace Ixtarex.Engine
 {
 	/// <summary>
-	/// The game's settings: for each language code, the fonts that stand for the menus' virtual
-	/// fonts (virtual font name to font name).
+	/// The game's settings (the font mappings are in GameSettingsComponent.Fonts.cs).
 	/// </summary>
 	[Component("Settings/GameSettingsComponent")]
 	[KeepInHeadlessMode]
-	public class GameSettingsComponent : AbstractSettingsComponent
+	public partial class GameSettingsComponent : AbstractSettingsComponent
 	{
-		public Dictionary<string, Dictionary<string, string>> FontLanguageMappings { get; set; } = new Dictionary<string, Dictionary<string, string>>();
 	}
 }

@@ -142,6 +142,11 @@ namespace Ixtarex.Engine
 		#region IDisposableObject implementation
 		[TemplateIgnore(true)]
 		IntPtr INativeReference.Self { get { return self; } }
+
+		/// <summary>
+		/// The native component's handle, as INativeReference gives it.
+		/// </summary>
+		public IntPtr Self { get { return self; } }
 		protected event Action Disposing;
 
 		[TemplateIgnore(true)]

@@ -640,16 +640,16 @@ namespace Ixtarex.Engine
 
                 await this.World.LoadLevel(arguments, ct);
 
-                Log.Info?.Message($"[DediServer] LoadLevel Time to init World/end of FirstLevelStartTime = {sw.ElapsedMilliseconds} ms", "ServerComponent");
+                Ixtarex.Log.Info($"[DediServer] LoadLevel Time to init World/end of FirstLevelStartTime = {sw.ElapsedMilliseconds} ms", "ServerComponent");
             }
             catch (OperationCanceledException)
             {
-                Log.Info?.Message($"[DediServer] {this.World.Name} Failed to init due to OperationCanceled!", "ServerComponent");
+                Ixtarex.Log.Info($"[DediServer] {this.World.Name} Failed to init due to OperationCanceled!", "ServerComponent");
                 return;
             }
             catch (Exception e)
             {
-                Log.Error?.Exception(e, $"[DediServer]{this.World.Name} Failed to init due unknown exception : {e.SelectMessage()}", "ServerComponent");
+                Ixtarex.Log.Error($"[DediServer]{this.World.Name} Failed to init due unknown exception : {e.SelectMessage()}", "ServerComponent", null, e);
                 return;
             }
             finally
@@ -693,12 +693,12 @@ namespace Ixtarex.Engine
                 }
                 catch (Exception e)
                 {
-                    Log.Error?.Exception(e, $"[Matchmaker] Error getting the room Information GsId : {this.World.Authentication.Session.FedId} serverType : {serverType} roomId : {roomId}", "DSHandler");
+                    Ixtarex.Log.Error($"[Matchmaker] Error getting the room Information GsId : {this.World.Authentication.Session.FedId} serverType : {serverType} roomId : {roomId}", "DSHandler", null, e);
                     return null;
                 }
                 finally
                 {
-                    Log.Info?.Message($"[Matchmaker] Get room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
+                    Ixtarex.Log.Info($"[Matchmaker] Get room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
                 }
 
                 if (room == null)
@@ -747,12 +747,12 @@ namespace Ixtarex.Engine
                 }
                 catch (Exception e)
                 {
-                    Log.Error?.Exception(e, $"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {room?.Id}", strSM); 
+                    Ixtarex.Log.Error($"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {room?.Id}", strSM, null, e); 
                     return null;
                 }
                 finally
                 {
-                    Log.Info?.Message($"[{strAM}] Refresh room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
+                    Ixtarex.Log.Info($"[{strAM}] Refresh room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
                 }
 
                 if (room == null)
@@ -793,14 +793,14 @@ namespace Ixtarex.Engine
                 }
                 catch (Exception e)
                 {
-                    Log.Error?.Exception(e, $"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {room.Id}", strSM);
+                    Ixtarex.Log.Error($"[{strAM}] Error getting the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {room.Id}", strSM, null, e);
                     return null;
                 }
                 finally
                 {
-                    this.PopLobbySocket(lobbySocket);
+                    this.PopLobbySocket(lobbySocket, null, e);
 
-                    Log.Info?.Message($"[{strAM}] Get room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
+                    Ixtarex.Log.Info($"[{strAM}] Get room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
                 }
             }
 
@@ -838,14 +838,14 @@ namespace Ixtarex.Engine
             }
             catch (Exception e)
             {
-                Log.Error?.Exception(e, $"[{strAM}] Error updating the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {this.Room?.Id}", strSM);
+                Ixtarex.Log.Error($"[{strAM}] Error updating the Room Information GsId : {this.World.Authentication.Session.FedId} serverType : {this.ServerType} roomId : {this.Room?.Id}", strSM, null, e);
                 return;
             }
             finally
             {
-                this.PopLobbySocket(lobbySocket);
+                this.PopLobbySocket(lobbySocket, null, e);
 
-                Log.Info?.Message($"[{strAM}] Update room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
+                Ixtarex.Log.Info($"[{strAM}] Update room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
             }
         }
 

@@ -142,7 +142,7 @@ namespace Ixtarex.Engine
             }
             catch (SocketException ex)
             {
-                Log.ErrorWhen(ex != null, $"Failed to send anubis message {Ixtarex.Util.Json.ToCompactString(message)}", ex: ex);
+                Log.ErrorWhen(ex != null, $"Failed to send anubis message {Ixtarex.Util.Json.ToCompactString(message)}", exception: ex);
                 throw;
             }
             return msg.Length;

@@ -9,6 +9,17 @@ namespace Ixtarex.Engine
 {
 	public partial class World
 	{
+		string name;
+
+		/// <summary>
+		/// The world's name in the logs; its root's name unless one is given.
+		/// </summary>
+		public string Name
+		{
+			get { return name ?? Root?.Name; }
+			set { name = value; }
+		}
+
 		/// <summary>
 		/// Builds an object in this world from the template (an empty object for none). Without a
 		/// name, one is taken from sourceName, the file the template was read from.

@@ -151,7 +151,15 @@ namespace Ixtarex.Util
 			return files.Concat(entries).Distinct().ToList();
 		}
 
-		public bool IsOpen { get { return inner.CanRead || inner.CanWrite; } }
+		public bool IsOpen { get { return inner != null && (inner.CanRead || inner.CanWrite); } }
+
+		/// <summary>
+		/// The stream read through a buffer.
+		/// </summary>
+		public Stream BufferStream()
+		{
+			return new BufferedStream(this);
+		}
 
 		/// <summary>
 		/// Writes the text as UTF-8.
@@ -162,9 +170,9 @@ namespace Ixtarex.Util
 			inner.Write(bytes, 0, bytes.Length);
 		}
 
-		public override bool CanRead { get { return inner.CanRead; } }
-		public override bool CanSeek { get { return inner.CanSeek; } }
-		public override bool CanWrite { get { return inner.CanWrite; } }
+		public override bool CanRead { get { return inner != null && inner.CanRead; } }
+		public override bool CanSeek { get { return inner != null && inner.CanSeek; } }
+		public override bool CanWrite { get { return inner != null && inner.CanWrite; } }
 		public override long Length { get { return inner.Length; } }
 		public override long Position { get { return inner.Position; } set { inner.Position = value; } }
 		public override void Flush() { inner.Flush(); }
@@ -176,7 +184,7 @@ namespace Ixtarex.Util
 		protected override void Dispose(bool disposing)
 		{
 			if(disposing)
-				inner.Dispose();
+				inner?.Dispose();
 			base.Dispose(disposing);
 		}
 	}
@@ -204,6 +212,15 @@ namespace Ixtarex.Util
 	public class CacheStream : AssetStream
 	{
 		CacheStream(Stream inner) : base(inner)
+		{
+		}
+
+		/// <summary>
+		/// Opens the cache file; not open when a file to read is missing.
+		/// </summary>
+		public CacheStream(string path, TalrolinStream_private.OpenMode mode)
+			: base(mode == TalrolinStream_private.OpenMode.Write ? Create(Path.Combine(CachePath, path), false)
+				: File.Exists(Path.Combine(CachePath, path)) ? File.OpenRead(Path.Combine(CachePath, path)) : null)
 		{
 		}
 
@@ -251,5 +268,25 @@ namespace Ixtarex.Util
 		{
 			return new SaveStream(Create(Path.Combine(SavePath, path), false));
 		}
+	}
+
+	/// <summary>
+	/// Work on another thread sees the store as the thread that made the scope does; the
+	/// archives here are the process's, so every thread sees them already.
+	/// </summary>
+	public class TalrolinMirrorThreadScope : IDisposable
+	{
+		public void Dispose()
+		{
+		}
+	}
+}
+
+namespace TalrolinStream_private
+{
+	public enum OpenMode
+	{
+		Read,
+		Write,
 	}
 }

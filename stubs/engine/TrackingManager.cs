@@ -42,7 +42,7 @@ namespace Ixtarex.Engine
             {
                 events.Add(tracked);
             }
-            Log.Info.Message($"Tracking event {tracked.Id} {tracked.Data}", "Tracking");
+            Log.Info($"Tracking event {tracked.Id} {tracked.Data}", "Tracking");
         }
 
         public static void TrackPointcutEventName(uint pointcut)
