@@ -132,7 +132,7 @@ namespace Ixtarex.Engine
             base.OnCreate();
             // Only clients keep a cache; the server's subdirectory is forced empty and GetAsset
             // refuses to run there.
-            if (World.IsServer == false)
+            if (World.IsServer != true)
             {
                 if (!string.IsNullOrEmpty(Subdirectory))
                     Directory.CreateDirectory(System.IO.Path.Combine(GlfStream.CachePath, Subdirectory));

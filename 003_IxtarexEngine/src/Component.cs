@@ -1099,9 +1099,8 @@ namespace Ixtarex.Engine
                 throw new InvalidOperationException("Property doesn't exist");
             }
 
-            // This compares the type of the member info object, not the member's value type, so
-            // the check does not reflect the property's declared type.
-            if (fieldInfo.GetType().IsAssignableFrom(typeof(T))) {
+            // The member's declared type must give a T.
+            if (!typeof(T).IsAssignableFrom(fieldInfo.FieldOrPropertyType)) {
                 throw new InvalidOperationException("Property doesn't have a matching type");
             }
 

@@ -303,13 +303,12 @@ namespace Ixtarex.Engine
                 Version = glue.SafeGetString("version");
             }
 
-            // Only the presence of a "dlc" entry is checked. Both "previousSlot" and "slot" are
-            // then read from the top level of the glue, not from inside that entry. Without a
-            // "dlc" entry, PreviousDlcSlot stays null and DlcSlot falls back to Version.
-            if (glue["dlc"] != null)
+            // "previousSlot" and "slot" are read from the glue's "dlc" entry. Without one,
+            // PreviousDlcSlot stays null and DlcSlot falls back to Version.
+            if (glue["dlc"] is JObject dlc)
             {
-                PreviousDlcSlot = glue.SafeGetString("previousSlot");
-                dlcSlot = glue.SafeGetString("slot");
+                PreviousDlcSlot = dlc.SafeGetString("previousSlot");
+                dlcSlot = dlc.SafeGetString("slot");
             }
         }
 

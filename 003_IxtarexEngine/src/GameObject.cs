@@ -2116,7 +2116,7 @@ namespace Ixtarex.Engine
 			// In object space, the rotation is conjugated into world space first, then applied in
 			// front of the current world rotation.
 			if(space == Space.Object)
-				rotation = WorldRotation * rotation;
+				rotation = WorldRotation * rotation * WorldRotation.Inverse();
 			WorldRotation = rotation * WorldRotation;
 		}
 

@@ -260,14 +260,19 @@ namespace Ixtarex.Engine
             }
 
             /// <summary>
-            /// The waiter is released only after the callback returns; if it throws, reset is never
-            /// set.
+            /// The waiter is released once the callback has run, whether it returned or threw.
             /// </summary>
             public void Execute()
             {
-                callback(state);
-                if (reset != null)
-                    reset.Set();
+                try
+                {
+                    callback(state);
+                }
+                finally
+                {
+                    if (reset != null)
+                        reset.Set();
+                }
             }
         }
     }

@@ -103,9 +103,8 @@ namespace Ixtarex.Engine
 			int MajorComp	= MajorVersion.CompareTo(other.MajorVersion);
 			int MinorComp	= MinorVersion.CompareTo(other.MinorVersion);
 			int HotfixComp	= Hotfix.CompareTo(other.Hotfix);
-			// This uses culture-sensitive string comparison, so the order of letter suffixes
-			// depends on the current culture.
-			int LetterComp	= TrailingLetters.CompareTo(other.TrailingLetters);
+			// Letter suffixes compare ordinally, the same in every culture.
+			int LetterComp	= Math.Sign(string.CompareOrdinal(TrailingLetters, other.TrailingLetters));
 
 			if (MajorComp != 0)
 			{
@@ -181,8 +180,8 @@ namespace Ixtarex.Engine
 
 		public override int GetHashCode()
 		{
-			// The hash comes from the raw text, while equality comes from the parsed fields.
-			return (int)FullVersion.GetHashCode();
+			// The hash comes from the parsed fields, as equality does.
+			return HashCode.Combine(MajorVersion, MinorVersion, Hotfix, TrailingLetters);
 		}
 
 		public static bool operator ==(GameVersion a, GameVersion b)

@@ -130,6 +130,7 @@ namespace Ixtarex.Engine
         {
             if (sequence != null)
             {
+                host?.Dispose();
                 host = new SequenceHost(this, stateMachine);
                 sequence.Init(host);
                 host.SetSequence(sequence);

@@ -40,20 +40,20 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// Maps LogLevel to the priority integer passed to native code. Several levels share a
-		/// value, and unknown levels fall back to 7.
+		/// Maps LogLevel to the syslog priority passed to native code (0 emergency to 7 debug);
+		/// unknown levels fall back to 7.
 		/// </summary>
 		int ConvertLogLevel(LogLevel level)
 		{
 			switch (level)
 			{
-				case LogLevel.Emerg: return 7;
-				case LogLevel.Alert: return 2;
-				case LogLevel.Crit: return 3;
-				case LogLevel.Error: return 4;
-				case LogLevel.Warn: return 5;
+				case LogLevel.Emerg: return 0;
+				case LogLevel.Alert: return 1;
+				case LogLevel.Crit: return 2;
+				case LogLevel.Error: return 3;
+				case LogLevel.Warn: return 4;
 				case LogLevel.Notice: return 5;
-				case LogLevel.Info: return 1;
+				case LogLevel.Info: return 6;
 				case LogLevel.Debug: return 7;
 				default: return 7;
 			}

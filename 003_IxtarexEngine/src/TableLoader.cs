@@ -152,7 +152,7 @@ public static class TableLoader
 			}
 		}
 
-		private static void ApplyRowToElement(object element, Dictionary<FieldOrPropertyInfo, int> reflection, object[] row)
+		private static void ApplyRowToElement(Database.Table table, object element, Dictionary<FieldOrPropertyInfo, int> reflection, object[] row)
 		{
 			foreach (var t in reflection)
 			{
@@ -161,8 +161,8 @@ public static class TableLoader
 				var val = row[t.Value];
 
 				var sval = val as string;
-				// A value starting with "&" is always assigned null, whether or not it matches the
-				// pattern.
+				// A value "&prefix.table=id" refers to the row keyed id in the database's table;
+				// the member gets that row loaded as its type, null when there is no such row.
 				if (sval != null && sval.StartsWith("&"))
 				{
 					object v = null;
@@ -174,6 +174,10 @@ public static class TableLoader
 						var prefixId = match.Groups[1].Value;
 						var tableId = match.Groups[2].Value;
 						var ind = match.Groups[3].Value;
+						var refTable = table.Database.GetTable(tableId);
+						var refRow = refTable?.Rows.FirstOrDefault(r => Convert.ToString(r[0], System.Globalization.CultureInfo.InvariantCulture) == ind);
+						if (refRow != null)
+							v = LoadRow(refTable, new Dictionary<Type, Dictionary<FieldOrPropertyInfo, int>>(), refRow, t.Key.FieldOrPropertyType);
 					}
 					t.Key.SetValue(element, v);
 				}
@@ -184,7 +188,7 @@ public static class TableLoader
 					var listItemType = t.Key.FieldOrPropertyType.GenericTypeArguments[0];
 					// Splits a comma list into items, e.g. "1,2,3" becomes three entries; items of
 					// other types are dropped, giving a shorter list.
-					foreach (var item in sval.Split(','))
+					foreach (var item in (sval ?? Convert.ToString(val, System.Globalization.CultureInfo.InvariantCulture)).Split(','))
 					{
 						if (listItemType.IsEnum())
 						{
@@ -222,7 +226,7 @@ public static class TableLoader
 		{
 			object element = SuperActivator.CreateInstance(type);
 			PrepareReflection(table, reflection, type);
-			ApplyRowToElement(element, reflection[type], row);
+			ApplyRowToElement(table, element, reflection[type], row);
 			return element;
 		}
 	}

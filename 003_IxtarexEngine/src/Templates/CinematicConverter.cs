@@ -106,7 +106,7 @@ namespace Ixtarex.Engine.Templates
 						var isClip = keyframeNode.Node(KEYFRAME_IS_CLIP).GetValue<bool>();
 
 						// The type name is the runtime class name written by KeyframeToTObject.
-						// Any other name leaves kf null.
+						// Any other name leaves kf null, and the keyframe is left out.
 						switch (type)
 						{
 							case "Keyframe":
@@ -129,7 +129,8 @@ namespace Ixtarex.Engine.Templates
 						}
 
 						// Keyframes are placed by their stored start time.
-						track.InsertKeyframe(kf, timeBegin, true);
+						if (kf != null)
+							track.InsertKeyframe(kf, timeBegin, true);
 					}
 					ag.Tracks.Add(track);
 				}
