@@ -76,8 +76,8 @@ namespace Ixtarex.Engine
 			// The settings and the game definition are objects too, so they live in a world of
 			// their own that is made before the game's worlds, which read them as they are made.
 			settingsWorld = new World(createSceneComponents: false);
-			app.Settings = settingsWorld.CreateObjectFromFile("Settings.tx", "Settings");
-			app.GameDefinition = settingsWorld.CreateObjectFromFile("GameDefinition.tx", "Game Definition");
+			app.Settings = settingsWorld.Root.AddGameObjectFromFile("Settings.tx", "Settings");
+			app.GameDefinition = settingsWorld.Root.AddGameObjectFromFile("GameDefinition.tx", "Game Definition");
 
 			GameApplication.LoadingThreadPool = new Util.ThreadPool(GameApplication.ThreadPoolSize);
 
