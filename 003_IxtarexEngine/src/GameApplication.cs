@@ -233,7 +233,10 @@ namespace Ixtarex.Engine
 		public string ServerClientId { get; set; }
 		public string DataCenter { get { return World?.OnlinePlatform?.Datacenter ?? Args.DataCenter; } }
 		public string Silo { get; set; }
-		public DateTime ServerTime { get { return World?.GetServerTime() ?? DateTime.UtcNow; } }
+		/// <summary>
+		/// The server's clock as the world's client connection knows it, else this machine's.
+		/// </summary>
+		public DateTime ServerTime { get { return (World?.Client != null ? World.GetServerTime() : null) ?? DateTime.UtcNow; } }
 		public string Alias { get; set; }
 		public string Anonymous { get; set; }
 		public int Age { get; set; }

@@ -16,33 +16,25 @@ namespace Ixtarex.Engine
 	}
 
 	/// <summary>
-	/// A path through the scene: game objects separated by '/' ("A/B", ".." for the parent, a
-	/// leading '/' for the top of the tree), then ':' and a component's name or type name, then
-	/// '.' and a property path ("A/B:Mesh.Material.Color"). A path from a component is its
-	/// property path alone ("Material.Color").
+	/// A path through the scene, its steps separated by '/' (or '\' or ':'), ".." for the parent
+	/// and a leading '/' for the top of the tree. Which steps are what follows from what the path
+	/// leads to: "A/B" leads to object B; "A/B/Mesh" to the component Mesh (by name or type name)
+	/// of A/B; "A/B/Mesh.Material.Color" to a property of that component. From a component, the
+	/// path is a property path alone ("Material.Color").
 	/// </summary>
 	public class PathQuery
 	{
+		static readonly char[] separators = { '/', '\\', ':' };
+
 		readonly string path;
 		readonly bool fromTop;
-		readonly string[] objects;
-		readonly string component;
-		readonly string[] properties;
+		readonly string[] steps;
 
 		public PathQuery(string path)
 		{
 			this.path = path;
-			var colon = path.IndexOf(':');
-			var objectPart = colon < 0 ? path : path.Substring(0, colon);
-			if(colon >= 0)
-			{
-				var rest = path.Substring(colon + 1);
-				var dot = rest.IndexOf('.');
-				component = dot < 0 ? rest : rest.Substring(0, dot);
-				properties = dot < 0 ? new string[0] : rest.Substring(dot + 1).Split('.');
-			}
-			fromTop = objectPart.StartsWith("/");
-			objects = objectPart.Split('/').Where(s => s.Length != 0).ToArray();
+			fromTop = path.StartsWith("/");
+			steps = path.Split(separators).Where(s => s.Length != 0).ToArray();
 		}
 
 		/// <summary>
@@ -51,19 +43,19 @@ namespace Ixtarex.Engine
 		public bool IsSupported(PathObjectType from, PathObjectType to)
 		{
 			if(from == PathObjectType.Component)
-				return to == PathObjectType.Property && component == null && path.Length != 0 && !path.Contains('/');
+				return to == PathObjectType.Property && path.Length != 0 && path.IndexOfAny(separators) < 0;
 			switch(to)
 			{
 				case PathObjectType.Object:
-					return component == null;
+					return true;
 				case PathObjectType.Component:
-					return !string.IsNullOrEmpty(component) && properties.Length == 0;
+					return steps.Length != 0;
 				default:
-					return !string.IsNullOrEmpty(component) && properties.Length != 0;
+					return steps.Length != 0 && steps[steps.Length - 1].IndexOf('.') > 0;
 			}
 		}
 
-		public IEnumerable<GameObject> FindObjects(GameObject start)
+		IEnumerable<GameObject> Walk(GameObject start, IEnumerable<string> objects)
 		{
 			if(start == null)
 				return Enumerable.Empty<GameObject>();
@@ -81,21 +73,38 @@ namespace Ixtarex.Engine
 			return current;
 		}
 
+		public IEnumerable<GameObject> FindObjects(GameObject start)
+		{
+			return Walk(start, steps);
+		}
+
+		IEnumerable<Component> FindComponents(GameObject start, string component)
+		{
+			return Walk(start, steps.Take(steps.Length - 1))
+				.SelectMany(o => o.Components.Where(c => c.Name == component || c.GetType().Name == component || c.GetType().FullName == component));
+		}
+
 		public IEnumerable<Component> FindComponents(GameObject start)
 		{
-			return FindObjects(start).SelectMany(o => o.Components.Where(c => c.Name == component || c.GetType().Name == component || c.GetType().FullName == component));
+			return FindComponents(start, steps[steps.Length - 1]);
 		}
 
 		public IEnumerable<PropertyReference> FindProperties(GameObject start)
 		{
-			return FindComponents(start).SelectMany(FindProperties);
+			var last = steps[steps.Length - 1];
+			var dot = last.IndexOf('.');
+			var properties = last.Substring(dot + 1).Split('.');
+			return FindComponents(start, last.Substring(0, dot)).SelectMany(c => Properties(c, properties));
 		}
 
 		public IEnumerable<PropertyReference> FindProperties(Component start)
 		{
-			if(start == null)
-				return Enumerable.Empty<PropertyReference>();
-			var reference = PropertyReference.FromNames(start, component == null ? path.Split('.') : properties);
+			return Properties(start, path.Split('.'));
+		}
+
+		static IEnumerable<PropertyReference> Properties(Component component, string[] names)
+		{
+			var reference = component == null ? null : PropertyReference.FromNames(component, names);
 			return reference == null ? Enumerable.Empty<PropertyReference>() : new[] { reference };
 		}
 	}
