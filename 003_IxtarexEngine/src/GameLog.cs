@@ -30,6 +30,16 @@ namespace Ixtarex.Engine
             RemoveDevelopmentLoggers();
         }
 
+        /// <summary>
+        /// A headless server also logs to the system log, each line tagged with its slot,
+        /// revision and server type from the arguments, so it is added once they are known.
+        /// </summary>
+        public static void AddServerLoggers()
+        {
+            syslogLogger = new SyslogLogger();
+            Log.Settings.AddLogger(syslogLogger);
+        }
+
         private static void AddDiagnosticLoggers()
         {
             crashlyticsLogger = new Crashlytics();

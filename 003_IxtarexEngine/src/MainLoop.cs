@@ -56,6 +56,8 @@ namespace Ixtarex.Engine
 		{
 			GameLog.AddLoggers();
 			var app = new GameApplication(GameApplication.Arguments.Parse(args));
+			if(app.Args.Headless)
+				GameLog.AddServerLoggers();
 			// Templates, levels and data files are named relative to the data folder.
 			Directory.SetCurrentDirectory(app.DataPath);
 
