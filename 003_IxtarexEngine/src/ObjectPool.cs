@@ -18,6 +18,7 @@ namespace Ixtarex.Util
 		int totalTakeCount;
 		int totalCreateCount;
 		int peakUsedCount;
+		int peakCount;
 
 		/// <param name="destroy">Called for each object the pool lets go; without it, an
 		/// IDisposable object is disposed when AutoDispose is set.</param>
@@ -131,6 +132,7 @@ namespace Ixtarex.Util
 				totalTakeCount = 0;
 				totalCreateCount = 0;
 				peakUsedCount = all.Count - free.Count;
+				peakCount = all.Count;
 			}
 		}
 
@@ -145,7 +147,7 @@ namespace Ixtarex.Util
 						TotalTakeCount = totalTakeCount,
 						TotalCreateCount = totalCreateCount,
 						RecyclingEfficiency = totalTakeCount == 0 ? 1f : 1f - (float)Math.Min(totalCreateCount, totalTakeCount) / totalTakeCount,
-						MemoryEfficiency = all.Count == 0 ? 1f : (float)peakUsedCount / all.Count,
+						MemoryEfficiency = peakCount == 0 ? 1f : (float)peakUsedCount / peakCount,
 					};
 				}
 			}
@@ -167,6 +169,7 @@ namespace Ixtarex.Util
 		{
 			var item = create();
 			all.Add(item);
+			peakCount = Math.Max(peakCount, all.Count);
 			totalCreateCount++;
 			return item;
 		}
@@ -189,8 +192,8 @@ namespace Ixtarex.Util
 	}
 
 	/// <summary>
-	/// How well a pool served its takes: the share of takes answered by reuse, the share of its
-	/// objects that were in use at the busiest moment, and the counts behind them.
+	/// How well a pool served its takes: the share of takes answered by reuse, the most objects
+	/// in use at once over the most that existed, and the counts behind them.
 	/// </summary>
 	public struct ObjectPoolUsageInfo
 	{
