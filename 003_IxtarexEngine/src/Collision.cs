@@ -50,6 +50,7 @@ namespace Ixtarex.Engine
     /// </summary>
     public interface ICollider
     {
+        GameObject GameObject { get; }
     }
 
     /// <summary>

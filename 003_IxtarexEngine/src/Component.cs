@@ -1369,6 +1369,7 @@ namespace Ixtarex.Engine
         protected static int bro(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int exm(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int ekl(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int fid(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int GetFastAccessToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
 
         /// <summary>

@@ -19,6 +19,7 @@ namespace Ixtarex.Engine
         /// </summary>
         readonly Dictionary<IntPtr, RenderTarget[]> luminance = new Dictionary<IntPtr, RenderTarget[]>(MoreRuntime.IntPtrEqualityComparer);
         Material material;
+        bool skipped;
 
         public void UpdateExposure(RenderTarget source, RenderInfo renderInfo)
         {
@@ -29,6 +30,9 @@ namespace Ixtarex.Engine
                 luminance[renderInfo.ViewId] = targets = new[] {
                     RenderTarget.GetPooledTarget(1, 1, PixelFormat.R16F), RenderTarget.GetPooledTarget(1, 1, PixelFormat.R16F) };
 
+            // With SkipFrame the luminance is measured every other frame only.
+            if (Exposure.SkipFrame && (skipped = !skipped))
+                return;
             // The newest value is kept in targets[0].
             Array.Reverse(targets);
             float deltaTime = GameApplication.Instance.ApplicationDeltaTime.Seconds;
@@ -60,5 +64,13 @@ namespace Ixtarex.Engine
             material?.Dispose();
             material = null;
         }
+    }
+
+    /// <summary>
+    /// The performance option of the exposure pass.
+    /// </summary>
+    public static class Exposure
+    {
+        public static bool SkipFrame { get; set; }
     }
 }

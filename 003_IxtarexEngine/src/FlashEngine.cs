@@ -3,6 +3,7 @@ using System.Runtime.InteropServices;
 using System.Collections.Generic;
 using System.IO.Compression;
 using System.IO;
+using Ixtarex.Util;
 
 namespace Ixtarex.Engine
 {

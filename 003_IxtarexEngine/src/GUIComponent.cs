@@ -219,9 +219,9 @@ namespace Ixtarex.Engine
         private uint ColorToInt(Color color)
         {
             // Byte order of the packed value follows BitConverter, which reads the platform's
-            // native endianness.
+            // native endianness: B, G, R, A bytes read little-endian give 0xAARRGGBB.
             var bytes = new byte[4];
-            color.ToColor32().ToBytes(PixelFormat.A8R8G8B8, bytes, 0);
+            color.ToColor32().ToBytes(PixelFormat.BGRA8, bytes, 0);
             return BitConverter.ToUInt32(bytes, 0);
         }
 

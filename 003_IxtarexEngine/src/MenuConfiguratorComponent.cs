@@ -549,5 +549,17 @@ namespace Ixtarex.Engine
                 fastToken |= (level << 24);
             return fastToken;
         }
-    }
+    
+        /// <summary>
+        /// The tokens of this class's own fast-access members, in the order its map lists them.
+        /// </summary>
+        static class __Tok
+        {
+            internal enum M0_TO
+            {
+                VirtualFonts = 1,
+                FontParams = 2
+            }
+        }
+}
 }

@@ -267,7 +267,7 @@ namespace Ixtarex.Engine
 						displayCallbackList.Clear();
 						if (stage != null)
 						{
-							var displayParams = new DisplayParams(Matrix.Identity, ColorTransform.Identity, BlendMode.Normal, false, displayCallbackList, DisplayMode.Normal);
+							var displayParams = new DisplayParams(Matrix.Identity, ColorTransform.Identity, UI.Flash.Display.BlendMode.Normal, false, displayCallbackList, DisplayMode.Normal);
 							stage.Display(displayParams);
 						}
 					});
@@ -311,7 +311,7 @@ namespace Ixtarex.Engine
 					if (!MultiThreadedRender)
 					{
 						displayCallbackList.Clear();
-						var displayParams = new DisplayParams(Matrix.Identity, ColorTransform.Identity, BlendMode.Normal, false, displayCallbackList, DisplayMode.Normal);
+						var displayParams = new DisplayParams(Matrix.Identity, ColorTransform.Identity, UI.Flash.Display.BlendMode.Normal, false, displayCallbackList, DisplayMode.Normal);
 						stage.Display(displayParams);
 					}
 

@@ -798,7 +798,7 @@ namespace Ixtarex.Engine
                 }
                 finally
                 {
-                    this.PopLobbySocket(lobbySocket, null, e);
+                    this.PopLobbySocket(lobbySocket);
 
                     Ixtarex.Log.Info($"[{strAM}] Get room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
                 }
@@ -843,7 +843,7 @@ namespace Ixtarex.Engine
             }
             finally
             {
-                this.PopLobbySocket(lobbySocket, null, e);
+                this.PopLobbySocket(lobbySocket);
 
                 Ixtarex.Log.Info($"[{strAM}] Update room info in total time : {sw.ElapsedMilliseconds} ms", "Statistics");
             }

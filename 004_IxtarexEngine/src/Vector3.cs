@@ -173,6 +173,11 @@ namespace Ixtarex.Engine
             return (this - rhs).Length;
         }
 
+        public float DistanceSq(Vector3 rhs)
+        {
+            return (this - rhs).LengthSq;
+        }
+
         /// <summary>
         /// The squared distance in the ground plane (X and Z), leaving out the height.
         /// </summary>

@@ -581,6 +581,19 @@ namespace Ixtarex.Util
         /// <returns>IEnumerable of the FieldOrProperty Info</returns>
         /// <param name="type">Type, specified on the method</param>
         /// <param name="bindingFlags">Binding flags, see specification</param>
+        /// <summary>
+        /// The name and value of each member of the object that has a fast-access token.
+        /// </summary>
+        public static IEnumerable<KeyValuePair<string, object>> GetFastValues(IFastAccess instance)
+        {
+            foreach (var member in instance.GetType().GetFieldsOrProperties(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance))
+            {
+                int token = instance.GetFastToken(member.MemberInfo);
+                if (token != 0)
+                    yield return new KeyValuePair<string, object>(member.Name, instance.GetFastValue(token));
+            }
+        }
+
         public static IEnumerable<FieldOrPropertyInfo> GetFieldsOrProperties(this Type type, BindingFlags bindingFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static)
         {
             return GetFieldsOrProperties(new TypeAndBindingFlags { Type = type, BindingFlags = bindingFlags }).AllProperties;
