@@ -86,7 +86,23 @@ namespace Ixtarex.Engine
 			var world = new World(headless: app.Args.Headless);
 			app.Worlds.Add(world);
 			app.World = world;
-			world.LoadLevel(string.IsNullOrEmpty(app.Args.Level) ? LevelArguments.FromIndex(0) : LevelArguments.FromFile(app.Args.Level));
+			Log.Info(string.Format("World made: {0}", string.Join(", ", world.Root.AllChildren.SelectMany(o => o.Components).Select(c => c.Name))), "MainLoop");
+			world.LoadedScene += (s, e) => Log.Info(string.Format("Level {0} loaded: {1}", world.CurrentLevelPath,
+				string.Join(", ", world.Root.Children.Where(o => !o.KeepOnLoad).SelectMany(o => o.AllChildren).Select(o => o.Path + string.Concat(o.Components.Select(c => " +" + c.Name)) + (o.GetStatus(GameObject.StatusFlags.Started) ? " (started)" : "")))), "MainLoop");
+			// The named level, else the game definition's first; with neither the world keeps
+			// only its scene components. A level that can't be found leaves the program running.
+			var levels = app.GameDefinition.GetComponent<LevelsComponent>().Levels;
+			try
+			{
+				if(!string.IsNullOrEmpty(app.Args.Level))
+					world.LoadLevel(LevelArguments.FromFile(app.Args.Level));
+				else if(levels != null && levels.Count > 0)
+					world.LoadLevel(LevelArguments.FromIndex(0));
+			}
+			catch(FileNotFoundException e)
+			{
+				Log.Error("Level not found: " + e.Message, "MainLoop", null, e);
+			}
 
 			var definition = app.GameDefinition.GetComponent<GameDefinitionComponent>();
 			var clock = Stopwatch.StartNew();
@@ -121,6 +137,8 @@ namespace Ixtarex.Engine
 				var rest = limit > 0 ? TimeSpan.FromSeconds(1 / limit) - clock.Elapsed : TimeSpan.Zero;
 				if(rest > TimeSpan.Zero)
 					Thread.Sleep(rest);
+				if(frame % 100 == 0)
+					Log.Info(string.Format("{0} frames, {1}", frame, world.PlayMode), "MainLoop");
 			}
 
 			foreach(var w in app.Worlds.ToList())

@@ -86,6 +86,7 @@ void ne_node_free(node *n)
 		unlink_from_parent(n->first_child);
 	pthread_mutex_unlock(&ne_graph_lock);
 	free(n->name);
+	free(n->uid);
 	free(n->user_data);
 	free(n);
 }
@@ -164,6 +165,17 @@ void GameObject_OnNameChanged_private(game_object *self, const char *name)
 	free(self->node->name);
 	self->node->name = strdup(name ? name : "");
 }
+
+/* The node's id, as an imported scene names it; none until one is set. */
+const char *GameObject_GetNodeId(game_object *self) { return self->node->uid; }
+
+void GameObject_SetNodeId(game_object *self, const char *uid)
+{
+	free(self->node->uid);
+	self->node->uid = uid ? strdup(uid) : NULL;
+}
+
+const char *GameObject_GetNodeNameId(game_object *self) { return self->node->name; }
 
 /* The node keeps its local transform under its new parent. */
 void GameObject_OnParentChanged_private(game_object *self, game_object *newParent)

@@ -20,7 +20,7 @@ typedef struct node {
 	quat rotation;
 	struct node *parent, *first_child, *next_sibling;
 	struct world *world;
-	char *name;
+	char *name, *uid;
 	bool8 enabled, visible;
 	scene_node_user_data *user_data;
 } node;
