@@ -866,6 +866,8 @@ namespace Ixtarex.Engine {
                 // Scene components come from SceneComponentsFile only when no child with that name
                 // exists. They are created suspended and then finished.
                 sceneComponents = Root.AddGameObject(TObject.FromFile(SceneComponentsFile), "Scene Components", null, null, CreateOptions.SuspendCreate);
+                // They outlive each level load; only ReloadSceneComponents makes them anew.
+                sceneComponents.KeepOnLoad = true;
                 sceneComponents.FinishCreate();
             }
         }

@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Android.Content;
+using Android.OS;
+using Ixtarex.Engine;
+using Ixtarex.Logs;
+using XaLaunchANMP;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    // The engine keeps one application, its loggers and the template manager's handlers in
+    // statics, so its starts run one at a time, after the other tests.
+    [CollectionDefinition("engine start", DisableParallelization = true)]
+    public class EngineStartCollection
+    {
+    }
+
+    [Collection("engine start")]
+    public class StartTests : IDisposable, ILogger
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "start-" + Guid.NewGuid().ToString("N"));
+        readonly List<LogEntry> entries = new List<LogEntry>();
+
+        public StartTests()
+        {
+            Directory.CreateDirectory(dir);
+            Log.Settings.AddLogger(this);
+        }
+
+        public void Dispose()
+        {
+            Log.Settings.RemoveLogger(this);
+            Directory.Delete(dir, true);
+        }
+
+        void ILogger.EntryAdded(LogEntry entry)
+        {
+            lock (entries)
+                entries.Add(entry);
+        }
+
+        // Starts the engine the way the Android host does and gives back its application once its
+        // world is made; the engine's base folder is the test output's, where the build puts Data.
+        static GameApplication Start(string phantomArgs)
+        {
+            var before = GameApplication.Instance;
+            var intent = new Intent();
+            intent.PutExtra("phantomArgs", phantomArgs);
+            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
+            Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
+            return GameApplication.Instance;
+        }
+
+        static void Stop(GameApplication app)
+        {
+            MainLoop.Stop();
+            Assert.True(app.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
+        }
+
+        static void Until(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(20);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        // Reads the world on the application thread, between frames.
+        static T OnAppThread<T>(GameApplication app, Func<World, T> read)
+        {
+            var result = default(T);
+            Exception error = null;
+            app.Context.Send(_ =>
+            {
+                try
+                {
+                    result = read(app.World);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            }, null);
+            if (error != null)
+                throw error;
+            return result;
+        }
+
+        [Fact]
+        public void LevelNamedOnTheCommandLineIsLoadedStartedAndRunsItsFrames()
+        {
+            var level = Path.Combine(dir, "Arena.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Target': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [3, 4, 0] },
+                'Turret': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'LocalPosition': [0, 1, 0],
+                    'TargetControllerComponent': { '$type': 'Ixtarex.Engine.TargetControllerComponent' },
+                    'Barrel': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, -1] }
+                }
+            }".Replace('\'', '"'));
+
+            var app = Start("headless:level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+                OnAppThread(app, world =>
+                {
+                    Assert.True(world.Headless);
+                    Assert.Equal(level, world.CurrentLevelPath);
+                    var turret = world.Root.GetChildByName("Turret");
+                    var controller = turret.GetComponent<TargetControllerComponent>();
+                    Assert.True(controller.Started);
+                    var barrel = turret.GetChildByName("Barrel");
+                    Assert.True(barrel.GetStatus(GameObject.StatusFlags.Started));
+                    Assert.Equal(new Vector3(0, 1, -1), barrel.WorldPosition);
+                    Assert.Equal(new Vector3(3, 4, 0), world.Root.GetChildByName("Target").WorldPosition);
+                    Assert.NotNull(world.Synchronization);
+                    return 0;
+                });
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
+
+        [Fact]
+        public void MissingLevelIsLoggedAndTheWorldRunsWithItsSceneComponents()
+        {
+            var missing = Path.Combine(dir, "Missing.level");
+
+            var app = Start("headless:level=" + missing);
+            try
+            {
+                Until(() =>
+                {
+                    lock (entries)
+                        return entries.Any(e => e.Level == LogLevel.Error && e.Exception is FileNotFoundException f && f.Message == missing);
+                });
+                // The frames go on after the error: the application thread still runs the world's reads.
+                Assert.Equal(new[] { "Scene Components" }, OnAppThread(app, w => w.Root.Children.Select(o => o.Name).ToArray()));
+                Assert.Equal(PlayMode.Stopped, OnAppThread(app, w => w.PlayMode));
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
+    }
+}
