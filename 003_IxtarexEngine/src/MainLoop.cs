@@ -43,13 +43,13 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// Ends the frames after the current one. The loading threads end too, as they would
-		/// keep the process alive.
+		/// Ends the frames after the current one; the application thread then disposes the
+		/// worlds and ends the loading threads, which would keep the process alive. A stop that
+		/// comes while the engine is still starting ends it the same way.
 		/// </summary>
 		public static void Stop()
 		{
 			stopping = true;
-			GameApplication.LoadingThreadPool?.Dispose();
 		}
 
 		static void Run(string[] args)
@@ -147,6 +147,7 @@ namespace Ixtarex.Engine
 				w.Dispose();
 			}
 			settingsWorld.Dispose();
+			GameApplication.LoadingThreadPool.Dispose();
 			GameLog.RemoveLoggers();
 		}
 	}
