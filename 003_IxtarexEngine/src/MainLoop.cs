@@ -87,8 +87,10 @@ namespace Ixtarex.Engine
 			app.Worlds.Add(world);
 			app.World = world;
 			Log.Info(string.Format("World made: {0}", string.Join(", ", world.Root.AllChildren.SelectMany(o => o.Components).Select(c => c.Name))), "MainLoop");
+			// Each object the level made: its path, its components and whether it started.
 			world.LoadedScene += (s, e) => Log.Info(string.Format("Level {0} loaded: {1}", world.CurrentLevelPath,
-				string.Join(", ", world.Root.Children.Where(o => !o.KeepOnLoad).SelectMany(o => o.AllChildren).Select(o => o.Path + string.Concat(o.Components.Select(c => " +" + c.Name)) + (o.GetStatus(GameObject.StatusFlags.Started) ? " (started)" : "")))), "MainLoop");
+				string.Join(", ", world.Root.Children.Where(o => !o.KeepOnLoad).SelectMany(o => o.AllChildren)
+					.Select(o => o.Path + string.Concat(o.Components.Select(c => " +" + c.Name)) + (o.GetStatus(GameObject.StatusFlags.Started) ? " (started)" : "")))), "MainLoop");
 			// The named level, else the game definition's first; with neither the world keeps
 			// only its scene components. A level that can't be found leaves the program running.
 			var levels = app.GameDefinition.GetComponent<LevelsComponent>().Levels;
