@@ -585,8 +585,9 @@ namespace Ixtarex.Engine {
                 var context = CreateTemplateContext();
 
                 // Only persistent object components are applied, onto the existing Root.
-                // Keep-on-load objects stay in place.
-                parameters.Template.ApplyTo(Root, options: ApplyOptions.ObjectComponents | ApplyOptions.PersistentOnly | ApplyOptions.Create, ctx: context);
+                // Keep-on-load objects stay in place. The level's references to its own objects
+                // are set once they all exist.
+                parameters.Template.ApplyTo(Root, options: ApplyOptions.ObjectComponents | ApplyOptions.PersistentOnly | ApplyOptions.Create | ApplyOptions.ResolveReferences, ctx: context);
 
                 Root.BreakTopLevelTemplate();
 

@@ -102,7 +102,7 @@ namespace Ixtarex.Tests.Engine
                 'Turret': {
                     '$type': 'Ixtarex.Engine.GameObject',
                     'LocalPosition': [0, 1, 0],
-                    'TargetControllerComponent': { '$type': 'Ixtarex.Engine.TargetControllerComponent' },
+                    'TargetControllerComponent': { '$type': 'Ixtarex.Engine.TargetControllerComponent', 'Target': { '$ref': 'Target' } },
                     'Barrel': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, -1] }
                 }
             }".Replace('\'', '"'));
@@ -118,9 +118,13 @@ namespace Ixtarex.Tests.Engine
                     var turret = world.Root.GetChildByName("Turret");
                     var controller = turret.GetComponent<TargetControllerComponent>();
                     Assert.True(controller.Started);
+                    Assert.Same(world.Root.GetChildByName("Target"), controller.Target);
                     var barrel = turret.GetChildByName("Barrel");
                     Assert.True(barrel.GetStatus(GameObject.StatusFlags.Started));
-                    Assert.Equal(new Vector3(0, 1, -1), barrel.WorldPosition);
+                    // Frames ran the controller: the turret at (0, 1, 0) turned its barrel, one
+                    // unit ahead, toward the target.
+                    var toward = barrel.WorldPosition - new Vector3(0.70710677f, 1.70710677f, 0);
+                    Assert.True(toward.X * toward.X + toward.Y * toward.Y + toward.Z * toward.Z < 1e-6f, barrel.WorldPosition.ToString());
                     Assert.Equal(new Vector3(3, 4, 0), world.Root.GetChildByName("Target").WorldPosition);
                     Assert.NotNull(world.Synchronization);
                     return 0;
