@@ -585,8 +585,9 @@ namespace Ixtarex.Engine {
                 var context = CreateTemplateContext();
 
                 // Only persistent object components are applied, onto the existing Root.
-                // Keep-on-load objects stay in place.
-                parameters.Template.ApplyTo(Root, options: ApplyOptions.ObjectComponents | ApplyOptions.PersistentOnly | ApplyOptions.Create, ctx: context);
+                // Keep-on-load objects stay in place. The level's references to its own objects
+                // are set once they all exist.
+                parameters.Template.ApplyTo(Root, options: ApplyOptions.ObjectComponents | ApplyOptions.PersistentOnly | ApplyOptions.Create | ApplyOptions.ResolveReferences, ctx: context);
 
                 Root.BreakTopLevelTemplate();
 
@@ -866,6 +867,8 @@ namespace Ixtarex.Engine {
                 // Scene components come from SceneComponentsFile only when no child with that name
                 // exists. They are created suspended and then finished.
                 sceneComponents = Root.AddGameObject(TObject.FromFile(SceneComponentsFile), "Scene Components", null, null, CreateOptions.SuspendCreate);
+                // They outlive each level load; only ReloadSceneComponents makes them anew.
+                sceneComponents.KeepOnLoad = true;
                 sceneComponents.FinishCreate();
             }
         }
