@@ -260,7 +260,7 @@ namespace Ixtarex.Engine
             var nameLower = name.ToLower();
             var overLapSearch = await SearchClansServer(ct, category, name);
             ct.ThrowIfCancellationRequested();
-            if (overLapSearch.Any(x => x.Name.ToLower() == nameLower))
+            if (overLapSearch.Any(x => x.Name.ToLower() == nameLower && x.Id != Clan?.Id))
             {
                 return new PreConditionsResult
                 {
@@ -416,7 +416,7 @@ namespace Ixtarex.Engine
             }
 
             var preConditionsResult = await CheckPreConditions(ct, name, Clan.Category, description, false);
-            if (CancellationToken.IsCancellationRequested)
+            if (ct.IsCancellationRequested)
             {
                 return result;
             }
@@ -445,7 +445,7 @@ namespace Ixtarex.Engine
                 result = await UpdateClanServer(ct, preConditionsResult.Name, null, preConditionsResult.Description,
                     clanMaxSize, membership, avatarUrl, null, matchmakingScore,
                     recommendationScore, recommendationFilter, customParams);
-                if (CancellationToken.IsCancellationRequested)
+                if (ct.IsCancellationRequested)
                 {
                     return result;
                 }
@@ -692,7 +692,7 @@ namespace Ixtarex.Engine
                         return ClanOperationResult.Failed;
                     }
 
-                    var newClanLoaded = ResetClanServer(clan);
+                    var newClanLoaded = ResetClanServer(clanResult.Clan);
                     result = ClanOperationResult.Success;
                     LastReloadClan = DateTime.UtcNow;
                     if (newClanLoaded)
@@ -1152,7 +1152,7 @@ namespace Ixtarex.Engine
             ct.ThrowIfCancellationRequested();
 
             var remainingAttempts = 3;
-            while (remainingAttempts-- >= 0)
+            while (remainingAttempts-- > 0)
             {
                 try
                 {
@@ -1201,6 +1201,11 @@ namespace Ixtarex.Engine
                     LogGeneric(e);
                     throw;
                 }
+            }
+
+            if (remainingAttempts < 0)
+            {
+                return ClanOperationResult.Failed;
             }
 
             SendWallNotificationServer(ct, ClanNotifictionType.ScoreUpdated).FireAndForgetTask();

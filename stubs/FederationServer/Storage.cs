@@ -1,6 +1,6 @@
 // Stand-in for the storage service: one JSON profile per account under
 // "profiles/{credential}/myprofile[/{selector}]" with the write operations set, add, increment,
-// append, merge, batch_set, delete and batch_delete, an ETag per profile checked against
+// append, merge, batch_set, index (a field written for searching: set like merge), delete and batch_delete, an ETag per profile checked against
 // If-Match, and "data/{credential}/{key}" answering a profile field as bytes.
 using System.Collections.Generic;
 using System.Linq;
@@ -140,7 +140,7 @@ namespace FederationServer
                     }
                     else if (operation == "merge" && current is JObject currentObject && property.Value is JObject)
                         currentObject.Merge(property.Value, new JsonMergeSettings { MergeArrayHandling = MergeArrayHandling.Replace });
-                    else if (operation == "merge" || operation == "batch_set")
+                    else if (operation == "merge" || operation == "batch_set" || operation == "index")
                     {
                         if (operation == "batch_set")
                             Place(node, property.Name.Split('.').ToList(), property.Value);

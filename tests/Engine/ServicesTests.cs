@@ -1,0 +1,155 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.Content;
+using Android.OS;
+using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Ixtarex.Tests.Online;
+using XaLaunchANMP;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    // The service components on a server world of the started program, signed in to the
+    // federation stand-in.
+    [Collection("engine start")]
+    public class ServicesTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "services-" + Guid.NewGuid().ToString("N"));
+        readonly StandIn standIn = new StandIn();
+        readonly GameApplication app;
+        World server;
+
+        public ServicesTests()
+        {
+            Directory.CreateDirectory(dir);
+            var before = GameApplication.Instance;
+            var intent = new Intent();
+            intent.PutExtra("phantomArgs", "headless");
+            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
+            Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
+            app = GameApplication.Instance;
+            // The server signs in with the game server's credential at the stand-in.
+            app.Args.EnvironmentSwitcherUrl = standIn.Server.Url;
+            app.Args.SuperCredential = "anonymous:game-server";
+            app.Args.SuperPassword = "server-secret";
+            app.GameDefinition.GetComponent<GameDefinitionComponent>().ClientID = StandIn.ClientId;
+        }
+
+        public void Dispose()
+        {
+            MainLoop.Stop();
+            Assert.True(app.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
+            standIn.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        static void Until(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(20);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        // Runs on the server world's thread and hands back what it started.
+        T OnServer<T>(Func<World, T> action)
+        {
+            var result = default(T);
+            server.Context.Send(_ => result = action(server), null);
+            return result;
+        }
+
+        string Template(string name, string components)
+        {
+            var path = Path.Combine(dir, name);
+            File.WriteAllText(path, "{ \"$type\": \"Ixtarex.Engine.GameObject\", " + components + " }");
+            return path;
+        }
+
+        // A server world beside the program's own, as the server manager makes one for a slot, with
+        // the online platform, sign-in and the given scene components.
+        void Server(string sceneComponents)
+        {
+            var file = Template("Server.tx", "\"SynchronizationComponent\": { \"$type\": \"Ixtarex.Engine.SynchronizationComponent\" }, " +
+                "\"OnlinePlatformComponent\": { \"$type\": \"Ixtarex.Engine.OnlinePlatformComponent\" }, " +
+                "\"AuthenticationComponent\": { \"$type\": \"Ixtarex.Engine.AuthenticationComponent\" }, " + sceneComponents);
+            app.Context.Send(_ =>
+            {
+                server = new World(true, true, true, file);
+                app.Worlds.Add(server);
+            }, null);
+        }
+
+        // A manager whose user objects hold the given components.
+        string Manager<T>(string userComponents) where T : ManagerBase =>
+            $"\"{typeof(T).Name}\": {{ \"$type\": \"{typeof(T).FullName}\", \"UserObjectTemplate\": \"{Template(typeof(T).Name + ".tx", userComponents)}\" }}";
+
+        // The player's profile loads on the server, as the connection's session opens it.
+        async Task<Session> Player(string name)
+        {
+            var session = await standIn.SignIn(name);
+            var template = Template("Profile.tx", "\"ProfileComponent\": { \"$type\": \"Ixtarex.Engine.ProfileComponent\" }");
+            OnServer(w =>
+            {
+                var player = w.Root.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
+                player.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
+                player.FinishCreate();
+                return player;
+            });
+            return session;
+        }
+
+        T UserComponent<T>(Session session) where T : UserComponentBase
+        {
+            T found = null;
+            Until(() => (found = OnServer(w => Find<T>(w.Root).FirstOrDefault(c => c.Session == session && c.IsInitialized))) != null);
+            return found;
+        }
+
+        static System.Collections.Generic.IEnumerable<T> Find<T>(GameObject o) where T : Component =>
+            o.GetComponents<T>().Concat(o.Children.SelectMany(Find<T>));
+
+        Task<R> Call<R>(Func<Task<R>> call) => OnServer(_ => call());
+
+        [Fact]
+        public async Task E18_PlayersCreateSearchJoinAndLeaveClansThroughTheirClanComponents()
+        {
+            Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
+            var ann = UserComponent<ClanComponent>(await Player("ann"));
+            var ben = UserComponent<ClanComponent>(await Player("ben"));
+
+            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.CreateClan(default, "Wolves", description: "we hunt", membership: ClanMembership.Open)));
+            Assert.Equal("Wolves", ann.Clan.Name);
+            // The owner keeps the clan's name while changing the rest.
+            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.UpdateClan(default, "Wolves", "we hunt at night")));
+
+            var found = await Call(() => ben.SearchClans(default, "Clan", "Wolves"));
+            Assert.Equal(ann.Clan.Id, Assert.Single(found).Id);
+            Assert.Equal(ClanOperationResult.ClanWithSameNameExists, await Call(() => ben.CreateClan(default, "wolves")));
+            Assert.Equal(ClanOperationResult.Success, await Call(() => ben.JoinClan(default, found[0].Id)));
+            Assert.Equal(ann.Clan.Id, ben.Clan.Id);
+
+            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.KickMember(default, ben.Session.FedId)));
+            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.LeaveClan(default, true)));
+            Assert.Null(ann.Clan);
+        }
+
+        [Fact]
+        public async Task ClanNamesAreCheckedBeforeTheServiceIsAsked()
+        {
+            Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
+            var cid = UserComponent<ClanComponent>(await Player("cid"));
+
+            Assert.Equal(ClanOperationResult.BlankName, await Call(() => cid.CreateClan(default, "  ")));
+            Assert.Equal(ClanOperationResult.NameTooShort, await Call(() => cid.CreateClan(default, "W")));
+            Assert.Equal(ClanOperationResult.InvalidCategory, await Call(() => cid.CreateClan(default, "Wolves", "")));
+            Assert.Null(cid.Clan);
+        }
+    }
+}
