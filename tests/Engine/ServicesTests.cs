@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
@@ -116,6 +117,25 @@ namespace Ixtarex.Tests.Engine
             o.GetComponents<T>().Concat(o.Children.SelectMany(Find<T>));
 
         Task<R> Call<R>(Func<Task<R>> call) => OnServer(_ => call());
+
+        [Fact]
+        public async Task E17_TheServerOpensItsSessionAndOneForEachUserAndHearsOfBans()
+        {
+            Server("");
+            var authentication = OnServer(w => w.Authentication);
+            await standIn.SignIn("dan");
+            BannedFrom banned = null;
+            OnServer(w => { w.AddHandler<BannedFrom>(ClientLink.UserBanned, (_, e) => banned = e); return 0; });
+
+            Assert.True(await Call(() => authentication.OpenGameServerSession(default)));
+            var dan = await Call(() => authentication.OpenSessionForUser("anonymous:dan", "device-dan", StandIn.ClientId));
+            Assert.Equal("anonymous:dan", (string)dan.Credential);
+
+            standIn.Server.Assets.Put(StandIn.ClientId, "bans", Encoding.UTF8.GetBytes("{\"cheating\":{\"en\":\"Banned for cheating\"}}"));
+            standIn.Server.Auth.Ban("anonymous:dan", "bans", "cheating");
+            await Assert.ThrowsAsync<UserBannedException>(() => Call(() => authentication.OpenSessionForUser("anonymous:dan", "device-dan", StandIn.ClientId)));
+            Assert.NotNull(banned);
+        }
 
         [Fact]
         public async Task E18_PlayersCreateSearchJoinAndLeaveClansThroughTheirClanComponents()
