@@ -692,7 +692,7 @@ namespace Ixtarex.Engine
                         return ClanOperationResult.Failed;
                     }
 
-                    var newClanLoaded = ResetClanServer(clanResult.Clan);
+                    var newClanLoaded = ResetClanServer(clan);
                     result = ClanOperationResult.Success;
                     LastReloadClan = DateTime.UtcNow;
                     if (newClanLoaded)

@@ -146,14 +146,21 @@ namespace Ixtarex.Tests.Engine
 
             Assert.Equal(ClanOperationResult.Success, await Call(() => ann.CreateClan(default, "Wolves", description: "we hunt", membership: ClanMembership.Open)));
             Assert.Equal("Wolves", ann.Clan.Name);
-            // The owner keeps the clan's name while changing the rest.
-            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.UpdateClan(default, "Wolves", "we hunt at night")));
 
             var found = await Call(() => ben.SearchClans(default, "Clan", "Wolves"));
             Assert.Equal(ann.Clan.Id, Assert.Single(found).Id);
             Assert.Equal(ClanOperationResult.ClanWithSameNameExists, await Call(() => ben.CreateClan(default, "wolves")));
             Assert.Equal(ClanOperationResult.Success, await Call(() => ben.JoinClan(default, found[0].Id)));
             Assert.Equal(ann.Clan.Id, ben.Clan.Id);
+
+            // The owner keeps the clan's name while changing the rest; a member's reload brings it.
+            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.UpdateClan(default, "Wolves", "we hunt at night")));
+            // The member signs in again: their profile's clan is loaded.
+            OnServer(w => { ben.GameObject.Destroy(); return 0; });
+            Until(() => OnServer(w => Find<ClanComponent>(w.Root).Count()) == 1);
+            ben = UserComponent<ClanComponent>(await Player("ben"));
+            Until(() => ben.Clan != null);
+            Assert.Equal("we hunt at night", ben.Clan.Description);
 
             Assert.Equal(ClanOperationResult.Success, await Call(() => ann.KickMember(default, ben.Session.FedId)));
             Assert.Equal(ClanOperationResult.Success, await Call(() => ann.LeaveClan(default, true)));
