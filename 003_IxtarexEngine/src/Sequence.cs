@@ -130,8 +130,11 @@ namespace Ixtarex.Engine
         {
             if (sequence != null)
             {
+                // The old host gives up its sequence first, so its debug handlers are detached.
+                host?.SetSequence(null);
                 host?.Dispose();
                 host = new SequenceHost(this, stateMachine);
+                host.CurrentSequenceExecutedChanged += Host_CurrentSequenceExecutedChanged;
                 sequence.Init(host);
                 host.SetSequence(sequence);
             }
