@@ -53,11 +53,10 @@ namespace Ixtarex.Engine
 			if (ranges != null)
 				UnicodeRanges.AddRange(ranges);
 
-			// Only the currency separators are set; number and percent separators keep the
-			// NumberFormatInfo defaults, so formatting must use the currency ("C") specifiers to
-			// pick these up.
-			DoubleNumberFormat.CurrencyGroupSeparator = numberFormatGroupingSeparator;
-			DoubleNumberFormat.CurrencyDecimalSeparator = numberFormatDecimalSeparator;
+			// The number and currency separators are the language's; percent separators keep the
+			// NumberFormatInfo defaults.
+			DoubleNumberFormat.NumberGroupSeparator = DoubleNumberFormat.CurrencyGroupSeparator = numberFormatGroupingSeparator;
+			DoubleNumberFormat.NumberDecimalSeparator = DoubleNumberFormat.CurrencyDecimalSeparator = numberFormatDecimalSeparator;
 
 			// No decimal separator is set here; with zero currency decimal digits the integer
 			// format never prints one.

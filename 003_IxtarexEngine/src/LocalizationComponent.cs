@@ -122,7 +122,7 @@ namespace Ixtarex.Engine
 				throw new Exception("World.LocalizationFormatter cannot be null if you enabled World.Localization");
 			}
 
-			if (World.IsServer == false)
+			if (World.IsServer != true)
 			{
 				// this is called before server's OnAwake()
 				string systemlanguage = GetDeviceLanguageName();
@@ -195,7 +195,7 @@ namespace Ixtarex.Engine
 		{
 			base.OnDestroy();
 
-			if (World.IsServer == false)
+			if (World.IsServer != true)
 			{
 				if (World.Authentication != null)
 				{
@@ -269,8 +269,8 @@ namespace Ixtarex.Engine
 		public SetLanguageResult SetLanguage(LanguageInfo lang)
 		{
 			// A pending prompt lets the same language through, so confirming the default still
-			// clears the prompt and saves it.
-			if (lang == Language && !LanguagePromptNeeded)
+			// clears the prompt and saves it. An unknown language (null) leaves the language as it is.
+			if (lang == null || lang == Language && !LanguagePromptNeeded)
 			{
 				return SetLanguageResult.SameLanguage;
 			}
@@ -303,9 +303,9 @@ namespace Ixtarex.Engine
 		[Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server, true)]
 		async Task SetLanguageRequest(CancellationToken ct, string languageCode, RemoteSource context = null)
 		{
-			if (string.IsNullOrWhiteSpace(languageCode))
+			if (string.IsNullOrWhiteSpace(languageCode) || LanguageInfo.FindLanguage(languageCode) == null)
 			{
-				return; // empty language string is considered invalid for profile
+				return; // an empty or unknown language string is considered invalid for profile
 			}
 
 			// force client's current session to set language

@@ -30,12 +30,12 @@ namespace Ixtarex.Engine {
     /// Loaded tables per language. Every read and write of this dictionary goes through lock
     /// (mTables), but loading from disk happens outside the lock.
     /// </summary>
-    private Dictionary<LanguageInfo, List<StringTable>> mTables;
+    private Dictionary<LanguageInfo, List<StringTable>> mTables = new Dictionary<LanguageInfo, List<StringTable>>();
 
     /// <summary>
     /// Every LocId that CheckStringValidity found invalid, kept for reporting.
     /// </summary>
-    private HashSet<LocId> mInvalidLocIds;
+    private HashSet<LocId> mInvalidLocIds = new HashSet<LocId>();
 
     /// <summary>
     /// Maps a requested LocId to the one actually looked up. Filled by ReloadRemap and rebuilt from
@@ -45,9 +45,9 @@ namespace Ixtarex.Engine {
 
     /// <summary>
     /// Each row is a pair; HtmlEncodeForGameswf replaces column 1 with column 0, one row at a time
-    /// in row order.
+    /// in row order, so '&' is encoded first.
     /// </summary>
-    private string[,] gameswfHtmlCodes;
+    private string[,] gameswfHtmlCodes = { { "&amp;", "&" }, { "&lt;", "<" }, { "&gt;", ">" }, { "&quot;", "\"" }, { "&apos;", "'" } };
 
     public static DateTime Epoch = new DateTime(1970, 1, 1);
 
@@ -529,6 +529,11 @@ namespace Ixtarex.Engine {
             int iEndOfPar = formatted.IndexOf('}', index + 2);
             string keyString = null;
 
+            // An unclosed placeholder ends the search; the text stays as it is.
+            if (iEndOfPar < 0) {
+                break;
+            }
+
             // The separator only counts if it lies before the closing brace. For example, with
             // separator ':' the text "{a:b}" gives the key "b".
             if (iEndOfObj >= 0 && iEndOfPar > iEndOfObj) {
@@ -635,8 +640,8 @@ namespace Ixtarex.Engine {
             if (scened >= 0) {
                 LocId locArgId = (LocId)result.Substring(scened + 1, closed - scened - 1);
 
-                if (locArgId.Valid) {
-                    FormatString(lang, locArgId, null, false, formatParams);
+                if (locArgId.Valid && i < formatParams.Length) {
+                    formatParams[i] = FormatString(lang, locArgId, null, false, formatParams);
                 }
 
                 // Name placeholders rewrite the argument in place before string.Format runs.
@@ -1005,14 +1010,14 @@ namespace Ixtarex.Engine {
         lang = lang ?? LanguageInfo.DefaultLanguage;
 
         // Integers are formatted with the language's DoubleNumberFormat as well, so both overloads
-        // share one number style.
-        return i.ToString(lang.DoubleNumberFormat);
+        // share one number style: groups of three, e.g. "1.234.567" in German.
+        return i.ToString("#,0", lang.DoubleNumberFormat);
     }
 
     public string FormatNumber(LanguageInfo lang, double f) {
         lang = lang ?? LanguageInfo.DefaultLanguage;
 
-        return f.ToString(lang.DoubleNumberFormat);
+        return f.ToString("#,0.##########", lang.DoubleNumberFormat);
     }
 
     public string FormatMoney(LanguageInfo lang, object obj) {

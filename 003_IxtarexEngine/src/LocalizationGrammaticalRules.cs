@@ -14,7 +14,7 @@ namespace Ixtarex.Engine
 		/// A whitespace character directly before one of these signs is swapped for a non-breaking
 		/// space.
 		/// </summary>
-		public const string Pattern = @"\s[!?:;%$-+]";
+		public const string Pattern = @"\s[!?:;%$\-+]";
 
 		public static string Evaluator(Match match)
 		{
@@ -35,7 +35,7 @@ namespace Ixtarex.Engine
 	public class ChineseCommaAndExclamationMarkGrammaticalRule : IGramticalRule
 	{
 		private static Regex Regex = new Regex(Pattern);
-		public const string Pattern = @"\s[!?:;%$-+]";
+		public const string Pattern = @"\s[！，]";
 
 		/// <summary>
 		/// Exclamation mark Fullwidth
@@ -51,9 +51,9 @@ namespace Ixtarex.Engine
 
 		public static string Evaluator(Match match)
 		{
-			// The first character of a match is whitespace, so only the character itself decides
-			// what is returned.
-			char c = match.Value[0];
+			// The whitespace before a full-width exclamation mark or comma is dropped: the mark
+			// carries its own spacing.
+			char c = match.Value[1];
 			switch (c)
 			{
 				case ExclamationMark: return ExclamationMark.ToString();
