@@ -933,10 +933,10 @@ namespace Ixtarex.Engine
                     var itemSession = await World.Authentication.OpenSessionForUser(clanResult.Clan.Owner.Credential, null, null, World.Authentication.InitialScopesServer, ct);
                     ct.ThrowIfCancellationRequested();
 
-                    clan = await Session.GetService<ClanService>().JoinClan(ct, clanId, ClanRankType, itemSession);
+                    var joinedClan = await Session.GetService<ClanService>().JoinClan(ct, clanId, ClanRankType, itemSession);
                     ct.ThrowIfCancellationRequested();
 
-                    ResetClanServer(clan);
+                    ResetClanServer(joinedClan);
 
                     if (Clan != null)
                     {

@@ -168,6 +168,25 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task E18_ClanMembersChatInTheirClanRoom()
+        {
+            Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }, \"ChatComponent\": { \"$type\": \"Ixtarex.Engine.ChatComponent\" }"));
+            var ann = await Player("ann");
+            var ben = await Player("ben");
+            var annClan = UserComponent<ClanComponent>(ann);
+            var benClan = UserComponent<ClanComponent>(ben);
+            await Call(() => annClan.CreateClan(default, "Wolves", membership: ClanMembership.Open));
+            await Call(() => benClan.JoinClan(default, annClan.Clan.Id));
+
+            var annChat = annClan.GetComponent<ChatComponent>();
+            var benChat = benClan.GetComponent<ChatComponent>();
+            Until(() => annChat.ChatRoomState == ChatRoomState.Listening && benChat.ChatRoomState == ChatRoomState.Listening);
+            Assert.Equal(ChatOperationResult.Success, await Call(() => annChat.SendMessage(default, "hello wolves")));
+            Until(() => OnServer(w => benChat.ChatRoom.ChatMessages.Any(m => m.Message == "hello wolves")));
+            Assert.Equal(ChatOperationResult.IgnoringLanguageChanges, await Call(() => benChat.ChangeLanguage(default, "fr")));
+        }
+
+        [Fact]
         public async Task ClanNamesAreCheckedBeforeTheServiceIsAsked()
         {
             Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
