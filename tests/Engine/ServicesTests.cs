@@ -118,6 +118,8 @@ namespace Ixtarex.Tests.Engine
 
         Task<R> Call<R>(Func<Task<R>> call) => OnServer(_ => call());
 
+        Task Call(Func<Task> call) => OnServer(_ => call());
+
         [Fact]
         public async Task E17_TheServerOpensItsSessionAndOneForEachUserAndHearsOfBans()
         {
@@ -184,6 +186,37 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(ChatOperationResult.Success, await Call(() => annChat.SendMessage(default, "hello wolves")));
             Until(() => OnServer(w => benChat.ChatRoom.ChatMessages.Any(m => m.Message == "hello wolves")));
             Assert.Equal(ChatOperationResult.IgnoringLanguageChanges, await Call(() => benChat.ChangeLanguage(default, "fr")));
+        }
+
+        [Fact]
+        public async Task E18_SocialProfilesAndTheRequestsToJoinAnApprovedClan()
+        {
+            Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }") + ", " +
+                Manager<SocialManager>("\"SocialProfileComponent\": { \"$type\": \"Ixtarex.Engine.SocialProfileComponent\" }, \"SocialRequestComponent\": { \"$type\": \"Ixtarex.Engine.SocialRequestComponent\" }"));
+            var ann = await Player("ann");
+            var ben = await Player("ben");
+            var cid = await Player("cid");
+
+            var annProfile = UserComponent<SocialProfileComponent>(ann);
+            await Call(() => annProfile.UpdateSocialProfile(default, "Ann the Wolf"));
+            Assert.Equal("Ann the Wolf", (await Call(() => annProfile.GetSocialProfile(default))).Name);
+
+            var annClan = UserComponent<ClanComponent>(ann);
+            await Call(() => annClan.CreateClan(default, "Wolves"));
+            // The clan is owner-approved: joining leaves a request for the owner.
+            Assert.Equal(ClanOperationResult.Success, await Call(() => UserComponent<ClanComponent>(ben).JoinClan(default, annClan.Clan.Id)));
+            Assert.Equal(ClanOperationResult.Success, await Call(() => UserComponent<ClanComponent>(cid).JoinClan(default, annClan.Clan.Id)));
+            var cidRequests = UserComponent<SocialRequestComponent>(cid);
+            var sent = Assert.Single(await Call(() => cidRequests.GetSentPendingRequests()));
+            await Call(() => cidRequests.CancelSentPendingRequests(sent.Id, default));
+            Assert.Single(await Call(() => UserComponent<SocialRequestComponent>(ben).GetSentPendingRequests()));
+
+            var annRequests = UserComponent<SocialRequestComponent>(ann);
+            var pending = Assert.Single(await Call(() => annRequests.GetPendingRequests()));
+            Assert.Equal("anonymous:ben", (string)pending.Requester.Credential);
+            await Call(() => annRequests.MakeChoiceOnPendingRequest(SocialApi.RequestOperation.accept, pending.Id, default));
+            Assert.Empty(await Call(() => annRequests.GetPendingRequests()));
+            Assert.Equal(ClanOperationResult.Success, await Call(() => annClan.KickMember(default, ben.FedId)));
         }
 
         [Fact]
