@@ -220,6 +220,21 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task E18_AMessagePostedThroughAPlayersTransportRaisesTheOthersLiveAlert()
+        {
+            Server(Manager<SocialManager>("\"AlertsComponent\": { \"$type\": \"Ixtarex.Engine.AlertsComponent\" }, \"MessagingSessionComponent\": { \"$type\": \"Ixtarex.Engine.MessagingSessionComponent\" }"));
+            var ann = await Player("ann");
+            var ben = await Player("ben");
+            var alerts = new System.Collections.Concurrent.ConcurrentQueue<Alert>();
+            UserComponent<AlertsComponent>(ann).NewAlert += (_, alert) => alerts.Enqueue(alert);
+
+            var benMessaging = UserComponent<MessagingSessionComponent>(ben);
+            await Call(() => benMessaging.GetTransport(MessagingTransportType.inbox).PostMessage(ann.FedId, "hello ann", alertKairos: true));
+            Until(() => alerts.Any());
+            Assert.Equal("inbox", Assert.IsType<MessageAlert>(alerts.Single()).Transport);
+        }
+
+        [Fact]
         public async Task ClanNamesAreCheckedBeforeTheServiceIsAsked()
         {
             Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
