@@ -78,6 +78,7 @@ namespace Ixtarex.Tests.Engine
         void Server(string sceneComponents)
         {
             var file = Template("Server.tx", "\"SynchronizationComponent\": { \"$type\": \"Ixtarex.Engine.SynchronizationComponent\" }, " +
+                "\"ServerComponent\": { \"$type\": \"Ixtarex.Engine.ServerComponent\" }, " +
                 "\"OnlinePlatformComponent\": { \"$type\": \"Ixtarex.Engine.OnlinePlatformComponent\" }, " +
                 "\"AuthenticationComponent\": { \"$type\": \"Ixtarex.Engine.AuthenticationComponent\" }, " + sceneComponents);
             app.Context.Send(_ =>
@@ -95,7 +96,7 @@ namespace Ixtarex.Tests.Engine
         async Task<Session> Player(string name)
         {
             var session = await standIn.SignIn(name);
-            var template = Template("Profile.tx", "\"ProfileComponent\": { \"$type\": \"Ixtarex.Engine.ProfileComponent\" }");
+            var template = Template("Profile.tx", "\"MainProfileComponent\": { \"$type\": \"Ixtarex.Engine.MainProfileComponent\" }");
             OnServer(w =>
             {
                 var player = w.Root.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
@@ -232,6 +233,20 @@ namespace Ixtarex.Tests.Engine
             await Call(() => benMessaging.GetTransport(MessagingTransportType.inbox).PostMessage(ann.FedId, "hello ann", alertKairos: true));
             Until(() => alerts.Any());
             Assert.Equal("inbox", Assert.IsType<MessageAlert>(alerts.Single()).Transport);
+        }
+
+        [Fact]
+        public async Task E18_ThePlayersProfileBanksTheirPlayTimeInTheStandardProfile()
+        {
+            Server("");
+            var ann = await Player("ann");
+            var profile = UserComponent<MainProfileComponent>(ann);
+            Thread.Sleep(1100);
+
+            await Call(() => profile.SaveProfile(default));
+            var standard = await ann.GetService<StorageService>().GetProfile().GetStandardProfile(default);
+            Assert.True(standard.TotalPlaytime >= TimeSpan.FromSeconds(1), standard.TotalPlaytime.ToString());
+            Assert.True(profile.TotalPlayTimeSaved >= TimeSpan.FromSeconds(1).Ticks);
         }
 
         [Fact]
