@@ -1,6 +1,6 @@
-/* Stand-in for the native side of the service components (online platform, sign-in): it keeps
- * what it is given and hands the device's anonymous identity, made once per process; it reaches
- * no store, ad network or server itself. */
+/* Stand-in for the native side of the service components (online platform, sign-in, the social
+ * network's friends): it keeps what it is given, hands the device's anonymous identity, made once
+ * per process, and calls back when the code expects; it reaches no store, ad network or server. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
@@ -58,3 +58,29 @@ const char *AuthenticationComponent_GetAnonymousCredentialType(void *self) { (vo
 const char *AuthenticationComponent_GetDeviceInfo_private(void *self) { (void)self; make_identity(); return device_info; }
 const char *AuthenticationComponent_GetGDID_private(void *self) { (void)self; make_identity(); return anonymous_username; }
 void AuthenticationComponent_Destruct(void *self) { (void)self; }
+
+/* The social network's friend list: each component's game requests are counted; once the network
+ * has taken a request, the friend list is ready and the component's callback says so. */
+typedef void (*friend_list_ready_callback)(int instance);
+typedef struct { int instance; friend_list_ready_callback ready; int game_requests; } friends_component;
+
+void *FriendsComponent_Construct(int instance, friend_list_ready_callback onFriendListReady)
+{
+	friends_component *self = calloc(1, sizeof *self);
+	self->instance = instance;
+	self->ready = onFriendListReady;
+	return self;
+}
+
+void FriendsComponent_Destruct(void *self)
+{
+	free(self);
+}
+
+void FriendsComponent_SendFacebookGameRequest(void *handle)
+{
+	friends_component *self = handle;
+	self->game_requests++;
+	if (self->ready)
+		self->ready(self->instance);
+}

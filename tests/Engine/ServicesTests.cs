@@ -250,6 +250,20 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task E18_AFriendsGameRequestReachesTheSocialNetwork()
+        {
+            Server(Manager<SocialManager>("\"FriendsComponent\": { \"$type\": \"Ixtarex.Engine.FriendsComponent\" }"));
+            var friends = UserComponent<FriendsComponent>(await Player("ann"));
+            var ready = 0;
+            friends.OnFriendListReadyEvent += () => ready++;
+
+            OnServer(w => { friends.SendFacebookGameRequest(); return 0; });
+            Assert.Equal(1, ready);
+            friends.Dispose();
+            Assert.Throws<ObjectDisposedException>(() => friends.SendFacebookGameRequest());
+        }
+
+        [Fact]
         public async Task ClanNamesAreCheckedBeforeTheServiceIsAsked()
         {
             Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
