@@ -84,3 +84,50 @@ void FriendsComponent_SendFacebookGameRequest(void *handle)
 	if (self->ready)
 		self->ready(self->instance);
 }
+
+/* The CRM's native side keeps the last configuration it was handed (with its ads and banners
+ * flags) and the datacenter. */
+typedef struct { int instance; char *config, *datacenter, *datacenter_country; bool8 has_ads, has_banners; } crm_component;
+static char *crm_json;
+
+void *CRMComponent_Construct(int instance)
+{
+	crm_component *self = calloc(1, sizeof *self);
+	self->instance = instance;
+	return self;
+}
+
+void CRMComponent_Destruct(void *handle)
+{
+	crm_component *self = handle;
+	free(self->config);
+	free(self->datacenter);
+	free(self->datacenter_country);
+	free(self);
+}
+
+void CRMComponent_SetCRMConfig_private(void *handle, const char *config, bool8 hasAds, bool8 hasBanners)
+{
+	crm_component *self = handle;
+	keep(&self->config, config);
+	keep(&crm_json, config);
+	self->has_ads = hasAds;
+	self->has_banners = hasBanners;
+}
+
+const char *CRMComponent_GetJson(void) { return crm_json ? crm_json : ""; }
+
+void CRMComponent_SetDataCenter(void *handle, const char *name, const char *country)
+{
+	crm_component *self = handle;
+	keep(&self->datacenter, name);
+	keep(&self->datacenter_country, country);
+}
+
+const char *CRMComponent_GetDataCenter(void *handle)
+{
+	crm_component *self = handle;
+	return self->datacenter ? self->datacenter : "";
+}
+
+const char *CRMComponent_GetClientId(void *handle) { (void)handle; return ""; }

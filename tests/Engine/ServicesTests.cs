@@ -9,6 +9,7 @@ using Android.OS;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.Tests.Online;
+using Newtonsoft.Json.Linq;
 using XaLaunchANMP;
 using Xunit;
 
@@ -75,7 +76,7 @@ namespace Ixtarex.Tests.Engine
 
         // A server world beside the program's own, as the server manager makes one for a slot, with
         // the online platform, sign-in and the given scene components.
-        void Server(string sceneComponents)
+        void Server(string sceneComponents, bool play = false)
         {
             var file = Template("Server.tx", "\"SynchronizationComponent\": { \"$type\": \"Ixtarex.Engine.SynchronizationComponent\" }, " +
                 "\"ServerComponent\": { \"$type\": \"Ixtarex.Engine.ServerComponent\" }, " +
@@ -85,6 +86,8 @@ namespace Ixtarex.Tests.Engine
             {
                 server = new World(true, true, true, file);
                 app.Worlds.Add(server);
+                if (play)
+                    server.PlayMode = PlayMode.Playing;
             }, null);
         }
 
@@ -93,10 +96,10 @@ namespace Ixtarex.Tests.Engine
             $"\"{typeof(T).Name}\": {{ \"$type\": \"{typeof(T).FullName}\", \"UserObjectTemplate\": \"{Template(typeof(T).Name + ".tx", userComponents)}\" }}";
 
         // The player's profile loads on the server, as the connection's session opens it.
-        async Task<Session> Player(string name)
+        async Task<Session> Player(string name, Type profile = null)
         {
             var session = await standIn.SignIn(name);
-            var template = Template("Profile.tx", "\"MainProfileComponent\": { \"$type\": \"Ixtarex.Engine.MainProfileComponent\" }");
+            var template = Template("Profile.tx", $"\"Profile\": {{ \"$type\": \"{(profile ?? typeof(MainProfileComponent)).FullName}\" }}");
             OnServer(w =>
             {
                 var player = w.Root.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
@@ -261,6 +264,42 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(1, ready);
             friends.Dispose();
             Assert.Throws<ObjectDisposedException>(() => friends.SendFacebookGameRequest());
+        }
+
+        // The game's profiles, keeping the player's CRM data.
+        public class GameProfiles : ProfileManagerComponentBase
+        {
+        }
+
+        public class GameProfile : MainProfileComponent, ICrmStandardDataProvider
+        {
+            public CrmStandardData CrmStandardData { get; } = new CrmStandardData();
+        }
+
+        static string Scene<T>() => $"\"{typeof(T).Name}\": {{ \"$type\": \"{typeof(T).FullName}\" }}";
+
+        [Fact]
+        public async Task E20_APointcutTriggersTheCrmActionsWhoseLimitsPass()
+        {
+            standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [
+                { 'id': 'gems', 'type': 'give_object', 'frequency': 1, 'object': 'gem', 'quantity': 5,
+                  'pointcuts': [ { 'name': 'level_up' } ], 'limit': [ { 'interval': 3600, 'max': 1 } ] },
+                { 'id': 'never', 'type': 'give_object', 'frequency': 0, 'object': 'gem', 'quantity': 1,
+                  'pointcuts': [ { 'name': 'level_up' } ], 'limit': [] } ] }");
+            Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(Scene<CRMComponent>()), play: true);
+            var ann = await Player("ann", typeof(GameProfile));
+            var crm = UserComponent<CRMComponent>(ann);
+            var triggered = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            crm.PointcutActionTriggered += (_, e) => { foreach (var a in e.Actions) { a.Handled = true; triggered.Enqueue(a.Action.Id); } };
+
+            OnServer(w => { crm.LevelUp(2); return 0; });
+            Until(() => triggered.Count == 1);
+            Assert.Equal("gems", triggered.Single());
+            OnServer(w => { crm.LevelUp(3); return 0; });
+            Thread.Sleep(300);
+            Assert.Single(triggered);
         }
 
         [Fact]
