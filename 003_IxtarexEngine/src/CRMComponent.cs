@@ -442,9 +442,8 @@ namespace Ixtarex.Engine
                 for (int i = 0; i < delayedPointcuts.Count; i++)
                 {
                     PointCutTrigger pointcut = delayedPointcuts[i];
-                    // Delay is unsigned: one queued at 0 would wrap to uint.MaxValue here instead
-                    // of firing.
-                    uint pointcutDelay = --pointcut.Delay;
+                    // A pointcut queued at 0 fires on the first call, like one queued at 1.
+                    uint pointcutDelay = pointcut.Delay == 0 ? 0 : --pointcut.Delay;
                     if (pointcutDelay <= 0)
                     {
                         CheckPointcut(delayedPointcuts[i]);
@@ -1094,8 +1093,8 @@ namespace Ixtarex.Engine
 
         /// <summary>
         /// Each stored timestamp is the time that occurrence expires. The action is blocked when
-        /// the live count reaches any limit's Max. Example: Max 2 with two unexpired entries blocks
-        /// it.
+        /// the occurrences within any limit's interval reach its Max. Example: Max 2 with two such
+        /// entries blocks it.
         /// </summary>
         private bool TimeLimitsSatisfied(string limitId, IEnumerable<PointCutLimit> limits)
         {
@@ -1106,9 +1105,11 @@ namespace Ixtarex.Engine
                 return true;
 
             List<DateTime> timestamps = crmData.CRMLimits[limitId].TimeStamps;
+            TimeSpan longest = limits.Max(x => x.Interval);
             foreach (PointCutLimit limit in limits)
             {
-                if (timestamps.Count >= limit.Max)
+                // An occurrence counts for this limit while it is within this limit's interval.
+                if (timestamps.Count(x => x - longest + limit.Interval > DateTime.UtcNow) >= limit.Max)
                 {
                     return false;
                 }
@@ -1139,8 +1140,8 @@ namespace Ixtarex.Engine
 
         /// <summary>
         /// Records one occurrence lasting the longest Interval of the given limits. Example: limits
-        /// of 60s and 3600s add an entry expiring in an hour, so shorter windows are approximated
-        /// by the longest.
+        /// of 60s and 3600s add an entry expiring in an hour, which the 60s limit counts for its
+        /// first minute only.
         /// </summary>
         private void AddTimeLimit(string limitId, IEnumerable<PointCutLimit> limits)
         {

@@ -303,6 +303,31 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task CrmLimitsCountTheOccurrencesInTheirOwnIntervalAndAPointcutWithoutDelayFires()
+        {
+            standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [
+                { 'id': 'gems', 'type': 'give_object', 'frequency': 1, 'object': 'gem', 'quantity': 5,
+                  'pointcuts': [ { 'name': 'level_up' } ], 'limit': [ { 'interval': 1, 'max': 1 }, { 'interval': 3600, 'max': 3 } ] } ] }");
+            Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(Scene<CRMComponent>()), play: true);
+            var crm = UserComponent<CRMComponent>(await Player("ann", typeof(GameProfile)));
+            var triggered = 0;
+            crm.PointcutActionTriggered += (_, e) => triggered += e.Actions.Count;
+            var levelUp = new System.Collections.Generic.Dictionary<string, object> { { "level", 2 } };
+
+            OnServer(w => { crm.Pointcut("level_up", levelUp, 0); return 0; });
+            Until(() => triggered == 1);
+            OnServer(w => { crm.Pointcut("level_up", levelUp); return 0; });
+            Thread.Sleep(300);
+            Assert.Equal(1, triggered);
+            // Past the one-second limit, the hour's limit still lets it through.
+            Thread.Sleep(1000);
+            OnServer(w => { crm.Pointcut("level_up", levelUp); return 0; });
+            Until(() => triggered == 2);
+        }
+
+        [Fact]
         public async Task ClanNamesAreCheckedBeforeTheServiceIsAsked()
         {
             Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
