@@ -76,7 +76,7 @@ namespace Ixtarex.Tests.Engine
 
         // A server world beside the program's own, as the server manager makes one for a slot, with
         // the online platform, sign-in and the given scene components.
-        void Server(string sceneComponents, bool play = false)
+        void Server(string sceneComponents, bool play = false, bool isServer = true)
         {
             var file = Template("Server.tx", "\"SynchronizationComponent\": { \"$type\": \"Ixtarex.Engine.SynchronizationComponent\" }, " +
                 "\"ServerComponent\": { \"$type\": \"Ixtarex.Engine.ServerComponent\" }, " +
@@ -84,7 +84,7 @@ namespace Ixtarex.Tests.Engine
                 "\"AuthenticationComponent\": { \"$type\": \"Ixtarex.Engine.AuthenticationComponent\" }, " + sceneComponents);
             app.Context.Send(_ =>
             {
-                server = new World(true, true, true, file);
+                server = new World(true, true, isServer, file);
                 app.Worlds.Add(server);
                 if (play)
                     server.PlayMode = PlayMode.Playing;
@@ -141,6 +141,31 @@ namespace Ixtarex.Tests.Engine
             standIn.Server.Auth.Ban("anonymous:dan", "bans", "cheating");
             await Assert.ThrowsAsync<UserBannedException>(() => Call(() => authentication.OpenSessionForUser("anonymous:dan", "device-dan", StandIn.ClientId)));
             Assert.NotNull(banned);
+        }
+
+        [Fact]
+        public async Task E17_TheClientOpensItsAnonymousSessionMakesATransferCodeAndHearsOfItsBan()
+        {
+            // A client world: the device's anonymous account and its info come from the native side.
+            Server(Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            var codes = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            authentication.TransferCodeAction += (_, e) => codes.Enqueue(e.Action + " " + (e.Code != null));
+
+            Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
+            Assert.Equal(CredentialType.anonymous, authentication.AnonymousCredential.CredentialType);
+            Assert.Equal((string)authentication.Session.FedId, (string)authentication.FedId);
+            var code = await Call(() => authentication.GetTransferCode(default));
+            Assert.False(string.IsNullOrEmpty(await (await standIn.SignIn("eve")).AuthorizeTransferCode(code.Code, default)));
+            Assert.Equal(new[] { "create True" }, codes);
+
+            standIn.Server.Assets.Put(StandIn.ClientId, "bans", Encoding.UTF8.GetBytes("{\"cheating\":{\"en\":\"Banned for cheating\"}}"));
+            standIn.Server.Auth.Ban((string)authentication.AnonymousCredential, "bans", "cheating");
+            OnServer(w => { authentication.Disconnect(); return 0; });
+            Assert.False(await Call(() => authentication.OpenAnonymousSession(default)));
+            Assert.True(authentication.IsFullyBanned);
         }
 
         [Fact]
