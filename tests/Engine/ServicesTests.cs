@@ -328,6 +328,18 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task E20_TheServersCrmSettingsMergeItsClientsBlockOverTheDefault()
+        {
+            standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'game': { '_ServerConfig': {
+                'default': { 'rounds': 3, 'bots': 2 }, '" + StandIn.ClientId + @"': { 'bots': 5 } } } }");
+            Server(Scene<CRMServerSettingsComponent>(), play: true);
+            var settings = OnServer(w => w.Root.GetChildByName("Scene Components").GetComponent<CRMServerSettingsComponent>());
+
+            Until(() => settings.GameParameters != null);
+            Assert.True(JToken.DeepEquals(JObject.Parse("{ 'rounds': 3, 'bots': 5 }"), settings.GameParameters), settings.GameParameters.ToString());
+        }
+
+        [Fact]
         public async Task CrmLimitsCountTheOccurrencesInTheirOwnIntervalAndAPointcutWithoutDelayFires()
         {
             standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [
