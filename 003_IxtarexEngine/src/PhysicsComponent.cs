@@ -177,11 +177,11 @@ namespace Ixtarex.Engine {
 
         /// <summary>
         /// Data stays pinned only while the native call runs. The native side is told LayersCount
-        /// rows, which grows with GameLayers, so Data must hold at least that many entries.
+        /// rows, at most the rows Data holds.
         /// </summary>
         private unsafe void ApplyCollisionMatrix() {
             fixed (int* pCollisionMatrix = &CollisionMatrix.Data[0]) {
-                SetCollisionFilter_private((IntPtr) pCollisionMatrix, LayersCount);
+                SetCollisionFilter_private((IntPtr) pCollisionMatrix, System.Math.Min(LayersCount, CollisionMatrix.Data.Length));
             }
         }
 

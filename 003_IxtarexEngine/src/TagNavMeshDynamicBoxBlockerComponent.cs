@@ -9,7 +9,7 @@ namespace Ixtarex.Engine
 {
     using Math = System.Math;
 
-    [Component("AI/Navigation/Tag Navigation Dynamic Cylinder Blocker", false)]
+    [Component("AI/Navigation/Tag Navigation Dynamic Box Blocker", false)]
     public class TagNavMeshDynamicBoxBlockerComponent : TagComponent
     {
         private NavMeshComponent navMeshComponent;

@@ -31,6 +31,12 @@ namespace Ixtarex.Engine
         public NavMeshCounters Counters { get; private set; }
 
         /// <summary>
+        /// The obstacles now on the mesh: corners and height of a prism, or position, radius and
+        /// height of a cylinder.
+        /// </summary>
+        public IEnumerable<object> Obstacles { get { return obstacles.Values; } }
+
+        /// <summary>
         /// Raised when the mesh is rebuilt; the obstacles of the old mesh are gone.
         /// </summary>
         public event EventHandler OnBakedNavMesh;

@@ -1,23 +1,38 @@
-// Stand-in for the physics engine's bodies and materials: a body is a scene node that the physics
-// component maps back from its handle in query results; a rigid body keeps its mass, velocity and
-// centre of mass in managed fields and takes impulses there. Nothing is simulated.
+// Stand-in for the physics engine's bodies and materials: a body is a box (HalfExtents, scaled and
+// placed by its scene node) on a collision layer, handed to the native stand-in while it exists,
+// which answers the physics component's queries from it and which the physics component maps back
+// from its handle in query results; a rigid body keeps its mass, velocity and centre of mass in
+// managed fields and takes impulses there. Nothing is simulated.
 using System;
+using System.Runtime.InteropServices;
 
 namespace Ixtarex.Engine
 {
     public abstract class PhysicsObjectComponent : SceneNodeComponent, ICollider
     {
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void PhysicsObjectComponent_SetBody(IntPtr self, ref Vector3 halfExtents, int layer, int material);
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void PhysicsObjectComponent_RemoveBody(IntPtr self);
+
         protected PhysicsObjectComponent() : base(IntPtr.Zero) { }
+
+        public Vector3 HalfExtents { get; set; } = new Vector3(0.5f, 0.5f, 0.5f);
+        public CollisionLayer Layer { get; set; } = CollisionLayer.Dynamic;
+        public int MaterialId { get; set; }
 
         protected override void OnCreate()
         {
             base.OnCreate();
+            var halfExtents = HalfExtents;
+            PhysicsObjectComponent_SetBody(Self, ref halfExtents, (int)Layer, MaterialId);
             PhysicsComponent.Register(this);
         }
 
         protected override void OnDestroy()
         {
             PhysicsComponent.Unregister(this);
+            PhysicsObjectComponent_RemoveBody(Self);
             base.OnDestroy();
         }
     }

@@ -1,0 +1,168 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Ixtarex.Engine;
+using Xunit;
+using static Ixtarex.Tests.Engine.StartTests;
+
+namespace Ixtarex.Tests.Engine
+{
+    [Collection("engine start")]
+    public class PhysicsTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "physics-" + Guid.NewGuid().ToString("N"));
+
+        public PhysicsTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        // Starts the engine on a level holding the given children, runs until it plays, then reads
+        // the world on the application thread.
+        void Play(string children, Action<GameApplication> check)
+        {
+            var level = Path.Combine(dir, "Test.level");
+            File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
+            var app = Start("headless:level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+                check(app);
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
+
+        static void Frames(GameApplication app, int count)
+        {
+            var end = OnAppThread(app, w => w.TotalFrames) + count;
+            Until(() => OnAppThread(app, w => w.TotalFrames) >= end);
+        }
+
+        static string Body(string name, string position, string layer, string extra = "")
+        {
+            return "'" + name + "': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': " + position +
+                ", 'RigidBodyComponent': { '$type': 'Ixtarex.Engine.RigidBodyComponent', 'Layer': '" + layer + "'" + extra + " } }";
+        }
+
+        [Fact]
+        public void WorldQueriesAnswerFromTheLevelsBodiesThroughTheCollisionMatrix()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent', 'GameLayers': ['Water'] },
+                    'PhysicsMaterialComponent': { '$type': 'Ixtarex.Engine.PhysicsMaterialComponent', 'MaterialId': 3 } },
+                " + Body("Wall", "[0, 0, 5]", "Static", ", 'MaterialId': 3, 'HalfExtents': [1, 1, 1]") + @",
+                " + Body("Crate", "[0, 0, 10]", "Dynamic") + @",
+                " + Body("Ball", "[0, 0.8, 10]", "Dynamic"), app => OnAppThread(app, world =>
+            {
+                var physics = world.Physics;
+                Assert.Equal(CollisionLayer.Reserved + 1, physics.NameToCollisionLayer("Water"));
+                var wall = world.Root.GetChildByName("Wall").GetComponent<RigidBodyComponent>();
+                var crate = world.Root.GetChildByName("Crate").GetComponent<RigidBodyComponent>();
+                var ball = world.Root.GetChildByName("Ball").GetComponent<RigidBodyComponent>();
+                var line = new Line3(Vector3.Zero, new Vector3(0, 0, 20));
+
+                var closest = world.CollideClosestWithLine(line);
+                Assert.True(closest.Collided);
+                Assert.Equal(new Vector3(0, 0, 4), closest.CollisionPoint);
+                Assert.Equal(new Vector3(0, 0, -1), closest.CollisionNormal);
+                Assert.Same(wall, closest.Collider);
+                Assert.Equal(3, closest.PhysicsMaterial.MaterialId);
+                Assert.Equal(new ICollider[] { wall, crate }, world.CollideAllWithLine(line).Select(r => r.Collider).Take(2));
+                Assert.False(world.CollideAnyWithLine(line, CollisionMask.Editor));
+
+                // The default matrix: Static does not collide with Static, Dynamic with Dynamic does.
+                Assert.Equal(new ICollider[] { ball }, world.CollideWithCollider(crate));
+
+                // QueryDynamic hits only Dynamic bodies: the wall in range is not pushed; the crate,
+                // halfway out of range, gets half the magnitude.
+                physics.ApplyImpulseInRange(new Vector3(0, 0, 8), 4, 10);
+                Assert.Equal(Vector3.Zero, wall.LinearVelocity);
+                Assert.Equal(new Vector3(0, 0, 5), crate.LinearVelocity);
+                return 0;
+            }));
+        }
+
+        [Fact]
+        public void TriggerZonesRaiseEnteredAndExitedAsTargetsMoveInAndOut()
+        {
+            Play(@"'Walker': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [10, 0, 0] },
+                'Box': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 0],
+                    'TriggerZoneBoxComponent': { '$type': 'Ixtarex.Engine.TriggerZoneBoxComponent', 'TargetPaths': ['/Walker'], 'TriggerOncePerTarget': true } },
+                'Round': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 0],
+                    'TriggerZoneRadiusComponent': { '$type': 'Ixtarex.Engine.TriggerZoneRadiusComponent', 'TargetPaths': ['/Walker'], 'Radius': 2 } }", app =>
+            {
+                var events = new List<string>();
+                OnAppThread(app, world =>
+                {
+                    foreach (var zone in world.Root.AllComponents.OfType<TriggerZoneComponent>())
+                    {
+                        var name = zone.GameObject.Name;
+                        zone.Entered += (s, e) => events.Add(name + " entered by " + e.GameObject.Name);
+                        zone.Exited += (s, e) => events.Add(name + " exited by " + e.GameObject.Name);
+                    }
+                    return 0;
+                });
+                // In both zones, then only in the radius, then out, twice over.
+                foreach (var x in new[] { 0f, 1.5f, 10f, 0f, 10f })
+                {
+                    OnAppThread(app, w => w.Root.GetChildByName("Walker").LocalPosition = new Vector3(x, 0, 0));
+                    Frames(app, 2);
+                }
+                Assert.Equal(new[] {
+                    "Box entered by Walker", "Round entered by Walker", "Box exited by Walker", "Round exited by Walker",
+                    "Round entered by Walker", "Round exited by Walker" }, events);
+            });
+        }
+
+        [Fact]
+        public void NavMeshBlockersPutTheirObstaclesOnTheMeshWhileActive()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'NavMeshComponent': { '$type': 'Ixtarex.Engine.NavMeshComponent', 'UseTiles': true } },
+                'Crate': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [4, 0, 0],
+                    'TagNavMeshDynamicBoxBlockerComponent': { '$type': 'Ixtarex.Engine.TagNavMeshDynamicBoxBlockerComponent' } },
+                'Pillar': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 4],
+                    'TagNavMeshDynamicCylinderBlockerComponent': { '$type': 'Ixtarex.Engine.TagNavMeshDynamicCylinderBlockerComponent', 'Radius': 1 } }",
+                app => OnAppThread(app, world =>
+            {
+                var navMesh = world.GetGlobalComponent<NavMeshComponent>();
+                var obstacles = navMesh.Obstacles.ToList();
+                var prism = obstacles.OfType<Tuple<Vector3[], float>>().Single();
+                // The default 3-unit box's bottom corners around the crate, 3 high.
+                Assert.Equal(new Vector3(2.5f, -1.5f, -1.5f), prism.Item1[0]);
+                Assert.Equal(new Vector3(5.5f, -1.5f, -1.5f), prism.Item1[3]);
+                Assert.Equal(3, prism.Item2);
+                Assert.Equal(Tuple.Create(new Vector3(0, 0, 4), 1f, 3f), obstacles.OfType<Tuple<Vector3, float, float>>().Single());
+
+                world.Root.GetChildByName("Crate").GetComponent<TagNavMeshDynamicBoxBlockerComponent>().Enabled = false;
+                Assert.Single(navMesh.Obstacles);
+                return 0;
+            }));
+        }
+
+        [Fact]
+        public void BoxBlockerIsOfferedUnderItsOwnMenuPath()
+        {
+            string path(Type t) => ((ComponentAttribute)Attribute.GetCustomAttribute(t, typeof(ComponentAttribute))).CategoryAndName;
+            Assert.NotEqual(path(typeof(TagNavMeshDynamicCylinderBlockerComponent)), path(typeof(TagNavMeshDynamicBoxBlockerComponent)));
+        }
+
+        [Fact]
+        public void NegativeVolumeContourIsItsRotatedBottomRing()
+        {
+            var volume = new NavMeshVolume { Center = new Vector3(1, 0, 0), Size = new Vector3(2, 4, 6), Rotation = Angle.FromDegrees(90) };
+            var ring = volume.ContourVertices.ToArray();
+            Assert.Equal(4, ring.Length);
+            Assert.True((ring[0] - new Vector3(-2, -2, 1)).Length < 1e-5f, ring[0].ToString());
+        }
+    }
+}
