@@ -72,7 +72,7 @@ namespace Ixtarex.Engine {
         }
 
         /// <summary>
-        /// The first set of SerializationData only stores the text, so it is applied again here
+        /// Sets of SerializationData before creation only store the text, so it is applied here
         /// once the component exists.
         /// </summary>
         protected override void OnCreate() {
@@ -105,12 +105,14 @@ namespace Ixtarex.Engine {
                                      this.Field.Bounds.MinX, this.Field.Bounds.MinY, this.Field.Bounds.MaxX, this.Field.Bounds.MaxY, data);
             }
             set {
-                // The first assignment, made while loading, is only kept until OnCreate; from then
-                // on null marks that it has not yet been applied.
-                if (this.serializationData == null) {
+                // Before creation the text is only kept, and OnCreate applies it; from then on each
+                // assignment is applied.
+                if (!this.Created && this.serializationData != value) {
                     this.serializationData = value;
                     return;
                 }
+                if (value == null)
+                    return;
 
                 //
                 // Run Length Encoding

@@ -239,7 +239,7 @@ namespace Ixtarex.Engine
 
         public override void OnRender(RenderInfo renderInfo)
         {
-            if (World.PlayMode == PlayMode.Alive)
+            if (World.PlayMode == PlayMode.Playing)
             {
                 SelectLod();
             }

@@ -374,7 +374,8 @@ namespace Ixtarex.Engine {
                 meshInfo.InstanceInfos.Add(instInfo);
             }
 
-            using (Stream stream = AssetStream.OpenWrite(System.IO.Path.Combine(GetCacheDirPath(), System.IO.Path.GetFileName(lightmapFilePath)))) {
+            // Written where ReadLightmapFile and AssignLightmaps read it.
+            using (Stream stream = AssetStream.OpenWrite(lightmapFilePath)) {
                 using (BinaryWriter writer = new BinaryWriter(stream)) {
                     writer.Write(fileCode);
                     writer.Write(fileVersion);

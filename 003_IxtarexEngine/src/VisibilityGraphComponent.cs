@@ -764,9 +764,8 @@ namespace Ixtarex.Engine
 			gridInfo.max.Y = (float)Math.Round(gridInfo.max.Y, 0, MidpointRounding.AwayFromZero);
 			gridInfo.max.Z = (float)Math.Round(gridInfo.max.Z, 0, MidpointRounding.AwayFromZero);
 
-			// One worker per core but one. On a single-core machine step is 0, no points are
-			// produced and the graph stays empty.
-			int step = Environment.ProcessorCount - 1;
+			// One worker per core but one, and at least one.
+			int step = Math.Max(1, Environment.ProcessorCount - 1);
             //--------------------------------------------
 			visibilityStruct.visibilityArray.Clear();
 			List<VisibilityGenerationThread> listgenThread = new List<VisibilityGenerationThread>();
@@ -792,7 +791,7 @@ namespace Ixtarex.Engine
 
             //--------------------------------------------
 
-			step = Environment.ProcessorCount - 1;
+			step = Math.Max(1, Environment.ProcessorCount - 1);
 			List<VisibilityComputationThread> listVisCompThread = new List<VisibilityComputationThread>();
 			List<Task> tasks2 = new List<Task>();
 			// Workers 1 to step-1 run as tasks while worker 0 runs on this thread. Together they
@@ -2132,20 +2131,20 @@ namespace Ixtarex.Engine
 		
 		/// <summary>
 		/// Rounds to the nearest cell, relative to the grid min. With min.X 0 and step 3, X = 4.4
-		/// gives (4.4/3)+0.5 = 1.97, so key 1. The sign test looks at the world coordinate rather
-		/// than the offset from min. y is always 0, so keys ignore height.
+		/// gives (4.4/3)+0.5 = 1.97, so key 1. The sign test looks at the offset from min. y is
+		/// always 0, so keys ignore height.
 		/// </summary>
 		public void GenerateKey(Vector3 v, out ReqDictKey key)
 		{
 			key = new ReqDictKey();
-			if(v.X > 0)
+			if(v.X - gridInfo.min.X > 0)
 				key.x = (int) ((v.X - gridInfo.min.X) / gridInfo.step.X + 0.5f);
 			else
 				key.x = (int) ((v.X - gridInfo.min.X) / gridInfo.step.X - 0.5f);
 			
 			key.y = 0;
 			
-			if(v.Z > 0)
+			if(v.Z - gridInfo.min.Z > 0)
 				key.z = (int) ((v.Z - gridInfo.min.Z) / gridInfo.step.Z + 0.5f);
 			else
 				key.z = (int) ((v.Z - gridInfo.min.Z) / gridInfo.step.Z - 0.5f);

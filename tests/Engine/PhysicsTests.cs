@@ -25,11 +25,11 @@ namespace Ixtarex.Tests.Engine
 
         // Starts the engine on a level holding the given children, runs until it plays, then reads
         // the world on the application thread.
-        void Play(string children, Action<GameApplication> check)
+        void Play(string children, Action<GameApplication> check, string mode = "headless:")
         {
             var level = Path.Combine(dir, "Test.level");
             File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
-            var app = Start("headless:level=" + level);
+            var app = Start(mode + "level=" + level);
             try
             {
                 Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
@@ -163,6 +163,63 @@ namespace Ixtarex.Tests.Engine
             var ring = volume.ContourVertices.ToArray();
             Assert.Equal(4, ring.Length);
             Assert.True((ring[0] - new Vector3(-2, -2, 1)).Length < 1e-5f, ring[0].ToString());
+        }
+    
+        [Fact]
+        public void LodSwitchesWithHysteresisWhileTheWorldPlays()
+        {
+            Play(@"'Camera': { '$type': 'Ixtarex.Engine.GameObject', 'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent' } },
+                'Presets': { '$type': 'Ixtarex.Engine.GameObject', 'LODPresetComponent': { '$type': 'Ixtarex.Engine.LODPresetComponent', 'PresetName': 'Tree',
+                    'PresetSettings': [ { 'MaxDistance': 10, 'Hysteresis': 2 }, { 'MaxDistance': 100, 'Hysteresis': 2 } ] } },
+                'Tree': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 5],
+                    'LODComponent': { '$type': 'Ixtarex.Engine.LODComponent', 'LodPresetName': 'Tree' },
+                    'Near': { '$type': 'Ixtarex.Engine.GameObject' }, 'Far': { '$type': 'Ixtarex.Engine.GameObject' } }", app =>
+            {
+                OnAppThread(app, w =>
+                {
+                    var tree = w.Root.GetChildByName("Tree");
+                    return tree.GetComponent<LODComponent>().PresetLodObjects = new List<GameObject> { tree.GetChildByName("Near"), tree.GetChildByName("Far") };
+                });
+                var lods = new List<int>();
+                // 11 keeps the near level (within 10 + 2), 13 leaves it, 11 keeps the far one, 9 comes back.
+                foreach (var z in new[] { 0f, -6f, -8f, -6f, -4f })
+                {
+                    OnAppThread(app, w => w.Root.GetChildByName("Camera").LocalPosition = new Vector3(0, 0, z));
+                    Frames(app, 2);
+                    lods.Add(OnAppThread(app, w => w.Root.GetChildByName("Tree").GetComponent<LODComponent>().CurrentLod));
+                }
+                Assert.Equal(new[] { 0, 0, 1, 1, 0 }, lods);
+                Assert.True(OnAppThread(app, w => w.Root.GetChildByName("Tree").GetChildByName("Near").Enabled && !w.Root.GetChildByName("Tree").GetChildByName("Far").Enabled));
+            }, "");
+        }
+    
+        [Fact]
+        public void GridFieldReadsItsLoadedCells()
+        {
+            Play(@"'Ground': { '$type': 'Ixtarex.Engine.GameObject',
+                    'Terrain': { '$type': 'Ixtarex.Tests.Engine.PhysicsTests+Terrain, Ixtarex.Tests', 'SerializationData': '[GridFieldRLE (0, 0, 1, 0) DayOfWeek[Monday*1,Friday*1]]' } }",
+                app => OnAppThread(app, world =>
+            {
+                var terrain = world.Root.GetChildByName("Ground").GetComponent<Terrain>();
+                Assert.Equal(DayOfWeek.Friday, terrain.GetValueAt(new Vector2(6, 0)));
+                // One made in code, its grid set once it exists.
+                var made = world.Root.GetChildByName("Ground").AddComponent<Terrain>();
+                made.SerializationData = "[GridFieldRLE (0, 0, 0, 0) DayOfWeek[Tuesday*1]]";
+                Assert.Equal(DayOfWeek.Tuesday, made.GetValueAt(new Vector2(1, 0)));
+                return 0;
+            }));
+        }
+
+        public class Terrain : GridFieldComponent<DayOfWeek>
+        {
+        }
+    
+        [Fact]
+        public void TechniqueMapErrorsNameTheirLine()
+        {
+            var e = Assert.Throws<GraphicsException>(() => TechniqueMapModule.FromString(
+                "<GLITCHTECHNIQUEMAPS version='0.0.1'>\n<map id='a'>\n<map id='b'/>\n</map>\n</GLITCHTECHNIQUEMAPS>"));
+            Assert.Contains("line '3'", e.Message);
         }
     }
 }
