@@ -47,9 +47,8 @@ namespace Ixtarex.Engine
         private string BakedDataPath { 
             get { 
                 // Path separators are mapped to dots before hashing, so "a/b" and "a.b" yield the
-                // same key. string.GetHashCode is not guaranteed stable across runtimes or
-                // processes, so the baked name can change if the runtime does.
-                return this.GetBakedDataPath(Path.Replace('/', '.').Replace(':', '.').GetHashCode().ToString()); 
+                // same key; the hash is the same in every process.
+                return this.GetBakedDataPath(((int)HashSum.ComputeHash(Path.Replace('/', '.').Replace(':', '.'))).ToString()); 
             }
         }
 
@@ -367,7 +366,7 @@ namespace Ixtarex.Engine
                 var daeRelPath = MakeRelativePath(AnimationPackageFilename, daePath);
                 return string.Format(
                     "{0}{1}<animation name='{2}' url='{3}' merge='0' />",
-                    acc, acc == "" ? "" : Indent1, bdaeFilename.GetHashCode(), daeRelPath
+                    acc, acc == "" ? "" : Indent1, (int)HashSum.ComputeHash(bdaeFilename), daeRelPath
                 );
             });
         }
@@ -385,7 +384,7 @@ namespace Ixtarex.Engine
                         clips += string.Format(
                          "{0}<clip id='{1}' animation='{2}' clip='{3}' />",
                          clips == "" ? "" : Indent2, cd.GetAnimationClip(i),
-                         bdaeFilename.GetHashCode(), cd.GetAnimationClip(i)
+                         (int)HashSum.ComputeHash(bdaeFilename), cd.GetAnimationClip(i)
                         );
                     }
                 }
@@ -487,10 +486,14 @@ namespace Ixtarex.Engine
         #endregion
         #region ICinematicPlayable Members
 
+        float timeScaleBeforePlay = 1;
+
         void ICinematicPlayable.BeginPlay()
         {
             // Timeline playback drives time explicitly through TimeMS, so the animator's own
-            // advance is stopped.
+            // advance is stopped until EndPlay; a second BeginPlay keeps the scale saved first.
+            if (this.TimeScale != 0)
+                timeScaleBeforePlay = this.TimeScale;
             this.TimeScale = 0;
         }
 
@@ -513,6 +516,7 @@ namespace Ixtarex.Engine
                 GameObject.RemoveComponent(animCullerComp);
                 animCullerComp = null;
             }
+            this.TimeScale = timeScaleBeforePlay;
         }
 
         #endregion

@@ -338,7 +338,7 @@ namespace Ixtarex.Engine
                 this.time = this.TimeBegin;
                 this.timeEnd = this.TimeEnd;
                 this.Replay = () => {
-                    this.time = this.TimeBegin;
+                    this.Play((string)null);
                 };
             }
             else

@@ -2,7 +2,8 @@
 // stand-in's form of a compiled scene): its animation clips are listed, and a constructed scene
 // or animator is a node record in unmanaged memory with the layout of ColladaDatabaseNode (the
 // root's children are the file's top nodes unless IrrFactory.SkipColladaRootNodeChildren),
-// freed by ReleaseScene. Nothing is rendered or animated.
+// freed by ReleaseScene; an animator's clips are handed to the animation engine's stand-in
+// (stubs/nativeengine/animation.c). Nothing is rendered or animated.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -64,14 +65,62 @@ namespace Ixtarex.Engine
             return clips[index];
         }
 
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void ColladaAnimator_AddClip(IntPtr animator, string name, float start, float end);
+
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void ColladaAnimator_Release(IntPtr animator);
+
         public static IntPtr ConstructAnimator(string fileName)
         {
-            return Construct(fileName, SceneNodeType.EmbeddedAnimatorComponent, false);
+            return ConstructAnimatorWithClips(fileName);
         }
 
         public static IntPtr ConstructAnimatorPackacge(string fileName)
         {
-            return Construct(fileName, SceneNodeType.EmbeddedAnimatorComponent, false);
+            return ConstructAnimatorWithClips(fileName);
+        }
+
+        /// <summary>
+        /// An animator node whose clips the animation engine is given.
+        /// </summary>
+        static IntPtr ConstructAnimatorWithClips(string fileName)
+        {
+            var animator = Construct(fileName, SceneNodeType.EmbeddedAnimatorComponent, false);
+            if (animator != IntPtr.Zero)
+                foreach (var clip in ClipsOf(fileName))
+                    ColladaAnimator_AddClip(animator, clip.Item1, clip.Item2, clip.Item3);
+            return animator;
+        }
+
+        /// <summary>
+        /// The clips of an animation file (animation_clip: id, start and end in seconds), or of a
+        /// package (clip: id, and the times of the clip it names in the file its animation's url
+        /// points to, relative to the package).
+        /// </summary>
+        static List<Tuple<string, float, float>> ClipsOf(string fileName)
+        {
+            var clips = new List<Tuple<string, float, float>>();
+            if (!GlfStream.Exists(fileName))
+                return clips;
+            XDocument document;
+            using (var stream = AssetStream.OpenRead(fileName, false))
+                document = Parse(stream);
+            var elements = document?.Descendants().ToList() ?? new List<XElement>();
+            foreach (var e in elements.Where(e => e.Name.LocalName == "animation_clip"))
+                clips.Add(Tuple.Create((string)e.Attribute("id"), (float?)e.Attribute("start") ?? 0, (float?)e.Attribute("end") ?? 0));
+            var urls = elements.Where(e => e.Name.LocalName == "animation" && e.Attribute("url") != null)
+                .ToDictionary(e => (string)e.Attribute("name"), e => (string)e.Attribute("url"));
+            foreach (var e in elements.Where(e => e.Name.LocalName == "clip"))
+            {
+                string url;
+                if (!urls.TryGetValue((string)e.Attribute("animation") ?? "", out url))
+                    continue;
+                var source = ClipsOf(Path.Combine(Path.GetDirectoryName(fileName), url)).FirstOrDefault(c => c.Item1 == (string)e.Attribute("clip"));
+                if (source != null)
+                    clips.Add(Tuple.Create((string)e.Attribute("id"), source.Item2, source.Item3));
+            }
+            return clips;
         }
 
         public static IntPtr ConstructScene(string fileName, World world, GameObject parent)
@@ -87,6 +136,7 @@ namespace Ixtarex.Engine
                     nodeChildren.Remove(node);
             foreach (var child in children ?? new List<IntPtr>())
                 ReleaseScene(child);
+            ColladaAnimator_Release(node);
             Marshal.FreeHGlobal(Marshal.ReadIntPtr(node, (int)Marshal.OffsetOf<ColladaDatabaseNode>("uid")));
             Marshal.FreeHGlobal(Marshal.ReadIntPtr(node, (int)Marshal.OffsetOf<ColladaDatabaseNode>("name")));
             Marshal.FreeHGlobal(node);

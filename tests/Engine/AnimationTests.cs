@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Ixtarex.Engine;
+using Xunit;
+using static Ixtarex.Tests.Engine.StartTests;
+
+namespace Ixtarex.Tests.Engine
+{
+    [Collection("engine start")]
+    public class AnimationTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "animation-" + Guid.NewGuid().ToString("N"));
+
+        public AnimationTests()
+        {
+            Directory.CreateDirectory(dir);
+            // The user's animation file: two clips, in seconds.
+            File.WriteAllText(Path.Combine(dir, "hero.dae"), "<COLLADA><library_animation_clips>" +
+                "<animation_clip id='walk' start='0' end='1.2'/><animation_clip id='run' start='1.2' end='2'/>" +
+                "</library_animation_clips></COLLADA>");
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        void Play(string children, Action<GameApplication> check)
+        {
+            var level = Path.Combine(dir, "Test.level");
+            File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
+            var app = Start("headless:level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+                check(app);
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
+
+        string Hero(string binder = "")
+        {
+            return "'Hero': { '$type': 'Ixtarex.Engine.GameObject', 'AnimationBinderComponent': { '$type': 'Ixtarex.Engine.AnimationBinderComponent', " +
+                "'Filenames': ['" + Path.Combine(dir, "hero.dae") + "']" + binder + " } }";
+        }
+
+        [Fact]
+        public void CinematicPlaysItsClipKeyframesOnTheBinderAndLoops()
+        {
+            Play(Hero(", 'Loop': true") + @",
+                'Stage': { '$type': 'Ixtarex.Engine.GameObject', 'CinematicComponent': { '$type': 'Ixtarex.Engine.CinematicComponent', 'Loop': true,
+                    'Cinematic': { 'TimeBegin': 0, 'TimeEnd': 0.6, 'Clips': [],
+                        'ActorGroups': [ { 'GameObject': '/Hero', 'Tracks': [ { 'Property': 'AnimationBinderComponent.CurrentClipName', 'SubProperty': '', 'Keyframes': [
+                            { 'Type': 'Keyframe', 'TimeBegin': 0, 'Value': 'walk', 'IsClip': true },
+                            { 'Type': 'Keyframe', 'TimeBegin': 0.3, 'Value': 'run', 'IsClip': true },
+                            { 'Type': 'Unknown', 'TimeBegin': 0.4, 'Value': 'walk', 'IsClip': true } ] } ] } ] } } }", app =>
+            {
+                var starts = 0;
+                var binder = OnAppThread(app, w =>
+                {
+                    var b = w.Root.GetChildByName("Hero").GetComponent<AnimationBinderComponent>();
+                    Assert.Equal(new[] { "walk", "run" }, Enumerable.Range(0, b.ClipCount).Select(b.GetClipName));
+                    Assert.Equal(800, b.GetClipLength(1), 3);
+                    Assert.True(b.Loop);
+                    b.TimeScale = 1.5f;
+                    var cinematic = w.Root.GetChildByName("Stage").GetComponent<CinematicComponent>();
+                    cinematic.CinematicStart += (s, e) => starts++;
+                    cinematic.Play();
+                    return b;
+                });
+                var seen = new HashSet<string>();
+                var end = DateTime.UtcNow.AddSeconds(1.5);
+                while (DateTime.UtcNow < end)
+                    seen.Add(OnAppThread(app, w => binder.CurrentClipName + (binder.TimeScale == 0 ? "" : " scaled")));
+                // The clip keyframes select each clip in turn while the timeline drives the time;
+                // the timeline starts again after each pass.
+                Assert.Equal(new[] { "run", "walk" }, seen.OrderBy(x => x));
+                Assert.True(starts >= 2, starts.ToString());
+                OnAppThread(app, w =>
+                {
+                    var cinematic = w.Root.GetChildByName("Stage").GetComponent<CinematicComponent>();
+                    cinematic.Stop();
+                    Assert.Equal(1.5f, binder.TimeScale);
+                    var time = cinematic.Time;
+                    return time;
+                });
+            });
+        }
+    }
+}
