@@ -16,7 +16,7 @@ namespace Ixtarex.Engine
     {
         private Ixtarex.Engine.SoundEmitter emitter;
         private string soundId;
-        private float volume;
+        private float volume = 1f;
         private static Dictionary<FastTokenKey, int> fastTokens;
 
         public void Stop()
@@ -38,6 +38,7 @@ namespace Ixtarex.Engine
             {
                 // Plays on Target when one is set, otherwise on the owning GameObject.
                 this.emitter = this.World.Audio?.PlaySound(this.Target ?? this.GameObject, this.soundId);
+                this.emitter?.SetVolume(this.volume, 0f);
             }
             if (this.emitter != null)
             {
@@ -72,6 +73,7 @@ namespace Ixtarex.Engine
                 if (!string.IsNullOrEmpty(this.soundId))
                 {
                     this.emitter = this.World.Audio?.PlaySound(this.Target ?? this.GameObject, this.soundId);
+                    this.emitter?.SetVolume(this.volume, 0f);
                 }
             }
         }
@@ -85,8 +87,7 @@ namespace Ixtarex.Engine
             }
             set
             {
-                // The stored volume is kept even with no emitter, but it is only pushed to an
-                // emitter that exists at the time of the set.
+                // The stored volume is kept even with no emitter; a new emitter starts at it.
                 this.volume = value;
                 if (this.emitter != null)
                 {

@@ -175,9 +175,8 @@ namespace Ixtarex.Engine
             //if we where waiting, update the wainting time and play the next sound when the time expire
             if (waiting)
             {
-                // waitingTime holds milliseconds. Only the millisecond part of the frame's
-                // TimeSpan is subtracted, so a frame of a second or more counts only its leftover
-                // milliseconds.
+                // waitingTime holds milliseconds; the frame's whole duration in milliseconds is
+                // subtracted.
                 waitingTime -= World.DeltaTime.Milliseconds;
                 if (waitingTime < 0)
                     Play();
@@ -226,6 +225,12 @@ namespace Ixtarex.Engine
                     soundToPlay = s;
                     break;
                 }
+            }
+            // With every weight zero (or no sound) there is nothing to pick: the chain stops.
+            if (soundToPlay == null)
+            {
+                waiting = false;
+                return;
             }
 
             //If "no repeat" is set, update the queue

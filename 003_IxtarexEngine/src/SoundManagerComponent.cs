@@ -231,10 +231,10 @@ namespace Ixtarex.Engine
         }
 
         /// <summary>
-        /// The first argument is the sound label; an optional second names a child object. The
-        /// child lookup only reassigns the local go, so the returned label is all the caller gets.
+        /// The first argument is the sound label; an optional second names a child object, which
+        /// then plays the sound in place of go.
         /// </summary>
-        protected string GetSoundToPlayFromAnimatorEvent(GameObject go, AnimatorEventArgs animatorEvent)
+        protected string GetSoundToPlayFromAnimatorEvent(ref GameObject go, AnimatorEventArgs animatorEvent)
         {
             if (animatorEvent.Arguments == null || animatorEvent.Arguments.Count == 0)
             {
@@ -268,7 +268,7 @@ namespace Ixtarex.Engine
             {
                 case "PlaySound":
                 {
-                    string soundToPlay = this.GetSoundToPlayFromAnimatorEvent(go, animatorEvent);
+                    string soundToPlay = this.GetSoundToPlayFromAnimatorEvent(ref go, animatorEvent);
                     if (soundToPlay != null)
                     {
                         this.World.Audio.PlaySound(go, animatorEvent.Arguments[0]);

@@ -1,7 +1,11 @@
 // Stand-in for the host audio layer's sound emitter: it keeps the label, position, distances,
 // volume and play state, and reports state changes and disposal as the audio device would. It
-// plays nothing; a label is valid once a sound pack is loaded (VoxManager).
+// plays nothing; a label is valid when a loaded sound pack holds it (VoxManager), which gives its
+// max distance when none is asked for, and its length: a sound with one stops by itself after it,
+// reported on the thread that played it.
 using System;
+using System.Threading;
+using Ixtarex.Logs;
 
 namespace Ixtarex.Engine
 {
@@ -40,6 +44,7 @@ namespace Ixtarex.Engine
 
         private EmitterCreationToken token;
         private bool disposed;
+        private Timer end;
 
         public World World { get; private set; }
         public string Label { get; private set; }
@@ -68,13 +73,16 @@ namespace Ixtarex.Engine
             ReferenceDistance = refDistance;
             MaxDistance = maxDistance;
             Delay = delay;
+            var sound = VoxManager.FindSound(label);
+            if (maxDistance < 0 && sound != null)
+                MaxDistance = sound.MaxDistance;
         }
 
         public void Initialize(EmitterCreationToken token)
         {
             if (token != this.token)
                 throw new ArgumentException("The creation token is not the one this emitter was made with.", "token");
-            SetState(!string.IsNullOrEmpty(Label) && VoxManager.HasLoadedPacks ? SoundEmitterStateType.Initialized : SoundEmitterStateType.Error);
+            SetState(VoxManager.FindSound(Label) != null ? SoundEmitterStateType.Initialized : SoundEmitterStateType.Error);
         }
 
         public bool IsValid()
@@ -98,6 +106,13 @@ namespace Ixtarex.Engine
                 return;
             PlayTime = time;
             SetState(SoundEmitterStateType.Playing);
+            float length = VoxManager.FindSound(Label).Length;
+            var context = SynchronizationContext.Current;
+            if (length > 0 && context != null)
+            {
+                end?.Dispose();
+                end = new Timer(_ => context.Post(__ => Stop(), null), null, (int)(Math.Max(0f, length - time) * 1000), Timeout.Infinite);
+            }
         }
 
         public void Stop()
@@ -129,6 +144,7 @@ namespace Ixtarex.Engine
         private void SetState(SoundEmitterStateType state)
         {
             State = state;
+            Log.Info("Sound " + Label + " " + state + (state == SoundEmitterStateType.Playing ? " at " + Position + ", volume " + Volume : ""), "Audio");
             StateChanged?.Invoke(this, new SoundEmitterStateChangeEventArgs(state));
         }
 
@@ -137,6 +153,7 @@ namespace Ixtarex.Engine
             if (disposed)
                 return;
             disposed = true;
+            end?.Dispose();
             Disposed?.Invoke();
         }
     }

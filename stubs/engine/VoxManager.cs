@@ -1,8 +1,13 @@
 // Stand-in for the host audio layer's manager: it keeps the loaded sound packs, the group
 // snapshot stack, the reverb preset, the listener and the mute reasons, as the audio device
-// would. It plays nothing; the host reports whether the user's own music plays.
+// would. It plays nothing; the host reports whether the user's own music plays. A pack is the
+// data file Audio/NAME.voxpack, read here as JSON: each sound label with its MaxDistance
+// (absent or negative: a 2D sound) and Length in seconds (absent: plays until stopped).
 using System;
 using System.Collections.Generic;
+using Ixtarex.Logs;
+using Ixtarex.Util;
+using Newtonsoft.Json;
 
 namespace Ixtarex.Engine
 {
@@ -15,7 +20,13 @@ namespace Ixtarex.Engine
             High
         }
 
-        private static readonly HashSet<string> packs = new HashSet<string>();
+        public class SoundInfo
+        {
+            public float MaxDistance { get; set; } = -1f;
+            public float Length { get; set; }
+        }
+
+        private static readonly Dictionary<string, Dictionary<string, SoundInfo>> packs = new Dictionary<string, Dictionary<string, SoundInfo>>();
         private static readonly List<string> snapshots = new List<string>();
         private static readonly HashSet<string> soundMutes = new HashSet<string>();
         private static readonly HashSet<string> musicMutes = new HashSet<string>();
@@ -32,24 +43,47 @@ namespace Ixtarex.Engine
 
         public static event Action<bool> UserMusicStateChanged;
 
-        public static bool HasLoadedPacks { get { return packs.Count > 0; } }
         public static IEnumerable<string> GroupSnapshots { get { return snapshots; } }
         public static bool SoundsMuted { get { return soundMutes.Count > 0; } }
         public static bool MusicMuted { get { return musicMutes.Count > 0; } }
 
         public static void LoadPack(string pack)
         {
-            packs.Add(pack);
+            string path = "Audio/" + pack + ".voxpack";
+            if (!AssetStream.Exists(path))
+            {
+                Log.Error("Sound pack not found: " + path, "Audio");
+                return;
+            }
+            var sounds = JsonConvert.DeserializeObject<Dictionary<string, SoundInfo>>(AssetStream.ReadAllText(path));
+            lock (packs)
+                packs[pack] = sounds;
+            Log.Info("Sound pack " + pack + " loaded: " + string.Join(", ", sounds.Keys), "Audio");
         }
 
         public static void UnloadPack(string pack)
         {
-            packs.Remove(pack);
+            lock (packs)
+                packs.Remove(pack);
+        }
+
+        /// <summary>
+        /// The sound of that label in the loaded packs, or null.
+        /// </summary>
+        public static SoundInfo FindSound(string label)
+        {
+            SoundInfo sound = null;
+            lock (packs)
+                foreach (var pack in packs.Values)
+                    if (label != null && pack.TryGetValue(label, out sound))
+                        break;
+            return sound;
         }
 
         public static void PushGroupSnapshot(string name)
         {
             snapshots.Add(name);
+            Log.Info("Group snapshot " + name + " pushed: " + string.Join(", ", snapshots), "Audio");
         }
 
         /// <summary>
@@ -60,6 +94,7 @@ namespace Ixtarex.Engine
             int index = snapshots.LastIndexOf(name);
             if (index >= 0)
                 snapshots.RemoveAt(index);
+            Log.Info("Group snapshot " + name + " popped: " + string.Join(", ", snapshots), "Audio");
         }
 
         public static void ChangeReverbPreset(string name, float time)
