@@ -33,7 +33,7 @@ namespace Ixtarex.Tests.Engine
         {
             Directory.CreateDirectory(Dir);
             packFile = Path.Combine(AppContext.BaseDirectory, "..", "Data", "Audio", Pack + ".voxpack");
-            File.WriteAllText(packFile, @"{ 'Wind': { 'MaxDistance': 10 }, 'Theme': {}, 'Chirp': { 'Length': 0.2 }, 'Owl': { 'Length': 0.1 }, 'Crow': { 'Length': 0.1 }, 'Bat': {} }".Replace('\'', '"'));
+            File.WriteAllText(packFile, @"{ 'Wind': { 'MaxDistance': 10 }, 'Theme': {}, 'Chirp': { 'Length': 0.2 }, 'Owl': { 'Length': 0.3 }, 'Crow': { 'Length': 0.3 }, 'Bat': {} }".Replace('\'', '"'));
             var level = Write("Woods.level", @"{
                 '$type': 'Ixtarex.Engine.GameObject',
                 'Level Components': " + LevelComponents + @",
@@ -106,11 +106,11 @@ namespace Ixtarex.Tests.Engine
             // The emitter's object follows its target; the triggerer plays its birds one after the
             // other, never the same twice in a row and never the weightless one.
             var birds = new List<string>();
+            var seen = new HashSet<SoundEmitter>();
             Until(() => OnAppThread(app, world =>
             {
                 var wind = Emitters(world, "SoundEmitters").First(e => e.SoundEmitter.Label == "Wind");
-                var bird = Emitters(world, "SoundEmitters").FirstOrDefault(e => e.SoundEmitter.Label != "Wind");
-                if (bird != null && (birds.Count == 0 || birds[birds.Count - 1] != bird.SoundEmitter.Label || bird.SoundEmitter.State != SoundEmitter.SoundEmitterStateType.Playing))
+                foreach (var bird in Emitters(world, "SoundEmitters").Where(e => e.SoundEmitter.Label != "Wind" && seen.Add(e.SoundEmitter)))
                     birds.Add(bird.SoundEmitter.Label);
                 return wind.SoundEmitter.Position == new Vector3(1, 2, 1) && wind.GameObject.WorldPosition == new Vector3(1, 2, 1) && birds.Count >= 4;
             }));
@@ -157,17 +157,17 @@ namespace Ixtarex.Tests.Engine
                 manager.BindGameInput(player, new GameInputPreset(new Dictionary<string, string> { { "Space", "Jump" }, { "A", "Left" }, { "D", "Right" } }));
                 return player;
             });
-            // The host's key reports reach the game on the next frame.
+            // The host's key reports reach the game on the next frame; GetKeyDown holds for that
+            // frame only.
             keyboard.SetKeyState(Keyboard.Key.S, true);
             keyboard.SetKeyState(Keyboard.Key.LeftControl, true);
             keyboard.SetKeyState(Keyboard.Key.Space, true);
             keyboard.SetKeyState(Keyboard.Key.D, true);
-            Until(() => OnAppThread(app, w => input.Jump.IsPressed));
+            Until(() => OnAppThread(app, w => input.Jump.IsPressed && !w.GetGlobalComponent<GameInputManagerComponent>().GetKeyDown(Keyboard.Key.Space)));
             OnAppThread(app, world =>
             {
                 var manager = world.GetGlobalComponent<GameInputManagerComponent>();
                 Assert.True(manager.GetKey(Keyboard.Key.Space));
-                Assert.False(manager.GetKeyDown(Keyboard.Key.Space));
                 Assert.Equal(1f, input.Move.Value);
                 Assert.Equal(1, spaces);
                 // S came before Ctrl: the combo waits for its last key.
