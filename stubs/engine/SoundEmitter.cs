@@ -106,7 +106,7 @@ namespace Ixtarex.Engine
                 return;
             PlayTime = time;
             SetState(SoundEmitterStateType.Playing);
-            float length = VoxManager.FindSound(Label).Length;
+            float length = VoxManager.FindSound(Label)?.Length ?? 0f;
             var context = SynchronizationContext.Current;
             if (length > 0 && context != null)
             {
