@@ -294,3 +294,8 @@ void GameObject_BindToExistingSceneNode_private(game_object *self, const void *s
 {
 	(void)self; (void)sceneNode; (void)keepChildren;
 }
+
+/* The bracket around an actor's pose copy: the stand-in applies each transform as it is set, so
+ * there is nothing to hold back until the end. */
+void GameObject_BeginTransformUpdate_private(game_object *self) { (void)self; }
+void GameObject_EndTransformUpdate_private(game_object *self) { (void)self; }

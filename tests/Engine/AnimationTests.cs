@@ -27,11 +27,11 @@ namespace Ixtarex.Tests.Engine
             Directory.Delete(dir, true);
         }
 
-        void Play(string children, Action<GameApplication> check)
+        void Play(string children, Action<GameApplication> check, string mode = "headless:")
         {
             var level = Path.Combine(dir, "Test.level");
             File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
-            var app = Start("headless:level=" + level);
+            var app = Start(mode + "level=" + level);
             try
             {
                 Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
@@ -90,6 +90,51 @@ namespace Ixtarex.Tests.Engine
                     return time;
                 });
             });
+        }
+
+        [Fact]
+        public void ActorsFollowTheirRoleAndMapsAndCutsJoinTheirTargets()
+        {
+            File.WriteAllText(Path.Combine(dir, "map.json"), "[[\"/Actor\", \"" + Path.Combine(dir, "hero.dae") + "\"]]");
+            Play(@"'Wide': { '$type': 'Ixtarex.Engine.GameObject', 'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent' } },
+                'Close': { '$type': 'Ixtarex.Engine.GameObject', 'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent' } },
+                'Cut': { '$type': 'Ixtarex.Engine.GameObject', 'CameraCutComponent': { '$type': 'Ixtarex.Engine.CameraCutComponent' } },
+                'Role': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [1, 2, 3], 'RoleComponent': { '$type': 'Ixtarex.Engine.RoleComponent' },
+                    'Arm': { '$type': 'Ixtarex.Engine.GameObject' } },
+                'Actor': { '$type': 'Ixtarex.Engine.GameObject', 'ActorComponent': { '$type': 'Ixtarex.Engine.ActorComponent' },
+                    'Arm': { '$type': 'Ixtarex.Engine.GameObject' } },
+                'Map': { '$type': 'Ixtarex.Engine.GameObject', 'AnimationMapComponent': { '$type': 'Ixtarex.Engine.AnimationMapComponent',
+                    'Filenames': ['" + Path.Combine(dir, "map.json") + "'] } }", app =>
+            {
+                var turn = Quaternion.FromAngleAxis(Angle.FromDegrees(90), Vector3.Up);
+                OnAppThread(app, w =>
+                {
+                    var close = w.Root.GetChildByName("Close").GetComponent<CameraComponent>();
+                    w.Root.GetChildByName("Cut").GetComponent<CameraCutComponent>().Camera = close;
+                    Assert.Same(close, w.MainCamera);
+                    w.Root.GetChildByName("Actor").GetComponent<ActorComponent>().Role = w.Root.GetChildByName("Role").GetComponent<RoleComponent>();
+                    w.Root.GetChildByName("Role").GetChildByName("Arm").LocalRotation = turn;
+                    w.Root.GetChildByName("Map").GetComponent<AnimationMapComponent>().CreateAnimationBinder();
+                    return 0;
+                });
+                Frames(app, 2);
+                OnAppThread(app, w =>
+                {
+                    var actor = w.Root.GetChildByName("Actor");
+                    Assert.Equal(new Vector3(1, 2, 3), actor.WorldPosition);
+                    Assert.Equal(turn, actor.GetChildByName("Arm").LocalRotation);
+                    var binder = actor.GetComponent<AnimationBinderComponent>();
+                    Assert.True(binder.GenerateUniqueID);
+                    Assert.Equal(2, binder.ClipCount);
+                    return 0;
+                });
+            }, "");
+        }
+
+        static void Frames(GameApplication app, int count)
+        {
+            var end = OnAppThread(app, w => w.TotalFrames) + count;
+            Until(() => OnAppThread(app, w => w.TotalFrames) >= end);
         }
     }
 }
