@@ -221,5 +221,27 @@ namespace Ixtarex.Tests.Engine
                 "<GLITCHTECHNIQUEMAPS version='0.0.1'>\n<map id='a'>\n<map id='b'/>\n</map>\n</GLITCHTECHNIQUEMAPS>"));
             Assert.Contains("line '3'", e.Message);
         }
+    
+        [Fact]
+        public void LightmapBakeIsRefusedByTheLicenceCheck()
+        {
+            Play(@"'Lighting': { '$type': 'Ixtarex.Engine.GameObject', 'LightmapComponent': { '$type': 'Ixtarex.Engine.LightmapComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var lightmap = world.Root.GetChildByName("Lighting").GetComponent<LightmapComponent>();
+                // The baked file sits beside the level, named after the component.
+                Assert.Equal(Path.Combine(dir, "Test." + lightmap.Name), lightmap.LightmapFilePath);
+                var hash = lightmap.GetPrecomputeHash();
+                var prebake = lightmap.GetPrebakeHash();
+                lightmap.OutputPixelSize = 2;
+                Assert.NotEqual(hash, lightmap.GetPrecomputeHash());
+                Assert.Equal(prebake, lightmap.GetPrebakeHash());
+
+                lightmap.Bake();
+                Assert.Equal("Error", lightmap.Status);
+                Assert.False(Directory.Exists(lightmap.GetCacheDirPath()));
+                return 0;
+            }), "");
+        }
     }
 }
