@@ -131,6 +131,37 @@ namespace Ixtarex.Tests.Engine
             }, "");
         }
 
+        [Fact]
+        public void CommanderRunsEachQueuedFrameAtItsTurn()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'CommanderComponent': { '$type': 'Ixtarex.Engine.CommanderComponent' } }", app =>
+            {
+                var executed = new List<int>();
+                var target = OnAppThread(app, w =>
+                {
+                    var commander = w.Commander;
+                    commander.FrameExecuted += (s, f) => executed.Add(f.FrameId);
+                    // Frame 0 starts the session; its commands run as it is reached.
+                    var start = new CommanderComponent.Frame(0);
+                    start.AddCommand("SetState", commander, CommanderComponent.StateType.Initialized, null);
+                    start.AddCommand("SetRandomSeed", commander, 7, null);
+                    commander.AddFrame(start);
+                    var later = new CommanderComponent.Frame(3);
+                    later.AddCommand("SetRandomSeed", commander, 9, null);
+                    commander.AddFrame(later);
+                    return later.FrameId;
+                });
+                Until(() => OnAppThread(app, w => w.Commander.FrameId > target));
+                Assert.Equal(new[] { 0, target }, executed);
+                OnAppThread(app, w =>
+                {
+                    Assert.Equal(new[] { 0, target }, w.Commander.PastFrames.Select(f => f.FrameId));
+                    Assert.Equal(new FastRandom(9).NextUInt(), w.Commander.Random.NextUInt());
+                    return 0;
+                });
+            });
+        }
+
         static void Frames(GameApplication app, int count)
         {
             var end = OnAppThread(app, w => w.TotalFrames) + count;
