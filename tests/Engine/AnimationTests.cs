@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Ixtarex.Engine;
+using Ixtarex.Util;
 using Xunit;
 using static Ixtarex.Tests.Engine.StartTests;
 
@@ -157,6 +158,31 @@ namespace Ixtarex.Tests.Engine
                 {
                     Assert.Equal(new[] { 0, target }, w.Commander.PastFrames.Select(f => f.FrameId));
                     Assert.Equal(new FastRandom(9).NextUInt(), w.Commander.Random.NextUInt());
+                    return 0;
+                });
+            });
+        }
+
+        [Fact]
+        public void BinderOfSeveralFilesLoadsTheirBakedPackage()
+        {
+            File.WriteAllText(Path.Combine(dir, "jump.dae"), "<COLLADA><library_animation_clips><animation_clip id='jump' start='0' end='0.5'/></library_animation_clips></COLLADA>");
+            // The package a bake leaves beside the level, named from the binder's path with a hash
+            // that is the same in every process.
+            var package = Path.Combine(dir, "Test." + (int)HashSum.ComputeHash(".Hero.AnimationBinderComponent") + ".bdae");
+            File.WriteAllText(package, "<COLLADA><extra><library_animation_packages><animation_package id='default-package'><animations>" +
+                "<animation name='1' url='hero.dae' merge='0' /><animation name='2' url='jump.dae' merge='0' /></animations>" +
+                "<dictionaries><dictionary id='default' current='1'><clips id='Clips'>" +
+                "<clip id='walk' animation='1' clip='walk' /><clip id='jump' animation='2' clip='jump' />" +
+                "</clips></dictionary></dictionaries></animation_package></library_animation_packages></extra></COLLADA>");
+            Play(Hero().Replace("'] } }", "', '" + Path.Combine(dir, "jump.dae") + "'] } }"), app =>
+            {
+                Until(() => OnAppThread(app, w => w.Root.GetChildByName("Hero").GetComponent<AnimationBinderComponent>().ClipCount > 0));
+                OnAppThread(app, w =>
+                {
+                    var binder = w.Root.GetChildByName("Hero").GetComponent<AnimationBinderComponent>();
+                    Assert.Equal(new[] { "walk", "jump" }, Enumerable.Range(0, binder.ClipCount).Select(binder.GetClipName));
+                    Assert.Equal(500, binder.GetClipLength(1), 3);
                     return 0;
                 });
             });
