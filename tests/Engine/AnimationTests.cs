@@ -76,8 +76,15 @@ namespace Ixtarex.Tests.Engine
                 });
                 var seen = new HashSet<string>();
                 var end = DateTime.UtcNow.AddSeconds(1.5);
+                var culled = false;
                 while (DateTime.UtcNow < end)
-                    seen.Add(OnAppThread(app, w => binder.CurrentClipName + (binder.TimeScale == 0 ? "" : " scaled")));
+                    seen.Add(OnAppThread(app, w =>
+                    {
+                        culled |= binder.GameObject.GetComponent<AnimationCullerComponent>() != null;
+                        return binder.CurrentClipName + (binder.TimeScale == 0 ? "" : " scaled");
+                    }));
+                // The actor's animation is culled while the cinematic plays it, and no longer.
+                Assert.True(culled);
                 // The clip keyframes select each clip in turn while the timeline drives the time;
                 // the timeline starts again after each pass.
                 Assert.Equal(new[] { "run", "walk" }, seen.OrderBy(x => x));
@@ -86,11 +93,11 @@ namespace Ixtarex.Tests.Engine
                 {
                     var cinematic = w.Root.GetChildByName("Stage").GetComponent<CinematicComponent>();
                     cinematic.Stop();
+                    Assert.Null(binder.GameObject.GetComponent<AnimationCullerComponent>());
                     Assert.Equal(1.5f, binder.TimeScale);
-                    var time = cinematic.Time;
-                    return time;
+                    return 0;
                 });
-            });
+            }, "");
         }
 
         [Fact]

@@ -243,5 +243,21 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             }), "");
         }
+    
+        [Fact]
+        public void CullingGridBucketsByFlooredCellsAndRebucketsOnResize()
+        {
+            var grid = new CullingGrid(10, o => new Vector2(o.Position.X, o.Position.Z));
+            var west = new PvsManager.ObjectInfo { Position = new Vector3(-3, 0, 5) };
+            var east = new PvsManager.ObjectInfo { Position = new Vector3(3, 0, 5) };
+            grid.Add(west);
+            grid.Add(east);
+            Assert.Equal(new[] { west }, grid.GetValues(new Vector2(-9, 1)));
+            Assert.Equal(new[] { east }, grid.GetValues(new Vector2(9, 1)));
+            Assert.Null(grid.GetValues(new Vector2(-19, 1)));
+            grid.CellSize = 20;
+            Assert.Equal(new[] { west }, grid.GetValues(new Vector2(-19, 1)));
+            Assert.Equal(new[] { east }, grid.GetValues(new Vector2(19, 1)));
+        }
     }
 }
