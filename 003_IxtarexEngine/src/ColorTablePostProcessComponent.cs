@@ -41,9 +41,7 @@ namespace Ixtarex.Engine
 
 			// Fill colortable
 			colorTables.Clear();
-			// PostProcessEnabled only requires one table with a texture, so the list may still
-			// hold tables whose texture is null.
-			colorTables.AddRange(ColorTables);
+			colorTables.AddRange(ColorTables.Where(c => c.Texture != null));
 
 			if (colorTables.Count == 1) // If only one colortable, use it as is
 			{

@@ -367,7 +367,6 @@ public class OpacityRayCastComponent : Component
 		TransitionSpeed = 4f;
 		initialized = false;
 		opacity = 0f;
-		instanceCount = 0;
 		maxInstanceID = 8;
 		frameCount = 0;
 		objectVisible = true;
@@ -400,8 +399,7 @@ public class OpacityRayCastComponent : Component
 			matProvider.Materials.SetDepthTestEnabled(false);
 		}
 		// Staggers instances so each raycasts on a different frame of the maxInstanceID cycle. The
-		// counter is static and shared, and every constructor resets it to zero, so the stagger
-		// restarts whenever a new instance is built.
+		// counter is static and shared by every instance started.
 		frameCount = instanceCount % maxInstanceID;
 		instanceCount++;
 		initialized = false;

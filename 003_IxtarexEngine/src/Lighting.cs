@@ -33,8 +33,6 @@ namespace Ixtarex.Engine
             SetLightType_private(LightType.Directional);
             SetDisableDirectLighting(true);
             SetGenerateLightMask(true);
-            // LightUsage here is a plain auto-property that hides the base member, so this
-            // assignment does not call any base setter.
             LightUsage = LightComponent.Usage.Static;
             // This goes through the overridden setter, so the global parameter is written during
             // construction as well, using the intensity the light already has.
@@ -47,7 +45,7 @@ namespace Ixtarex.Engine
         /// </summary>
         [TemplateIgnore(true)]
         [Browsable(false)]
-        public LightComponent.Usage LightUsage { get; set; }
+        public new LightComponent.Usage LightUsage { get { return base.LightUsage; } set { base.LightUsage = value; } }
 
         /// <summary>
         /// The light color, black by default. <br />

@@ -462,14 +462,11 @@ namespace Ixtarex.Engine
 						// the next read of Materials rebuilds it from native code.
 						materials [index] = Material.FromHandle (material.Handle, false);
 					}
-					// A match returns before SendMaterialsChanged, so the event is raised only
-					// when no material had the given name.
+					SendMaterialsChanged ();
 					return;
 				}
 				index++;
 			}
-
-			SendMaterialsChanged ();
 		}
 
         public int GetGeometryHash()
@@ -795,15 +792,13 @@ namespace Ixtarex.Engine
 					return material;
 				}
 				set {
-					// When material is still null, value is only compared on the first branch, so
-					// assigning null while material is null reads material.Handle and throws. Read
-					// Material first if the cache may be empty.
-					if ((material == null && value != null) || (material.Handle != value.Handle)) {
+					// A null material clears the part's material (a zero handle).
+					if (material != value && (material == null || value == null || material.Handle != value.Handle)) {
 						material = value;
 						// This goes through MeshComponent.SetMaterial rather than the native call
 						// directly, so hardware skinning setup and the material-cache reset also
 						// happen for this part.
-						meshComponent.SetMaterial(partIndex, material.Handle);
+						meshComponent.SetMaterial(partIndex, material == null ? IntPtr.Zero : material.Handle);
 					}
 				}
 			}

@@ -192,7 +192,7 @@ namespace Ixtarex.Engine
             {
                 // If we are using deferred, then we need at least one post process
                 // so that the screen target is properly resolved, and not the back buffer.
-                filtered.Add(new PassThroughPostProcess());
+                filtered.Add(passThrough ?? (passThrough = new PassThroughPostProcess()));
             }
 
             // Creates at least RenderTargetCount targets, and more when a process needs more
@@ -378,6 +378,7 @@ namespace Ixtarex.Engine
         static int updtCount = 0;
         RenderTarget deferredTarget;
         IDeferredRenderer deferredComponent;
+        PassThroughPostProcess passThrough;
 
         private void PrepareTargets()
         {
@@ -479,6 +480,7 @@ namespace Ixtarex.Engine
 
             antialiasedTarget?.Dispose();
             antialiasedTarget = null;
+            passThrough?.Dispose();
         }
     }
 }

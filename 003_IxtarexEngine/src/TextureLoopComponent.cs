@@ -109,12 +109,12 @@ namespace Ixtarex.Engine
 			else
 			{
 				// With Length 2s and 4 textures each frame lasts 0.5s; at 1.2s the frame is 2, the
-				// next is 3, and the factor is 0.2s.
+				// next is 3, and the factor is 0.4 (0.2s into the 0.5s frame).
 				var frameLength = Length / (float)textureCount;
 				currentFrameIndex = GameMath.FloorInt(time / frameLength);
 				// The next index wraps to 0 after the last frame so the blend loops smoothly.
 				nextFrameIndex = (currentFrameIndex + 1) % textureCount;
-				frameFactor = time % frameLength;
+				frameFactor = (time % frameLength) / frameLength.Milliseconds;
 			}
 
 			UpdateParameters();
@@ -154,9 +154,9 @@ namespace Ixtarex.Engine
 			var dir = System.IO.Path.GetDirectoryName(textureFileName);
 			var name = System.IO.Path.GetFileNameWithoutExtension(textureFileName);
 			var ext = System.IO.Path.GetExtension(textureFileName);
-			// Only the first run of digits becomes the index slot; with no digits the empty match
-			// at the end adds it after the name.
-			var pattern = regex.Replace(name, "{0}", 1);
+			// Only the first run of digits becomes the index slot, padded to its width ("fx_00"
+			// gives fx_00, fx_01...); with no digits the empty match at the end adds it after the name.
+			var pattern = regex.Replace(name, m => "{0:D" + Math.Max(1, m.Length) + "}", 1);
 			pattern = System.IO.Path.Combine(dir, pattern + ext);
 
 			// Load textures

@@ -160,9 +160,9 @@ namespace Ixtarex.Engine
 
         public void PostProcess(RenderTarget source, RenderTarget target, RenderInfo renderInfo, int pass)
         {
+            tonemapMaterial.TechniqueModifiers["BasicExposure"].Enabled = BasicExposure;
             if (BasicExposure)
             {
-                tonemapMaterial.TechniqueModifiers["BasicExposure"].Enabled = true;
                 tonemapMaterial.GetParameter("basicExposureValue").SetValue(BasicExposureValue);
             }
             else

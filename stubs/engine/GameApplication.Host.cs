@@ -96,11 +96,12 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// This renderer has no graphics device.
+		/// This renderer keeps its textures (the native stand-in holds their pixels), so it is not
+		/// the null driver.
 		/// </summary>
 		public bool IsNullDriver()
 		{
-			return true;
+			return false;
 		}
 
 		public RenderStatsType RenderStats { get { return renderStats; } }

@@ -37,7 +37,16 @@ typedef struct scene_node_component {
 	int rendering_layer;
 } scene_node_component;
 
-typedef struct { scene_node_component base; } camera_component;
+/* A camera's settings (rendering.c): FOV in radians (horizontal or vertical by fov_mode), the
+ * orthogonal size while an isometric view is on, and the frustum corners last asked for. */
+typedef struct {
+	scene_node_component base;
+	float fov, near_plane, far_plane, aspect, magnification, saved_fov, ortho_w, ortho_h;
+	int fov_mode;
+	bool8 clear, orthogonal, isometric;
+	float clear_color[4], offset[2];
+	vec3 frustum[8];
+} camera_component;
 
 typedef struct world {
 	void *active_camera;
@@ -55,6 +64,8 @@ void ne_node_set_parent(node *n, node *parent);
 void ne_world_transform(const node *n, vec3 *position, quat *rotation, vec3 *scale);
 int ne_node_shown(const node *n);
 int ne_render_layers(const world *w, int *layers, int max);
+void ne_camera_init(camera_component *c);
+scene_node_component *ne_component_add(scene_node_component *self);
 #pragma GCC visibility pop
 
 #endif

@@ -6,7 +6,7 @@
 
 static scene_node_component *components;
 
-static scene_node_component *add(scene_node_component *self)
+scene_node_component *ne_component_add(scene_node_component *self)
 {
 	pthread_mutex_lock(&ne_graph_lock);
 	self->next = components;
@@ -17,12 +17,14 @@ static scene_node_component *add(scene_node_component *self)
 
 scene_node_component *SceneNodeComponent_Construct(void)
 {
-	return add(calloc(1, sizeof(scene_node_component)));
+	return ne_component_add(calloc(1, sizeof(scene_node_component)));
 }
 
 camera_component *CameraComponent_Construct(void)
 {
-	return (camera_component *)add(calloc(1, sizeof(camera_component)));
+	camera_component *self = calloc(1, sizeof(camera_component));
+	ne_camera_init(self);
+	return (camera_component *)ne_component_add(&self->base);
 }
 
 void SceneNodeComponent_Destruct(scene_node_component *self)
