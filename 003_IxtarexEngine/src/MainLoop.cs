@@ -128,7 +128,7 @@ namespace Ixtarex.Engine
 				{
 					app.BeginScene();
 					foreach(var w in app.Worlds.Where(w => !w.Headless).ToList())
-						w.Render(RenderTarget.ScreenRenderTarget, w.MainCamera);
+						w.Render(RenderTarget.ScreenRenderTarget, w.MainCamera, GameApplication.RenderFilter.Scene3D | GameApplication.RenderFilter.PostProcess);
 					app.EndScene();
 				}
 

@@ -793,7 +793,8 @@ namespace Ixtarex.Engine
 				}
 				set {
 					// A null material clears the part's material (a zero handle).
-					if (material != value && (material == null || value == null || material.Handle != value.Handle)) {
+					var current = Material;
+					if (current != value && (current == null || value == null || current.Handle != value.Handle)) {
 						material = value;
 						// This goes through MeshComponent.SetMaterial rather than the native call
 						// directly, so hardware skinning setup and the material-cache reset also

@@ -128,10 +128,19 @@ namespace Ixtarex.Engine
 			renderStats.FPS = seconds > 0 ? (int)Math.Min(int.MaxValue, 1 / seconds) : 0;
 		}
 
+		PostProcessManager postProcessManager;
+
+		/// <summary>
+		/// The native renderer's pass over the render layers of the camera's world (gameview.c).
+		/// </summary>
+		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+		static extern void GameView_Render_private(IntPtr self, IntPtr camera, [MarshalAs(UnmanagedType.U1)] bool drawDebug, [MarshalAs(UnmanagedType.U1)] bool drawEditorOnly);
+
 		/// <summary>
 		/// Renders the current world as the camera sees it into the target: the world gets the
 		/// native renderer's calls for one view (the screen is view 0), the 3D ones when the filter
-		/// and RenderFilterMask let the scene through.
+		/// and RenderFilterMask let the scene through, its render layers between them, and the
+		/// post-process chain around the layers when the filter and the mask let it through.
 		/// </summary>
 		public void Render(RenderTarget target, CameraComponent camera, RenderFilter filter, GameObject root)
 		{
@@ -140,10 +149,17 @@ namespace Ixtarex.Engine
 				return;
 			var viewId = target == null || target == RenderTarget.ScreenRenderTarget ? IntPtr.Zero : (IntPtr)RuntimeHelpers.GetHashCode(target);
 			var scene = ((int)filter & RenderFilterMask & (int)RenderFilter.Scene3D) != 0;
+			var postProcess = scene && ((int)filter & RenderFilterMask & (int)RenderFilter.PostProcess) != 0;
 			world.OnBeginRender(viewId);
 			if(scene)
 			{
 				world.OnBefore3DRender(viewId);
+				if(postProcess)
+					(postProcessManager ?? (postProcessManager = new PostProcessManager())).BeginPostProcess();
+				if(camera != null)
+					GameView_Render_private(IntPtr.Zero, ((INativeReference)camera).Self, false, false);
+				if(postProcess)
+					postProcessManager.EndPostProcess();
 				world.OnAfter3DRender(viewId);
 			}
 			world.OnEndRender();

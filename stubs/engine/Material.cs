@@ -209,7 +209,10 @@ namespace Ixtarex.Engine
                 object value;
                 lock (values)
                     values.TryGetValue(name, out value);
+                // Like the renderer's vector registers, smaller values fill the first components.
                 if (value is Vector4) return (Vector4)value;
+                if (value is Vector3) { var v = (Vector3)value; return new Vector4(v.X, v.Y, v.Z, 0); }
+                if (value is float || value is int) return new Vector4(Convert.ToSingle(value), 0, 0, 0);
                 if (value is Color) { var c = (Color)value; return new Vector4(c.R, c.G, c.B, c.A); }
                 throw new InvalidOperationException(string.Format("Parameter '{0}' holds no vector.", name));
             }

@@ -1132,3 +1132,20 @@ typedef struct { int draw_calls, triangles, fps; } render_stats;
 /* Nothing is drawn, so a view's render has no draw calls. */
 render_stats GameView_GetRenderStats(void *self) { render_stats s = { 0, 0, 0 }; return s; }
 void GameView_CaptureScreen_private(void *self) { }
+
+/* ---- The menu renderer's hooks that MenuManager's static constructor hands over (the post-process
+ * chain subscribes to its render events). Kept weak: the menus' own stand-in, where there is one,
+ * defines them and is linked instead. ---- */
+
+typedef void (*callback)(void);
+static callback menu_hooks[10];
+
+#define WEAK __attribute__((weak))
+WEAK void MenuManager_SetGetFontParamsProc(callback proc) { menu_hooks[0] = proc; }
+WEAK void MenuManager_SetOnGameSwfRenderEventProc(callback before, callback after) { menu_hooks[1] = before; menu_hooks[2] = after; }
+WEAK void MenuManager_SetGetTextureProc(callback proc) { menu_hooks[3] = proc; }
+WEAK void MenuManager_SetOnLoading(callback begin, callback end) { menu_hooks[4] = begin; menu_hooks[5] = end; }
+WEAK void MenuManager_SetPushZip(callback proc) { menu_hooks[6] = proc; }
+WEAK void MenuManager_SetPopZip(callback proc) { menu_hooks[7] = proc; }
+WEAK void MenuManager_SetHyperlinkCallback(callback proc) { menu_hooks[8] = proc; }
+WEAK void MenuManager_SetScreenConnectionCallbacks(callback connected, callback disconnected) { menu_hooks[9] = connected; (void)disconnected; }

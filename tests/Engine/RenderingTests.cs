@@ -1,0 +1,351 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Android.Content;
+using Android.OS;
+using Ixtarex.Engine;
+using XaLaunchANMP;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    // The program started with a view (no headless) on a level with a main camera, a dynamic
+    // light, the light manager and a post-process; the tests read and add to its world between
+    // frames.
+    [Collection("engine start")]
+    public class RenderingTests : IClassFixture<RenderingTests.Program>
+    {
+        public class Program : IDisposable
+        {
+            public readonly string Dir = Path.Combine(Path.GetTempPath(), "rendering-" + Guid.NewGuid().ToString("N"));
+            public readonly GameApplication App;
+
+            public Program()
+            {
+                Directory.CreateDirectory(Dir);
+                var level = Path.Combine(Dir, "Scene.level");
+                File.WriteAllText(level, @"{
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'Camera': {
+                        '$type': 'Ixtarex.Engine.GameObject',
+                        'LocalPosition': [0, 0, 10],
+                        'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent', 'Main': true, 'Near': 0.5, 'Far': 200 }
+                    },
+                    'Lamp': {
+                        '$type': 'Ixtarex.Engine.GameObject',
+                        'LocalPosition': [0, 3, 0],
+                        'PointLightComponent': { '$type': 'Ixtarex.Engine.PointLightComponent', 'LightUsage': 'Dynamic', 'LightIntensity': 2 }
+                    },
+                    'Effects': {
+                        '$type': 'Ixtarex.Engine.GameObject',
+                        'LightManagerComponent': { '$type': 'Ixtarex.Engine.LightManagerComponent' },
+                        'SaturationPostProcess': { '$type': 'Ixtarex.Engine.SaturationPostProcess', 'Saturation': 0.5 }
+                    }
+                }".Replace('\'', '"'));
+                var before = GameApplication.Instance;
+                var intent = new Intent();
+                intent.PutExtra("phantomArgs", "level=" + level);
+                new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
+                Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
+                App = GameApplication.Instance;
+                Until(() => Run(w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+            }
+
+            public void Dispose()
+            {
+                MainLoop.Stop();
+                App.GameApplicationThread.Join(TimeSpan.FromSeconds(20));
+                Directory.Delete(Dir, true);
+            }
+
+            // Runs on the application thread, between frames.
+            public T Run<T>(Func<World, T> read)
+            {
+                var result = default(T);
+                Exception error = null;
+                App.Context.Send(_ =>
+                {
+                    try
+                    {
+                        result = read(App.World);
+                    }
+                    catch (Exception e)
+                    {
+                        error = e;
+                    }
+                }, null);
+                if (error != null)
+                    throw new Exception(error.Message, error);
+                return result;
+            }
+
+            public void Frames(int count)
+            {
+                var end = Run(w => w.TotalFrames) + count;
+                Until(() => Run(w => w.TotalFrames) >= end);
+            }
+
+            public static void Until(Func<bool> condition)
+            {
+                var end = DateTime.UtcNow.AddSeconds(20);
+                while (!condition())
+                {
+                    Assert.True(DateTime.UtcNow < end, "timed out");
+                    Thread.Sleep(20);
+                }
+            }
+        }
+
+        readonly Program program;
+
+        public RenderingTests(Program program)
+        {
+            this.program = program;
+        }
+
+        static void Near(float expected, float actual, float tolerance = 1e-3f)
+        {
+            Assert.True(Math.Abs(expected - actual) <= tolerance, string.Format("expected {0}, got {1}", expected, actual));
+        }
+
+        static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-3f)
+        {
+            Assert.True((expected - actual).Length <= tolerance, string.Format("expected {0}, got {1}", expected, actual));
+        }
+
+        [Fact]
+        public void MainCameraProjectsThroughItsSettings()
+        {
+            program.Run(world =>
+            {
+                var camera = world.MainCamera;
+                Assert.True(camera.Main);
+                Assert.Equal(0.5f, camera.Near);
+                Assert.Equal(200f, camera.Far);
+
+                camera.FOVMode = CameraComponent.FOVModeType.Horizontal;
+                camera.AspectRatio = 2;
+                camera.FOV = Angle.FromDegrees(90);
+                Near(53.1301f, camera.VerticalFov.Degrees);
+                camera.FOVMode = CameraComponent.FOVModeType.Vertical;
+                Near(126.8699f, camera.HorizontalFov.Degrees);
+
+                // Looking down -Z from (0, 0, 10): the origin is the screen's centre, the engine's
+                // right (-X) is right on screen, up is up.
+                camera.FOV = Angle.FromDegrees(60);
+                var size = new Vector2(1280, 720);
+                var centre = camera.WorldToScreen(Vector3.Zero, size);
+                Near(640, centre.X);
+                Near(360, centre.Y);
+                var upRight = camera.WorldToScreen(new Vector3(-1, 1, 0), size);
+                Assert.True(upRight.X > 640 && upRight.Y < 360, upRight.ToString());
+                var line = camera.ScreenToWorld(upRight, size);
+                Near(0, (line.End - line.Start).Cross(new Vector3(-1, 1, 0) - line.Start).Length / (line.End - line.Start).Length);
+                Near(new Vector3(0, 0, 9.5f), camera.ScreenToWorld(centre, size).Start);
+
+                Assert.True(camera.IsInFrustum(Vector3.Zero));
+                Assert.False(camera.IsInFrustum(new Vector3(0, 0, 20)));
+                Assert.True(camera.IsInFrustumCone(Vector3.Zero));
+                Assert.False(camera.IsInFrustumCone(new Vector3(0, 0, -300)));
+
+                // Turned toward a point, the point is on the centre.
+                camera.LookAt(new Vector3(5, 0, 0), Vector3.Up);
+                Near(640, camera.WorldToScreen(new Vector3(5, 0, 0), size).X);
+                camera.Orbit(Vector3.Zero, Angle.FromDegrees(90), Angle.FromDegrees(0), Angle.FromDegrees(80));
+                Near(new Vector3(-10, 0, 0), camera.GameObject.WorldPosition);
+                camera.Move(0, 0, 1);
+                camera.GameObject.LocalPosition = new Vector3(0, 0, 10);
+                camera.GameObject.LocalRotation = Quaternion.Identity;
+                return 0;
+            });
+        }
+
+        struct ColoredVertex
+        {
+            [VertexPosition] public Vector3 Position;
+            [VertexColor(0)] public Color32 Color;
+        }
+
+        [Fact]
+        public void MeshPartsGiveBackTheirVerticesTrianglesAndMaterials()
+        {
+            program.Run(world =>
+            {
+                var mesh = world.Root.AddGameObject(name: "Quad").AddComponent<MeshComponent>();
+                var material = Material.FromFile("Quad.bdae");
+                var part = mesh.AddPart<ColoredVertex>(PrimitiveType.IndexedTriangleList, 4, 6, material);
+                part.SetVertices(new[]
+                {
+                    new ColoredVertex { Position = new Vector3(0, 0, 0), Color = Color32.Red },
+                    new ColoredVertex { Position = new Vector3(1, 0, 0), Color = Color32.Green },
+                    new ColoredVertex { Position = new Vector3(0, 1, 0), Color = Color32.Red },
+                    new ColoredVertex { Position = new Vector3(1, 1, 0), Color = Color32.Green },
+                });
+                part.SetIndices(new[] { 0, 1, 2, 2, 1, 3 });
+                Assert.Equal(2, part.PrimitiveCount);
+                Assert.Equal(new Vector3(1, 1, 0), mesh.GetAllVertexPositions()[3]);
+                Assert.Equal(Color32.Green, mesh.GetAllVertexColors()[1]);
+                Assert.Equal(new[] { 0, 1, 2, 2, 1, 3 }, mesh.GetAllTriangleIndices());
+                Assert.Equal(new Vector3(1, 1, 0), mesh.GetAllTriangles()[5]);
+                Assert.Equal(material.Handle, mesh.Materials.Single().Handle);
+
+                // One notice per material replaced; a name no material has changes nothing.
+                var notices = 0;
+                mesh.OnMaterialsChanged += (s, e) => notices++;
+                var other = Material.FromFile("Other.bdae");
+                mesh.OverrideMaterial("Quad.bdae", other, true);
+                Assert.Equal(1, notices);
+                Assert.Equal(other.Handle, mesh.Materials.Single().Handle);
+                mesh.OverrideMaterial("Missing.bdae", material, false);
+                Assert.Equal(1, notices);
+
+                // A part's material can be cleared.
+                part.Material = null;
+                Assert.Null(part.Material);
+                Assert.Equal(2, notices);
+                mesh.GameObject.Destroy();
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void TexturesKeepTheirPixelsThroughTheRawFormatAndTheirSamplingSettings()
+        {
+            var file = Path.Combine(program.Dir, "Height.16f");
+            program.Run(world =>
+            {
+                var texture = Texture2D.FromGenerator(3, 2, (x, y) => new Color(x, y, 0.5f, 1), PixelFormat.RGBA16F);
+                texture.Save(file);
+                var loaded = (Texture2D)Texture.FromFile(file);
+                Assert.Equal(3, loaded.Width);
+                Assert.Equal(PixelFormat.RGBA16F, loaded.Format);
+                byte[] saved = new byte[texture.Levels[0].SizeInBytes], read = new byte[loaded.Levels[0].SizeInBytes];
+                texture.Levels[0].GetPixels(saved);
+                loaded.Levels[0].GetPixels(read);
+                Assert.Equal(saved, read);
+                Assert.Throws<FileNotFoundException>(() => Texture.FromFile(Path.Combine(program.Dir, "Missing.16f")));
+
+                loaded.Filter = TextureFilter.Point;
+                Assert.Equal(TextureFilter.Point, loaded.Filter);
+                loaded.Filter = TextureFilter.Linear;
+                Assert.Equal(TextureFilter.Linear, loaded.Filter);
+                Texture.DefaultAnisotropy = 4;
+                loaded.Filter = TextureFilter.Anisotropic;
+                Assert.Equal(TextureFilter.Anisotropic, loaded.Filter);
+                loaded.WrapMode = TextureWrap.Mirror;
+                Assert.Equal(TextureWrap.Mirror, loaded.WrapMode);
+                texture.Dispose();
+                loaded.Dispose();
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void TextureLoopStepsThroughItsNumberedFramesWithAFactorWithinTheFrame()
+        {
+            program.Run(world =>
+            {
+                for (int i = 0; i < 2; i++)
+                    using (var frame = Texture2D.FromGenerator(1, 1, (x, y) => Color.White, PixelFormat.RGBA16F))
+                        frame.Save(Path.Combine(program.Dir, string.Format("fx_{0:D2}.16f", i)));
+                var quad = world.Root.AddGameObject(name: "Loop");
+                quad.AddComponent<MeshComponent>().AddPart<ColoredVertex>(PrimitiveType.TriangleList, 3, 0, Material.FromFile("Loop.bdae"));
+                var loop = quad.AddComponent<TextureLoopComponent>();
+                loop.FactorParameterName = "factor";
+                loop.Length = Time.FromSeconds(100);
+                loop.TextureFileName = Path.Combine(program.Dir, "fx_00.16f");
+                return 0;
+            });
+            program.Frames(3);
+            program.Run(world =>
+            {
+                var quad = world.Root.GetChildByName("Loop");
+                var factor = quad.GetComponent<MeshComponent>().Materials.Single().GetParameter("factor").GetVector4().X;
+                Assert.True(factor > 0 && factor < 1, factor.ToString());
+                quad.Destroy();
+                return 0;
+            });
+        }
+
+        // A post-process of the test that notes each pass it is run for.
+        public class RecordingPostProcess : Component, IPostProcess
+        {
+            public static readonly List<Tuple<string, RenderTarget, RenderTarget, int>> Passes = new List<Tuple<string, RenderTarget, RenderTarget, int>>();
+            public string Layer = "";
+            public int Count = 1;
+
+            public void PostProcess(RenderTarget source, RenderTarget target, RenderInfo renderInfo, int pass)
+            {
+                lock (Passes)
+                    Passes.Add(Tuple.Create(Layer, source, target, pass));
+            }
+
+            public bool PostProcessEnabled => true;
+            public string RenderLayer => Layer;
+            public int PostProcessPassCount => Count;
+        }
+
+        [Fact]
+        public void PostProcessesRunInLayerOrderThroughTheRingOfTargetsToTheScreen()
+        {
+            program.Run(world =>
+            {
+                var effects = world.Root.AddGameObject(name: "Chain");
+                effects.AddComponent<RecordingPostProcess>().Count = 2;
+                effects.AddComponent<RecordingPostProcess>().Layer = "Default";
+                return 0;
+            });
+            program.Frames(2);
+            var passes = program.Run(world =>
+            {
+                world.Root.GetChildByName("Chain").Destroy();
+                lock (RecordingPostProcess.Passes)
+                {
+                    var frame = RecordingPostProcess.Passes.Skip(RecordingPostProcess.Passes.Count - 3).ToList();
+                    RecordingPostProcess.Passes.Clear();
+                    return frame;
+                }
+            });
+            Assert.Equal(new[] { "Default", "", "" }, passes.Select(p => p.Item1));
+            Assert.Equal(new[] { 0, 0, 1 }, passes.Select(p => p.Item4));
+            // Between them the level's saturation pass (no layer) went from the second target of
+            // the ring back to the first; each pass reads what the one before wrote.
+            Assert.NotSame(passes[0].Item2, passes[0].Item3);
+            Assert.Same(passes[0].Item2, passes[1].Item2);
+            Assert.Same(passes[0].Item3, passes[1].Item3);
+            Assert.Same(passes[1].Item3, passes[2].Item2);
+            Assert.Same(RenderTarget.ScreenRenderTarget, passes[2].Item3);
+        }
+
+        [Fact]
+        public void LightManagerWritesTheSelectedLightToTheGlobalParameters()
+        {
+            program.Frames(2);
+            Assert.Equal(new Vector4(0, 3, 0, 0), Material.GetGlobalParameter("light1Position").GetVector4());
+            Assert.Equal(2f, Material.GetGlobalParameter("light1Intensity").GetVector4().X);
+            Assert.Equal(1f, Material.GetGlobalParameter("light1Enable").GetVector4().X);
+
+            // A light with priority wins over a brighter one without.
+            program.Run(world =>
+            {
+                var far = world.Root.AddGameObject(name: "Far", position: new Vector3(0, 0, -50)).AddComponent<PointLightComponent>();
+                far.LightUsage = LightComponent.Usage.Dynamic;
+                far.HasPriority = true;
+                far.LightIntensity = 0.5f;
+                var dominant = world.Root.AddGameObject(name: "Sun").AddComponent<DominantDirectionalLightComponent>();
+                Assert.Equal(LightComponent.Usage.Static, ((LightComponent)dominant).LightUsage);
+                return 0;
+            });
+            program.Frames(2);
+            Assert.Equal(new Vector4(0, 0, -50, 0), Material.GetGlobalParameter("light1Position").GetVector4());
+            program.Run(world =>
+            {
+                world.Root.GetChildByName("Far").Destroy();
+                world.Root.GetChildByName("Sun").Destroy();
+                return 0;
+            });
+        }
+    }
+}
