@@ -475,7 +475,8 @@ int MeshComponent_CreateMeshPart_private(mesh_component *self, int primitive, in
 	p->vertex_count = vertexCount;
 	p->index_count = indexCount;
 	p->descriptor = descriptor;
-	p->material = material;
+	/* Without a material the part gets a default one of its own (a handle the engine wraps). */
+	p->material = material ? material : malloc(1);
 	p->vertices = calloc(vertexCount > 0 ? vertexCount : 1, descriptor.stride > 0 ? descriptor.stride : 1);
 	p->indices = calloc(indexCount > 0 ? indexCount : 1, sizeof(unsigned short));
 	int elements = primitive == INDEXED_TRIANGLE_LIST ? indexCount : vertexCount;
