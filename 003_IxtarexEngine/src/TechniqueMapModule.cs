@@ -65,7 +65,7 @@ namespace Ixtarex.Engine
         /// <returns>The TechniqueMapModule constructed from the given text.</returns>
         public static TechniqueMapModule FromString(string text)
         {
-            XDocument doc = XDocument.Parse(text);
+            XDocument doc = XDocument.Parse(text, LoadOptions.SetLineInfo);
 
             // Checks the root element name exactly; a document with a namespace on the root will
             // fail this check.

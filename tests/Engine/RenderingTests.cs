@@ -347,5 +347,33 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             });
         }
+
+        [Fact]
+        public void TechniqueMapManagerMergesTheMapsOfItsComponentsAndSelectsOneByName()
+        {
+            var low = Path.Combine(program.Dir, "Low.xml");
+            var high = Path.Combine(program.Dir, "High.xml");
+            var bad = Path.Combine(program.Dir, "Bad.xml");
+            File.WriteAllText(low, "<GLITCHTECHNIQUEMAPS version='0.0.1'><map id='Low'><rule from='Lit' to='Unlit'/></map></GLITCHTECHNIQUEMAPS>");
+            File.WriteAllText(high, "<GLITCHTECHNIQUEMAPS version='0.0.1'><map id='High'><group ref='2'><rule to='Lit'/></group></map></GLITCHTECHNIQUEMAPS>");
+            File.WriteAllText(bad, "<GLITCHTECHNIQUEMAPS version='0.0.1'>\n<map id='Low'/>\n<rule to='Lit'/>\n</GLITCHTECHNIQUEMAPS>");
+            program.Run(world =>
+            {
+                var maps = world.Root.AddGameObject(name: "Maps");
+                var manager = maps.AddComponent<TechniqueMapManagerComponent>();
+                maps.AddComponent<TechniqueMapComponent>().FileName = low;
+                maps.AddComponent<TechniqueMapComponent>().FileName = high;
+                Assert.Equal(new[] { "High", "Low" }, manager.CurrentChoices.Keys.OrderBy(k => k));
+                Assert.Null(manager.Current);
+                manager.Current = "High";
+                Assert.Equal("High", manager.Current);
+                Assert.Equal(2, TechniqueMapModule.FromString(manager.Module.ToString()).Maps["High"].Rules.Single().Group);
+
+                var error = Assert.Throws<GraphicsException>(() => TechniqueMapModule.FromFile(bad));
+                Assert.Contains("line '3'", error.Message);
+                maps.Destroy();
+                return 0;
+            });
+        }
     }
 }
