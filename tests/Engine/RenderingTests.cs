@@ -297,17 +297,20 @@ namespace Ixtarex.Tests.Engine
                 effects.AddComponent<RecordingPostProcess>().Layer = "Default";
                 return 0;
             });
-            program.Frames(2);
-            var passes = program.Run(world =>
+            Func<List<Tuple<string, RenderTarget, RenderTarget, int>>> lastFrame = () =>
             {
-                world.Root.GetChildByName("Chain").Destroy();
-                lock (RecordingPostProcess.Passes)
+                program.Frames(2);
+                return program.Run(world =>
                 {
-                    var frame = RecordingPostProcess.Passes.Skip(RecordingPostProcess.Passes.Count - 3).ToList();
-                    RecordingPostProcess.Passes.Clear();
-                    return frame;
-                }
-            });
+                    lock (RecordingPostProcess.Passes)
+                    {
+                        var frame = RecordingPostProcess.Passes.Skip(RecordingPostProcess.Passes.Count - 3).ToList();
+                        RecordingPostProcess.Passes.Clear();
+                        return frame;
+                    }
+                });
+            };
+            var passes = lastFrame();
             Assert.Equal(new[] { "Default", "", "" }, passes.Select(p => p.Item1));
             Assert.Equal(new[] { 0, 0, 1 }, passes.Select(p => p.Item4));
             // Between them the level's saturation pass (no layer) went from the second target of
@@ -317,6 +320,21 @@ namespace Ixtarex.Tests.Engine
             Assert.Same(passes[0].Item3, passes[1].Item3);
             Assert.Same(passes[1].Item3, passes[2].Item2);
             Assert.Same(RenderTarget.ScreenRenderTarget, passes[2].Item3);
+            Assert.Equal(1280, passes[0].Item2.Width);
+
+            // The ring follows the render target scale.
+            PostProcessManager.RenderTargetSizeScale = 0.5f;
+            try
+            {
+                passes = lastFrame();
+                Assert.Equal(new[] { 640, 640 }, new[] { passes[0].Item2.Width, passes[0].Item3.Width });
+                Assert.Equal(360, passes[0].Item2.Height);
+            }
+            finally
+            {
+                PostProcessManager.RenderTargetSizeScale = 1;
+                program.Run(world => { world.Root.GetChildByName("Chain").Destroy(); return 0; });
+            }
         }
 
         [Fact]
