@@ -752,13 +752,14 @@ void *MeshRendererComponent_GetMaterial_private(mesh_renderer_component *self) {
 void MeshRendererComponent_SetMaterial_private(mesh_renderer_component *self, void *material) { self->material = material; }
 void MeshRendererComponent_Update_private(mesh_renderer_component *self) { }
 
-/* ---- Textures: levels of pixels in their format, kept by name ---- */
+/* ---- Textures: levels of pixels in their format, kept by name; each handle given out holds a
+ * reference, and the last release frees the texture ---- */
 
 enum { TT_2D, TT_3D, TT_CUBE };
 
 typedef struct texture {
 	char *name, *debug_name;
-	int type, width, height, depth, format, levels, min_filter, mag_filter, wrap;
+	int type, width, height, depth, format, levels, min_filter, mag_filter, wrap, refs;
 	float anisotropy;
 	unsigned char *pixels[16][6];
 	struct texture *next;
@@ -786,6 +787,7 @@ static texture *texture_new(const char *name, int type, int width, int height, i
 	t->name = copy_string(name);
 	t->debug_name = copy_string(name);
 	t->type = type;
+	t->refs = 1;
 	t->width = width;
 	t->height = height;
 	t->depth = depth;
@@ -827,6 +829,8 @@ texture *Texture_GetGlitchTexture_private(const char *name)
 	texture *t = textures;
 	while (t && strcmp(t->name, name))
 		t = t->next;
+	if (t)
+		t->refs++;
 	pthread_mutex_unlock(&textures_lock);
 	return t;
 }
@@ -845,12 +849,15 @@ texture *Texture_LoadGlitchTexture_private(const char *fileName, int options)
 void Texture_Release_private(texture *self)
 {
 	pthread_mutex_lock(&textures_lock);
+	int left = --self->refs;
 	texture **link = &textures;
-	while (*link && *link != self)
+	while (!left && *link && *link != self)
 		link = &(*link)->next;
-	if (*link)
+	if (!left && *link)
 		*link = self->next;
 	pthread_mutex_unlock(&textures_lock);
+	if (left)
+		return;
 	for (int l = 0; l < 16; l++)
 		for (int f = 0; f < 6; f++)
 			free(self->pixels[l][f]);

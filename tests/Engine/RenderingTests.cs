@@ -393,5 +393,42 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             });
         }
+
+        // Notes the views it is rendered in.
+        public class RenderRecorder : Component
+        {
+            public readonly List<IntPtr> Views = new List<IntPtr>();
+
+            public override void OnRender(RenderInfo renderInfo)
+            {
+                Views.Add(renderInfo.ViewId);
+            }
+        }
+
+        [Fact]
+        public void RenderTargetComponentRendersItsCameraIntoItsNamedTexture()
+        {
+            var recorder = program.Run(world =>
+            {
+                var mirror = world.Root.AddGameObject(name: "Mirror");
+                mirror.AddComponent<CameraComponent>();
+                var target = mirror.AddComponent<RenderTargetComponent>();
+                target.Width = 64;
+                target.Height = 32;
+                target.OutputTextureName = "MirrorView";
+                return mirror.AddComponent<RenderRecorder>();
+            });
+            program.Frames(2);
+            program.Run(world =>
+            {
+                Assert.Contains(IntPtr.Zero, recorder.Views);
+                Assert.Contains(recorder.Views, v => v != IntPtr.Zero);
+                using (var texture = Texture.FromName("MirrorView"))
+                    Assert.Equal(new[] { 64, 32 }, new[] { texture.Width, texture.Height });
+                world.Root.GetChildByName("Mirror").Destroy();
+                Assert.Null(Texture.FromName("MirrorView"));
+                return 0;
+            });
+        }
     }
 }
