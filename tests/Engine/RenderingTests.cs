@@ -430,5 +430,45 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             });
         }
+
+        [Fact]
+        public void IBLManagerWeightsTheProbesAroundTheCameraWithTheGlobalOne()
+        {
+            Func<Vector4> normalization = () =>
+            {
+                program.Frames(2);
+                return Material.GetGlobalParameter("envMapNormFactor").GetVector4();
+            };
+            program.Run(world =>
+            {
+                // The manager is a level component; the world finds it there.
+                world.LevelComponents.AddComponent<IBLManagerComponent>();
+                world.Root.AddGameObject(name: "Probes").AddComponent<IBLGlobalProbeComponent>().EnvMapAverageColor = new Color(0.5f, 0.25f, 1, 1);
+                var near = world.Root.AddGameObject(name: "Near", position: new Vector3(0, 0, -4)).AddComponent<IBLReflectionProbeComponent>();
+                near.TransitionLength = 4;
+                return 0;
+            });
+            try
+            {
+                // Out of the probe's reach (14 from the camera) only the global probe's colour counts.
+                Assert.Equal(new Vector4(2, 4, 1, 0), normalization());
+                // 2 out of 4 past the probe: the probe and the global one weigh half each.
+                program.Run(world => world.Root.GetChildByName("Near").LocalPosition = new Vector3(0, 0, 8));
+                var factor = normalization();
+                Near(1 / 0.75f, factor.X);
+                Near(1 / 0.625f, factor.Y);
+                Near(1, factor.Z);
+            }
+            finally
+            {
+                program.Run(world =>
+                {
+                    world.Root.GetChildByName("Near").Destroy();
+                    world.Root.GetChildByName("Probes").Destroy();
+                    world.LevelComponents.RemoveComponent<IBLManagerComponent>();
+                    return 0;
+                });
+            }
+        }
     }
 }
