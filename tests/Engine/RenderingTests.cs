@@ -292,6 +292,8 @@ namespace Ixtarex.Tests.Engine
         {
             program.Run(world =>
             {
+                // The level's saturation pass is off (at 1) for this test.
+                world.Root.GetChildByName("Effects").GetComponent<SaturationPostProcess>().Saturation = 1;
                 var effects = world.Root.AddGameObject(name: "Chain");
                 effects.AddComponent<RecordingPostProcess>().Count = 2;
                 effects.AddComponent<RecordingPostProcess>().Layer = "Default";
@@ -313,11 +315,10 @@ namespace Ixtarex.Tests.Engine
             var passes = lastFrame();
             Assert.Equal(new[] { "Default", "", "" }, passes.Select(p => p.Item1));
             Assert.Equal(new[] { 0, 0, 1 }, passes.Select(p => p.Item4));
-            // Between them the level's saturation pass (no layer) went from the second target of
-            // the ring back to the first; each pass reads what the one before wrote.
+            // Each pass reads what the one before wrote, the ring's two targets in turn.
             Assert.NotSame(passes[0].Item2, passes[0].Item3);
-            Assert.Same(passes[0].Item2, passes[1].Item2);
-            Assert.Same(passes[0].Item3, passes[1].Item3);
+            Assert.Same(passes[0].Item3, passes[1].Item2);
+            Assert.Same(passes[0].Item2, passes[1].Item3);
             Assert.Same(passes[1].Item3, passes[2].Item2);
             Assert.Same(RenderTarget.ScreenRenderTarget, passes[2].Item3);
             Assert.Equal(1280, passes[0].Item2.Width);
@@ -333,7 +334,12 @@ namespace Ixtarex.Tests.Engine
             finally
             {
                 PostProcessManager.RenderTargetSizeScale = 1;
-                program.Run(world => { world.Root.GetChildByName("Chain").Destroy(); return 0; });
+                program.Run(world =>
+                {
+                    world.Root.GetChildByName("Chain").Destroy();
+                    world.Root.GetChildByName("Effects").GetComponent<SaturationPostProcess>().Saturation = 0.5f;
+                    return 0;
+                });
             }
         }
 
