@@ -476,5 +476,41 @@ namespace Ixtarex.Tests.Engine
                 });
             }
         }
+
+        [Fact]
+        public void IrradianceManagerHandsMeshMaterialsTheModulesIrradianceAtTheirPosition()
+        {
+            // Two baked points with band 0 of 1 and 3 in every channel; the mesh halfway between.
+            var module = Path.Combine(program.Dir, "Level.irr");
+            using (var writer = new BinaryWriter(File.Create(module)))
+            {
+                writer.Write(2);
+                foreach (var z in new[] { 0f, 20f })
+                {
+                    writer.Write(0f); writer.Write(0f); writer.Write(z);
+                    for (int i = 0; i < 27; i++)
+                        writer.Write(i < 3 ? 1 + z / 10 : 0f);
+                }
+            }
+            program.Run(world =>
+            {
+                world.LevelComponents.AddComponent<IrradianceManagerComponent>().ModuleFileName = module;
+                var material = Material.FromFile("Lit.bdae");
+                material.GetParameter("cAr").SetValue(new Vector4(0, 0, 0, 0));
+                world.Root.AddGameObject(name: "Lit", position: new Vector3(0, 0, 10)).AddComponent<MeshComponent>()
+                    .AddPart<ColoredVertex>(PrimitiveType.TriangleList, 3, 0, material);
+                return 0;
+            });
+            program.Frames(2);
+            program.Run(world =>
+            {
+                var material = world.Root.GetChildByName("Lit").GetComponent<MeshComponent>().Materials.Single();
+                Near(0.282095f * 2, material.GetParameter("cAr").GetVector4().W);
+                Near(0.282095f * 2, material.GetParameter("cAb").GetVector4().W);
+                world.Root.GetChildByName("Lit").Destroy();
+                world.LevelComponents.RemoveComponent<IrradianceManagerComponent>();
+                return 0;
+            });
+        }
     }
 }
