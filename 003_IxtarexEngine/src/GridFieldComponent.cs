@@ -73,12 +73,15 @@ namespace Ixtarex.Engine {
 
         /// <summary>
         /// The first set of SerializationData only stores the text, so it is applied again here
-        /// once the component exists.
+        /// once the component exists; from then on every set is parsed.
         /// </summary>
         protected override void OnCreate() {
             base.OnCreate();
 
-            this.SerializationData = this.serializationData;
+            var stored = this.serializationData;
+            this.serializationData = "";
+            if (stored != null)
+                this.SerializationData = stored;
         }
 
         [TemplateIgnore(true)]
@@ -105,8 +108,8 @@ namespace Ixtarex.Engine {
                                      this.Field.Bounds.MinX, this.Field.Bounds.MinY, this.Field.Bounds.MaxX, this.Field.Bounds.MaxY, data);
             }
             set {
-                // The first assignment, made while loading, is only kept until OnCreate; from then
-                // on null marks that it has not yet been applied.
+                // An assignment before OnCreate, made while loading, is only kept until OnCreate
+                // (null until OnCreate has run).
                 if (this.serializationData == null) {
                     this.serializationData = value;
                     return;

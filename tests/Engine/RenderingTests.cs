@@ -512,5 +512,25 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             });
         }
+
+        public class GridOfInts : GridFieldComponent<int>
+        {
+        }
+
+        [Fact]
+        public void GridFieldReadsAndWritesItsRunLengthText()
+        {
+            program.Run(world =>
+            {
+                var grid = world.Root.AddGameObject(name: "Grid").AddComponent<GridOfInts>();
+                var text = "[GridFieldRLE (0, -1, 2, 0) Int32[7*2,0*3,4*1]]";
+                grid.SerializationData = text;
+                Assert.Equal(7, grid.GetValueAt(new Vector2(6, -1)));
+                Assert.Equal(4, grid.GetValueAt(new Vector2(14, 4)));
+                Assert.Equal(text, grid.SerializationData);
+                grid.GameObject.Destroy();
+                return 0;
+            });
+        }
     }
 }
