@@ -1,0 +1,315 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.Content;
+using Android.OS;
+using Ixtarex.Engine;
+using Ixtarex.Templates;
+using XaLaunchANMP;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    // Counts the frame callbacks a component gets, in the order the world gives them.
+    public class Ticker : Component
+    {
+        public static readonly List<string> Updates = new List<string>();
+        public int Constant;
+        public int Post;
+
+        public override void OnUpdate()
+        {
+            lock (Updates)
+                Updates.Add(GameObject.Name);
+        }
+
+        public override void OnConstantUpdate()
+        {
+            Constant++;
+        }
+
+        public override void OnPostUpdate()
+        {
+            Post++;
+        }
+    }
+
+    // The engine started once from a level of the test's, as the Android host starts it, with a
+    // view (pools serve worlds that are not headless).
+    public class StartedEngine : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "core-" + Guid.NewGuid().ToString("N"));
+        public readonly GameApplication App;
+
+        public StartedEngine()
+        {
+            Directory.CreateDirectory(Dir);
+            var level = Write("Core.level", @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'First': { '$type': 'Ixtarex.Engine.GameObject', 'Ticker': { '$type': 'Ixtarex.Tests.Engine.Ticker' } },
+                'Second': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'LocalPosition': [1, 0, 0],
+                    'Ticker': { '$type': 'Ixtarex.Tests.Engine.Ticker' },
+                    'Inner': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 2, 0] }
+                }
+            }");
+            var before = GameApplication.Instance;
+            var intent = new Intent();
+            intent.PutExtra("phantomArgs", "level=" + level);
+            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
+            Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
+            App = GameApplication.Instance;
+            Until(() => Run(w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+        }
+
+        public string Write(string name, string json)
+        {
+            var path = Path.Combine(Dir, name);
+            File.WriteAllText(path, json.Replace('\'', '"'));
+            return path;
+        }
+
+        public static void Until(Func<bool> condition)
+        {
+            var end = DateTime.UtcNow.AddSeconds(20);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        // Runs on the application thread, between frames.
+        public T Run<T>(Func<World, T> read)
+        {
+            var result = default(T);
+            Exception error = null;
+            App.Context.Send(_ =>
+            {
+                try
+                {
+                    result = read(App.World);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            }, null);
+            if (error != null)
+                throw new AggregateException(error);
+            return result;
+        }
+
+        public void Run(Action<World> act)
+        {
+            Run(w =>
+            {
+                act(w);
+                return 0;
+            });
+        }
+
+        public void Dispose()
+        {
+            MainLoop.Stop();
+            Assert.True(App.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    [Collection("engine start")]
+    public class CoreJobTests : IClassFixture<StartedEngine>
+    {
+        readonly StartedEngine engine;
+
+        public CoreJobTests(StartedEngine engine)
+        {
+            this.engine = engine;
+        }
+
+        static bool Near(Vector3 a, Vector3 b)
+        {
+            var d = a - b;
+            return d.X * d.X + d.Y * d.Y + d.Z * d.Z < 1e-6f;
+        }
+
+        [Fact]
+        public void ObjectsFromTemplatesAreBuiltFoundOrderedAndSavedWithTheirLayers()
+        {
+            var basePath = engine.Write("Crate.tx", @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Ticker': { '$type': 'Ixtarex.Tests.Engine.Ticker' },
+                'Lid': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 1, 0] }
+            }");
+            var derived = engine.Write("BigCrate.tx", "{ '$base': '" + basePath.Replace("\\", "/") + "', 'Lid': { 'LocalPosition': [0, 3, 0] } }");
+            var saved = Path.Combine(engine.Dir, "Saved.level");
+            // A world of its own, headless: no camera is saved with it.
+            var world = engine.Run(w => new World(headless: true));
+            engine.Run(_ =>
+            {
+                // The world makes the object unrooted; it joins the scene under a parent.
+                var crate = world.CreateObjectFromFile(derived, "Crate", new Vector3(5, 0, 0), Quaternion.Identity);
+                crate.Parent = world.Root;
+                var lid = crate.GetChildByName("Lid");
+                Assert.Equal("/Crate/Lid", lid.Path);
+                Assert.Same(lid, world.Root.FindObject("Crate/Lid"));
+                Assert.Equal(new Vector3(5, 3, 0), lid.WorldPosition);
+                Assert.Same(crate.GetComponent<Ticker>(), world.Root.FindComponent<Ticker>("Crate/Ticker"));
+                var second = world.Root.AddGameObjectFromFile(basePath, "Crate", options: CreateOptions.RenameDuplicate);
+                Assert.Equal("Crate#2", second.Name);
+                Assert.Equal(crate.ChildIndex + 1, second.ChildIndex);
+                Assert.Equal(new Vector3(0, 1, 0), second.GetChildByName("Lid").WorldPosition);
+
+                var tag = crate.AddComponent<Ticker>();
+                crate.SetComponentIndex(tag, 0);
+                Assert.Equal(0, crate.GetComponentInstanceIndex(tag));
+                crate.RemoveComponent(tag);
+                Assert.Single(crate.GetComponents<Ticker>());
+                Assert.Equal(new[] { crate, lid }, crate.EnumerateRecursively(o => o.Name != "Ticker"));
+
+                ((ITemplatable)lid).TemplateLayer = "Art";
+                // A templated object saves what is marked as its own, as an editor marks a move.
+                crate.SetTemplateOverride("LocalPosition", true);
+                second.Destroy();
+                world.SaveToFile(saved);
+            });
+            Assert.True(File.Exists(Path.Combine(engine.Dir, "Saved.Art.layer")));
+            var loaded = TObject.FromFile(saved);
+            try
+            {
+                Assert.Equal("Art", loaded.Node("Crate").Node("Lid").Node(TNode.LayerName).GetValue<string>());
+                engine.Run(_ =>
+                {
+                    var copy = world.CreateObject(loaded, "Copy");
+                    Assert.Equal(new Vector3(5, 3, 0), copy.FindObject("Crate/Lid").WorldPosition);
+                    Assert.NotNull(copy.FindComponent<Ticker>("Crate/Ticker"));
+                    Assert.Equal(new[] { "Crate" }, copy.Children.Select(c => c.Name));
+                    world.Dispose();
+                });
+            }
+            finally
+            {
+                TemplateManager.Default.ReleaseTemplate(loaded);
+            }
+        }
+
+        [Fact]
+        public void FramesUpdateInSceneOrderAndStopWhilePaused()
+        {
+            engine.Run(w =>
+            {
+                lock (Ticker.Updates)
+                    Ticker.Updates.Clear();
+            });
+            StartedEngine.Until(() =>
+            {
+                lock (Ticker.Updates)
+                    return Ticker.Updates.Count >= 4;
+            });
+            lock (Ticker.Updates)
+                Assert.Equal(new[] { "First", "Second", "First", "Second" }, Ticker.Updates.Where(n => n == "First" || n == "Second").Take(4));
+            engine.Run(w =>
+            {
+                var first = w.Root.FindComponent<Ticker>("First/Ticker");
+                Assert.True(first.Post > 0);
+                Assert.True(first.Constant > 0);
+                w.Root.FindComponent<Ticker>("Second/Ticker").UpdateOnPause = true;
+                w.Pause();
+            });
+            StartedEngine.Until(() => engine.Run(w => w.Paused));
+            var (frames, time) = engine.Run(w =>
+            {
+                lock (Ticker.Updates)
+                    Ticker.Updates.Clear();
+                return (w.TotalFrames, w.TotalTime.Seconds);
+            });
+            StartedEngine.Until(() =>
+            {
+                lock (Ticker.Updates)
+                    return Ticker.Updates.Count >= 2;
+            });
+            engine.Run(w =>
+            {
+                // Only the UpdateOnPause component runs while paused, and time stands still.
+                lock (Ticker.Updates)
+                    Assert.All(Ticker.Updates, n => Assert.Equal("Second", n));
+                Assert.Equal(frames, w.TotalFrames);
+                Assert.Equal(time, w.TotalTime.Seconds);
+                w.TimeSpeed = 0;
+                w.Unpause();
+            });
+            StartedEngine.Until(() => engine.Run(w => w.TotalFrames > frames + 2));
+            engine.Run(w =>
+            {
+                Assert.Equal(time, w.TotalTime.Seconds);
+                Assert.Equal(0, w.DeltaTime.Seconds);
+                w.TimeSpeed = 1;
+            });
+        }
+
+        [Fact]
+        public void TransformsComposeThroughParentsAndRotateInEachSpace()
+        {
+            engine.Run(w =>
+            {
+                var second = w.Root.GetChildByName("Second");
+                var inner = second.GetChildByName("Inner");
+                var quarter = Quaternion.FromAngleAxis(Angle.FromDegrees(90), new Vector3(0, 0, 1));
+                second.LocalRotation = quarter;
+                Assert.True(Near(new Vector3(-1, 0, 0), inner.WorldPosition), inner.WorldPosition.ToString());
+                // In object space a turn about the object's own X (the world's Y after the quarter
+                // turn about Z) comes after its rotation.
+                var turn = Quaternion.FromAngleAxis(Angle.FromDegrees(90), new Vector3(1, 0, 0));
+                second.Rotate(turn, GameObject.Space.Object);
+                Assert.True(Near(quarter * (turn * Vector3.Up), second.WorldRotation * Vector3.Up));
+                second.LocalRotation = Quaternion.Identity;
+                second.Rotate(quarter);
+                Assert.True(Near(new Vector3(-1, 0, 0), inner.WorldPosition));
+                second.LocalRotation = Quaternion.Identity;
+            });
+        }
+
+        [Fact]
+        public void PooledObjectReturnsToItsPoolAndIsSpawnedAgain()
+        {
+            var path = engine.Write("Bullet.tx", "{ '$type': 'Ixtarex.Engine.GameObject' }");
+            engine.Run(w =>
+            {
+                var template = w.LoadTemplateObjectAsync(path).Result;
+                w.Preload(template, 2);
+                var pool = w.GetGameObjectPool(template);
+                var bullet = w.CreateObject(template, "Bullet", new Vector3(1, 2, 3));
+                Assert.Equal(1, pool.UsedCount);
+                Assert.Equal(new Vector3(1, 2, 3), bullet.WorldPosition);
+                bullet.Destroy();
+                Assert.Equal(0, pool.UsedCount);
+                Assert.False(bullet.Enabled);
+                Assert.Same(bullet, w.CreateObject(template, "Bullet"));
+                bullet.Destroy();
+            });
+        }
+
+        [Fact]
+        public void SendReleasesItsCallerWhenTheCallbackThrows()
+        {
+            var context = new GameSynchronizationContext();
+            var sent = Task.Run(() => context.Send(_ => throw new InvalidOperationException(), null));
+            StartedEngine.Until(() =>
+            {
+                try
+                {
+                    context.ExecuteItems();
+                }
+                catch (InvalidOperationException)
+                {
+                }
+                return sent.IsCompleted;
+            });
+            sent.Wait();
+        }
+    }
+}
