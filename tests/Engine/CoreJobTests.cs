@@ -10,6 +10,7 @@ using Ixtarex.Engine;
 using Ixtarex.Templates;
 using XaLaunchANMP;
 using Xunit;
+using static Ixtarex.Engine.TableLoader;
 
 namespace Ixtarex.Tests.Engine
 {
@@ -35,6 +36,22 @@ namespace Ixtarex.Tests.Engine
         {
             Post++;
         }
+    }
+
+    // Rows of the test's tables: weapons keyed by name, each referring to its ammo row.
+    public class Ammo : GenericElement<string>
+    {
+        public string Id { get; set; }
+        public int Damage { get; set; }
+    }
+
+    public class Weapon : GenericElement<string>
+    {
+        public string Id { get; set; }
+        [ColumnName("ammo")]
+        public Ammo Ammo { get; set; }
+        [ColumnName("levels")]
+        public List<int> Levels { get; set; }
     }
 
     // The engine started once from a level of the test's, as the Android host starts it, with a
@@ -187,7 +204,7 @@ namespace Ixtarex.Tests.Engine
                     var copy = world.CreateObject(loaded, "Copy");
                     Assert.Equal(new Vector3(5, 3, 0), copy.FindObject("Crate/Lid").WorldPosition);
                     Assert.NotNull(copy.FindComponent<Ticker>("Crate/Ticker"));
-                    Assert.Equal(new[] { "Crate" }, copy.Children.Select(c => c.Name));
+                    Assert.Equal(new[] { "Scene Components", "Crate" }, copy.Children.Select(c => c.Name));
                     world.Dispose();
                 });
             }
@@ -310,6 +327,74 @@ namespace Ixtarex.Tests.Engine
                 return sent.IsCompleted;
             });
             sent.Wait();
+        }
+
+        [Fact]
+        public void TablesLoadWithTheirReferencesAndPerUserDataIsKeptPerCredential()
+        {
+            var data = engine.Write("Tables.json", @"{
+                'weapons': [ { 'Id': 'Gun', 'ammo': '&db.ammo=shell', 'levels': 3 }, { 'Id': 'Bow', 'ammo': '&db.ammo=arrow', 'levels': '1,2' } ],
+                'ammo': [ { 'Id': 'shell', 'Damage': 5 }, { 'Id': 'arrow', 'Damage': 2 } ]
+            }");
+            var mine = new Ixtarex.OnlinePlatform.Credential("anonymous:u1");
+            var other = new Ixtarex.OnlinePlatform.Credential("anonymous:xu1");
+            var database = PerUserDatabase.GetDatabase(data, mine);
+            PerUserDatabase.GetDatabase(data, other);
+            Assert.Same(database, PerUserDatabase.GetDatabase(data, mine));
+
+            var weapons = database.GetTable<CaseInsensitiveTable<Weapon>>("weapons");
+            Assert.Equal(5, weapons["gun"].Ammo.Damage);
+            Assert.Equal(new[] { 3 }, weapons["Gun"].Levels);
+            Assert.Equal(new[] { 1, 2 }, weapons["Bow"].Levels);
+            Assert.Equal(new[] { "shell", "arrow" }, database.GetTable("ammo").LoadTable<GenericListTable<Ammo>>().Select(a => a.Id));
+
+            // Unloading one user leaves the other's database.
+            PerUserDatabase.UnloadDatabases(mine);
+            Assert.Empty(PerUserDatabase.GetDatabases(mine));
+            Assert.Single(PerUserDatabase.GetDatabases(other));
+            PerUserDatabase.UnloadDatabases(other);
+        }
+
+        [Fact]
+        public void LocalStorageSurvivesARestartOfItsComponent()
+        {
+            engine.Run(w =>
+            {
+                var holder = w.Root.AddGameObject(null, "Storage");
+                var storage = holder.AddComponent<LocalStorageComponent>();
+                storage.Set("coins", 12);
+                holder.Destroy();
+                var again = w.Root.AddGameObject(null, "Storage");
+                Assert.Equal(12, again.AddComponent<LocalStorageComponent>().Get<int>("coins"));
+                again.GetComponent<LocalStorageComponent>().Remove("coins");
+                again.Destroy();
+            });
+        }
+
+        [Fact]
+        public void VersionsCompareByTheirPartsAndEqualOnesHashAlike()
+        {
+            Assert.True(new GameVersion("2.0.0") > new GameVersion("1.9.9"));
+            Assert.True(new GameVersion("1.2.7b") > new GameVersion("1.2.7a"));
+            Assert.Equal(new GameVersion("1.02.3"), new GameVersion("1.2.3"));
+            Assert.Equal(new GameVersion("1.02.3").GetHashCode(), new GameVersion("1.2.3").GetHashCode());
+        }
+
+        [Fact]
+        public void ComponentLogReachesTheConsole()
+        {
+            var console = Console.Out;
+            var written = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(written));
+            try
+            {
+                Assert.True(engine.Run(w => w.Root.FindComponent<Ticker>("First/Ticker").Log.ErrorWhen(true, "ticker broke")));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            Assert.Contains("Error: ticker broke", written.ToString());
         }
     }
 }
