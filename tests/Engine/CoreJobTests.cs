@@ -396,5 +396,30 @@ namespace Ixtarex.Tests.Engine
             }
             Assert.Contains("Error: ticker broke", written.ToString());
         }
+
+        [Fact]
+        public void PerformanceProfileOfTheGenerationIsAppliedOverTheSharedOneAndAnUnknownKeyFails()
+        {
+            var profiles = engine.Write("Profiles.json", "{ 'shared': { 'enableShadowMap': true, 'enableBlobShadows': false }, 'Generation6': { 'enableShadowMap': false } }");
+            var unknown = engine.Write("Unknown.json", "{ 'Generation6': { 'enableShadowMaps': true } }");
+            var template = "{ '$type': 'Ixtarex.Engine.GameObject', 'Profile': { '$type': 'Ixtarex.Engine.LegacyPerformanceProfileComponent', 'PerformanceProfileJson': '{0}' } }";
+            var (shadows, blobs) = (ShadowMapComponent.EnableShadowMap, BlobShadowManagerComponent.EnableBlobShadows);
+            try
+            {
+                engine.Run(w =>
+                {
+                    // This machine is neither a phone nor Win32: its profile is Generation6.
+                    w.Root.AddGameObjectFromFile(engine.Write("Profile.tx", template.Replace("{0}", profiles))).Destroy();
+                    Assert.False(ShadowMapComponent.EnableShadowMap);
+                    Assert.False(BlobShadowManagerComponent.EnableBlobShadows);
+                    var error = Assert.Throws<ArgumentException>(() => w.Root.AddGameObjectFromFile(engine.Write("Unknown.tx", template.Replace("{0}", unknown))));
+                    Assert.Equal("Performance setting enableShadowMaps doesn't exist", error.Message);
+                });
+            }
+            finally
+            {
+                (ShadowMapComponent.EnableShadowMap, BlobShadowManagerComponent.EnableBlobShadows) = (shadows, blobs);
+            }
+        }
     }
 }
