@@ -20,6 +20,13 @@ namespace Ixtarex.Tests.Engine
         public static readonly List<string> Updates = new List<string>();
         public int Constant;
         public int Post;
+        int level;
+
+        public int Level
+        {
+            get { return level; }
+            set { NotifySet(ref level, value); }
+        }
 
         public override void OnUpdate()
         {
@@ -337,7 +344,7 @@ namespace Ixtarex.Tests.Engine
                 'ammo': [ { 'Id': 'shell', 'Damage': 5 }, { 'Id': 'arrow', 'Damage': 2 } ]
             }");
             var mine = new Ixtarex.OnlinePlatform.Credential("anonymous:u1");
-            var other = new Ixtarex.OnlinePlatform.Credential("anonymous:xu1");
+            var other = new Ixtarex.OnlinePlatform.Credential("gamecenter:anonymous:u1");
             var database = PerUserDatabase.GetDatabase(data, mine);
             PerUserDatabase.GetDatabase(data, other);
             Assert.Same(database, PerUserDatabase.GetDatabase(data, mine));
@@ -348,7 +355,7 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(new[] { 1, 2 }, weapons["Bow"].Levels);
             Assert.Equal(new[] { "shell", "arrow" }, database.GetTable("ammo").LoadTable<GenericListTable<Ammo>>().Select(a => a.Id));
 
-            // Unloading one user leaves the other's database.
+            // Unloading one user leaves the other's database, whose name ends as the first's does.
             PerUserDatabase.UnloadDatabases(mine);
             Assert.Empty(PerUserDatabase.GetDatabases(mine));
             Assert.Single(PerUserDatabase.GetDatabases(other));
@@ -420,6 +427,53 @@ namespace Ixtarex.Tests.Engine
             {
                 (ShadowMapComponent.EnableShadowMap, BlobShadowManagerComponent.EnableBlobShadows) = (shadows, blobs);
             }
+        }
+
+        [Fact]
+        public void SceneChangesRaiseTheirEventsAndManagersAreAwaited()
+        {
+            var seen = new List<string>();
+            var task = engine.Run(w =>
+            {
+                ChildItemDelegate added = e => seen.Add("+" + e.GameObject.Name);
+                ComponentItemDelegate componentAdded = e => seen.Add("+" + e.Component.Name);
+                ChildItemDelegate removed = e => seen.Add("-" + e.GameObject.Name);
+                w.AnyObjectAdded += added;
+                w.AnyComponentAdded += componentAdded;
+                w.AnyObjectRemoved += removed;
+                var waiting = ManagerBase.GetManagerAsync<ManagerBase>(w, CancellationToken.None);
+                var holder = w.Root.AddGameObject(null, "Managers");
+                holder.AddComponent<ManagerBase>();
+                holder.Destroy();
+                w.AnyObjectAdded -= added;
+                w.AnyComponentAdded -= componentAdded;
+                w.AnyObjectRemoved -= removed;
+                return waiting;
+            });
+            Assert.Equal(new[] { "+Managers", "+ManagerBase", "-Managers" }, seen);
+            Assert.IsType<ManagerBase>(task.Result);
+
+            // Work run on the loading threads comes back to the world's thread.
+            var thread = engine.Run(w => w.RunTask(() => 0).ContinueWith(_ => Thread.CurrentThread, TaskScheduler.FromCurrentSynchronizationContext()));
+            StartedEngine.Until(() => thread.IsCompleted);
+            Assert.Same(engine.App.GameApplicationThread, thread.Result);
+        }
+
+        [Fact]
+        public void AwaitedPropertyMustHaveTheAwaitedTypeAndEndsTheWaitWhenItChanges()
+        {
+            var (wait, error) = engine.Run(w =>
+            {
+                var ticker = w.Root.FindComponent<Ticker>("First/Ticker");
+                var waiting = ticker.AwaitPredicate<int>("Level", l => l > 1, CancellationToken.None);
+                ticker.Level = 1;
+                var early = waiting.IsCompleted;
+                ticker.Level = 2;
+                Assert.False(early);
+                return (waiting, ticker.AwaitPredicate<string>("Level", l => true, CancellationToken.None));
+            });
+            Assert.True(wait.IsCompletedSuccessfully);
+            Assert.Equal("Property doesn't have a matching type", Assert.Throws<InvalidOperationException>(() => error.GetAwaiter().GetResult()).Message);
         }
     }
 }
