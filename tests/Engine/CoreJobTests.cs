@@ -8,6 +8,7 @@ using Android.Content;
 using Android.OS;
 using Ixtarex.Engine;
 using Ixtarex.Templates;
+using Ixtarex.Util;
 using XaLaunchANMP;
 using Xunit;
 using static Ixtarex.Engine.TableLoader;
@@ -474,6 +475,46 @@ namespace Ixtarex.Tests.Engine
             });
             Assert.True(wait.IsCompletedSuccessfully);
             Assert.Equal("Property doesn't have a matching type", Assert.Throws<InvalidOperationException>(() => error.GetAwaiter().GetResult()).Message);
+        }
+
+        [Fact]
+        public async Task ClientCachesDownloadedAssetsAndRedeemsEachCouponOnce()
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new FederationServer.Server(port);
+            server.Start();
+            const string clientId = "1234:56789:1.0.0:android:googleplay";
+            var cache = Path.Combine(GlfStream.CachePath, "downloads");
+            try
+            {
+                server.Assets.Put(clientId, "news.txt", System.Text.Encoding.UTF8.GetBytes("hello"));
+                server.Assets.PutCoupon(clientId, "GIFT", 5);
+                var session = await new Ixtarex.OnlinePlatform.Federation(clientId, server.Url).OpenSession(
+                    new Ixtarex.OnlinePlatform.Credential(Ixtarex.OnlinePlatform.CredentialType.anonymous, "player"), "secret", "device-player");
+                // The level's components hold the world's assets component.
+                var assets = engine.Run(w => w.Root.GetChildByName("Level Components").AddGameObjectFromFile(engine.Write("Assets.tx",
+                    "{ '$type': 'Ixtarex.Engine.GameObject', 'Assets': { '$type': 'Ixtarex.Engine.AssetsComponent', 'Subdirectory': 'downloads' } }")).GetComponent<AssetsComponent>());
+                // A client keeps its cache folder.
+                Assert.True(Directory.Exists(cache));
+                Assert.Equal("hello", System.Text.Encoding.UTF8.GetString(await engine.Run(w => assets.GetAsset("news.txt", session, CancellationToken.None))));
+                Assert.Equal("hello", File.ReadAllText(Path.Combine(cache, "news.txt")));
+                Assert.Equal(Path.Combine(cache, "news.txt"), new DownloadableAsset("news.txt").GetAssetPath());
+
+                var first = await engine.Run(w => assets.RedeemCoupon(session, "GIFT", CancellationToken.None));
+                Assert.Equal(AssetsComponent.CouponError.NoError, first.Error);
+                Assert.Equal(AssetsComponent.CouponError.AlreadyClaimed, (await engine.Run(w => assets.RedeemCoupon(session, "GIFT", CancellationToken.None))).Error);
+                Assert.Equal(AssetsComponent.CouponError.NotFound, (await engine.Run(w => assets.RedeemCoupon(session, "NONE", CancellationToken.None))).Error);
+                engine.Run(w => assets.GameObject.Destroy());
+            }
+            finally
+            {
+                server.Stop();
+                if (Directory.Exists(cache))
+                    Directory.Delete(cache, true);
+            }
         }
     }
 }
