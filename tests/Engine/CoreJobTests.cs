@@ -62,6 +62,19 @@ namespace Ixtarex.Tests.Engine
         public List<int> Levels { get; set; }
     }
 
+    // A game's settings, exported to the glue file: its version and its DLC slots.
+    public class GlueSettings : AbstractSettingsComponent
+    {
+        [ExportSettings(ExporterSettingsComponent.FileType.Json, ExporterSettingsComponent.FileId.Glue, "version")]
+        public string Version { get; set; } = "1.0.0";
+
+        [ExportSettings(ExporterSettingsComponent.FileType.Json, ExporterSettingsComponent.FileId.Glue, new[] { "dlc", "slot" })]
+        public string Slot { get; set; } = "1.2.0";
+
+        [ExportSettings(ExporterSettingsComponent.FileType.Json, ExporterSettingsComponent.FileId.Glue, new[] { "dlc", "previousSlot" })]
+        public string PreviousSlot { get; set; } = "1.1.0";
+    }
+
     // The engine started once from a level of the test's, as the Android host starts it, with a
     // view (pools serve worlds that are not headless).
     public class StartedEngine : IDisposable
@@ -514,6 +527,31 @@ namespace Ixtarex.Tests.Engine
                 server.Stop();
                 if (Directory.Exists(cache))
                     Directory.Delete(cache, true);
+            }
+        }
+
+        [Fact]
+        public void ExportedGlueGivesTheGameDefinitionItsDlcSlots()
+        {
+            var glue = PathsSettingsComponent.GlueFilePath;
+            PathsSettingsComponent.GlueFilePath = Path.Combine(engine.Dir, "glue.json");
+            try
+            {
+                engine.Run(w =>
+                {
+                    var settings = w.Root.AddGameObject(null, "Settings");
+                    settings.AddComponent<GlueSettings>();
+                    settings.AddComponent<JsonExporterComponent>().ExportAllSettingsFiles();
+                    var definition = settings.AddComponent<GameDefinitionComponent>();
+                    Assert.Equal("1.0.0", definition.Version);
+                    Assert.Equal("1.2.0", definition.DlcSlot);
+                    Assert.Equal("1.1.0", definition.PreviousDlcSlot);
+                    settings.Destroy();
+                });
+            }
+            finally
+            {
+                PathsSettingsComponent.GlueFilePath = glue;
             }
         }
     }
