@@ -314,20 +314,26 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public void PooledObjectReturnsToItsPoolAndIsSpawnedAgain()
         {
-            var path = engine.Write("Bullet.tx", "{ '$type': 'Ixtarex.Engine.GameObject' }");
+            var bullet = engine.Write("Bullet.tx", "{ '$type': 'Ixtarex.Engine.GameObject' }").Replace("\\", "/");
+            var armory = engine.Write("Armory.tx", "{ '$type': 'Ixtarex.Engine.GameObject', 'Pool': { '$type': 'Ixtarex.Engine.ObjectPoolComponent', 'TemplateName': '" + bullet + "', 'InitialSize': 2 } }");
             engine.Run(w =>
             {
-                var template = w.LoadTemplateObjectAsync(path).Result;
-                w.Preload(template, 2);
+                var holder = w.Root.AddGameObjectFromFile(armory);
+                var template = holder.GetComponent<ObjectPoolComponent>().Template;
                 var pool = w.GetGameObjectPool(template);
-                var bullet = w.CreateObject(template, "Bullet", new Vector3(1, 2, 3));
+                // The pool was filled to its initial size when its component was made.
+                Assert.Equal(2, pool.UsageInfo.TotalCreateCount);
+                var shot = w.CreateObject(template, "Shot", new Vector3(1, 2, 3));
                 Assert.Equal(1, pool.UsedCount);
-                Assert.Equal(new Vector3(1, 2, 3), bullet.WorldPosition);
-                bullet.Destroy();
+                Assert.Equal(new Vector3(1, 2, 3), shot.WorldPosition);
+                shot.Destroy();
                 Assert.Equal(0, pool.UsedCount);
-                Assert.False(bullet.Enabled);
-                Assert.Same(bullet, w.CreateObject(template, "Bullet"));
-                bullet.Destroy();
+                Assert.False(shot.Enabled);
+                var again = w.CreateObject(template, "Shot");
+                Assert.Same(shot, again);
+                Assert.Equal(2, pool.UsageInfo.TotalCreateCount);
+                again.Destroy();
+                holder.Destroy();
             });
         }
 
