@@ -233,6 +233,15 @@ namespace Ixtarex.Tests.Engine
             {
                 TemplateManager.Default.ReleaseTemplate(loaded);
             }
+
+            // Read on the loading threads, built back on the running world's thread.
+            var made = engine.Run(w => w.Root.AddGameObjectFromFileAsync(derived, "Later", new Vector3(0, 0, 1)));
+            Assert.True(made.Wait(TimeSpan.FromSeconds(20)));
+            engine.Run(w =>
+            {
+                Assert.Equal(new Vector3(0, 3, 1), w.Root.FindObject("Later/Lid").WorldPosition);
+                made.Result.Destroy();
+            });
         }
 
         [Fact]
