@@ -264,6 +264,11 @@ namespace Ixtarex.Tests.Engine
                 var first = w.Root.FindComponent<Ticker>("First/Ticker");
                 Assert.True(first.Post > 0);
                 Assert.True(first.Constant > 0);
+                // A disabled object's components leave their active group.
+                first.GameObject.Enabled = false;
+                Assert.DoesNotContain(first, w.EnumerateActiveComponents<Ticker>());
+                first.GameObject.Enabled = true;
+                Assert.Contains(first, w.EnumerateActiveComponents<Ticker>());
                 w.Root.FindComponent<Ticker>("Second/Ticker").UpdateOnPause = true;
                 w.Pause();
             });
