@@ -32,7 +32,7 @@ namespace Ixtarex.Tests.Engine
         public override void OnUpdate()
         {
             lock (Updates)
-                Updates.Add(GameObject.Name);
+                Updates.Add((World.PlayMode == PlayMode.Loading ? "loading " : "") + GameObject.Name);
         }
 
         public override void OnConstantUpdate()
@@ -43,6 +43,20 @@ namespace Ixtarex.Tests.Engine
         public override void OnPostUpdate()
         {
             Post++;
+        }
+    }
+
+    // Holds a level's load, on the loading threads, until the loading frames have updated a
+    // scene component.
+    public class LoadGate : Component
+    {
+        protected override void OnCreate()
+        {
+            StartedEngine.Until(() =>
+            {
+                lock (Ticker.Updates)
+                    return Ticker.Updates.Contains("loading Scene Components");
+            });
         }
     }
 
@@ -82,10 +96,8 @@ namespace Ixtarex.Tests.Engine
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "core-" + Guid.NewGuid().ToString("N"));
         public readonly GameApplication App;
 
-        public StartedEngine()
-        {
-            Directory.CreateDirectory(Dir);
-            var level = Write("Core.level", @"{
+        // The level the engine starts with; a load may add objects after its own.
+        public const string Level = @"{
                 '$type': 'Ixtarex.Engine.GameObject',
                 'First': { '$type': 'Ixtarex.Engine.GameObject', 'Ticker': { '$type': 'Ixtarex.Tests.Engine.Ticker' } },
                 'Second': {
@@ -94,7 +106,12 @@ namespace Ixtarex.Tests.Engine
                     'Ticker': { '$type': 'Ixtarex.Tests.Engine.Ticker' },
                     'Inner': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 2, 0] }
                 }
-            }");
+            }";
+
+        public StartedEngine()
+        {
+            Directory.CreateDirectory(Dir);
+            var level = Write("Core.level", Level);
             var before = GameApplication.Instance;
             var intent = new Intent();
             intent.PutExtra("phantomArgs", "level=" + level);
@@ -573,6 +590,30 @@ namespace Ixtarex.Tests.Engine
             {
                 PathsSettingsComponent.GlueFilePath = glue;
             }
+        }
+
+        [Fact]
+        public void WhileALevelLoadsOnlyComponentsThatUpdateOnLoadRun()
+        {
+            var level = engine.Write("Gated.level", StartedEngine.Level.TrimEnd().TrimEnd('}') +
+                ", 'Gate': { '$type': 'Ixtarex.Engine.GameObject', 'LoadGate': { '$type': 'Ixtarex.Tests.Engine.LoadGate' } } }");
+            var (loader, loading) = engine.Run(w =>
+            {
+                var ticker = w.Root.GetChildByName("Scene Components").AddComponent<Ticker>();
+                ticker.UpdateOnLoad = true;
+                lock (Ticker.Updates)
+                    Ticker.Updates.Clear();
+                return (ticker, w.LoadLevelFromFile(level));
+            });
+            Assert.True(loading.Wait(TimeSpan.FromSeconds(30)));
+            engine.Run(w =>
+            {
+                lock (Ticker.Updates)
+                    Assert.Equal("loading Scene Components", Ticker.Updates.Where(n => n.StartsWith("loading")).Distinct().Single());
+                Assert.Equal(PlayMode.Playing, w.PlayMode);
+                Assert.NotNull(w.Root.FindComponent<LoadGate>("Gate/LoadGate"));
+                loader.GameObject.RemoveComponent(loader);
+            });
         }
     }
 }
