@@ -162,6 +162,31 @@ namespace Ixtarex.Tests.Engine
             });
         }
 
+        [Fact]
+        public void LookAtAndScreenSpaceComponentsTurnTheirObjectsTowardTheCamera()
+        {
+            program.Run(world =>
+            {
+                var lookAt = world.Root.AddGameObject(name: "Watcher", position: new Vector3(0, -2, 0)).AddComponent<LookAtComponent>();
+                lookAt.TargetGameObject = world.Root.GetChildByName("Camera");
+                world.Root.AddGameObject(name: "Label", position: new Vector3(-1, 0, 0)).AddComponent<ScreenSpaceComponent>().Orientation = Angle.FromDegrees(90);
+                return 0;
+            });
+            program.Frames(2);
+            program.Run(world =>
+            {
+                var watcher = world.Root.GetChildByName("Watcher");
+                Near(new Vector3(0, 2, 10).GetNormalized(), watcher.Front);
+                // Facing the camera (unturned) and rolled a quarter turn about its front.
+                var label = world.Root.GetChildByName("Label");
+                Near(Vector3.Front, label.Front);
+                Near(Quaternion.FromAngleAxis(Angle.FromDegrees(90), Vector3.Front) * Vector3.Up, label.Up);
+                watcher.Destroy();
+                label.Destroy();
+                return 0;
+            });
+        }
+
         struct ColoredVertex
         {
             [VertexPosition] public Vector3 Position;
