@@ -72,13 +72,16 @@ namespace Ixtarex.Engine {
         }
 
         /// <summary>
-        /// Sets of SerializationData before creation only store the text, so it is applied here
-        /// once the component exists.
+        /// The first set of SerializationData only stores the text, so it is applied again here
+        /// once the component exists; from then on every set is parsed.
         /// </summary>
         protected override void OnCreate() {
             base.OnCreate();
 
-            this.SerializationData = this.serializationData;
+            var stored = this.serializationData;
+            this.serializationData = "";
+            if (stored != null)
+                this.SerializationData = stored;
         }
 
         [TemplateIgnore(true)]
@@ -105,14 +108,12 @@ namespace Ixtarex.Engine {
                                      this.Field.Bounds.MinX, this.Field.Bounds.MinY, this.Field.Bounds.MaxX, this.Field.Bounds.MaxY, data);
             }
             set {
-                // Before creation the text is only kept, and OnCreate applies it; from then on each
-                // assignment is applied.
-                if (!this.Created && this.serializationData != value) {
+                // An assignment before OnCreate, made while loading, is only kept until OnCreate
+                // (null until OnCreate has run).
+                if (this.serializationData == null) {
                     this.serializationData = value;
                     return;
                 }
-                if (value == null)
-                    return;
 
                 //
                 // Run Length Encoding

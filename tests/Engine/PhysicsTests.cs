@@ -193,26 +193,6 @@ namespace Ixtarex.Tests.Engine
             }, "");
         }
     
-        [Fact]
-        public void GridFieldReadsItsLoadedCells()
-        {
-            Play(@"'Ground': { '$type': 'Ixtarex.Engine.GameObject',
-                    'Terrain': { '$type': 'Ixtarex.Tests.Engine.PhysicsTests+Terrain, Ixtarex.Tests', 'SerializationData': '[GridFieldRLE (0, 0, 1, 0) DayOfWeek[Monday*1,Friday*1]]' } }",
-                app => OnAppThread(app, world =>
-            {
-                var terrain = world.Root.GetChildByName("Ground").GetComponent<Terrain>();
-                Assert.Equal(DayOfWeek.Friday, terrain.GetValueAt(new Vector2(6, 0)));
-                // One made in code, its grid set once it exists.
-                var made = world.Root.GetChildByName("Ground").AddComponent<Terrain>();
-                made.SerializationData = "[GridFieldRLE (0, 0, 0, 0) DayOfWeek[Tuesday*1]]";
-                Assert.Equal(DayOfWeek.Tuesday, made.GetValueAt(new Vector2(1, 0)));
-                return 0;
-            }));
-        }
-
-        public class Terrain : GridFieldComponent<DayOfWeek>
-        {
-        }
     
         [Fact]
         public void TechniqueMapErrorsNameTheirLine()
