@@ -239,5 +239,35 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(new[] { west }, grid.GetValues(new Vector2(-19, 1)));
             Assert.Equal(new[] { east }, grid.GetValues(new Vector2(19, 1)));
         }
+    
+        struct FloorVertex
+        {
+            [VertexPosition] public Vector3 Position;
+        }
+
+        [Fact]
+        public void VisibilityGraphIsGeneratedFromTheNavMeshAndRays()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent' },
+                    'NavMeshComponent': { '$type': 'Ixtarex.Engine.NavMeshComponent' } },
+                'Floor': { '$type': 'Ixtarex.Engine.GameObject', 'TagNavMeshComponent': { '$type': 'Ixtarex.Engine.TagNavMeshComponent' } },
+                " + Body("Wall", "[0, 0, 0]", "Static", ", 'HalfExtents': [0.5, 5, 7]") + @",
+                'Graph': { '$type': 'Ixtarex.Engine.GameObject', 'VisibilityGraphComponent': { '$type': 'Ixtarex.Engine.VisibilityGraphComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var part = world.Root.GetChildByName("Floor").AddComponent<MeshComponent>().AddPart<FloorVertex>(PrimitiveType.IndexedTriangleList, 4, 6, null);
+                part.SetVertices(new[] { new Vector3(-6, 0, -6), new Vector3(6, 0, -6), new Vector3(-6, 0, 6), new Vector3(6, 0, 6) }.Select(v => new FloorVertex { Position = v }).ToArray());
+                part.SetIndices(new[] { 0, 2, 1, 1, 2, 3 });
+                var graph = world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>();
+                graph.Generate();
+
+                // West of the wall, the spots seen are all on its west side.
+                graph.VisibleBy(new Vector3(-6, 0, 0), out List<Vector3> seen);
+                Assert.NotEmpty(seen);
+                Assert.All(seen, p => Assert.True(p.X < 0, p.ToString()));
+                return 0;
+            }), "");
+        }
     }
 }
