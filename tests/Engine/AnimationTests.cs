@@ -107,9 +107,9 @@ namespace Ixtarex.Tests.Engine
             Play(@"'Wide': { '$type': 'Ixtarex.Engine.GameObject', 'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent' } },
                 'Close': { '$type': 'Ixtarex.Engine.GameObject', 'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent' } },
                 'Cut': { '$type': 'Ixtarex.Engine.GameObject', 'CameraCutComponent': { '$type': 'Ixtarex.Engine.CameraCutComponent' } },
-                'Role': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [1, 2, 3], 'RoleComponent': { '$type': 'Ixtarex.Engine.RoleComponent' },
+                'Role': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [1, 2, 3], 'CutsceneRoleComponent': { '$type': 'Ixtarex.Engine.CutsceneRoleComponent' },
                     'Arm': { '$type': 'Ixtarex.Engine.GameObject' } },
-                'Actor': { '$type': 'Ixtarex.Engine.GameObject', 'ActorComponent': { '$type': 'Ixtarex.Engine.ActorComponent' },
+                'Actor': { '$type': 'Ixtarex.Engine.GameObject', 'CutsceneActorComponent': { '$type': 'Ixtarex.Engine.CutsceneActorComponent' },
                     'Arm': { '$type': 'Ixtarex.Engine.GameObject' } },
                 'Map': { '$type': 'Ixtarex.Engine.GameObject', 'AnimationMapComponent': { '$type': 'Ixtarex.Engine.AnimationMapComponent',
                     'Filenames': ['" + Path.Combine(dir, "map.json") + "'] } }", app =>
@@ -120,7 +120,9 @@ namespace Ixtarex.Tests.Engine
                     var close = w.Root.GetChildByName("Close").GetComponent<CameraComponent>();
                     w.Root.GetChildByName("Cut").GetComponent<CameraCutComponent>().Camera = close;
                     Assert.Same(close, w.MainCamera);
-                    w.Root.GetChildByName("Actor").GetComponent<ActorComponent>().Role = w.Root.GetChildByName("Role").GetComponent<RoleComponent>();
+                    // The free cutscene role is taken by the actor, and then no role is free.
+                    w.Root.GetChildByName("Actor").GetComponent<CutsceneActorComponent>().Role = CutsceneRoleComponent.FindAvailableRole(w);
+                    Assert.Null(CutsceneRoleComponent.FindAvailableRole(w));
                     w.Root.GetChildByName("Role").GetChildByName("Arm").LocalRotation = turn;
                     w.Root.GetChildByName("Map").GetComponent<AnimationMapComponent>().CreateAnimationBinder();
                     return 0;
@@ -192,6 +194,39 @@ namespace Ixtarex.Tests.Engine
                     Assert.Equal(500, binder.GetClipLength(1), 3);
                     return 0;
                 });
+            });
+        }
+
+        [Fact]
+        public void SubCinematicPlaysANamedClipOfItsTimelineAndStops()
+        {
+            Play(Hero() + @",
+                'Stage': { '$type': 'Ixtarex.Engine.GameObject', 'SubCinematicComponent': { '$type': 'Ixtarex.Engine.SubCinematicComponent',
+                    'Cinematic': { 'TimeBegin': 0, 'TimeEnd': 5, 'Clips': [ { 'Name': 'intro', 'TimeBegin': 1, 'TimeEnd': 1.3 } ],
+                        'ActorGroups': [ { 'GameObject': '/Hero', 'Tracks': [ { 'Property': 'AnimationBinderComponent.CurrentClipName', 'SubProperty': '', 'Keyframes': [
+                            { 'Type': 'Keyframe', 'TimeBegin': 0, 'Value': 'walk', 'IsClip': true },
+                            { 'Type': 'Keyframe', 'TimeBegin': 1, 'Value': 'run', 'IsClip': true } ] } ] } ] } } }", app =>
+            {
+                var stops = 0;
+                OnAppThread(app, w =>
+                {
+                    var cinematic = w.Root.GetChildByName("Stage").GetComponent<SubCinematicComponent>();
+                    cinematic.CinematicStop += (s, e) => stops++;
+                    cinematic.Play("intro");
+                    return 0;
+                });
+                Until(() => OnAppThread(app, w => stops > 0));
+                OnAppThread(app, w =>
+                {
+                    var binder = w.Root.GetChildByName("Hero").GetComponent<AnimationBinderComponent>();
+                    // The clip ran from 1 s to its end at 1.3 s: the run clip, 0.3 s in.
+                    Assert.Equal("run", binder.CurrentClipName);
+                    Assert.Equal(300, binder.TimeMS, 1);
+                    Assert.Equal(1.3f, w.Root.GetChildByName("Stage").GetComponent<SubCinematicComponent>().Time, 3);
+                    return 0;
+                });
+                Frames(app, 3);
+                Assert.Equal(1, stops);
             });
         }
 
