@@ -81,6 +81,10 @@ namespace Ixtarex.Tests.Engine
 
                 // The default matrix: Static does not collide with Static, Dynamic with Dynamic does.
                 Assert.Equal(new ICollider[] { ball }, world.CollideWithCollider(crate));
+                physics.SetCollisionBetweenLayers(CollisionLayer.Dynamic, CollisionLayer.Dynamic, false);
+                Assert.Empty(world.CollideWithCollider(crate));
+                physics.SetCollisionBetweenLayers(CollisionLayer.Static, CollisionLayer.Dynamic, false);
+                Assert.False(physics.CollisionMatrix[CollisionLayer.Dynamic, CollisionLayer.Static]);
 
                 // QueryDynamic hits only Dynamic bodies: the wall in range is not pushed; the crate,
                 // halfway out of range, gets half the magnitude.
