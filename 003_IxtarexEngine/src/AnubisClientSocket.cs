@@ -91,8 +91,8 @@ namespace Ixtarex.Engine
             var request = LobbyApi.Login(token, user);
             if (nonce == "FakeNonce") //Test mode
             {
-                request["credential"] = Session.Credential.ToString();
-                request["fed_id"] = Session.FedId.Username;
+                request["credential"] = Session?.Credential.ToString();
+                request["fed_id"] = Session?.FedId.Username;
             }
             var response = await SendAnubisRequest(request, ct);
 

@@ -489,12 +489,16 @@ namespace Ixtarex.Engine
             public EnumSerializer(int defaultBitSize, int maxBitSize) : base(defaultBitSize, maxBitSize) { }
             protected override byte[] ToByteArray(object value)
             {
-                return BitConverter.GetBytes((int)value);
+                return BitConverter.GetBytes(((Enum)value).ToInt());
             }
             protected override object FromBitSegment(byte[] cacheArray, BitSegment segment)
             {
                 segment.FillArray(ref cacheArray, 4);
                 return BitConverter.ToInt32(cacheArray, 0);
+            }
+            public override object Read(BitStream stream, Type type, int bits, WorkBuffer workBuffer)
+            {
+                return Enum.ToObject(type, base.Read(stream, type, bits, workBuffer));
             }
         }
 
@@ -588,7 +592,7 @@ namespace Ixtarex.Engine
                 var array = (Array)value;
                 if (array.Rank != 1)
                 {
-                    return;
+                    throw new NotSupportedException("Arrays of rank " + array.Rank + " can't be written");
                 }
                 stream.WriteInt(array.Length, 0);
 
@@ -786,8 +790,6 @@ namespace Ixtarex.Engine
                 (previousValue as BitStream)?.Seek(0);
                 var oldDictionary = (previousValue as BitStream)?.Read(value.GetType()) as IDictionary;
 
-                if (newDictionary?.Equals(oldDictionary) ?? oldDictionary == null) return;
-                
                 stream.WriteInt(newDictionary?.Count ?? -1);
 
                 if (newDictionary == null) return;
@@ -798,7 +800,7 @@ namespace Ixtarex.Engine
                 var intersectKeys = dictionaryKeys.Intersect(oldDictionaryKeys).ToList();
                 var keysToRemove = dictionaryKeys.Except(oldDictionaryKeys).ToList();
                 var keysToAdd = oldDictionaryKeys.Except(dictionaryKeys).ToList();
-                var changedKeys = intersectKeys.Where(key => !newDictionary[key].Equals(oldDictionary[key])).ToList();
+                var changedKeys = intersectKeys.Where(key => !Equals(newDictionary[key], oldDictionary[key])).ToList();
 
                 var sameElementType = WriteElementTypes(stream, value, newDictionary);
 
@@ -1009,7 +1011,7 @@ namespace Ixtarex.Engine
                 previousValue  = previousValue as BitStream;
                 (previousValue as BitStream)?.Seek(0);
                 var currentValues = (value as IEnumerable).OfType<object>();
-                var previousValues = (((previousValue as BitStream)?.Read(value.GetType()))  as IEnumerable)?.OfType<object>();
+                var previousValues = (((previousValue as BitStream)?.Read(value.GetType()))  as IEnumerable)?.OfType<object>() ?? Enumerable.Empty<object>();
                 var valuesToAdd = currentValues.Except(previousValues);
                 var valuesToRemove = previousValues.Except(currentValues);
 
@@ -1021,7 +1023,7 @@ namespace Ixtarex.Engine
             {
                 previousValue = previousValue as BitStream;
                 (previousValue as BitStream)?.Seek(0);
-                var value = (previousValue as BitStream)?.Read(type);
+                var value = (previousValue as BitStream)?.Read(type) ?? Activator.CreateInstance(type);
                 var hashset = value as ISet;
                 var add = stream.Read<List<object>>();
                 var remove = stream.Read<List<object>>();
@@ -1821,7 +1823,7 @@ namespace Ixtarex.Engine
             public override void Write(BitStream stream, object value, int bits)
             {
                 var response = (RemoteRequestContext.Response)value;
-                var unresolvedResult = value as BitStream.IUnresolvedReference;
+                var unresolvedResult = response.Value as BitStream.IUnresolvedReference;
                 var result = response.Result;
                 if (unresolvedResult != null && unresolvedResult.Valid == false)
                     result = RemoteRequestContext.Response.ResponseCode.Cancelled;
@@ -2122,7 +2124,7 @@ namespace Ixtarex.Engine
         {
             CustomSerializers = bitstream.CustomSerializers;
             ResolvedSerializersCache = bitstream.ResolvedSerializersCache;
-            OpenStream(bitstream.streamBuffer, (bitstream.Length + 7) / 8, (bitstream.Length % 8), mode);
+            OpenStream(bitstream.streamBuffer, (bitstream.Length + 7) / 8, (8 - bitstream.Length % 8) % 8, mode);
         }
 
         public BitStream(byte[] buffer)
@@ -2168,7 +2170,7 @@ namespace Ixtarex.Engine
             streamBuffer = new byte[length];
             Buffer.BlockCopy(buffer, 0, streamBuffer, 0, length);
 
-            Length = (buffer.Length * 8) - paddingBits;
+            Length = (length * 8) - paddingBits;
             Position = 0;
         }
 

@@ -33,6 +33,7 @@ namespace Ixtarex.Engine
                 // Only hook the socket when one exists; a channel without a socket receives
                 // nothing.
                 socket.DataReceived += Socket_DataReceived;
+                socket.Disconnected += Socket_Disconnected;
             }
             this.Connection = connection;
         }
@@ -45,6 +46,7 @@ namespace Ixtarex.Engine
             if (this.Socket != null)
             {
                 Socket.DataReceived -= Socket_DataReceived;
+                Socket.Disconnected -= Socket_Disconnected;
             }
         }
 

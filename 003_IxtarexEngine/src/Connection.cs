@@ -199,10 +199,8 @@ namespace Ixtarex.Engine
                     return 0;
                 }
 
-                // Average throws on an empty sequence, which happens if every slot is zero or
-                // negative, as right after the array is created and before the first sample is
-                // stored.
-                return Convert.ToInt64( RTTSamples.Where(x => x > 0).Average(), CultureInfo.InvariantCulture );
+                // No positive sample yet (or only 0 ms ones, as on loopback) averages to 0.
+                return Convert.ToInt64( RTTSamples.Where(x => x > 0).DefaultIfEmpty().Average(), CultureInfo.InvariantCulture );
             }
         }
 
@@ -603,9 +601,7 @@ namespace Ixtarex.Engine
                 JObject request          = new JObject();
                 request["retryCount"]    = pingRetryCount;
                 request["maxRetries"]    = maxRetries;
-                // "hh" is the 12-hour clock with no AM/PM marker, so this string is ambiguous
-                // across noon; only retryCount and maxRetries drive the server logic shown here.
-                request["datetime"]      = DateTime.UtcNow.ToString("yyyy-MM-ddThh:mm:ss.fff");
+                request["datetime"]      = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fff");
                 await SendControlRequest(RequestName.Ping, request, null, ct);
                 return true;
             }
@@ -806,7 +802,7 @@ namespace Ixtarex.Engine
         async Task CloseSocketsAsync( CancellationToken ct )
         {
             // ControlChannel may be corrupted because of the error.
-            if( (ControlChannel.Socket as ITcpSocket).BytesToSend > 0 && ControlChannel != null && ControlChannel.Socket != null && ControlChannel.Socket.IsConnected && cancellationTokenSource != null )
+            if( ControlChannel != null && ControlChannel.Socket != null && (ControlChannel.Socket as ITcpSocket).BytesToSend > 0 && ControlChannel.Socket.IsConnected && cancellationTokenSource != null )
             {
                 var tcs         = new TaskCompletionSource<bool>();
                 // The wait for the buffer to drain ends on the caller's token, the connection
@@ -1460,18 +1456,14 @@ namespace Ixtarex.Engine
 
             // The server starts ENet once and reuses its port for later requests; a port of 0
             // means it has not started yet.
-            if( this.EnetSocket == null )
+            if( result && this.EnetSocket == null )
             {
                 Owner.CreateEnetSocket();
                 result = EnetSocket.StartServer( MaxEnetConnections, 0, 0 );
             }
-            else if( EnetSocket.Port == 0 )
+            else if( result && EnetSocket.Port == 0 )
             {
                 result = EnetSocket.StartServer( MaxEnetConnections, 0, 0 );
-            }
-            else
-            {
-                result = true;
             }
             
             if(result)

@@ -163,15 +163,11 @@ public partial class EnetSocket
 
         EventHandler<int> handler = (object sender, int peerId) =>
         {
-            // SetResult throws on a completed task, so a connect that lands after cancellation is
-            // dropped here.
-            if (!tcs.Task.IsCanceled)
-                tcs.SetResult(IsConnected);
+            // A connect that lands after cancellation is dropped.
+            tcs.TrySetResult(IsConnected);
         };
 
-        // Cancellation completes the task with false rather than cancelling it, so the IsCanceled
-        // check in the handler never sees true.
-        using (ct.Register(() => tcs.SetResult(false)))
+        using (ct.Register(() => tcs.TrySetResult(false)))
         {
             try
             {

@@ -104,7 +104,7 @@ namespace Ixtarex.Engine
 
         public void CreateEnetSocket()
         {
-            this.enetSocket = new EnetSocket();
+            this.EnetSocket = new EnetSocket();
         }
 
         public void DestroyEnetSocket()

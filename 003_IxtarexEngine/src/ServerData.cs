@@ -23,7 +23,7 @@ namespace Ixtarex.Engine
         public ServerData() { }
         public ServerData(World world) { this.World = world; ID = globalId; globalId++; }
         public ServerData(World world, object data) { this.World = world; ID = globalId; globalId++; Data = data; }
-        public ServerData(World world, object data, int ID) { this.World = world; ID = globalId; Data = data; }
+        public ServerData(World world, object data, int ID) { this.World = world; this.ID = ID; Data = data; }
         /// <summary>
         /// Initiate ServerData with a known id
         /// </summary>

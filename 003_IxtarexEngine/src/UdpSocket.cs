@@ -72,6 +72,7 @@ namespace Ixtarex.Engine
             if(EnetPeerId != InvalidPeerId)
             {
                 var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
+                Disconnected += (sender, e) => tcs.TrySetResult(true);
                 Close();
                 using(ct.Register(() => tcs.TrySetCanceled()))
                 {
