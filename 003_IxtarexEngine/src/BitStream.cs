@@ -1194,7 +1194,7 @@ namespace Ixtarex.Engine
             public override void Write(BitStream stream, object value, int bits)
             {
                 var type = (Type)value;
-                var typeID = TypeID.FromType(type);
+                var typeID = TypeID.FromType(type, false);
                 Write(stream, typeID);
                 if (typeID == TypeID.Null)
                 {

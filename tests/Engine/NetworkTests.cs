@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+using Ixtarex.Engine;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    public class BitStreamTests
+    {
+        enum Small : byte { A = 1, B = 200 }
+
+        static BitStream ReadBack(BitStream written)
+        {
+            return new BitStream(written.Pack().ToArray());
+        }
+
+        [Fact]
+        public void ValuesWrittenAreReadBackEqual()
+        {
+            var stream = new BitStream();
+            stream.WriteInt(5, 3);
+            stream.Write("héllo");
+            stream.Write(new[] { 1, 2, 3 });
+            stream.Write(new List<object> { "a", 2 });
+            stream.Write(new Dictionary<string, int> { { "x", 1 }, { "y", 2 } });
+            stream.Write(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+            stream.Write(TimeSpan.FromSeconds(90));
+            stream.Write(typeof(GameObject));
+            stream.Write(new Vector3(1, 2, 3));
+            stream.Write(new Quaternion(0, 0, 0.6f, 0.8f));
+            stream.Write(Small.B);
+
+            var read = ReadBack(stream);
+            Assert.Equal(5, read.ReadInt(3));
+            Assert.Equal("héllo", read.Read<string>());
+            Assert.Equal(new[] { 1, 2, 3 }, read.Read<int[]>());
+            Assert.Equal(new List<object> { "a", 2 }, read.Read<List<object>>());
+            Assert.Equal(new Dictionary<string, int> { { "x", 1 }, { "y", 2 } }, read.Read<Dictionary<string, int>>());
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), read.Read<DateTime>());
+            Assert.Equal(TimeSpan.FromSeconds(90), read.Read<TimeSpan>());
+            Assert.Equal(typeof(GameObject), read.Read<Type>());
+            Assert.Equal(new Vector3(1, 2, 3), read.Read<Vector3>());
+            Assert.Equal(new Quaternion(0, 0, 0.6f, 0.8f), read.Read<Quaternion>());
+            Assert.Equal(Small.B, read.Read<Small>());
+        }
+
+        // A delta carries what changed since the previous value's stream; both null dictionaries
+        // and sets still leave the stream in step for what follows.
+        [Fact]
+        public void DeltasOfDictionariesAndSetsStayInStep()
+        {
+            var previous = new BitStream();
+            previous.Write(new Dictionary<string, string> { { "kept", "a" }, { "gone", "b" }, { "nulled", "c" } });
+            var stream = new BitStream();
+            stream.WriteDelta(new Dictionary<string, string> { { "kept", "a" }, { "nulled", null }, { "new", "d" } }, typeof(Dictionary<string, string>), previous);
+            stream.WriteDelta(null, typeof(Dictionary<string, int>), null);
+            stream.WriteDelta(new Ixtarex.Collections.HashSet<int> { 1, 2 }, typeof(Ixtarex.Collections.HashSet<int>), null);
+            stream.WriteInt(42);
+
+            var read = ReadBack(stream);
+            var dictionary = (Dictionary<string, string>)read.ReadDelta(typeof(Dictionary<string, string>), ReadBack(previous));
+            Assert.Equal(new Dictionary<string, string> { { "kept", "a" }, { "nulled", null }, { "new", "d" } }, dictionary);
+            Assert.Null(read.ReadDelta(typeof(Dictionary<string, int>), null));
+            Assert.Equal(new Ixtarex.Collections.HashSet<int> { 1, 2 }, read.ReadDelta(typeof(Ixtarex.Collections.HashSet<int>), null));
+            Assert.Equal(42, read.ReadInt());
+        }
+
+        [Fact]
+        public void CopiedStreamKeepsItsLength()
+        {
+            var stream = new BitStream();
+            stream.WriteInt(5, 13);
+            Assert.Equal(13, new BitStream(stream).Length);
+        }
+
+        [Fact]
+        public void ArraysOfRankAboveOneAreRefused()
+        {
+            Assert.Throws<NotSupportedException>(() => new BitStream().Write(new int[2, 2]));
+        }
+    }
+}
