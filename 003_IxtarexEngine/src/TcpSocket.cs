@@ -114,7 +114,7 @@ namespace Ixtarex.Engine
             {
                 try
                 {
-                    Socket?.EndConnect(iar);
+                    Socket?.EndConnect(c);
                     tcs.TrySetResult(true);
                 }
                 catch(Exception exp)

@@ -1,6 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Ixtarex.OnlinePlatform.Lobby;
+using Ixtarex.Util;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
@@ -77,6 +86,53 @@ namespace Ixtarex.Tests.Engine
         public void ArraysOfRankAboveOneAreRefused()
         {
             Assert.Throws<NotSupportedException>(() => new BitStream().Write(new int[2, 2]));
+        }
+    }
+
+    public class TcpTests
+    {
+        // Runs the socket's updates until the task ends.
+        static async Task<T> Pump<T>(ISocket socket, Task<T> task)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!task.IsCompleted)
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                socket.Update();
+                await Task.Delay(5);
+            }
+            return await task;
+        }
+
+        // A client logs in to the in-process controller (FakeNonce, no session) and connects to
+        // its game; the server end is a native socket, as a dedicated server's; frames of each
+        // kind then flow both ways.
+        [Fact]
+        public async Task ClientLogsInToTheControllerAndFramesFlowBothWays()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new AnubisClientSocket(null);
+            var login = client.Login("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, new RoomUser(name: "Ann"), CancellationToken.None);
+            var accepted = listener.AcceptSocket();
+            var server = new AnubisServerSocket(new TcpNativeSocket((int)accepted.SafeHandle.DangerousGetHandle()));
+            var serverConnected = server.WaitForClientConnection(CancellationToken.None);
+
+            Assert.True((await Pump(client, login)).SafeGetBool("success", false));
+            var reply = await Pump(client, client.SendAnubisRequest(LobbyApi.ConnectGame("room"), CancellationToken.None));
+            Assert.Equal("0000", reply["slot"].ToString());
+            Assert.True(await serverConnected);
+
+            var data = new TaskCompletionSource<string>();
+            var control = new TaskCompletionSource<string>();
+            server.DataReceived += (s, e) => data.TrySetResult(Encoding.UTF8.GetString(e.Item.ToArray()));
+            client.ControlMessageReceived += (s, e) => control.TrySetResult(Encoding.UTF8.GetString(e.Item.ToArray()));
+            client.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes("up")));
+            server.SendControlMessage(Encoding.UTF8.GetBytes("down"));
+            Assert.Equal("down", await Pump(server, Pump(client, control.Task)));
+            Assert.Equal("up", await Pump(server, data.Task));
+            GC.KeepAlive(accepted);
+            listener.Stop();
         }
     }
 }
