@@ -135,4 +135,55 @@ namespace Ixtarex.Tests.Engine
             listener.Stop();
         }
     }
+
+    public class UdpChannelTests
+    {
+        static void Until(Func<bool> condition, params EnetSocket[] sockets)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                foreach (var socket in sockets)
+                    socket.Update();
+                Thread.Sleep(5);
+            }
+        }
+
+        // The client identifies its channel to the server's socket by id; packets then flow both
+        // ways on it, and closing the client's end disconnects the server's channel.
+        [Fact]
+        public void ChannelCarriesDataBothWaysAndReportsItsEnd()
+        {
+            var hostSocket = new EnetSocket();
+            var clientSocket = new EnetSocket();
+            Assert.True(hostSocket.StartServer(20, 0, 0));
+            var connect = clientSocket.StartClientAsync("127.0.0.1", hostSocket.Port, 2, CancellationToken.None);
+            Until(() => connect.IsCompleted, hostSocket, clientSocket);
+            Assert.True(connect.Result);
+
+            var id = Guid.NewGuid();
+            var hostEnd = new UdpSocket(hostSocket, TransportProtocol.Reliable, 1, UdpSocket.InvalidPeerId, id);
+            var clientEnd = new UdpSocket(clientSocket, TransportProtocol.Reliable, 1, (int)EnetSocket.PeerId.Server, id);
+            var hostChannel = new Channel(1, hostEnd, null);
+            var received = new List<string>();
+            var ended = false;
+            hostChannel.DataReceived += (s, e) => received.Add("host " + Encoding.UTF8.GetString(e.Item.ToArray()));
+            hostChannel.Disconnected += (s, e) => ended = true;
+            clientEnd.DataReceived += (s, e) => received.Add("client " + Encoding.UTF8.GetString(e.Item.ToArray()));
+
+            Assert.True(clientEnd.SendIdentificationMessage());
+            Until(() => hostEnd.IsConnected, hostSocket, clientSocket);
+            clientEnd.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes("up")));
+            hostEnd.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes("down")));
+            Until(() => received.Count == 2, hostSocket, clientSocket);
+            Assert.Contains("host up", received);
+            Assert.Contains("client down", received);
+
+            Assert.True(clientEnd.CloseAsync(CancellationToken.None).Wait(1000));
+            Until(() => ended, hostSocket, clientSocket);
+            hostSocket.Dispose();
+            clientSocket.Dispose();
+        }
+    }
 }
