@@ -71,11 +71,17 @@ namespace FederationServer
             }
             else if (path[0] == "encrypt_token")
             {
-                using (var hmac = new HMACSHA256(secret))
-                    call.Reply(200, Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(call.Param("access_token") + ":" + call.Param("nonce")))), "text/plain");
+                call.Reply(200, EncryptToken(call.Param("access_token"), call.Param("nonce")), "text/plain");
             }
             else
                 call.Error(404, "unknown auth path");
+        }
+
+        /// <summary>An access token encrypted for a lobby connection's nonce.</summary>
+        public string EncryptToken(string accessToken, string nonce)
+        {
+            using (var hmac = new HMACSHA256(secret))
+                return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(accessToken + ":" + nonce)));
         }
 
         void Authorize(Call call)

@@ -29,7 +29,7 @@ namespace FederationServer
             string root = $"http://{call.Host}/";
             if (call.Path[0] == "locate" && call.Path.Length == 2)
             {
-                call.Reply(200, root, "text/plain");
+                call.Reply(200, call.Path[1] == "lobby" ? $"127.0.0.1:{server.Lobby.Port}" : root, "text/plain");
             }
             else if (call.Path.Length == 3 && call.Path[2] == "datacenters")
             {

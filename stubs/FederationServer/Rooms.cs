@@ -1,7 +1,8 @@
 // Stand-in for the matchmaker: "rooms/{clientId}" rooms per client and server type. Quick launch
 // puts the caller in the first open room of the server type or in a new one; automatch does the
 // same among the rooms of that automatcher whose filters match; find (no access token needed)
-// lists the rooms of a server type whose filters match. A room is full at Capacity members.
+// lists the rooms of a server type whose filters match. A room is full at Capacity members. Their
+// lobby and game controller is the lobby stand-in (Lobby.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -14,6 +15,9 @@ namespace FederationServer
     {
         readonly Server server;
         readonly List<JObject> rooms = new List<JObject>();
+
+        /// <summary>Every room, the lobby's too.</summary>
+        public List<JObject> All => rooms;
 
         /// <summary>The number of members a new room takes.</summary>
         public int Capacity = 4;
@@ -66,9 +70,9 @@ namespace FederationServer
             ["automatcher"] = automatcher,
             ["filters"] = filters,
             ["lobby_host"] = "127.0.0.1",
-            ["lobby_tcp_port"] = server.Port,
+            ["lobby_tcp_port"] = server.Lobby.Port,
             ["controller_host"] = "127.0.0.1",
-            ["controller_tcp_port"] = server.Port,
+            ["controller_tcp_port"] = server.Lobby.Port,
             ["owner"] = new JObject { ["credential"] = call.Account.Credentials.First(), ["fed_id"] = call.Account.FedId },
             ["members"] = new JArray(),
             ["capacity"] = Capacity,

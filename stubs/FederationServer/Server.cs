@@ -96,6 +96,7 @@ namespace FederationServer
         public GamePortal GamePortal { get; }
         public GameStats GameStats { get; }
         public BanTool BanTool { get; }
+        public Lobby Lobby { get; }
 
         /// <summary>Ends when the server stops; streams end with it.</summary>
         public CancellationToken Stopping => stopping.Token;
@@ -120,6 +121,7 @@ namespace FederationServer
             GamePortal = new GamePortal(this);
             GameStats = new GameStats(this);
             BanTool = new BanTool(this);
+            Lobby = new Lobby(this);
         }
 
         /// <summary>Sends every request whose first path segment is one of the given names to the handler.</summary>
@@ -149,6 +151,7 @@ namespace FederationServer
         {
             listener.Prefixes.Add(Url);
             listener.Start();
+            Lobby.Start();
             Task.Run(Loop);
         }
 
@@ -156,6 +159,7 @@ namespace FederationServer
         {
             stopping.Cancel();
             listener.Close();
+            Lobby.Stop();
         }
 
         async Task Loop()

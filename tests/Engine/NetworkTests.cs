@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -8,6 +9,7 @@ using System.Threading.Tasks;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.OnlinePlatform.Lobby;
+using Ixtarex.Tests.Online;
 using Ixtarex.Util;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -184,6 +186,59 @@ namespace Ixtarex.Tests.Engine
             Until(() => ended, hostSocket, clientSocket);
             hostSocket.Dispose();
             clientSocket.Dispose();
+        }
+    }
+
+    [Collection("federation stand-in")]
+    public class LobbyTests
+    {
+        static async Task<T> Pump<T>(ISocket socket, Task<T> task)
+        {
+            while (!task.IsCompleted)
+            {
+                socket.Update();
+                await Task.Delay(5);
+            }
+            return await task;
+        }
+
+        // Each player logs in to the lobby with its access token encrypted for the connection's
+        // nonce; the owner makes a room that the other joins, and the game the owner launches
+        // gives each member its slot.
+        [Fact]
+        public async Task PlayersMeetInARoomOfTheLobby()
+        {
+            using var standIn = new StandIn();
+            var ann = new AnubisClientSocket(await standIn.SignIn("ann"));
+            var bob = new AnubisClientSocket(await standIn.SignIn("bob"));
+            var port = standIn.Server.Lobby.Port;
+            var none = CancellationToken.None;
+            await Pump(ann, ann.Login("127.0.0.1", port, new RoomUser(name: "Ann"), none));
+            await Pump(bob, bob.Login("127.0.0.1", port, new RoomUser(name: "Bob"), none));
+
+            var roomId = (string)(await Pump(ann, ann.SendAnubisRequest(LobbyApi.CreateRoom("arena", new Dictionary<string, object> { { "mode", "duel" } }), none)))["room_id"];
+            await Pump(bob, bob.SendAnubisRequest(LobbyApi.JoinRoom(roomId), none));
+            await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(bob, bob.SendAnubisRequest(LobbyApi.LaunchGame(roomId), none)));
+            await Pump(ann, ann.SendAnubisRequest(LobbyApi.UpdateRoom(roomId, new Dictionary<string, object> { { "mode", "free" } }), none));
+            await Pump(ann, ann.SendAnubisRequest(LobbyApi.LaunchGame(roomId), none));
+
+            var room = new Room((await Pump(bob, bob.SendAnubisRequest(LobbyApi.GetRoomInfo(roomId), none)))["room"]);
+            Assert.Equal(new[] { "Ann", "Bob" }, room.Members.Select(m => m.Name));
+            Assert.Equal("free", (string)room["mode"]);
+            Assert.True(room.GameStarted);
+            Assert.Equal(roomId, (string)(await Pump(bob, bob.SendAnubisRequest(LobbyApi.ConnectGame(roomId), none)))["slot"]);
+
+            await Pump(bob, bob.SendAnubisRequest(LobbyApi.LeaveRoom(roomId), none));
+            await Pump(ann, ann.SendAnubisRequest(LobbyApi.DeleteRoom(roomId), none));
+            await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(ann, ann.SendAnubisRequest(LobbyApi.GetRoomInfo(roomId), none)));
+        }
+
+        [Fact]
+        public async Task ALoginWithoutAValidTokenIsRefused()
+        {
+            using var standIn = new StandIn();
+            var stranger = new AnubisClientSocket(null);
+            await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(stranger, stranger.Login("127.0.0.1", standIn.Server.Lobby.Port, new RoomUser(name: "Eve"), CancellationToken.None)));
         }
     }
 }
