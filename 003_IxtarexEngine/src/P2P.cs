@@ -14,12 +14,18 @@ namespace Ixtarex.Engine
 		static int port = 50034;
 
 		/// <summary>
+		/// Where Discover sends and hosts listen: the LAN broadcast on the discovery port, or this
+		/// machine alone for a run on one machine.
+		/// </summary>
+		public static IPEndPoint DiscoveryEndPoint { get; set; } = new IPEndPoint(IPAddress.Broadcast, port);
+
+		/// <summary>
 		/// Sends only while a room-discovered listener is subscribed, because discoveredSocket
 		/// exists only then; replies come back to that socket's ephemeral port.
 		/// </summary>
 		public static async void Discover()
 		{
-			discoveredSocket?.Send(discoveringMessage, discoveringMessage.Length, new IPEndPoint(IPAddress.Broadcast, port));
+			discoveredSocket?.Send(discoveringMessage, discoveringMessage.Length, DiscoveryEndPoint);
 			DiscoverTime = DateTime.Now;
 		}
 
@@ -67,7 +73,7 @@ namespace Ixtarex.Engine
 			{
 				// Binds the fixed discovery port, so only one process per machine can answer
 				// discovery; a bind failure is swallowed and the loop never runs.
-				using (discoveringSocket = new UdpClient(port))
+				using (discoveringSocket = new UdpClient(DiscoveryEndPoint.Port))
 				{
 					discoveringSocket.EnableBroadcast = true;
 					while (!ct.IsCancellationRequested)

@@ -14,6 +14,12 @@ namespace Ixtarex.Engine
 		public IPAddress LocalAdress
 		=> localAdress ?? (localAdress = GetLocalAdress());
 
+		/// <summary>
+		/// The address whose route picks the advertised interface; a run on one machine sets it
+		/// to 127.0.0.1.
+		/// </summary>
+		public string RouteProbeHost { get; set; } = "10.0.2.4";
+
 
 		/// <summary>
 		/// Connecting a UDP socket makes the OS choose the outgoing interface, whose address is
@@ -25,7 +31,7 @@ namespace Ixtarex.Engine
 			{
 				//NOTE: Only connects a UDP socket to pick the right interface and ip-stack via internal routing rules. No
 				//real connection is initiated and no data is exchanged.
-				socket.Connect("10.0.2.4", 65530);
+				socket.Connect(RouteProbeHost, 65530);
 				return ((IPEndPoint)socket.LocalEndPoint).Address;
 			}
 		}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -239,6 +240,53 @@ namespace Ixtarex.Tests.Engine
             using var standIn = new StandIn();
             var stranger = new AnubisClientSocket(null);
             await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(stranger, stranger.Login("127.0.0.1", standIn.Server.Lobby.Port, new RoomUser(name: "Eve"), CancellationToken.None)));
+        }
+    }
+
+    [Collection("engine start")]
+    public class P2PTests
+    {
+        // A host's level holds a server and the P2P server component; once its embedded server
+        // runs, a discovery on this machine finds its room, with its address, port and level.
+        [Fact]
+        public void DiscoveryFindsTheHostsRoom()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "p2p-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var level = Path.Combine(dir, "Host.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Level Components': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'ServerComponent': { '$type': 'Ixtarex.Engine.ServerComponent' },
+                    'P2PServerComponent': { '$type': 'Ixtarex.Engine.P2PServerComponent', 'RouteProbeHost': '127.0.0.1' }
+                }
+            }".Replace('\'', '"'));
+            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
+            probe.Dispose();
+
+            var app = StartTests.Start("headless:level=" + level);
+            var rooms = new List<Room>();
+            Action<Room> discovered = room => { lock (rooms) rooms.Add(room); };
+            try
+            {
+                StartTests.Until(() => StartTests.OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
+                var port = StartTests.OnAppThread(app, w => { w.Server.StartEmbeddedServer(0, 4); return w.Server.GetEmbededServerPort(); });
+                P2P.OnRoomDiscovered += discovered;
+                StartTests.Until(() => P2P.discoveredSocket != null);
+                P2P.Discover();
+                StartTests.Until(() => { lock (rooms) return rooms.Count > 0; });
+                Assert.Equal("127.0.0.1", rooms[0].ControllerHost);
+                Assert.Equal(port, rooms[0].ControllerPort);
+                Assert.Equal(level, (string)rooms[0]["Level"]);
+            }
+            finally
+            {
+                P2P.OnRoomDiscovered -= discovered;
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
         }
     }
 }
