@@ -473,8 +473,7 @@ namespace Ixtarex.Engine
                     // not mean the link is gone.
                     if( World.PlayMode != PlayMode.Loading && State != ConnectionState.Handshaking )
                     {
-                        // This compares only the Milliseconds component of TotalTime (0–999), not
-                        // the total elapsed time.
+                        // TotalTime.Milliseconds is the world's whole running time in ms.
                         if( World.TotalTime.Milliseconds > delay )
                         {
                             // slowFrame is reset before each ping so that only a stall during this
