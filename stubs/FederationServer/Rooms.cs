@@ -1,8 +1,8 @@
 // Stand-in for the matchmaker: "rooms/{clientId}" rooms per client and server type. Quick launch
 // puts the caller in the first open room of the server type or in a new one; automatch does the
 // same among the rooms of that automatcher whose filters match; find (no access token needed)
-// lists the rooms of a server type whose filters match. A room is full at Capacity members. Their
-// lobby and game controller is the lobby stand-in (Lobby.cs).
+// lists the rooms of a server type whose filters match. A room is full at Capacity members. Its
+// game runs from the start, with the lobby stand-in (Lobby.cs) as its lobby and game controller.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -73,6 +73,7 @@ namespace FederationServer
             ["lobby_tcp_port"] = server.Lobby.Port,
             ["controller_host"] = "127.0.0.1",
             ["controller_tcp_port"] = server.Lobby.Port,
+            ["game_started"] = true,
             ["owner"] = new JObject { ["credential"] = call.Account.Credentials.First(), ["fed_id"] = call.Account.FedId },
             ["members"] = new JArray(),
             ["capacity"] = Capacity,

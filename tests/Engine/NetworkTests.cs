@@ -234,6 +234,19 @@ namespace Ixtarex.Tests.Engine
             await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(ann, ann.SendAnubisRequest(LobbyApi.GetRoomInfo(roomId), none)));
         }
 
+        // A room the matchmaker quick-launches runs its game, with the lobby as its lobby and game
+        // controller: its members connect to the game there.
+        [Fact]
+        public async Task AQuickLaunchedRoomIsPlayedThroughTheLobby()
+        {
+            using var standIn = new StandIn();
+            var session = await standIn.SignIn("cy");
+            var room = await session.GetService<MatchmakerService>().QuickLaunch("arena", CancellationToken.None);
+            var cy = new AnubisClientSocket(session);
+            await Pump(cy, cy.Login(room.LobbyHost, room.LobbyPort, new RoomUser(name: "Cy"), CancellationToken.None));
+            Assert.Equal(room.Id, (string)(await Pump(cy, cy.SendAnubisRequest(LobbyApi.ConnectGame(room.Id), CancellationToken.None)))["slot"]);
+        }
+
         [Fact]
         public async Task ALoginWithoutAValidTokenIsRefused()
         {
