@@ -95,7 +95,7 @@ namespace Ixtarex.Tests.Engine
     public class TcpTests
     {
         // Runs the socket's updates until the task ends.
-        static async Task<T> Pump<T>(ISocket socket, Task<T> task)
+        internal static async Task<T> Pump<T>(ISocket socket, Task<T> task)
         {
             var end = DateTime.UtcNow.AddSeconds(10);
             while (!task.IsCompleted)
@@ -299,6 +299,36 @@ namespace Ixtarex.Tests.Engine
                 P2P.OnRoomDiscovered -= discovered;
                 StartTests.Stop(app);
                 Directory.Delete(dir, true);
+            }
+        }
+    }
+
+    [Collection("engine start")]
+    public class ServerManagerTests
+    {
+        // The local server listens on the port of the command line; a client that logs in there
+        // goes through the controller's login and is given its slot.
+        [Fact]
+        public async Task LocalServerAcceptsAClientOnItsPort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var app = StartTests.Start("headless:port=" + port);
+            try
+            {
+                ServerManager.StartServer();
+                Assert.Equal(port, ServerManager.Port);
+                var client = new AnubisClientSocket(null);
+                await TcpTests.Pump(client, client.Login("127.0.0.1", port, new RoomUser(name: "Dee"), CancellationToken.None));
+                var reply = await TcpTests.Pump(client, client.SendAnubisRequest(LobbyApi.ConnectGame("room"), CancellationToken.None));
+                Assert.Equal("0000", (string)reply["slot"]);
+            }
+            finally
+            {
+                ServerManager.StopServer();
+                StartTests.Stop(app);
             }
         }
     }
