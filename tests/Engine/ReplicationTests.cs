@@ -84,5 +84,28 @@ namespace Ixtarex.Tests.Engine
                 Directory.Delete(dir, true);
             }
         }
+
+        // A remote request's response whose value names an object this side no longer has is
+        // sent as cancelled, through the serializers the world registers.
+        [Fact]
+        public void AResponseWhoseObjectIsGoneIsSentAsCancelled()
+        {
+            var app = StartTests.Start("headless");
+            try
+            {
+                var read = StartTests.OnAppThread(app, w =>
+                {
+                    var stream = new BitStream(w.SceneSerializersSettings, BitStream.AccessMode.Write);
+                    stream.Write(new RemoteRequestContext.Response(RemoteRequestContext.Response.ResponseCode.Success, new BitStream.UnresolvedGameObject(w, 999), 7));
+                    return new BitStream(stream.Pack(), w.SceneSerializersSettings).Read<RemoteRequestContext.Response>();
+                });
+                Assert.Equal(RemoteRequestContext.Response.ResponseCode.Cancelled, read.Result);
+                Assert.Equal(7u, read.Id);
+            }
+            finally
+            {
+                StartTests.Stop(app);
+            }
+        }
     }
 }
