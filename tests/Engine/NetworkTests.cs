@@ -306,6 +306,36 @@ namespace Ixtarex.Tests.Engine
     [Collection("engine start")]
     public class ServerManagerTests
     {
+        // The server lets go of an ENet socket once it is disposed, so the next channel makes a
+        // new one.
+        [Fact]
+        public void ServerDropsItsDisposedEnetSocket()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var level = Path.Combine(dir, "Server.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'ServerComponent': { '$type': 'Ixtarex.Engine.ServerComponent' } }
+            }".Replace('\'', '"'));
+            var app = StartTests.Start("headless:level=" + level);
+            try
+            {
+                StartTests.Until(() => StartTests.OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
+                Assert.True(StartTests.OnAppThread(app, w =>
+                {
+                    w.Server.CreateEnetSocket();
+                    w.Server.EnetSocket.Dispose();
+                    return w.Server.EnetSocket == null;
+                }));
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+
         // The local server listens on the port of the command line; a client that logs in there
         // goes through the controller's login and is given its slot.
         [Fact]
