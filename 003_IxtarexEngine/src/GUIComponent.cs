@@ -239,11 +239,9 @@ namespace Ixtarex.Engine
             return true;
         }
 
-        /// <summary>
-        /// Returns true without invoking the registered toggle callback.
-        /// </summary>
         private bool NativeOnToggle(int id, bool value)
         {
+            toggles[id](value);
             return true;
         }
 

@@ -25,6 +25,7 @@ namespace Ixtarex.Engine
 		protected MovieClip root;
 		protected TimeSpan timeAccumulator;
 		protected bool shouldCreate;
+		private static int timersFrame = -1;
 
 		public bool MultiTouch { get; set; } = true;
 
@@ -90,7 +91,11 @@ namespace Ixtarex.Engine
 		public float FontScale
 		{
 			get { return SWFComponent.GlobalFontScale; }
-			set { FlashEngine.Instance.SetFontScale(value); }
+			set
+			{
+				SWFComponent.GlobalFontScale = value;
+				FlashEngine.Instance.SetFontScale(value);
+			}
 		}
 
 		public int SkipRenderFrames { get; set; }
@@ -232,7 +237,13 @@ namespace Ixtarex.Engine
 
 			if (shouldUpdate)
 			{
-				FlashEngine.Instance.UpdateActiveTimers(frameTime);
+				// The timers are the engine's, shared by every SWFComponent: they advance once a
+				// frame.
+				if (timersFrame != World.TotalFrames)
+				{
+					timersFrame = World.TotalFrames;
+					FlashEngine.Instance.UpdateActiveTimers(frameTime);
+				}
 				FlashEngine.Instance.ProcessTouches(this);
 			}
 		}

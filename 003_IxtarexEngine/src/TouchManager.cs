@@ -24,6 +24,7 @@ namespace Ixtarex.Engine
 			public Vector2 beginLocalPos;
 			public float maxDistanceSq;
 			public InteractiveObject topMost;
+			public bool holdSent;
 		}
 		
 		private Dictionary<ulong, Controller> activeControllers = new Dictionary<ulong, Controller>();
@@ -117,7 +118,7 @@ namespace Ixtarex.Engine
 				// A touch counts as held when its last significant move is at least HOLD_DELAY
 				// old; with the defaults that means 750 ms without moving over 20 pixels.
 				var passed = DateTime.Now.Subtract(iter.lastMoveEventTime);
-				if (passed.TotalMilliseconds >= HOLD_DELAY && iter.topMost != null)
+				if (passed.TotalMilliseconds >= HOLD_DELAY && iter.topMost != null && !iter.holdSent)
 				{
 					TouchEventArgs ev = new TouchEventArgs(TouchEventArgs.TouchType.HOLD,
 					                                       true, 
@@ -128,7 +129,8 @@ namespace Ixtarex.Engine
 					                                       iter.beginStagePos);
 					iter.topMost.DispatchTouchHold(ev);
 
-					// change the distance to a larger one to send this 1 time and not constantly
+					// sent once a touch; the larger distance also keeps the touch from ending in a tap
+					iter.holdSent = true;
 					iter.maxDistanceSq = 100 * HOLD_MAX_DISTANCE_SQ;
 				}
 			}

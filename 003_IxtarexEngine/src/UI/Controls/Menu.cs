@@ -263,6 +263,10 @@ namespace Ixtarex.Engine.UI.Controls
             }
 
             Menu newMenu = CreateMenu(menuType);
+            if (newMenu == null)
+            {
+                return;
+            }
 
             if (stack.Count > 0)
             {
@@ -342,7 +346,7 @@ namespace Ixtarex.Engine.UI.Controls
             Menu menu = GetMenuByType(menuType);
             Menu lastMenu = Top;
 
-            if (menu == lastMenu)
+            if (menu == lastMenu || indexMenu == INVALID_INDEX)
             {
                 return;
             }

@@ -130,7 +130,7 @@ namespace Ixtarex.Engine.UI.Controls
         {
             AddedToStage += AddedToStageHandler;
 
-            Bounds = (Sprite)GetChildByName("bounds");
+            Bounds = (Sprite)GetChildByName("mc_bounds");
 
             if (Bounds == null)
             {
@@ -143,7 +143,7 @@ namespace Ixtarex.Engine.UI.Controls
                 AddChild(Bounds);
             }
 
-            Content = (Sprite)GetChildByName("content");
+            Content = (Sprite)GetChildByName("mc_content");
 
             if (Content == null)
             {

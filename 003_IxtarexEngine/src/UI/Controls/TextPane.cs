@@ -70,7 +70,7 @@ namespace Ixtarex.Engine.UI.Controls
             {
                 StopThrowEffect();
                 StopToNearest();
-                MoveItemsBy(new Vector2(0, autoScrollSpeed * (Ticker.Instance.Dt / 1000) * -1));
+                MoveItemsBy(new Vector2(0, autoScrollSpeed * (Ticker.Instance.Dt / 1000f) * -1));
             }
         }
 

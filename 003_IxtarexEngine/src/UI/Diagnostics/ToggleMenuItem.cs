@@ -79,13 +79,12 @@ namespace Ixtarex.Engine.UI.Diagnostics
         }
 
         /// <summary>
-        /// JSON holds enums as integers. The integer is used as an index into GetEnumValues, which
-        /// matches the enum's values only when they run 0, 1, 2 and so on.
+        /// JSON holds enums as their integer values.
         /// </summary>
         public override void Load(object value)
         {
             if (MoreReflection.IsEnum(propertyInfo.PropertyType))
-                value = propertyInfo.PropertyType.GetEnumValues().GetValue((Int64)value);
+                value = Enum.ToObject(propertyInfo.PropertyType, (Int64)value);
 
             propertyInfo.SetValue(null, value);
         }
