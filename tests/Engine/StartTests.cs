@@ -45,7 +45,7 @@ namespace Ixtarex.Tests.Engine
 
         // Starts the engine the way the Android host does and gives back its application once its
         // world is made; the engine's base folder is the test output's, where the build puts Data.
-        static GameApplication Start(string phantomArgs)
+        internal static GameApplication Start(string phantomArgs)
         {
             var before = GameApplication.Instance;
             var intent = new Intent();
@@ -55,13 +55,13 @@ namespace Ixtarex.Tests.Engine
             return GameApplication.Instance;
         }
 
-        static void Stop(GameApplication app)
+        internal static void Stop(GameApplication app)
         {
             MainLoop.Stop();
             Assert.True(app.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
         }
 
-        static void Until(Func<bool> condition)
+        internal static void Until(Func<bool> condition)
         {
             var end = DateTime.UtcNow.AddSeconds(20);
             while (!condition())
@@ -72,7 +72,7 @@ namespace Ixtarex.Tests.Engine
         }
 
         // Reads the world on the application thread, between frames.
-        static T OnAppThread<T>(GameApplication app, Func<World, T> read)
+        internal static T OnAppThread<T>(GameApplication app, Func<World, T> read)
         {
             var result = default(T);
             Exception error = null;
