@@ -6,7 +6,10 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using Ixtarex.Engine;
 using Ixtarex.Engine.UI.Controls;
+using Ixtarex.Engine.UI.Diagnostics;
 using Ixtarex.Engine.UI.Flash.Display;
+using Ixtarex.Engine.UI.Flash.Geom;
+using Ixtarex.Engine.UI.Flash.Text;
 using Newtonsoft.Json.Linq;
 using Xunit;
 using static Ixtarex.Tests.Engine.StartTests;
@@ -31,6 +34,18 @@ namespace Ixtarex.Tests.Engine
             Button.TouchHold += (s, e) => Seen.Add("hold");
             AddChild(Button);
         }
+    }
+
+    public enum DebugQuality
+    {
+        Low = 1,
+        High = 5
+    }
+
+    public static class DebugSettings
+    {
+        [Ixtarex.Engine.UI.Diagnostics.Debug("Tests")]
+        public static DebugQuality Quality { get; set; } = DebugQuality.Low;
     }
 
     public class Menu1 : Ixtarex.Engine.UI.Controls.Menu
@@ -109,6 +124,16 @@ namespace Ixtarex.Tests.Engine
                 touch.AddEvent(new TouchGamepad.TouchEvent { touchId = 1, position = new Vector2(200f / 1280, 150f / 720), eventType = 2 });
                 Until(() => OnAppThread(app, w => root.Seen.Count > 1));
                 Assert.Equal(new[] { "added", "tap at 100,50", "tap bubbled to root" }, OnAppThread(app, w => root.Seen.ToArray()));
+
+                // Bounds follow the matrices: the root's own bounds hold its child where it sits.
+                var bounds = OnAppThread(app, w =>
+                {
+                    root.ScaleX = 2;
+                    Rectangle local = root.LocalBounds, world = root.WorldBounds;
+                    root.ScaleX = 1;
+                    return new[] { local.X, local.Width, world.X, world.Width };
+                });
+                Assert.Equal(new[] { 100f, 200f, 200f, 400f }, bounds);
 
                 OnAppThread(app, w => { root.RemoveChild(root.Button); return 0; });
                 Assert.Equal("removed", root.Seen.Last());
@@ -209,6 +234,137 @@ namespace Ixtarex.Tests.Engine
             stack.PopAllAbove(typeof(Menu2));
             Assert.IsType<Menu1>(stack.Top);
             Assert.Single(container.Children);
+        }
+
+        // A text field asking the player for its font: the manager's hook answers from the game
+        // definition's menu configurator.
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern int MenuManager_RequestFontParams(string name, int size, byte[] nativeStruct);
+
+        static string RequestFont(string name, int size)
+        {
+            var fontParams = new byte[256 + 4 * 4 + 4];
+            if (MenuManager_RequestFontParams(name, size, fontParams) == 0)
+                return null;
+            return System.Text.Encoding.UTF8.GetString(fontParams, 0, Array.IndexOf(fontParams, (byte)0));
+        }
+
+        [Fact]
+        public void GuiControlsCallTheirCallbacksAndFontsFollowLanguageAndSize()
+        {
+            var gui = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "Data", "Menus", "GUI.swf"));
+            Directory.CreateDirectory(Path.GetDirectoryName(gui));
+            WriteSwf(Path.Combine(dir, "movie.swf"));
+            using (var zip = ZipFile.Open(gui, ZipArchiveMode.Create))
+                zip.CreateEntryFromFile(Path.Combine(dir, "movie.swf"), "GUI.swf");
+            var level = Level("Gui.level", "'Debug': { '$type': 'Ixtarex.Engine.GameObject', 'GUIComponent': { '$type': 'Ixtarex.Engine.GUIComponent' } }");
+
+            var app = Start("level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
+                var got = OnAppThread(app, w =>
+                {
+                    var component = w.Root.GetChildByName("Debug").GetComponent<GUIComponent>();
+                    var seen = new List<string>();
+                    int button = component.AddButton("Reset", () => seen.Add("clicked"));
+                    int toggle = component.AddToggle("Sound", v => seen.Add("toggled " + v), false);
+                    int list = component.AddList("Level", i => seen.Add("selected " + i), new[] { "A", "B" }, 0);
+                    CallScriptFunction(component, "", "Natives", "NativeOnToggle", typeof(bool), toggle, true);
+                    CallScriptFunction(component, "", "Natives", "NativeOnListClick", typeof(bool), list, 1);
+                    CallScriptFunction(component, "", "Natives", "NativeOnButtonClicked", typeof(bool), button);
+                    return seen;
+                });
+                Assert.Equal(new[] { "toggled True", "selected 1", "clicked" }, got);
+
+                OnAppThread(app, w =>
+                {
+                    var fonts = app.GameDefinition.AddComponent<MenuConfiguratorComponent>();
+                    var language = fonts.World?.Localization?.Language?.LanguageCode ?? LanguageInfo.DefaultLanguage.LanguageCode;
+                    fonts.VirtualFonts.Add(new MenuConfiguratorComponent.VirtualFont
+                    {
+                        VirtualName = "Title",
+                        ConcreteFonts = new List<MenuConfiguratorComponent.ConcreteFont>
+                        {
+                            new MenuConfiguratorComponent.ConcreteFont { Language = "*", ConcreteName = "Sans" },
+                            new MenuConfiguratorComponent.ConcreteFont { Language = language, Min = 10, Max = 30, ConcreteName = "Serif" },
+                        }
+                    });
+                    Assert.Equal("Serif", RequestFont("Title", 20));
+                    Assert.Equal("Sans", RequestFont("Title", 30));
+                    Assert.Null(RequestFont("Body", 20));
+                    app.GameDefinition.RemoveComponent(fonts);
+                    return 0;
+                });
+            }
+            finally
+            {
+                Stop(app);
+                File.Delete(gui);
+            }
+        }
+
+        [Fact]
+        public void TwoSwfComponentsShareTheTimersTweensAndFontScale()
+        {
+            var swf = Path.Combine(dir, "Hud.swf");
+            WriteSwf(swf);
+            var component = "'SWFComponent': { '$type': 'Ixtarex.Engine.SWFComponent', 'File': '" + swf + "', 'RootClassName': 'Ixtarex.Tests.Engine.HudRoot' }";
+            var level = Level("Huds.level", "'Hud': { '$type': 'Ixtarex.Engine.GameObject', " + component + " }, 'Hud2': { '$type': 'Ixtarex.Engine.GameObject', " + component + " }");
+
+            var app = Start("level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.Root.GetChildByName("Hud2")?.GetComponent<SWFComponent>()?.Stage != null));
+                var timer = OnAppThread(app, w =>
+                {
+                    var t = new Ixtarex.Engine.UI.Flash.Display.Timer(1000000) { UseGameTime = true };
+                    t.Start();
+                    return t;
+                });
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                var root = OnAppThread(app, w => (HudRoot)w.Root.GetChildByName("Hud").GetComponent<SWFComponent>().Stage.GetChildByName("root"));
+                bool moved = false;
+                OnAppThread(app, w => { Ixtarex.Engine.UI.Animation.Tween.To(root.Button, 300, new { X = 400f }, 0, Ixtarex.Engine.UI.Animation.Easing.Cubic.EaseOut).Complete += s => moved = true; return 0; });
+                Until(() => OnAppThread(app, w => moved));
+                Assert.Equal(400f, root.Button.X);
+                // The game-time timer counts the frames' time once, not once per component.
+                var elapsed = OnAppThread(app, w => timer.ElapsedMilliseconds);
+                Assert.InRange(elapsed, 200, watch.ElapsedMilliseconds + 100);
+
+                OnAppThread(app, w =>
+                {
+                    w.Root.GetChildByName("Hud").GetComponent<SWFComponent>().FontScale = 1.5f;
+                    Assert.Equal(1.5f, w.Root.GetChildByName("Hud2").GetComponent<SWFComponent>().FontScale);
+                    w.Root.GetChildByName("Hud").GetComponent<SWFComponent>().FontScale = 1f;
+                    return 0;
+                });
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
+
+        [Fact]
+        public void DebugMenuSavesAndLoadsAnEnumByItsValue()
+        {
+            var data = ReflectionDebugMenuData.Instance;
+            DebugSettings.Quality = DebugQuality.High;
+            data.Save();
+            DebugSettings.Quality = DebugQuality.Low;
+            data.Load(true);
+            Assert.Equal(DebugQuality.High, DebugSettings.Quality);
+        }
+
+        [Fact]
+        public void TextfieldKeepsItsTextAndFormatAndMeasuresItsLines()
+        {
+            var field = new Textfield { TextFormat = new TextFormat { Size = 10, Color = 0x00FF00 } };
+            field.HtmlText = "one<br/>two";
+            Assert.Equal(20f, field.TextHeight);
+            Assert.Equal(0x00FF00u, field.TextColor);
+            field.Dispose();
         }
     }
 }
