@@ -33,7 +33,7 @@ namespace Ixtarex.Util
 
 		/// <summary>
 		/// Opens the zip archive at the data path and searches it before everything else until
-		/// PopZip; false when there is no such archive. Building the archive first is the Windows
+		/// PopZip; false when there is no such archive (or the file is none). Building the archive first is the Windows
 		/// host's work; the archive here is read as it is.
 		/// </summary>
 		public static bool PushZip(string path, bool needsBuildOnWin)
@@ -41,8 +41,17 @@ namespace Ixtarex.Util
 			var file = Path.Combine(DataPath, path);
 			if(!File.Exists(file))
 				return false;
+			ZipArchive zip;
+			try
+			{
+				zip = ZipFile.OpenRead(file);
+			}
+			catch(InvalidDataException)
+			{
+				return false;
+			}
 			lock(pushed)
-				pushed.Add(ZipFile.OpenRead(file));
+				pushed.Add(zip);
 			return true;
 		}
 
