@@ -366,5 +366,36 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(0x00FF00u, field.TextColor);
             field.Dispose();
         }
+
+        // A timeline as the player reads it from a file: frame 0 places a shape named "a", frame
+        // 1 moves it, frame 2 ("end") removes it.
+        [Fact]
+        public void TimelinePlacesMovesAndRemovesChildrenByItsTagsForwardAndBack()
+        {
+            var path = Path.Combine(dir, "Clip.swf");
+            WriteSwf(path);
+            var swf = FlashEngine.Instance.GetFile(path);
+            swf.definitions[1] = new ShapeCharacterDefinition { CharacterID = 1, SwfFile = swf };
+            var moved = new Matrix(new Vector3(1, 1, 1), new Vector3(0, 0, 0), new Vector3(10, 0, 0));
+            var place = new PlaylistData { type = PlaylistData.TagType.PLACE_OBJECT2_TAG, placeType = PlaylistData.PlaceType.PLACE, depth = 1, id = 1, name = "a", matrix = Matrix.Identity };
+            var move = new PlaylistData { type = PlaylistData.TagType.PLACE_OBJECT2_TAG, placeType = PlaylistData.PlaceType.MOVE, depth = 1, matrix = moved, previousMatrix = Matrix.Identity };
+            var remove = new PlaylistData { type = PlaylistData.TagType.REMOVE_OBJECT_TAG, depth = 1, id = 1 };
+            var def = new MovieClipDefinition { SwfFile = swf, FrameCount = 3, Tags = new[] { new[] { place }, new[] { move }, new[] { remove } }, Labels = new[] { new FrameLabel(2, "end") } };
+            def.FrameToLabel[2] = "end";
+            def.LabelToFrame["end"] = 2;
+
+            var clip = new MovieClip(def);
+            Assert.Equal(0f, clip.GetChildByName("a").X);
+            clip.NextFrame();
+            Assert.Equal(10f, clip.GetChildByName("a").X);
+            clip.GotoAndStop("end");
+            Assert.Null(clip.GetChildByName("a"));
+            Assert.Equal("end", clip.CurrentLabel);
+            clip.GotoAndStop(1);
+            Assert.Equal(10f, clip.GetChildByName("a").X);
+            clip.GotoAndStop(0);
+            Assert.Equal(0f, clip.GetChildByName("a").X);
+            Assert.False(clip.IsPlaying);
+        }
     }
 }

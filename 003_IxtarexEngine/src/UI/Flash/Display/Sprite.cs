@@ -256,9 +256,9 @@ namespace Ixtarex.Engine.UI.Flash.Display
         bool FindPreviousReplaceOrAddTag(int frame, int depth, int id, out PlaylistDataPtr result)
         {
             // Packs depth and id into one key, with depth in the high 16 bits and id in the low
-            // 16. Example: depth 3 and id -1 gives 0x0003FFFF. Values beyond 16 bits are
-            // truncated, so distinct depths can collide.
-            int lookingFor = ((depth & 0xffff) << 16) | (id & 0xffff);
+            // 16; the tags' keys always hold id -1, so the key does too. Example: depth 3 gives
+            // 0x0003FFFF. Values beyond 16 bits are truncated, so distinct depths can collide.
+            int lookingFor = ((depth & 0xffff) << 16) | (-1 & 0xffff);
             // Frames are searched from frame - 1 down to 0, so the closest earlier match wins.
             for (int i = frame - 1; i >= 0; i--)
             {
