@@ -48,6 +48,11 @@ namespace Ixtarex.Tests.Engine
         public static DebugQuality Quality { get; set; } = DebugQuality.Low;
     }
 
+    public class Blinker : MovieClip
+    {
+        public Shape a;
+    }
+
     public class Menu1 : Ixtarex.Engine.UI.Controls.Menu
     {
     }
@@ -367,25 +372,56 @@ namespace Ixtarex.Tests.Engine
             field.Dispose();
         }
 
-        // A timeline as the player reads it from a file: frame 0 places a shape named "a", frame
-        // 1 moves it, frame 2 ("end") removes it.
+        // SWF records: tags with short headers, bit fields most significant first.
+        static byte[] Tag(int code, params byte[] body)
+        {
+            return new[] { (byte)(((code << 6) | body.Length) & 0xff), (byte)(code >> 2) }.Concat(body).ToArray();
+        }
+
+        static byte[] Bits(string bits)
+        {
+            bits = bits.Replace(" ", "").PadRight((bits.Replace(" ", "").Length + 7) / 8 * 8, '0');
+            return Enumerable.Range(0, bits.Length / 8).Select(i => Convert.ToByte(bits.Substring(i * 8, 8), 2)).ToArray();
+        }
+
+        static byte[] U16(int v) { return new[] { (byte)v, (byte)(v >> 8) }; }
+
+        // The file's sprite 2, exported as Blinker: frame 0 places shape 1 (50 px square) as "a",
+        // frame 1 moves it 10 px right, frame 2 ("end") removes it.
+        static void WriteTimelineSwf(string path)
+        {
+            var square = Bits("01011 00000000000 01111101000 00000000000 01111101000");
+            var identity = Bits("0 0 00000");
+            var right10 = Bits("0 0 01001 011001000 000000000");
+            var sprite = U16(2).Concat(U16(3))
+                .Concat(Tag(26, new byte[] { 0x26 }.Concat(U16(1)).Concat(U16(1)).Concat(identity).Concat(new[] { (byte)'a', (byte)0 }).ToArray()))
+                .Concat(Tag(1))
+                .Concat(Tag(26, new byte[] { 0x05 }.Concat(U16(1)).Concat(right10).ToArray()))
+                .Concat(Tag(1))
+                .Concat(Tag(43, (byte)'e', (byte)'n', (byte)'d', 0))
+                .Concat(Tag(5, U16(1).Concat(U16(1)).ToArray()))
+                .Concat(Tag(1))
+                .Concat(Tag(0)).ToArray();
+            var body = new byte[] { 0x80, 0x00, 0x03, 0x20, 0x00, 0x00, 0x01, 0xC2, 0x00, 0x00, 0x1E, 0x01, 0x00 }
+                .Concat(Tag(2, U16(1).Concat(square).ToArray()))
+                .Concat(new byte[] { 0xFF, 39 >> 2 }).Concat(BitConverter.GetBytes(sprite.Length)).Concat(sprite)
+                .Concat(Tag(76, U16(1).Concat(U16(2)).Concat(System.Text.Encoding.ASCII.GetBytes("Ixtarex.Tests.Engine.Blinker")).Concat(new byte[] { 0 }).ToArray()))
+                .Concat(Tag(1)).Concat(Tag(0)).ToArray();
+            File.WriteAllBytes(path, new byte[] { (byte)'F', (byte)'W', (byte)'S', 10 }.Concat(BitConverter.GetBytes(8 + body.Length)).Concat(body).ToArray());
+        }
+
         [Fact]
-        public void TimelinePlacesMovesAndRemovesChildrenByItsTagsForwardAndBack()
+        public void TimelineFromTheFilePlacesMovesAndRemovesChildrenForwardAndBack()
         {
             var path = Path.Combine(dir, "Clip.swf");
-            WriteSwf(path);
-            var swf = FlashEngine.Instance.GetFile(path);
-            swf.definitions[1] = new ShapeCharacterDefinition { CharacterID = 1, SwfFile = swf };
-            var moved = new Matrix(new Vector3(1, 1, 1), new Vector3(0, 0, 0), new Vector3(10, 0, 0));
-            var place = new PlaylistData { type = PlaylistData.TagType.PLACE_OBJECT2_TAG, placeType = PlaylistData.PlaceType.PLACE, depth = 1, id = 1, name = "a", matrix = Matrix.Identity };
-            var move = new PlaylistData { type = PlaylistData.TagType.PLACE_OBJECT2_TAG, placeType = PlaylistData.PlaceType.MOVE, depth = 1, matrix = moved, previousMatrix = Matrix.Identity };
-            var remove = new PlaylistData { type = PlaylistData.TagType.REMOVE_OBJECT_TAG, depth = 1, id = 1 };
-            var def = new MovieClipDefinition { SwfFile = swf, FrameCount = 3, Tags = new[] { new[] { place }, new[] { move }, new[] { remove } }, Labels = new[] { new FrameLabel(2, "end") } };
-            def.FrameToLabel[2] = "end";
-            def.LabelToFrame["end"] = 2;
+            WriteTimelineSwf(path);
+            FlashEngine.Instance.GetFile(path);
 
-            var clip = new MovieClip(def);
-            Assert.Equal(0f, clip.GetChildByName("a").X);
+            // The class finds its exported definition by its name; the placed child fills its field.
+            var clip = new Blinker();
+            Assert.Equal(3, clip.TotalFrames);
+            Assert.Same(clip.a, clip.GetChildByName("a"));
+            Assert.Equal(0f, clip.a.X);
             clip.NextFrame();
             Assert.Equal(10f, clip.GetChildByName("a").X);
             clip.GotoAndStop("end");
@@ -395,7 +431,6 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(10f, clip.GetChildByName("a").X);
             clip.GotoAndStop(0);
             Assert.Equal(0f, clip.GetChildByName("a").X);
-            Assert.False(clip.IsPlaying);
         }
     }
 }

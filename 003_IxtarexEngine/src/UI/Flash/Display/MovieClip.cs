@@ -52,6 +52,7 @@ namespace Ixtarex.Engine.UI.Flash.Display
         {
             IsPlaying = true;
             FrameScripts = new Dictionary<int, FrameScript>();
+            TotalFrames = MovieDef != null ? MovieDef.FrameCount : 0;
         }
 
         public void GotoAndPlay(int frame)
