@@ -112,7 +112,7 @@ namespace Ixtarex.Tests.Engine
         public void LevelsSwfComponentBuildsItsStageAndATapReachesTheTopmostObject()
         {
             var swf = Path.Combine(dir, "Hud.swf");
-            WriteSwf(swf);
+            WriteTimelineSwf(swf);
             var level = Level("Hud.level", "'Hud': { '$type': 'Ixtarex.Engine.GameObject', 'SWFComponent': { '$type': 'Ixtarex.Engine.SWFComponent', 'File': '" + swf + "', 'RootClassName': 'Ixtarex.Tests.Engine.HudRoot' } }");
 
             var app = Start("level=" + level);
@@ -121,6 +121,18 @@ namespace Ixtarex.Tests.Engine
                 Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.Root.GetChildByName("Hud")?.GetComponent<SWFComponent>()?.Stage != null));
                 var root = OnAppThread(app, w => (HudRoot)w.Root.GetChildByName("Hud").GetComponent<SWFComponent>().Stage.GetChildByName("root"));
                 Assert.Equal(new[] { "added" }, root.Seen);
+
+                // The file's exported clip plays on the stage and runs its frame script.
+                var frames = new List<int>();
+                OnAppThread(app, w =>
+                {
+                    var blinker = new Blinker { Y = 600 };
+                    blinker.AddFrameScript("end", m => { frames.Add(m.CurrentFrame); m.Stop(); });
+                    root.AddChild(blinker);
+                    return 0;
+                });
+                Until(() => OnAppThread(app, w => frames.Count > 0));
+                Assert.Equal(new[] { 2 }, frames);
 
                 // A finger down and up on the button at stage (200, 150) of the 1280x720 screen.
                 var touch = new TouchGamepad();
