@@ -349,6 +349,18 @@ namespace Ixtarex.Tests.Engine
                 var elapsed = OnAppThread(app, w => timer.ElapsedMilliseconds);
                 Assert.InRange(elapsed, 200, watch.ElapsedMilliseconds + 100);
 
+                // A text pane on the stage scrolls its lines up by itself.
+                var first = OnAppThread(app, w =>
+                {
+                    var pane = new TextPane(new ListSettings(new Rectangle(0, 0, 300, 50))) { DefaultTextFormat = new TextFormat { Size = 10 }, AutoScrollSpeed = 100 };
+                    DisplayObject line = null;
+                    pane.ItemData += (s, e) => line = line ?? e.DisplayItem;
+                    pane.Lines = Enumerable.Range(0, 20).Select(i => "line " + i).ToArray();
+                    root.AddChild(pane);
+                    return line;
+                });
+                Until(() => OnAppThread(app, w => first.WorldBounds.Y < -20));
+
                 OnAppThread(app, w =>
                 {
                     w.Root.GetChildByName("Hud").GetComponent<SWFComponent>().FontScale = 1.5f;
