@@ -456,5 +456,40 @@ namespace Ixtarex.Tests.Engine
             clip.GotoAndStop(0);
             Assert.Equal(0f, clip.GetChildByName("a").X);
         }
+
+        [Fact]
+        public void VfxInstancesComeFromTheirTemplateFollowTheStageAndReturnToThePool()
+        {
+            var swf = Path.Combine(dir, "Hud.swf");
+            WriteSwf(swf);
+            var spark = Path.Combine(dir, "Spark.tx");
+            File.WriteAllText(spark, "{ '$type': 'Ixtarex.Engine.GameObject', 'Glow': { '$type': 'Ixtarex.Engine.GameObject' } }".Replace('\'', '"'));
+            var level = Level("Vfx.level", "'Hud': { '$type': 'Ixtarex.Engine.GameObject', 'SWFComponent': { '$type': 'Ixtarex.Engine.SWFComponent', 'File': '" + swf + "', 'RootClassName': 'Ixtarex.Tests.Engine.HudRoot' } }");
+
+            var app = Start("level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.Root.GetChildByName("Hud")?.GetComponent<SWFComponent>()?.Stage != null));
+                OnAppThread(app, w =>
+                {
+                    var root = (HudRoot)w.Root.GetChildByName("Hud").GetComponent<SWFComponent>().Stage.GetChildByName("root");
+                    var effects = new Ixtarex.Engine.UI.VFX.VFXManager(w);
+                    var display = new Ixtarex.Engine.UI.Flash.Media.WorldDisplay { Name = "Effects" };
+                    root.AddChild(display);
+                    var vfx = effects.GetInstance(spark);
+                    Assert.NotNull(vfx.GameObject.GetChildByName("Glow"));
+                    display.AddChild(vfx);
+                    Assert.Same(display.RootObject, vfx.GameObject.Parent);
+                    display.RemoveChild(vfx);
+                    Assert.Null(vfx.GameObject.Parent);
+                    Assert.Same(vfx, effects.GetInstance(spark));
+                    return 0;
+                });
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
     }
 }
