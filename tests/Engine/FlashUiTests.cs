@@ -491,5 +491,17 @@ namespace Ixtarex.Tests.Engine
                 Stop(app);
             }
         }
+
+        [Fact]
+        public async System.Threading.Tasks.Task ImageLoaderFitsTheLoadedImageInItsBounds()
+        {
+            // A 4x2 PNG image.
+            var png = Path.Combine(dir, "wide.png");
+            File.WriteAllBytes(png, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAQAAAACCAIAAADwyuo0AAAAEElEQVR4nGP4z8AARwzIHABvqgf5gNwAKAAAAABJRU5ErkJggg=="));
+            var loader = new ImageLoader(new Rectangle(0, 0, 100, 100));
+            Assert.True((await loader.Load(png)).Success);
+            Assert.Equal(new[] { 100f, 50f }, new[] { loader.Bitmap.WorldBounds.Width, loader.Bitmap.WorldBounds.Height });
+            Assert.False((await loader.Load(Path.Combine(dir, "missing.png"))).Success);
+        }
     }
 }
