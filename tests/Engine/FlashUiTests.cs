@@ -503,5 +503,44 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(new[] { 100f, 50f }, new[] { loader.Bitmap.WorldBounds.Width, loader.Bitmap.WorldBounds.Height });
             Assert.False((await loader.Load(Path.Combine(dir, "missing.png"))).Success);
         }
+
+        [Fact]
+        public void ScrollPaneFollowsTheDragAndKeepsGoingAfterTheRelease()
+        {
+            var swf = Path.Combine(dir, "Hud.swf");
+            WriteSwf(swf);
+            var level = Level("Pane.level", "'Hud': { '$type': 'Ixtarex.Engine.GameObject', 'SWFComponent': { '$type': 'Ixtarex.Engine.SWFComponent', 'File': '" + swf + "', 'RootClassName': 'Ixtarex.Engine.UI.Controls.ScrollPane' } }");
+
+            var app = Start("level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.Root.GetChildByName("Hud")?.GetComponent<SWFComponent>()?.Stage?.GetChildByName("root") != null));
+                var pane = OnAppThread(app, w =>
+                {
+                    var p = (ScrollPane)w.Root.GetChildByName("Hud").GetComponent<SWFComponent>().Stage.GetChildByName("root");
+                    var page = new Sprite();
+                    page.Graphics.BeginFill(0xFFFFFF);
+                    page.Graphics.DrawRect(0, 0, 100, 2000);
+                    page.Graphics.EndFill();
+                    p.Content.AddChild(page);
+                    return p;
+                });
+                var touch = new TouchGamepad();
+                touch.SetRecordEvents(true);
+                foreach (var (y, type) in new[] { (90, 0), (70, 1), (40, 1), (10, 1), (10, 2) })
+                {
+                    touch.AddEvent(new TouchGamepad.TouchEvent { touchId = 3, position = new Vector2(50f / 1280, y / 720f), eventType = type });
+                    var frame = OnAppThread(app, w => w.TotalFrames);
+                    Until(() => OnAppThread(app, w => w.TotalFrames > frame + 1));
+                }
+                var released = OnAppThread(app, w => pane.Content.Y);
+                Assert.True(released <= -60, released.ToString());
+                Until(() => OnAppThread(app, w => pane.Content.Y < released - 20));
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
     }
 }
