@@ -170,7 +170,11 @@ namespace Ixtarex.Tests.Engine
             using (var zip = ZipFile.Open(menuFile, ZipArchiveMode.Create))
                 zip.CreateEntryFromFile(Path.Combine(dir, "movie.swf"), "Main.swf");
             var next = Level("Next.level", "'Arrived': { '$type': 'Ixtarex.Engine.GameObject' }");
-            var level = Level("Menu.level", "'Menu': { '$type': 'Ixtarex.Engine.GameObject', 'MenuComponent': { '$type': 'Ixtarex.Engine.MenuComponent', 'File': '" + menuFile + "' } }");
+            File.WriteAllText(Path.Combine(dir, "en_Menu.json"), "[{'Id':'Title','Text':'Play'}]".Replace('\'', '"'));
+            File.WriteAllText(Path.Combine(dir, "de_Menu.json"), "[{'Id':'Title','Text':'Spielen'}]".Replace('\'', '"'));
+            var level = Level("Menu.level", "'Menu': { '$type': 'Ixtarex.Engine.GameObject', 'MenuComponent': { '$type': 'Ixtarex.Engine.MenuComponent', 'File': '" + menuFile + "' } }, "
+                + "'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': '" + dir + "/', 'SupportedLanguages': ['en', 'de'] }, "
+                + "'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' } }");
 
             var app = Start("level=" + level);
             try
@@ -200,6 +204,12 @@ namespace Ixtarex.Tests.Engine
                 var info = OnAppThread(app, w => JObject.FromObject(CallScriptFunction(menu, "natives", "Native", "GetGeneralInfo", typeof(object))));
                 Assert.Equal(app.Version, (string)info["version"]);
                 Assert.Null(OnAppThread(app, w => CallScriptFunction(menu, "natives", "Native", "NoSuchFunction", typeof(object))));
+
+                // Strings through localization, in the language the script chooses.
+                Assert.Contains("Play", OnAppThread(app, w => (string)CallScriptFunction(menu, "natives", "Native", "FormatString", typeof(string), null, "Menu.Title", null)));
+                OnAppThread(app, w => CallScriptFunction(menu, "natives", "Native", "SetLanguage", typeof(object), "German"));
+                Assert.Equal("de", OnAppThread(app, w => (string)CallScriptFunction(menu, "natives", "Native", "GetLanguage", typeof(string))));
+                Assert.Contains("Spielen", OnAppThread(app, w => (string)CallScriptFunction(menu, "natives", "Native", "FormatString", typeof(string), null, "Menu.Title", null)));
 
                 Assert.Equal(true, OnAppThread(app, w => CallScriptFunction(menu, "natives", "Native", "LoadScene", typeof(bool), next)));
                 Until(() => OnAppThread(app, w => w.CurrentLevelPath == next && w.Root.GetChildByName("Arrived") != null));
