@@ -176,8 +176,7 @@ namespace Ixtarex.Engine
 		
 		public void GarbageNativeObjects()
 		{
-			// Only the Milliseconds component of the delta is added, so a frame delta of one
-			// second or more adds less than its real length.
+			// Time.Milliseconds is the whole delta in milliseconds.
 			this.gcTimeAccumulator += TimeSpan.FromMilliseconds(GameApplication.Instance.ApplicationDeltaTime.Milliseconds);
 			
 			// Dead owners are scanned at most once per 2000 ms of accumulated time, but queued

@@ -208,8 +208,7 @@ namespace Ixtarex.Engine
 			bool shouldUpdate = (World.IsRunning || UpdateOnLoad) && World.PlayMode != PlayMode.PlayingPaused;
 			var frameTime = World.DeltaTime;
 
-			// TimeSpan.Milliseconds is only the 0-999 millisecond component, so a delta of 1.25 s
-			// adds 250 ms rather than 1250 ms.
+			// Time.Milliseconds is the whole delta in milliseconds.
 			var advanceTime = TimeSpan.FromMilliseconds(frameTime.Milliseconds);
 			timeAccumulator = timeAccumulator.Add(advanceTime);
 

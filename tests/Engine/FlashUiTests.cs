@@ -53,6 +53,24 @@ namespace Ixtarex.Tests.Engine
         public Shape a;
     }
 
+    // A scroll bar whose slot and handle are drawn in code.
+    public class SliderBar : ScrollBar
+    {
+        public SliderBar()
+        {
+            slot = new Sprite();
+            slot.Graphics.BeginFill(0x808080);
+            slot.Graphics.DrawRect(0, 0, 300, 20);
+            slot.Graphics.EndFill();
+            handle = new Sprite();
+            handle.Graphics.BeginFill(0xFFFFFF);
+            handle.Graphics.DrawRect(0, 0, 20, 20);
+            handle.Graphics.EndFill();
+            AddChild(slot);
+            AddChild(handle);
+        }
+    }
+
     public class Menu1 : Ixtarex.Engine.UI.Controls.Menu
     {
     }
@@ -515,7 +533,7 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
-        public void ScrollPaneFollowsTheDragAndKeepsGoingAfterTheRelease()
+        public void ScrollPaneAndScrollBarFollowTheDrag()
         {
             var swf = Path.Combine(dir, "Hud.swf");
             WriteSwf(swf);
@@ -546,6 +564,24 @@ namespace Ixtarex.Tests.Engine
                 var released = OnAppThread(app, w => pane.Content.Y);
                 Assert.True(released <= -60, released.ToString());
                 Until(() => OnAppThread(app, w => pane.Content.Y < released - 20));
+
+                // A scroll bar's handle follows a drag along its slot and tells its new value.
+                var values = new List<float>();
+                var bar = OnAppThread(app, w =>
+                {
+                    var b = new SliderBar { Y = 400 };
+                    b.Change += (sender, now, before) => values.Add(now);
+                    pane.Stage.AddChild(b);
+                    return b;
+                });
+                foreach (var (x, type) in new[] { (10, 0), (80, 1), (150, 1), (150, 2) })
+                {
+                    touch.AddEvent(new TouchGamepad.TouchEvent { touchId = 4, position = new Vector2(x / 1280f, 410f / 720), eventType = type });
+                    var frame = OnAppThread(app, w => w.TotalFrames);
+                    Until(() => OnAppThread(app, w => w.TotalFrames > frame + 1));
+                }
+                Assert.Equal(0.5f, OnAppThread(app, w => bar.Value), 2);
+                Assert.Equal(0.5f, values.Last(), 2);
             }
             finally
             {

@@ -33,8 +33,7 @@ namespace Ixtarex.Engine.UI.Controls
             set
             {
                 float prevValue = Value;
-                // This reads the field this.value, not the setter's incoming value, so the handle
-                // is placed from the cached value.
+                // The handle is placed from the incoming value.
                 if (YScroll)
                     handle.Y = (maxPos - minPos) * value + minPos;
                 else
