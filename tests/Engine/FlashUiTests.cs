@@ -71,6 +71,24 @@ namespace Ixtarex.Tests.Engine
         }
     }
 
+    // A switch whose background and knob are drawn in code.
+    public class KnobSwitch : Switch
+    {
+        public KnobSwitch()
+        {
+            bg = new MovieClip();
+            bg.Graphics.BeginFill(0x808080);
+            bg.Graphics.DrawRect(0, 0, 100, 40);
+            bg.Graphics.EndFill();
+            check = new MovieClip();
+            check.Graphics.BeginFill(0xFFFFFF);
+            check.Graphics.DrawRect(0, 0, 40, 40);
+            check.Graphics.EndFill();
+            AddChild(bg);
+            AddChild(check);
+        }
+    }
+
     public class Menu1 : Ixtarex.Engine.UI.Controls.Menu
     {
     }
@@ -533,7 +551,7 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
-        public void ScrollPaneAndScrollBarFollowTheDrag()
+        public void ScrollPaneScrollBarAndSwitchFollowTheDrag()
         {
             var swf = Path.Combine(dir, "Hud.swf");
             WriteSwf(swf);
@@ -582,6 +600,21 @@ namespace Ixtarex.Tests.Engine
                 }
                 Assert.Equal(0.5f, OnAppThread(app, w => bar.Value), 2);
                 Assert.Equal(0.5f, values.Last(), 2);
+
+                // A switch's knob dragged past the middle checks it and settles at the end.
+                var knob = OnAppThread(app, w =>
+                {
+                    var k = new KnobSwitch { Y = 500 };
+                    pane.Stage.AddChild(k);
+                    return k;
+                });
+                foreach (var (x, type) in new[] { (20, 0), (60, 1), (90, 1), (90, 2) })
+                {
+                    touch.AddEvent(new TouchGamepad.TouchEvent { touchId = 5, position = new Vector2(x / 1280f, 520f / 720), eventType = type });
+                    var frame = OnAppThread(app, w => w.TotalFrames);
+                    Until(() => OnAppThread(app, w => w.TotalFrames > frame + 1));
+                }
+                Assert.True(OnAppThread(app, w => knob.Checked));
             }
             finally
             {
