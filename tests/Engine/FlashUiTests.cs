@@ -286,7 +286,7 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
-        public void MenuStackIgnoresAnUnregisteredTypeAndPopAllAboveATypeNotInTheStack()
+        public void MenuStackQueuesChangesAndIgnoresTypesItDoesNotHold()
         {
             var container = new Sprite();
             var stack = new MenuStack();
@@ -297,6 +297,24 @@ namespace Ixtarex.Tests.Engine
             stack.PopAllAbove(typeof(Menu2));
             Assert.IsType<Menu1>(stack.Top);
             Assert.Single(container.Children);
+
+            // A push while the stack changes waits for the change to end.
+            stack.RegisterMenuType(typeof(Menu2), container);
+            stack.Pop();
+            bool pushed = false;
+            stack.StackChanged += (s, e) =>
+            {
+                if (!pushed)
+                {
+                    pushed = true;
+                    stack.Push(typeof(Menu2));
+                    Assert.IsType<Menu1>(stack.Top);
+                }
+            };
+            stack.Push(typeof(Menu1));
+            Assert.IsType<Menu2>(stack.Top);
+            stack.Pop();
+            Assert.IsType<Menu1>(stack.Top);
         }
 
         // A text field asking the player for its font: the manager's hook answers from the game
