@@ -1,0 +1,365 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Ixtarex.OnlinePlatform.Lobby;
+using Ixtarex.Tests.Online;
+using Ixtarex.Util;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    public class BitStreamTests
+    {
+        enum Small : byte { A = 1, B = 200 }
+
+        static BitStream ReadBack(BitStream written)
+        {
+            return new BitStream(written.Pack().ToArray());
+        }
+
+        [Fact]
+        public void ValuesWrittenAreReadBackEqual()
+        {
+            var stream = new BitStream();
+            stream.WriteInt(5, 3);
+            stream.Write("héllo");
+            stream.Write(new[] { 1, 2, 3 });
+            stream.Write(new List<object> { "a", 2 });
+            stream.Write(new Dictionary<string, int> { { "x", 1 }, { "y", 2 } });
+            stream.Write(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc));
+            stream.Write(TimeSpan.FromSeconds(90));
+            stream.Write(typeof(GameObject));
+            stream.Write(new Vector3(1, 2, 3));
+            stream.Write(new Quaternion(0, 0, 0.6f, 0.8f));
+            stream.Write(Small.B);
+
+            var read = ReadBack(stream);
+            Assert.Equal(5, read.ReadInt(3));
+            Assert.Equal("héllo", read.Read<string>());
+            Assert.Equal(new[] { 1, 2, 3 }, read.Read<int[]>());
+            Assert.Equal(new List<object> { "a", 2 }, read.Read<List<object>>());
+            Assert.Equal(new Dictionary<string, int> { { "x", 1 }, { "y", 2 } }, read.Read<Dictionary<string, int>>());
+            Assert.Equal(new DateTime(2020, 1, 2, 3, 4, 5, DateTimeKind.Utc), read.Read<DateTime>());
+            Assert.Equal(TimeSpan.FromSeconds(90), read.Read<TimeSpan>());
+            Assert.Equal(typeof(GameObject), read.Read<Type>());
+            Assert.Equal(new Vector3(1, 2, 3), read.Read<Vector3>());
+            Assert.Equal(new Quaternion(0, 0, 0.6f, 0.8f), read.Read<Quaternion>());
+            Assert.Equal(Small.B, read.Read<Small>());
+        }
+
+        // A delta carries what changed since the previous value's stream; both null dictionaries
+        // and sets still leave the stream in step for what follows.
+        [Fact]
+        public void DeltasOfDictionariesAndSetsStayInStep()
+        {
+            var previous = new BitStream();
+            previous.Write(new Dictionary<string, string> { { "kept", "a" }, { "gone", "b" }, { "nulled", "c" } });
+            var stream = new BitStream();
+            stream.WriteDelta(new Dictionary<string, string> { { "kept", "a" }, { "nulled", null }, { "new", "d" } }, typeof(Dictionary<string, string>), previous);
+            stream.WriteDelta(null, typeof(Dictionary<string, int>), null);
+            stream.WriteDelta(new Ixtarex.Collections.HashSet<int> { 1, 2 }, typeof(Ixtarex.Collections.HashSet<int>), null);
+            stream.WriteInt(42);
+
+            var read = ReadBack(stream);
+            var dictionary = (Dictionary<string, string>)read.ReadDelta(typeof(Dictionary<string, string>), ReadBack(previous));
+            Assert.Equal(new Dictionary<string, string> { { "kept", "a" }, { "nulled", null }, { "new", "d" } }, dictionary);
+            Assert.Null(read.ReadDelta(typeof(Dictionary<string, int>), null));
+            Assert.Equal(new Ixtarex.Collections.HashSet<int> { 1, 2 }, read.ReadDelta(typeof(Ixtarex.Collections.HashSet<int>), null));
+            Assert.Equal(42, read.ReadInt());
+        }
+
+        [Fact]
+        public void CopiedStreamKeepsItsLength()
+        {
+            var stream = new BitStream();
+            stream.WriteInt(5, 13);
+            Assert.Equal(13, new BitStream(stream).Length);
+        }
+
+        [Fact]
+        public void ArraysOfRankAboveOneAreRefused()
+        {
+            Assert.Throws<NotSupportedException>(() => new BitStream().Write(new int[2, 2]));
+        }
+    }
+
+    public class TcpTests
+    {
+        // Runs the socket's updates until the task ends.
+        internal static async Task<T> Pump<T>(ISocket socket, Task<T> task)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!task.IsCompleted)
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                socket.Update();
+                await Task.Delay(5);
+            }
+            return await task;
+        }
+
+        // A client logs in to the in-process controller (FakeNonce, no session) and connects to
+        // its game; the server end is a native socket, as a dedicated server's; frames of each
+        // kind then flow both ways.
+        [Fact]
+        public async Task ClientLogsInToTheControllerAndFramesFlowBothWays()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var client = new AnubisClientSocket(null);
+            var login = client.Login("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, new RoomUser(name: "Ann"), CancellationToken.None);
+            var accepted = listener.AcceptSocket();
+            var server = new AnubisServerSocket(new TcpNativeSocket((int)accepted.SafeHandle.DangerousGetHandle()));
+            var serverConnected = server.WaitForClientConnection(CancellationToken.None);
+
+            Assert.True((await Pump(client, login)).SafeGetBool("success", false));
+            var reply = await Pump(client, client.SendAnubisRequest(LobbyApi.ConnectGame("room"), CancellationToken.None));
+            Assert.Equal("0000", reply["slot"].ToString());
+            Assert.True(await serverConnected);
+
+            var data = new TaskCompletionSource<string>();
+            var control = new TaskCompletionSource<string>();
+            server.DataReceived += (s, e) => data.TrySetResult(Encoding.UTF8.GetString(e.Item.ToArray()));
+            client.ControlMessageReceived += (s, e) => control.TrySetResult(Encoding.UTF8.GetString(e.Item.ToArray()));
+            client.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes("up")));
+            server.SendControlMessage(Encoding.UTF8.GetBytes("down"));
+            Assert.Equal("down", await Pump(server, Pump(client, control.Task)));
+            Assert.Equal("up", await Pump(server, data.Task));
+            GC.KeepAlive(accepted);
+            listener.Stop();
+        }
+    }
+
+    public class UdpChannelTests
+    {
+        static void Until(Func<bool> condition, params EnetSocket[] sockets)
+        {
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                foreach (var socket in sockets)
+                    socket.Update();
+                Thread.Sleep(5);
+            }
+        }
+
+        // The client identifies its channel to the server's socket by id; packets then flow both
+        // ways on it, and closing the client's end disconnects the server's channel.
+        [Fact]
+        public void ChannelCarriesDataBothWaysAndReportsItsEnd()
+        {
+            var hostSocket = new EnetSocket();
+            var clientSocket = new EnetSocket();
+            Assert.True(hostSocket.StartServer(20, 0, 0));
+            var connect = clientSocket.StartClientAsync("127.0.0.1", hostSocket.Port, 2, CancellationToken.None);
+            Until(() => connect.IsCompleted, hostSocket, clientSocket);
+            Assert.True(connect.Result);
+
+            var id = Guid.NewGuid();
+            var hostEnd = new UdpSocket(hostSocket, TransportProtocol.Reliable, 1, UdpSocket.InvalidPeerId, id);
+            var clientEnd = new UdpSocket(clientSocket, TransportProtocol.Reliable, 1, (int)EnetSocket.PeerId.Server, id);
+            var hostChannel = new Channel(1, hostEnd, null);
+            var received = new List<string>();
+            var ended = false;
+            hostChannel.DataReceived += (s, e) => received.Add("host " + Encoding.UTF8.GetString(e.Item.ToArray()));
+            hostChannel.Disconnected += (s, e) => ended = true;
+            clientEnd.DataReceived += (s, e) => received.Add("client " + Encoding.UTF8.GetString(e.Item.ToArray()));
+
+            Assert.True(clientEnd.SendIdentificationMessage());
+            Until(() => hostEnd.IsConnected, hostSocket, clientSocket);
+            clientEnd.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes("up")));
+            hostEnd.Send(new ArraySegment<byte>(Encoding.UTF8.GetBytes("down")));
+            Until(() => received.Count == 2, hostSocket, clientSocket);
+            Assert.Contains("host up", received);
+            Assert.Contains("client down", received);
+
+            Assert.True(clientEnd.CloseAsync(CancellationToken.None).Wait(1000));
+            Until(() => ended, hostSocket, clientSocket);
+            hostSocket.Dispose();
+            clientSocket.Dispose();
+        }
+    }
+
+    [Collection("federation stand-in")]
+    public class LobbyTests
+    {
+        static async Task<T> Pump<T>(ISocket socket, Task<T> task)
+        {
+            while (!task.IsCompleted)
+            {
+                socket.Update();
+                await Task.Delay(5);
+            }
+            return await task;
+        }
+
+        // Each player logs in to the lobby with its access token encrypted for the connection's
+        // nonce; the owner makes a room that the other joins, and the game the owner launches
+        // gives each member its slot.
+        [Fact]
+        public async Task PlayersMeetInARoomOfTheLobby()
+        {
+            using var standIn = new StandIn();
+            var ann = new AnubisClientSocket(await standIn.SignIn("ann"));
+            var bob = new AnubisClientSocket(await standIn.SignIn("bob"));
+            var port = standIn.Server.Lobby.Port;
+            var none = CancellationToken.None;
+            await Pump(ann, ann.Login("127.0.0.1", port, new RoomUser(name: "Ann"), none));
+            await Pump(bob, bob.Login("127.0.0.1", port, new RoomUser(name: "Bob"), none));
+
+            var roomId = (string)(await Pump(ann, ann.SendAnubisRequest(LobbyApi.CreateRoom("arena", new Dictionary<string, object> { { "mode", "duel" } }), none)))["room_id"];
+            await Pump(bob, bob.SendAnubisRequest(LobbyApi.JoinRoom(roomId), none));
+            await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(bob, bob.SendAnubisRequest(LobbyApi.LaunchGame(roomId), none)));
+            await Pump(ann, ann.SendAnubisRequest(LobbyApi.UpdateRoom(roomId, new Dictionary<string, object> { { "mode", "free" } }), none));
+            await Pump(ann, ann.SendAnubisRequest(LobbyApi.LaunchGame(roomId), none));
+
+            var room = new Room((await Pump(bob, bob.SendAnubisRequest(LobbyApi.GetRoomInfo(roomId), none)))["room"]);
+            Assert.Equal(new[] { "Ann", "Bob" }, room.Members.Select(m => m.Name));
+            Assert.Equal("free", (string)room["mode"]);
+            Assert.True(room.GameStarted);
+            Assert.Equal(roomId, (string)(await Pump(bob, bob.SendAnubisRequest(LobbyApi.ConnectGame(roomId), none)))["slot"]);
+
+            await Pump(bob, bob.SendAnubisRequest(LobbyApi.LeaveRoom(roomId), none));
+            await Pump(ann, ann.SendAnubisRequest(LobbyApi.DeleteRoom(roomId), none));
+            await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(ann, ann.SendAnubisRequest(LobbyApi.GetRoomInfo(roomId), none)));
+        }
+
+        // A room the matchmaker quick-launches runs its game, with the lobby as its lobby and game
+        // controller: its members connect to the game there.
+        [Fact]
+        public async Task AQuickLaunchedRoomIsPlayedThroughTheLobby()
+        {
+            using var standIn = new StandIn();
+            var session = await standIn.SignIn("cy");
+            var room = await session.GetService<MatchmakerService>().QuickLaunch("arena", CancellationToken.None);
+            var cy = new AnubisClientSocket(session);
+            await Pump(cy, cy.Login(room.LobbyHost, room.LobbyPort, new RoomUser(name: "Cy"), CancellationToken.None));
+            Assert.Equal(room.Id, (string)(await Pump(cy, cy.SendAnubisRequest(LobbyApi.ConnectGame(room.Id), CancellationToken.None)))["slot"]);
+        }
+
+        [Fact]
+        public async Task ALoginWithoutAValidTokenIsRefused()
+        {
+            using var standIn = new StandIn();
+            var stranger = new AnubisClientSocket(null);
+            await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(stranger, stranger.Login("127.0.0.1", standIn.Server.Lobby.Port, new RoomUser(name: "Eve"), CancellationToken.None)));
+        }
+    }
+
+    [Collection("engine start")]
+    public class P2PTests
+    {
+        // A host's level holds a server and the P2P server component; once its embedded server
+        // runs, a discovery on this machine finds its room, with its address, port and level.
+        [Fact]
+        public void DiscoveryFindsTheHostsRoom()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "p2p-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var level = Path.Combine(dir, "Host.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Level Components': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'ServerComponent': { '$type': 'Ixtarex.Engine.ServerComponent' },
+                    'P2PServerComponent': { '$type': 'Ixtarex.Engine.P2PServerComponent', 'RouteProbeHost': '127.0.0.1' }
+                }
+            }".Replace('\'', '"'));
+            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
+            probe.Dispose();
+
+            var app = StartTests.Start("headless:level=" + level);
+            var rooms = new List<Room>();
+            Action<Room> discovered = room => { lock (rooms) rooms.Add(room); };
+            try
+            {
+                StartTests.Until(() => StartTests.OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
+                var port = StartTests.OnAppThread(app, w => { w.Server.StartEmbeddedServer(0, 4); return w.Server.GetEmbededServerPort(); });
+                P2P.OnRoomDiscovered += discovered;
+                StartTests.Until(() => P2P.discoveredSocket != null);
+                P2P.Discover();
+                StartTests.Until(() => { lock (rooms) return rooms.Count > 0; });
+                Assert.Equal("127.0.0.1", rooms[0].ControllerHost);
+                Assert.Equal(port, rooms[0].ControllerPort);
+                Assert.Equal(level, (string)rooms[0]["Level"]);
+            }
+            finally
+            {
+                P2P.OnRoomDiscovered -= discovered;
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+
+    [Collection("engine start")]
+    public class ServerManagerTests
+    {
+        // The server lets go of an ENet socket once it is disposed, so the next channel makes a
+        // new one.
+        [Fact]
+        public void ServerDropsItsDisposedEnetSocket()
+        {
+            var dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var level = Path.Combine(dir, "Server.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'ServerComponent': { '$type': 'Ixtarex.Engine.ServerComponent' } }
+            }".Replace('\'', '"'));
+            var app = StartTests.Start("headless:level=" + level);
+            try
+            {
+                StartTests.Until(() => StartTests.OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
+                Assert.True(StartTests.OnAppThread(app, w =>
+                {
+                    w.Server.CreateEnetSocket();
+                    w.Server.EnetSocket.Dispose();
+                    return w.Server.EnetSocket == null;
+                }));
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        // The local server listens on the port of the command line; a client that logs in there
+        // goes through the controller's login and is given its slot.
+        [Fact]
+        public async Task LocalServerAcceptsAClientOnItsPort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var app = StartTests.Start("headless:port=" + port);
+            try
+            {
+                ServerManager.StartServer();
+                Assert.Equal(port, ServerManager.Port);
+                var client = new AnubisClientSocket(null);
+                await TcpTests.Pump(client, client.Login("127.0.0.1", port, new RoomUser(name: "Dee"), CancellationToken.None));
+                var reply = await TcpTests.Pump(client, client.SendAnubisRequest(LobbyApi.ConnectGame("room"), CancellationToken.None));
+                Assert.Equal("0000", (string)reply["slot"]);
+            }
+            finally
+            {
+                ServerManager.StopServer();
+                StartTests.Stop(app);
+            }
+        }
+    }
+}
