@@ -639,5 +639,30 @@ namespace Ixtarex.Tests.Engine
                 Stop(app);
             }
         }
+
+        [Fact]
+        public void SpriteTurnsToFaceTheCamera()
+        {
+            var level = Level("Sprite.level", "'Camera': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 10], 'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent' } }, "
+                + "'Flare': { '$type': 'Ixtarex.Engine.GameObject', 'SpriteComponent': { '$type': 'Ixtarex.Engine.SpriteComponent', 'Size': [2, 1] } }");
+
+            var app = Start("level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
+                var frames = OnAppThread(app, w =>
+                {
+                    w.Root.GetChildByName("Camera").WorldRotation = new Quaternion(0, 0.70710677f, 0, 0.70710677f);
+                    return w.TotalFrames;
+                });
+                Until(() => OnAppThread(app, w => w.TotalFrames > frames + 2));
+                var (flare, camera) = OnAppThread(app, w => (w.Root.GetChildByName("Flare").WorldRotation, w.Root.GetChildByName("Camera").WorldRotation));
+                Assert.True(System.Math.Abs(flare.X * camera.X + flare.Y * camera.Y + flare.Z * camera.Z + flare.W * camera.W) > 0.9999f, flare + " " + camera);
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
     }
 }
