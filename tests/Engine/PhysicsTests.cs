@@ -1,0 +1,277 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Ixtarex.Engine;
+using Xunit;
+using static Ixtarex.Tests.Engine.StartTests;
+
+namespace Ixtarex.Tests.Engine
+{
+    [Collection("engine start")]
+    public class PhysicsTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "physics-" + Guid.NewGuid().ToString("N"));
+
+        public PhysicsTests()
+        {
+            Directory.CreateDirectory(dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(dir, true);
+        }
+
+        // Starts the engine on a level holding the given children, runs until it plays, then reads
+        // the world on the application thread.
+        void Play(string children, Action<GameApplication> check, string mode = "headless:")
+        {
+            var level = Path.Combine(dir, "Test.level");
+            File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
+            var app = Start(mode + "level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+                check(app);
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
+
+        static void Frames(GameApplication app, int count)
+        {
+            var end = OnAppThread(app, w => w.TotalFrames) + count;
+            Until(() => OnAppThread(app, w => w.TotalFrames) >= end);
+        }
+
+        static string Body(string name, string position, string layer, string extra = "")
+        {
+            return "'" + name + "': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': " + position +
+                ", 'RigidBodyComponent': { '$type': 'Ixtarex.Engine.RigidBodyComponent', 'Layer': '" + layer + "'" + extra + " } }";
+        }
+
+        [Fact]
+        public void WorldQueriesAnswerFromTheLevelsBodiesThroughTheCollisionMatrix()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent', 'GameLayers': ['Water'] },
+                    'PhysicsMaterialComponent': { '$type': 'Ixtarex.Engine.PhysicsMaterialComponent', 'MaterialId': 3 } },
+                " + Body("Wall", "[0, 0, 5]", "Static", ", 'MaterialId': 3, 'HalfExtents': [1, 1, 1]") + @",
+                " + Body("Crate", "[0, 0, 10]", "Dynamic") + @",
+                " + Body("Ball", "[0, 0.8, 10]", "Dynamic"), app => OnAppThread(app, world =>
+            {
+                var physics = world.Physics;
+                Assert.Equal(CollisionLayer.Reserved + 1, physics.NameToCollisionLayer("Water"));
+                var wall = world.Root.GetChildByName("Wall").GetComponent<RigidBodyComponent>();
+                var crate = world.Root.GetChildByName("Crate").GetComponent<RigidBodyComponent>();
+                var ball = world.Root.GetChildByName("Ball").GetComponent<RigidBodyComponent>();
+                var line = new Line3(Vector3.Zero, new Vector3(0, 0, 20));
+
+                var closest = world.CollideClosestWithLine(line);
+                Assert.True(closest.Collided);
+                Assert.Equal(new Vector3(0, 0, 4), closest.CollisionPoint);
+                Assert.Equal(new Vector3(0, 0, -1), closest.CollisionNormal);
+                Assert.Same(wall, closest.Collider);
+                Assert.Equal(3, closest.PhysicsMaterial.MaterialId);
+                Assert.Equal(new ICollider[] { wall, crate }, world.CollideAllWithLine(line).Select(r => r.Collider).Take(2));
+                Assert.False(world.CollideAnyWithLine(line, CollisionMask.Editor));
+
+                // The default matrix: Static does not collide with Static, Dynamic with Dynamic does.
+                Assert.Equal(new ICollider[] { ball }, world.CollideWithCollider(crate));
+                physics.SetCollisionBetweenLayers(CollisionLayer.Dynamic, CollisionLayer.Dynamic, false);
+                Assert.Empty(world.CollideWithCollider(crate));
+                physics.SetCollisionBetweenLayers(CollisionLayer.Static, CollisionLayer.Dynamic, false);
+                Assert.False(physics.CollisionMatrix[CollisionLayer.Dynamic, CollisionLayer.Static]);
+
+                // QueryDynamic hits only Dynamic bodies: the wall in range is not pushed; the crate,
+                // halfway out of range, gets half the magnitude.
+                physics.ApplyImpulseInRange(new Vector3(0, 0, 8), 4, 10);
+                Assert.Equal(Vector3.Zero, wall.LinearVelocity);
+                Assert.Equal(new Vector3(0, 0, 5), crate.LinearVelocity);
+                return 0;
+            }));
+        }
+
+        [Fact]
+        public void TriggerZonesRaiseEnteredAndExitedAsTargetsMoveInAndOut()
+        {
+            Play(@"'Walker': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [10, 0, 0] },
+                'Box': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 0],
+                    'TriggerZoneBoxComponent': { '$type': 'Ixtarex.Engine.TriggerZoneBoxComponent', 'TargetPaths': ['/Walker'], 'TriggerOncePerTarget': true } },
+                'Round': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 0],
+                    'TriggerZoneRadiusComponent': { '$type': 'Ixtarex.Engine.TriggerZoneRadiusComponent', 'TargetPaths': ['/Walker'], 'Radius': 2 } }", app =>
+            {
+                var events = new List<string>();
+                OnAppThread(app, world =>
+                {
+                    foreach (var zone in world.Root.AllComponents.OfType<TriggerZoneComponent>())
+                    {
+                        var name = zone.GameObject.Name;
+                        zone.Entered += (s, e) => events.Add(name + " entered by " + e.GameObject.Name);
+                        zone.Exited += (s, e) => events.Add(name + " exited by " + e.GameObject.Name);
+                    }
+                    return 0;
+                });
+                // In both zones, then only in the radius, then out, twice over.
+                foreach (var x in new[] { 0f, 1.5f, 10f, 0f, 10f })
+                {
+                    OnAppThread(app, w => w.Root.GetChildByName("Walker").LocalPosition = new Vector3(x, 0, 0));
+                    Frames(app, 2);
+                }
+                Assert.Equal(new[] {
+                    "Box entered by Walker", "Round entered by Walker", "Box exited by Walker", "Round exited by Walker",
+                    "Round entered by Walker", "Round exited by Walker" }, events);
+            });
+        }
+
+        [Fact]
+        public void NavMeshBlockersPutTheirObstaclesOnTheMeshWhileActive()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'NavMeshComponent': { '$type': 'Ixtarex.Engine.NavMeshComponent', 'UseTiles': true } },
+                'Crate': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [4, 0, 0],
+                    'TagNavMeshDynamicBoxBlockerComponent': { '$type': 'Ixtarex.Engine.TagNavMeshDynamicBoxBlockerComponent' } },
+                'Pillar': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 4],
+                    'TagNavMeshDynamicCylinderBlockerComponent': { '$type': 'Ixtarex.Engine.TagNavMeshDynamicCylinderBlockerComponent', 'Radius': 1 } }",
+                app => OnAppThread(app, world =>
+            {
+                var navMesh = world.GetGlobalComponent<NavMeshComponent>();
+                var obstacles = navMesh.Obstacles.ToList();
+                var prism = obstacles.OfType<Tuple<Vector3[], float>>().Single();
+                // The default 3-unit box's bottom corners around the crate, 3 high.
+                Assert.Equal(new Vector3(2.5f, -1.5f, -1.5f), prism.Item1[0]);
+                Assert.Equal(new Vector3(5.5f, -1.5f, -1.5f), prism.Item1[3]);
+                Assert.Equal(3, prism.Item2);
+                Assert.Equal(Tuple.Create(new Vector3(0, 0, 4), 1f, 3f), obstacles.OfType<Tuple<Vector3, float, float>>().Single());
+
+                world.Root.GetChildByName("Crate").GetComponent<TagNavMeshDynamicBoxBlockerComponent>().Enabled = false;
+                Assert.Single(navMesh.Obstacles);
+                return 0;
+            }));
+        }
+
+        [Fact]
+        public void BoxBlockerIsOfferedUnderItsOwnMenuPath()
+        {
+            string path(Type t) => ((ComponentAttribute)Attribute.GetCustomAttribute(t, typeof(ComponentAttribute))).CategoryAndName;
+            Assert.NotEqual(path(typeof(TagNavMeshDynamicCylinderBlockerComponent)), path(typeof(TagNavMeshDynamicBoxBlockerComponent)));
+        }
+
+        [Fact]
+        public void NegativeVolumeContourIsItsRotatedBottomRing()
+        {
+            var volume = new NavMeshVolume { Center = new Vector3(1, 0, 0), Size = new Vector3(2, 4, 6), Rotation = Angle.FromDegrees(90) };
+            var ring = volume.ContourVertices.ToArray();
+            Assert.Equal(4, ring.Length);
+            Assert.True((ring[0] - new Vector3(-2, -2, 1)).Length < 1e-5f, ring[0].ToString());
+        }
+    
+        [Fact]
+        public void LodSwitchesWithHysteresisWhileTheWorldPlays()
+        {
+            Play(@"'Camera': { '$type': 'Ixtarex.Engine.GameObject', 'CameraComponent': { '$type': 'Ixtarex.Engine.CameraComponent' } },
+                'Presets': { '$type': 'Ixtarex.Engine.GameObject', 'LODPresetComponent': { '$type': 'Ixtarex.Engine.LODPresetComponent', 'PresetName': 'Tree',
+                    'PresetSettings': [ { 'MaxDistance': 10, 'Hysteresis': 2 }, { 'MaxDistance': 100, 'Hysteresis': 2 } ] } },
+                'Tree': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 5],
+                    'LODComponent': { '$type': 'Ixtarex.Engine.LODComponent', 'LodPresetName': 'Tree' },
+                    'Near': { '$type': 'Ixtarex.Engine.GameObject' }, 'Far': { '$type': 'Ixtarex.Engine.GameObject' } }", app =>
+            {
+                OnAppThread(app, w =>
+                {
+                    var tree = w.Root.GetChildByName("Tree");
+                    return tree.GetComponent<LODComponent>().PresetLodObjects = new List<GameObject> { tree.GetChildByName("Near"), tree.GetChildByName("Far") };
+                });
+                var lods = new List<int>();
+                // 11 keeps the near level (within 10 + 2), 13 leaves it, 11 keeps the far one, 9 comes back.
+                foreach (var z in new[] { 0f, -6f, -8f, -6f, -4f })
+                {
+                    OnAppThread(app, w => w.Root.GetChildByName("Camera").LocalPosition = new Vector3(0, 0, z));
+                    Frames(app, 2);
+                    lods.Add(OnAppThread(app, w => w.Root.GetChildByName("Tree").GetComponent<LODComponent>().CurrentLod));
+                }
+                Assert.Equal(new[] { 0, 0, 1, 1, 0 }, lods);
+                Assert.True(OnAppThread(app, w => w.Root.GetChildByName("Tree").GetChildByName("Near").Enabled && !w.Root.GetChildByName("Tree").GetChildByName("Far").Enabled));
+            }, "");
+        }
+    
+    
+        [Fact]
+        public void TechniqueMapErrorsNameTheirLine()
+        {
+            var e = Assert.Throws<GraphicsException>(() => TechniqueMapModule.FromString(
+                "<GLITCHTECHNIQUEMAPS version='0.0.1'>\n<map id='a'>\n<map id='b'/>\n</map>\n</GLITCHTECHNIQUEMAPS>"));
+            Assert.Contains("line '3'", e.Message);
+        }
+    
+        [Fact]
+        public void LightmapBakeIsRefusedByTheLicenceCheck()
+        {
+            Play(@"'Lighting': { '$type': 'Ixtarex.Engine.GameObject', 'LightmapComponent': { '$type': 'Ixtarex.Engine.LightmapComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var lightmap = world.Root.GetChildByName("Lighting").GetComponent<LightmapComponent>();
+                // The baked file sits beside the level, named after the component.
+                Assert.Equal(Path.Combine(dir, "Test." + lightmap.Name), lightmap.LightmapFilePath);
+                var hash = lightmap.GetPrecomputeHash();
+                var prebake = lightmap.GetPrebakeHash();
+                lightmap.OutputPixelSize = 2;
+                Assert.NotEqual(hash, lightmap.GetPrecomputeHash());
+                Assert.Equal(prebake, lightmap.GetPrebakeHash());
+
+                lightmap.Bake();
+                Assert.Equal("Error", lightmap.Status);
+                Assert.False(Directory.Exists(lightmap.GetCacheDirPath()));
+                return 0;
+            }), "");
+        }
+    
+        [Fact]
+        public void CullingGridBucketsByFlooredCellsAndRebucketsOnResize()
+        {
+            var grid = new CullingGrid(10, o => new Vector2(o.Position.X, o.Position.Z));
+            var west = new PvsManager.ObjectInfo { Position = new Vector3(-3, 0, 5) };
+            var east = new PvsManager.ObjectInfo { Position = new Vector3(3, 0, 5) };
+            grid.Add(west);
+            grid.Add(east);
+            Assert.Equal(new[] { west }, grid.GetValues(new Vector2(-9, 1)));
+            Assert.Equal(new[] { east }, grid.GetValues(new Vector2(9, 1)));
+            Assert.Null(grid.GetValues(new Vector2(-19, 1)));
+            grid.CellSize = 20;
+            Assert.Equal(new[] { west }, grid.GetValues(new Vector2(-19, 1)));
+            Assert.Equal(new[] { east }, grid.GetValues(new Vector2(19, 1)));
+        }
+    
+        struct FloorVertex
+        {
+            [VertexPosition] public Vector3 Position;
+        }
+
+        [Fact]
+        public void VisibilityGraphIsGeneratedFromTheNavMeshAndRays()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent' },
+                    'NavMeshComponent': { '$type': 'Ixtarex.Engine.NavMeshComponent' } },
+                'Floor': { '$type': 'Ixtarex.Engine.GameObject', 'TagNavMeshComponent': { '$type': 'Ixtarex.Engine.TagNavMeshComponent' } },
+                " + Body("Wall", "[0, 0, 0]", "Static", ", 'HalfExtents': [0.5, 5, 7]") + @",
+                'Graph': { '$type': 'Ixtarex.Engine.GameObject', 'VisibilityGraphComponent': { '$type': 'Ixtarex.Engine.VisibilityGraphComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var part = world.Root.GetChildByName("Floor").AddComponent<MeshComponent>().AddPart<FloorVertex>(PrimitiveType.IndexedTriangleList, 4, 6, null);
+                part.SetVertices(new[] { new Vector3(-6, 0, -6), new Vector3(6, 0, -6), new Vector3(-6, 0, 6), new Vector3(6, 0, 6) }.Select(v => new FloorVertex { Position = v }).ToArray());
+                part.SetIndices(new[] { 0, 2, 1, 1, 2, 3 });
+                var graph = world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>();
+                graph.Generate();
+
+                // West of the wall, the spots seen are all on its west side.
+                graph.VisibleBy(new Vector3(-6, 0, 0), out List<Vector3> seen);
+                Assert.NotEmpty(seen);
+                Assert.All(seen, p => Assert.True(p.X < 0, p.ToString()));
+                return 0;
+            }), "");
+        }
+    }
+}
