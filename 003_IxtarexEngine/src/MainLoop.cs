@@ -31,6 +31,13 @@ namespace Ixtarex.Engine
 		static volatile bool stopping;
 		static World settingsWorld;
 
+		// The engine's bakes hash vectors and colours (mesh bounds, grid steps, parameters).
+		static MainLoop()
+		{
+			Util.HashSum.RegisterGenerator(typeof(Vector3), x => Util.HashSum.FromObjects(((Vector3)x).X, ((Vector3)x).Y, ((Vector3)x).Z));
+			Util.HashSum.RegisterGenerator(typeof(Color), x => Util.HashSum.FromObjects(((Color)x).R, ((Color)x).G, ((Color)x).B, ((Color)x).A));
+		}
+
 		/// <summary>
 		/// Starts the application thread and returns; the host's thread stays free. args[0] is
 		/// the engine's base folder, the rest the command line (GameApplication.Arguments).

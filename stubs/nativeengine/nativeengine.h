@@ -33,7 +33,7 @@ typedef struct scene_node_component {
 	node *node;
 	game_object *owner;
 	struct scene_node_component *next;
-	bool8 active;
+	bool8 active, mesh;
 	int rendering_layer;
 } scene_node_component;
 
@@ -66,6 +66,8 @@ int ne_node_shown(const node *n);
 int ne_render_layers(const world *w, int *layers, int max);
 void ne_camera_init(camera_component *c);
 scene_node_component *ne_component_add(scene_node_component *self);
+scene_node_component *ne_component_of(const node *n);
+int ne_mesh_world_triangles(const node *n, vec3 **triangles);
 #pragma GCC visibility pop
 
 #endif

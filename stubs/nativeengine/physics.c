@@ -2,6 +2,8 @@
  * the physics-object stand-in (stubs/engine/Physics.cs): each body is a box of given half extents
  * on a collision layer, placed by its scene node's world transform. Queries answer from those boxes
  * and the collision filter last set; materials are kept by id. Nothing is simulated.
+ * Also the legacy mesh colliders behind LegacyMeshColliderComponent_*: a line is tested against the
+ * drawn triangles of the mesh bound to the collider's node, where they are in the world.
  * Also the lightmap middleware behind LightmapComponent_* (LightmapComponent.cs), as far as a bake
  * goes before its licence check, which always refuses: the owner, output path, cache folder (the
  * output path's, with ".cache") and the bad-UV switch are kept. */
@@ -360,6 +362,66 @@ bool8 PhysicsComponent_CollideClosestWithCollider_private(physics *self, scene_n
 		}
 	}
 	pthread_mutex_unlock(&ne_graph_lock);
+	return best <= 1;
+}
+
+static vec3 cross(vec3 a, vec3 b) { return (vec3){ a.y * b.z - a.z * b.y, a.z * b.x - a.x * b.z, a.x * b.y - a.y * b.x }; }
+
+typedef struct {
+	node *mesh_node;
+	bool8 pickable;
+} mesh_collider;
+
+mesh_collider *LegacyMeshColliderComponent_Construct(void)
+{
+	mesh_collider *self = calloc(1, sizeof(mesh_collider));
+	self->pickable = 1;
+	return self;
+}
+
+void LegacyMeshColliderComponent_Destruct(mesh_collider *self) { free(self); }
+void LegacyMeshColliderComponent_BindToSceneNode_private(mesh_collider *self, node *meshNode) { self->mesh_node = meshNode; }
+bool8 LegacyMeshColliderComponent_GetPickable(mesh_collider *self) { return self->pickable; }
+void LegacyMeshColliderComponent_SetPickable(mesh_collider *self, bool8 pickable) { self->pickable = pickable; }
+
+/* A node can be collided against when a mesh with triangles is bound to it. */
+bool8 LegacyMeshColliderComponent_CanCreateFrom_private(node *sceneNode)
+{
+	vec3 *triangles;
+	int count = ne_mesh_world_triangles(sceneNode, &triangles);
+	free(triangles);
+	return count > 0;
+}
+
+/* The nearest triangle the segment crosses: the point, the triangle's normal facing the segment's
+ * start, and the triangle's vertex nearest the point. */
+bool8 LegacyMeshColliderComponent_CollideWithLine_private(mesh_collider *self, const line3 *line, vec3 *o_collisionPoint, vec3 *o_collisionNormal, vec3 *o_nearestVertex)
+{
+	vec3 *v;
+	int count = ne_mesh_world_triangles(self->mesh_node, &v);
+	vec3 d = sub(line->end, line->start);
+	float best = 2;
+	for (int k = 0; k + 2 < count; k += 3) {
+		vec3 e1 = sub(v[k + 1], v[k]), e2 = sub(v[k + 2], v[k]), p = cross(d, e2);
+		float det = dot(e1, p);
+		if (det == 0)
+			continue;
+		vec3 o = sub(line->start, v[k]), q = cross(o, e1);
+		float u = dot(o, p) / det, w = dot(d, q) / det, t = dot(e2, q) / det;
+		if (u < 0 || w < 0 || u + w > 1 || t < 0 || t > 1 || t >= best)
+			continue;
+		best = t;
+		*o_collisionPoint = add(line->start, scale(d, t));
+		vec3 n = cross(e1, e2);
+		*o_collisionNormal = scale(n, (dot(n, d) > 0 ? -1 : 1) / sqrtf(dot(n, n)));
+		*o_nearestVertex = v[k];
+		for (int c = 1; c < 3; c++) {
+			vec3 a = sub(v[k + c], *o_collisionPoint), b = sub(*o_nearestVertex, *o_collisionPoint);
+			if (dot(a, a) < dot(b, b))
+				*o_nearestVertex = v[k + c];
+		}
+	}
+	free(v);
 	return best <= 1;
 }
 

@@ -459,7 +459,7 @@ static bool8 hardware_skinning;
 mesh_component *MeshComponent_Construct(void)
 {
 	mesh_component *self = calloc(1, sizeof(mesh_component));
-	self->receive_shadow = self->depth_test = 1;
+	self->receive_shadow = self->depth_test = self->base.mesh = 1;
 	return (mesh_component *)ne_component_add(&self->base);
 }
 
@@ -654,6 +654,49 @@ int MeshComponent_GetTriangles_private(mesh_component *self, vec3 *data)
 	free(indices);
 	free(positions);
 	return count;
+}
+
+/* A vertex of a node's space placed in the world by the node's transform. */
+static vec3 node_to_world(const node *n, vec3 v)
+{
+	vec3 p, s;
+	quat r;
+	ne_world_transform(n, &p, &r, &s);
+	return add3(p, rotate3(r, v3(v.x * s.x, v.y * s.y, v.z * s.z)));
+}
+
+/* The drawn triangles (three vertices each, in the world) of the mesh bound to node n; 0 when no
+ * mesh is. The caller frees them. */
+int ne_mesh_world_triangles(const node *n, vec3 **triangles)
+{
+	scene_node_component *c = n ? ne_component_of(n) : NULL;
+	*triangles = NULL;
+	if (!c || !c->mesh)
+		return 0;
+	int count = MeshComponent_GetTrianglesCount_private((mesh_component *)c);
+	*triangles = malloc((count + 1) * sizeof(vec3));
+	MeshComponent_GetTriangles_private((mesh_component *)c, *triangles);
+	for (int k = 0; k < count; k++)
+		(*triangles)[k] = node_to_world(n, (*triangles)[k]);
+	return count;
+}
+
+/* A mesh's box holds its parts' vertices placed in the world; any other node's is its position. */
+void SceneNodeComponent_GetWorldBoundingBox_private(scene_node_component *self, vec3 *ret)
+{
+	int count = self->mesh ? MeshComponent_GetVertexPositionsCount_private((mesh_component *)self) : 0;
+	vec3 *positions = malloc((count + 1) * sizeof(vec3));
+	if (count)
+		get_vectors((mesh_component *)self, ATTR_POSITION, positions);
+	else
+		positions[0] = v3(0, 0, 0);
+	ret[0] = ret[1] = node_to_world(self->node, positions[0]);
+	for (int k = 1; k < count; k++) {
+		vec3 w = node_to_world(self->node, positions[k]);
+		ret[0] = v3(fminf(ret[0].x, w.x), fminf(ret[0].y, w.y), fminf(ret[0].z, w.z));
+		ret[1] = v3(fmaxf(ret[1].x, w.x), fmaxf(ret[1].y, w.y), fmaxf(ret[1].z, w.z));
+	}
+	free(positions);
 }
 
 bool8 MeshComponent_GetCastShadow_private(mesh_component *self) { return self->cast_shadow; }

@@ -15,6 +15,17 @@ scene_node_component *ne_component_add(scene_node_component *self)
 	return self;
 }
 
+/* The component bound to node n; NULL when none is. */
+scene_node_component *ne_component_of(const node *n)
+{
+	pthread_mutex_lock(&ne_graph_lock);
+	scene_node_component *c = components;
+	while (c && c->node != n)
+		c = c->next;
+	pthread_mutex_unlock(&ne_graph_lock);
+	return c;
+}
+
 scene_node_component *SceneNodeComponent_Construct(void)
 {
 	return ne_component_add(calloc(1, sizeof(scene_node_component)));

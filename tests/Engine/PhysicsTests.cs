@@ -273,5 +273,47 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             }), "");
         }
+    
+        [Fact]
+        public void VisibilityGraphBakedFileIsLoadedAtTheNextStart()
+        {
+            // A wall 1.3 high: a crouching spot behind it is hidden, a standing one seen over it.
+            var level = @"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent' },
+                    'NavMeshComponent': { '$type': 'Ixtarex.Engine.NavMeshComponent' } },
+                'Floor': { '$type': 'Ixtarex.Engine.GameObject', 'TagNavMeshComponent': { '$type': 'Ixtarex.Engine.TagNavMeshComponent' } },
+                " + Body("Wall", "[0, -3.7, 0]", "Static", ", 'HalfExtents': [0.5, 5, 7]") + @",
+                'Graph': { '$type': 'Ixtarex.Engine.GameObject', 'VisibilityGraphComponent': { '$type': 'Ixtarex.Engine.VisibilityGraphComponent' } }";
+            Play(level, app => OnAppThread(app, world =>
+            {
+                var part = world.Root.GetChildByName("Floor").AddComponent<MeshComponent>().AddPart<FloorVertex>(PrimitiveType.IndexedTriangleList, 4, 6, null);
+                part.SetVertices(new[] { new Vector3(-6, 0, -6), new Vector3(6, 0, -6), new Vector3(-6, 0, 6), new Vector3(6, 0, 6) }.Select(v => new FloorVertex { Position = v }).ToArray());
+                part.SetIndices(new[] { 0, 2, 1, 1, 2, 3 });
+                world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>().Bake();
+                return 0;
+            }), "");
+
+            // The next start has no floor to sample: the graph answers from its baked file.
+            Play(level, app => OnAppThread(app, world =>
+            {
+                var graph = world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>();
+                float crouch = VisibilityGraphComponent.HeightCrouch, stand = VisibilityGraphComponent.HeightStandUp;
+                var hunters = new List<Vector3> { new Vector3(-6, stand, 0) };
+                graph.VisibleBy(hunters[0], out List<Vector3> seen);
+                Assert.Contains(new Vector3(3, stand, 0), seen);
+                Assert.DoesNotContain(new Vector3(3, crouch, 0), seen);
+                // The crouching spots behind the wall and on it are low covers; the hidden spot
+                // nearest (6, 0, 0) is the one crouching just behind the wall.
+                Assert.True(graph.FindLowCovers(hunters, out List<int> low));
+                Assert.Equal(10, low.Count);
+                Assert.All(low.Select(graph.PositionFromIndex), p => Assert.True(p.Y == crouch && p.X >= 0 && p.X <= 3, p.ToString()));
+                var hidden = new List<Vector3>();
+                Assert.True(graph.FindHiddenSpots(new Vector3(6, 0, 0), hunters, ref hidden, true));
+                Assert.Equal(new Vector3(3, crouch, 0), hidden[0]);
+                graph.VisibleSpotsAround_Cylinder(hunters[0], out List<Vector3> near, 3, 1);
+                Assert.Equal(8, near.Count);
+                return 0;
+            }), "");
+        }
     }
 }
