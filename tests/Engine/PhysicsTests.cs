@@ -315,5 +315,29 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             }), "");
         }
+
+        [Fact]
+        public void LegacyMeshColliderIsPickedByALineOnItsMeshTriangles()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent' } },
+                'Ball': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 5],
+                    'SphereMeshComponent': { '$type': 'Ixtarex.Engine.SphereMeshComponent' },
+                    'LegacyMeshColliderComponent': { '$type': 'Ixtarex.Engine.LegacyMeshColliderComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var collider = world.Root.GetChildByName("Ball").GetComponent<LegacyMeshColliderComponent>();
+                var line = new Line3(new Vector3(0, 0.1f, 0), new Vector3(0, 0.1f, 20));
+                var hit = world.CollideClosestWithLine(line);
+                Assert.Same(collider, hit.Collider);
+                // The sphere of radius 0.5 is entered on its near side, by one of its vertices.
+                Assert.InRange(hit.CollisionPoint.Z, 4.5f, 4.52f);
+                Assert.True(hit.CollisionNormal.Z < -0.9f, hit.CollisionNormal.ToString());
+                Assert.Equal(0.5f, (hit.NearestVertex - new Vector3(0, 0, 5)).Length, 4);
+                Assert.True((hit.NearestVertex - hit.CollisionPoint).Length < 0.1f, hit.NearestVertex.ToString());
+                Assert.False(world.CollideAnyWithLine(line, CollisionMask.Editor));
+                Assert.False(world.CollideAnyWithLine(new Line3(new Vector3(1, 0, 0), new Vector3(1, 0, 20))));
+                return 0;
+            }), "");
+        }
     }
 }
