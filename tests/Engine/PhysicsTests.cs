@@ -339,5 +339,33 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             }), "");
         }
+
+        [Fact]
+        public void StaticBatchingReadsItsGeoFileAndGivesEachBatchAMaterial()
+        {
+            // One batch scene node of two batches: the rock's part in batch 0, a mesh the level no
+            // longer holds in batch 1. The stand-in's archive: a batch and a vertex count a segment.
+            using (var writer = new BinaryWriter(File.Create(Path.Combine(dir, "Test.StaticGeo"))))
+            {
+                writer.Write(3); writer.Write(0);
+                writer.Write(1); writer.Write(""); writer.Write("models/rock.dae");
+                writer.Write(1); writer.Write(1); writer.Write(0); writer.Write(2);
+                writer.Write(2);
+                writer.Write("Rock/SphereMeshComponent"); writer.Write(0); writer.Write(1); writer.Write(0); writer.Write(0);
+                writer.Write("Gone/MeshComponent"); writer.Write(0); writer.Write(1); writer.Write(1); writer.Write(1);
+            }
+            File.WriteAllText(Path.Combine(dir, "Test.StaticGeo.Layer0"), "0 117\n1 4\n");
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'StaticBatchingComponent': { '$type': 'Ixtarex.Engine.StaticBatchingComponent' } },
+                'Rock': { '$type': 'Ixtarex.Engine.GameObject', 'SphereMeshComponent': { '$type': 'Ixtarex.Engine.SphereMeshComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var rock = world.Root.GetChildByName("Rock").GetComponent<MeshComponent>();
+                var batch = world.StaticBatchingComponent.GetBatchMaterials(rock).Single();
+                Assert.Equal(1, world.StaticBatchingComponent.GetBatchSceneNodesCount());
+                Assert.NotEqual(rock.Materials.First().Handle, batch.Handle);
+                Assert.Equal(StaticBatchingComponent.ScaleOffsetIdentity, batch.GetParameter("TexCoord0ScaleOffset").GetVector4());
+                return 0;
+            }), "");
+        }
     }
 }
