@@ -2505,7 +2505,7 @@ namespace Ixtarex.Engine
 					scoreMax.list_i_orig_max = null;
 					scoreMax.list_j_orig_max = null;
 
-					int maxThreads = Environment.ProcessorCount - 1;
+					int maxThreads = Math.Max(1, Environment.ProcessorCount - 1);
 					List<VisibilityPhase1Thread> listVisTh = new List<VisibilityPhase1Thread>();
 					List<Task> taskList = new List<Task>();
 					int m = 1;
@@ -2569,27 +2569,27 @@ namespace Ixtarex.Engine
 							foreach(ushort idx in info.visibleByIndex)
 							{
 								// Binary search assumes sorted lists. On a miss the list is sorted
-								// and searched once more, and the result is not used for removal.
+								// and searched once more.
 								foundIndex = visibilityStruct.visibilityArray[idx].visibleByIndex.BinarySearch(i);
-								if(foundIndex >= 0)
-								{
-									visibilityStruct.visibilityArray[idx].visibleByIndex.RemoveAt(foundIndex);
-								}
-								else
+								if(foundIndex < 0)
 								{
 									visibilityStruct.visibilityArray[idx].visibleByIndex.Sort();
 									foundIndex = visibilityStruct.visibilityArray[idx].visibleByIndex.BinarySearch(i);
 								}
+								if(foundIndex >= 0)
+								{
+									visibilityStruct.visibilityArray[idx].visibleByIndex.RemoveAt(foundIndex);
+								}
 									
 								int found_j = visibilityStruct.visibilityArray[idx].visibleByIndex.BinarySearch((ushort)scoreMax.j_indiceMax);
-								if(found_j >= 0)
-								{
-									visibilityStruct.visibilityArray[idx].visibleByIndex.RemoveAt(found_j);
-								}
-								else
+								if(found_j < 0)
 								{
 									visibilityStruct.visibilityArray[idx].visibleByIndex.Sort();
 									found_j = visibilityStruct.visibilityArray[idx].visibleByIndex.BinarySearch((ushort)scoreMax.j_indiceMax);
+								}
+								if(found_j >= 0)
+								{
+									visibilityStruct.visibilityArray[idx].visibleByIndex.RemoveAt(found_j);
 								}
 								
 								// Aggregate indices are appended after the points, so the list
@@ -2646,7 +2646,7 @@ namespace Ixtarex.Engine
 				}
 
 				// Generating score list
-				int maxThreads = Environment.ProcessorCount - 1;
+				int maxThreads = Math.Max(1, Environment.ProcessorCount - 1);
 				List<VisibilityScoringThread> scoringThreadList = new List<VisibilityScoringThread>();
 				List<Task> taskScoringList = new List<Task>();
 				int m = 1;

@@ -300,6 +300,7 @@ namespace Ixtarex.Tests.Engine
                 float crouch = VisibilityGraphComponent.HeightCrouch, stand = VisibilityGraphComponent.HeightStandUp;
                 var hunters = new List<Vector3> { new Vector3(-6, stand, 0) };
                 graph.VisibleBy(hunters[0], out List<Vector3> seen);
+                Assert.Equal(seen.Distinct().Count(), seen.Count);
                 Assert.Contains(new Vector3(3, stand, 0), seen);
                 Assert.DoesNotContain(new Vector3(3, crouch, 0), seen);
                 // The crouching spots behind the wall and on it are low covers; the hidden spot
