@@ -273,5 +273,100 @@ namespace Ixtarex.Tests.Engine
                 return 0;
             }), "");
         }
+    
+        [Fact]
+        public void VisibilityGraphBakedFileIsLoadedAtTheNextStart()
+        {
+            // A wall 1.3 high: a crouching spot behind it is hidden, a standing one seen over it.
+            var level = @"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent' },
+                    'NavMeshComponent': { '$type': 'Ixtarex.Engine.NavMeshComponent' } },
+                'Floor': { '$type': 'Ixtarex.Engine.GameObject', 'TagNavMeshComponent': { '$type': 'Ixtarex.Engine.TagNavMeshComponent' } },
+                " + Body("Wall", "[0, -3.7, 0]", "Static", ", 'HalfExtents': [0.5, 5, 7]") + @",
+                'Graph': { '$type': 'Ixtarex.Engine.GameObject', 'VisibilityGraphComponent': { '$type': 'Ixtarex.Engine.VisibilityGraphComponent' } }";
+            Play(level, app => OnAppThread(app, world =>
+            {
+                var part = world.Root.GetChildByName("Floor").AddComponent<MeshComponent>().AddPart<FloorVertex>(PrimitiveType.IndexedTriangleList, 4, 6, null);
+                part.SetVertices(new[] { new Vector3(-6, 0, -6), new Vector3(6, 0, -6), new Vector3(-6, 0, 6), new Vector3(6, 0, 6) }.Select(v => new FloorVertex { Position = v }).ToArray());
+                part.SetIndices(new[] { 0, 2, 1, 1, 2, 3 });
+                world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>().Bake();
+                return 0;
+            }), "");
+
+            // The next start has no floor to sample: the graph answers from its baked file.
+            Play(level, app => OnAppThread(app, world =>
+            {
+                var graph = world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>();
+                float crouch = VisibilityGraphComponent.HeightCrouch, stand = VisibilityGraphComponent.HeightStandUp;
+                var hunters = new List<Vector3> { new Vector3(-6, stand, 0) };
+                graph.VisibleBy(hunters[0], out List<Vector3> seen);
+                Assert.Equal(seen.Distinct().Count(), seen.Count);
+                Assert.Contains(new Vector3(3, stand, 0), seen);
+                Assert.DoesNotContain(new Vector3(3, crouch, 0), seen);
+                // The crouching spots behind the wall and on it are low covers; the hidden spot
+                // nearest (6, 0, 0) is the one crouching just behind the wall.
+                Assert.True(graph.FindLowCovers(hunters, out List<int> low));
+                Assert.Equal(10, low.Count);
+                Assert.All(low.Select(graph.PositionFromIndex), p => Assert.True(p.Y == crouch && p.X >= 0 && p.X <= 3, p.ToString()));
+                var hidden = new List<Vector3>();
+                Assert.True(graph.FindHiddenSpots(new Vector3(6, 0, 0), hunters, ref hidden, true));
+                Assert.Equal(new Vector3(3, crouch, 0), hidden[0]);
+                graph.VisibleSpotsAround_Cylinder(hunters[0], out List<Vector3> near, 3, 1);
+                Assert.Equal(8, near.Count);
+                return 0;
+            }), "");
+        }
+
+        [Fact]
+        public void LegacyMeshColliderIsPickedByALineOnItsMeshTriangles()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'PhysicsComponent': { '$type': 'Ixtarex.Engine.PhysicsComponent' } },
+                'Ball': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 0, 5],
+                    'SphereMeshComponent': { '$type': 'Ixtarex.Engine.SphereMeshComponent' },
+                    'LegacyMeshColliderComponent': { '$type': 'Ixtarex.Engine.LegacyMeshColliderComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var collider = world.Root.GetChildByName("Ball").GetComponent<LegacyMeshColliderComponent>();
+                var line = new Line3(new Vector3(0, 0.1f, 0), new Vector3(0, 0.1f, 20));
+                var hit = world.CollideClosestWithLine(line);
+                Assert.Same(collider, hit.Collider);
+                // The sphere of radius 0.5 is entered on its near side, by one of its vertices.
+                Assert.InRange(hit.CollisionPoint.Z, 4.5f, 4.52f);
+                Assert.True(hit.CollisionNormal.Z < -0.9f, hit.CollisionNormal.ToString());
+                Assert.Equal(0.5f, (hit.NearestVertex - new Vector3(0, 0, 5)).Length, 4);
+                Assert.True((hit.NearestVertex - hit.CollisionPoint).Length < 0.1f, hit.NearestVertex.ToString());
+                Assert.False(world.CollideAnyWithLine(line, CollisionMask.Editor));
+                Assert.False(world.CollideAnyWithLine(new Line3(new Vector3(1, 0, 0), new Vector3(1, 0, 20))));
+                return 0;
+            }), "");
+        }
+
+        [Fact]
+        public void StaticBatchingReadsItsGeoFileAndGivesEachBatchAMaterial()
+        {
+            // One batch scene node of two batches: the rock's part in batch 0, a mesh the level no
+            // longer holds in batch 1. The stand-in's archive: a batch and a vertex count a segment.
+            using (var writer = new BinaryWriter(File.Create(Path.Combine(dir, "Test.StaticGeo"))))
+            {
+                writer.Write(3); writer.Write(0);
+                writer.Write(1); writer.Write(""); writer.Write("models/rock.dae");
+                writer.Write(1); writer.Write(1); writer.Write(0); writer.Write(2);
+                writer.Write(2);
+                writer.Write("Rock/SphereMeshComponent"); writer.Write(0); writer.Write(1); writer.Write(0); writer.Write(0);
+                writer.Write("Gone/MeshComponent"); writer.Write(0); writer.Write(1); writer.Write(1); writer.Write(1);
+            }
+            File.WriteAllText(Path.Combine(dir, "Test.StaticGeo.Layer0"), "0 117\n1 4\n");
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'StaticBatchingComponent': { '$type': 'Ixtarex.Engine.StaticBatchingComponent' } },
+                'Rock': { '$type': 'Ixtarex.Engine.GameObject', 'SphereMeshComponent': { '$type': 'Ixtarex.Engine.SphereMeshComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                var rock = world.Root.GetChildByName("Rock").GetComponent<MeshComponent>();
+                var batch = world.StaticBatchingComponent.GetBatchMaterials(rock).Single();
+                Assert.Equal(1, world.StaticBatchingComponent.GetBatchSceneNodesCount());
+                Assert.NotEqual(rock.Materials.First().Handle, batch.Handle);
+                Assert.Equal(StaticBatchingComponent.ScaleOffsetIdentity, batch.GetParameter("TexCoord0ScaleOffset").GetVector4());
+                return 0;
+            }), "");
+        }
     }
 }
