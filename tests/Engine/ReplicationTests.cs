@@ -1,7 +1,13 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Android.Content;
+using Android.OS;
 using Ixtarex.Engine;
+using Ixtarex.Tests.Online;
+using XaLaunchANMP;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
@@ -106,6 +112,132 @@ namespace Ixtarex.Tests.Engine
             {
                 StartTests.Stop(app);
             }
+        }
+    }
+
+    // A component of the level that both sides load: the client calls Hit on the server, whose
+    // Score reaches the client.
+    public class Scoreboard : Component
+    {
+        [Sync]
+        public int Score { get; set; }
+
+        public string Hits = "";
+
+        [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
+        public void Hit(string who, int points)
+        {
+            if (this.RemoteCall().CheckAndInvoke(who, points))
+                return;
+            Hits += who + " " + points;
+        }
+    }
+
+    // A client world of the started program connects in Embedded mode: it starts a server world
+    // on the same level, whose embedded server it joins on 127.0.0.1; both sign in at the
+    // federation stand-in.
+    [Collection("engine start")]
+    public class ConnectionTests : IDisposable
+    {
+        readonly string dir = Path.Combine(Path.GetTempPath(), "connection-" + Guid.NewGuid().ToString("N"));
+        readonly StandIn standIn = new StandIn();
+        readonly GameApplication app;
+        World client;
+        World server;
+
+        public ConnectionTests()
+        {
+            Directory.CreateDirectory(dir);
+            var before = GameApplication.Instance;
+            var intent = new Intent();
+            intent.PutExtra("phantomArgs", "headless");
+            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
+            StartTests.Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
+            app = GameApplication.Instance;
+            app.Args.EnvironmentSwitcherUrl = standIn.Server.Url;
+            app.Args.SuperCredential = "anonymous:game-server";
+            app.Args.SuperPassword = "server-secret";
+            app.GameDefinition.GetComponent<GameDefinitionComponent>().ClientID = StandIn.ClientId;
+        }
+
+        public void Dispose()
+        {
+            StartTests.Stop(app);
+            standIn.Dispose();
+            Directory.Delete(dir, true);
+        }
+
+        T On<T>(World world, Func<T> action)
+        {
+            var result = default(T);
+            app.Context.Send(_ => result = action(), null);
+            return result;
+        }
+
+        Scoreboard Board(World world) => On(world, () => world.Root.GetChildByName("Board").GetComponent<Scoreboard>());
+
+        async Task Connect()
+        {
+            var level = Path.Combine(dir, "Match.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Level Components': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent' },
+                    'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
+                    'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
+                    'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
+                    'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
+                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
+                },
+                'Board': { '$type': 'Ixtarex.Engine.GameObject', 'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' } }
+            }".Replace('\'', '"').Replace("DIR", dir));
+            app.Context.Send(_ =>
+            {
+                client = new World(true, true, false);
+                app.Worlds.Add(client);
+                client.LoadLevel(LevelArguments.FromFile(level));
+            }, null);
+            StartTests.Until(() => On(client, () => client.PlayMode == PlayMode.Playing));
+            var connected = On(client, () =>
+            {
+                var link = new ClientLink(client.Client, "main");
+                link.Settings.ClientMode = ClientComponent.ClientMode.Embedded;
+                link.Settings.MaxConnections = 4;
+                client.Client.Links.Add(link);
+                client.Client.CurrentServerId = "main";
+                return client.Client.Connect(link, CancellationToken.None);
+            });
+            Assert.True(await connected);
+            server = On(client, () => ((EmbeddedRoom)client.Client.Links[0].Room).ServerScene);
+        }
+
+        [Fact]
+        public async Task ClientAndServerCompleteTheHandshakeEachWithItsSession()
+        {
+            await Connect();
+            var connection = On(server, () => server.Server.Connections.ToArray().Single());
+            StartTests.Until(() => On(server, () => connection.Session != null));
+            Assert.Equal(On(client, () => (string)client.Authentication.Session.FedId), On(server, () => (string)connection.Session.FedId));
+            Assert.True(On(client, () => client.Client.Links[0].Connection.State == Connection.ConnectionState.Opened));
+        }
+
+        [Fact]
+        public async Task ARemoteMethodCalledOnTheClientRunsOnTheServer()
+        {
+            await Connect();
+            var board = Board(client);
+            On(client, () => { board.Hit("ann", 3); return 0; });
+            StartTests.Until(() => On(server, () => Board(server).Hits) == "ann 3");
+            Assert.Equal("", board.Hits);
+        }
+
+        [Fact]
+        public async Task ASyncPropertyChangedOnTheServerReachesTheClient()
+        {
+            await Connect();
+            On(server, () => Board(server).Score = 42);
+            StartTests.Until(() => On(client, () => Board(client).Score) == 42);
         }
     }
 }
