@@ -11,6 +11,7 @@ namespace Ixtarex.Engine
     /// <summary>
     /// The world's network synchronization: every remote call, remote request and [Sync] member
     /// goes through it. A server world sends to all its connections, a client world to its server.
+    /// Objects holding an UnsynchronizableComponent are left out.
     /// Game objects are found by path; the server gives a network id to each object whose reliable
     /// members it sends, and the client learns the ids from those packets.
     /// </summary>
@@ -410,6 +411,10 @@ namespace Ixtarex.Engine
             var packets = new Dictionary<bool, NetworkPacket>();
             foreach (var component in World.Root.AllComponents.ToArray())
             {
+                if (component.GameObject.GetComponent<UnsynchronizableComponent>() != null)
+                {
+                    continue;
+                }
                 var members = GetSyncMembers(component.GetType());
                 for (int i = 0; i < members.Length; i++)
                 {
@@ -531,6 +536,7 @@ namespace Ixtarex.Engine
             if (client != null)
             {
                 client.DataReceived += OnDataReceived;
+                client.LinkReady += Client_LinkReady;
             }
             if (commander != null)
             {
@@ -550,6 +556,7 @@ namespace Ixtarex.Engine
             if (client != null)
             {
                 client.DataReceived -= OnDataReceived;
+                client.LinkReady -= Client_LinkReady;
             }
             if (commander != null)
             {
@@ -580,6 +587,21 @@ namespace Ixtarex.Engine
         {
             sentValues.Clear();
             RequestSynchronization();
+        }
+
+        /// <summary>
+        /// The client takes game data only once its link is ready, so what the server sent on the
+        /// connection's opening is asked for again.
+        /// </summary>
+        void Client_LinkReady(object sender, ClientLink link)
+        {
+            new RemoteCallContext(this, true, nameof(ResendState)).Invoke();
+        }
+
+        [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
+        public void ResendState()
+        {
+            Server_ConnectionOpened(this, null);
         }
 
         void Server_PausingServer(object sender, Connection connection)

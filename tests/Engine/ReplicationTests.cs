@@ -122,7 +122,42 @@ namespace Ixtarex.Tests.Engine
         [Sync]
         public int Score { get; set; }
 
+        [SyncReliable]
+        public string Leader { get; set; }
+
         public string Hits = "";
+
+        // Only the server may call Reset; the server calls Announce on its clients.
+        [Remote(RemoteAttribute.Permission.Server, RemoteAttribute.Permission.Any, true)]
+        public void Reset()
+        {
+            if (this.RemoteCall().CheckAndInvoke())
+                return;
+            Hits = "";
+        }
+
+        [Remote(RemoteAttribute.Permission.Server, RemoteAttribute.Permission.Client, true)]
+        public void Announce(string text)
+        {
+            if (this.RemoteCall().CheckAndInvoke(text))
+                return;
+            Hits += text;
+        }
+
+        // Answered by the server: twice n; a negative n fails, zero is cancelled.
+        [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
+        public async Task<int> Double(int n)
+        {
+            var request = this.RemoteRequest();
+            if (request.ShouldInvoke)
+                return (int)await request.InvokeAsync(n);
+            await Task.Yield();
+            if (n < 0)
+                throw new ArgumentException("negative");
+            if (n == 0)
+                throw new OperationCanceledException();
+            return n * 2;
+        }
 
         [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
         public void Hit(string who, int points)
@@ -174,7 +209,7 @@ namespace Ixtarex.Tests.Engine
             return result;
         }
 
-        Scoreboard Board(World world) => On(world, () => world.Root.GetChildByName("Board").GetComponent<Scoreboard>());
+        Scoreboard Board(World world, string name = "Board") => On(world, () => world.Root.GetChildByName(name).GetComponent<Scoreboard>());
 
         async Task Connect()
         {
@@ -190,7 +225,12 @@ namespace Ixtarex.Tests.Engine
                     'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
                     'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
                 },
-                'Board': { '$type': 'Ixtarex.Engine.GameObject', 'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' } }
+                'Board': { '$type': 'Ixtarex.Engine.GameObject', 'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' } },
+                'Ghost': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' },
+                    'UnsynchronizableComponent': { '$type': 'Ixtarex.Engine.UnsynchronizableComponent' }
+                }
             }".Replace('\'', '"').Replace("DIR", dir));
             app.Context.Send(_ =>
             {
@@ -238,6 +278,50 @@ namespace Ixtarex.Tests.Engine
             await Connect();
             On(server, () => Board(server).Score = 42);
             StartTests.Until(() => On(client, () => Board(client).Score) == 42);
+        }
+
+        // The client may not call a server-only method: it is refused before anything is sent
+        // (once the program's main world runs, as it does in play). The server's call of a client
+        // method runs on the client, not on the server.
+        [Fact]
+        public async Task ForbiddenCallsAreRefusedAndTheServerCallsItsClients()
+        {
+            await Connect();
+            var main = Path.Combine(dir, "Main.level");
+            File.WriteAllText(main, @"{ ""$type"": ""Ixtarex.Engine.GameObject"" }");
+            On(app.World, () => { app.World.LoadLevel(LevelArguments.FromFile(main)); return 0; });
+            StartTests.Until(() => On(app.World, () => app.World.IsRunning));
+            var board = Board(client);
+            Assert.IsType<UnauthorizedRemoteCallerException>(On(client, () => Record.Exception(board.Reset)));
+            On(server, () => { Board(server).Announce("start"); return 0; });
+            StartTests.Until(() => On(client, () => board.Hits) == "start");
+            Assert.Equal("", On(server, () => Board(server).Hits));
+        }
+
+        // A remote request gives back the server's result, its error or its cancellation.
+        [Fact]
+        public async Task ARemoteRequestReturnsTheServersAnswer()
+        {
+            await Connect();
+            var board = Board(client);
+            Assert.Equal(42, await On(client, () => board.Double(21)));
+            var failed = await Assert.ThrowsAsync<RemoteRequestException>(() => On(client, () => board.Double(-1)));
+            Assert.Equal("negative", failed.Message);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => On(client, () => board.Double(0)));
+        }
+
+        // A [SyncReliable] member reaches the client with its object's network id; the members of
+        // an object marked unsynchronizable stay on the server.
+        [Fact]
+        public async Task ReliableMembersCarryTheNetworkIdAndUnsynchronizableObjectsStayOut()
+        {
+            await Connect();
+            On(server, () => { Board(server).Leader = "ann"; Board(server, "Ghost").Score = 7; return Board(server).Score = 1; });
+            StartTests.Until(() => On(client, () => Board(client).Leader) == "ann" && On(client, () => Board(client).Score) == 1);
+            var id = On(server, () => server.Synchronization.GetGameObjectNetworkId(Board(server).GameObject));
+            Assert.NotEqual(-1, id);
+            Assert.Same(Board(client).GameObject, On(client, () => client.Synchronization.GetGameObjectByNetworkId(id)));
+            Assert.Equal(0, On(client, () => Board(client, "Ghost").Score));
         }
     }
 }
