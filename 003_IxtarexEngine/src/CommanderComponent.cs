@@ -195,8 +195,9 @@ namespace Ixtarex.Engine
             if (this.FutureFrames.Count > 0 && this.FutureFrames.Peek().FrameId == this.FrameId)
                 this.ExecuteFrame(this.FutureFrames.Dequeue());
 
-            // Increase time stamp, frame
-            if (this.IsInitialized)
+            // Increase time stamp, frame; a side that follows another's command flow waits for its
+            // frames
+            if (this.IsInitialized && (this.FutureFrames.Count > 0 || this.World.Synchronization?.ControlsCommandFlow != false))
             {
                 this.FrameId++;
                 this.TimeStamp = this.TimeStamp.AddSeconds(this.World.ConstantDeltaTime.Seconds);

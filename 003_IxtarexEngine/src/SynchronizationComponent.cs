@@ -620,6 +620,21 @@ namespace Ixtarex.Engine
             {
                 InitFrame = frame;
             }
+            if (ControlsCommandFlow && IsConnected)
+            {
+                new RemoteCallContext(this, true, nameof(RunCommandFrame)).Invoke(frame);
+            }
+        }
+
+        /// <summary>
+        /// A frame the client ran runs on the server at the same frame id: the server's commander
+        /// counts no frames of its own and catches up to each frame that arrives.
+        /// </summary>
+        [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
+        public void RunCommandFrame(CommanderComponent.Frame frame)
+        {
+            World.Commander.AddFrame(frame);
+            World.Commander.Seek(frame.FrameId);
         }
     }
 }

@@ -144,6 +144,17 @@ namespace Ixtarex.Tests.Engine
             Hits += text;
         }
 
+        public string Commands = "";
+
+        // A command: run in a frame of the commander, with the frame's id.
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Any, true)]
+        public void Add(int points)
+        {
+            if (this.RemoteCommand().CheckAndInvoke(points))
+                return;
+            Commands += World.Commander.FrameId + ":" + points + " ";
+        }
+
         // Answered by the server: twice n; a negative n fails, zero is cancelled.
         [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
         public async Task<int> Double(int n)
@@ -219,6 +230,7 @@ namespace Ixtarex.Tests.Engine
                 'Level Components': {
                     '$type': 'Ixtarex.Engine.GameObject',
                     'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent' },
+                    'CommanderComponent': { '$type': 'Ixtarex.Engine.CommanderComponent' },
                     'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
                     'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
                     'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
@@ -322,6 +334,29 @@ namespace Ixtarex.Tests.Engine
             Assert.NotEqual(-1, id);
             Assert.Same(Board(client).GameObject, On(client, () => client.Synchronization.GetGameObjectByNetworkId(id)));
             Assert.Equal(0, On(client, () => Board(client, "Ghost").Score));
+        }
+
+        // Commands the client gives are queued in frames that run on the client and, at the same
+        // frame ids, on the server.
+        [Fact]
+        public async Task CommandFramesRunInLockStepOnBothSides()
+        {
+            await Connect();
+            var board = Board(client);
+            On(client, () =>
+            {
+                var init = new CommanderComponent.Frame(0);
+                init.AddCommand("SetState", client.Commander, CommanderComponent.StateType.Initialized);
+                client.Commander.AddFrame(init);
+                board.Add(5);
+                return 0;
+            });
+            Assert.Equal("", board.Commands);
+            StartTests.Until(() => On(client, () => client.Commander.FrameId) > 3);
+            On(client, () => { board.Add(2); return 0; });
+            StartTests.Until(() => On(server, () => Board(server).Commands).Split(' ').Length == 3);
+            Assert.Equal(On(client, () => board.Commands), On(server, () => Board(server).Commands));
+            Assert.StartsWith("0:5 ", board.Commands);
         }
     }
 }
