@@ -28,6 +28,11 @@ namespace Ixtarex.Engine
 
 		public static bool IsEditor { get; private set; }
 
+		/// <summary>
+		/// How the host started the engine; none before Start.
+		/// </summary>
+		public static ModeType? Mode { get; private set; }
+
 		static volatile bool stopping;
 		static World settingsWorld;
 
@@ -45,6 +50,7 @@ namespace Ixtarex.Engine
 		public static void Start(ModeType mode, string[] args, bool isEditor)
 		{
 			IsEditor = isEditor;
+			Mode = mode;
 			stopping = false;
 			new Thread(() => Run(args)) { Name = "GameApplication" }.Start();
 		}

@@ -1634,7 +1634,10 @@ namespace Ixtarex.Engine {
             }
         }
 
-        internal bool SupportsLegacyColliders { get; set; }
+        bool supportsLegacyColliders;
+
+        // Without a PhysicsComponent the legacy colliders answer the queries.
+        internal bool SupportsLegacyColliders { get { return supportsLegacyColliders || Physics == null; } set { supportsLegacyColliders = value; } }
 
         public CollisionResult CollideClosestWithLine(Line3 line, CollisionMask layerMask = CollisionMask.DefaultQuery) {
             if (SupportsLegacyColliders) {
@@ -1660,8 +1663,7 @@ namespace Ixtarex.Engine {
 
                 return collisionResult;
             } else {
-                // Without legacy colliders, every query goes to the PhysicsComponent. This cast
-                // assumes Physics is set and implements ICollisionHandler.
+                // Without legacy colliders, every query goes to the PhysicsComponent.
                 return ((ICollisionHandler)Physics).CollideClosestWithLine(line, layerMask);
             }
         }

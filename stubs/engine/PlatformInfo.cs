@@ -1,4 +1,5 @@
-// Stand-in for the host's device information: the platform and machine this process runs on,
+// Stand-in for the host's device information: the platform and machine this process runs on (an
+// engine started by the Android launcher's activity runs on Android, as its host plays that part),
 // and the screen of the screen render target at a fixed density of 160 dots per inch.
 using System;
 using System.Runtime.InteropServices;
@@ -24,7 +25,7 @@ namespace Ixtarex.Engine
 		{
 			get
 			{
-				if(OperatingSystem.IsAndroid())
+				if(OperatingSystem.IsAndroid() || MainLoop.Mode == MainLoop.ModeType.OnActivityCreate)
 					return PlatformType.Android;
 				if(OperatingSystem.IsIOS())
 					return PlatformType.iOS;

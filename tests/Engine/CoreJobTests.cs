@@ -60,6 +60,15 @@ namespace Ixtarex.Tests.Engine
         }
     }
 
+    // The legacy profiles as a platform that has them picks them (the Android host applies none).
+    public class Generation6Profile : LegacyPerformanceProfileComponent
+    {
+        protected override void SelectPerformanceProfile()
+        {
+            CurrentGeneration = Generation.Generation6;
+        }
+    }
+
     // Rows of the test's tables: weapons keyed by name, each referring to its ammo row.
     public class Ammo : GenericElement<string>
     {
@@ -460,13 +469,12 @@ namespace Ixtarex.Tests.Engine
         {
             var profiles = engine.Write("Profiles.json", "{ 'shared': { 'enableShadowMap': true, 'enableBlobShadows': false }, 'Generation6': { 'enableShadowMap': false } }");
             var unknown = engine.Write("Unknown.json", "{ 'Generation6': { 'enableShadowMaps': true } }");
-            var template = "{ '$type': 'Ixtarex.Engine.GameObject', 'Profile': { '$type': 'Ixtarex.Engine.LegacyPerformanceProfileComponent', 'PerformanceProfileJson': '{0}' } }";
+            var template = "{ '$type': 'Ixtarex.Engine.GameObject', 'Profile': { '$type': 'Ixtarex.Tests.Engine.Generation6Profile', 'PerformanceProfileJson': '{0}' } }";
             var (shadows, blobs) = (ShadowMapComponent.EnableShadowMap, BlobShadowManagerComponent.EnableBlobShadows);
             try
             {
                 engine.Run(w =>
                 {
-                    // This machine is neither a phone nor Win32: its profile is Generation6.
                     w.Root.AddGameObjectFromFile(engine.Write("Profile.tx", template.Replace("{0}", profiles))).Destroy();
                     Assert.False(ShadowMapComponent.EnableShadowMap);
                     Assert.False(BlobShadowManagerComponent.EnableBlobShadows);
@@ -476,6 +484,28 @@ namespace Ixtarex.Tests.Engine
             }
             finally
             {
+                (ShadowMapComponent.EnableShadowMap, BlobShadowManagerComponent.EnableBlobShadows) = (shadows, blobs);
+            }
+        }
+
+        [Fact]
+        public void GameOptionsFromTheirDataFileAreApplied()
+        {
+            var options = Path.Combine(engine.App.DataPath, "GameOptions_android.json");
+            File.WriteAllText(options, "{ \"enableShadowMap\": false, \"enableBlobShadows\": true }");
+            var (shadows, blobs) = (ShadowMapComponent.EnableShadowMap, BlobShadowManagerComponent.EnableBlobShadows);
+            try
+            {
+                ShadowMapComponent.EnableShadowMap = true;
+                BlobShadowManagerComponent.EnableBlobShadows = false;
+                engine.Run(w => w.Root.AddGameObjectFromFile(engine.Write("Options.tx", "{ '$type': 'Ixtarex.Engine.GameObject', 'Options': { '$type': 'Ixtarex.Engine.GameOptionPerformanceProfileComponent' } }")).Destroy());
+                Assert.True(GameOptionManager.IsGameOptionInitialized());
+                Assert.False(ShadowMapComponent.EnableShadowMap);
+                Assert.True(BlobShadowManagerComponent.EnableBlobShadows);
+            }
+            finally
+            {
+                File.Delete(options);
                 (ShadowMapComponent.EnableShadowMap, BlobShadowManagerComponent.EnableBlobShadows) = (shadows, blobs);
             }
         }
