@@ -63,9 +63,16 @@ namespace Ixtarex.Tests.Online
         /// <summary>Waits until a condition holds (a stream delivers asynchronously).</summary>
         internal static async Task Until(Func<bool> condition)
         {
-            for (int i = 0; i < 100 && !condition(); i++)
+            for (int i = 0; i < 100 && !Holds(condition); i++)
                 await Task.Delay(50);
             Assert.True(condition());
+        }
+
+        // The listening thread may add to a collection the condition reads; that read is retried.
+        static bool Holds(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (InvalidOperationException) { return false; }
         }
 
         [Fact]
