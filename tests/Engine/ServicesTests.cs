@@ -169,6 +169,20 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task E8_SetLanguageWithASessionOpenStoresItInTheOnlineProfile()
+        {
+            Server(Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\", \"de\"] }}, " +
+                Scene<LocalizationComponent>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
+
+            OnServer(w => { w.Localization.SetLanguage("de"); return 0; });
+            var storage = authentication.Session.GetService<StorageService>();
+            Until(() => storage.GetProfileField("language", default).ContinueWith(t => t.IsCompletedSuccessfully && t.Result == "\"de\"").Result);
+        }
+
+        [Fact]
         public async Task E18_PlayersCreateSearchJoinAndLeaveClansThroughTheirClanComponents()
         {
             Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
