@@ -365,10 +365,9 @@ namespace Ixtarex.Engine
 
                 OnChatConnectionSuccess();
 
-                // The state after a successful join is whatever StartListening reports. Failed
-                // makes OnConstantUpdate restart the server on its next tick.
-                chatRoomStateServer = await ChatRoom.StartListening(ct);
-                ct.ThrowIfCancellationRequested();
+                // The room listens outside the shared connect task, so a restart connects again
+                // instead of joining this one while the room still listens.
+                MoreAsync.FireAndForgetTask(ListenServer(ChatRoom, ct));
 
                 #endregion
             }
@@ -379,6 +378,15 @@ namespace Ixtarex.Engine
                 // RepairConnection only proceeds from this state.
                 chatRoomStateServer = ChatRoomState.DisconnectedIdleRoom;
             }
+        }
+
+        // The state after a successful join is whatever StartListening reports, unless a restart
+        // replaced the room. Failed makes OnConstantUpdate restart the server on its next tick.
+        private async Task ListenServer(ChatRoom room, CancellationToken ct)
+        {
+            ChatRoomState state = await room.StartListening(ct);
+            if (room == ChatRoom)
+                chatRoomStateServer = ct.IsCancellationRequested ? ChatRoomState.DisconnectedIdleRoom : state;
         }
 
         [Remote(RemoteAttribute.Permission.Server, RemoteAttribute.Permission.Any, true)]

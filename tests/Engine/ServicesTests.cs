@@ -232,6 +232,20 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task E18_APlayerWhoChangesLanguageRejoinsThePublicRoom()
+        {
+            Server(Manager<SocialManager>("\"ChatComponent\": { \"$type\": \"Ixtarex.Engine.ChatComponent\", \"IsPublicRoom\": true, \"ChatRoomNameServer\": \"lobby\", \"AutomaticSelfStart\": true }"), play: true);
+            var annChat = UserComponent<ChatComponent>(await Player("ann"));
+            var benChat = UserComponent<ChatComponent>(await Player("ben"));
+            Until(() => annChat.ChatRoom?.Listening == true && benChat.ChatRoom?.Listening == true);
+
+            Assert.Equal(ChatOperationResult.Success, await Call(() => benChat.ChangeLanguage(default, "fr")));
+            Until(() => benChat.ChatRoom.Language == "fr" && benChat.ChatRoom.Listening);
+            Assert.Equal(ChatOperationResult.Success, await Call(() => annChat.SendMessage(default, "bonjour")));
+            Until(() => OnServer(w => benChat.ChatRoom.ChatMessages.Any(m => m.Message == "bonjour")));
+        }
+
+        [Fact]
         public async Task E18_SocialProfilesAndTheRequestsToJoinAnApprovedClan()
         {
             Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }") + ", " +
