@@ -169,6 +169,20 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public async Task E8_SetLanguageWithASessionOpenStoresItInTheOnlineProfile()
+        {
+            Server(Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\", \"de\"] }}, " +
+                Scene<LocalizationComponent>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
+
+            OnServer(w => { w.Localization.SetLanguage("de"); return 0; });
+            var storage = authentication.Session.GetService<StorageService>();
+            Until(() => storage.GetProfileField("language", default).ContinueWith(t => t.IsCompletedSuccessfully && t.Result == "\"de\"").Result);
+        }
+
+        [Fact]
         public async Task E18_PlayersCreateSearchJoinAndLeaveClansThroughTheirClanComponents()
         {
             Server(Manager<ClanManager>("\"ClanComponent\": { \"$type\": \"Ixtarex.Engine.ClanComponent\" }"));
@@ -215,6 +229,20 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(ChatOperationResult.Success, await Call(() => annChat.SendMessage(default, "hello wolves")));
             Until(() => OnServer(w => benChat.ChatRoom.ChatMessages.Any(m => m.Message == "hello wolves")));
             Assert.Equal(ChatOperationResult.IgnoringLanguageChanges, await Call(() => benChat.ChangeLanguage(default, "fr")));
+        }
+
+        [Fact]
+        public async Task E18_APlayerWhoChangesLanguageRejoinsThePublicRoom()
+        {
+            Server(Manager<SocialManager>("\"ChatComponent\": { \"$type\": \"Ixtarex.Engine.ChatComponent\", \"IsPublicRoom\": true, \"ChatRoomNameServer\": \"lobby\", \"AutomaticSelfStart\": true }"), play: true);
+            var annChat = UserComponent<ChatComponent>(await Player("ann"));
+            var benChat = UserComponent<ChatComponent>(await Player("ben"));
+            Until(() => annChat.ChatRoom?.Listening == true && benChat.ChatRoom?.Listening == true);
+
+            Assert.Equal(ChatOperationResult.Success, await Call(() => benChat.ChangeLanguage(default, "fr")));
+            Until(() => benChat.ChatRoom.Language == "fr" && benChat.ChatRoom.Listening);
+            Assert.Equal(ChatOperationResult.Success, await Call(() => annChat.SendMessage(default, "bonjour")));
+            Until(() => OnServer(w => benChat.ChatRoom.ChatMessages.Any(m => m.Message == "bonjour")));
         }
 
         [Fact]
