@@ -40,7 +40,7 @@ namespace Ixtarex.Tests.Engine
                 'Camera': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [0, 2, 0], 'SoundListenerComponent': { '$type': 'Ixtarex.Engine.SoundListenerComponent' } },
                 'Near': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [3, 2, 4], 'SoundComponent': { '$type': 'Ixtarex.Engine.SoundComponent', 'Sound': 'Wind' } },
                 'Far': { '$type': 'Ixtarex.Engine.GameObject', 'LocalPosition': [30, 2, 40], 'SoundComponent': { '$type': 'Ixtarex.Engine.SoundComponent', 'Sound': 'Wind' } },
-                'Music': { '$type': 'Ixtarex.Engine.GameObject', 'KeepOnLoad': true, 'MusicComponent': { '$type': 'Ixtarex.Engine.MusicComponent', 'Music': 'Theme' } },
+                'Music': { '$type': 'Ixtarex.Engine.GameObject', 'Flags': 'CanSave, KeepOnLoad', 'MusicComponent': { '$type': 'Ixtarex.Engine.MusicComponent', 'Music': 'Theme' } },
                 'Snapshot': { '$type': 'Ixtarex.Engine.GameObject', 'SoundGroupSnapshotComponent': { '$type': 'Ixtarex.Engine.SoundGroupSnapshotComponent', 'Snapshot': 'Woods' } },
                 'Birds': {
                     '$type': 'Ixtarex.Engine.GameObject',
@@ -126,6 +126,10 @@ namespace Ixtarex.Tests.Engine
             OnAppThread(app, world =>
             {
                 Assert.DoesNotContain("Woods", VoxManager.GroupSnapshots);
+                // The kept music object plays its theme again under the persistent emitters.
+                Assert.NotNull(world.Root.GetChildByName("Music"));
+                var theme = Assert.Single(Emitters(world, "SoundEmittersPersisent"), e => e.SoundEmitter.Label == "Theme");
+                Assert.Equal(SoundEmitter.SoundEmitterStateType.Playing, theme.SoundEmitter.State);
                 return 0;
             });
         }
