@@ -1264,7 +1264,10 @@ namespace Ixtarex.Engine
             // The library state is polled every frame until it reports initialized, at which point
             // any initialization waiters are released.
             if (!libInitialized && IsInitialized_private())
+            {
+                libInitialized = true;
                 LibInitialized?.Invoke(this, null);
+            }
         }
 
 

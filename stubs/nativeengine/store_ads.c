@@ -10,6 +10,7 @@
 
 enum { purchase_ok = 0, purchase_canceled = 2 };
 enum { ad_error = 6, ad_check_available = 8 };
+enum { ad_banner = 0, ad_interstitial = 1, ad_incentivized = 3 };
 
 typedef void (*purchase_result_func)(int result, const char *additionalData);
 typedef void (*app_receipt_check_func)(void);
@@ -98,10 +99,10 @@ void AdsComponent_Destruct(ads *self)
 	free(self);
 }
 
-static void no_ad(ads *self, const char *adLocation)
+static void no_ad(ads *self, int adType, const char *adLocation)
 {
 	char data[512];
-	snprintf(data, sizeof data, "{\"location\":\"%s\",\"errorCode\":1}", adLocation ? adLocation : "");
+	snprintf(data, sizeof data, "{\"adType\":%d,\"location\":\"%s\",\"errorCode\":1}", adType, adLocation ? adLocation : "");
 	self->on_event(self->instance, ad_error, data);
 }
 
@@ -121,9 +122,9 @@ void AdsComponent_Resume_private(ads *self) { (void)self; }
 void AdsComponent_SetAge_private(ads *self, int age) { self->age = age; }
 void AdsComponent_SetGender_private(ads *self, const char *gender) { keep(&self->gender, gender); }
 void AdsComponent_UpdateLanguage_private(ads *self, const char *language) { keep(&self->language, language); }
-void AdsComponent_ShowBanner_private(ads *self, const char *adLocation, float xPos, float yPos, int anchor) { (void)xPos; (void)yPos; (void)anchor; no_ad(self, adLocation); }
-void AdsComponent_ShowIncentivized_private(ads *self, const char *adLocation) { no_ad(self, adLocation); }
-void AdsComponent_ShowInterstitial_private(ads *self, const char *adLocation) { no_ad(self, adLocation); }
+void AdsComponent_ShowBanner_private(ads *self, const char *adLocation, float xPos, float yPos, int anchor) { (void)xPos; (void)yPos; (void)anchor; no_ad(self, ad_banner, adLocation); }
+void AdsComponent_ShowIncentivized_private(ads *self, const char *adLocation) { no_ad(self, ad_incentivized, adLocation); }
+void AdsComponent_ShowInterstitial_private(ads *self, const char *adLocation) { no_ad(self, ad_interstitial, adLocation); }
 
 void AdsComponent_CheckAdAvailable_private(ads *self, int type, const char *adLocation)
 {

@@ -18,7 +18,7 @@ namespace Ixtarex.Tests.Engine
     // The service components on a server world of the started program, signed in to the
     // federation stand-in.
     [Collection("engine start")]
-    public class ServicesTests : IDisposable
+    public partial class ServicesTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "services-" + Guid.NewGuid().ToString("N"));
         readonly StandIn standIn = new StandIn();

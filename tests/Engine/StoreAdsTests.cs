@@ -1,0 +1,54 @@
+using System;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Threading.Tasks;
+using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    // The store and the ad network on the device's own (client) world, signed in anonymously.
+    public partial class ServicesTests
+    {
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void IapStoreStandIn_SetPaid([MarshalAs(UnmanagedType.U1)] bool paid);
+
+        async Task<Session> Device(string userComponents)
+        {
+            Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " + Scene<TemporaryCacheComponent>() + ", " + Scene<ClientComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Scene<CrmManager>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
+            // The launch pointcut of this app run was sent already.
+            OnServer(w => { w.TemporaryCache.SetData("crm.launched", true); return 0; });
+            var template = Template("Profile.tx", $"\"Profile\": {{ \"$type\": \"{typeof(GameProfile).FullName}\" }}, " + userComponents);
+            OnServer(w =>
+            {
+                var player = w.Root.AddGameObjectFromFile(template, "me", null, null, CreateOptions.SuspendCreate);
+                player.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = authentication.Session);
+                player.FinishCreate();
+                return player;
+            });
+            return authentication.Session;
+        }
+
+        [Fact]
+        public async Task E21_APurchaseAtTheUnpaidStoreEndsCancelledAndGrantsNothing()
+        {
+            var me = await Device(Scene<CRMComponent>() + ", " + Scene<PopUpsComponent>() + ", " + Scene<IapStoreComponent>());
+            // The store is up once its native side is; the game server's clock comes later, with the link.
+            IapStoreComponent store = null;
+            Until(() => (store = OnServer(w => Find<IapStoreComponent>(w.Root).FirstOrDefault(c => c.Session == me && ((INativeReference)c).Self != IntPtr.Zero))) != null);
+            IapStoreComponent.PurchaseResult? failed = null;
+            var completed = 0;
+            store.PurchaseFailed += (_, e) => failed = e.Result;
+            store.PurchaseCompleted += (_, e) => completed++;
+
+            await Assert.ThrowsAsync<IapStoreComponent.PurchaseCanceledException>(() => Call(() => store.BuyItem("gems_pack_1", default)));
+            Assert.Equal(IapStoreComponent.PurchaseResult.Canceled, failed);
+            Assert.Equal(0, completed);
+        }
+    }
+}
