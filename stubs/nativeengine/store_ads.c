@@ -2,10 +2,13 @@
  * calls back when the code expects. The store answers unpaid (a purchase comes back cancelled)
  * and calls the receipt check back at once; only a test's own call to IapStoreStandIn_SetPaid
  * makes it answer paid. The ad network has no ad: every show comes back as an error. The pop-up
- * host, which the store waits for, keeps what it is given. */
+ * host, which the store waits for, keeps what it is given. The push service hands a device token
+ * on registration and delivers each local notification when its delay is over, unless it was
+ * cancelled first; the badge number is kept. */
 #include <stdio.h>
 #include <stdlib.h>
 #include <string.h>
+#include <unistd.h>
 #include "nativeengine.h"
 
 enum { purchase_ok = 0, purchase_canceled = 2 };
@@ -166,3 +169,168 @@ void PopUpsComponent_ShowPopup_private(popups *self, const char *popupId, const 
 	keep(&self->popup_id, popupId);
 	keep(&self->popup_json, json);
 }
+
+enum { notification_local = 1 };
+
+typedef void (*device_token_func)(int instance, const char *deviceToken);
+typedef void (*notification_received_func)(int instance, void *notification);
+typedef void (*alert_dismissed_func)(int instance, int tag);
+
+typedef struct { int type; char *text, *user_data; bool8 was_app_launched, was_in_background; } marshalled_notification;
+
+typedef struct {
+	int instance, badge;
+	device_token_func on_token;
+	notification_received_func on_notification;
+	alert_dismissed_func on_dismissed;
+} notifications;
+
+/* A local notification waiting for its delay, until delivered or cancelled. */
+typedef struct scheduled {
+	notifications *owner;
+	int delay_seconds;
+	bool8 cancelled;
+	char *type, *message, *user_data;
+	struct scheduled *next;
+} scheduled;
+
+static pthread_mutex_t notifications_lock = PTHREAD_MUTEX_INITIALIZER;
+static scheduled *pending;
+
+void *MarshalledNotification_NewNative(void) { return calloc(1, sizeof(marshalled_notification)); }
+void *MarshalledNotification_Construct(void) { return MarshalledNotification_NewNative(); }
+void *MarshalledNotification_GetNativePtr(marshalled_notification *self) { return self; }
+
+void MarshalledNotification_DestroyNative(marshalled_notification *self)
+{
+	free(self->text);
+	free(self->user_data);
+	free(self);
+}
+
+void MarshalledNotification_Destruct(marshalled_notification *self) { MarshalledNotification_DestroyNative(self); }
+int MarshalledNotification_GetType(marshalled_notification *self) { return self->type; }
+void MarshalledNotification_SetType(marshalled_notification *self, int value) { self->type = value; }
+const char *MarshalledNotification_GetText(marshalled_notification *self) { return self->text; }
+void MarshalledNotification_SetText(marshalled_notification *self, const char *value) { keep(&self->text, value); }
+const char *MarshalledNotification_GetUserData(marshalled_notification *self) { return self->user_data; }
+void MarshalledNotification_SetUserData(marshalled_notification *self, const char *value) { keep(&self->user_data, value); }
+bool8 MarshalledNotification_GetWasAppLaunchedFromNotification(marshalled_notification *self) { return self->was_app_launched; }
+void MarshalledNotification_SetWasAppLaunchedFromNotification(marshalled_notification *self, bool8 value) { self->was_app_launched = value; }
+bool8 MarshalledNotification_GetWasInBackground(marshalled_notification *self) { return self->was_in_background; }
+void MarshalledNotification_SetWasInBackground(marshalled_notification *self, bool8 value) { self->was_in_background = value; }
+
+static void free_scheduled(scheduled *entry)
+{
+	free(entry->type);
+	free(entry->message);
+	free(entry->user_data);
+	free(entry);
+}
+
+/* Cancels the owner's entries of that type (all of them when type is NULL); the thread waiting
+ * for each entry's delay frees it. */
+static void unschedule(notifications *owner, const char *type)
+{
+	scheduled **link = &pending;
+	while (*link)
+	{
+		scheduled *entry = *link;
+		if (entry->owner == owner && (!type || !strcmp(entry->type, type)))
+		{
+			*link = entry->next;
+			entry->cancelled = 1;
+		}
+		else
+			link = &entry->next;
+	}
+}
+
+static void *deliver(void *arg)
+{
+	scheduled *entry = arg, **link;
+	bool8 due;
+	sleep(entry->delay_seconds);
+	pthread_mutex_lock(&notifications_lock);
+	due = !entry->cancelled;
+	for (link = &pending; due && *link; link = &(*link)->next)
+		if (*link == entry)
+		{
+			*link = entry->next;
+			break;
+		}
+	pthread_mutex_unlock(&notifications_lock);
+	if (due)
+	{
+		marshalled_notification *notification = MarshalledNotification_NewNative();
+		notification->type = notification_local;
+		keep(&notification->text, entry->message);
+		keep(&notification->user_data, entry->user_data);
+		entry->owner->on_notification(entry->owner->instance, notification);
+		MarshalledNotification_DestroyNative(notification);
+	}
+	free_scheduled(entry);
+	return NULL;
+}
+
+void *NotificationComponent_Construct(int instance_ID, device_token_func deviceTokenReceived, notification_received_func notificationReceived, alert_dismissed_func alertWasDismissedFunc)
+{
+	notifications *self = calloc(1, sizeof *self);
+	self->instance = instance_ID;
+	self->on_token = deviceTokenReceived;
+	self->on_notification = notificationReceived;
+	self->on_dismissed = alertWasDismissedFunc;
+	return self;
+}
+
+void NotificationComponent_Destruct(notifications *self)
+{
+	pthread_mutex_lock(&notifications_lock);
+	unschedule(self, NULL);
+	pthread_mutex_unlock(&notifications_lock);
+	free(self);
+}
+
+void NotificationComponent_Init_private(notifications *self) { (void)self; }
+void NotificationComponent_SetNotificationIconBadgeNumber(notifications *self, int iconBadgeNumber) { self->badge = iconBadgeNumber; }
+
+void NotificationComponent_ScheduleLocalNotification_private(notifications *self, int delaySeconds, const char *type, const char *message, const char *action, int iconBadgeNumber, const char *soundFileName, const char *userData)
+{
+	pthread_t thread;
+	scheduled *entry = calloc(1, sizeof *entry);
+	(void)action; (void)iconBadgeNumber; (void)soundFileName;
+	entry->owner = self;
+	entry->delay_seconds = delaySeconds > 0 ? delaySeconds : 0;
+	keep(&entry->type, type);
+	keep(&entry->message, message);
+	keep(&entry->user_data, userData);
+	pthread_mutex_lock(&notifications_lock);
+	entry->next = pending;
+	pending = entry;
+	pthread_mutex_unlock(&notifications_lock);
+	pthread_create(&thread, NULL, deliver, entry);
+	pthread_detach(thread);
+}
+
+void NotificationComponent_CancellAllLocalNotifications(notifications *self)
+{
+	pthread_mutex_lock(&notifications_lock);
+	unschedule(self, NULL);
+	pthread_mutex_unlock(&notifications_lock);
+}
+
+void NotificationComponent_CancelLocalNotification(notifications *self, const char *type)
+{
+	pthread_mutex_lock(&notifications_lock);
+	unschedule(self, type ? type : "");
+	pthread_mutex_unlock(&notifications_lock);
+}
+
+void NotificationComponent_RegisterForRemoteNotifications_private(notifications *self)
+{
+	char token[64];
+	snprintf(token, sizeof token, "device-token-%d", self->instance);
+	self->on_token(self->instance, token);
+}
+
+void NotificationComponent_UnregisterForRemoteNotifications_private(notifications *self) { (void)self; }

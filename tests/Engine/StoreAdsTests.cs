@@ -50,5 +50,27 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(IapStoreComponent.PurchaseResult.Canceled, failed);
             Assert.Equal(0, completed);
         }
+
+        [Fact]
+        public void E19_LocalNotificationsArriveAfterTheirDelayUnlessCancelled()
+        {
+            // The device is not yet linked to its game server.
+            Server("\"ClientComponent\": { \"$type\": \"Ixtarex.Engine.ClientComponent\", \"DefaultServerId\": \"game\", \"Links\": [ { \"$type\": \"Ixtarex.Engine.ClientLink\", \"Id\": \"game\" } ] }, " +
+                Scene<NotificationComponent>(), play: true, isServer: false);
+            var notifications = OnServer(w => w.Root.GetChildByName("Scene Components").GetComponent<NotificationComponent>());
+            var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            notifications.NotificationReceived += (_, n) => received.Enqueue(n.Type + " " + n.Message);
+
+            OnServer(w =>
+            {
+                notifications.ScheduleLocalNotification(new NotificationSettings { Type = "daily", Message = "come back", Delay = TimeSpan.FromSeconds(1) });
+                notifications.ScheduleLocalNotification(new NotificationSettings { Type = "weekly", Message = "we miss you", Delay = TimeSpan.FromSeconds(1) });
+                notifications.CancelLocalNotification("weekly");
+                return 0;
+            });
+            Until(() => received.Any());
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(new[] { "Local come back" }, received);
+        }
     }
 }
