@@ -72,5 +72,32 @@ namespace Ixtarex.Tests.Engine
             System.Threading.Thread.Sleep(500);
             Assert.Equal(new[] { "Local come back" }, received);
         }
+
+        [Fact]
+        public async Task E19_TheNotificationTableInThePlayersDatabaseEnablesAndDisablesKeys()
+        {
+            var table = System.IO.Path.Combine(dir, "Notifications.json");
+            System.IO.File.WriteAllText(table, @"{ 'PushNotifications': [ { 'Id': 'daily', 'Enabled': true },
+                { 'Id': 'clan', 'Enabled': true, 'Regex': '^clan_', 'LocalizationId': 'PN.clan_news' }, { 'Id': 'weekly', 'Enabled': false } ] }");
+            Server("");
+            var ann = await standIn.SignIn("ann");
+            var template = Template("Player.tx", $"\"Authority\": {{ \"$type\": \"{typeof(NotificationAuthorityComponent).FullName}\", \"DatabasePath\": \"{table}\" }}");
+            OnServer(w =>
+            {
+                var player = w.Root.AddGameObjectFromFile(template, "ann", null, null, CreateOptions.SuspendCreate);
+                player.GetComponent<NotificationAuthorityComponent>().Session = ann;
+                player.FinishCreate();
+                return player;
+            });
+            var authority = UserComponent<NotificationAuthorityComponent>(ann);
+
+            await authority.ReadyEventCheckPoint.WaitForUnlock(new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
+            Assert.True(authority.IsEnabled("daily"));
+            Assert.True(authority.IsEnabled("clan_war"));
+            Assert.False(authority.IsEnabled("weekly"));
+            Assert.False(authority.IsEnabled("monthly"));
+            Assert.Equal("PN.daily", authority.GetLocalizationID("daily"));
+            Assert.Equal("PN.clan_news", authority.GetLocalizationID("clan_war"));
+        }
     }
 }
