@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
@@ -11,9 +10,6 @@ namespace Ixtarex.Tests.Engine
     // The store and the ad network on the device's own (client) world, signed in anonymously.
     public partial class ServicesTests
     {
-        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
-        static extern void IapStoreStandIn_SetPaid([MarshalAs(UnmanagedType.U1)] bool paid);
-
         async Task<Session> Device(string userComponents)
         {
             Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " + Scene<TemporaryCacheComponent>() + ", " + Scene<ClientComponent>() + ", " +
@@ -98,6 +94,24 @@ namespace Ixtarex.Tests.Engine
             Assert.False(authority.IsEnabled("monthly"));
             Assert.Equal("PN.daily", authority.GetLocalizationID("daily"));
             Assert.Equal("PN.clan_news", authority.GetLocalizationID("clan_war"));
+        }
+
+        [Fact]
+        public async Task E21_TheServersInventoryDiffGrantsWhatThePlayersProfileGained()
+        {
+            // The store's own server put the purchase into the player's "inventory" section.
+            var bought = await standIn.SignIn("ann");
+            var section = bought.GetService<StorageService>().GetProfile().GetProfileSection<IapStoreComponent.InventorySection>("inventory");
+            section.JsonProfile["gem"] = 5;
+            await section.Save(default);
+            Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(Scene<CRMComponent>() + ", " + Scene<IapStoreComponent>()), play: true);
+            var ann = await Player("ann", typeof(GameProfile));
+            var profile = UserComponent<GameProfile>(ann);
+
+            UserComponent<IapStoreComponent>(ann);
+            Until(() => profile.CrmStandardData.Inventory.TryGetValue("gem", out var gems) && gems == 5);
         }
     }
 }
