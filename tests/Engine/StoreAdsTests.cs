@@ -1,0 +1,117 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    // The store and the ad network on the device's own (client) world, signed in anonymously.
+    public partial class ServicesTests
+    {
+        async Task<Session> Device(string userComponents)
+        {
+            Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " + Scene<TemporaryCacheComponent>() + ", " + Scene<ClientComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Scene<CrmManager>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
+            // The launch pointcut of this app run was sent already.
+            OnServer(w => { w.TemporaryCache.SetData("crm.launched", true); return 0; });
+            var template = Template("Profile.tx", $"\"Profile\": {{ \"$type\": \"{typeof(GameProfile).FullName}\" }}, " + userComponents);
+            OnServer(w =>
+            {
+                var player = w.Root.AddGameObjectFromFile(template, "me", null, null, CreateOptions.SuspendCreate);
+                player.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = authentication.Session);
+                player.FinishCreate();
+                return player;
+            });
+            return authentication.Session;
+        }
+
+        [Fact]
+        public async Task E21_APurchaseAtTheUnpaidStoreEndsCancelledAndGrantsNothing()
+        {
+            var me = await Device(Scene<CRMComponent>() + ", " + Scene<PopUpsComponent>() + ", " + Scene<IapStoreComponent>());
+            // The store is up once its native side is; the game server's clock comes later, with the link.
+            IapStoreComponent store = null;
+            Until(() => (store = OnServer(w => Find<IapStoreComponent>(w.Root).FirstOrDefault(c => c.Session == me && ((INativeReference)c).Self != IntPtr.Zero))) != null);
+            IapStoreComponent.PurchaseResult? failed = null;
+            var completed = 0;
+            store.PurchaseFailed += (_, e) => failed = e.Result;
+            store.PurchaseCompleted += (_, e) => completed++;
+
+            await Assert.ThrowsAsync<IapStoreComponent.PurchaseCanceledException>(() => Call(() => store.BuyItem("gems_pack_1", default)));
+            Assert.Equal(IapStoreComponent.PurchaseResult.Canceled, failed);
+            Assert.Equal(0, completed);
+        }
+
+        [Fact]
+        public void E19_LocalNotificationsArriveAfterTheirDelayUnlessCancelled()
+        {
+            // The device is not yet linked to its game server.
+            Server("\"ClientComponent\": { \"$type\": \"Ixtarex.Engine.ClientComponent\", \"DefaultServerId\": \"game\", \"Links\": [ { \"$type\": \"Ixtarex.Engine.ClientLink\", \"Id\": \"game\" } ] }, " +
+                Scene<NotificationComponent>(), play: true, isServer: false);
+            var notifications = OnServer(w => w.Root.GetChildByName("Scene Components").GetComponent<NotificationComponent>());
+            var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            notifications.NotificationReceived += (_, n) => received.Enqueue(n.Type + " " + n.Message);
+
+            OnServer(w =>
+            {
+                notifications.ScheduleLocalNotification(new NotificationSettings { Type = "daily", Message = "come back", Delay = TimeSpan.FromSeconds(1) });
+                notifications.ScheduleLocalNotification(new NotificationSettings { Type = "weekly", Message = "we miss you", Delay = TimeSpan.FromSeconds(1) });
+                notifications.CancelLocalNotification("weekly");
+                return 0;
+            });
+            Until(() => received.Any());
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(new[] { "Local come back" }, received);
+        }
+
+        [Fact]
+        public async Task E19_TheNotificationTableInThePlayersDatabaseEnablesAndDisablesKeys()
+        {
+            var table = System.IO.Path.Combine(dir, "Notifications.json");
+            System.IO.File.WriteAllText(table, @"{ 'PushNotifications': [ { 'Id': 'daily', 'Enabled': true },
+                { 'Id': 'clan', 'Enabled': true, 'Regex': '^clan_', 'LocalizationId': 'PN.clan_news' }, { 'Id': 'weekly', 'Enabled': false } ] }");
+            Server("");
+            var ann = await standIn.SignIn("ann");
+            var template = Template("Player.tx", $"\"Authority\": {{ \"$type\": \"{typeof(NotificationAuthorityComponent).FullName}\", \"DatabasePath\": \"{table}\" }}");
+            OnServer(w =>
+            {
+                var player = w.Root.AddGameObjectFromFile(template, "ann", null, null, CreateOptions.SuspendCreate);
+                player.GetComponent<NotificationAuthorityComponent>().Session = ann;
+                player.FinishCreate();
+                return player;
+            });
+            var authority = UserComponent<NotificationAuthorityComponent>(ann);
+
+            await authority.ReadyEventCheckPoint.WaitForUnlock(new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
+            Assert.True(authority.IsEnabled("daily"));
+            Assert.True(authority.IsEnabled("clan_war"));
+            Assert.False(authority.IsEnabled("weekly"));
+            Assert.False(authority.IsEnabled("monthly"));
+            Assert.Equal("PN.daily", authority.GetLocalizationID("daily"));
+            Assert.Equal("PN.clan_news", authority.GetLocalizationID("clan_war"));
+        }
+
+        [Fact]
+        public async Task E21_TheServersInventoryDiffGrantsWhatThePlayersProfileGained()
+        {
+            // The store's own server put the purchase into the player's "inventory" section.
+            var bought = await standIn.SignIn("ann");
+            var section = bought.GetService<StorageService>().GetProfile().GetProfileSection<IapStoreComponent.InventorySection>("inventory");
+            section.JsonProfile["gem"] = 5;
+            await section.Save(default);
+            Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(Scene<CRMComponent>() + ", " + Scene<IapStoreComponent>()), play: true);
+            var ann = await Player("ann", typeof(GameProfile));
+            var profile = UserComponent<GameProfile>(ann);
+
+            UserComponent<IapStoreComponent>(ann);
+            Until(() => profile.CrmStandardData.Inventory.TryGetValue("gem", out var gems) && gems == 5);
+        }
+    }
+}
