@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -6,6 +7,8 @@ using System.Threading.Tasks;
 using Android.Content;
 using Android.OS;
 using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Ixtarex.OnlinePlatform.Lobby;
 using Ixtarex.Tests.Online;
 using XaLaunchANMP;
 using Xunit;
@@ -222,7 +225,7 @@ namespace Ixtarex.Tests.Engine
 
         Scoreboard Board(World world, string name = "Board") => On(world, () => world.Root.GetChildByName(name).GetComponent<Scoreboard>());
 
-        async Task Connect()
+        void Load()
         {
             var level = Path.Combine(dir, "Match.level");
             File.WriteAllText(level, @"{
@@ -251,6 +254,11 @@ namespace Ixtarex.Tests.Engine
                 client.LoadLevel(LevelArguments.FromFile(level));
             }, null);
             StartTests.Until(() => On(client, () => client.PlayMode == PlayMode.Playing));
+        }
+
+        async Task Connect()
+        {
+            Load();
             var connected = On(client, () =>
             {
                 var link = new ClientLink(client.Client, "main");
@@ -272,6 +280,36 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(server, () => connection.Session != null));
             Assert.Equal(On(client, () => (string)client.Authentication.Session.FedId), On(server, () => (string)connection.Session.FedId));
             Assert.True(On(client, () => client.Client.Links[0].Connection.State == Connection.ConnectionState.Opened));
+        }
+
+        // The engine's links make a room in the lobby (found through the federation), change and
+        // launch it; another link (the same player's) joins it and leaves; the owner deletes it.
+        [Fact]
+        public async Task LinksMakeJoinLaunchAndDropARoomInTheLobby()
+        {
+            Load();
+            var none = CancellationToken.None;
+            var (owner, guest) = On(client, () => (new ClientLink(client.Client, "owner"), new ClientLink(client.Client, "guest")));
+            On(client, () => { client.Client.Links.Add(owner); client.Client.Links.Add(guest); return 0; });
+            Assert.True(await On(client, () => client.Authentication.Connect(none)));
+            owner.Settings.RoomUser = new RoomUser(name: "Ann");
+            guest.Settings.RoomUser = new RoomUser(name: "Bob");
+            owner.Settings.ServerType = "arena";
+            await On(client, () => owner.CreateRoom(none));
+            guest.Settings.RoomId = owner.Room.Id;
+            guest.Settings.LobbyHost = owner.Room.LobbyHost;
+            guest.Settings.LobbyPort = owner.Room.LobbyPort;
+            await On(client, () => guest.JoinRoom(none));
+            await On(client, () => owner.UpdateRoom(new Dictionary<string, object> { { "mode", "free" } }, none));
+            await On(client, () => owner.LaunchGame(none));
+            Assert.Equal("free", (string)owner.Room["mode"]);
+            Assert.True(owner.Room.GameStarted);
+            Assert.Equal(owner.Room.Id, guest.Room.Id);
+            await On(client, () => guest.LeaveRoom(none));
+            Assert.Null(guest.Room);
+            await On(client, () => owner.DeleteRoom(none));
+            Assert.Null(owner.Room);
+            Assert.Null(await On(client, () => guest.GetRoomInfo(guest.Settings.RoomId, none)));
         }
 
         [Fact]
