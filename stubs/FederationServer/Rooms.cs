@@ -1,7 +1,8 @@
 // Stand-in for the matchmaker: "rooms/{clientId}" rooms per client and server type. Quick launch
 // puts the caller in the first open room of the server type or in a new one; automatch does the
 // same among the rooms of that automatcher whose filters match; find (no access token needed)
-// lists the rooms of a server type whose filters match. A room is full at Capacity members. Its
+// lists the rooms of a server type whose filters match (a
+// filter "!value" matches a room whose value differs). A room is full at Capacity members. Its
 // game runs from the start, with the lobby stand-in (Lobby.cs) as its lobby and game controller.
 using System;
 using System.Collections.Generic;
@@ -41,7 +42,9 @@ namespace FederationServer
                 foreach (var param in HttpUtility.ParseQueryString(filter).AllKeys.Where(k => k != null))
                     filters[param] = HttpUtility.ParseQueryString(filter)[param];
             var matching = rooms.Where(r => (string)r["client_id"] == path[1] && (string)r["server_type"] == call.Param("server_type")
-                                          && filters.Properties().All(f => JToken.DeepEquals(r["filters"][f.Name], f.Value)));
+                                          && filters.Properties().All(f => f.Value.Type == JTokenType.String && ((string)f.Value).StartsWith("!")
+                                              ? !JToken.DeepEquals(r["filters"][f.Name], ((string)f.Value).Substring(1))
+                                              : JToken.DeepEquals(r["filters"][f.Name], f.Value)));
             if (path.Length == 2 && call.Method == "GET")
                 call.Json(new JArray(matching.Take(int.Parse(call.Param("limit", "100")))));
             else if ((path.Length == 3 && path[2] == "quick_launch") || (path.Length == 4 && path[2] == "automatch"))

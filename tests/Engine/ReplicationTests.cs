@@ -234,6 +234,7 @@ namespace Ixtarex.Tests.Engine
                     '$type': 'Ixtarex.Engine.GameObject',
                     'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent' },
                     'CommanderComponent': { '$type': 'Ixtarex.Engine.CommanderComponent' },
+                    'MatchmakingComponent': { '$type': 'Ixtarex.Engine.MatchmakingComponent', 'ServerType': 'arena' },
                     'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
                     'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
                     'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
@@ -310,6 +311,26 @@ namespace Ixtarex.Tests.Engine
             await On(client, () => owner.DeleteRoom(none));
             Assert.Null(owner.Room);
             Assert.Null(await On(client, () => guest.GetRoomInfo(guest.Settings.RoomId, none)));
+        }
+
+        // A link automatches through the server it is connected to, whose matchmaking asks the
+        // matchmaker for the player; another quick-launches; both rooms are then found.
+        [Fact]
+        public async Task LinksGetRoomsFromTheMatchmakerAndFindThem()
+        {
+            await Connect();
+            var none = CancellationToken.None;
+            var (automatch, quick) = On(client, () => (new ClientLink(client.Client, "automatch"), new ClientLink(client.Client, "quick")));
+            automatch.Settings.ClientMode = ClientComponent.ClientMode.Automatch;
+            quick.Settings.ClientMode = ClientComponent.ClientMode.QuickLaunch;
+            quick.Settings.ServerType = "arena";
+            var matched = await On(client, () => client.Client.GetRoom(automatch, null, none));
+            var launched = await On(client, () => client.Client.GetRoom(quick, null, none));
+            Assert.Same(matched, automatch.Room);
+            Assert.Equal(On(client, () => (string)client.Authentication.Session.FedId), (string)matched.Members.Single().FedId);
+            Assert.NotEqual(matched.Id, launched.Id);
+            await On(client, () => client.Client.FindRooms(quick, none));
+            Assert.Equal(new[] { matched.Id, launched.Id }, quick.AvailableRooms.Select(r => r.Id));
         }
 
         [Fact]
