@@ -354,6 +354,7 @@ namespace Ixtarex.Engine
                 // Configured links stay in the list.
                 link.Ephemeral = true;
             }
+            link.Connect();
         }
 
         protected enum LinkEvent { Connected, Disconnected }

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
@@ -331,6 +333,36 @@ namespace Ixtarex.Tests.Engine
             Assert.NotEqual(matched.Id, launched.Id);
             await On(client, () => client.Client.FindRooms(quick, none));
             Assert.Equal(new[] { matched.Id, launched.Id }, quick.AvailableRooms.Select(r => r.Id));
+        }
+
+        // The embedded server's world answers discovery as a P2P host; the client joins the room it
+        // discovered through a second link.
+        [Fact]
+        public async Task ADiscoveredHostIsJoined()
+        {
+            await Connect();
+            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
+            probe.Dispose();
+            On(server, () => server.Root.AddComponent<P2PServerComponent>().RouteProbeHost = "127.0.0.1");
+            var rooms = new List<Room>();
+            Action<Room> discovered = room => { lock (rooms) rooms.Add(room); };
+            var stale = P2P.discoveredSocket;
+            P2P.OnRoomDiscovered += discovered;
+            try
+            {
+                StartTests.Until(() => P2P.discoveredSocket != stale);
+                P2P.Discover();
+                StartTests.Until(() => { lock (rooms) return rooms.Count > 0; });
+            }
+            finally
+            {
+                P2P.OnRoomDiscovered -= discovered;
+            }
+            On(client, () => { new P2PRoom(rooms[0], client).Connect(); return 0; });
+            StartTests.Until(() => On(client, () => client.Client.Links.Any(l => l.Id == rooms[0].Name && l.IsReady)));
+            Assert.Equal(Connection.ConnectionState.Opened, On(client, () => client.Client.Links.Single(l => l.Id == rooms[0].Name).Connection.State));
+            Assert.Equal(On(server, () => server.Server.GetEmbededServerPort()), rooms[0].ControllerPort);
         }
 
         [Fact]
