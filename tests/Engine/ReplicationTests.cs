@@ -1,11 +1,16 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Android.Content;
 using Android.OS;
 using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Ixtarex.OnlinePlatform.Lobby;
 using Ixtarex.Tests.Online;
 using XaLaunchANMP;
 using Xunit;
@@ -222,7 +227,7 @@ namespace Ixtarex.Tests.Engine
 
         Scoreboard Board(World world, string name = "Board") => On(world, () => world.Root.GetChildByName(name).GetComponent<Scoreboard>());
 
-        async Task Connect()
+        void Load()
         {
             var level = Path.Combine(dir, "Match.level");
             File.WriteAllText(level, @"{
@@ -231,6 +236,7 @@ namespace Ixtarex.Tests.Engine
                     '$type': 'Ixtarex.Engine.GameObject',
                     'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent' },
                     'CommanderComponent': { '$type': 'Ixtarex.Engine.CommanderComponent' },
+                    'MatchmakingComponent': { '$type': 'Ixtarex.Engine.MatchmakingComponent', 'ServerType': 'arena' },
                     'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
                     'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
                     'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
@@ -251,6 +257,11 @@ namespace Ixtarex.Tests.Engine
                 client.LoadLevel(LevelArguments.FromFile(level));
             }, null);
             StartTests.Until(() => On(client, () => client.PlayMode == PlayMode.Playing));
+        }
+
+        async Task Connect()
+        {
+            Load();
             var connected = On(client, () =>
             {
                 var link = new ClientLink(client.Client, "main");
@@ -272,6 +283,86 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(server, () => connection.Session != null));
             Assert.Equal(On(client, () => (string)client.Authentication.Session.FedId), On(server, () => (string)connection.Session.FedId));
             Assert.True(On(client, () => client.Client.Links[0].Connection.State == Connection.ConnectionState.Opened));
+        }
+
+        // The engine's links make a room in the lobby (found through the federation), change and
+        // launch it; another link (the same player's) joins it and leaves; the owner deletes it.
+        [Fact]
+        public async Task LinksMakeJoinLaunchAndDropARoomInTheLobby()
+        {
+            Load();
+            var none = CancellationToken.None;
+            var (owner, guest) = On(client, () => (new ClientLink(client.Client, "owner"), new ClientLink(client.Client, "guest")));
+            On(client, () => { client.Client.Links.Add(owner); client.Client.Links.Add(guest); return 0; });
+            Assert.True(await On(client, () => client.Authentication.Connect(none)));
+            owner.Settings.RoomUser = new RoomUser(name: "Ann");
+            guest.Settings.RoomUser = new RoomUser(name: "Bob");
+            owner.Settings.ServerType = "arena";
+            await On(client, () => owner.CreateRoom(none));
+            guest.Settings.RoomId = owner.Room.Id;
+            guest.Settings.LobbyHost = owner.Room.LobbyHost;
+            guest.Settings.LobbyPort = owner.Room.LobbyPort;
+            await On(client, () => guest.JoinRoom(none));
+            await On(client, () => owner.UpdateRoom(new Dictionary<string, object> { { "mode", "free" } }, none));
+            await On(client, () => owner.LaunchGame(none));
+            Assert.Equal("free", (string)owner.Room["mode"]);
+            Assert.True(owner.Room.GameStarted);
+            Assert.Equal(owner.Room.Id, guest.Room.Id);
+            await On(client, () => guest.LeaveRoom(none));
+            Assert.Null(guest.Room);
+            await On(client, () => owner.DeleteRoom(none));
+            Assert.Null(owner.Room);
+            Assert.Null(await On(client, () => guest.GetRoomInfo(guest.Settings.RoomId, none)));
+        }
+
+        // A link automatches through the server it is connected to, whose matchmaking asks the
+        // matchmaker for the player; another quick-launches; both rooms are then found.
+        [Fact]
+        public async Task LinksGetRoomsFromTheMatchmakerAndFindThem()
+        {
+            await Connect();
+            var none = CancellationToken.None;
+            var (automatch, quick) = On(client, () => (new ClientLink(client.Client, "automatch"), new ClientLink(client.Client, "quick")));
+            automatch.Settings.ClientMode = ClientComponent.ClientMode.Automatch;
+            quick.Settings.ClientMode = ClientComponent.ClientMode.QuickLaunch;
+            quick.Settings.ServerType = "arena";
+            var matched = await On(client, () => client.Client.GetRoom(automatch, null, none));
+            var launched = await On(client, () => client.Client.GetRoom(quick, null, none));
+            Assert.Same(matched, automatch.Room);
+            Assert.Equal(On(client, () => (string)client.Authentication.Session.FedId), (string)matched.Members.Single().FedId);
+            Assert.NotEqual(matched.Id, launched.Id);
+            await On(client, () => client.Client.FindRooms(quick, none));
+            Assert.Equal(new[] { matched.Id, launched.Id }, quick.AvailableRooms.Select(r => r.Id));
+        }
+
+        // The embedded server's world answers discovery as a P2P host; the client joins the room it
+        // discovered through a second link.
+        [Fact]
+        public async Task ADiscoveredHostIsJoined()
+        {
+            await Connect();
+            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
+            probe.Dispose();
+            On(server, () => server.Root.AddComponent<P2PServerComponent>().RouteProbeHost = "127.0.0.1");
+            var rooms = new List<Room>();
+            Action<Room> discovered = room => { lock (rooms) rooms.Add(room); };
+            var stale = P2P.discoveredSocket;
+            P2P.OnRoomDiscovered += discovered;
+            try
+            {
+                StartTests.Until(() => P2P.discoveredSocket != stale);
+                P2P.Discover();
+                StartTests.Until(() => { lock (rooms) return rooms.Count > 0; });
+            }
+            finally
+            {
+                P2P.OnRoomDiscovered -= discovered;
+            }
+            On(client, () => { new P2PRoom(rooms[0], client).Connect(); return 0; });
+            StartTests.Until(() => On(client, () => client.Client.Links.Any(l => l.Id == rooms[0].Name && l.IsReady)));
+            Assert.Equal(Connection.ConnectionState.Opened, On(client, () => client.Client.Links.Single(l => l.Id == rooms[0].Name).Connection.State));
+            Assert.Equal(On(server, () => server.Server.GetEmbededServerPort()), rooms[0].ControllerPort);
         }
 
         [Fact]
