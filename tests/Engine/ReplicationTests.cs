@@ -222,7 +222,8 @@ namespace Ixtarex.Tests.Engine
 
         Scoreboard Board(World world, string name = "Board") => On(world, () => world.Root.GetChildByName(name).GetComponent<Scoreboard>());
 
-        async Task Connect()
+        // The level (the server scene loads it too) may hold more level components.
+        async Task Connect(string components = null)
         {
             var level = Path.Combine(dir, "Match.level");
             File.WriteAllText(level, @"{
@@ -235,7 +236,7 @@ namespace Ixtarex.Tests.Engine
                     'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
                     'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
                     'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
-                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
+                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }EXTRA
                 },
                 'Board': { '$type': 'Ixtarex.Engine.GameObject', 'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' } },
                 'Ghost': {
@@ -243,7 +244,7 @@ namespace Ixtarex.Tests.Engine
                     'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' },
                     'UnsynchronizableComponent': { '$type': 'Ixtarex.Engine.UnsynchronizableComponent' }
                 }
-            }".Replace('\'', '"').Replace("DIR", dir));
+            }".Replace('\'', '"').Replace("DIR", dir).Replace("EXTRA", components == null ? "" : ", " + components));
             app.Context.Send(_ =>
             {
                 client = new World(true, true, false);
@@ -357,6 +358,24 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(server, () => Board(server).Commands).Split(' ').Length == 3);
             Assert.Equal(On(client, () => board.Commands), On(server, () => Board(server).Commands));
             Assert.StartsWith("0:5 ", board.Commands);
+        }
+
+        // The server's messaging manager gives the connection its messaging session, whose
+        // transport posts as the player.
+        [Fact]
+        public async Task TheServerGivesAConnectionItsMessagingSession()
+        {
+            var user = Path.Combine(dir, "Messaging.tx");
+            File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'AlertsComponent': { '$type': 'Ixtarex.Engine.AlertsComponent' }, 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' } }".Replace('\'', '"'));
+            await Connect("'MessagingManager': { '$type': 'Ixtarex.Engine.MessagingManager', 'UserObjectTemplate': '" + user + "' }");
+            var fedId = On(client, () => client.Authentication.FedId);
+            MessagingSessionComponent messaging = null;
+            StartTests.Until(() => (messaging = On(server, () => server.Messaging.GetUserComponent<MessagingSessionComponent>(fedId))) != null);
+
+            var ben = await standIn.SignIn("ben");
+            await On(server, () => messaging.GetTransport(MessagingTransportType.inbox).PostMessage(ben.FedId, "hello ben"));
+            var inbox = await ben.GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox").RetrieveMessages(default);
+            Assert.Equal("hello ben", Assert.Single(inbox.Messages).Message);
         }
     }
 }
