@@ -168,6 +168,26 @@ namespace Ixtarex.Tests.Engine
             Assert.True(authentication.IsFullyBanned);
         }
 
+        // A mandatory-update status announced by the environment switcher lets the session open,
+        // then stops every later request; UpgradeRequired is kept for a refused client.
+        [Fact]
+        public async Task E17_AMandatoryUpdateStatusStopsLaterSessions()
+        {
+            standIn.Server.Config.Status = "mandatory_update";
+            Server(Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            var upgrade = false;
+            OnServer(w => { w.AddHandler<ClientLink.EventArgs>(ClientLink.UpgradeRequired, (_, e) => upgrade = true); return 0; });
+
+            Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
+            Assert.True(authentication.IsMandatoryUpdate);
+            OnServer(w => { authentication.Disconnect(); return 0; });
+            Assert.False(await Call(() => authentication.OpenAnonymousSession(default)));
+            Assert.False(upgrade);
+        }
+
         [Fact]
         public async Task E8_SetLanguageWithASessionOpenStoresItInTheOnlineProfile()
         {
