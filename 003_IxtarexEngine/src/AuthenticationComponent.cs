@@ -482,7 +482,7 @@ namespace Ixtarex.Engine
 
 		private FedRequestMessage GetLinkAnonymousRequest(string accessToken)
 		{
-			FedRequestMessage request = new FedRequestMessage(OnlineService.Authentication, Session, "users/me/credentials")
+			FedRequestMessage request = new FedRequestMessage(OnlineService.Authentication, "users/me/credentials", Session)
 			{
 				Method = HttpMethod.Post
 			};
