@@ -435,15 +435,16 @@ namespace Ixtarex.Tests.Engine
         {
             await Connect();
             var board = Board(client);
-            On(client, () =>
+            // Read in the same call, before any later frame can run the queued command.
+            var atOnce = On(client, () =>
             {
                 var init = new CommanderComponent.Frame(0);
                 init.AddCommand("SetState", client.Commander, CommanderComponent.StateType.Initialized);
                 client.Commander.AddFrame(init);
                 board.Add(5);
-                return 0;
+                return board.Commands;
             });
-            Assert.Equal("", board.Commands);
+            Assert.Equal("", atOnce);
             StartTests.Until(() => On(client, () => client.Commander.FrameId) > 3);
             On(client, () => { board.Add(2); return 0; });
             StartTests.Until(() => On(server, () => Board(server).Commands).Split(' ').Length == 3);
