@@ -62,26 +62,7 @@ namespace Ixtarex.Tests.Engine
         }
 
         // Runs on the application thread, between frames.
-        public T Run<T>(Func<World, T> read)
-        {
-            var app = App ?? GameApplication.Instance;
-            var result = default(T);
-            Exception error = null;
-            app.Context.Send(_ =>
-            {
-                try
-                {
-                    result = read(app.World);
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-            }, null);
-            if (error != null)
-                throw error;
-            return result;
-        }
+        public T Run<T>(Func<World, T> read) => StartTests.OnAppThread(App ?? GameApplication.Instance, read);
 
         public void Dispose()
         {

@@ -2,14 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Xml;
-using Android.Content;
-using Android.OS;
 using Ixtarex.Engine;
 using Ixtarex.Logs;
 using Ixtarex.Sequences;
-using XaLaunchANMP;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
@@ -55,49 +51,14 @@ namespace Ixtarex.Tests.Engine
                 'Door': { '$type': 'Ixtarex.Engine.GameObject' },
                 'Keeper': { '$type': 'Ixtarex.Engine.GameObject', 'SequenceComponent': { '$type': 'Ixtarex.Engine.SequenceComponent', 'SequencePath': '" + sequence + @"' } }
             }");
-            var before = GameApplication.Instance;
-            var intent = new Intent();
-            intent.PutExtra("phantomArgs", "headless:level=" + level);
-            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
-            Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
-            return GameApplication.Instance;
+            return StartTests.Start("headless:level=" + level);
         }
 
-        static void Stop(GameApplication app)
-        {
-            MainLoop.Stop();
-            Assert.True(app.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
-        }
+        static void Stop(GameApplication app) => StartTests.Stop(app);
 
-        static void Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                Thread.Sleep(20);
-            }
-        }
+        static void Until(Func<bool> condition) => StartTests.Until(condition);
 
-        static T OnAppThread<T>(GameApplication app, Func<World, T> read)
-        {
-            var result = default(T);
-            Exception error = null;
-            app.Context.Send(_ =>
-            {
-                try
-                {
-                    result = read(app.World);
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-            }, null);
-            if (error != null)
-                throw error;
-            return result;
-        }
+        static T OnAppThread<T>(GameApplication app, Func<World, T> read) => StartTests.OnAppThread(app, read);
 
         [Fact]
         public void SequenceMovesBetweenStatesAndRunsItsBlocksOnTheLevel()
