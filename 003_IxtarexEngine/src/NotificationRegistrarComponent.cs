@@ -28,19 +28,7 @@ namespace Ixtarex.Engine
 		{
 			try
 			{
-				if (World.IsServer())
-				{
-					Connection connection = World.Server.Connections.ByFedId(FedId);
-
-					if (connection != null)
-					{
-						// InitAsync and OnStart both subscribe the same handler, so a component
-						// that passes through both gets two subscriptions, while OnStop removes
-						// only one per call.
-						connection.ControlMessageReceived += NotificationComponent_ControlMessageReceived;
-					}
-				}
-
+				// OnStart subscribes to the connection's control messages, as OnStop unsubscribes.
 				await base.InitAsync(ct);
 			}
 			catch (OperationCanceledException)

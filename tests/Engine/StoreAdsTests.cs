@@ -115,3 +115,34 @@ namespace Ixtarex.Tests.Engine
         }
     }
 }
+
+namespace Ixtarex.Tests.Engine
+{
+    // The store, ads and push on a device connected to its game server.
+    public partial class ConnectionTests
+    {
+        [Fact]
+        public async Task E19_ADeviceRegisteredForRemoteNotificationsGetsWhatTheServerSends()
+        {
+            var user = System.IO.Path.Combine(dir, "Messaging.tx");
+            System.IO.File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' },
+                'NotificationRegistrarComponent': { '$type': 'Ixtarex.Engine.NotificationRegistrarComponent' }, 'NotificationSenderComponent': { '$type': 'Ixtarex.Engine.NotificationSenderComponent' } }".Replace('\'', '"'));
+            var registrations = 0;
+            standIn.Server.Answered += call => { if (call.Path[0] == "transports") System.Threading.Interlocked.Increment(ref registrations); };
+            await Connect("'MessagingManager': { '$type': 'Ixtarex.Engine.MessagingManager', 'UserObjectTemplate': '" + user + "' }");
+            var me = On(client, () => client.Authentication.FedId);
+            // The device's notification component starts once it is linked to its game server.
+            var notifications = On(client, () => client.Root.AddComponent<NotificationComponent>());
+
+            await On(client, () => notifications.RegisterForRemoteNotificationsAsync(default));
+            var account = standIn.Server.AccountsByCredential[(string)On(client, () => client.Authentication.AnonymousCredential)];
+            StartTests.Until(() => registrations > 0 && standIn.Server.Messages.Endpoints.ContainsKey((account, "gcm")));
+            NotificationSenderComponent sender = null;
+            StartTests.Until(() => (sender = On(server, () => server.Messaging.GetUserComponent<NotificationSenderComponent>(me))) != null);
+            await On(server, () => sender.SendPushNotification(me, "come back"));
+            var messages = await On(client, () => client.Authentication.Session).GetService<MessagingService>().GetMessaging("gcm").RetrieveMessages(default);
+            Assert.Equal("come back", Assert.Single(messages.Messages).Message);
+            Assert.Equal(1, registrations);
+        }
+    }
+}
