@@ -64,8 +64,9 @@ namespace Ixtarex.Engine
 
 		/// <summary>
 		/// Hands the token to the class at the given position of the chain with level 0: the
-		/// root's own members are read here; any other class answers through its own IFastAccess
-		/// implementation.
+		/// root's own members are read here, and so are those of a class that implements only one
+		/// side of IFastAccess (its token map still names them); any other class answers through
+		/// its own IFastAccess implementation.
 		/// </summary>
 		public static object Reach(object instance, Type root, int index, int token, bool set, object value)
 		{
@@ -78,7 +79,7 @@ namespace Ixtarex.Engine
 			var map = type.GetInterfaceMap(typeof(IFastAccess));
 			var method = map.TargetMethods[Array.FindIndex(map.InterfaceMethods, m => m.Name == (set ? "SetFastValue" : "GetFastValue"))];
 			if(method.DeclaringType != type)
-				throw new FastAccessException(token);
+				return Own(instance, type, token, set, value);
 			try
 			{
 				return method.Invoke(instance, set ? new object[] { token, 0, value } : new object[] { token, 0 });

@@ -1089,15 +1089,15 @@ namespace Ixtarex.Engine
 
         private void ProcessResult(IapStoreComponent.PurchaseResult result, string additionalData)
         {
-            // Cancel, Ok and all other results each settle the pending purchase task at most once.
-            // Each branch returns, so the failure path at the end is reached only by results other
-            // than Ok and Canceled.
+            // Cancel, Ok and all other results each settle the pending purchase task at most once;
+            // a task the waiting caller already cancelled stays cancelled. Each branch returns, so
+            // the failure path at the end is reached only by results other than Ok and Canceled.
             if (result == IapStoreComponent.PurchaseResult.Canceled)
             {
                 TaskCompletionSource<bool> taskCompletionSource = this.buyItemTcs;
                 if (taskCompletionSource != null)
                 {
-                    taskCompletionSource.SetException(new IapStoreComponent.PurchaseCanceledException("Purchase canceled by the user", null));
+                    taskCompletionSource.TrySetException(new IapStoreComponent.PurchaseCanceledException("Purchase canceled by the user", null));
                 }
                 return;
             }
@@ -1106,7 +1106,7 @@ namespace Ixtarex.Engine
                 TaskCompletionSource<bool> taskCompletionSource2 = this.buyItemTcs;
                 if (taskCompletionSource2 != null)
                 {
-                    taskCompletionSource2.SetResult(true);
+                    taskCompletionSource2.TrySetResult(true);
                 }
                 // Inventory is reconciled through the server even when no BuyItem call is waiting,
                 // for example for transactions the native store resumes on its own.
@@ -1124,7 +1124,7 @@ namespace Ixtarex.Engine
             TaskCompletionSource<bool> taskCompletionSource3 = this.buyItemTcs;
             if (taskCompletionSource3 != null)
             {
-                taskCompletionSource3.SetException(new IapStoreComponent.PurchaseFailedException("Purchase failed", result, null));
+                taskCompletionSource3.TrySetException(new IapStoreComponent.PurchaseFailedException("Purchase failed", result, null));
             }
         }
 

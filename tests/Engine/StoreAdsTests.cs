@@ -121,6 +121,84 @@ namespace Ixtarex.Tests.Engine
     // The store, ads and push on a device connected to its game server.
     public partial class ConnectionTests
     {
+        [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void IapStoreStandIn_SetPaid([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool paid);
+
+        // The player's CRM object (with the given components) on the device and on its game server,
+        // whose CRM manager makes it once the player's profile loads there; the device makes its
+        // own in the same place.
+        async Task<(T Device, T Server)> Crm<T>(string userComponents, Func<Session, Task> signedIn = null) where T : UserComponentBase
+        {
+            var crm = System.IO.Path.Combine(dir, "Crm.tx");
+            var profile = System.IO.Path.Combine(dir, "Profile.tx");
+            System.IO.File.WriteAllText(crm, "{ \"$type\": \"Ixtarex.Engine.GameObject\", " + userComponents + " }");
+            System.IO.File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(ServicesTests.GameProfile).FullName}\" }} }}");
+            await Connect($"'TemporaryCacheComponent': {{ '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }}, 'GameProfiles': {{ '$type': '{typeof(ServicesTests.GameProfiles).FullName}' }}, " +
+                $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}");
+            T Made(World world, GameObject parent, string template, string name, Session session)
+            {
+                var made = parent.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
+                made.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
+                made.FinishCreate();
+                return made.GetComponent<T>();
+            }
+            var device = On(client, () =>
+            {
+                var components = client.Root.GetChildByName("Level Components");
+                return Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
+            });
+            Session session = null;
+            StartTests.Until(() => (session = On(server, () => server.Server.Connections.Single().Session)) != null);
+            if (signedIn != null)
+                await signedIn(session);
+            On(server, () => Made(server, server.Root, profile, "profile", session));
+            // The program's main world plays its own level, so the device sends its remote calls.
+            var main = System.IO.Path.Combine(dir, "Main.level");
+            System.IO.File.WriteAllText(main, @"{ ""$type"": ""Ixtarex.Engine.GameObject"" }");
+            On(app.World, () => { app.World.LoadLevel(LevelArguments.FromFile(main)); return 0; });
+            StartTests.Until(() => On(app.World, () => app.World.IsRunning));
+            T onServer = null;
+            StartTests.Until(() => (onServer = On(server, () => server.CRM.GetUserComponent<T>(session.FedId))) != null && onServer.IsInitialized);
+            StartTests.Until(() => On(client, () => device.IsInitialized));
+            return (device, onServer);
+        }
+
+        // The store's own server puts the purchase into the player's "inventory" section; the
+        // game server's diff of that section is what the device is granted.
+        [Fact]
+        public async Task E21_APaidPurchaseGrantsWhatTheServersProfileGained()
+        {
+            // The player owns one gem when the game server loads their store.
+            IapStoreComponent.InventorySection section = null;
+            Session player = null;
+            var (store, _) = await Crm<IapStoreComponent>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'PopUpsComponent': { '$type': 'Ixtarex.Engine.PopUpsComponent' }, 'IapStoreComponent': { '$type': 'Ixtarex.Engine.IapStoreComponent' }".Replace('\'', '"'),
+                session =>
+                {
+                    player = session;
+                    section = session.GetService<StorageService>().GetProfile().GetProfileSection<IapStoreComponent.InventorySection>("inventory");
+                    section.JsonProfile["gem"] = 1;
+                    return section.Save(default);
+                });
+            var granted = new System.Collections.Concurrent.ConcurrentQueue<IapStoreComponent.PurchaseCompletedArgs>();
+            store.PurchaseCompleted += (_, e) => granted.Enqueue(e);
+            var profile = On(server, () => server.Profile.GetUserComponent<ServicesTests.GameProfile>(player.FedId));
+            StartTests.Until(() => On(server, () => profile.CrmStandardData.Inventory.TryGetValue("gem", out var gems) && gems == 1));
+            section.JsonProfile["gem"] = 6;
+            await section.Save(default);
+
+            IapStoreStandIn_SetPaid(true);
+            try
+            {
+                await On(client, () => store.BuyItem("gems_pack_1", default));
+            }
+            finally
+            {
+                IapStoreStandIn_SetPaid(false);
+            }
+            StartTests.Until(() => granted.Any(e => !e.IsInit));
+            Assert.Equal(5, granted.Single(e => !e.IsInit).Diff["gem"]);
+        }
+
         [Fact]
         public async Task E19_ADeviceRegisteredForRemoteNotificationsGetsWhatTheServerSends()
         {
