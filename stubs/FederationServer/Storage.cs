@@ -1,6 +1,7 @@
 // Stand-in for the storage service: one JSON profile per account under
 // "profiles/{credential}/myprofile[/{selector}]" with the write operations set, add, increment,
-// append, merge, batch_set, index (a field written for searching: set like merge), delete and batch_delete, an ETag per profile checked against
+// append, merge, batch_set, index (a field written for searching: set like merge), delete and batch_delete (a set with
+// no object deletes the field too), an ETag per profile checked against
 // If-Match, and "data/{credential}/{key}" answering a profile field as bytes.
 using System.Collections.Generic;
 using System.Linq;
@@ -93,9 +94,9 @@ namespace FederationServer
                 return;
             }
             profile = profile ?? (profiles[account] = new JObject());
-            JToken value = call.Param("object") == null ? JValue.CreateNull() : JToken.Parse(call.Param("object"));
+            JToken value = string.IsNullOrEmpty(call.Param("object")) ? JValue.CreateNull() : JToken.Parse(call.Param("object"));
             string operation = call.Param("operation", "set");
-            if (operation == "delete")
+            if (operation == "delete" || operation == "set" && value.Type == JTokenType.Null && selector.Count > 0)
             {
                 Find(profile, selector)?.Parent?.Remove();
             }

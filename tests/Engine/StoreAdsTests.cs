@@ -163,6 +163,37 @@ namespace Ixtarex.Tests.Engine
             return (device, onServer);
         }
 
+        // With the IAP check set, the device checks its app receipt before its handshake, and its
+        // game server admits it only once the receipt's server has marked the installation
+        // verified; each mark serves one handshake.
+        [Fact]
+        public async Task E21_WithTheIapCheckTheServerAdmitsOnlyAnInstallationVerifiedByItsReceipt()
+        {
+            Load();
+            app.Args.PerformIapCheck = true;
+            try
+            {
+                async Task<Connection.ConnectionState?> Link(string id)
+                {
+                    var link = On(client, () => new ClientLink(client.Client, id));
+                    link.Settings.ClientMode = ClientComponent.ClientMode.Embedded;
+                    // A refused handshake is not answered: the device gives up after this long.
+                    link.Settings.DefaultControlRequestTimeout = 5000;
+                    await On(client, () => { client.Client.Links.Add(link); client.Client.CurrentServerId = id; return client.Client.Connect(link, default); });
+                    return link.Connection?.State;
+                }
+                Assert.NotEqual(Connection.ConnectionState.Opened, await Link("first"));
+                var storage = On(client, () => client.Authentication.Session).GetService<StorageService>();
+                await storage.SetProfileField("install_verified_status", "{ \"result\": 1 }", default);
+                Assert.Equal(Connection.ConnectionState.Opened, await Link("second"));
+                await Assert.ThrowsAsync<OnlineRequestFailedException>(() => storage.GetProfileField("install_verified_status", default));
+            }
+            finally
+            {
+                app.Args.PerformIapCheck = false;
+            }
+        }
+
         // The store's own server puts the purchase into the player's "inventory" section; the
         // game server's diff of that section is what the device is granted.
         [Fact]
