@@ -859,7 +859,10 @@ namespace Ixtarex.Engine
                     this.AdError += new EventHandler<AdErrorEventData>(this.AdsComponent_AdError);
                     this.AdFinished += new EventHandler<AdEventData>(this.AdsComponent_AdFinished);
                     this.InitClient(ct).FireAndForgetTask("D:\\Trunk\\Engine\\Engine\\Component\\CRM\\AdsComponent.cs", "InitAsync", 0x11a);
-                    base.World.Localization.LanguageChanged += new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
+                    // Kept: a world unloading its level drops its global components before
+                    // destroying the objects, so the world no longer finds it by then.
+                    this.localization = base.World.Localization;
+                    this.localization.LanguageChanged += new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
                 }
                 await this.BaseInitAsync(ct);
                 // After base init the server publishes the start-up inventory with isInit true.
@@ -995,6 +998,8 @@ namespace Ixtarex.Engine
             }
         }
 
+        private LocalizationComponent localization;
+
         private void Localization_LanguageChanged(LanguageInfo from, LanguageInfo to)
         {
             this.UpdateLanguage_private(to.LanguageCode);
@@ -1020,7 +1025,7 @@ namespace Ixtarex.Engine
             {
                 GameApplication.Instance.AppFocusGained -= new Action(this.Instance_AppFocusGained);
                 GameApplication.Instance.AppFocusLost -= new Action(this.Instance_AppFocusLost);
-                base.World.Localization.LanguageChanged -= new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
+                (this.localization ?? base.World.Localization).LanguageChanged -= new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
                 this.AdError -= new EventHandler<AdErrorEventData>(this.AdsComponent_AdError);
                 this.AdFinished -= new EventHandler<AdEventData>(this.AdsComponent_AdFinished);
             }
@@ -1109,7 +1114,7 @@ namespace Ixtarex.Engine
         private async Task CheckInventory(CancellationToken ct, BasicAdEventType_private source = BasicAdEventType_private.IncentivizedReward, bool isInit = false)
         {
             StorageService storage = base.Session.GetService<StorageService>();
-            AdsInventorySection systemInventory = storage.GetProfile().GetProfileSection<AdsInventorySection>("adsInventory");
+            AdsInventorySection systemInventory = storage.GetProfile().GetProfileSection<AdsInventorySection>("_inventory");
             // At start-up an already loaded section is reused; every other call reloads it so
             // server-side grants are seen.
             if (!isInit || !systemInventory.IsLoaded)

@@ -78,7 +78,7 @@ namespace Ixtarex.Engine
         {
             AssignId();
 
-            ConstructNative(selfId, PurchaseResultDelegate, AppReceiptCheck);
+            ConstructNative(selfId, PurchaseResultDelegate, AppReceiptCheckDelegate);
         }
 
         #region
@@ -188,7 +188,7 @@ namespace Ixtarex.Engine
                 return;
             }
 
-            if (transaction.SecondsBeforeTransaction > RetryTimeThreshold[transaction.ProcessCount - 1])
+            if (transaction.SecondsBeforeTransaction > RetryTimeThreshold[Math.Max(transaction.ProcessCount - 1, 0)])
             {
                 ReprocessTransaction_private(transaction.Json.ToCompactString());
             }
@@ -457,7 +457,7 @@ namespace Ixtarex.Engine
                 {
                     var itemBuy = IapStoreFromLib.Items.FirstOrDefault(x => x.Id == item || x.EntryId == item);
 
-                    if (item != null && await UpdateImportantSettings(ct))
+                    if (itemBuy != null && await UpdateImportantSettings(ct))
                     {
                         ct.ThrowIfCancellationRequested();
                         if (BuyItem_private(itemBuy.Json.ToCompactString(), itemBuy.BillingMethods.First().Json.ToCompactString()) == IapError.Success)

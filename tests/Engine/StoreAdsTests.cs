@@ -127,7 +127,7 @@ namespace Ixtarex.Tests.Engine
         // The player's CRM object (with the given components) on the device and on its game server,
         // whose CRM manager makes it once the player's profile loads there; the device makes its
         // own in the same place.
-        async Task<(T Device, T Server)> Crm<T>(string userComponents, Func<Session, Task> signedIn = null) where T : UserComponentBase
+        async Task<(T Device, T Server)> Crm<T>(string userComponents, Func<Session, Task> signedIn = null, Action<T> onDevice = null) where T : UserComponentBase
         {
             var crm = System.IO.Path.Combine(dir, "Crm.tx");
             var profile = System.IO.Path.Combine(dir, "Profile.tx");
@@ -145,7 +145,9 @@ namespace Ixtarex.Tests.Engine
             var device = On(client, () =>
             {
                 var components = client.Root.GetChildByName("Level Components");
-                return Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
+                var made = Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
+                onDevice?.Invoke(made);
+                return made;
             });
             Session session = null;
             StartTests.Until(() => (session = On(server, () => server.Server.Connections.Single().Session)) != null);
@@ -161,6 +163,52 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => (onServer = On(server, () => server.CRM.GetUserComponent<T>(session.FedId))) != null && onServer.IsInitialized);
             StartTests.Until(() => On(client, () => device.IsInitialized));
             return (device, onServer);
+        }
+
+        // The server's CRM asks the device's ads for an interstitial, which the ad network has not;
+        // rewards come only from the ad items ("ads_" keys) of the player's "_inventory" section,
+        // as the game server's diff of it at start.
+        [Fact]
+        public async Task E21_TheCrmsAdFindsNoneAndRewardsFollowTheServersAdsInventory()
+        {
+            standIn.Server.Configs.Configuration = Newtonsoft.Json.Linq.JObject.Parse(@"{ 'pointcut_actions': [ { 'id': 'ad', 'type': 'show_ad', 'frequency': 1,
+                'pointcuts': [ { 'name': 'level_up', 'action_args': { 'ads_location': 'level_end' } } ], 'limit': [] } ] }");
+            var profile = System.IO.Path.Combine(dir, "Profile.tx");
+            var rewards = new System.Collections.Concurrent.ConcurrentQueue<AdsComponent.RewardReceivedArgs>();
+            var errors = new System.Collections.Concurrent.ConcurrentQueue<AdsComponent.AdType>();
+            var (ads, onServer) = await Crm<AdsComponent>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'AdsComponent': { '$type': 'Ixtarex.Engine.AdsComponent' }".Replace('\'', '"'),
+                async session =>
+                {
+                    // The ad network's server granted gems for an ad watched earlier.
+                    var section = session.GetService<StorageService>().GetProfile().GetProfileSection<AdsComponent.AdsInventorySection>("_inventory");
+                    section.JsonProfile["ads_gems"] = 3;
+                    section.JsonProfile["gems"] = 7;
+                    await section.Save(default);
+                    // The device keeps its own copy of the player's profile.
+                    On(client, () =>
+                    {
+                        var made = client.Root.AddGameObjectFromFile(profile, "profile", null, null, CreateOptions.SuspendCreate);
+                        made.GetComponent<ServicesTests.GameProfile>().Session = client.Authentication.Session;
+                        made.FinishCreate();
+                        return made;
+                    });
+                },
+                device =>
+                {
+                    device.RewardReceived += (_, e) => rewards.Enqueue(e);
+                    device.AdError += (_, e) => errors.Enqueue(e.AdType);
+                });
+            // The ads manager starts once the player's age is known.
+            Assert.Equal(AdsComponent.AgeSetResult.Success, await On(client, () => ads.SetAgeAndGender(30, "female", default)));
+
+            var crm = On(server, () => onServer.GetComponent<CRMComponent>());
+            On(server, () => { crm.LevelUp(2); return 0; });
+            StartTests.Until(() => errors.Any());
+            Assert.Equal(AdsComponent.AdType.Interstitial, errors.Single());
+            var reward = Assert.Single(rewards);
+            Assert.True(reward.IsInit);
+            Assert.Equal(new[] { "gems" }, reward.Diff.Keys);
+            Assert.Equal(3, reward.Diff["gems"]);
         }
 
         // With the IAP check set, the device checks its app receipt before its handshake, and its
