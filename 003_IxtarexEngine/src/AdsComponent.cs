@@ -859,10 +859,7 @@ namespace Ixtarex.Engine
                     this.AdError += new EventHandler<AdErrorEventData>(this.AdsComponent_AdError);
                     this.AdFinished += new EventHandler<AdEventData>(this.AdsComponent_AdFinished);
                     this.InitClient(ct).FireAndForgetTask("D:\\Trunk\\Engine\\Engine\\Component\\CRM\\AdsComponent.cs", "InitAsync", 0x11a);
-                    // Kept: a world unloading its level drops its global components before
-                    // destroying the objects, so the world no longer finds it by then.
-                    this.localization = base.World.Localization;
-                    this.localization.LanguageChanged += new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
+                    base.World.Localization.LanguageChanged += new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
                 }
                 await this.BaseInitAsync(ct);
                 // After base init the server publishes the start-up inventory with isInit true.
@@ -998,8 +995,6 @@ namespace Ixtarex.Engine
             }
         }
 
-        private LocalizationComponent localization;
-
         private void Localization_LanguageChanged(LanguageInfo from, LanguageInfo to)
         {
             this.UpdateLanguage_private(to.LanguageCode);
@@ -1025,7 +1020,7 @@ namespace Ixtarex.Engine
             {
                 GameApplication.Instance.AppFocusGained -= new Action(this.Instance_AppFocusGained);
                 GameApplication.Instance.AppFocusLost -= new Action(this.Instance_AppFocusLost);
-                (this.localization ?? base.World.Localization).LanguageChanged -= new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
+                base.World.Localization.LanguageChanged -= new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
                 this.AdError -= new EventHandler<AdErrorEventData>(this.AdsComponent_AdError);
                 this.AdFinished -= new EventHandler<AdEventData>(this.AdsComponent_AdFinished);
             }

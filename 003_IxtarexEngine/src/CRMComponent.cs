@@ -469,10 +469,7 @@ namespace Ixtarex.Engine
             this.World.AppResumed += World_EnterForeground;
             if (World.IsServer())
             {
-                // Kept: a world unloading its level drops its global components before destroying
-                // the objects, so the world no longer finds it by then.
-                localization = this.World.Localization;
-                localization.LanguageChanged += Localization_LanguageChanged;
+                this.World.Localization.LanguageChanged += Localization_LanguageChanged;
             }
 
             // The temporary cache flag makes the launch pointcut fire once per app run on the
@@ -517,13 +514,12 @@ namespace Ixtarex.Engine
             CrmDataSet -= CRMComponent_OnCRMDataSet;
             if (World.IsServer())
             {
-                localization.LanguageChanged -= Localization_LanguageChanged;
+                this.World.Localization.LanguageChanged -= Localization_LanguageChanged;
             }
             PerUserDatabase.DatabaseLoaded -= PerUserDatabase_DatabaseLoaded;
             base.OnDestroy();
         }
 
-        private LocalizationComponent localization;
         private CancellationTokenSource queuedCts;
         private TaskCompletionSource<Data> refreshTcs;
 

@@ -119,8 +119,20 @@ namespace Ixtarex.Tests.Engine
 namespace Ixtarex.Tests.Engine
 {
     // The store, ads and push on a device connected to its game server.
-    public partial class ConnectionTests
+    public partial class ConnectionTests : IAsyncLifetime
     {
+        // The player objects a test made, destroyed before the program stops (the services sit in
+        // the level's components here, which a world's unload drops before destroying the objects).
+        readonly System.Collections.Generic.List<(World World, GameObject Made)> made = new System.Collections.Generic.List<(World, GameObject)>();
+
+        Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
+
+        Task IAsyncLifetime.DisposeAsync()
+        {
+            made.AsEnumerable().Reverse().ToList().ForEach(x => On(x.World, () => { x.Made.Destroy(); return 0; }));
+            return Task.CompletedTask;
+        }
+
         [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
         static extern void IapStoreStandIn_SetPaid([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool paid);
 
@@ -137,17 +149,18 @@ namespace Ixtarex.Tests.Engine
                 $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}");
             T Made(World world, GameObject parent, string template, string name, Session session)
             {
-                var made = parent.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
-                made.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
-                made.FinishCreate();
-                return made.GetComponent<T>();
+                var user = parent.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
+                user.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
+                user.FinishCreate();
+                made.Add((world, user));
+                return user.GetComponent<T>();
             }
             var device = On(client, () =>
             {
                 var components = client.Root.GetChildByName("Level Components");
-                var made = Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
-                onDevice?.Invoke(made);
-                return made;
+                var device = Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
+                onDevice?.Invoke(device);
+                return device;
             });
             Session session = null;
             StartTests.Until(() => (session = On(server, () => server.Server.Connections.Single().Session)) != null);
@@ -160,9 +173,65 @@ namespace Ixtarex.Tests.Engine
             On(app.World, () => { app.World.LoadLevel(LevelArguments.FromFile(main)); return 0; });
             StartTests.Until(() => On(app.World, () => app.World.IsRunning));
             T onServer = null;
-            StartTests.Until(() => (onServer = On(server, () => server.CRM.GetUserComponent<T>(session.FedId))) != null && onServer.IsInitialized);
+            StartTests.Until(() => (onServer = On(server, () => server.Root.GetChildByName("Level Components").GetChildByName("CRM")?.GetChildByName(session.FedId)?.GetComponent<T>())) != null && onServer.IsInitialized);
+            made.Add((server, onServer.GameObject));
             StartTests.Until(() => On(client, () => device.IsInitialized));
             return (device, onServer);
+        }
+
+        [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void IapStoreV2StandIn_SetStore(string json);
+
+        [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void IapStoreV2StandIn_SetPaid([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool paid);
+
+        // The second store queues each purchase as a transaction the device polls: the unpaid store
+        // refuses it and nothing is granted; a paid one is completed and the game server's diff of
+        // the player's "inventory" section is what the device is granted.
+        [Fact]
+        public async Task E21_TheSecondStoresTransactionsGrantOnlyWhatTheServersInventoryGained()
+        {
+            IapStoreV2StandIn_SetStore(@"{ 'prices': [ { '_id': 'gems_pack', 'hidden': false, 'item': 'gem', 'quantity': 5,
+                'billing_methods': [ { 'name': 'googleplay', 'type': 'iap', 'price': 0.99 } ] } ] }".Replace('\'', '"'));
+            IapStoreComponentV2.InventorySection section = null;
+            Session player = null;
+            var granted = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var failed = new System.Collections.Concurrent.ConcurrentQueue<IapStoreComponentV2.PurchaseResult>();
+            var (store, onServer) = await Crm<IapStoreComponentV2>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'IapStoreComponentV2': { '$type': 'Ixtarex.Engine.IapStoreComponentV2', 'RetryTimeThreshold': [0, 0] }".Replace('\'', '"'),
+                session =>
+                {
+                    player = session;
+                    section = session.GetService<StorageService>().GetProfile().GetProfileSection<IapStoreComponentV2.InventorySection>("inventory");
+                    section.JsonProfile["gem"] = 1;
+                    return section.Save(default);
+                },
+                device =>
+                {
+                    device.PurchaseCompleted += (_, diff) => granted.Enqueue(string.Join(",", diff.Select(x => x.Key + x.Value)));
+                    device.PurchaseFailed += (_, result) => failed.Enqueue(result);
+                });
+            // The game hands the server's store the player's data once their profile is in.
+            var profile = On(server, () => server.Profile.GetUserComponent<ServicesTests.GameProfile>(player.FedId));
+            await On(server, () => onServer.InitAsync(profile.CrmStandardData, default));
+            StartTests.Until(() => granted.Contains("gem1") && On(client, () => store.IapStoreFromLib) != null);
+
+            Assert.True(await On(client, () => store.BuyItem("gems_pack", default)));
+            StartTests.Until(() => failed.Any());
+            Assert.Equal(IapStoreComponentV2.PurchaseResult.Unavailable, failed.Single());
+            section.JsonProfile["gem"] = 6;
+            await section.Save(default);
+            IapStoreV2StandIn_SetPaid(true);
+            try
+            {
+                Assert.True(await On(client, () => store.BuyItem("gems_pack", default)));
+                StartTests.Until(() => granted.Count == 2);
+            }
+            finally
+            {
+                IapStoreV2StandIn_SetPaid(false);
+            }
+            Assert.Equal(new[] { "gem1", "gem5" }, granted);
+            Assert.Single(failed);
         }
 
         // The server's CRM asks the device's ads for an interstitial, which the ad network has not;
@@ -187,10 +256,11 @@ namespace Ixtarex.Tests.Engine
                     // The device keeps its own copy of the player's profile.
                     On(client, () =>
                     {
-                        var made = client.Root.AddGameObjectFromFile(profile, "profile", null, null, CreateOptions.SuspendCreate);
-                        made.GetComponent<ServicesTests.GameProfile>().Session = client.Authentication.Session;
-                        made.FinishCreate();
-                        return made;
+                        var copy = client.Root.AddGameObjectFromFile(profile, "profile", null, null, CreateOptions.SuspendCreate);
+                        copy.GetComponent<ServicesTests.GameProfile>().Session = client.Authentication.Session;
+                        copy.FinishCreate();
+                        made.Add((client, copy));
+                        return copy;
                     });
                 },
                 device =>
