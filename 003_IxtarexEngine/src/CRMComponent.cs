@@ -109,10 +109,9 @@ namespace Ixtarex.Engine
                 {
                     EventHandler<CrmDataSetArgs> callback = (sender, args) =>
                     {
-                        // If CrmDataSet fired twice before the handler was removed, a second
-                        // SetResult would throw; TrySetCanceled on the same source avoids that
-                        // only for cancellation.
-                        tcs.SetResult(args.NewData);
+                        // CrmDataSet may fire again before the handler is removed; only the
+                        // first result counts.
+                        tcs.TrySetResult(args.NewData);
                     };
 
                     CrmDataSet += callback;
@@ -493,14 +492,13 @@ namespace Ixtarex.Engine
         }
 
         /// <summary>
-        /// Native code gets the raw JSON plus two flags. hasAds is set from banner actions and
-        /// hasBanners from interstitial and button actions, in the order the native signature takes
-        /// them.
+        /// Native code gets the raw JSON plus two flags: hasAds from interstitial and button
+        /// actions, hasBanners from banner actions.
         /// </summary>
         private void CRMComponent_OnCRMDataSet(object sender, CrmDataSetArgs e)
         {
-            var hasAds = e.NewData.PointCutActions.Any(x => x.Type == "show_ad_banner");
-            var hasBanners = e.NewData.PointCutActions.Any(x => x.Type == "show_ad" || x.Type == "show_ad_button");
+            var hasAds = e.NewData.PointCutActions.Any(x => x.Type == "show_ad" || x.Type == "show_ad_button");
+            var hasBanners = e.NewData.PointCutActions.Any(x => x.Type == "show_ad_banner");
             SetCRMConfig_private(this.CrmJsonString, hasAds, hasBanners);
         }
 
@@ -718,7 +716,7 @@ namespace Ixtarex.Engine
         public void ItemUnlocked(string item)
         {
             var data = new Dictionary<string, object> { { "item", item } };
-            this.Pointcut("acquire", data, 1);
+            this.Pointcut("unlock_item", data, 1);
         }
 
         public void MissionFinish(bool success, string missionid)

@@ -66,6 +66,7 @@ namespace Ixtarex.Engine
             // construction can already find this instance.
             instanceId = AssignInstanceId(this);
             ConstructNative(instanceId, OnFriendListReadyDelegate);
+            this.Disposing += FriendsComponent_Disposing;
         }
 
         /// <summary>

@@ -268,8 +268,8 @@ namespace Ixtarex.Engine
         {
             try
             {
-                // Scoped access token passed to the native popup. A failed token request silently
-                // drops this popup.
+                // Scoped access token passed to the native popup. A failed token request drops this
+                // popup, reported as not shown so the server frees its fullscreen slot.
                 string token =
                     await World.Authentication.Session.GetAccessToken(new[] {"auth"}, ct: ct);
                 ct.ThrowIfCancellationRequested();
@@ -277,6 +277,7 @@ namespace Ixtarex.Engine
             }
             catch (OnlineRequestFailedException)
             {
+                PopupWillNotShow?.Invoke(this, EventArgs.Empty);
             }
         }
 

@@ -139,10 +139,11 @@ namespace Ixtarex.Engine
 			// construction can already find this instance.
 			instanceId = AssignInstanceId(this);
 			ConstructNative(instanceId, OnAskForInformationDelegate);
+			this.Disposing += QAAutomationComponent_Disposing;
 		}
 
 		/// <summary>
-		/// Removes the map entry. It only has an effect if it is subscribed to Disposing.
+		/// Removes the map entry on an explicit Dispose.
 		/// </summary>
 		private void QAAutomationComponent_Disposing()
 		{

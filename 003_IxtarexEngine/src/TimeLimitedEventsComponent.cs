@@ -178,7 +178,7 @@ namespace Ixtarex.Engine
             // then the next earliest is searched for. Example: with two events starting at 10:00
             // and one at 11:00, one call reports two events at 10:00 and the next call reports the
             // 11:00 event.
-            if (nextStartingEventTime <= DateTime.Now)
+            if (nextStartingEventTime <= DateTime.UtcNow)
             {
                 // The Where is lazy; handlers see the list as it is when they enumerate it, not a
                 // snapshot.
@@ -186,7 +186,7 @@ namespace Ixtarex.Engine
                 RefreshNextEventTimers();
             }
 
-            if (nextEndingEventTime <= DateTime.Now)
+            if (nextEndingEventTime <= DateTime.UtcNow)
             {
                 // Equality with nextEndingEventTime matches only events whose EndDate is exactly
                 // the earliest pending end.
@@ -322,10 +322,10 @@ namespace Ixtarex.Engine
                 {
                     // Only strictly future dates count; a date equal to now is treated as already
                     // passed.
-                    if (timeLimitedEvent.StartDate > DateTime.Now && timeLimitedEvent.StartDate < nextStartingEventTime)
+                    if (timeLimitedEvent.StartDate > DateTime.UtcNow && timeLimitedEvent.StartDate < nextStartingEventTime)
                         nextStartingEventTime = timeLimitedEvent.StartDate;
 
-                    if (timeLimitedEvent.EndDate > DateTime.Now && timeLimitedEvent.EndDate < nextEndingEventTime)
+                    if (timeLimitedEvent.EndDate > DateTime.UtcNow && timeLimitedEvent.EndDate < nextEndingEventTime)
                         nextEndingEventTime = timeLimitedEvent.EndDate;
                 }
             }

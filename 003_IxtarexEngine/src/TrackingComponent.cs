@@ -446,7 +446,9 @@ namespace Ixtarex.Engine
 
         private static readonly string IS_BANNED_KEY = "tracking_is_banned";
 
-        private static readonly uint PERIPHERAL_USAGE = 220847;
+        // The event just before its enumerations' values (120424-120427); 220847 is the transfer-code
+        // event, whose actions are 220848 and 220849.
+        private static readonly uint PERIPHERAL_USAGE = 120423;
         public enum BasePeriphType
         {
             SCREEN_EXTENSION = 120424,

@@ -48,6 +48,7 @@ namespace FederationServer
                 var urls = new JObject { ["status"] = Status };
                 foreach (var service in DirectServices)
                     urls[service] = root;
+                urls["etsv2"] = server.Tracking.Url;
                 call.Json(urls);
             }
             else

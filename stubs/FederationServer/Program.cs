@@ -30,7 +30,7 @@ namespace FederationServer
                     Usage();
             }
             server.Start();
-            Console.WriteLine($"Federation stand-in listening on {server.Url}, its lobby on 127.0.0.1:{server.Lobby.Port}");
+            Console.WriteLine($"Federation stand-in listening on {server.Url}, its lobby on 127.0.0.1:{server.Lobby.Port}, its tracking service on {server.Tracking.Url}");
             Thread.Sleep(Timeout.Infinite);
         }
 

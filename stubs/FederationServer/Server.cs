@@ -97,6 +97,7 @@ namespace FederationServer
         public GameStats GameStats { get; }
         public BanTool BanTool { get; }
         public Lobby Lobby { get; }
+        public Tracking Tracking { get; }
 
         /// <summary>Ends when the server stops; streams end with it.</summary>
         public CancellationToken Stopping => stopping.Token;
@@ -122,6 +123,7 @@ namespace FederationServer
             GameStats = new GameStats(this);
             BanTool = new BanTool(this);
             Lobby = new Lobby(this);
+            Tracking = new Tracking(this);
         }
 
         /// <summary>Sends every request whose first path segment is one of the given names to the handler.</summary>
@@ -152,6 +154,7 @@ namespace FederationServer
             listener.Prefixes.Add(Url);
             listener.Start();
             Lobby.Start();
+            Tracking.Start();
             Task.Run(Loop);
         }
 
@@ -160,6 +163,7 @@ namespace FederationServer
             stopping.Cancel();
             listener.Close();
             Lobby.Stop();
+            Tracking.Stop();
         }
 
         async Task Loop()

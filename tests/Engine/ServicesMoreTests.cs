@@ -1,0 +1,180 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading;
+using System.Threading.Tasks;
+using Ixtarex.Engine;
+using Ixtarex.OnlinePlatform;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Ixtarex.Tests.Engine
+{
+    // A timed event of the game: its type is named in the event's template.
+    public class DoubleXpEvent : TimeLimitedEvent
+    {
+    }
+
+    // The game's tracking, whose own events are left out.
+    public class GameTracking : TrackingComponent
+    {
+        protected override void InitIAPGameParameter() { }
+        protected override void TrackConnectToFedServices(BaseInteractionResult result) { }
+        protected override void TrackBanEvent(BaseBanAction action) { }
+        protected override void TrackInventoryStatus(BaseInventoryTrigger trigger) { }
+        protected override void TrackConnectToSocialNetwork(BaseConnectionState state, BaseSocialNetwork network, string userid) { }
+        protected override void TrackFriendListChange(string credential, BaseCredentialType credential_type, int friend_amount) { }
+    }
+
+    // CRM fallback, timed events and tracking on a server world of the started program.
+    public partial class ServicesTests
+    {
+        string CrmScene(string userComponents) => Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
+            $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+            Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(userComponents);
+
+        [Fact]
+        public async Task E20_TheCrmFallsBackToTheBundledPreconfigurationWhenTheServiceIsUnreachable()
+        {
+            standIn.Server.Configs.Configuration = JObject.Parse("{ 'pointcut_actions': [ { 'id': 'gems', 'type': 'give_object', 'pointcuts': [ { 'name': 'level_up' } ] } ] }");
+            Server(CrmScene(Scene<CRMComponent>()), play: true);
+            var ann = await standIn.SignIn("ann");
+            standIn.Server.Stop();
+            var template = Template("Profile.tx", $"\"Profile\": {{ \"$type\": \"{typeof(GameProfile).FullName}\" }}");
+            OnServer(w =>
+            {
+                var player = w.Root.AddGameObjectFromFile(template, "ann", null, null, CreateOptions.SuspendCreate);
+                player.GetComponent<GameProfile>().Session = ann;
+                player.FinishCreate();
+                return player;
+            });
+
+            var crm = UserComponent<CRMComponent>(ann);
+            var bundled = File.ReadAllText(Path.Combine(app.DataPath, "Config", "crmpreconfiguration.json"));
+            Assert.True(JToken.DeepEquals(JObject.Parse(bundled), JObject.Parse(crm.CrmConfig.JsonConfigStr)), crm.CrmConfig.JsonConfigStr);
+            Assert.Empty(crm.CrmConfig.PointCutActions);
+        }
+
+        // The CRM names the player's events; the social service describes them; each starts and
+        // finishes at its time (UTC, as the service gives it).
+        [Fact]
+        public async Task E20_TimedEventsAreBuiltFromTheCrmAndTheSocialServiceAndStartAndFinishAtTheirTimes()
+        {
+            standIn.Server.Configs.Configuration = JObject.Parse("{ 'groupware': { 'events': { 'participation': [ { 'id': 'xp' } ] } } }");
+            var start = DateTime.UtcNow.AddSeconds(2);
+            standIn.Server.Social.Events["xp"] = new JObject
+            {
+                ["name"] = "Double XP",
+                ["start_date"] = start.ToString("o"),
+                ["end_date"] = start.AddSeconds(1).ToString("o"),
+                ["_template"] = "{ 'event_tuning': { 'event_type': { 'type': 'text', 'value': { 'text_plain': '" + typeof(DoubleXpEvent).FullName + "' } }, " +
+                    "'title': { 'type': 'text', 'value': { 'en': 'Double XP weekend' } } } }",
+            };
+            Server(CrmScene(Scene<CRMComponent>() + ", " + Scene<TimeLimitedEventsComponent>()), play: true);
+            var events = UserComponent<TimeLimitedEventsComponent>(await Player("ann", typeof(GameProfile)));
+            var seen = new ConcurrentQueue<string>();
+            events.OnEventsStarted += (_, e) => seen.Enqueue("started " + string.Join(",", e.Select(x => x.Id)));
+            events.OnEventsFinished += (_, e) => seen.Enqueue("finished " + string.Join(",", e.Select(x => x.Id)));
+
+            Until(() => !events.IsLoadingEvents && events.GetEvents<DoubleXpEvent>().Any());
+            Assert.Equal("Double XP weekend", events.GetEvents<DoubleXpEvent>().Single().Title);
+            Until(() => seen.Count == 2);
+            Assert.Equal(new[] { "started xp", "finished xp" }, seen);
+        }
+
+        // The server's events leave in packages at the tracking component's pace, over HTTPS; a
+        // disable-tracking answer stops the sending.
+        [Fact]
+        public async Task E22_ServerEventsLeaveInPackagesAtTheirPaceAndABanCodeStopsThem()
+        {
+            using var roots = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
+            roots.Open(OpenFlags.ReadWrite);
+            roots.Add(standIn.Server.Tracking.Certificate);
+            try
+            {
+                Server("\"GameTracking\": { \"$type\": \"" + typeof(GameTracking).FullName + "\", \"MinSecondsIntervalPerPackage\": 1 }", play: true);
+                var tracking = OnServer(w => w.Root.GetChildByName("Scene Components").GetComponent<GameTracking>());
+                Assert.True(await Call(() => tracking.World.Authentication.OpenGameServerSession(default)));
+                var packages = standIn.Server.Tracking.Packages;
+
+                OnServer(w => { tracking.TrackServerEvent(51000, new { level = 2 }); tracking.TrackServerEvent(51001, null); return 0; });
+                Until(() => packages.Count == 1);
+                Assert.Equal("PhantomGS", packages[0].EntityType);
+                Assert.Equal(new[] { 51000, 51001 }, packages[0].Events.Select(e => (int)e["id"]));
+
+                standIn.Server.Tracking.Answer = 993;
+                OnServer(w => { tracking.TrackServerEvent(51002, null); return 0; });
+                Until(() => packages.Count == 2);
+                OnServer(w => { tracking.TrackServerEvent(51003, null); return 0; });
+                Thread.Sleep(2500);
+                Assert.Equal(2, packages.Count);
+            }
+            finally
+            {
+                roots.Remove(standIn.Server.Tracking.Certificate);
+            }
+        }
+    }
+
+    // A CRM pop-up chosen on the embedded server reaches the player's device, whose store its
+    // "iap:" link reaches.
+    public partial class ConnectionTests
+    {
+        [DllImport("nativeengine")]
+        static extern void PopUpsStandIn_Redirect(string redirection);
+
+        [Fact]
+        public async Task E20_APopupActionReachesTheClientAndItsIapLinkReachesTheStore()
+        {
+            standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [ { 'id': 'offer', 'type': 'popup', 'popup_id': 'gems_offer',
+                'frequency': 1, 'pointcuts': [ { 'name': 'level_up' } ], 'limit': [] } ] }");
+            var user = Path.Combine(dir, "Crm.tx");
+            File.WriteAllText(user, ("{ '$type': 'Ixtarex.Engine.GameObject', 'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, " +
+                "'PopUpsComponent': { '$type': 'Ixtarex.Engine.PopUpsComponent' }, 'IapStoreComponent': { '$type': 'Ixtarex.Engine.IapStoreComponent' } }").Replace('\'', '"'));
+            await Connect("'TemporaryCacheComponent': { '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }, " +
+                "'GameProfiles': { '$type': '" + typeof(ServicesTests.GameProfiles).FullName + "' }, " +
+                "'CrmManager': { '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '" + user + "' }");
+            var connection = On(server, () => server.Server.Connections.ToArray().Single());
+            StartTests.Until(() => On(server, () => connection.Session != null));
+            var fedId = (string)On(client, () => client.Authentication.FedId);
+
+            // The player's profile loads on the server; the device holds the same CRM object.
+            var profile = Path.Combine(dir, "Profile.tx");
+            File.WriteAllText(profile, ("{ '$type': 'Ixtarex.Engine.GameObject', 'Profile': { '$type': '" + typeof(ServicesTests.GameProfile).FullName + "' } }").Replace('\'', '"'));
+            On(server, () =>
+            {
+                var player = server.Root.AddGameObjectFromFile(profile, fedId, null, null, CreateOptions.SuspendCreate);
+                player.GetComponent<ServicesTests.GameProfile>().Session = connection.Session;
+                player.FinishCreate();
+                return player;
+            });
+            On(client, () =>
+            {
+                client.TemporaryCache.SetData("crm.launched", true);
+                var crmRoot = client.Root.GetChildByName("Level Components").GetChildByName("CRM") ?? client.Root.GetChildByName("Level Components").AddGameObject(null, "CRM");
+                var mine = crmRoot.AddGameObjectFromFile(user, fedId, null, null, CreateOptions.SuspendCreate);
+                mine.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = client.Authentication.Session);
+                mine.FinishCreate();
+                return mine;
+            });
+            CRMComponent crm = null;
+            StartTests.Until(() => (crm = On(server, () => server.CRM.GetUserComponent<CRMComponent>(connection.Session.FedId))) != null && crm.IsInitialized);
+            var popups = On(client, () => client.CRM.GetUserComponent<PopUpsComponent>(client.Authentication.FedId));
+            var store = On(client, () => client.CRM.GetUserComponent<IapStoreComponent>(client.Authentication.FedId));
+            StartTests.Until(() => store.IsInitialized);
+            var shown = 0;
+            IapStoreComponent.PurchaseResult? failed = null;
+            popups.PopupShown += (_, animated) => shown++;
+            store.PurchaseFailed += (_, e) => failed = e.Result;
+
+            On(server, () => { crm.LevelUp(2); return 0; });
+            StartTests.Until(() => shown == 1);
+            PopUpsStandIn_Redirect("iap:gems_pack_1");
+            StartTests.Until(() => failed != null);
+            Assert.Equal(IapStoreComponent.PurchaseResult.Canceled, failed);
+        }
+    }
+}
