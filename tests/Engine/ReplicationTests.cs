@@ -188,7 +188,7 @@ namespace Ixtarex.Tests.Engine
     // on the same level, whose embedded server it joins on 127.0.0.1; both sign in at the
     // federation stand-in.
     [Collection("engine start")]
-    public partial class ConnectionTests : IDisposable
+    public class ConnectionTests : IDisposable
     {
         readonly string dir = Path.Combine(Path.GetTempPath(), "connection-" + Guid.NewGuid().ToString("N"));
         readonly StandIn standIn = new StandIn();

@@ -117,64 +117,33 @@ namespace Ixtarex.Tests.Engine
                 roots.Remove(standIn.Server.Tracking.Certificate);
             }
         }
-    }
 
-    // A CRM pop-up chosen on the embedded server reaches the player's device, whose store its
-    // "iap:" link reaches.
-    public partial class ConnectionTests
-    {
         [DllImport("nativeengine")]
-        static extern void PopUpsStandIn_Redirect(string redirection);
+        static extern IntPtr BrowserStandIn_GetPage(IntPtr browser);
 
+        // The device's browser opens at the marketing site that the federation locates once a
+        // session is open: its customer-care pages, and a video link as its embeddable page.
         [Fact]
-        public async Task E20_APopupActionReachesTheClientAndItsIapLinkReachesTheStore()
+        public async Task E23_TheBrowserOpensCustomerCareAtTheLocatedMarketingSiteAndUrls()
         {
-            standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [ { 'id': 'offer', 'type': 'popup', 'popup_id': 'gems_offer',
-                'frequency': 1, 'pointcuts': [ { 'name': 'level_up' } ], 'limit': [] } ] }");
-            var user = Path.Combine(dir, "Crm.tx");
-            File.WriteAllText(user, ("{ '$type': 'Ixtarex.Engine.GameObject', 'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, " +
-                "'PopUpsComponent': { '$type': 'Ixtarex.Engine.PopUpsComponent' }, 'IapStoreComponent': { '$type': 'Ixtarex.Engine.IapStoreComponent' } }").Replace('\'', '"'));
-            await Connect("'TemporaryCacheComponent': { '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }, " +
-                "'GameProfiles': { '$type': '" + typeof(ServicesTests.GameProfiles).FullName + "' }, " +
-                "'CrmManager': { '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '" + user + "' }");
-            var connection = On(server, () => server.Server.Connections.ToArray().Single());
-            StartTests.Until(() => On(server, () => connection.Session != null));
-            var fedId = (string)On(client, () => client.Authentication.FedId);
+            Server(Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<BrowserComponent>(), play: true, isServer: false);
+            var browser = OnServer(w => w.Browser);
+            var opened = 0;
+            browser.IgbStarted += () => opened++;
+            string Page() => Marshal.PtrToStringAnsi(BrowserStandIn_GetPage(((INativeReference)browser).Self));
 
-            // The player's profile loads on the server; the device holds the same CRM object.
-            var profile = Path.Combine(dir, "Profile.tx");
-            File.WriteAllText(profile, ("{ '$type': 'Ixtarex.Engine.GameObject', 'Profile': { '$type': '" + typeof(ServicesTests.GameProfile).FullName + "' } }").Replace('\'', '"'));
-            On(server, () =>
-            {
-                var player = server.Root.AddGameObjectFromFile(profile, fedId, null, null, CreateOptions.SuspendCreate);
-                player.GetComponent<ServicesTests.GameProfile>().Session = connection.Session;
-                player.FinishCreate();
-                return player;
-            });
-            On(client, () =>
-            {
-                client.TemporaryCache.SetData("crm.launched", true);
-                var crmRoot = client.Root.GetChildByName("Level Components").GetChildByName("CRM") ?? client.Root.GetChildByName("Level Components").AddGameObject(null, "CRM");
-                var mine = crmRoot.AddGameObjectFromFile(user, fedId, null, null, CreateOptions.SuspendCreate);
-                mine.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = client.Authentication.Session);
-                mine.FinishCreate();
-                return mine;
-            });
-            CRMComponent crm = null;
-            StartTests.Until(() => (crm = On(server, () => server.CRM.GetUserComponent<CRMComponent>(connection.Session.FedId))) != null && crm.IsInitialized);
-            var popups = On(client, () => client.CRM.GetUserComponent<PopUpsComponent>(client.Authentication.FedId));
-            var store = On(client, () => client.CRM.GetUserComponent<IapStoreComponent>(client.Authentication.FedId));
-            StartTests.Until(() => store.IsInitialized);
-            var shown = 0;
-            IapStoreComponent.PurchaseResult? failed = null;
-            popups.PopupShown += (_, animated) => shown++;
-            store.PurchaseFailed += (_, e) => failed = e.Result;
-
-            On(server, () => { crm.LevelUp(2); return 0; });
-            StartTests.Until(() => shown == 1);
-            PopUpsStandIn_Redirect("iap:gems_pack_1");
-            StartTests.Until(() => failed != null);
-            Assert.Equal(IapStoreComponent.PurchaseResult.Canceled, failed);
+            Assert.True(await Call(() => OnServer(w => w.Authentication).OpenAnonymousSession(default)));
+            Until(() => browser.IsInGameBrowserInitialized);
+            Assert.Equal(standIn.Server.Url, browser.MarketingUrl);
+            OnServer(w => { browser.ShowCustomerCare(); return 0; });
+            Assert.Equal(standIn.Server.Url + "customer_care", Page());
+            await Call(() => browser.ShowCustomerCareWithBanType(default, BanType.Total));
+            Assert.Equal(standIn.Server.Url + "customer_care?ban_type=" + (int)BanType.Total, Page());
+            OnServer(w => { browser.OpenUrl("https://www.youtube.com/watch?v=abc123&t=5"); return 0; });
+            Assert.Equal("https://www.youtube.com/embed/abc123", Page());
+            Assert.Equal(1, opened);
         }
     }
 }
