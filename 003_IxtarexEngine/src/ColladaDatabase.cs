@@ -41,6 +41,48 @@ namespace Ixtarex.Engine {
             }
         }
     }
+    public partial class ColladaDatabase
+    {
+        /// <summary>
+        /// The template of a scene file: an object of each node of the scene, named after it and
+        /// holding the objects of its child nodes, to which the main world's Collada settings add
+        /// what their rules give the node.
+        /// </summary>
+        public static TObject ImportTemplate(string fileName)
+        {
+            IrrFactory.SkipColladaRootNodeChildren = false;
+            IntPtr root;
+            try
+            {
+                root = ConstructScene(fileName, null, null);
+            }
+            finally
+            {
+                IrrFactory.SkipColladaRootNodeChildren = true;
+            }
+            try
+            {
+                var settings = GameApplication.Instance?.World?.GetGlobalComponent<ColladaSettingsComponent>();
+                var template = ImportNode(System.Runtime.InteropServices.Marshal.PtrToStructure<ColladaDatabaseNode>(root), settings);
+                template.SourceName = fileName;
+                return template;
+            }
+            finally
+            {
+                ReleaseScene(root);
+            }
+        }
+
+        static TObject ImportNode(ColladaDatabaseNode node, ColladaSettingsComponent settings)
+        {
+            var template = new TObject(node.Name) { DeclaredType = typeof(GameObject).FullName };
+            foreach (var child in node.Children)
+                template.Add(ImportNode(child, settings), true);
+            settings?.ProcessNode(template, node);
+            return template;
+        }
+    }
+
     /// <summary>
     /// Native-memory layout like ColladaDatabaseNode; this string is not interned.
     /// </summary>

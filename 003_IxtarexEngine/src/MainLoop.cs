@@ -87,6 +87,7 @@ namespace Ixtarex.Engine
 				new Templates.GameObjectConverter(),
 				new Templates.ComponentConverter(),
 			});
+			TemplateManager.Default.Importers[".dae"] = ColladaDatabase.ImportTemplate;
 
 			// The settings and the game definition are objects too, so they live in a world of
 			// their own that is made before the game's worlds, which read them as they are made.

@@ -230,6 +230,51 @@ namespace Ixtarex.Tests.Engine
             });
         }
 
+        [Fact]
+        public void ColladaSceneGivesAnObjectOfEachNodeWithWhatItsRulesAdd()
+        {
+            // The user's scene file, and the template the level's Collada settings give its doors.
+            File.WriteAllText(Path.Combine(dir, "house.dae"), "<COLLADA><library_visual_scenes><visual_scene id='House'>" +
+                "<node id='door-1' name='Door_1'><node id='knob' name='Knob'/></node><node id='lamp' name='Lamp'/>" +
+                "</visual_scene></library_visual_scenes></COLLADA>");
+            File.WriteAllText(Path.Combine(dir, "Door.tx"), "{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Role\": { \"$type\": \"Ixtarex.Engine.RoleComponent\" } }");
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'ColladaSettingsComponent': { '$type': 'Ixtarex.Engine.ColladaSettingsComponent',
+                'TemplateRules': [ { 'NamePattern': '^Door_', 'TemplateFileName': '" + Path.Combine(dir, "Door.tx") + "' } ] } }", app =>
+            {
+                OnAppThread(app, w =>
+                {
+                    var house = w.Root.AddGameObjectFromFile(Path.Combine(dir, "house.dae"));
+                    Assert.Equal(new[] { "Door_1", "Lamp" }, house.Children.Select(c => c.Name));
+                    Assert.NotNull(house.GetChildByName("Door_1").GetComponent<RoleComponent>());
+                    Assert.Null(house.GetChildByName("Lamp").GetComponent<RoleComponent>());
+                    var knob = house.GetChildByName("Door_1").GetChildByName("Knob");
+                    Assert.True(house.IsColladaRoot());
+                    Assert.Same(house, knob.GetColladaRoot());
+                    return 0;
+                });
+            });
+        }
+
+        [Fact]
+        public void PerformanceOptionsSetTheColladaFactorysShaderDefines()
+        {
+            var profiles = Path.Combine(dir, "Profiles.json");
+            File.WriteAllText(profiles, "{ \"shared\": { \"addShaderDefine\": \"FOG RIM\" }, \"Generation6\": { \"lowEndSpecular\": true } }");
+            try
+            {
+                Play("'Profile': { '$type': 'Ixtarex.Tests.Engine.Generation6Profile', 'PerformanceProfileJson': '" + profiles + "' }", app =>
+                {
+                    var defines = Enumerable.Range(0, ColladaFactory.GetShaderDefinesCount()).Select(ColladaFactory.GetShaderDefine);
+                    Assert.Equal(new[] { "FOG", "LOW_END_SPECULAR", "RIM" }, defines.OrderBy(d => d));
+                });
+            }
+            finally
+            {
+                foreach (var define in new[] { "FOG", "RIM", "LOW_END_SPECULAR" })
+                    ColladaFactory.RemoveShaderDefine(define);
+            }
+        }
+
         static void Frames(GameApplication app, int count)
         {
             var end = OnAppThread(app, w => w.TotalFrames) + count;

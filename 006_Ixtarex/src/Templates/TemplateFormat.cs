@@ -56,6 +56,9 @@ namespace Ixtarex.Templates
                     throw new TemplateException("Template file not found: " + path);
                 return handler.OnTemplateFileNotFound(path);
             }
+            Func<string, TObject> import;
+            if (TemplateManager.Default.Importers.TryGetValue(Path.GetExtension(path), out import))
+                return import(path);
             using (var reader = File.OpenText(path))
                 return Read(reader, path, excludedLayers);
         }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -22,6 +23,12 @@ namespace Ixtarex.Templates
         public List<ITemplateConverter> Converters { get; } = new List<ITemplateConverter>();
 
         public ITemplateErrorHandler ErrorHandler { get; set; }
+
+        /// <summary>
+        /// The readers of template files that are not JSON text, by extension (".dae"): each gives
+        /// the template of the file at the path.
+        /// </summary>
+        public Dictionary<string, Func<string, TObject>> Importers { get; } = new Dictionary<string, Func<string, TObject>>(StringComparer.OrdinalIgnoreCase);
 
         public IEnumerable<TObject> Templates
         {
