@@ -48,7 +48,7 @@ namespace Ixtarex.Engine {
         /// holding the objects of its child nodes, to which the main world's Collada settings add
         /// what their rules give the node.
         /// </summary>
-        public static TObject ImportTemplate(string fileName)
+        internal static TObject ImportTemplate(string fileName)
         {
             IrrFactory.SkipColladaRootNodeChildren = false;
             IntPtr root;
