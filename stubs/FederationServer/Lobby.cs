@@ -3,7 +3,8 @@
 // body). A connection gets a nonce; its login carries the access token encrypted for that nonce
 // (auth "encrypt_token"). Rooms are the matchmaker's (Rooms.cs): create, join, leave, delete,
 // update room and user, launch game, get room info, get game controller and connect game (which
-// gives the caller its slot in the room) act on them.
+// gives the caller its slot in the room) act on them. A started game's controller is the lobby
+// itself, or the game server it is given (GameServerPort: an engine's server on 127.0.0.1).
 using System;
 using System.Buffers.Binary;
 using System.IO;
@@ -23,6 +24,12 @@ namespace FederationServer
         readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
+
+        /// <summary>The port of the game server on 127.0.0.1 that runs the rooms' games, if any.</summary>
+        public int? GameServerPort;
+
+        /// <summary>Where a started game's members connect: the game server, else the lobby.</summary>
+        public int ControllerPort => GameServerPort ?? Port;
 
         public Lobby(Server server)
         {
@@ -173,7 +180,7 @@ namespace FederationServer
                     if ((bool?)found["game_started"] != true)
                         return "game not started";
                     reply["controller_host"] = "127.0.0.1";
-                    reply["controller_tcp_port"] = Port;
+                    reply["controller_tcp_port"] = ControllerPort;
                     return null;
                 case "connect game":
                     if (member == null || (bool?)found["game_started"] != true)

@@ -3,7 +3,8 @@
 // same among the rooms of that automatcher whose filters match; find (no access token needed)
 // lists the rooms of a server type whose filters match (a
 // filter "!value" matches a room whose value differs). A room is full at Capacity members. Its
-// game runs from the start, with the lobby stand-in (Lobby.cs) as its lobby and game controller.
+// game runs from the start, with the lobby stand-in (Lobby.cs) as its lobby and game controller
+// (or the game server the lobby is given).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -75,7 +76,7 @@ namespace FederationServer
             ["lobby_host"] = "127.0.0.1",
             ["lobby_tcp_port"] = server.Lobby.Port,
             ["controller_host"] = "127.0.0.1",
-            ["controller_tcp_port"] = server.Lobby.Port,
+            ["controller_tcp_port"] = server.Lobby.ControllerPort,
             ["game_started"] = true,
             ["owner"] = new JObject { ["credential"] = call.Account.Credentials.First(), ["fed_id"] = call.Account.FedId },
             ["members"] = new JArray(),

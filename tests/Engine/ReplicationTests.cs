@@ -336,6 +336,21 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(new[] { matched.Id, launched.Id }, quick.AvailableRooms.Select(r => r.Id));
         }
 
+        // A quick-launched room's game runs on a game server (the embedded server's world), which
+        // the matchmaker's room names as its controller: the link connects on to it.
+        [Fact]
+        public async Task AQuickLaunchedLinkConnectsOnToItsRoomsGameServer()
+        {
+            await Connect();
+            standIn.Server.Lobby.GameServerPort = On(server, () => server.Server.GetEmbededServerPort());
+            var quick = On(client, () => new ClientLink(client.Client, "quick"));
+            quick.Settings.ClientMode = ClientComponent.ClientMode.QuickLaunch;
+            quick.Settings.ServerType = "arena";
+            On(client, () => { client.Client.Links.Add(quick); return 0; });
+            Assert.True(await On(client, () => client.Client.Connect(quick, CancellationToken.None)));
+            Assert.Equal(Connection.ConnectionState.Opened, On(client, () => quick.Connection.State));
+        }
+
         // The embedded server's world answers discovery as a P2P host; the client joins the room it
         // discovered through a second link.
         [Fact]
