@@ -304,6 +304,58 @@ namespace Ixtarex.Tests.Engine
     }
 
     [Collection("engine start")]
+    public class RemoteClientTests
+    {
+        // The command line names a remote server (clientMode=Remote, remoteIp, port): the link a
+        // client world's level configures takes them and connects by itself to the server world
+        // that listens there.
+        [Fact]
+        public void AClientWorldJoinsTheServerItsCommandLineNames()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var dir = Path.Combine(Path.GetTempPath(), "remote-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var level = Path.Combine(dir, "Match.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Level Components': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent', 'Links': [{ '$type': 'Ixtarex.Engine.ClientLink', 'Id': 'main' }], 'DefaultServerId': 'main', 'AutoConnect': true },
+                    'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
+                    'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
+                    'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
+                    'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
+                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
+                }
+            }".Replace('\'', '"').Replace("DIR", dir));
+            using var standIn = new StandIn();
+            var app = StartTests.Start("headless:clientMode=Remote:remoteIp=127.0.0.1:port=" + port);
+            app.Args.EnvironmentSwitcherUrl = standIn.Server.Url;
+            app.Args.SuperCredential = "anonymous:game-server";
+            app.Args.SuperPassword = "server-secret";
+            app.GameDefinition.GetComponent<GameDefinitionComponent>().ClientID = StandIn.ClientId;
+            try
+            {
+                var (server, client) = StartTests.OnAppThread(app, w => (new World(true, true, true), new World(true, true, false)));
+                StartTests.OnAppThread(app, w => { app.Worlds.Add(server); server.LoadLevel(LevelArguments.FromFile(level)); return 0; });
+                StartTests.Until(() => StartTests.OnAppThread(app, w => server.PlayMode == PlayMode.Playing));
+                StartTests.OnAppThread(app, w => { server.Server.StartEmbeddedServer(port, 4); app.Worlds.Add(client); client.LoadLevel(LevelArguments.FromFile(level)); return 0; });
+                StartTests.Until(() => StartTests.OnAppThread(app, w => client.Client?.CurrentClientLink?.Connection?.State == Connection.ConnectionState.Opened));
+                Assert.Equal("Remote-" + port, StartTests.OnAppThread(app, w => client.Client.CurrentClientLink.Room.Id));
+                Assert.Single(StartTests.OnAppThread(app, w => server.Server.Connections.ToArray()));
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+    }
+
+    [Collection("engine start")]
     public class ServerManagerTests
     {
         // The server lets go of an ENet socket once it is disposed, so the next channel makes a
