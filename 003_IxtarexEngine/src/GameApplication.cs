@@ -42,18 +42,29 @@ namespace Ixtarex.Engine
 			public int? Port;
 			public string UnixDomainSocketPath;
 			public bool Tunneling;
+			public bool Server;
 
 			public static Arguments Parse(string[] args)
 			{
 				var result = new Arguments { BaseFolder = args.Length > 0 ? args[0] : "." };
+				System.Reflection.FieldInfo cut = null;
 				foreach(var arg in args.Skip(1).Where(a => a.Length != 0))
 				{
 					var equals = arg.IndexOf('=');
 					var key = (equals < 0 ? arg : arg.Substring(0, equals)).TrimStart('-');
 					var value = equals < 0 ? null : arg.Substring(equals + 1);
 					var field = typeof(Arguments).GetFields().FirstOrDefault(f => string.Equals(f.Name, key, StringComparison.OrdinalIgnoreCase));
+					// The launcher splits its extra on ':', so a value that holds one (a URL, a
+					// credential) arrives cut: a word that names no argument, after a Key=Value
+					// word, is the rest of that value.
+					if(field == null && cut != null)
+					{
+						cut.SetValue(result, cut.GetValue(result) + ":" + arg);
+						continue;
+					}
 					if(field == null)
 						throw new ArgumentException(string.Format("Unknown argument '{0}'.", arg));
+					cut = value != null && field.FieldType == typeof(string) ? field : null;
 					var type = Nullable.GetUnderlyingType(field.FieldType) ?? field.FieldType;
 					if(type == typeof(bool))
 						field.SetValue(result, value == null || bool.Parse(value));

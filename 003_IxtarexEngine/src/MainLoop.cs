@@ -97,9 +97,17 @@ namespace Ixtarex.Engine
 
 			GameApplication.LoadingThreadPool = new Util.ThreadPool(GameApplication.ThreadPoolSize);
 
-			var world = new World(headless: app.Args.Headless);
+			// With the server switch the main world is the server's, which the local server's
+			// clients join (ServerManager.AddClientAsync takes the first world); without it the
+			// program is the game's client.
+			var world = new World(headless: app.Args.Headless, server: app.Args.Server);
 			app.Worlds.Add(world);
 			app.World = world;
+			if(app.Args.Server)
+			{
+				ServerManager.StartServer();
+				Log.Info(string.Format("Server listening on port {0}", ServerManager.Port), "MainLoop");
+			}
 			Log.Info(string.Format("World made: {0}", string.Join(", ", world.Root.AllChildren.SelectMany(o => o.Components).Select(c => c.Name))), "MainLoop");
 			// Each object the level made: its path, its components and whether it started.
 			world.LoadedScene += (s, e) => Log.Info(string.Format("Level {0} loaded: {1}", world.CurrentLevelPath,
@@ -157,6 +165,8 @@ namespace Ixtarex.Engine
 					Log.Info(string.Format("{0} frames, {1}", frame, world.PlayMode), "MainLoop");
 			}
 
+			if(app.Args.Server)
+				ServerManager.StopServer();
 			foreach(var w in app.Worlds.ToList())
 			{
 				app.Worlds.Remove(w);
