@@ -113,6 +113,16 @@ namespace Ixtarex.Engine
 			world.LoadedScene += (s, e) => Log.Info(string.Format("Level {0} loaded: {1}", world.CurrentLevelPath,
 				string.Join(", ", world.Root.Children.Where(o => !o.KeepOnLoad).SelectMany(o => o.AllChildren)
 					.Select(o => o.Path + string.Concat(o.Components.Select(c => " +" + c.Name)) + (o.GetStatus(GameObject.StatusFlags.Started) ? " (started)" : "")))), "MainLoop");
+			// A server's connections as they open, a client's to its server as it ends.
+			if(world.Server != null)
+				world.Server.ConnectionOpened += (s, c) => Log.Info(string.Format("Connection opened for {0} ({1})", c.FedId, c.Credential), "MainLoop");
+			world.LoadedScene += (s, e) =>
+			{
+				if(world.Client == null || !world.Client.Enabled)
+					return;
+				world.Client.Connected += (c, a) => Log.Info(string.Format("Connected to {0} as {1}", world.Client.CurrentClientLink.Connection.RemoteEndPoint, world.Authentication.FedId), "MainLoop");
+				world.Client.ConnectionFailed += (c, x) => Log.Error("Connection failed", "MainLoop", null, x);
+			};
 			// The named level, else the game definition's first; with neither the world keeps
 			// only its scene components. A level that can't be found leaves the program running.
 			var levels = app.GameDefinition.GetComponent<LevelsComponent>().Levels;
