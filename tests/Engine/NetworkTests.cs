@@ -358,6 +358,52 @@ namespace Ixtarex.Tests.Engine
     [Collection("engine start")]
     public class ServerManagerTests
     {
+        // The server switch makes the main world the local server's; the command line's
+        // environment switcher and super credential, each cut at its ':' by the launcher, let a
+        // client world through the handshake there.
+        [Fact]
+        public void TheServerSwitchHostsTheMainWorld()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var level = Path.Combine(dir, "Match.level");
+            File.WriteAllText(level, @"{
+                '$type': 'Ixtarex.Engine.GameObject',
+                'Level Components': {
+                    '$type': 'Ixtarex.Engine.GameObject',
+                    'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent', 'Links': [{ '$type': 'Ixtarex.Engine.ClientLink', 'Id': 'main' }], 'DefaultServerId': 'main', 'AutoConnect': true },
+                    'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
+                    'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
+                    'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
+                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
+                }
+            }".Replace('\'', '"').Replace("DIR", dir));
+            using var standIn = new StandIn();
+            var app = StartTests.Start("headless:server:port=" + port + ":level=" + level + ":environmentSwitcherUrl=" + standIn.Server.Url + ":superCredential=anonymous:game-server:superPassword=server-secret");
+            try
+            {
+                Assert.Equal(port, ServerManager.Port);
+                Assert.Equal(standIn.Server.Url, app.Args.EnvironmentSwitcherUrl);
+                app.Args.ClientMode = ClientComponent.ClientMode.Remote;
+                app.Args.RemoteIp = "127.0.0.1";
+                var client = StartTests.OnAppThread(app, w => new World(true, true, false));
+                StartTests.OnAppThread(app, w => { app.Worlds.Add(client); client.LoadLevel(LevelArguments.FromFile(level)); return 0; });
+                StartTests.Until(() => StartTests.OnAppThread(app, w => client.Client?.CurrentClientLink?.Connection?.State == Connection.ConnectionState.Opened));
+                // The main world took the connection and synchronizes as its server.
+                Assert.Single(StartTests.OnAppThread(app, w => w.Server.Connections.ToArray()));
+                Assert.True(StartTests.OnAppThread(app, w => w.Synchronization.IsServer && w.Synchronization.IsConnected));
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+
         // The server lets go of an ENet socket once it is disposed, so the next channel makes a
         // new one.
         [Fact]
