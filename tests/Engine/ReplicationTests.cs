@@ -268,6 +268,8 @@ namespace Ixtarex.Tests.Engine
                 var link = new ClientLink(client.Client, "main");
                 link.Settings.ClientMode = ClientComponent.ClientMode.Embedded;
                 link.Settings.MaxConnections = 4;
+                // As the client does for the links of its template.
+                link.SaveSettings();
                 client.Client.Links.Add(link);
                 client.Client.CurrentServerId = "main";
                 return client.Client.Connect(link, CancellationToken.None);
@@ -483,6 +485,8 @@ namespace Ixtarex.Tests.Engine
             authentication.WillLinkAccount += (_, saved) => saved.SetResult(true);
             Assert.True(await On(client, () => authentication.LinkAnonymousSession(code.Code, default)));
             Assert.Equal((string)eve.FedId, "fed_id:" + standIn.Server.AccountsByCredential[(string)authentication.AnonymousCredential].FedId);
+            StartTests.Until(() => On(client, () => authentication.Session.IsOpen));
+            Assert.Equal((string)eve.FedId, On(client, () => (string)authentication.Session.FedId));
         }
     }
 }
