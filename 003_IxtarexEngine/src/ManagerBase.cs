@@ -128,6 +128,23 @@ namespace Ixtarex.Engine
 			return userObject;
 		}
 
+		/// <summary>
+		/// On a server slave, a user object the server made under this manager arrives by its path
+		/// with its synced members: it is made here too, from the same template and under the same name.
+		/// </summary>
+		internal GameObject CreateSyncedUserObject(string path)
+		{
+			if (UserObjectTemplate == null || !path.StartsWith(GameObject.Path + "/"))
+				return null;
+
+			var b = ManagerRoot;
+			if (!path.StartsWith(b.Path + "/"))
+				return null;
+
+			var name = path.Substring(b.Path.Length + 1).Split('/')[0];
+			return b.GetChildByName(name, false) ?? b.AddGameObjectFromFile(UserObjectTemplate, name);
+		}
+
 		#endregion
 
 		#region Managing

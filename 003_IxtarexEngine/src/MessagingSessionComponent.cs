@@ -134,6 +134,9 @@ namespace Ixtarex.Engine
         [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
         protected virtual void InitServerReceivers()
         {
+            if (this.RemoteCall().CheckAndInvoke())
+                return;
+
             foreach (var pair in handlers)
             {
                 MoreAsync.FireAndForgetTask(pair.Value.InitMessageReceiver(CancellationToken));                        

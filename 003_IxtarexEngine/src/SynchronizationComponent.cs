@@ -500,6 +500,12 @@ namespace Ixtarex.Engine
                 var value = stream.Read(typeof(object), attribute.Bits);
 
                 var gameObject = GetGameObjectByNetworkId(id) ?? new BitStream.UnresolvedGameObject(World, path).Resolve() as GameObject;
+                // A user object that a manager made on the server is made here by the same manager.
+                if (gameObject == null && IsServerSlave && !attribute.ClientOwner &&
+                    World.Root.AllComponents.OfType<ManagerBase>().ToArray().Any(m => m.CreateSyncedUserObject(path) != null))
+                {
+                    gameObject = new BitStream.UnresolvedGameObject(World, path).Resolve() as GameObject;
+                }
                 // Only the owning side's values are taken; a member whose object or component is
                 // not here is skipped.
                 if (gameObject == null || attribute.ClientOwner != IsServer)

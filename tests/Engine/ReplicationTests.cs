@@ -12,6 +12,7 @@ using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.OnlinePlatform.Lobby;
 using Ixtarex.Tests.Online;
+using Ixtarex.Util;
 using XaLaunchANMP;
 using Xunit;
 
@@ -181,6 +182,26 @@ namespace Ixtarex.Tests.Engine
             if (this.RemoteCall().CheckAndInvoke(who, points))
                 return;
             Hits += who + " " + points;
+        }
+    }
+
+    // The game's messaging session on the server: the messages fetched for the player are
+    // processed, then deleted.
+    public class GameMessaging : MessagingSessionComponent
+    {
+        public readonly List<string> Processed = new List<string>();
+
+        protected override void Init()
+        {
+            base.Init();
+            if (World.IsServer())
+            {
+                GetTransport(MessagingTransportType.inbox).MessageReceived += (_, messages) =>
+                {
+                    Processed.AddRange(messages.Select(m => m.Message));
+                    ConfirmProcessed(CancellationToken).FireAndForgetTask();
+                };
+            }
         }
     }
 
@@ -454,19 +475,25 @@ namespace Ixtarex.Tests.Engine
             Assert.StartsWith("0:5 ", board.Commands);
         }
 
-        // The server's messaging manager gives the connection its messaging session, whose
-        // transport posts as the player.
+        // The server's messaging manager gives the connection its messaging session; the client's
+        // copy has the server fetch the player's messages, which the game processes and deletes, and
+        // its transport posts as the player.
         [Fact]
-        public async Task TheServerGivesAConnectionItsMessagingSession()
+        public async Task TheServerFetchesDeletesAndPostsAConnectionsMessages()
         {
             var user = Path.Combine(dir, "Messaging.tx");
-            File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'AlertsComponent': { '$type': 'Ixtarex.Engine.AlertsComponent' }, 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' } }".Replace('\'', '"'));
+            File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'AlertsComponent': { '$type': 'Ixtarex.Engine.AlertsComponent' }, 'MessagingSessionComponent': { '$type': 'Ixtarex.Tests.Engine.GameMessaging' } }".Replace('\'', '"'));
             await Connect("'MessagingManager': { '$type': 'Ixtarex.Engine.MessagingManager', 'UserObjectTemplate': '" + user + "' }");
             var fedId = On(client, () => client.Authentication.FedId);
-            MessagingSessionComponent messaging = null;
-            StartTests.Until(() => (messaging = On(server, () => server.Messaging.GetUserComponent<MessagingSessionComponent>(fedId))) != null);
+            GameMessaging messaging = null;
+            StartTests.Until(() => (messaging = On(server, () => server.Messaging.GetUserComponent<GameMessaging>(fedId))) != null);
 
             var ben = await standIn.SignIn("ben");
+            await ben.GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox").PostMessage(fedId, "hello", alertKairos: true);
+            StartTests.Until(() => On(server, () => messaging.Processed.Contains("hello")));
+            var mine = On(client, () => client.Authentication.Session).GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox");
+            StartTests.Until(() => mine.RetrieveMessages(default).Result.Messages.Count == 0);
+
             await On(server, () => messaging.GetTransport(MessagingTransportType.inbox).PostMessage(ben.FedId, "hello ben"));
             var inbox = await ben.GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox").RetrieveMessages(default);
             Assert.Equal("hello ben", Assert.Single(inbox.Messages).Message);
