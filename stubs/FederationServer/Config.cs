@@ -1,5 +1,7 @@
 // Stand-in for the environment switcher and the discovery service: datacenters, a datacenter's
-// service addresses and "locate/{service}". Every address is this server's own.
+// service addresses and "locate/{service}". Every address is this server's own. A client whose
+// version (the third field of the client id in the path) is below MinimumVersion is refused with 403.
+using System;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 
@@ -18,6 +20,9 @@ namespace FederationServer
         /// <summary>Services reached through the configuration itself rather than through locate.</summary>
         public static readonly string[] DirectServices = { "pandora", "game_portal", "ads_agency", "marketing_site", "ecomm_api_root", "crm_iap", "etsv2" };
 
+        /// <summary>The lowest client version served; lower versions are refused (none by default).</summary>
+        public Version MinimumVersion;
+
         public Config(Server server)
         {
             this.server = server;
@@ -30,6 +35,10 @@ namespace FederationServer
             if (call.Path[0] == "locate" && call.Path.Length == 2)
             {
                 call.Reply(200, call.Path[1] == "lobby" ? $"127.0.0.1:{server.Lobby.Port}" : root, "text/plain");
+            }
+            else if (call.Path[0] == "config" && !Serves(call.Path))
+            {
+                call.Error(403, "upgrade required");
             }
             else if (call.Path.Length == 3 && call.Path[2] == "datacenters")
             {
@@ -52,6 +61,13 @@ namespace FederationServer
             }
             else
                 call.Error(404, "unknown configuration path");
+        }
+
+        /// <summary>Whether the client id of a path "config/{client id}/..." has a version served here.</summary>
+        bool Serves(string[] path)
+        {
+            var fields = path.Length > 1 ? path[1].Split(':') : new string[0];
+            return MinimumVersion == null || (fields.Length > 2 && Version.TryParse(fields[2], out var version) && version >= MinimumVersion);
         }
     }
 }

@@ -188,6 +188,26 @@ namespace Ixtarex.Tests.Engine
             Assert.False(upgrade);
         }
 
+        // The environment switcher refuses a client below its minimum version: the client is told
+        // to upgrade and makes no more requests.
+        [Fact]
+        public async Task E17_AClientBelowTheMinimumVersionIsToldToUpgrade()
+        {
+            standIn.Server.Config.MinimumVersion = new Version(1, 1);
+            Server(Scene<ClientComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            var upgrade = false;
+            OnServer(w => { w.AddHandler<ClientLink.EventArgs>(ClientLink.UpgradeRequired, (_, e) => upgrade = true); return 0; });
+
+            Assert.IsType<UpgradeRequiredException>((await Call(() => authentication.OpenAnonymousSession(default))).Exception);
+            Assert.True(upgrade);
+            Assert.True(authentication.IsUpgradeRequired);
+            standIn.Server.Config.MinimumVersion = null;
+            Assert.False(await Call(() => authentication.OpenAnonymousSession(default)));
+        }
+
         [Fact]
         public async Task E8_SetLanguageWithASessionOpenStoresItInTheOnlineProfile()
         {
