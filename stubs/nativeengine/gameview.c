@@ -1,6 +1,7 @@
 /* Stand-in for the native engine's GameView_* functions (GameView.2.cs): a view on the stand-in's
- * 1280x720 screen. Rendering draws nothing: it calls the camera's world back at the start and end
- * of each rendering layer its shown components use, lowest layer first. */
+ * screen, 1280x720 until the host reports its surface at another size (Screen_SetSize). Rendering
+ * draws nothing: it calls the camera's world back at the start and end of each rendering layer its
+ * shown components use, lowest layer first. */
 #include <stdlib.h>
 #include "nativeengine.h"
 
@@ -21,10 +22,25 @@ game_view *GameView_Construct(void *hwnd, bool8 main, bool8 editorView)
 
 void GameView_Destruct(game_view *self) { free(self); }
 
+static int screen_width = 1280, screen_height = 720;
+
+/* Called by the host when its surface changes size. */
+void Screen_SetSize(int width, int height)
+{
+	screen_width = width;
+	screen_height = height;
+}
+
+void Screen_GetSize(int *width, int *height)
+{
+	*width = screen_width;
+	*height = screen_height;
+}
+
 void GameView_GetSize(game_view *self, float *ret)
 {
-	ret[0] = 1280;
-	ret[1] = 720;
+	ret[0] = screen_width;
+	ret[1] = screen_height;
 }
 
 /* The main view's id is zero, as World.OnBeginRender expects. */

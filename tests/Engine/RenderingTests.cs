@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Threading;
 using Android.Content;
 using Android.OS;
@@ -21,6 +23,7 @@ namespace Ixtarex.Tests.Engine
         {
             public readonly string Dir = Path.Combine(Path.GetTempPath(), "rendering-" + Guid.NewGuid().ToString("N"));
             public readonly GameApplication App;
+            public readonly XamarinMainActivity Activity = new XamarinMainActivity { Intent = new Intent() };
 
             public Program()
             {
@@ -45,9 +48,8 @@ namespace Ixtarex.Tests.Engine
                     }
                 }".Replace('\'', '"'));
                 var before = GameApplication.Instance;
-                var intent = new Intent();
-                intent.PutExtra("phantomArgs", "level=" + level);
-                new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
+                Activity.Intent.PutExtra("phantomArgs", "level=" + level);
+                Activity.OnCreate(new Bundle());
                 Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
                 App = GameApplication.Instance;
                 Until(() => Run(w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
@@ -183,6 +185,44 @@ namespace Ixtarex.Tests.Engine
                 Near(Quaternion.FromAngleAxis(Angle.FromDegrees(90), Vector3.Front) * Vector3.Up, label.Up);
                 watcher.Destroy();
                 label.Destroy();
+                return 0;
+            });
+        }
+
+        // The stand-in's game object handle points at its scene node, so a component's own node
+        // reads back through it.
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void GameObject_GetWorldRotation_private(ref IntPtr node, out Quaternion rotation);
+
+        [Fact]
+        public void BillboardsTurnAgainstTheCameraFreelyOrUprightOnly()
+        {
+            program.Run(world =>
+            {
+                world.Root.AddGameObject(name: "Free", position: new Vector3(3, 0, 0)).AddComponent<BillboardComponent>();
+                world.Root.AddGameObject(name: "Upright", position: new Vector3(-3, 0, 0)).AddComponent<BillboardComponent>().Type = BillboardComponent.TypeEnum.UpOnly;
+                world.MainCamera.LookAt(new Vector3(0, -5, 0), Vector3.Up);
+                return 0;
+            });
+            program.Frames(2);
+            program.Run(world =>
+            {
+                Func<string, Quaternion> turn = name =>
+                {
+                    var node = world.Root.GetChildByName(name).GetComponent<BillboardComponent>().SceneNode;
+                    GameObject_GetWorldRotation_private(ref node, out Quaternion rotation);
+                    return rotation;
+                };
+                // The billboard's front points back along the camera's front, its up along the
+                // camera's up; upright, along the world's up with its front level.
+                var camera = world.MainCamera.GameObject;
+                Near(-camera.Front, turn("Free") * Vector3.Front);
+                Near(camera.Up, turn("Free") * Vector3.Up);
+                Near(new Vector3(0, 0, 1), turn("Upright") * Vector3.Front);
+                Near(Vector3.Up, turn("Upright") * Vector3.Up);
+                camera.LocalRotation = Quaternion.Identity;
+                world.Root.GetChildByName("Free").Destroy();
+                world.Root.GetChildByName("Upright").Destroy();
                 return 0;
             });
         }
@@ -355,10 +395,17 @@ namespace Ixtarex.Tests.Engine
                 passes = lastFrame();
                 Assert.Equal(new[] { 640, 640 }, new[] { passes[0].Item2.Width, passes[0].Item3.Width });
                 Assert.Equal(360, passes[0].Item2.Height);
+
+                // And the view, when the host's surface changes size.
+                PostProcessManager.RenderTargetSizeScale = 1;
+                program.Activity.OnSurfaceChanged(1920, 1080);
+                passes = lastFrame();
+                Assert.Equal(new[] { 1920, 1080 }, new[] { passes[0].Item2.Width, passes[0].Item3.Height });
             }
             finally
             {
                 PostProcessManager.RenderTargetSizeScale = 1;
+                program.Activity.OnSurfaceChanged(1280, 720);
                 program.Run(world =>
                 {
                     world.Root.GetChildByName("Chain").Destroy();
@@ -366,6 +413,156 @@ namespace Ixtarex.Tests.Engine
                     return 0;
                 });
             }
+        }
+
+        // A component's own material; the material stand-in keeps the parameters set on it.
+        static Material MaterialOf(object component, string field)
+        {
+            return (Material)component.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(component);
+        }
+
+        [Fact]
+        public void ToneMapTakesItsBloomExposureAndColourCorrection()
+        {
+            var toneMap = program.Run(world =>
+            {
+                var lens = world.Root.AddGameObject(name: "Lens");
+                lens.AddComponent<BloomComponent>().Intensity = 0.25f;
+                lens.AddComponent<ExposureComponent>().Compensation = 1;
+                var component = lens.AddComponent<ToneMap>();
+                component.ColorCorrectBlackPoint = new Vector3(0.25f, 0.5f, 0);
+                ToneMap.BasicExposure = true;
+                ToneMap.BasicExposureValue = 3;
+                return component;
+            });
+            try
+            {
+                program.Frames(2);
+                program.Run(world =>
+                {
+                    var material = MaterialOf(toneMap, "tonemapMaterial");
+                    Assert.Equal("Hable", material.CurrentTechnique);
+                    Assert.True(material.TechniqueModifiers["BasicExposure"].Enabled);
+                    Assert.Equal(3f, material.GetParameter("basicExposureValue").GetVector4().X);
+                    // One blur texture for each of the bloom's five levels.
+                    Assert.False(material.TechniqueModifiers["NoBloom"].Enabled);
+                    Assert.Equal(0.25f, material.GetParameter("bloomIntensity").GetVector4().X);
+                    Assert.True(material.GetParameter("blur4").IsValid);
+                    Assert.False(material.GetParameter("blur5").IsValid);
+                    Assert.Equal(new Vector4(0.75f, 0.5f, 1, 0), material.GetParameter("colorCorrectScale").GetVector4());
+                    ToneMap.BasicExposure = false;
+                    toneMap.BloomComponent.Enabled = false;
+                    return 0;
+                });
+                program.Frames(2);
+                program.Run(world =>
+                {
+                    // The exposure pass's values go to the global parameters instead.
+                    var material = MaterialOf(toneMap, "tonemapMaterial");
+                    Assert.False(material.TechniqueModifiers["BasicExposure"].Enabled);
+                    Assert.Equal(2f, Material.GetGlobalParameter("exposureCompensation").GetVector4().X);
+                    Assert.True(Material.GetGlobalParameter("exposureTexture").IsValid);
+                    Assert.True(material.TechniqueModifiers["NoBloom"].Enabled);
+                    Assert.Equal(0f, material.GetParameter("dirtLensIntensity").GetVector4().X);
+                    return 0;
+                });
+            }
+            finally
+            {
+                ToneMap.BasicExposure = false;
+                program.Run(world => { world.Root.GetChildByName("Lens").Destroy(); return 0; });
+            }
+        }
+
+        [Fact]
+        public void PostProcessesAndFogSetTheirMaterialsParameters()
+        {
+            var file = Path.Combine(program.Dir, "Grade.16f");
+            var passes = program.Run(world =>
+            {
+                using (var texture = Texture2D.FromGenerator(4, 4, (x, y) => new Color(x / 4f, y / 4f, 0, 1), PixelFormat.RGBA16F))
+                    texture.Save(file);
+                var grade = world.Root.AddGameObject(name: "Grade");
+                // A colour table without a texture is left out; the one with a texture is used as it is.
+                grade.AddComponent<ColorTableComponent>();
+                var table = grade.AddComponent<ColorTableComponent>();
+                table.TextureFileName = file;
+                var blend = grade.AddComponent<BlendPostProcess>();
+                blend.Texture = table.Texture;
+                var fog = grade.AddComponent<FogComponent>();
+                fog.NearDistance = 10;
+                fog.Intensity = 0.5f;
+                return new Component[] {
+                    grade.AddComponent<ColorTablePostProcessComponent>(), blend, grade.AddComponent<IronSightDOFPostProcess>(),
+                    world.Root.GetChildByName("Effects").GetComponent<SaturationPostProcess>() };
+            });
+            program.Frames(2);
+            program.Run(world =>
+            {
+                var colorTable = MaterialOf(passes[0], "colorTableMaterial");
+                Assert.Equal(1f, colorTable.GetParameter("amount").GetVector4().X);
+                Assert.True(colorTable.GetParameter("texture1").IsValid);
+                var blend = MaterialOf(passes[1], "material");
+                Assert.Equal("Premultiplied", blend.CurrentTechnique);
+                Assert.True(blend.GetParameter("texture1").IsValid);
+                var dof = MaterialOf(passes[2], "material");
+                Assert.Equal(new[] { 1f, 0.5f }, new[] { dof.GetParameter("Intensity").GetVector4().X, dof.GetParameter("MaxDistance").GetVector4().X });
+                Assert.Equal(0.5f, MaterialOf(passes[3], "material").GetParameter("saturation").GetVector4().X);
+
+                Assert.Equal(10f, Material.GetGlobalParameter("fogNearDistance").GetVector4().X);
+                Assert.Equal(0.5f, Material.GetGlobalParameter("fogIntensity").GetVector4().X);
+                Assert.True(Material.GetGlobalParameter("gameTime").GetVector4().X > 0);
+                Assert.True(Material.GetGlobalParameter("divergingMapTexture").IsValid);
+                world.Root.GetChildByName("Grade").Destroy();
+                return 0;
+            });
+        }
+
+        [Fact]
+        public void OpacityRayCastFadesItsObjectInWhileSeenAndOutBehindACollider()
+        {
+            Func<OpacityRayCastComponent, float> opacity = fader => program.Run(w =>
+                fader.GameObject.GetComponent<MeshComponent>().Materials.Single().GetParameter("Opacity").GetVector4().X);
+            var ghost = program.Run(world =>
+            {
+                OpacityRayCastComponent first = null;
+                foreach (var x in new[] { 0f, 2f })
+                {
+                    var o = world.Root.AddGameObject(name: "Ghost" + x, position: new Vector3(x, 0, 0));
+                    o.AddComponent<MeshComponent>().AddPart<ColoredVertex>(PrimitiveType.TriangleList, 3, 0, Material.FromFile("Ghost.bdae"));
+                    var fader = o.AddComponent<OpacityRayCastComponent>();
+                    fader.TransitionSpeed = 1;
+                    first = first ?? fader;
+                }
+                return first;
+            });
+            program.Frames(2);
+            program.Run(world =>
+            {
+                // Each step is the frame's time × speed × the faders started (two) / 8.
+                var material = ghost.GameObject.GetComponent<MeshComponent>().Materials.Single();
+                Assert.False(material.DepthTestEnabled);
+                var before = material.GetParameter("Opacity").GetVector4().X;
+                ghost.setOpacity(world.MainCamera);
+                Assert.True(world.DeltaTime.Seconds > 0);
+                Near(world.DeltaTime.Seconds * 2 / 8, material.GetParameter("Opacity").GetVector4().X - before, 1e-6f);
+                ghost.TransitionSpeed = 100;
+                return 0;
+            });
+            Program.Until(() => opacity(ghost) == 1);
+            program.Run(world =>
+            {
+                var wall = world.Root.AddGameObject(name: "Wall", position: new Vector3(0, 0, 5));
+                wall.AddComponent<SphereMeshComponent>();
+                return wall.AddComponent<LegacyMeshColliderComponent>();
+            });
+            Program.Until(() => opacity(ghost) == 0);
+            program.Run(world =>
+            {
+                foreach (var name in new[] { "Wall", "Ghost0", "Ghost2" })
+                    world.Root.GetChildByName(name).Destroy();
+                return 0;
+            });
         }
 
         [Fact]
