@@ -192,7 +192,10 @@ namespace Ixtarex.Engine
             {
                 // If we are using deferred, then we need at least one post process
                 // so that the screen target is properly resolved, and not the back buffer.
-                filtered.Add(passThrough ?? (passThrough = new PassThroughPostProcess()));
+                // A component is built for an owner: the pass-through has the world's root,
+                // without being one of its components.
+                filtered.Add(passThrough ?? (passThrough = (PassThroughPostProcess)ComponentAssemblies.CreateInstance(
+                    GameApplication.Instance.World.Root, typeof(PassThroughPostProcess), false, new object[0])));
             }
 
             // Creates at least RenderTargetCount targets, and more when a process needs more

@@ -565,6 +565,43 @@ namespace Ixtarex.Tests.Engine
             });
         }
 
+        // A deferred renderer of the test; its layer is not drawn, so its compositor is not asked for.
+        public class DeferredRenderer : Component, IDeferredRenderer
+        {
+            public PixelFormat[] Formats => new[] { PixelFormat.RGBA8 };
+            public IPostProcess Compositor => null;
+        }
+
+        [Fact]
+        public void DeferredRenderingWithoutPostProcessesResolvesThroughOnePassThrough()
+        {
+            // The pass-through's material listens for its file's changes.
+            var field = typeof(GameApplication).GetField("DataChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<int> listeners = () => program.Run(w => ((Delegate)field.GetValue(program.App)).GetInvocationList().Length);
+            var before = listeners();
+            program.Run(world =>
+            {
+                world.Root.GetChildByName("Effects").GetComponent<SaturationPostProcess>().Saturation = 1;
+                return world.Root.AddGameObject(name: "Deferred").AddComponent<DeferredRenderer>();
+            });
+            try
+            {
+                program.Frames(2);
+                Assert.Equal(before + 1, listeners());
+                program.Frames(5);
+                Assert.Equal(before + 1, listeners());
+            }
+            finally
+            {
+                program.Run(world =>
+                {
+                    world.Root.GetChildByName("Deferred").Destroy();
+                    world.Root.GetChildByName("Effects").GetComponent<SaturationPostProcess>().Saturation = 0.5f;
+                    return 0;
+                });
+            }
+        }
+
         [Fact]
         public void LightManagerWritesTheSelectedLightToTheGlobalParameters()
         {
