@@ -229,6 +229,31 @@ namespace Ixtarex.Tests.Engine
         }
     
         [Fact]
+        public void LightmapsOfTheMappingFileBesideTheLevelAreLoadedForItsMeshes()
+        {
+            // The "LMMI" mapping: the rock's part lit by lightmap 0, a mesh the level no longer
+            // holds by lightmap 1.
+            var baked = Path.Combine(dir, "Test.LightmapComponent");
+            using (var writer = new BinaryWriter(File.Create(baked)))
+            {
+                writer.Write(FileUtils.FourCC("LMMI")); writer.Write(1); writer.Write(2);
+                writer.Write("Rock/SphereMeshComponent"); writer.Write(1); writer.Write(1); writer.Write(0); writer.Write(0); writer.Write(117);
+                writer.Write("Gone/Mesh"); writer.Write(1); writer.Write(1); writer.Write(1); writer.Write(0); writer.Write(4);
+            }
+            foreach (var map in new[] { "_0.tga", "_0.dirirr.tga", "_1.tga" })
+                File.WriteAllText(baked + map, "");
+            Play(@"'Lighting': { '$type': 'Ixtarex.Engine.GameObject', 'LightmapComponent': { '$type': 'Ixtarex.Engine.LightmapComponent' } },
+                'Rock': { '$type': 'Ixtarex.Engine.GameObject', 'SphereMeshComponent': { '$type': 'Ixtarex.Engine.SphereMeshComponent' } }",
+                app => OnAppThread(app, world =>
+            {
+                using (var irradiance = Texture.FromName(baked + "_0.tga"))
+                    Assert.NotNull(irradiance);
+                Assert.Null(Texture.FromName(baked + "_1.tga"));
+                return 0;
+            }), "");
+        }
+
+        [Fact]
         public void CullingGridBucketsByFlooredCellsAndRebucketsOnResize()
         {
             var grid = new CullingGrid(10, o => new Vector2(o.Position.X, o.Position.Z));

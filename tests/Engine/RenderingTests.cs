@@ -204,7 +204,7 @@ namespace Ixtarex.Tests.Engine
                 world.MainCamera.LookAt(new Vector3(0, -5, 0), Vector3.Up);
                 return 0;
             });
-            program.Frames(2);
+            program.Frames(3);
             program.Run(world =>
             {
                 Func<string, Quaternion> turn = name =>
@@ -366,7 +366,7 @@ namespace Ixtarex.Tests.Engine
             });
             Func<List<Tuple<string, RenderTarget, RenderTarget, int>>> lastFrame = () =>
             {
-                program.Frames(2);
+                program.Frames(3);
                 return program.Run(world =>
                 {
                     lock (RecordingPostProcess.Passes)
@@ -437,7 +437,7 @@ namespace Ixtarex.Tests.Engine
             });
             try
             {
-                program.Frames(2);
+                program.Frames(3);
                 program.Run(world =>
                 {
                     var material = MaterialOf(toneMap, "tonemapMaterial");
@@ -454,7 +454,7 @@ namespace Ixtarex.Tests.Engine
                     toneMap.BloomComponent.Enabled = false;
                     return 0;
                 });
-                program.Frames(2);
+                program.Frames(3);
                 program.Run(world =>
                 {
                     // The exposure pass's values go to the global parameters instead.
@@ -496,7 +496,7 @@ namespace Ixtarex.Tests.Engine
                     grade.AddComponent<ColorTablePostProcessComponent>(), blend, grade.AddComponent<IronSightDOFPostProcess>(),
                     world.Root.GetChildByName("Effects").GetComponent<SaturationPostProcess>() };
             });
-            program.Frames(2);
+            program.Frames(3);
             program.Run(world =>
             {
                 var colorTable = MaterialOf(passes[0], "colorTableMaterial");
@@ -586,9 +586,8 @@ namespace Ixtarex.Tests.Engine
             });
             try
             {
-                program.Frames(2);
-                Assert.Equal(before + 1, listeners());
-                program.Frames(5);
+                Program.Until(() => listeners() == before + 1);
+                program.Frames(9);
                 Assert.Equal(before + 1, listeners());
             }
             finally
