@@ -254,6 +254,19 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public void GridFieldTextOfTheLevelIsParsedWhenTheFieldIsCreated()
+        {
+            Play(@"'Grid': { '$type': 'Ixtarex.Engine.GameObject', 'GridOfInts': { '$type': 'Ixtarex.Tests.Engine.RenderingTests+GridOfInts',
+                    'SerializationData': '[GridFieldRLE (0, 0, 1, 0) Int32[5*1,6*1]]' } }",
+                app => OnAppThread(app, world =>
+            {
+                var grid = world.Root.GetChildByName("Grid").GetComponent<RenderingTests.GridOfInts>();
+                Assert.Equal(6, grid.GetValueAt(new Vector2(6, 0)));
+                return 0;
+            }));
+        }
+
+        [Fact]
         public void CullingGridBucketsByFlooredCellsAndRebucketsOnResize()
         {
             var grid = new CullingGrid(10, o => new Vector2(o.Position.X, o.Position.Z));
@@ -314,7 +327,9 @@ namespace Ixtarex.Tests.Engine
                 var part = world.Root.GetChildByName("Floor").AddComponent<MeshComponent>().AddPart<FloorVertex>(PrimitiveType.IndexedTriangleList, 4, 6, null);
                 part.SetVertices(new[] { new Vector3(-6, 0, -6), new Vector3(6, 0, -6), new Vector3(-6, 0, 6), new Vector3(6, 0, 6) }.Select(v => new FloorVertex { Position = v }).ToArray());
                 part.SetIndices(new[] { 0, 2, 1, 1, 2, 3 });
-                world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>().Bake();
+                var baker = world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>();
+                baker.Bake();
+                Assert.False(baker.IsDirty);
                 return 0;
             }), "");
 
@@ -322,6 +337,8 @@ namespace Ixtarex.Tests.Engine
             Play(level, app => OnAppThread(app, world =>
             {
                 var graph = world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>();
+                // Its nav mesh is not the one it was baked from.
+                Assert.True(graph.IsDirty);
                 float crouch = VisibilityGraphComponent.HeightCrouch, stand = VisibilityGraphComponent.HeightStandUp;
                 var hunters = new List<Vector3> { new Vector3(-6, stand, 0) };
                 graph.VisibleBy(hunters[0], out List<Vector3> seen);
