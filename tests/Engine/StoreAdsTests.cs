@@ -115,3 +115,143 @@ namespace Ixtarex.Tests.Engine
         }
     }
 }
+
+namespace Ixtarex.Tests.Engine
+{
+    // The store, ads and push on a device connected to its game server.
+    public partial class ConnectionTests
+    {
+        [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
+        static extern void IapStoreStandIn_SetPaid([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool paid);
+
+        // The player's CRM object (with the given components) on the device and on its game server,
+        // whose CRM manager makes it once the player's profile loads there; the device makes its
+        // own in the same place.
+        async Task<(T Device, T Server)> Crm<T>(string userComponents, Func<Session, Task> signedIn = null) where T : UserComponentBase
+        {
+            var crm = System.IO.Path.Combine(dir, "Crm.tx");
+            var profile = System.IO.Path.Combine(dir, "Profile.tx");
+            System.IO.File.WriteAllText(crm, "{ \"$type\": \"Ixtarex.Engine.GameObject\", " + userComponents + " }");
+            System.IO.File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(ServicesTests.GameProfile).FullName}\" }} }}");
+            await Connect($"'TemporaryCacheComponent': {{ '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }}, 'GameProfiles': {{ '$type': '{typeof(ServicesTests.GameProfiles).FullName}' }}, " +
+                $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}");
+            T Made(World world, GameObject parent, string template, string name, Session session)
+            {
+                var made = parent.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
+                made.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
+                made.FinishCreate();
+                return made.GetComponent<T>();
+            }
+            var device = On(client, () =>
+            {
+                var components = client.Root.GetChildByName("Level Components");
+                return Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
+            });
+            Session session = null;
+            StartTests.Until(() => (session = On(server, () => server.Server.Connections.Single().Session)) != null);
+            if (signedIn != null)
+                await signedIn(session);
+            On(server, () => Made(server, server.Root, profile, "profile", session));
+            // The program's main world plays its own level, so the device sends its remote calls.
+            var main = System.IO.Path.Combine(dir, "Main.level");
+            System.IO.File.WriteAllText(main, @"{ ""$type"": ""Ixtarex.Engine.GameObject"" }");
+            On(app.World, () => { app.World.LoadLevel(LevelArguments.FromFile(main)); return 0; });
+            StartTests.Until(() => On(app.World, () => app.World.IsRunning));
+            T onServer = null;
+            StartTests.Until(() => (onServer = On(server, () => server.CRM.GetUserComponent<T>(session.FedId))) != null && onServer.IsInitialized);
+            StartTests.Until(() => On(client, () => device.IsInitialized));
+            return (device, onServer);
+        }
+
+        // With the IAP check set, the device checks its app receipt before its handshake, and its
+        // game server admits it only once the receipt's server has marked the installation
+        // verified; each mark serves one handshake.
+        [Fact]
+        public async Task E21_WithTheIapCheckTheServerAdmitsOnlyAnInstallationVerifiedByItsReceipt()
+        {
+            Load();
+            app.Args.PerformIapCheck = true;
+            try
+            {
+                async Task<Connection.ConnectionState?> Link(string id)
+                {
+                    var link = On(client, () => new ClientLink(client.Client, id));
+                    link.Settings.ClientMode = ClientComponent.ClientMode.Embedded;
+                    // A refused handshake is not answered: the device gives up after this long.
+                    link.Settings.DefaultControlRequestTimeout = 5000;
+                    await On(client, () => { client.Client.Links.Add(link); client.Client.CurrentServerId = id; return client.Client.Connect(link, default); });
+                    return link.Connection?.State;
+                }
+                Assert.NotEqual(Connection.ConnectionState.Opened, await Link("first"));
+                var storage = On(client, () => client.Authentication.Session).GetService<StorageService>();
+                await storage.SetProfileField("install_verified_status", "{ \"result\": 1 }", default);
+                Assert.Equal(Connection.ConnectionState.Opened, await Link("second"));
+                await Assert.ThrowsAsync<OnlineRequestFailedException>(() => storage.GetProfileField("install_verified_status", default));
+            }
+            finally
+            {
+                app.Args.PerformIapCheck = false;
+            }
+        }
+
+        // The store's own server puts the purchase into the player's "inventory" section; the
+        // game server's diff of that section is what the device is granted.
+        [Fact]
+        public async Task E21_APaidPurchaseGrantsWhatTheServersProfileGained()
+        {
+            // The player owns one gem when the game server loads their store.
+            IapStoreComponent.InventorySection section = null;
+            Session player = null;
+            var (store, _) = await Crm<IapStoreComponent>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'PopUpsComponent': { '$type': 'Ixtarex.Engine.PopUpsComponent' }, 'IapStoreComponent': { '$type': 'Ixtarex.Engine.IapStoreComponent' }".Replace('\'', '"'),
+                session =>
+                {
+                    player = session;
+                    section = session.GetService<StorageService>().GetProfile().GetProfileSection<IapStoreComponent.InventorySection>("inventory");
+                    section.JsonProfile["gem"] = 1;
+                    return section.Save(default);
+                });
+            var granted = new System.Collections.Concurrent.ConcurrentQueue<IapStoreComponent.PurchaseCompletedArgs>();
+            store.PurchaseCompleted += (_, e) => granted.Enqueue(e);
+            var profile = On(server, () => server.Profile.GetUserComponent<ServicesTests.GameProfile>(player.FedId));
+            StartTests.Until(() => On(server, () => profile.CrmStandardData.Inventory.TryGetValue("gem", out var gems) && gems == 1));
+            section.JsonProfile["gem"] = 6;
+            await section.Save(default);
+
+            IapStoreStandIn_SetPaid(true);
+            try
+            {
+                await On(client, () => store.BuyItem("gems_pack_1", default));
+            }
+            finally
+            {
+                IapStoreStandIn_SetPaid(false);
+            }
+            StartTests.Until(() => granted.Any(e => !e.IsInit));
+            Assert.Equal(5, granted.Single(e => !e.IsInit).Diff["gem"]);
+        }
+
+        [Fact]
+        public async Task E19_ADeviceRegisteredForRemoteNotificationsGetsWhatTheServerSends()
+        {
+            var user = System.IO.Path.Combine(dir, "Messaging.tx");
+            System.IO.File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' },
+                'NotificationRegistrarComponent': { '$type': 'Ixtarex.Engine.NotificationRegistrarComponent' }, 'NotificationSenderComponent': { '$type': 'Ixtarex.Engine.NotificationSenderComponent' } }".Replace('\'', '"'));
+            var registrations = 0;
+            standIn.Server.Answered += call => { if (call.Path[0] == "transports") System.Threading.Interlocked.Increment(ref registrations); };
+            await Connect("'MessagingManager': { '$type': 'Ixtarex.Engine.MessagingManager', 'UserObjectTemplate': '" + user + "' }");
+            var me = On(client, () => client.Authentication.FedId);
+            // The device's notification component starts once it is linked to its game server.
+            var notifications = On(client, () => client.Root.AddComponent<NotificationComponent>());
+
+            await On(client, () => notifications.RegisterForRemoteNotificationsAsync(default));
+            var account = standIn.Server.AccountsByCredential[(string)On(client, () => client.Authentication.AnonymousCredential)];
+            StartTests.Until(() => registrations > 0 && standIn.Server.Messages.Endpoints.ContainsKey((account, "gcm")));
+            NotificationSenderComponent sender = null;
+            StartTests.Until(() => (sender = On(server, () => server.Messaging.GetUserComponent<NotificationSenderComponent>(me))) != null);
+            await On(server, () => sender.SendPushNotification(me, "come back"));
+            var messages = await On(client, () => client.Authentication.Session).GetService<MessagingService>().GetMessaging("gcm").RetrieveMessages(default);
+            Assert.Equal("come back", Assert.Single(messages.Messages).Message);
+            Assert.Equal(1, registrations);
+        }
+    }
+}
