@@ -12,6 +12,7 @@ using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.OnlinePlatform.Lobby;
 using Ixtarex.Tests.Online;
+using Ixtarex.Util;
 using XaLaunchANMP;
 using Xunit;
 
@@ -184,6 +185,26 @@ namespace Ixtarex.Tests.Engine
         }
     }
 
+    // The game's messaging session on the server: the messages fetched for the player are
+    // processed, then deleted.
+    public class GameMessaging : MessagingSessionComponent
+    {
+        public readonly List<string> Processed = new List<string>();
+
+        protected override void Init()
+        {
+            base.Init();
+            if (World.IsServer())
+            {
+                GetTransport(MessagingTransportType.inbox).MessageReceived += (_, messages) =>
+                {
+                    Processed.AddRange(messages.Select(m => m.Message));
+                    ConfirmProcessed(CancellationToken).FireAndForgetTask();
+                };
+            }
+        }
+    }
+
     // A client world of the started program connects in Embedded mode: it starts a server world
     // on the same level, whose embedded server it joins on 127.0.0.1; both sign in at the
     // federation stand-in.
@@ -268,6 +289,8 @@ namespace Ixtarex.Tests.Engine
                 var link = new ClientLink(client.Client, "main");
                 link.Settings.ClientMode = ClientComponent.ClientMode.Embedded;
                 link.Settings.MaxConnections = 4;
+                // As the client does for the links of its template.
+                link.SaveSettings();
                 client.Client.Links.Add(link);
                 client.Client.CurrentServerId = "main";
                 return client.Client.Connect(link, CancellationToken.None);
@@ -334,6 +357,21 @@ namespace Ixtarex.Tests.Engine
             Assert.NotEqual(matched.Id, launched.Id);
             await On(client, () => client.Client.FindRooms(quick, none));
             Assert.Equal(new[] { matched.Id, launched.Id }, quick.AvailableRooms.Select(r => r.Id));
+        }
+
+        // A quick-launched room's game runs on a game server (the embedded server's world), which
+        // the matchmaker's room names as its controller: the link connects on to it.
+        [Fact]
+        public async Task AQuickLaunchedLinkConnectsOnToItsRoomsGameServer()
+        {
+            await Connect();
+            standIn.Server.Lobby.GameServerPort = On(server, () => server.Server.GetEmbededServerPort());
+            var quick = On(client, () => new ClientLink(client.Client, "quick"));
+            quick.Settings.ClientMode = ClientComponent.ClientMode.QuickLaunch;
+            quick.Settings.ServerType = "arena";
+            On(client, () => { client.Client.Links.Add(quick); return 0; });
+            Assert.True(await On(client, () => client.Client.Connect(quick, CancellationToken.None)));
+            Assert.Equal(Connection.ConnectionState.Opened, On(client, () => quick.Connection.State));
         }
 
         // The embedded server's world answers discovery as a P2P host; the client joins the room it
@@ -452,19 +490,25 @@ namespace Ixtarex.Tests.Engine
             Assert.StartsWith("0:5 ", board.Commands);
         }
 
-        // The server's messaging manager gives the connection its messaging session, whose
-        // transport posts as the player.
+        // The server's messaging manager gives the connection its messaging session; the client's
+        // copy has the server fetch the player's messages, which the game processes and deletes, and
+        // its transport posts as the player.
         [Fact]
-        public async Task TheServerGivesAConnectionItsMessagingSession()
+        public async Task TheServerFetchesDeletesAndPostsAConnectionsMessages()
         {
             var user = Path.Combine(dir, "Messaging.tx");
-            File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'AlertsComponent': { '$type': 'Ixtarex.Engine.AlertsComponent' }, 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' } }".Replace('\'', '"'));
+            File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'AlertsComponent': { '$type': 'Ixtarex.Engine.AlertsComponent' }, 'MessagingSessionComponent': { '$type': 'Ixtarex.Tests.Engine.GameMessaging' } }".Replace('\'', '"'));
             await Connect("'MessagingManager': { '$type': 'Ixtarex.Engine.MessagingManager', 'UserObjectTemplate': '" + user + "' }");
             var fedId = On(client, () => client.Authentication.FedId);
-            MessagingSessionComponent messaging = null;
-            StartTests.Until(() => (messaging = On(server, () => server.Messaging.GetUserComponent<MessagingSessionComponent>(fedId))) != null);
+            GameMessaging messaging = null;
+            StartTests.Until(() => (messaging = On(server, () => server.Messaging.GetUserComponent<GameMessaging>(fedId))) != null);
 
             var ben = await standIn.SignIn("ben");
+            await ben.GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox").PostMessage(fedId, "hello", alertKairos: true);
+            StartTests.Until(() => On(server, () => messaging.Processed.Contains("hello")));
+            var mine = On(client, () => client.Authentication.Session).GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox");
+            StartTests.Until(() => mine.RetrieveMessages(default).Result.Messages.Count == 0);
+
             await On(server, () => messaging.GetTransport(MessagingTransportType.inbox).PostMessage(ben.FedId, "hello ben"));
             var inbox = await ben.GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox").RetrieveMessages(default);
             Assert.Equal("hello ben", Assert.Single(inbox.Messages).Message);
@@ -483,6 +527,8 @@ namespace Ixtarex.Tests.Engine
             authentication.WillLinkAccount += (_, saved) => saved.SetResult(true);
             Assert.True(await On(client, () => authentication.LinkAnonymousSession(code.Code, default)));
             Assert.Equal((string)eve.FedId, "fed_id:" + standIn.Server.AccountsByCredential[(string)authentication.AnonymousCredential].FedId);
+            StartTests.Until(() => On(client, () => authentication.Session.IsOpen));
+            Assert.Equal((string)eve.FedId, On(client, () => (string)authentication.Session.FedId));
         }
     }
 }
