@@ -355,7 +355,14 @@ namespace Ixtarex.Tests.Engine
             System.IO.File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' },
                 'NotificationRegistrarComponent': { '$type': 'Ixtarex.Engine.NotificationRegistrarComponent' }, 'NotificationSenderComponent': { '$type': 'Ixtarex.Engine.NotificationSenderComponent' } }".Replace('\'', '"'));
             var registrations = 0;
-            standIn.Server.Answered += call => { if (call.Path[0] == "transports") System.Threading.Interlocked.Increment(ref registrations); };
+            string pushed = null;
+            standIn.Server.Answered += call =>
+            {
+                if (call.Path[0] == "transports")
+                    System.Threading.Interlocked.Increment(ref registrations);
+                else if (call.Path[0] == "messages" && call.Method == "POST")
+                    pushed = call.Param("alert_kairos");
+            };
             await Connect("'MessagingManager': { '$type': 'Ixtarex.Engine.MessagingManager', 'UserObjectTemplate': '" + user + "' }");
             var me = On(client, () => client.Authentication.FedId);
             // The device's notification component starts once it is linked to its game server.
@@ -369,6 +376,7 @@ namespace Ixtarex.Tests.Engine
             await On(server, () => sender.SendPushNotification(me, "come back"));
             var messages = await On(client, () => client.Authentication.Session).GetService<MessagingService>().GetMessaging("gcm").RetrieveMessages(default);
             Assert.Equal("come back", Assert.Single(messages.Messages).Message);
+            Assert.Equal("True", pushed);
             Assert.Equal(1, registrations);
         }
     }
