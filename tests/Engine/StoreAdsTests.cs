@@ -1,8 +1,13 @@
 using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
@@ -54,7 +59,7 @@ namespace Ixtarex.Tests.Engine
             Server("\"ClientComponent\": { \"$type\": \"Ixtarex.Engine.ClientComponent\", \"DefaultServerId\": \"game\", \"Links\": [ { \"$type\": \"Ixtarex.Engine.ClientLink\", \"Id\": \"game\" } ] }, " +
                 Scene<NotificationComponent>(), play: true, isServer: false);
             var notifications = OnServer(w => w.Root.GetChildByName("Scene Components").GetComponent<NotificationComponent>());
-            var received = new System.Collections.Concurrent.ConcurrentQueue<string>();
+            var received = new ConcurrentQueue<string>();
             notifications.NotificationReceived += (_, n) => received.Enqueue(n.Type + " " + n.Message);
 
             OnServer(w =>
@@ -72,8 +77,8 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public async Task E19_TheNotificationTableInThePlayersDatabaseEnablesAndDisablesKeys()
         {
-            var table = System.IO.Path.Combine(dir, "Notifications.json");
-            System.IO.File.WriteAllText(table, @"{ 'PushNotifications': [ { 'Id': 'daily', 'Enabled': true },
+            var table = Path.Combine(dir, "Notifications.json");
+            File.WriteAllText(table, @"{ 'PushNotifications': [ { 'Id': 'daily', 'Enabled': true },
                 { 'Id': 'clan', 'Enabled': true, 'Regex': '^clan_', 'LocalizationId': 'PN.clan_news' }, { 'Id': 'weekly', 'Enabled': false } ] }");
             Server("");
             var ann = await standIn.SignIn("ann");
@@ -123,7 +128,7 @@ namespace Ixtarex.Tests.Engine
     {
         // The player objects a test made, destroyed before the program stops (the services sit in
         // the level's components here, which a world's unload drops before destroying the objects).
-        readonly System.Collections.Generic.List<(World World, GameObject Made)> made = new System.Collections.Generic.List<(World, GameObject)>();
+        readonly List<(World World, GameObject Made)> made = new List<(World, GameObject)>();
 
         Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
 
@@ -133,18 +138,24 @@ namespace Ixtarex.Tests.Engine
             return Task.CompletedTask;
         }
 
-        [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        static extern void IapStoreStandIn_SetPaid([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool paid);
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void IapStoreStandIn_SetPaid([MarshalAs(UnmanagedType.U1)] bool paid);
+
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void IapStoreV2StandIn_SetStore(string json);
+
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        static extern void IapStoreV2StandIn_SetPaid([MarshalAs(UnmanagedType.U1)] bool paid);
 
         // The player's CRM object (with the given components) on the device and on its game server,
         // whose CRM manager makes it once the player's profile loads there; the device makes its
         // own in the same place.
         async Task<(T Device, T Server)> Crm<T>(string userComponents, Func<Session, Task> signedIn = null, Action<T> onDevice = null) where T : UserComponentBase
         {
-            var crm = System.IO.Path.Combine(dir, "Crm.tx");
-            var profile = System.IO.Path.Combine(dir, "Profile.tx");
-            System.IO.File.WriteAllText(crm, "{ \"$type\": \"Ixtarex.Engine.GameObject\", " + userComponents + " }");
-            System.IO.File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(ServicesTests.GameProfile).FullName}\" }} }}");
+            var crm = Path.Combine(dir, "Crm.tx");
+            var profile = Path.Combine(dir, "Profile.tx");
+            File.WriteAllText(crm, "{ \"$type\": \"Ixtarex.Engine.GameObject\", " + userComponents + " }");
+            File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(ServicesTests.GameProfile).FullName}\" }} }}");
             await Connect($"'TemporaryCacheComponent': {{ '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }}, 'GameProfiles': {{ '$type': '{typeof(ServicesTests.GameProfiles).FullName}' }}, " +
                 $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}");
             T Made(World world, GameObject parent, string template, string name, Session session)
@@ -158,9 +169,9 @@ namespace Ixtarex.Tests.Engine
             var device = On(client, () =>
             {
                 var components = client.Root.GetChildByName("Level Components");
-                var device = Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
-                onDevice?.Invoke(device);
-                return device;
+                var mine = Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
+                onDevice?.Invoke(mine);
+                return mine;
             });
             Session session = null;
             StartTests.Until(() => (session = On(server, () => server.Server.Connections.Single().Session)) != null);
@@ -168,8 +179,8 @@ namespace Ixtarex.Tests.Engine
                 await signedIn(session);
             On(server, () => Made(server, server.Root, profile, "profile", session));
             // The program's main world plays its own level, so the device sends its remote calls.
-            var main = System.IO.Path.Combine(dir, "Main.level");
-            System.IO.File.WriteAllText(main, @"{ ""$type"": ""Ixtarex.Engine.GameObject"" }");
+            var main = Path.Combine(dir, "Main.level");
+            File.WriteAllText(main, @"{ ""$type"": ""Ixtarex.Engine.GameObject"" }");
             On(app.World, () => { app.World.LoadLevel(LevelArguments.FromFile(main)); return 0; });
             StartTests.Until(() => On(app.World, () => app.World.IsRunning));
             T onServer = null;
@@ -178,12 +189,6 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(client, () => device.IsInitialized));
             return (device, onServer);
         }
-
-        [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        static extern void IapStoreV2StandIn_SetStore(string json);
-
-        [System.Runtime.InteropServices.DllImport("nativeengine", CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
-        static extern void IapStoreV2StandIn_SetPaid([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.U1)] bool paid);
 
         // The second store queues each purchase as a transaction the device polls: the unpaid store
         // refuses it and nothing is granted; a paid one is completed and the game server's diff of
@@ -195,8 +200,8 @@ namespace Ixtarex.Tests.Engine
                 'billing_methods': [ { 'name': 'googleplay', 'type': 'iap', 'price': 0.99 } ] } ] }".Replace('\'', '"'));
             IapStoreComponentV2.InventorySection section = null;
             Session player = null;
-            var granted = new System.Collections.Concurrent.ConcurrentQueue<string>();
-            var failed = new System.Collections.Concurrent.ConcurrentQueue<IapStoreComponentV2.PurchaseResult>();
+            var granted = new ConcurrentQueue<string>();
+            var failed = new ConcurrentQueue<IapStoreComponentV2.PurchaseResult>();
             var (store, onServer) = await Crm<IapStoreComponentV2>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'IapStoreComponentV2': { '$type': 'Ixtarex.Engine.IapStoreComponentV2', 'RetryTimeThreshold': [0, 0] }".Replace('\'', '"'),
                 session =>
                 {
@@ -240,11 +245,11 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public async Task E21_TheCrmsAdFindsNoneAndRewardsFollowTheServersAdsInventory()
         {
-            standIn.Server.Configs.Configuration = Newtonsoft.Json.Linq.JObject.Parse(@"{ 'pointcut_actions': [ { 'id': 'ad', 'type': 'show_ad', 'frequency': 1,
+            standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [ { 'id': 'ad', 'type': 'show_ad', 'frequency': 1,
                 'pointcuts': [ { 'name': 'level_up', 'action_args': { 'ads_location': 'level_end' } } ], 'limit': [] } ] }");
-            var profile = System.IO.Path.Combine(dir, "Profile.tx");
-            var rewards = new System.Collections.Concurrent.ConcurrentQueue<AdsComponent.RewardReceivedArgs>();
-            var errors = new System.Collections.Concurrent.ConcurrentQueue<AdsComponent.AdType>();
+            var profile = Path.Combine(dir, "Profile.tx");
+            var rewards = new ConcurrentQueue<AdsComponent.RewardReceivedArgs>();
+            var errors = new ConcurrentQueue<AdsComponent.AdType>();
             var (ads, onServer) = await Crm<AdsComponent>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'AdsComponent': { '$type': 'Ixtarex.Engine.AdsComponent' }".Replace('\'', '"'),
                 async session =>
                 {
@@ -328,7 +333,7 @@ namespace Ixtarex.Tests.Engine
                     section.JsonProfile["gem"] = 1;
                     return section.Save(default);
                 });
-            var granted = new System.Collections.Concurrent.ConcurrentQueue<IapStoreComponent.PurchaseCompletedArgs>();
+            var granted = new ConcurrentQueue<IapStoreComponent.PurchaseCompletedArgs>();
             store.PurchaseCompleted += (_, e) => granted.Enqueue(e);
             var profile = On(server, () => server.Profile.GetUserComponent<ServicesTests.GameProfile>(player.FedId));
             StartTests.Until(() => On(server, () => profile.CrmStandardData.Inventory.TryGetValue("gem", out var gems) && gems == 1));
@@ -351,8 +356,8 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public async Task E19_ADeviceRegisteredForRemoteNotificationsGetsWhatTheServerSends()
         {
-            var user = System.IO.Path.Combine(dir, "Messaging.tx");
-            System.IO.File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' },
+            var user = Path.Combine(dir, "Messaging.tx");
+            File.WriteAllText(user, @"{ '$type': 'Ixtarex.Engine.GameObject', 'MessagingSessionComponent': { '$type': 'Ixtarex.Engine.MessagingSessionComponent' },
                 'NotificationRegistrarComponent': { '$type': 'Ixtarex.Engine.NotificationRegistrarComponent' }, 'NotificationSenderComponent': { '$type': 'Ixtarex.Engine.NotificationSenderComponent' } }".Replace('\'', '"'));
             var registrations = 0;
             string pushed = null;
