@@ -2,7 +2,8 @@
  * calls back when the code expects. The store answers unpaid (a purchase comes back cancelled)
  * and calls the receipt check back at once; only a test's own call to IapStoreStandIn_SetPaid
  * makes it answer paid. The ad network has no ad: every show comes back as an error. The pop-up
- * host, which the store waits for, keeps what it is given. The push service hands a device token
+ * host, which the store waits for, keeps what it is given and reports each pop-up shown; a test's
+ * own call (PopUpsStandIn_Redirect) follows a link of the pop-up shown last. The push service hands a device token
  * on registration and delivers each local notification when its delay is over, unless it was
  * cancelled first; the badge number is kept. */
 #include <stdio.h>
@@ -139,6 +140,8 @@ void AdsComponent_CheckAdAvailable_private(ads *self, int type, const char *adLo
 
 typedef struct { int instance; void *on_redirection, *on_shown, *on_closed, *on_will_not_show; char *language, *popup_id, *popup_json; } popups;
 
+static popups *shown_popup;
+
 void *PopUpsComponent_Construct(int instanceId, void *redirectionCallback, void *shownCallback, void *closedCallback, void *willNotShowCallback)
 {
 	popups *self = calloc(1, sizeof *self);
@@ -152,6 +155,8 @@ void *PopUpsComponent_Construct(int instanceId, void *redirectionCallback, void 
 
 void PopUpsComponent_Destruct(popups *self)
 {
+	if (shown_popup == self)
+		shown_popup = NULL;
 	free(self->language);
 	free(self->popup_id);
 	free(self->popup_json);
@@ -163,11 +168,22 @@ void PopUpsComponent_Update_private(popups *self) { (void)self; }
 void PopUpsComponent_SetLanguage_private(popups *self, const char *language) { keep(&self->language, language); }
 void PopUpsComponent_HidePopup(popups *self) { keep(&self->popup_id, NULL); }
 
+typedef void (*popup_shown_func)(int instance, bool8 animated);
 void PopUpsComponent_ShowPopup_private(popups *self, const char *popupId, const char *json, const char *accessToken)
 {
 	(void)accessToken;
 	keep(&self->popup_id, popupId);
 	keep(&self->popup_json, json);
+	shown_popup = self;
+	((popup_shown_func)self->on_shown)(self->instance, 0);
+}
+
+/* A test's own call: the player follows a link of the pop-up shown last. */
+typedef void (*popup_redirection_func)(int instance, const char *redirection);
+void PopUpsStandIn_Redirect(const char *redirection)
+{
+	if (shown_popup)
+		((popup_redirection_func)shown_popup->on_redirection)(shown_popup->instance, redirection);
 }
 
 enum { notification_local = 1 };

@@ -146,4 +146,32 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(1, opened);
         }
     }
+
+    public partial class ConnectionTests
+    {
+        [DllImport("nativeengine")]
+        static extern void PopUpsStandIn_Redirect(string redirection);
+
+        // A pop-up action that the game server's CRM picks is shown on the player's device; the
+        // player's "iap:" link there reaches the store, which answers unpaid.
+        [Fact]
+        public async Task E20_APopupActionReachesTheDeviceAndItsIapLinkTheStore()
+        {
+            standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [ { 'id': 'offer', 'type': 'popup', 'popup_id': 'gems_offer',
+                'frequency': 1, 'pointcuts': [ { 'name': 'level_up' } ], 'limit': [] } ] }");
+            var (popups, onServer) = await Crm<PopUpsComponent>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'PopUpsComponent': { '$type': 'Ixtarex.Engine.PopUpsComponent' }, 'IapStoreComponent': { '$type': 'Ixtarex.Engine.IapStoreComponent' }".Replace('\'', '"'));
+            var store = On(client, () => popups.GetComponent<IapStoreComponent>());
+            StartTests.Until(() => store.IsInitialized);
+            var shown = 0;
+            IapStoreComponent.PurchaseResult? failed = null;
+            popups.PopupShown += (_, animated) => shown++;
+            store.PurchaseFailed += (_, e) => failed = e.Result;
+
+            On(server, () => { onServer.GetComponent<CRMComponent>().LevelUp(2); return 0; });
+            StartTests.Until(() => shown == 1);
+            PopUpsStandIn_Redirect("iap:gems_pack_1");
+            StartTests.Until(() => failed != null);
+            Assert.Equal(IapStoreComponent.PurchaseResult.Canceled, failed);
+        }
+    }
 }
