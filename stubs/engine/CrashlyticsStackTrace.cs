@@ -1,5 +1,6 @@
-// Stand-in for the crash reporter's native stack-trace object: the frames are kept in managed
-// memory, and Ptr is a handle to this object that the crash reporter's native stand-in receives.
+// Stand-in for the crash reporter's native stack-trace object: the frames go into the crash
+// reporter's native stand-in (crashlytics.c), and Ptr is that object, which the report that
+// records it takes over.
 using System;
 using System.Runtime.InteropServices;
 
@@ -7,34 +8,22 @@ namespace Ixtarex.Engine
 {
     public class CrashlyticsStackTrace
     {
-        public struct Entry
-        {
-            public string TypeName;
-            public string FunctionName;
-            public string FileName;
-            public int LineNumber;
-        }
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        private static extern IntPtr CrashlyticsStackTrace_Construct(int count);
 
-        private GCHandle handle;
+        [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
+        private static extern void CrashlyticsStackTrace_SetEntry(IntPtr self, int index, string typeName, string functionName, string fileName, int lineNumber);
 
         public CrashlyticsStackTrace(int count)
         {
-            Entries = new Entry[count];
-            handle = GCHandle.Alloc(this, GCHandleType.Weak);
+            Ptr = CrashlyticsStackTrace_Construct(count);
         }
 
-        ~CrashlyticsStackTrace()
-        {
-            handle.Free();
-        }
-
-        public Entry[] Entries { get; }
-
-        public IntPtr Ptr => GCHandle.ToIntPtr(handle);
+        public IntPtr Ptr { get; }
 
         public void SetEntry(int index, string typeName, string functionName, string fileName, int lineNumber)
         {
-            Entries[index] = new Entry { TypeName = typeName, FunctionName = functionName, FileName = fileName, LineNumber = lineNumber };
+            CrashlyticsStackTrace_SetEntry(Ptr, index, typeName, functionName, fileName, lineNumber);
         }
     }
 }

@@ -145,6 +145,53 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal("https://www.youtube.com/embed/abc123", Page());
             Assert.Equal(1, opened);
         }
+        [DllImport("nativeengine")]
+        static extern IntPtr TrackingHitsStandIn_GetLastHit();
+
+        // The device's tracking reports its sign-in and its transfer codes to the host's tracker;
+        // its hits reach the native side with the located marketing site, at launch and on resume.
+        [Fact]
+        public async Task E22_TheDeviceTracksItsSignInAndTransferCodesAndSendsItsLaunchAndResumeHits()
+        {
+            Server(Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<BrowserComponent>() + ", " + Scene<GameTracking>() + ", " + Scene<TrackingHitsComponent>(), play: true, isServer: false);
+            var authentication = OnServer(w => w.Authentication);
+            var before = TrackingManager.Events.Count;
+            string LastHit() => Marshal.PtrToStringAnsi(TrackingHitsStandIn_GetLastHit());
+
+            Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
+            var code = await Call(() => authentication.GetTransferCode(default));
+            var tracked = TrackingManager.Events.Skip(before).Select(e => e.Id + " " + e.Data).ToArray();
+            Assert.Contains("0 {\"type\":\"LOGIN_TRACKER\",\"status\":\"SUCCESS\",\"reason\":\"\"}", tracked);
+            Assert.Contains("220847 {\"target_id\":\"" + code.Code + "\",\"action\":220848,\"http_status\":0}", tracked);
+            Until(() => LastHit().StartsWith("launched "));
+            Assert.EndsWith(" " + standIn.Server.Url, LastHit());
+            app.OnAppFocusGained();
+            Until(() => LastHit().StartsWith("resumed "));
+        }
+
+        [DllImport("nativeengine")]
+        static extern int CrashlyticsStandIn_GetExceptionCount();
+
+        [DllImport("nativeengine")]
+        static extern IntPtr CrashlyticsStandIn_GetException(int index);
+
+        static void Fail() => throw new InvalidOperationException("crash " + Guid.NewGuid());
+
+        // An exception the program logs reaches the crash reporter with the frames of its stack.
+        [Fact]
+        public void E22_TheCrashReporterRecordsALoggedExceptionWithItsStack()
+        {
+            var failure = Record.Exception(Fail);
+            Ixtarex.Logs.Log.Error("it broke", exception: failure);
+
+            var reports = Enumerable.Range(0, CrashlyticsStandIn_GetExceptionCount()).Select(i => Marshal.PtrToStringAnsi(CrashlyticsStandIn_GetException(i)));
+            var lines = reports.Single(r => r.Contains(failure.Message)).Split('\n');
+            Assert.Equal("System.InvalidOperationException: " + failure.Message, lines[0]);
+            Assert.StartsWith("  at Ixtarex.Tests.Engine.ServicesTests.Fail() in ", lines[1]);
+            Assert.EndsWith("ServicesMoreTests.cs:" + new System.Diagnostics.StackTrace(failure, true).GetFrame(0).GetFileLineNumber(), lines[1]);
+        }
     }
 
     public partial class ConnectionTests
