@@ -192,6 +192,93 @@ namespace Ixtarex.Tests.Engine
             Assert.StartsWith("  at Ixtarex.Tests.Engine.ServicesTests.Fail() in ", lines[1]);
             Assert.EndsWith("ServicesMoreTests.cs:" + new System.Diagnostics.StackTrace(failure, true).GetFrame(0).GetFileLineNumber(), lines[1]);
         }
+        [DllImport("nativeengine")]
+        static extern void QAAutomationStandIn_Ask(string methodName);
+
+        [DllImport("nativeengine")]
+        static extern IntPtr QAAutomationStandIn_GetMethodInfoData();
+
+        // Once a level has loaded, the QA tool's questions are answered by the component's method
+        // of that name: the game's name, and the lists it asks the game to fill.
+        [Fact]
+        public void E23_TheQaToolsQuestionsAreAnsweredByTheMethodsTheyName()
+        {
+            Server(Scene<QAAutomationComponent>(), play: true, isServer: false);
+            var qa = OnServer(w => w.QAAutomation);
+            var populated = 0;
+            qa.PopulateNotificationListEvent += () => populated++;
+            var level = Path.Combine(dir, "Menu.level");
+            File.WriteAllText(level, "{ \"$type\": \"Ixtarex.Engine.GameObject\" }");
+            OnServer(w => { w.LoadLevel(LevelArguments.FromFile(level)); return 0; });
+
+            QAAutomationStandIn_Ask("GetGeneralInfo");
+            Until(() => QAAutomationStandIn_GetMethodInfoData() != IntPtr.Zero);
+            Assert.Equal("{ \"gameName\" : \"" + app.GameName + "\"}", Marshal.PtrToStringAnsi(QAAutomationStandIn_GetMethodInfoData()));
+            QAAutomationStandIn_Ask("PopulateNotificationList");
+            Until(() => populated == 1);
+        }
+
+        // The credits: the lines of the credits table, then those of the credits page, whose text
+        // between the tags takes the game's values; a broken tag ends them.
+        [Fact]
+        public async Task E23_TheCreditsListTheTableAndThePageWithTheGamesValues()
+        {
+            File.WriteAllText(Path.Combine(dir, "en_credits.json"), "[{\"Id\":\"Lead\",\"Text\":\"Made by Ann\"}]");
+            var page = Path.Combine(dir, "Credits.html");
+            File.WriteAllText(page, "<h1>{gamename}</h1>\n<p>Client {clientid}</p>\n<b>broken</b\n<p>never</p>");
+            Server(Scene<LocalStorageComponent>() + ", " +
+                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}/\", \"NumberedStringSeparator\": \":\", \"SupportedLanguages\": [\"en\"] }}, " +
+                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " +
+                $"\"CreditsComponent\": {{ \"$type\": \"Ixtarex.Engine.CreditsComponent\", \"ReadCreditsTableId\": true, \"CreditsHtmlFile\": \"{page}\" }}", play: true, isServer: false);
+            Assert.True(await Call(() => OnServer(w => w.Authentication).OpenAnonymousSession(default)));
+            var credits = OnServer(w => w.Credits.GetCredits());
+            Assert.Equal(new[] { "Made by Ann", $"<h1><font face=''>{app.GameName}</font></h1>", $"<p><font face=''>Client {app.ClientId}</font></p>" }, credits);
+        }
+    }
+
+
+    // The device's events, in the program started for a device (not headless) on a level of its
+    // own: sounds muted while the app is out of focus, the keyboard's place on the screen, and the
+    // text typed into an e-mail alert.
+    [Collection("engine start")]
+    public class DeviceEventTests
+    {
+        [DllImport("nativeengine")]
+        [return: MarshalAs(UnmanagedType.U1)]
+        static extern bool DeviceEventDispatcherStandIn_EnterText(string text);
+
+        [DllImport("nativeengine")]
+        static extern void DeviceEventDispatcherStandIn_Keyboard([MarshalAs(UnmanagedType.U1)] bool show, int screenWidth, int screenHeight, int x, int y, int width, int height);
+
+        [Fact]
+        public async Task E23_TheDevicesEventsReachTheGame()
+        {
+            var level = Path.Combine(Path.GetTempPath(), "device-" + Guid.NewGuid().ToString("N") + ".level");
+            File.WriteAllText(level, "{ '$type': 'Ixtarex.Engine.GameObject', 'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'DeviceEventDispatcherComponent': { '$type': 'Ixtarex.Engine.DeviceEventDispatcherComponent' } } }".Replace('\'', '"'));
+            var app = StartTests.Start("level=" + level);
+            try
+            {
+                DeviceEventDispatcherComponent dispatcher = null;
+                StartTests.Until(() => (dispatcher = StartTests.OnAppThread(app, w => w.DeviceEventDispatcher)) != null);
+                KeyboardEventArgs keyboard = null;
+                dispatcher.KeyboardWillShow += (_, e) => keyboard = e;
+
+                app.OnAppFocusLost();
+                Assert.True(VoxManager.SoundsMuted);
+                app.OnAppFocusGained();
+                Assert.False(VoxManager.SoundsMuted);
+                DeviceEventDispatcherStandIn_Keyboard(true, 1280, 720, 0, 360, 1280, 360);
+                Assert.Equal(0.5f, keyboard.KeyboardYRatio);
+                var email = StartTests.OnAppThread(app, w => dispatcher.ShowEmailAlert());
+                Assert.True(DeviceEventDispatcherStandIn_EnterText("ann@example.com"));
+                Assert.Equal("ann@example.com", await email);
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                File.Delete(level);
+            }
+        }
     }
 
     public partial class ConnectionTests
