@@ -29,6 +29,17 @@ namespace Ixtarex.Tests.Engine
         protected override void TrackFriendListChange(string credential, BaseCredentialType credential_type, int friend_amount) { }
     }
 
+    // The info bar drawn by the game's own means: each label it adds, sets (colour and text) and
+    // removes.
+    public class ShownInfoBar : InfoBarComponent
+    {
+        public readonly ConcurrentQueue<(Color Color, string Text)> Shown = new ConcurrentQueue<(Color, string)>();
+        protected override bool ShouldUpdate() => true;
+        protected override int AddLabel() { Shown.Enqueue((default, "add")); return 7; }
+        protected override void UpdateLabel(Color backgroundColor, string toDisplay) => Shown.Enqueue((backgroundColor, toDisplay));
+        protected override void RemoveLabel() => Shown.Enqueue((default, "remove " + label));
+    }
+
     // CRM fallback, timed events and tracking on a server world of the started program.
     public partial class ServicesTests
     {
@@ -216,6 +227,41 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal("{ \"gameName\" : \"" + app.GameName + "\"}", Marshal.PtrToStringAnsi(QAAutomationStandIn_GetMethodInfoData()));
             QAAutomationStandIn_Ask("PopulateNotificationList");
             Until(() => populated == 1);
+        }
+
+        // The info bar shows the frame's render cost (coloured by its limits), the link's round
+        // trips and the active bodies, with the level's path; it is removed while disabled.
+        [Fact]
+        public void E23_TheInfoBarShowsTheFramesCostsAndGoesWhileDisabled()
+        {
+            Server(Scene<ClientComponent>() + ", " + Scene<PhysicsComponent>() + ", " +
+                $"\"ShownInfoBar\": {{ \"$type\": \"{typeof(ShownInfoBar).FullName}\", \"DisplayCurrentLevelPath\": true }}", play: true, isServer: false);
+            var bar = OnServer(w => w.Root.GetChildByName("Scene Components").GetComponent<ShownInfoBar>());
+            Until(() => bar.Shown.Count >= 3);
+            Assert.Equal("add", bar.Shown.First().Text);
+            var (color, text) = bar.Shown.ElementAt(1);
+            var shown = System.Text.RegularExpressions.Regex.Match(text, "^Cost: 0 Draw Calls: 0 Triangles: 0 FPS: (\\d+) DT: (\\d+) RTT: 0 AP RTT: 0 RB: 0 Current level : $");
+            Assert.True(shown.Success, text);
+            Assert.Equal(1000 / int.Parse(shown.Groups[1].Value), int.Parse(shown.Groups[2].Value));
+            Assert.Equal(Color.Grey, color);
+
+            OnServer(w => bar.Enabled = false);
+            Assert.Equal("remove 7", bar.Shown.Last().Text);
+        }
+
+        // The player's cheat profile is a protected section of their profile.
+        [Fact]
+        public async Task E23_APlayersCheatProfileIsSavedProtected()
+        {
+            string visibility = null;
+            standIn.Server.Answered += call => visibility = call.Param("visibility") ?? visibility;
+            var cheats = await (await standIn.SignIn("ann")).GetService<StorageService>().GetProfile().GetCheaterProfile<CheatSection>(default);
+            cheats.JsonProfile[CheatSection.PlayerReportsKey] = 2;
+            await cheats.Save(default);
+
+            var again = await (await standIn.SignIn("ann")).GetService<StorageService>().GetProfile().GetCheaterProfile<CheatSection>(default);
+            Assert.Equal(2, (int)again.JsonProfile[CheatSection.PlayerReportsKey]);
+            Assert.Equal("protected", visibility);
         }
 
         // The credits: the lines of the credits table, then those of the credits page, whose text
