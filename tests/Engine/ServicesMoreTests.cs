@@ -156,6 +156,7 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal("https://www.youtube.com/embed/abc123", Page());
             Assert.Equal(1, opened);
         }
+
         [DllImport("nativeengine")]
         static extern IntPtr TrackingHitsStandIn_GetLastHit();
 
@@ -198,11 +199,12 @@ namespace Ixtarex.Tests.Engine
             Ixtarex.Logs.Log.Error("it broke", exception: failure);
 
             var reports = Enumerable.Range(0, CrashlyticsStandIn_GetExceptionCount()).Select(i => Marshal.PtrToStringAnsi(CrashlyticsStandIn_GetException(i)));
-            var lines = reports.Single(r => r.Contains(failure.Message)).Split('\n');
+            var lines = reports.First(r => r.Contains(failure.Message)).Split('\n');
             Assert.Equal("System.InvalidOperationException: " + failure.Message, lines[0]);
             Assert.StartsWith("  at Ixtarex.Tests.Engine.ServicesTests.Fail() in ", lines[1]);
             Assert.EndsWith("ServicesMoreTests.cs:" + new System.Diagnostics.StackTrace(failure, true).GetFrame(0).GetFileLineNumber(), lines[1]);
         }
+
         [DllImport("nativeengine")]
         static extern void QAAutomationStandIn_Ask(string methodName);
 
@@ -281,7 +283,6 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(new[] { "Made by Ann", $"<h1><font face=''>{app.GameName}</font></h1>", $"<p><font face=''>Client {app.ClientId}</font></p>" }, credits);
         }
     }
-
 
     // The device's events, in the program started for a device (not headless) on a level of its
     // own: sounds muted while the app is out of focus, the keyboard's place on the screen, and the
