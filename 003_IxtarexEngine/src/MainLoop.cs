@@ -97,14 +97,32 @@ namespace Ixtarex.Engine
 
 			GameApplication.LoadingThreadPool = new Util.ThreadPool(GameApplication.ThreadPoolSize);
 
-			var world = new World(headless: app.Args.Headless);
+			// With the server switch the main world is the server's, which the local server's
+			// clients join (ServerManager.AddClientAsync takes the first world); without it the
+			// program is the game's client.
+			var world = new World(headless: app.Args.Headless, server: app.Args.Server);
 			app.Worlds.Add(world);
 			app.World = world;
+			if(app.Args.Server)
+			{
+				ServerManager.StartServer();
+				Log.Info(string.Format("Server listening on port {0}", ServerManager.Port), "MainLoop");
+			}
 			Log.Info(string.Format("World made: {0}", string.Join(", ", world.Root.AllChildren.SelectMany(o => o.Components).Select(c => c.Name))), "MainLoop");
 			// Each object the level made: its path, its components and whether it started.
 			world.LoadedScene += (s, e) => Log.Info(string.Format("Level {0} loaded: {1}", world.CurrentLevelPath,
 				string.Join(", ", world.Root.Children.Where(o => !o.KeepOnLoad).SelectMany(o => o.AllChildren)
 					.Select(o => o.Path + string.Concat(o.Components.Select(c => " +" + c.Name)) + (o.GetStatus(GameObject.StatusFlags.Started) ? " (started)" : "")))), "MainLoop");
+			// A server's connections as they open, a client's to its server as it ends.
+			if(world.Server != null)
+				world.Server.ConnectionOpened += (s, c) => Log.Info(string.Format("Connection opened for {0} ({1})", c.FedId, c.Credential), "MainLoop");
+			world.LoadedScene += (s, e) =>
+			{
+				if(world.Client == null || !world.Client.Enabled)
+					return;
+				world.Client.Connected += (c, a) => Log.Info(string.Format("Connected to {0} as {1}", world.Client.CurrentClientLink.Connection.RemoteEndPoint, world.Authentication.FedId), "MainLoop");
+				world.Client.ConnectionFailed += (c, x) => Log.Error("Connection failed", "MainLoop", null, x);
+			};
 			// The named level, else the game definition's first; with neither the world keeps
 			// only its scene components. A level that can't be found leaves the program running.
 			var levels = app.GameDefinition.GetComponent<LevelsComponent>().Levels;
@@ -157,6 +175,8 @@ namespace Ixtarex.Engine
 					Log.Info(string.Format("{0} frames, {1}", frame, world.PlayMode), "MainLoop");
 			}
 
+			if(app.Args.Server)
+				ServerManager.StopServer();
 			foreach(var w in app.Worlds.ToList())
 			{
 				app.Worlds.Remove(w);
