@@ -916,11 +916,14 @@ namespace Ixtarex.Engine
                     {
                         throw new IapStoreComponent.PurchaseFailedException("There is already a pending purchase", IapStoreComponent.PurchaseResult.PendingPurchase, null);
                     }
+                    // The purchase this call waits on, kept: a joined caller that gives up frees
+                    // the slot while the first caller still waits for its store.
+                    TaskCompletionSource<bool> purchase = this.buyItemTcs ?? new TaskCompletionSource<bool>();
                     try
                     {
                         if (this.buyItemTcs == null)
                         {
-                            this.buyItemTcs = new TaskCompletionSource<bool>();
+                            this.buyItemTcs = purchase;
                             this.pendingItem = item;
                             await this.BuyItem_(item, cts.Token);
                         }
@@ -929,10 +932,10 @@ namespace Ixtarex.Engine
                         // purchase is released together.
                         using (cts.Token.Register(delegate
                         {
-                            this.buyItemTcs.TrySetCanceled();
+                            purchase.TrySetCanceled();
                         }))
                         {
-                            await this.buyItemTcs.Task;
+                            await purchase.Task;
                             // Cancellation can race with the result arriving, so a completed task
                             // is still reported as a cancelled purchase when the token was
                             // signalled.

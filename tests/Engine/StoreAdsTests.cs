@@ -52,6 +52,27 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(0, completed);
         }
 
+        // A second request for the item being bought joins that purchase; when its caller gives
+        // up, every caller waiting on the purchase is released as cancelled.
+        [Fact]
+        public async Task APurchaseJoinedByACallerWhoGivesUpReleasesEveryCallerCancelled()
+        {
+            var me = await Device(Scene<CRMComponent>() + ", " + Scene<PopUpsComponent>() + ", " + Scene<IapStoreComponent>());
+            IapStoreComponent store = null;
+            Until(() => (store = OnServer(w => Find<IapStoreComponent>(w.Root).FirstOrDefault(c => c.Session == me && ((INativeReference)c).Self != IntPtr.Zero))) != null);
+
+            var (first, second) = OnServer(w =>
+            {
+                var buying = store.BuyItem("gems_pack_1", default);
+                var gaveUp = new System.Threading.CancellationTokenSource();
+                var joined = store.BuyItem("gems_pack_1", gaveUp.Token);
+                gaveUp.Cancel();
+                return (buying, joined);
+            });
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => second);
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => first);
+        }
+
         [Fact]
         public void E19_LocalNotificationsArriveAfterTheirDelayUnlessCancelled()
         {
