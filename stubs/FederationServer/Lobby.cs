@@ -18,12 +18,9 @@ using Newtonsoft.Json.Linq;
 
 namespace FederationServer
 {
-    public class Lobby
+    public class Lobby : TcpFront
     {
         readonly Server server;
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         /// <summary>The port of the game server on 127.0.0.1 that runs the rooms' games, if any.</summary>
         public int? GameServerPort;
@@ -36,25 +33,6 @@ namespace FederationServer
             this.server = server;
         }
 
-        public void Start()
-        {
-            listener.Start();
-            Task.Run(Loop);
-        }
-
-        public void Stop() => listener.Stop();
-
-        async Task Loop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Serve(client));
-            }
-        }
-
         static async Task Send(Stream stream, JObject message)
         {
             var body = Encoding.UTF8.GetBytes(message.ToString(Formatting.None));
@@ -65,7 +43,7 @@ namespace FederationServer
             await stream.WriteAsync(frame);
         }
 
-        async Task Serve(TcpClient client)
+        protected override async Task Serve(TcpClient client)
         {
             using (client)
             {

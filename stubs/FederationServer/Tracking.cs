@@ -16,10 +16,9 @@ using Newtonsoft.Json.Linq;
 
 namespace FederationServer
 {
-    public class Tracking
+    public class Tracking : TcpFront
     {
         readonly Server server;
-        readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         readonly X509Certificate2 certificate;
 
         /// <summary>The packages received, in order: the entity type and the events (each {id, data}).</summary>
@@ -30,8 +29,6 @@ namespace FederationServer
 
         /// <summary>The certificate of the HTTPS front, without its key.</summary>
         public X509Certificate2 Certificate { get; }
-
-        public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
         /// <summary>Where the tracking service is located.</summary>
         public string Url => $"https://127.0.0.1:{Port}/ets/";
@@ -50,27 +47,8 @@ namespace FederationServer
             Certificate = X509CertificateLoader.LoadCertificate(certificate.Export(X509ContentType.Cert));
         }
 
-        public void Start()
-        {
-            listener.Start();
-            Task.Run(Loop);
-        }
-
-        public void Stop() => listener.Stop();
-
-        async Task Loop()
-        {
-            while (true)
-            {
-                TcpClient client;
-                try { client = await listener.AcceptTcpClientAsync(); }
-                catch (Exception) { return; }
-                _ = Task.Run(() => Pass(client));
-            }
-        }
-
         /// <summary>Ends the TLS of one connection and passes its bytes both ways to the HTTP address.</summary>
-        async Task Pass(TcpClient client)
+        protected override async Task Serve(TcpClient client)
         {
             using (client)
             using (var tls = new SslStream(client.GetStream()))

@@ -28,21 +28,7 @@ namespace Ixtarex.Tests.Engine
             Directory.Delete(dir, true);
         }
 
-        void Play(string children, Action<GameApplication> check, string mode = "headless:")
-        {
-            var level = Path.Combine(dir, "Test.level");
-            File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
-            var app = Start(mode + "level=" + level);
-            try
-            {
-                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
-                check(app);
-            }
-            finally
-            {
-                Stop(app);
-            }
-        }
+        void Play(string children, Action<GameApplication> check, string mode = "headless:") => PlayLevel(dir, children, check, mode);
 
         string Hero(string binder = "")
         {
@@ -273,12 +259,6 @@ namespace Ixtarex.Tests.Engine
                 foreach (var define in new[] { "FOG", "RIM", "LOW_END_SPECULAR" })
                     ColladaFactory.RemoveShaderDefine(define);
             }
-        }
-
-        static void Frames(GameApplication app, int count)
-        {
-            var end = OnAppThread(app, w => w.TotalFrames) + count;
-            Until(() => OnAppThread(app, w => w.TotalFrames) >= end);
         }
     }
 }

@@ -4,12 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Android.Content;
-using Android.OS;
 using Ixtarex.Engine;
 using Ixtarex.Templates;
 using Ixtarex.Util;
-using XaLaunchANMP;
 using Xunit;
 using static Ixtarex.Engine.TableLoader;
 
@@ -52,7 +49,7 @@ namespace Ixtarex.Tests.Engine
     {
         protected override void OnCreate()
         {
-            StartedEngine.Until(() =>
+            StartTests.Until(() =>
             {
                 lock (Ticker.Updates)
                     return Ticker.Updates.Contains("loading Scene Components");
@@ -121,13 +118,8 @@ namespace Ixtarex.Tests.Engine
         {
             Directory.CreateDirectory(Dir);
             var level = Write("Core.level", Level);
-            var before = GameApplication.Instance;
-            var intent = new Intent();
-            intent.PutExtra("phantomArgs", "level=" + level);
-            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
-            Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
-            App = GameApplication.Instance;
-            Until(() => Run(w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+            App = StartTests.Start("level=" + level);
+            StartTests.Until(() => Run(w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
         }
 
         public string Write(string name, string json)
@@ -137,36 +129,8 @@ namespace Ixtarex.Tests.Engine
             return path;
         }
 
-        public static void Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                Thread.Sleep(20);
-            }
-        }
-
         // Runs on the application thread, between frames.
-        public T Run<T>(Func<World, T> read)
-        {
-            var result = default(T);
-            Exception error = null;
-            App.Context.Send(_ =>
-            {
-                try
-                {
-                    result = read(App.World);
-                }
-                catch (Exception e)
-                {
-                    error = e;
-                }
-            }, null);
-            if (error != null)
-                throw new AggregateException(error);
-            return result;
-        }
+        public T Run<T>(Func<World, T> read) => StartTests.OnAppThread(App, read);
 
         public void Run(Action<World> act)
         {
@@ -179,8 +143,7 @@ namespace Ixtarex.Tests.Engine
 
         public void Dispose()
         {
-            MainLoop.Stop();
-            Assert.True(App.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
+            StartTests.Stop(App);
             Directory.Delete(Dir, true);
         }
     }
@@ -278,7 +241,7 @@ namespace Ixtarex.Tests.Engine
                 lock (Ticker.Updates)
                     Ticker.Updates.Clear();
             });
-            StartedEngine.Until(() =>
+            StartTests.Until(() =>
             {
                 lock (Ticker.Updates)
                     return Ticker.Updates.Count >= 4;
@@ -298,14 +261,14 @@ namespace Ixtarex.Tests.Engine
                 w.Root.FindComponent<Ticker>("Second/Ticker").UpdateOnPause = true;
                 w.Pause();
             });
-            StartedEngine.Until(() => engine.Run(w => w.Paused));
+            StartTests.Until(() => engine.Run(w => w.Paused));
             var (frames, time) = engine.Run(w =>
             {
                 lock (Ticker.Updates)
                     Ticker.Updates.Clear();
                 return (w.TotalFrames, w.TotalTime.Seconds);
             });
-            StartedEngine.Until(() =>
+            StartTests.Until(() =>
             {
                 lock (Ticker.Updates)
                     return Ticker.Updates.Count >= 2;
@@ -320,7 +283,7 @@ namespace Ixtarex.Tests.Engine
                 w.TimeSpeed = 0;
                 w.Unpause();
             });
-            StartedEngine.Until(() => engine.Run(w => w.TotalFrames > frames + 2));
+            StartTests.Until(() => engine.Run(w => w.TotalFrames > frames + 2));
             engine.Run(w =>
             {
                 Assert.Equal(time, w.TotalTime.Seconds);
@@ -382,7 +345,7 @@ namespace Ixtarex.Tests.Engine
         {
             var context = new GameSynchronizationContext();
             var sent = Task.Run(() => context.Send(_ => throw new InvalidOperationException(), null));
-            StartedEngine.Until(() =>
+            StartTests.Until(() =>
             {
                 try
                 {
@@ -536,7 +499,7 @@ namespace Ixtarex.Tests.Engine
 
             // Work run on the loading threads comes back to the world's thread.
             var thread = engine.Run(w => w.RunTask(() => 0).ContinueWith(_ => Thread.CurrentThread, TaskScheduler.FromCurrentSynchronizationContext()));
-            StartedEngine.Until(() => thread.IsCompleted);
+            StartTests.Until(() => thread.IsCompleted);
             Assert.Same(engine.App.GameApplicationThread, thread.Result);
         }
 
@@ -560,10 +523,7 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public async Task ClientCachesDownloadedAssetsAndRedeemsEachCouponOnce()
         {
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = Ixtarex.Tests.Online.StandIn.FreePort();
             var server = new FederationServer.Server(port);
             server.Start();
             const string clientId = "1234:56789:1.0.0:android:googleplay";

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using Android.Content;
-using Android.OS;
 using Ixtarex.Engine;
-using XaLaunchANMP;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
@@ -42,17 +39,8 @@ namespace Ixtarex.Tests.Engine
             Directory.CreateDirectory(Path.GetDirectoryName(storage));
             File.WriteAllText(storage, "{ \"language\": \"zh-Hant-TW\" }");
 
-            var before = GameApplication.Instance;
-            var intent = new Intent();
-            intent.PutExtra("phantomArgs", "level=" + level);
-            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (GameApplication.Instance == before || GameApplication.Instance.World == null || Run(w => w.PlayMode != PlayMode.Playing))
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                Thread.Sleep(20);
-            }
-            App = GameApplication.Instance;
+            App = StartTests.Start("level=" + level);
+            StartTests.Until(() => Run(w => w.PlayMode == PlayMode.Playing));
         }
 
         string Write(string name, string text)
@@ -62,12 +50,11 @@ namespace Ixtarex.Tests.Engine
         }
 
         // Runs on the application thread, between frames.
-        public T Run<T>(Func<World, T> read) => StartTests.OnAppThread(App ?? GameApplication.Instance, read);
+        public T Run<T>(Func<World, T> read) => StartTests.OnAppThread(App, read);
 
         public void Dispose()
         {
-            MainLoop.Stop();
-            Assert.True(App.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
+            StartTests.Stop(App);
             File.Delete(storage);
             Directory.Delete(Tables, true);
         }

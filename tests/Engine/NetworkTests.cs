@@ -306,17 +306,11 @@ namespace Ixtarex.Tests.Engine
     [Collection("engine start")]
     public class RemoteClientTests
     {
-        // The command line names a remote server (clientMode=Remote, remoteIp, port): the link a
-        // client world's level configures takes them and connects by itself to the server world
-        // that listens there.
-        [Fact]
-        public void AClientWorldJoinsTheServerItsCommandLineNames()
+        // A level in a folder of its own whose client link connects by itself, with the online
+        // components its handshake needs.
+        internal static (string, string) MatchLevel(string folder)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var dir = Path.Combine(Path.GetTempPath(), "remote-" + Guid.NewGuid().ToString("N"));
+            var dir = Path.Combine(Path.GetTempPath(), folder + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             var level = Path.Combine(dir, "Match.level");
             File.WriteAllText(level, @"{
@@ -326,17 +320,23 @@ namespace Ixtarex.Tests.Engine
                     'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent', 'Links': [{ '$type': 'Ixtarex.Engine.ClientLink', 'Id': 'main' }], 'DefaultServerId': 'main', 'AutoConnect': true },
                     'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
                     'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
-                    'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
                     'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
                     'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
                 }
             }".Replace('\'', '"').Replace("DIR", dir));
+            return (dir, level);
+        }
+
+        // The command line names a remote server (clientMode=Remote, remoteIp, port): the link a
+        // client world's level configures takes them and connects by itself to the server world
+        // that listens there.
+        [Fact]
+        public void AClientWorldJoinsTheServerItsCommandLineNames()
+        {
+            var port = StandIn.FreePort();
+            var (dir, level) = MatchLevel("remote");
             using var standIn = new StandIn();
-            var app = StartTests.Start("headless:clientMode=Remote:remoteIp=127.0.0.1:port=" + port);
-            app.Args.EnvironmentSwitcherUrl = standIn.Server.Url;
-            app.Args.SuperCredential = "anonymous:game-server";
-            app.Args.SuperPassword = "server-secret";
-            app.GameDefinition.GetComponent<GameDefinitionComponent>().ClientID = StandIn.ClientId;
+            var app = StartTests.StartOnline(standIn, "headless:clientMode=Remote:remoteIp=127.0.0.1:port=" + port);
             try
             {
                 var (server, client) = StartTests.OnAppThread(app, w => (new World(true, true, true), new World(true, true, false)));
@@ -364,24 +364,8 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public void TheServerSwitchHostsTheMainWorld()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            var level = Path.Combine(dir, "Match.level");
-            File.WriteAllText(level, @"{
-                '$type': 'Ixtarex.Engine.GameObject',
-                'Level Components': {
-                    '$type': 'Ixtarex.Engine.GameObject',
-                    'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent', 'Links': [{ '$type': 'Ixtarex.Engine.ClientLink', 'Id': 'main' }], 'DefaultServerId': 'main', 'AutoConnect': true },
-                    'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
-                    'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
-                    'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
-                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
-                }
-            }".Replace('\'', '"').Replace("DIR", dir));
+            var port = StandIn.FreePort();
+            var (dir, level) = RemoteClientTests.MatchLevel("server");
             using var standIn = new StandIn();
             var app = StartTests.Start("headless:server:port=" + port + ":level=" + level + ":environmentSwitcherUrl=" + standIn.Server.Url + ":superCredential=anonymous:game-server:superPassword=server-secret");
             try
@@ -439,10 +423,7 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public async Task LocalServerAcceptsAClientOnItsPort()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            var port = StandIn.FreePort();
             var app = StartTests.Start("headless:port=" + port);
             try
             {

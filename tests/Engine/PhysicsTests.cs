@@ -23,29 +23,7 @@ namespace Ixtarex.Tests.Engine
             Directory.Delete(dir, true);
         }
 
-        // Starts the engine on a level holding the given children, runs until it plays, then reads
-        // the world on the application thread.
-        void Play(string children, Action<GameApplication> check, string mode = "headless:")
-        {
-            var level = Path.Combine(dir, "Test.level");
-            File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
-            var app = Start(mode + "level=" + level);
-            try
-            {
-                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
-                check(app);
-            }
-            finally
-            {
-                Stop(app);
-            }
-        }
-
-        static void Frames(GameApplication app, int count)
-        {
-            var end = OnAppThread(app, w => w.TotalFrames) + count;
-            Until(() => OnAppThread(app, w => w.TotalFrames) >= end);
-        }
+        void Play(string children, Action<GameApplication> check, string mode = "headless:") => PlayLevel(dir, children, check, mode);
 
         static string Body(string name, string position, string layer, string extra = "")
         {

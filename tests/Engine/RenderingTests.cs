@@ -63,41 +63,11 @@ namespace Ixtarex.Tests.Engine
             }
 
             // Runs on the application thread, between frames.
-            public T Run<T>(Func<World, T> read)
-            {
-                var result = default(T);
-                Exception error = null;
-                App.Context.Send(_ =>
-                {
-                    try
-                    {
-                        result = read(App.World);
-                    }
-                    catch (Exception e)
-                    {
-                        error = e;
-                    }
-                }, null);
-                if (error != null)
-                    throw new Exception(error.Message, error);
-                return result;
-            }
+            public T Run<T>(Func<World, T> read) => StartTests.OnAppThread(App, read);
 
-            public void Frames(int count)
-            {
-                var end = Run(w => w.TotalFrames) + count;
-                Until(() => Run(w => w.TotalFrames) >= end);
-            }
+            public void Frames(int count) => StartTests.Frames(App, count);
 
-            public static void Until(Func<bool> condition)
-            {
-                var end = DateTime.UtcNow.AddSeconds(20);
-                while (!condition())
-                {
-                    Assert.True(DateTime.UtcNow < end, "timed out");
-                    Thread.Sleep(20);
-                }
-            }
+            public static void Until(Func<bool> condition) => StartTests.Until(condition);
         }
 
         readonly Program program;

@@ -6,14 +6,11 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
-using Android.Content;
-using Android.OS;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.OnlinePlatform.Lobby;
 using Ixtarex.Tests.Online;
 using Ixtarex.Util;
-using XaLaunchANMP;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
@@ -220,16 +217,7 @@ namespace Ixtarex.Tests.Engine
         public ConnectionTests()
         {
             Directory.CreateDirectory(dir);
-            var before = GameApplication.Instance;
-            var intent = new Intent();
-            intent.PutExtra("phantomArgs", "headless");
-            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
-            StartTests.Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
-            app = GameApplication.Instance;
-            app.Args.EnvironmentSwitcherUrl = standIn.Server.Url;
-            app.Args.SuperCredential = "anonymous:game-server";
-            app.Args.SuperPassword = "server-secret";
-            app.GameDefinition.GetComponent<GameDefinitionComponent>().ClientID = StandIn.ClientId;
+            app = StartTests.StartOnline(standIn);
         }
 
         public void Dispose()

@@ -4,34 +4,16 @@ using System.IO;
 using System.Linq;
 using System.Xml;
 using Ixtarex.Engine;
-using Ixtarex.Logs;
 using Ixtarex.Sequences;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
 {
     [Collection("engine start")]
-    public class SequenceJobTests : IDisposable, ILogger
+    public class SequenceJobTests : LoggedStartTests
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "seq-" + Guid.NewGuid().ToString("N"));
-        readonly List<LogEntry> entries = new List<LogEntry>();
-
-        public SequenceJobTests()
+        public SequenceJobTests() : base("seq")
         {
-            Directory.CreateDirectory(dir);
-            Log.Settings.AddLogger(this);
-        }
-
-        public void Dispose()
-        {
-            Log.Settings.RemoveLogger(this);
-            Directory.Delete(dir, true);
-        }
-
-        void ILogger.EntryAdded(LogEntry entry)
-        {
-            lock (entries)
-                entries.Add(entry);
         }
 
         string Write(string name, string text)

@@ -4,13 +4,10 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using Android.Content;
-using Android.OS;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.Tests.Online;
 using Newtonsoft.Json.Linq;
-using XaLaunchANMP;
 using Xunit;
 
 namespace Ixtarex.Tests.Engine
@@ -28,36 +25,18 @@ namespace Ixtarex.Tests.Engine
         public ServicesTests()
         {
             Directory.CreateDirectory(dir);
-            var before = GameApplication.Instance;
-            var intent = new Intent();
-            intent.PutExtra("phantomArgs", "headless");
-            new XamarinMainActivity { Intent = intent }.OnCreate(new Bundle());
-            Until(() => GameApplication.Instance != before && GameApplication.Instance.World != null);
-            app = GameApplication.Instance;
             // The server signs in with the game server's credential at the stand-in.
-            app.Args.EnvironmentSwitcherUrl = standIn.Server.Url;
-            app.Args.SuperCredential = "anonymous:game-server";
-            app.Args.SuperPassword = "server-secret";
-            app.GameDefinition.GetComponent<GameDefinitionComponent>().ClientID = StandIn.ClientId;
+            app = StartTests.StartOnline(standIn);
         }
 
         public void Dispose()
         {
-            MainLoop.Stop();
-            Assert.True(app.GameApplicationThread.Join(TimeSpan.FromSeconds(20)));
+            StartTests.Stop(app);
             standIn.Dispose();
             Directory.Delete(dir, true);
         }
 
-        static void Until(Func<bool> condition)
-        {
-            var end = DateTime.UtcNow.AddSeconds(20);
-            while (!condition())
-            {
-                Assert.True(DateTime.UtcNow < end, "timed out");
-                Thread.Sleep(20);
-            }
-        }
+        static void Until(Func<bool> condition) => StartTests.Until(condition);
 
         // Runs on the server world's thread and hands back what it started.
         T OnServer<T>(Func<World, T> action)

@@ -19,14 +19,16 @@ namespace Ixtarex.Tests.Engine
     {
     }
 
-    [Collection("engine start")]
-    public class StartTests : IDisposable, ILogger
+    // Tests of the started program that read its log: a folder of their own and the log entries
+    // written while each test runs.
+    public abstract class LoggedStartTests : IDisposable, ILogger
     {
-        readonly string dir = Path.Combine(Path.GetTempPath(), "start-" + Guid.NewGuid().ToString("N"));
-        readonly List<LogEntry> entries = new List<LogEntry>();
+        protected readonly string dir;
+        protected readonly List<LogEntry> entries = new List<LogEntry>();
 
-        public StartTests()
+        protected LoggedStartTests(string folder)
         {
+            dir = Path.Combine(Path.GetTempPath(), folder + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             Log.Settings.AddLogger(this);
         }
@@ -41,6 +43,14 @@ namespace Ixtarex.Tests.Engine
         {
             lock (entries)
                 entries.Add(entry);
+        }
+    }
+
+    [Collection("engine start")]
+    public class StartTests : LoggedStartTests
+    {
+        public StartTests() : base("start")
+        {
         }
 
         // Starts the engine the way the Android host does and gives back its application once its
@@ -69,6 +79,42 @@ namespace Ixtarex.Tests.Engine
                 Assert.True(DateTime.UtcNow < end, "timed out");
                 Thread.Sleep(20);
             }
+        }
+
+        // Starts the program signed in at the federation stand-in: its environment switcher, the
+        // game server's credential and the game's client id.
+        internal static GameApplication StartOnline(Online.StandIn standIn, string phantomArgs = "headless")
+        {
+            var app = Start(phantomArgs);
+            app.Args.EnvironmentSwitcherUrl = standIn.Server.Url;
+            app.Args.SuperCredential = "anonymous:game-server";
+            app.Args.SuperPassword = "server-secret";
+            app.GameDefinition.GetComponent<GameDefinitionComponent>().ClientID = Online.StandIn.ClientId;
+            return app;
+        }
+
+        // Starts the program on a level of the given children in the folder, runs until it plays,
+        // then hands the application to the check.
+        internal static void PlayLevel(string dir, string children, Action<GameApplication> check, string mode = "headless:")
+        {
+            var level = Path.Combine(dir, "Test.level");
+            File.WriteAllText(level, ("{ '$type': 'Ixtarex.Engine.GameObject', " + children + " }").Replace('\'', '"'));
+            var app = Start(mode + "level=" + level);
+            try
+            {
+                Until(() => OnAppThread(app, w => w.PlayMode == PlayMode.Playing && w.TotalFrames > 2));
+                check(app);
+            }
+            finally
+            {
+                Stop(app);
+            }
+        }
+
+        internal static void Frames(GameApplication app, int count)
+        {
+            var end = OnAppThread(app, w => w.TotalFrames) + count;
+            Until(() => OnAppThread(app, w => w.TotalFrames) >= end);
         }
 
         // Reads the world on the application thread, between frames.

@@ -21,13 +21,19 @@ namespace Ixtarex.Tests.Online
         public const string ClientId = "1234:56789:1.0.0:android:googleplay";
         public FederationServer.Server Server { get; }
 
-        public StandIn()
+        // A port of 127.0.0.1 that nothing listens on.
+        public static int FreePort()
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            Server = new FederationServer.Server(port);
+            return port;
+        }
+
+        public StandIn()
+        {
+            Server = new FederationServer.Server(FreePort());
             Server.Start();
             ChatApi.ReportUrl = Server.Url + "chat/reports";
             BanToolApi.BanToolStagingUrl = Server.Url + "bantool";
