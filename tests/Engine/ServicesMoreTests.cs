@@ -55,13 +55,7 @@ namespace Ixtarex.Tests.Engine
             var ann = await standIn.SignIn("ann");
             standIn.Server.Stop();
             var template = Template("Profile.tx", $"\"Profile\": {{ \"$type\": \"{typeof(GameProfile).FullName}\" }}");
-            OnServer(w =>
-            {
-                var player = w.Root.AddGameObjectFromFile(template, "ann", null, null, CreateOptions.SuspendCreate);
-                player.GetComponent<GameProfile>().Session = ann;
-                player.FinishCreate();
-                return player;
-            });
+            OnServer(w => UserObject(w.Root, template, "ann", ann));
 
             var crm = UserComponent<CRMComponent>(ann);
             var bundled = File.ReadAllText(Path.Combine(app.DataPath, "Config", "crmpreconfiguration.json"));

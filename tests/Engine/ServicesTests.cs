@@ -79,14 +79,18 @@ namespace Ixtarex.Tests.Engine
         {
             var session = await standIn.SignIn(name);
             var template = Template("Profile.tx", $"\"Profile\": {{ \"$type\": \"{(profile ?? typeof(MainProfileComponent)).FullName}\" }}");
-            OnServer(w =>
-            {
-                var player = w.Root.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
-                player.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
-                player.FinishCreate();
-                return player;
-            });
+            OnServer(w => UserObject(w.Root, template, name, session));
             return session;
+        }
+
+        // The user's object made from the template under the parent, each of its user components
+        // holding the session.
+        internal static GameObject UserObject(GameObject parent, string template, string name, Session session)
+        {
+            var user = parent.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
+            user.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
+            user.FinishCreate();
+            return user;
         }
 
         T UserComponent<T>(Session session) where T : UserComponentBase

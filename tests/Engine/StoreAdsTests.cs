@@ -25,13 +25,7 @@ namespace Ixtarex.Tests.Engine
             // The launch pointcut of this app run was sent already.
             OnServer(w => { w.TemporaryCache.SetData("crm.launched", true); return 0; });
             var template = Template("Profile.tx", $"\"Profile\": {{ \"$type\": \"{typeof(GameProfile).FullName}\" }}, " + userComponents);
-            OnServer(w =>
-            {
-                var player = w.Root.AddGameObjectFromFile(template, "me", null, null, CreateOptions.SuspendCreate);
-                player.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = authentication.Session);
-                player.FinishCreate();
-                return player;
-            });
+            OnServer(w => UserObject(w.Root, template, "me", authentication.Session));
             return authentication.Session;
         }
 
@@ -104,13 +98,7 @@ namespace Ixtarex.Tests.Engine
             Server("");
             var ann = await standIn.SignIn("ann");
             var template = Template("Player.tx", $"\"Authority\": {{ \"$type\": \"{typeof(NotificationAuthorityComponent).FullName}\", \"DatabasePath\": \"{table}\" }}");
-            OnServer(w =>
-            {
-                var player = w.Root.AddGameObjectFromFile(template, "ann", null, null, CreateOptions.SuspendCreate);
-                player.GetComponent<NotificationAuthorityComponent>().Session = ann;
-                player.FinishCreate();
-                return player;
-            });
+            OnServer(w => UserObject(w.Root, template, "ann", ann));
             var authority = UserComponent<NotificationAuthorityComponent>(ann);
 
             await authority.ReadyEventCheckPoint.WaitForUnlock(new System.Threading.CancellationTokenSource(TimeSpan.FromSeconds(20)).Token);
@@ -181,9 +169,7 @@ namespace Ixtarex.Tests.Engine
                 $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}");
             T Made(World world, GameObject parent, string template, string name, Session session)
             {
-                var user = parent.AddGameObjectFromFile(template, name, null, null, CreateOptions.SuspendCreate);
-                user.AllComponents.OfType<UserComponentBase>().ToList().ForEach(c => c.Session = session);
-                user.FinishCreate();
+                var user = ServicesTests.UserObject(parent, template, name, session);
                 made.Add((world, user));
                 return user.GetComponent<T>();
             }
@@ -282,9 +268,7 @@ namespace Ixtarex.Tests.Engine
                     // The device keeps its own copy of the player's profile.
                     On(client, () =>
                     {
-                        var copy = client.Root.AddGameObjectFromFile(profile, "profile", null, null, CreateOptions.SuspendCreate);
-                        copy.GetComponent<ServicesTests.GameProfile>().Session = client.Authentication.Session;
-                        copy.FinishCreate();
+                        var copy = ServicesTests.UserObject(client.Root, profile, "profile", client.Authentication.Session);
                         made.Add((client, copy));
                         return copy;
                     });
