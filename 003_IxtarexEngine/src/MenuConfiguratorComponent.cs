@@ -448,13 +448,13 @@ namespace Ixtarex.Engine
 
         /// <summary>
         /// Fills nativeStruct (a FontParamsMarshall) for the virtual font name at the given size:
-        /// the concrete font of the current language (or of "*") whose size range holds size, and
-        /// the settings of the FontParam with that name. Returns 1 when a concrete font was found,
-        /// else 0 with nativeStruct untouched.
+        /// the concrete font of the game's language, the main world's (or of "*"), whose size range
+        /// holds size, and the settings of the FontParam with that name. Returns 1 when a concrete
+        /// font was found, else 0 with nativeStruct untouched.
         /// </summary>
         public int GetFontParams(string name, int size, System.IntPtr nativeStruct)
         {
-            string lang = World?.Localization?.Language?.LanguageCode ?? LanguageInfo.DefaultLanguage.LanguageCode;
+            string lang = GameApplication.Instance.World?.Localization?.Language?.LanguageCode ?? LanguageInfo.DefaultLanguage.LanguageCode;
             string concrete = null;
             foreach (var virtualFont in VirtualFonts)
             {

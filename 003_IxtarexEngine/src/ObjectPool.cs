@@ -52,7 +52,10 @@ namespace Ixtarex.Util
 
 		public IEnumerable<T> AllObjects { get { lock(all) return all.ToList(); } }
 
-		public int FreeCount { get { lock(all) return free.Count; } }
+		/// <summary>
+		/// How many more objects can be taken: the free ones and, up to MaxSize, those still to make.
+		/// </summary>
+		public int FreeCount { get { lock(all) return free.Count + (MaxSize == -1 ? 0 : Math.Max(0, MaxSize - all.Count)); } }
 
 		public int UsedCount { get { lock(all) return all.Count - free.Count; } }
 

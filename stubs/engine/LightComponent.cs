@@ -57,6 +57,8 @@ namespace Ixtarex.Engine
 
     public class DirectionalLightComponent : LightComponent
     {
+        public DirectionalLightComponent() : this(IntPtr.Zero) { }
+
         public DirectionalLightComponent(IntPtr sceneNode) : base(sceneNode)
         {
             SetLightType_private(LightType.Directional);

@@ -1,7 +1,9 @@
 // Stand-in for the navigation-mesh library: the walkable surface is the triangles of the active
 // meshes under TagNavMeshComponent tags (not ignore tags), placed in the world, one polygon per
-// triangle; heights are found by dropping a vertical ray on them. Obstacles are kept by reference.
-// Nothing is tiled or path-found.
+// triangle, less what the active negative volumes take out: each volume is a prism over its contour,
+// Size.Y high, in world space, and one of area 0 (the null area) cuts the surface inside it, while
+// other areas stay walkable. Heights are found by dropping a vertical ray on the triangles.
+// Obstacles are kept by reference. Nothing is tiled or path-found.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -49,13 +51,72 @@ namespace Ixtarex.Engine
             }
         }
 
+        IEnumerable<NavMeshVolume> NegativeVolumes
+        {
+            get {
+                return World.Root.AllComponents.OfType<NavMeshVolumeComponent>().Where(c => c.Active && c.Volumes != null)
+                    .SelectMany(c => c.Volumes).Where(v => v.AreaID == 0);
+            }
+        }
+
         public void Initialize()
         {
-            triangles = SourceMeshes.SelectMany(m => m.GetAllTriangles().Select(v => m.GameObject.WorldRotation * v + m.GameObject.WorldPosition)).ToArray();
+            triangles = NegativeVolumes.Aggregate(SourceMeshes.SelectMany(m => m.GetAllTriangles().Select(v => m.GameObject.WorldRotation * v + m.GameObject.WorldPosition)).ToArray(), Carve);
             obstacles.Clear();
             IsInitialized = true;
             SetNavMeshInfos();
             OnBakedNavMesh?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// Cuts the volume's prism out of the triangles: the part of a triangle outside one of the
+        /// prism's faces is kept, the rest goes on to the next face, and what is inside all of them
+        /// is dropped.
+        /// </summary>
+        static Vector3[] Carve(Vector3[] surface, NavMeshVolume volume)
+        {
+            var ring = volume.ContourVertices.ToArray();
+            var center = ring.Aggregate(Vector3.Zero, (sum, v) => sum + v) / ring.Length;
+            var faces = new List<Func<Vector3, float>> { p => p.Y - ring[0].Y, p => ring[0].Y + volume.Size.Y - p.Y };
+            for (int i = 0; i < ring.Length; i++)
+            {
+                Vector3 a = ring[i], b = ring[(i + 1) % ring.Length];
+                Func<Vector3, float> side = p => (b.X - a.X) * (p.Z - a.Z) - (b.Z - a.Z) * (p.X - a.X);
+                float inward = Math.Sign(side(center));
+                faces.Add(p => inward * side(p));
+            }
+            var kept = new List<Vector3>();
+            for (int t = 0; t + 2 < surface.Length; t += 3)
+            {
+                var piece = new List<Vector3> { surface[t], surface[t + 1], surface[t + 2] };
+                foreach (var face in faces)
+                {
+                    var outside = Clip(piece, face, false);
+                    for (int i = 1; i + 1 < outside.Count; i++)
+                        kept.AddRange(new[] { outside[0], outside[i], outside[i + 1] });
+                    piece = Clip(piece, face, true);
+                }
+            }
+            return kept.ToArray();
+        }
+
+        /// <summary>
+        /// The part of a convex polygon on the inner side of a face (where it is zero or more), or
+        /// on its outer side.
+        /// </summary>
+        static List<Vector3> Clip(List<Vector3> polygon, Func<Vector3, float> face, bool inner)
+        {
+            var part = new List<Vector3>();
+            for (int i = 0; i < polygon.Count; i++)
+            {
+                Vector3 a = polygon[i], b = polygon[(i + 1) % polygon.Count];
+                float fa = face(a), fb = face(b);
+                if ((fa >= 0) == inner)
+                    part.Add(a);
+                if ((fa >= 0) != (fb >= 0))
+                    part.Add(Vector3.Lerp(a, b, fa / (fa - fb)));
+            }
+            return part;
         }
 
         /// <summary>

@@ -318,7 +318,7 @@ namespace Ixtarex.Tests.Engine
         public void PooledObjectReturnsToItsPoolAndIsSpawnedAgain()
         {
             var bullet = engine.Write("Bullet.tx", "{ '$type': 'Ixtarex.Engine.GameObject' }").Replace("\\", "/");
-            var armory = engine.Write("Armory.tx", "{ '$type': 'Ixtarex.Engine.GameObject', 'Pool': { '$type': 'Ixtarex.Engine.ObjectPoolComponent', 'TemplateName': '" + bullet + "', 'InitialSize': 2 } }");
+            var armory = engine.Write("Armory.tx", "{ '$type': 'Ixtarex.Engine.GameObject', 'Pool': { '$type': 'Ixtarex.Engine.ObjectPoolComponent', 'TemplateName': '" + bullet + "', 'InitialSize': 2, 'MaxSize': 3 } }");
             engine.Run(w =>
             {
                 var holder = w.Root.AddGameObjectFromFile(armory);
@@ -335,7 +335,13 @@ namespace Ixtarex.Tests.Engine
                 var again = w.CreateObject(template, "Shot");
                 Assert.Same(shot, again);
                 Assert.Equal(2, pool.UsageInfo.TotalCreateCount);
+                // The pool grows to its maximum, and there it refuses.
+                var more = new[] { w.CreateObject(template, "Shot"), w.CreateObject(template, "Shot") };
+                Assert.Equal(3, pool.UsageInfo.TotalCreateCount);
+                Assert.Throws<InvalidOperationException>(() => w.CreateObject(template, "Shot"));
                 again.Destroy();
+                foreach (var shotMore in more)
+                    shotMore.Destroy();
                 holder.Destroy();
             });
         }

@@ -333,12 +333,10 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public void GuiControlsCallTheirCallbacksAndFontsFollowLanguageAndSize()
         {
-            var gui = Path.GetFullPath(Path.Combine(AppContext.BaseDirectory, "..", "Data", "Menus", "GUI.swf"));
-            Directory.CreateDirectory(Path.GetDirectoryName(gui));
-            WriteSwf(Path.Combine(dir, "movie.swf"));
-            using (var zip = ZipFile.Open(gui, ZipArchiveMode.Create))
-                zip.CreateEntryFromFile(Path.Combine(dir, "movie.swf"), "GUI.swf");
-            var level = Level("Gui.level", "'Debug': { '$type': 'Ixtarex.Engine.GameObject', 'GUIComponent': { '$type': 'Ixtarex.Engine.GUIComponent' } }");
+            // The GUI's menu is the one the engine ships; the game speaks its main world's language.
+            var level = Level("Gui.level", "'Debug': { '$type': 'Ixtarex.Engine.GameObject', 'GUIComponent': { '$type': 'Ixtarex.Engine.GUIComponent' } }, " +
+                "'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }, " +
+                "'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': '" + dir + "/', 'SupportedLanguages': ['en', 'de'] } }");
 
             var app = Start("level=" + level);
             try
@@ -360,15 +358,15 @@ namespace Ixtarex.Tests.Engine
 
                 OnAppThread(app, w =>
                 {
+                    w.Localization.SetLanguage("de");
                     var fonts = app.GameDefinition.AddComponent<MenuConfiguratorComponent>();
-                    var language = fonts.World?.Localization?.Language?.LanguageCode ?? LanguageInfo.DefaultLanguage.LanguageCode;
                     fonts.VirtualFonts.Add(new MenuConfiguratorComponent.VirtualFont
                     {
                         VirtualName = "Title",
                         ConcreteFonts = new List<MenuConfiguratorComponent.ConcreteFont>
                         {
                             new MenuConfiguratorComponent.ConcreteFont { Language = "*", ConcreteName = "Sans" },
-                            new MenuConfiguratorComponent.ConcreteFont { Language = language, Min = 10, Max = 30, ConcreteName = "Serif" },
+                            new MenuConfiguratorComponent.ConcreteFont { Language = "de", Min = 10, Max = 30, ConcreteName = "Serif" },
                         }
                     });
                     Assert.Equal("Serif", RequestFont("Title", 20));
@@ -381,7 +379,6 @@ namespace Ixtarex.Tests.Engine
             finally
             {
                 Stop(app);
-                File.Delete(gui);
             }
         }
 

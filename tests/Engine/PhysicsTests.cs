@@ -139,6 +139,31 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public void NegativeVolumesOfTheNullAreaCutTheNavMeshInsideTheirPrism()
+        {
+            Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',
+                    'NavMeshComponent': { '$type': 'Ixtarex.Engine.NavMeshComponent' } },
+                'Floor': { '$type': 'Ixtarex.Engine.GameObject', 'TagNavMeshComponent': { '$type': 'Ixtarex.Engine.TagNavMeshComponent' } },
+                'Holes': { '$type': 'Ixtarex.Engine.GameObject', 'NavMeshVolumeComponent': { '$type': 'Ixtarex.Engine.NavMeshVolumeComponent', 'Volumes': [
+                    { 'Center': [4, 0, 4], 'Size': [2, 2, 2] }, { 'Center': [-4, 5, -4], 'Size': [2, 2, 2] }, { 'Center': [-4, 0, 4], 'Size': [2, 2, 2], 'AreaID': 2 } ] } }",
+                app => OnAppThread(app, world =>
+            {
+                var part = world.Root.GetChildByName("Floor").AddComponent<MeshComponent>().AddPart<FloorVertex>(PrimitiveType.IndexedTriangleList, 4, 6, null);
+                part.SetVertices(new[] { new Vector3(-6, 0, -6), new Vector3(6, 0, -6), new Vector3(-6, 0, 6), new Vector3(6, 0, 6) }.Select(v => new FloorVertex { Position = v }).ToArray());
+                part.SetIndices(new[] { 0, 2, 1, 1, 2, 3 });
+                var navMesh = world.GetGlobalComponent<NavMeshComponent>();
+                navMesh.Initialize();
+                // Inside the first volume's ring there is no floor; beside it, above the second and
+                // inside the third, of another area, there is.
+                Assert.Equal(-1, navMesh.GetHeight(new Vector3(4, 1, 4)));
+                Assert.Equal(1, navMesh.GetHeight(new Vector3(5.5f, 1, 4)));
+                Assert.Equal(1, navMesh.GetHeight(new Vector3(-4, 1, -4)));
+                Assert.Equal(1, navMesh.GetHeight(new Vector3(-4, 1, 4)));
+                return 0;
+            }), "");
+        }
+
+        [Fact]
         public void NegativeVolumeContourIsItsRotatedBottomRing()
         {
             var volume = new NavMeshVolume { Center = new Vector3(1, 0, 0), Size = new Vector3(2, 4, 6), Rotation = Angle.FromDegrees(90) };

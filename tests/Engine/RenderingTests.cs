@@ -41,6 +41,10 @@ namespace Ixtarex.Tests.Engine
                         'LocalPosition': [0, 3, 0],
                         'PointLightComponent': { '$type': 'Ixtarex.Engine.PointLightComponent', 'LightUsage': 'Dynamic', 'LightIntensity': 2 }
                     },
+                    'Daylight': {
+                        '$type': 'Ixtarex.Engine.GameObject',
+                        'DirectionalLightComponent': { '$type': 'Ixtarex.Engine.DirectionalLightComponent', 'LightIntensity': 3 }
+                    },
                     'Effects': {
                         '$type': 'Ixtarex.Engine.GameObject',
                         'LightManagerComponent': { '$type': 'Ixtarex.Engine.LightManagerComponent' },
@@ -575,6 +579,8 @@ namespace Ixtarex.Tests.Engine
         public void LightManagerWritesTheSelectedLightToTheGlobalParameters()
         {
             program.Frames(2);
+            // The level's regular directional light is placed but not selected.
+            Assert.Equal(3f, program.Run(world => world.Root.GetChildByName("Daylight").GetComponent<DirectionalLightComponent>().LightIntensity));
             Assert.Equal(new Vector4(0, 3, 0, 0), Material.GetGlobalParameter("light1Position").GetVector4());
             Assert.Equal(2f, Material.GetGlobalParameter("light1Intensity").GetVector4().X);
             Assert.Equal(1f, Material.GetGlobalParameter("light1Enable").GetVector4().X);

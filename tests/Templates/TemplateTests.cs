@@ -49,6 +49,7 @@ namespace Ixtarex.Tests.Templates
             child.Speed = 4;
             child.Add("Leaf").Label = "leaf";
             root.Target = child.Child("Leaf");
+            root.Targets = new List<Thing> { child.Child("Leaf"), child };
             root.SetSecret(11);
 
             var path = Path.Combine(dir, "Graph.tx");
@@ -59,6 +60,7 @@ namespace Ixtarex.Tests.Templates
 
             Assert.True(JToken.DeepEquals(Json(TObject.FromObject(root)), Json(TObject.FromObject(copy))));
             Assert.Same(copy.Child("Child").Child("Leaf"), copy.Target);
+            Assert.Equal(new[] { copy.Target, copy.Child("Child") }, copy.Targets);
             Assert.Equal(11, copy.Secret);
             Assert.Equal(0.5f, copy.Settings.Scale);
         }

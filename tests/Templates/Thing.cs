@@ -33,6 +33,7 @@ namespace Ixtarex.Tests.Templates
         public List<string> Tags { get; set; }
         public Settings Settings { get; set; }
         public Thing Target { get; set; }
+        public List<Thing> Targets { get; set; }
         [TemplateIgnore(true)]
         public int Ignored { get; set; }
         public int Secret { get { return secret; } }

@@ -33,6 +33,18 @@ namespace Ixtarex.Tests.Util
             string text = Path.GetTempFileName();
             File.WriteAllText(text, "not a program");
             Assert.False(new PortableExecutable(text).Valid);
+            // A PE32+ header for x64: "MZ", the PE header at 0x80, its machine, its optional magic.
+            var header = new byte[4096];
+            header[0] = (byte)'M';
+            header[1] = (byte)'Z';
+            header[0x3C] = 0x80;
+            BitConverter.GetBytes(0x00004550u).CopyTo(header, 0x80);
+            BitConverter.GetBytes((ushort)0x8664).CopyTo(header, 0x84);
+            BitConverter.GetBytes((ushort)0x020b).CopyTo(header, 0x98);
+            File.WriteAllBytes(text, header);
+            pe = new PortableExecutable(text);
+            Assert.True(pe.Valid);
+            Assert.Equal(PortableExecutableMachineType.x64, pe.MachineType);
             File.Delete(text);
         }
 

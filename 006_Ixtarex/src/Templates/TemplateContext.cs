@@ -21,7 +21,7 @@ namespace Ixtarex.Templates
         readonly Stack<object> instances = new Stack<object>();
         readonly List<ITemplateConverter> converters;
         readonly ITemplateErrorHandler errorHandler;
-        readonly List<Tuple<object, FieldOrPropertyInfo, string>> references = new List<Tuple<object, FieldOrPropertyInfo, string>>();
+        readonly List<Tuple<Action<object>, string>> references = new List<Tuple<Action<object>, string>>();
         object existing;
         int depth;
 
@@ -227,13 +227,23 @@ namespace Ixtarex.Templates
             {
                 var itemType = type.IsArray ? type.GetElementType() : type.IsGenericType ? type.GetGenericArguments()[0] : typeof(object);
                 var list = (IList)Activator.CreateInstance(type.IsArray ? typeof(List<>).MakeGenericType(itemType) : type);
-                foreach (var item in node)
-                    list.Add(FromNode(item, itemType));
-                if (!type.IsArray)
-                    return list;
-                var array = Array.CreateInstance(itemType, list.Count);
-                list.CopyTo(array, 0);
-                return array;
+                var items = node.Nodes().ToList();
+                foreach (var item in items)
+                    list.Add(IsReference(item) ? null : FromNode(item, itemType));
+                if (type.IsArray)
+                {
+                    var array = Array.CreateInstance(itemType, list.Count);
+                    list.CopyTo(array, 0);
+                    list = array;
+                }
+                // A reference item is set in its place once the whole tree is built.
+                for (var index = 0; index < items.Count; index++)
+                {
+                    var at = index;
+                    if (IsReference(items[at]))
+                        AddReference(target => list[at] = target, (string)((TValue)items[at]).Value);
+                }
+                return list;
             }
             if (typeof(IDictionary).IsAssignableFrom(type))
             {
@@ -244,6 +254,11 @@ namespace Ixtarex.Templates
                 return dictionary;
             }
             return ToObject(node, type);
+        }
+
+        static bool IsReference(TNode node)
+        {
+            return (node as TValue)?.IsReference == true;
         }
 
         /// <summary>
@@ -267,8 +282,13 @@ namespace Ixtarex.Templates
 
         internal void AddReference(object instance, FieldOrPropertyInfo member, string path)
         {
+            AddReference(target => member.SetValue(instance, target), path);
+        }
+
+        void AddReference(Action<object> set, string path)
+        {
             if ((Options & ApplyOptions.ResolveReferences) != 0)
-                references.Add(Tuple.Create(instance, member, path));
+                references.Add(Tuple.Create(set, path));
         }
 
         void ResolveReferences()
@@ -276,7 +296,7 @@ namespace Ixtarex.Templates
             foreach (var reference in references)
             {
                 var target = Root;
-                foreach (var part in reference.Item3.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
+                foreach (var part in reference.Item2.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     var name = part.StartsWith("[") && part.EndsWith("]") ? TName.IndexName(part.Substring(1, part.Length - 2)) : (TName)part;
                     var converter = ConverterTo(target) as DefaultConverter ?? new DefaultConverter(target.GetType());
@@ -285,9 +305,9 @@ namespace Ixtarex.Templates
                         break;
                 }
                 if (target == null)
-                    ReferenceNotFound(reference.Item3);
+                    ReferenceNotFound(reference.Item2);
                 else
-                    reference.Item2.SetValue(reference.Item1, target);
+                    reference.Item1(target);
             }
         }
 

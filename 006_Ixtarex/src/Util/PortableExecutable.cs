@@ -54,7 +54,7 @@ namespace Ixtarex.Util
 				return false;
 			}
 
-			MachineType = (PortableExecutableMachineType) reader.ReadInt16();
+			MachineType = (PortableExecutableMachineType) reader.ReadUInt16();
 
 			// Skips the remaining 18 bytes of the 20-byte COFF file header.
 			reader.ReadBytes(18);
