@@ -6,6 +6,7 @@ namespace Ixtarex.OnlinePlatform
     /// Thin wrapper over the wire string; any string converts, so values outside the list below are
     /// kept as they are.
     /// </summary>
+    [System.ComponentModel.TypeConverter(typeof(System.ComponentModel.StringConverter))]
     public struct AlertType
     {
         public static readonly AlertType Message = "message";

@@ -1,6 +1,7 @@
 // Stand-in for the asset service: "assets/{clientId}/{name}" answers the bytes kept for that
 // client and name, read from a folder (FOLDER/CLIENT_ID/NAME) or put by the caller, with
-// "/metadata[/{attribute}]" (name, size, md5, last_modified) and "/url"; "coupons/{clientId}/{code}"
+// "/metadata" (name, size, md5, hash: SHA-256, last_modified), "/metadata/{attribute}" (a JSON
+// object of that one attribute) and "/url"; "coupons/{clientId}/{code}"
 // redeems a coupon read from a JSON file ({"CLIENT_ID": {"CODE": reward}}) or put by the caller:
 // it answers the reward once and refuses it (409) after (the request names no account).
 using System;
@@ -86,6 +87,7 @@ namespace FederationServer
                     ["name"] = call.Path[2],
                     ["size"] = content.Length,
                     ["md5"] = Convert.ToHexString(MD5.HashData(content)).ToLowerInvariant(),
+                    ["hash"] = Convert.ToHexString(SHA256.HashData(content)).ToLowerInvariant(),
                     ["last_modified"] = modified[key].ToString("yyyy-MM-ddTHH:mm:ssZ")
                 };
                 string rest = string.Join("/", call.Path.Skip(3));
@@ -100,7 +102,7 @@ namespace FederationServer
                 else if (rest == "metadata")
                     call.Json(metadata);
                 else if (call.Path.Length == 5 && call.Path[3] == "metadata" && metadata[call.Path[4]] != null)
-                    call.Reply(200, (string)metadata[call.Path[4]], "text/plain");
+                    call.Json(new JObject { [call.Path[4]] = metadata[call.Path[4]] });
                 else
                     call.Error(404, "no such asset path");
             }

@@ -1,5 +1,6 @@
 // Stand-in for the authentication service: authorize (password check, scopes, transfer codes,
 // bans), users, linked credentials, devices, transfer codes, aliases and encrypted tokens. An
+// account's existence is answered to a client id without a session ("users/{credential}"). An
 // account is made the first time a credential authorizes; its password is the one given then.
 using System;
 using System.Linq;
@@ -36,6 +37,8 @@ namespace FederationServer
                 Authorize(call);
             else if (path[0] == "users" && path.Length == 1)
                 call.Json(new JArray(server.AccountsByCredential.Values.Distinct().Where(a => a.Devices.Contains(call.Param("device_id"))).Select(a => (object)a.FedId)));
+            else if (path[0] == "users" && path.Length == 2 && call.Account == null && call.ClientId != null)
+                call.Reply(server.FindAccount(call, path[1]) != null ? 200 : 404, "{}");
             else if (call.Account == null)
                 call.Error(401, "access token required");
             else if (path[0] == "users" && path.Length == 2)

@@ -1,6 +1,7 @@
 // Stand-in for the group chat service: "chat/{rooms|channels}/{name}/subscribe" answers the
 // command URL and the listen URL; the listen stream sends JSON lines (room_info, the history, then
-// each message as it is sent, and disconnect when the listener is kicked); the command URL takes
+// each message as it is sent, and disconnect when the listener is kicked; a message's time has
+// milliseconds and its id counts up, so messages keep the order they were sent in); the command URL takes
 // messages, private messages, invitations, the member list, kick/unkick and mute/unmute.
 // "chat/words" keeps the bad (blacklisted) and good (whitelisted) words per language and filters
 // a message by masking the bad words; "chat/reports" keeps the user reports it is sent.
@@ -35,6 +36,7 @@ namespace FederationServer
         readonly Server server;
         readonly Dictionary<string, Room> rooms = new Dictionary<string, Room>();
         readonly JObject words = new JObject();
+        long sent;
 
         /// <summary>The user reports received, as sent.</summary>
         public List<JObject> Reports = new List<JObject>();
@@ -158,10 +160,10 @@ namespace FederationServer
             user["credential"] = call.Account.Credentials.First();
             var message = call.CustomFields();
             message["type"] = "message";
-            message["id"] = server.NewId(12);
+            message["id"] = (++sent).ToString("D12");
             message["msg"] = call.Param("msg");
             message["user"] = user;
-            message["ts"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            message["ts"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss.fffZ");
             string line = message.ToString(Formatting.None);
             if (to == null)
             {

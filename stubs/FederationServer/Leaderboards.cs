@@ -1,6 +1,7 @@
 // Stand-in for the leaderboard service: "leaderboards/{sort}/{name}" boards ranked ascending or
 // descending, posting with replace_score_if, top entries by offset and limit, entries around
-// the caller, deleting the caller's entry, and board settings (leagues).
+// the caller, the same among the players of the caller's country ("me/location") or among the
+// caller and its connections ("me/friends"), deleting the caller's entry, and board settings (leagues).
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -55,7 +56,15 @@ namespace FederationServer
             else if (rest == "me" && call.Method == "POST")
                 Post(call, board, mine, path[1]);
             else if (rest == "me" && call.Method == "GET")
-                call.Json(mine < 0 ? Page(board, 0, 0, mine) : Page(board, System.Math.Max(0, mine + offset), limit, mine));
+                call.Json(Around(board, mine, offset, limit));
+            else if ((rest == "me/location" || rest == "me/friends") && call.Method == "GET")
+            {
+                // Local: the players of the caller's country (its social profile's); friends: the caller and its connections.
+                string country = server.Social.Country(call.Account), type = call.Param("connection_type", "friend");
+                var near = board.Where(e => rest == "me/location" ? server.Social.Country(e.Account) == country : e.Account == call.Account || server.Social.Connected(call.Account, type, e.Account)).ToList();
+                int me = near.FindIndex(e => e.Account == call.Account);
+                call.Json(call.Param("around_me") == "True" ? Around(near, me, offset, limit) : Page(near, offset, limit, me));
+            }
             else if (rest == "me/delete" && call.Method == "POST")
             {
                 if (mine >= 0)
@@ -119,6 +128,9 @@ namespace FederationServer
         {
             board.Sort((a, b) => a.Score != b.Score ? (sort == "desc" ? b.Score.CompareTo(a.Score) : a.Score.CompareTo(b.Score)) : a.Order.CompareTo(b.Order));
         }
+
+        static JObject Around(List<Entry> board, int mine, int offset, int limit) =>
+            mine < 0 ? Page(board, 0, 0, mine) : Page(board, System.Math.Max(0, mine + offset), limit, mine);
 
         static JObject Page(List<Entry> board, int offset, int limit, int mine)
         {

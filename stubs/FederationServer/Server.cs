@@ -126,6 +126,19 @@ namespace FederationServer
             Tracking = new Tracking(this);
         }
 
+        /// <summary>Reads the operator's data from a JSON file: {"events": {ID: event}, "operators": {NAME: PASSWORD},
+        /// "reasons": [REASON], "status": STATUS}, each part optional (Social.Events, BanTool.Operators and Reasons, Config.Status).</summary>
+        public void LoadOperatorData(string file)
+        {
+            var data = JObject.Parse(File.ReadAllText(file));
+            foreach (var item in (data["events"] as JObject ?? new JObject()).Properties())
+                Social.Events[item.Name] = (JObject)item.Value;
+            foreach (var item in (data["operators"] as JObject ?? new JObject()).Properties())
+                BanTool.Operators[item.Name] = (string)item.Value;
+            BanTool.Reasons.AddRange(data["reasons"]?.Values<string>() ?? Enumerable.Empty<string>());
+            Config.Status = (string)data["status"] ?? Config.Status;
+        }
+
         /// <summary>Sends every request whose first path segment is one of the given names to the handler.</summary>
         public void Route(Action<Call> handler, params string[] firstSegments)
         {

@@ -111,6 +111,11 @@ namespace FederationServer
                 call.Json(Request(call.Account, target, "connection_approval", type, null), 202);
         }
 
+        /// <summary>The country an account gave its social profile, if any.</summary>
+        public string Country(Account account) => (string)Profile(account)["country"];
+
+        public bool Connected(Account a, string type, Account b) => connections.Contains((a, type, b));
+
         void Connect(Account a, string type, Account b)
         {
             connections.Add((a, type, b));

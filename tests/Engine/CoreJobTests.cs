@@ -542,6 +542,15 @@ namespace Ixtarex.Tests.Engine
                 Assert.Equal("hello", System.Text.Encoding.UTF8.GetString(await engine.Run(w => assets.GetAsset("news.txt", session, CancellationToken.None))));
                 Assert.Equal("hello", File.ReadAllText(Path.Combine(cache, "news.txt")));
                 Assert.Equal(Path.Combine(cache, "news.txt"), new DownloadableAsset("news.txt").GetAssetPath());
+                // Asked again, the cached copy is checked against the server's hash: kept while the same, fetched anew once changed.
+                int fetched = 0;
+                server.Answered += call => { if (call.Path.Length == 3 && call.Path[0] == "assets") Interlocked.Increment(ref fetched); };
+                Assert.Equal("hello", System.Text.Encoding.UTF8.GetString(await engine.Run(w => assets.GetAsset("news.txt", session, CancellationToken.None))));
+                Assert.Equal(0, fetched);
+                server.Assets.Put(clientId, "news.txt", System.Text.Encoding.UTF8.GetBytes("hello again"));
+                Assert.Equal("hello again", System.Text.Encoding.UTF8.GetString(await engine.Run(w => assets.GetAsset("news.txt", session, CancellationToken.None))));
+                Assert.Equal(1, fetched);
+                Assert.Equal("hello again", File.ReadAllText(Path.Combine(cache, "news.txt")));
 
                 var first = await engine.Run(w => assets.RedeemCoupon(session, "GIFT", CancellationToken.None));
                 Assert.Equal(AssetsComponent.CouponError.NoError, first.Error);

@@ -89,6 +89,10 @@ namespace Ixtarex.Tests.Online
 
             var alias = await session.CreateAlias(default);
             Assert.Equal((string)session.FedId, (string)await relinked.LookupAlias(alias, default));
+
+            // Asked with the client id alone, before any session.
+            Assert.True(await standIn.NewFederation().CheckIfUserExists(default, new Credential(CredentialType.anonymous, "alice")));
+            Assert.False(await standIn.NewFederation().CheckIfUserExists(default, new Credential(CredentialType.anonymous, "nobody")));
         }
 
         [Fact]
@@ -127,9 +131,11 @@ namespace Ixtarex.Tests.Online
             using var standIn = new StandIn();
             var users = new[] { ("ann", 300), ("ben", 500), ("cid", 100) };
             var boards = new Dictionary<string, Leaderboard>();
+            var sessions = new Dictionary<string, Session>();
             foreach (var (name, score) in users)
             {
-                boards[name] = (await standIn.SignIn(name)).GetService<LeaderboardService>().GetLeaderboard("weekly");
+                sessions[name] = await standIn.SignIn(name);
+                boards[name] = sessions[name].GetService<LeaderboardService>().GetLeaderboard("weekly");
                 await boards[name].PostScore(score, name, replaceWhen: Leaderboard.ReplaceWhen.Higher);
             }
 
@@ -143,6 +149,17 @@ namespace Ixtarex.Tests.Online
 
             var around = await boards["ann"].AroundMe(-1, 3);
             Assert.Equal(new[] { "ben", "ann", "cid" }, around.entries.Select(e => e.Name));
+
+            // Local boards hold the players of the caller's country; friends boards the caller and its connections.
+            foreach (var (name, country) in new[] { ("ann", "CA"), ("ben", "FR"), ("cid", "CA") })
+                await sessions[name].GetService<SocialProfileService>().UpdateSocialProfile(default, name, "en", country);
+            await sessions["ann"].Federation.SendRequest(SocialApi.GetAddConnectionRequest(sessions["ann"], sessions["ben"].Credential, requiredApproval: false), default);
+            var local = await boards["cid"].TopLocal();
+            Assert.Equal(new[] { "ann", "cid" }, local.entries.Select(e => e.Name));
+            Assert.Equal("2", local.myEntry.Rank);
+            Assert.Equal(new[] { "cid" }, (await boards["cid"].AroundMeLocal(0, 1)).entries.Select(e => e.Name));
+            Assert.Equal(new[] { "ben", "ann" }, (await boards["ann"].Friends(default)).entries.Select(e => e.Name));
+            Assert.Equal(new[] { "cid" }, (await boards["cid"].Friends(default)).entries.Select(e => e.Name));
 
             await boards["ben"].DeleteScore(default);
             Assert.Equal(new[] { "ann", "cid" }, (await boards["ann"].Top()).entries.Select(e => e.Name));

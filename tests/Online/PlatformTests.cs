@@ -154,16 +154,20 @@ namespace Ixtarex.Tests.Online
             var listening = new TaskCompletionSource();
             standIn.Server.Answered += call => { if (call.Path[0] == "alerts" && call.Method == "GET") listening.TrySetResult(); };
             var alerts = ben.GetService<AlertService>().GetAlert();
-            var received = new TaskCompletionSource<Alert>();
-            alerts.AlertReceived += (sender, alert) => received.TrySetResult(alert);
+            var received = new System.Collections.Concurrent.BlockingCollection<Alert>();
+            alerts.AlertReceived += (sender, alert) => received.Add(alert);
             alerts.StartListening();
             await listening.Task.WaitAsync(TimeSpan.FromSeconds(10));
 
             var inbox = ann.GetService<MessagingService>().GetMessaging("inbox");
             await inbox.PostMessage(ben.Credential, "see you tonight", alertKairos: true, ct: Ct);
             await inbox.PostMessage(ben.Credential, @"{""message"":""for you"",""gifts"":[{""name"":""gold"",""value"":""5""}]}", isGift: true, ct: Ct);
-            var alertReceived = Assert.IsType<MessageAlert>(await received.Task.WaitAsync(TimeSpan.FromSeconds(10)));
-            Assert.Equal("inbox", alertReceived.Transport);
+            Assert.True(received.TryTake(out var alertReceived, TimeSpan.FromSeconds(10)));
+            Assert.Equal("inbox", Assert.IsType<MessageAlert>(alertReceived).Transport);
+            // An alert posted to a player, its type sent as its name.
+            await ann.Federation.SendRequest(AlertsApi.PostAlert(ann, ben.Credential, new Alert(new JObject { ["type"] = "wall_post" })), Ct);
+            Assert.True(received.TryTake(out var posted, TimeSpan.FromSeconds(10)));
+            Assert.Equal(AlertType.WallPost, posted.Type);
 
             var benInbox = ben.GetService<MessagingService>().GetMessaging("inbox");
             var messages = (await benInbox.RetrieveMessages(Ct)).Messages;
@@ -191,7 +195,7 @@ namespace Ixtarex.Tests.Online
             Assert.Equal(3, (int)(await assets.GetJsonAsset("levels.json", Ct))["count"]);
             var metadata = JObject.Parse(await assets.GetAssetMetadata("levels.json", null, Ct));
             Assert.Equal(11, (int)metadata["size"]);
-            Assert.Equal((string)metadata["md5"], await assets.GetAssetMetadata("levels.json", "md5", Ct));
+            Assert.Equal((string)metadata["md5"], (string)JObject.Parse(await assets.GetAssetMetadata("levels.json", "md5", Ct))["md5"]);
             Assert.EndsWith("levels.json", await assets.GetAssetUrl("levels.json", Ct));
 
             Assert.Equal(5, (int)JObject.Parse(System.Text.Encoding.UTF8.GetString(await assets.RedeemCoupon("SPRING", Ct)))["gems"]);
@@ -288,15 +292,16 @@ namespace Ixtarex.Tests.Online
         }
 
         [Fact]
-        public async Task ChatMessagesSentInTheSameSecondAllArrive()
+        public async Task ChatMessagesSentInTheSameSecondAllArriveInTheirOrder()
         {
             using var standIn = new StandIn();
             var ann = await standIn.SignIn("ann");
             var room = await ann.GetService<ChatService>().SubscribeToChannel("news", "en");
             var listening = room.StartListening(Ct);
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < 5; i++)
                 await room.SendMessage(new ChatUser { Nickname = "ann" }, "line " + i, null, Ct);
-            await PlatformJobTests.Until(() => room.ChatMessages.Count() == 3);
+            await PlatformJobTests.Until(() => room.ChatMessages.Count() == 5);
+            Assert.Equal(Enumerable.Range(0, 5).Select(i => "line " + i), room.ChatMessages.Select(m => m.Message));
             room.StopListening();
             await listening;
         }
