@@ -269,10 +269,11 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(client, () => client.PlayMode == PlayMode.Playing));
         }
 
-        async Task Connect(string components = null)
+        // signedIn: what a test does once the device is signed in and holds its link, before it connects.
+        async Task Connect(string components = null, Func<Session, Task> signedIn = null)
         {
             Load(components);
-            var connected = On(client, () =>
+            var link = On(client, () =>
             {
                 var link = new ClientLink(client.Client, "main");
                 link.Settings.ClientMode = ClientComponent.ClientMode.Embedded;
@@ -281,8 +282,14 @@ namespace Ixtarex.Tests.Engine
                 link.SaveSettings();
                 client.Client.Links.Add(link);
                 client.Client.CurrentServerId = "main";
-                return client.Client.Connect(link, CancellationToken.None);
+                return link;
             });
+            if (signedIn != null)
+            {
+                Assert.True(await On(client, () => client.Authentication.Connect(CancellationToken.None)));
+                await signedIn(On(client, () => client.Authentication.Session));
+            }
+            var connected = On(client, () => client.Client.Connect(link, CancellationToken.None));
             Assert.True(await connected);
             server = On(client, () => ((EmbeddedRoom)client.Client.Links[0].Room).ServerScene);
         }

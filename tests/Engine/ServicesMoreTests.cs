@@ -6,6 +6,7 @@ using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
+using Game;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Newtonsoft.Json.Linq;
@@ -13,22 +14,6 @@ using Xunit;
 
 namespace Ixtarex.Tests.Engine
 {
-    // A timed event of the game: its type is named in the event's template.
-    public class DoubleXpEvent : TimeLimitedEvent
-    {
-    }
-
-    // The game's tracking, whose own events are left out.
-    public class GameTracking : TrackingComponent
-    {
-        protected override void InitIAPGameParameter() { }
-        protected override void TrackConnectToFedServices(BaseInteractionResult result) { }
-        protected override void TrackBanEvent(BaseBanAction action) { }
-        protected override void TrackInventoryStatus(BaseInventoryTrigger trigger) { }
-        protected override void TrackConnectToSocialNetwork(BaseConnectionState state, BaseSocialNetwork network, string userid) { }
-        protected override void TrackFriendListChange(string credential, BaseCredentialType credential_type, int friend_amount) { }
-    }
-
     // The info bar drawn by the game's own means: each label it adds, sets (colour and text) and
     // removes.
     public class ShownInfoBar : InfoBarComponent
@@ -45,7 +30,7 @@ namespace Ixtarex.Tests.Engine
     {
         string CrmScene(string userComponents) => Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
             $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
-            Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(userComponents);
+            Scene<LocalizationComponent>() + ", " + Scene<ProfileManager>() + ", " + Manager<CrmManager>(userComponents);
 
         [Fact]
         public async Task E20_TheCrmFallsBackToTheBundledPreconfigurationWhenTheServiceIsUnreachable()
@@ -75,7 +60,7 @@ namespace Ixtarex.Tests.Engine
                 ["name"] = "Double XP",
                 ["start_date"] = start.ToString("o"),
                 ["end_date"] = start.AddSeconds(1).ToString("o"),
-                ["_template"] = "{ 'event_tuning': { 'event_type': { 'type': 'text', 'value': { 'text_plain': '" + typeof(DoubleXpEvent).FullName + "' } }, " +
+                ["_template"] = "{ 'event_tuning': { 'event_type': { 'type': 'text', 'value': { 'text_plain': '" + typeof(TimedEvent).FullName + "' } }, " +
                     "'title': { 'type': 'text', 'value': { 'en': 'Double XP weekend' } } } }",
             };
             Server(CrmScene(Scene<CRMComponent>() + ", " + Scene<TimeLimitedEventsComponent>()), play: true);
@@ -84,8 +69,8 @@ namespace Ixtarex.Tests.Engine
             events.OnEventsStarted += (_, e) => seen.Enqueue("started " + string.Join(",", e.Select(x => x.Id)));
             events.OnEventsFinished += (_, e) => seen.Enqueue("finished " + string.Join(",", e.Select(x => x.Id)));
 
-            Until(() => !events.IsLoadingEvents && events.GetEvents<DoubleXpEvent>().Any());
-            Assert.Equal("Double XP weekend", events.GetEvents<DoubleXpEvent>().Single().Title);
+            Until(() => !events.IsLoadingEvents && events.GetEvents<TimedEvent>().Any());
+            Assert.Equal("Double XP weekend", events.GetEvents<TimedEvent>().Single().Title);
             Until(() => seen.Count == 2);
             Assert.Equal(new[] { "started xp", "finished xp" }, seen);
         }
@@ -270,7 +255,7 @@ namespace Ixtarex.Tests.Engine
             File.WriteAllText(page, "<h1>{gamename}</h1>\n<p>Client {clientid}</p>\n<b>broken</b\n<p>never</p>");
             Server(Scene<LocalStorageComponent>() + ", " +
                 $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}/\", \"NumberedStringSeparator\": \":\", \"SupportedLanguages\": [\"en\"] }}, " +
-                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " +
+                Scene<LocalizationComponent>() + ", " + Scene<ProfileManager>() + ", " +
                 $"\"CreditsComponent\": {{ \"$type\": \"Ixtarex.Engine.CreditsComponent\", \"ReadCreditsTableId\": true, \"CreditsHtmlFile\": \"{page}\" }}", play: true, isServer: false);
             Assert.True(await Call(() => OnServer(w => w.Authentication).OpenAnonymousSession(default)));
             var credits = OnServer(w => w.Credits.GetCredits());

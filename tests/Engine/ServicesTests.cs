@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Game;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Ixtarex.Tests.Online;
@@ -342,16 +343,6 @@ namespace Ixtarex.Tests.Engine
             Assert.Throws<ObjectDisposedException>(() => friends.SendFacebookGameRequest());
         }
 
-        // The game's profiles, keeping the player's CRM data.
-        public class GameProfiles : ProfileManagerComponentBase
-        {
-        }
-
-        public class GameProfile : MainProfileComponent, ICrmStandardDataProvider
-        {
-            public CrmStandardData CrmStandardData { get; } = new CrmStandardData();
-        }
-
         static string Scene<T>() => $"\"{typeof(T).Name}\": {{ \"$type\": \"{typeof(T).FullName}\" }}";
 
         [Fact]
@@ -364,7 +355,7 @@ namespace Ixtarex.Tests.Engine
                   'pointcuts': [ { 'name': 'level_up' } ], 'limit': [] } ] }");
             Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
                 $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
-                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(Scene<CRMComponent>()), play: true);
+                Scene<LocalizationComponent>() + ", " + Scene<ProfileManager>() + ", " + Manager<CrmManager>(Scene<CRMComponent>()), play: true);
             var ann = await Player("ann", typeof(GameProfile));
             var crm = UserComponent<CRMComponent>(ann);
             var triggered = new System.Collections.Concurrent.ConcurrentQueue<string>();
@@ -398,7 +389,7 @@ namespace Ixtarex.Tests.Engine
                   'pointcuts': [ { 'name': 'level_up' } ], 'limit': [ { 'interval': 1, 'max': 1 }, { 'interval': 3600, 'max': 3 } ] } ] }");
             Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
                 $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
-                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(Scene<CRMComponent>()), play: true);
+                Scene<LocalizationComponent>() + ", " + Scene<ProfileManager>() + ", " + Manager<CrmManager>(Scene<CRMComponent>()), play: true);
             var crm = UserComponent<CRMComponent>(await Player("ann", typeof(GameProfile)));
             var triggered = 0;
             crm.PointcutActionTriggered += (_, e) => triggered += e.Actions.Count;

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
+using Game;
 using Ixtarex.Engine;
 using Ixtarex.OnlinePlatform;
 using Newtonsoft.Json.Linq;
@@ -19,7 +20,7 @@ namespace Ixtarex.Tests.Engine
         {
             Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " + Scene<TemporaryCacheComponent>() + ", " + Scene<ClientComponent>() + ", " +
                 $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
-                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Scene<CrmManager>(), play: true, isServer: false);
+                Scene<LocalizationComponent>() + ", " + Scene<ProfileManager>() + ", " + Scene<CrmManager>(), play: true, isServer: false);
             var authentication = OnServer(w => w.Authentication);
             Assert.True(await Call(() => authentication.OpenAnonymousSession(default)));
             // The launch pointcut of this app run was sent already.
@@ -120,7 +121,7 @@ namespace Ixtarex.Tests.Engine
             await section.Save(default);
             Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
                 $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
-                Scene<LocalizationComponent>() + ", " + Scene<GameProfiles>() + ", " + Manager<CrmManager>(Scene<CRMComponent>() + ", " + Scene<IapStoreComponent>()), play: true);
+                Scene<LocalizationComponent>() + ", " + Scene<ProfileManager>() + ", " + Manager<CrmManager>(Scene<CRMComponent>() + ", " + Scene<IapStoreComponent>()), play: true);
             var ann = await Player("ann", typeof(GameProfile));
             var profile = UserComponent<GameProfile>(ann);
 
@@ -157,34 +158,37 @@ namespace Ixtarex.Tests.Engine
         static extern void IapStoreV2StandIn_SetPaid([MarshalAs(UnmanagedType.U1)] bool paid);
 
         // The player's CRM object (with the given components) on the device and on its game server,
-        // whose CRM manager makes it once the player's profile loads there; the device makes its
-        // own in the same place.
+        // whose profile manager makes the player's profile when the device connects, and whose CRM
+        // manager makes the CRM object once that profile loads; the device, signed in, makes its
+        // own in the same place before it connects.
         async Task<(T Device, T Server)> Crm<T>(string userComponents, Func<Session, Task> signedIn = null, Action<T> onDevice = null) where T : UserComponentBase
         {
             var crm = Path.Combine(dir, "Crm.tx");
             var profile = Path.Combine(dir, "Profile.tx");
             File.WriteAllText(crm, "{ \"$type\": \"Ixtarex.Engine.GameObject\", " + userComponents + " }");
-            File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(ServicesTests.GameProfile).FullName}\" }} }}");
-            await Connect($"'TemporaryCacheComponent': {{ '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }}, 'GameProfiles': {{ '$type': '{typeof(ServicesTests.GameProfiles).FullName}' }}, " +
-                $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}");
+            File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(GameProfile).FullName}\" }} }}");
             T Made(World world, GameObject parent, string template, string name, Session session)
             {
                 var user = ServicesTests.UserObject(parent, template, name, session);
                 made.Add((world, user));
                 return user.GetComponent<T>();
             }
-            var device = On(client, () =>
-            {
-                var components = client.Root.GetChildByName("Level Components");
-                var mine = Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
-                onDevice?.Invoke(mine);
-                return mine;
-            });
+            T device = null;
+            await Connect($"'TemporaryCacheComponent': {{ '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }}, 'ProfileManager': {{ '$type': '{typeof(ProfileManager).FullName}', 'UserObjectTemplate': '{profile}' }}, " +
+                $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}", async me =>
+                {
+                    if (signedIn != null)
+                        await signedIn(me);
+                    device = On(client, () =>
+                    {
+                        var components = client.Root.GetChildByName("Level Components");
+                        var mine = Made(client, components.AddGameObject(null, "CRM"), crm, me.FedId, me);
+                        onDevice?.Invoke(mine);
+                        return mine;
+                    });
+                });
             Session session = null;
             StartTests.Until(() => (session = On(server, () => server.Server.Connections.Single().Session)) != null);
-            if (signedIn != null)
-                await signedIn(session);
-            On(server, () => Made(server, server.Root, profile, "profile", session));
             // The program's main world plays its own level, so the device sends its remote calls.
             var main = Path.Combine(dir, "Main.level");
             File.WriteAllText(main, @"{ ""$type"": ""Ixtarex.Engine.GameObject"" }");
@@ -223,7 +227,7 @@ namespace Ixtarex.Tests.Engine
                     device.PurchaseFailed += (_, result) => failed.Enqueue(result);
                 });
             // The game hands the server's store the player's data once their profile is in.
-            var profile = On(server, () => server.Profile.GetUserComponent<ServicesTests.GameProfile>(player.FedId));
+            var profile = On(server, () => server.Profile.GetUserComponent<GameProfile>(player.FedId));
             await On(server, () => onServer.InitAsync(profile.CrmStandardData, default));
             StartTests.Until(() => granted.Contains("gem1") && On(client, () => store.IapStoreFromLib) != null);
 
@@ -254,7 +258,6 @@ namespace Ixtarex.Tests.Engine
         {
             standIn.Server.Configs.Configuration = JObject.Parse(@"{ 'pointcut_actions': [ { 'id': 'ad', 'type': 'show_ad', 'frequency': 1,
                 'pointcuts': [ { 'name': 'level_up', 'action_args': { 'ads_location': 'level_end' } } ], 'limit': [] } ] }");
-            var profile = Path.Combine(dir, "Profile.tx");
             var rewards = new ConcurrentQueue<AdsComponent.RewardReceivedArgs>();
             var errors = new ConcurrentQueue<AdsComponent.AdType>();
             var (ads, onServer) = await Crm<AdsComponent>("'CRMComponent': { '$type': 'Ixtarex.Engine.CRMComponent' }, 'AdsComponent': { '$type': 'Ixtarex.Engine.AdsComponent' }".Replace('\'', '"'),
@@ -265,13 +268,6 @@ namespace Ixtarex.Tests.Engine
                     section.JsonProfile["ads_gems"] = 3;
                     section.JsonProfile["gems"] = 7;
                     await section.Save(default);
-                    // The device keeps its own copy of the player's profile.
-                    On(client, () =>
-                    {
-                        var copy = ServicesTests.UserObject(client.Root, profile, "profile", client.Authentication.Session);
-                        made.Add((client, copy));
-                        return copy;
-                    });
                 },
                 device =>
                 {
@@ -340,7 +336,7 @@ namespace Ixtarex.Tests.Engine
                 });
             var granted = new ConcurrentQueue<IapStoreComponent.PurchaseCompletedArgs>();
             store.PurchaseCompleted += (_, e) => granted.Enqueue(e);
-            var profile = On(server, () => server.Profile.GetUserComponent<ServicesTests.GameProfile>(player.FedId));
+            var profile = On(server, () => server.Profile.GetUserComponent<GameProfile>(player.FedId));
             StartTests.Until(() => On(server, () => profile.CrmStandardData.Inventory.TryGetValue("gem", out var gems) && gems == 1));
             section.JsonProfile["gem"] = 6;
             await section.Save(default);
