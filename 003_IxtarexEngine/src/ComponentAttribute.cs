@@ -32,8 +32,6 @@ namespace Ixtarex.Engine
         public string CategoryAndName { get; private set; }
         public bool Hidden { get; private set; }
         public string DefaultIcon { get; private set; }
-        public bool Exposed { get; private set; }
-        public bool SortComponents { get; private set; }
 
         /// <summary>
         /// The category and name are stored as one string; hidden defaults to false, so components
@@ -43,8 +41,6 @@ namespace Ixtarex.Engine
         {
             this.CategoryAndName = categoryAndName;
             this.Hidden = hidden;
-            this.Exposed = exposed;
-            this.SortComponents = sortComponents;
         }
     }
 

@@ -81,18 +81,18 @@ namespace Ixtarex.Engine
 
 		public int AnimationStreamingCacheSizeKb { get; set; }
 
-		public float ScreenScale { get; private set; } = 1f;
-
-		public int MinNumGlitchCPUThreads { get; private set; } = 1;
-
+		/// <summary>
+		/// Nothing is drawn, so the screen's scale has nothing to change.
+		/// </summary>
 		public void SetScreenScale(float scale)
 		{
-			ScreenScale = scale;
 		}
 
+		/// <summary>
+		/// The renderer runs no threads of its own.
+		/// </summary>
 		public void SetMinNumGlitchCPUThreads(int count)
 		{
-			MinNumGlitchCPUThreads = count;
 		}
 
 		/// <summary>

@@ -16,22 +16,19 @@ namespace Ixtarex.Engine
         LightType lightType;
         Color lightColor = Color.White;
         float lightIntensity = 1, pointRadius, coneAngle, innerConeAngle, areaWidth, areaHeight;
-        bool disableDirectLighting, generateLightMask;
 
         protected LightComponent(IntPtr sceneNode) : base(sceneNode) { }
 
         public LightType LightType { get { return lightType; } }
         public Usage LightUsage { get; set; } = Usage.Regular;
         public bool HasPriority { get; set; }
-        public bool DisableDirectLighting { get { return disableDirectLighting; } }
-        public bool GenerateLightMask { get { return generateLightMask; } }
 
         public virtual Color LightColor { get { return GetLightColor(); } set { SetLightColor(value); } }
         public virtual float LightIntensity { get { return GetLightIntensity(); } set { SetLightIntensity(value); } }
 
         protected void SetLightType_private(LightType value) { lightType = value; }
-        public void SetDisableDirectLighting(bool value) { disableDirectLighting = value; }
-        public void SetGenerateLightMask(bool value) { generateLightMask = value; }
+        public void SetDisableDirectLighting(bool value) { }
+        public void SetGenerateLightMask(bool value) { }
         protected Color GetLightColor() { return lightColor; }
         protected void SetLightColor(Color value) { lightColor = value; }
         protected float GetLightIntensity() { return lightIntensity; }

@@ -1,6 +1,6 @@
-// Stand-in for the native Flash player's bitmap (host side): it keeps the size, path, region and
-// a pixel buffer that FillRect and Clear write to; a file load reads the size from a PNG header.
-// Nothing is uploaded to a texture and nothing is drawn.
+// Stand-in for the native Flash player's bitmap (host side): it keeps the size, path and region;
+// a file load reads the size from a PNG header. Nothing is uploaded to a texture and nothing is
+// drawn (FillRect and Clear have no pixels to change).
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -13,7 +13,6 @@ namespace Ixtarex.Engine
         private int width, height;
         private string path;
         private IntPtr texture;
-        private Color32[] pixels;
 
         public bool Transparent { get; private set; }
         public Vector2 RegionStart { get; private set; }
@@ -32,7 +31,6 @@ namespace Ixtarex.Engine
             this.width = width;
             this.height = height;
             Transparent = transparent;
-            pixels = new Color32[width * height];
         }
 
         /// <summary>
@@ -70,11 +68,6 @@ namespace Ixtarex.Engine
         public IntPtr GetBitmapInfoHandle() { return self; }
         public IntPtr GetNativeSelf() { return self; }
 
-        public Color32 GetPixel(int x, int y)
-        {
-            return pixels[y * width + x];
-        }
-
         public void SetRegion(Vector2 start, Vector2 end)
         {
             RegionStart = start;
@@ -99,19 +92,10 @@ namespace Ixtarex.Engine
 
         public void Clear()
         {
-            if (pixels != null)
-                Array.Clear(pixels, 0, pixels.Length);
         }
 
         public void FillRect(float x, float y, float w, float h, Color32 color)
         {
-            if (pixels == null)
-                return;
-            int x0 = System.Math.Max(0, (int)x), y0 = System.Math.Max(0, (int)y);
-            int x1 = System.Math.Min(width, (int)(x + w)), y1 = System.Math.Min(height, (int)(y + h));
-            for (int py = y0; py < y1; py++)
-                for (int px = x0; px < x1; px++)
-                    pixels[py * width + px] = color;
         }
 
         public void RenderList()

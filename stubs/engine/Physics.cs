@@ -1,8 +1,8 @@
 // Stand-in for the physics engine's bodies and materials: a body is a box (HalfExtents, scaled and
 // placed by its scene node) on a collision layer, handed to the native stand-in while it exists,
 // which answers the physics component's queries from it and which the physics component maps back
-// from its handle in query results; a rigid body keeps its mass, velocity and centre of mass in
-// managed fields and takes impulses there. Nothing is simulated.
+// from its handle in query results; a rigid body, of unit mass centred on its object, keeps its
+// velocity in a managed field and takes impulses there. Nothing is simulated.
 using System;
 using System.Runtime.InteropServices;
 
@@ -40,8 +40,6 @@ namespace Ixtarex.Engine
     [Component("Physics/Rigid Body")]
     public class RigidBodyComponent : PhysicsObjectComponent
     {
-        public float Mass { get; set; } = 1;
-        public Vector3 CenterOfMass { get; set; }
         public Vector3 LinearVelocity { get; set; }
 
         /// <summary>
@@ -54,18 +52,21 @@ namespace Ixtarex.Engine
         /// </summary>
         public bool HardAnimated { get; set; }
 
+        /// <summary>
+        /// A body of unit mass whose centre of mass is its object's position.
+        /// </summary>
         public Vector3 WorldCenterOfMass
         {
-            get { return GameObject.WorldPosition + GameObject.WorldRotation * CenterOfMass; }
+            get { return GameObject.WorldPosition; }
         }
 
         /// <summary>
-        /// Changes the velocity by impulse / mass.
+        /// Changes the velocity by the impulse (the body's mass is one).
         /// </summary>
         public void ApplyLinearImpulse(Vector3 impulse)
         {
             if (!Frozen && !HardAnimated)
-                LinearVelocity += impulse * (1f / Mass);
+                LinearVelocity += impulse;
         }
     }
 

@@ -49,11 +49,9 @@ namespace Ixtarex.Engine
         public World World { get; private set; }
         public string Label { get; private set; }
         public Vector3 Position { get; private set; }
-        public float ReferenceDistance { get; private set; }
         public float MaxDistance { get; private set; }
         public float Delay { get; private set; }
         public float Volume { get; private set; } = 1f;
-        public float PlayTime { get; private set; }
         public SoundEmitterStateType State { get; private set; }
 
         /// <summary>
@@ -70,7 +68,6 @@ namespace Ixtarex.Engine
             this.token = token;
             Label = label;
             Position = position;
-            ReferenceDistance = refDistance;
             MaxDistance = maxDistance;
             Delay = delay;
             var sound = VoxManager.FindSound(label);
@@ -104,7 +101,6 @@ namespace Ixtarex.Engine
         {
             if (!IsValid())
                 return;
-            PlayTime = time;
             SetState(SoundEmitterStateType.Playing);
             float length = VoxManager.FindSound(Label)?.Length ?? 0f;
             var context = SynchronizationContext.Current;

@@ -21,7 +21,6 @@ namespace Ixtarex.Engine
         private static readonly object sync = new object();
         private static readonly List<TrackedEvent> events = new List<TrackedEvent>();
         private static readonly Dictionary<uint, Stopwatch> loadingTimes = new Dictionary<uint, Stopwatch>();
-        private static Func<string> getIapGameParameters;
 
         /// <summary>
         /// Whether the device lets the game locate it; a host setting, off unless set.
@@ -67,16 +66,6 @@ namespace Ixtarex.Engine
 
         public static void SetGetIapGameParametersCallback(Func<string> callback)
         {
-            getIapGameParameters = callback;
-        }
-
-        /// <summary>
-        /// What the game answers when the tracker asks for its purchase parameters; null without a
-        /// callback.
-        /// </summary>
-        public static string GetIapGameParameters()
-        {
-            return getIapGameParameters?.Invoke();
         }
 
         public static bool IsGeolocationEnabled()

@@ -30,7 +30,6 @@ namespace Ixtarex.Engine
         private static readonly List<string> snapshots = new List<string>();
         private static readonly HashSet<string> soundMutes = new HashSet<string>();
         private static readonly HashSet<string> musicMutes = new HashSet<string>();
-        private static bool userMusicPlaying;
 
         public static DeviceLevel deviceLevel;
 
@@ -41,7 +40,10 @@ namespace Ixtarex.Engine
         public static Vector3 ListenerFront { get; private set; }
         public static Vector3 ListenerUp { get; private set; }
 
-        public static event Action<bool> UserMusicStateChanged;
+        /// <summary>
+        /// The user's own music never plays on this machine.
+        /// </summary>
+        public static event Action<bool> UserMusicStateChanged { add { } remove { } }
 
         public static IEnumerable<string> GroupSnapshots { get { return snapshots; } }
         public static bool SoundsMuted { get { return soundMutes.Count > 0; } }
@@ -135,19 +137,7 @@ namespace Ixtarex.Engine
 
         public static bool IsUserMusicPlaying()
         {
-            return userMusicPlaying;
-        }
-
-        /// <summary>
-        /// Called by the host when the user's own music starts or stops.
-        /// </summary>
-        public static void SetUserMusicPlaying(bool playing)
-        {
-            if (userMusicPlaying != playing)
-            {
-                userMusicPlaying = playing;
-                UserMusicStateChanged?.Invoke(playing);
-            }
+            return false;
         }
     }
 }

@@ -3,10 +3,7 @@
  * on a collision layer, placed by its scene node's world transform. Queries answer from those boxes
  * and the collision filter last set; materials are kept by id. Nothing is simulated.
  * Also the legacy mesh colliders behind LegacyMeshColliderComponent_*: a line is tested against the
- * drawn triangles of the mesh bound to the collider's node, where they are in the world.
- * Also the lightmap middleware behind LightmapComponent_* (LightmapComponent.cs), as far as a bake
- * goes before its licence check, which always refuses: the owner, output path, cache folder (the
- * output path's, with ".cache") and the bad-UV switch are kept. */
+ * drawn triangles of the mesh bound to the collider's node, where they are in the world. */
 #include <math.h>
 #include <stdlib.h>
 #include <string.h>
@@ -424,36 +421,3 @@ bool8 LegacyMeshColliderComponent_CollideWithLine_private(mesh_collider *self, c
 	free(v);
 	return best <= 1;
 }
-
-typedef struct {
-	game_object *owner;
-	char *output, *cache;
-	bool8 skip_mesh_with_bad_uv;
-} lightmapper;
-
-lightmapper *LightmapComponent_Construct(void) { return calloc(1, sizeof(lightmapper)); }
-
-void LightmapComponent_Destruct(lightmapper *self)
-{
-	free(self->output);
-	free(self->cache);
-	free(self);
-}
-
-void LightmapComponent_SetOwner_private(lightmapper *self, game_object *gameObjectOwner) { self->owner = gameObjectOwner; }
-
-void LightmapComponent_SetOutputFilePath_private(lightmapper *self, const char *outputFilePath)
-{
-	free(self->output);
-	free(self->cache);
-	self->output = strdup(outputFilePath ? outputFilePath : "");
-	self->cache = malloc(strlen(self->output) + sizeof(".cache"));
-	strcpy(self->cache, self->output);
-	strcat(self->cache, ".cache");
-}
-
-const char *LightmapComponent_GetCacheDirPath(lightmapper *self) { return self->cache ? self->cache : ".cache"; }
-void LightmapComponent_ResetPrecompute_private(lightmapper *self) { (void)self; }
-bool8 LightmapComponent_ValidateLicense_private(lightmapper *self) { (void)self; return 0; }
-bool8 LightmapComponent_GetSkipMeshWithBadUV(lightmapper *self) { return self->skip_mesh_with_bad_uv; }
-void LightmapComponent_SetSkipMeshWithBadUV(lightmapper *self, bool8 value) { self->skip_mesh_with_bad_uv = value; }

@@ -130,4 +130,3 @@ const char *CRMComponent_GetDataCenter(void *handle)
 	return self->datacenter ? self->datacenter : "";
 }
 
-const char *CRMComponent_GetClientId(void *handle) { (void)handle; return ""; }

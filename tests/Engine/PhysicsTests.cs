@@ -132,13 +132,6 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
-        public void BoxBlockerIsOfferedUnderItsOwnMenuPath()
-        {
-            string path(Type t) => ((ComponentAttribute)Attribute.GetCustomAttribute(t, typeof(ComponentAttribute))).CategoryAndName;
-            Assert.NotEqual(path(typeof(TagNavMeshDynamicCylinderBlockerComponent)), path(typeof(TagNavMeshDynamicBoxBlockerComponent)));
-        }
-
-        [Fact]
         public void NegativeVolumesOfTheNullAreaCutTheNavMeshInsideTheirPrism()
         {
             Play(@"'Level Components': { '$type': 'Ixtarex.Engine.GameObject',

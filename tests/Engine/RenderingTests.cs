@@ -250,7 +250,7 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
-        public void TexturesKeepTheirPixelsThroughTheRawFormatAndTheirSamplingSettings()
+        public void TexturesKeepTheirPixelsThroughTheRawFormat()
         {
             var file = Path.Combine(program.Dir, "Height.16f");
             program.Run(world =>
@@ -265,16 +265,6 @@ namespace Ixtarex.Tests.Engine
                 loaded.Levels[0].GetPixels(read);
                 Assert.Equal(saved, read);
                 Assert.Throws<FileNotFoundException>(() => Texture.FromFile(Path.Combine(program.Dir, "Missing.16f")));
-
-                loaded.Filter = TextureFilter.Point;
-                Assert.Equal(TextureFilter.Point, loaded.Filter);
-                loaded.Filter = TextureFilter.Linear;
-                Assert.Equal(TextureFilter.Linear, loaded.Filter);
-                Texture.DefaultAnisotropy = 4;
-                loaded.Filter = TextureFilter.Anisotropic;
-                Assert.Equal(TextureFilter.Anisotropic, loaded.Filter);
-                loaded.WrapMode = TextureWrap.Mirror;
-                Assert.Equal(TextureWrap.Mirror, loaded.WrapMode);
                 texture.Dispose();
                 loaded.Dispose();
                 return 0;

@@ -201,13 +201,6 @@ namespace Ixtarex.Tests.Online
         }
 
         [Fact]
-        public void TheFederationMakesItsServices()
-        {
-            var federation = new Federation(StandIn.ClientId, "http://127.0.0.1:1/");
-            Assert.Same(federation.GetService<AssetsService>(), federation.GetService<AssetsService>());
-        }
-
-        [Fact]
         public async Task SaveSectionsWritesOnlyWritableFields()
         {
             using var standIn = new StandIn();

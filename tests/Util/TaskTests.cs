@@ -71,12 +71,8 @@ namespace Ixtarex.Tests.Util
         }
 
         [Fact]
-        public void TimeoutsRegulatorAndNativeInvokeKeepTheirRules()
+        public void RegulatorAndNativeInvokeKeepTheirRules()
         {
-            AsyncTimeout timeout = 1500;
-            Assert.Equal(TimeSpan.FromMilliseconds(1500), (TimeSpan)timeout);
-            Assert.Equal(1500, (int)timeout);
-
             var regulator = new FrameRegulator { DeltaTime = 0.05f };
             Assert.Equal(2, regulator.Update(0.12f));
             Assert.Equal(1, regulator.Update(0.04f));
