@@ -1020,7 +1020,7 @@ namespace Ixtarex.Engine
             {
                 GameApplication.Instance.AppFocusGained -= new Action(this.Instance_AppFocusGained);
                 GameApplication.Instance.AppFocusLost -= new Action(this.Instance_AppFocusLost);
-                base.World.Localization.LanguageChanged -= new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
+                base.World.Localization?.LanguageChanged -= new LocalizationComponent.LanguageChangedHandler(this.Localization_LanguageChanged);
                 this.AdError -= new EventHandler<AdErrorEventData>(this.AdsComponent_AdError);
                 this.AdFinished -= new EventHandler<AdEventData>(this.AdsComponent_AdFinished);
             }

@@ -512,7 +512,7 @@ namespace Ixtarex.Engine
             CrmDataSet -= CRMComponent_OnCRMDataSet;
             if (World.IsServer())
             {
-                this.World.Localization.LanguageChanged -= Localization_LanguageChanged;
+                this.World.Localization?.LanguageChanged -= Localization_LanguageChanged;
             }
             PerUserDatabase.DatabaseLoaded -= PerUserDatabase_DatabaseLoaded;
             base.OnDestroy();

@@ -283,7 +283,7 @@ namespace Ixtarex.Engine
         #endregion
 
         #region SYNC_API
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         public async Task<ClanOperationResult> ReloadClan(CancellationToken ct)
         {
             if (DateTime.UtcNow < LastReloadClan.AddSeconds(ReloadClanMinSecondsInterval))
@@ -326,7 +326,7 @@ namespace Ixtarex.Engine
                 matchmakingScore, recommendationScore, recommendationFilter, customParams));
         }
 
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         async Task<ClanOperationResult> CreateClanTask(
             CancellationToken ct,
             string name,
@@ -395,7 +395,7 @@ namespace Ixtarex.Engine
                 membership, avatarUrl, matchmakingScore, recommendationScore, recommendationFilter, customParams));
         }
 
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         async Task<ClanOperationResult> UpdateClanTask(
             CancellationToken ct,
             string name = null,
@@ -458,7 +458,7 @@ namespace Ixtarex.Engine
             return result;
         }
 
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         public async Task<ClanOperationResult> LeaveClan(CancellationToken ct, bool leaveAllGroups)
         {
             var result = ClanOperationResult.Failed;
@@ -486,7 +486,7 @@ namespace Ixtarex.Engine
             return result;
         }
 
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         public async Task<ClanOperationResult> JoinClan(CancellationToken ct, string clanId)
         {
             var request = this.RemoteRequest();
@@ -508,7 +508,7 @@ namespace Ixtarex.Engine
             return result;
         }
         
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         public async Task<ClanOperationResult> AddMember(CancellationToken ct, Credential memberCredential)
         {
             var result = ClanOperationResult.Failed;
@@ -535,7 +535,7 @@ namespace Ixtarex.Engine
             return result;
         }
 
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         public async Task<ClanOperationResult> KickMember(CancellationToken ct, Credential memberCredential)
         {
             var result = ClanOperationResult.Failed;
@@ -562,7 +562,7 @@ namespace Ixtarex.Engine
             return result;
         }
 
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         public async Task<GetClanResult> GetClan(CancellationToken ct, string clanId)
         {
             if (string.IsNullOrEmpty(clanId))
@@ -598,7 +598,7 @@ namespace Ixtarex.Engine
             return clanResult;
         }
 
-        [Remote]
+        [Remote(RemoteAttribute.Permission.Any, RemoteAttribute.Permission.Server)]
         public async Task<List<Clan>> SearchClans(CancellationToken ct, string category, string keywords = null, int recommendationScore = int.MinValue, int matchmakingScore = int.MinValue)
         {
             if (string.IsNullOrEmpty(category))

@@ -190,6 +190,8 @@ namespace Ixtarex.Engine
                 // Port is nullable; it is applied only when given on the command line.
                 CurrentClientLink.Settings.ServerPort = commandLineArgs.Port.GetValueOrDefault();
             }
+            // The command line's settings are the ones a stopped link goes back to.
+            CurrentClientLink?.SaveSettings();
         }
 
         public void PostCreate()

@@ -297,7 +297,7 @@ namespace Ixtarex.Engine
         {
             base.OnDestroy();
 
-            if (BelongsToLocalPlayer)
+            if (World.GUI != null && BelongsToLocalPlayer)
             {
                 World.GUI?.RemoveNativeFunctionOverride("NativePurchaseItem");
             }

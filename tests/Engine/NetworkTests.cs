@@ -308,7 +308,7 @@ namespace Ixtarex.Tests.Engine
     {
         // A level in a folder of its own whose client link connects by itself, with the online
         // components its handshake needs.
-        internal static (string, string) MatchLevel(string folder)
+        internal static (string, string) MatchLevel(string folder, string components = "")
         {
             var dir = Path.Combine(Path.GetTempPath(), folder + "-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
@@ -321,9 +321,9 @@ namespace Ixtarex.Tests.Engine
                     'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
                     'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
                     'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
-                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }
+                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }EXTRA
                 }
-            }".Replace('\'', '"').Replace("DIR", dir));
+            }".Replace("EXTRA", components).Replace('\'', '"').Replace("DIR", dir));
             return (dir, level);
         }
 
@@ -346,6 +346,90 @@ namespace Ixtarex.Tests.Engine
                 StartTests.Until(() => StartTests.OnAppThread(app, w => client.Client?.CurrentClientLink?.Connection?.State == Connection.ConnectionState.Opened));
                 Assert.Equal("Remote-" + port, StartTests.OnAppThread(app, w => client.Client.CurrentClientLink.Room.Id));
                 Assert.Single(StartTests.OnAppThread(app, w => server.Server.Connections.ToArray()));
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        // A clan made from the device of a program hosting its own game (clientMode=Embedded) is
+        // its game server's, whose chat starts; the server's own call on another player's clan
+        // component runs there too, so the owner's device sees that player's request to join,
+        // accepts it, kicks the member and leaves, each on the server.
+        [Fact]
+        public async Task E18_AClanMadeFromTheDeviceIsTheServersAndItsCallsRunThere()
+        {
+            var (dir, level) = MatchLevel("clan", @",
+                'ClanManager': { '$type': 'Ixtarex.Engine.ClanManager', 'UserObjectTemplate': 'DIR/Clan.tx' },
+                'SocialManager': { '$type': 'Ixtarex.Engine.SocialManager', 'UserObjectTemplate': 'DIR/Social.tx' }");
+            File.WriteAllText(Path.Combine(dir, "Clan.tx"), @"{ '$type': 'Ixtarex.Engine.GameObject', 'ClanComponent': { '$type': 'Ixtarex.Engine.ClanComponent' },
+                'ChatComponent': { '$type': 'Ixtarex.Engine.ChatComponent' } }".Replace('\'', '"'));
+            File.WriteAllText(Path.Combine(dir, "Social.tx"), @"{ '$type': 'Ixtarex.Engine.GameObject', 'SocialRequestComponent': { '$type': 'Ixtarex.Engine.SocialRequestComponent' } }".Replace('\'', '"'));
+            File.WriteAllText(Path.Combine(dir, "Profile.tx"), @"{ '$type': 'Ixtarex.Engine.GameObject', 'Profile': { '$type': 'Ixtarex.Engine.MainProfileComponent' } }".Replace('\'', '"'));
+            using var standIn = new StandIn();
+            var app = StartTests.Start("headless:clientMode=Embedded:level=" + level + ":environmentSwitcherUrl=" + standIn.Server.Url + ":superCredential=anonymous:game-server:superPassword=server-secret");
+            try
+            {
+                T On<T>(Func<World, T> read) => StartTests.OnAppThread(app, read);
+                StartTests.Until(() => On(w => w.Client?.CurrentClientLink?.Connection?.State == Connection.ConnectionState.Opened));
+                var server = On(w => ((EmbeddedRoom)w.Client.CurrentClientLink.Room).ServerScene);
+                // The player's profile loads on the server once their session is open there.
+                void Profile(Session session) => On(w => ServicesTests.UserObject(server.Root, Path.Combine(dir, "Profile.tx"), session.FedId, session));
+                T Of<T>(World world, Credential fedId) where T : UserComponentBase
+                {
+                    T found = null;
+                    StartTests.Until(() => (found = On(w => ServicesTests.Find<T>(world.Root).FirstOrDefault(c => (string)c.FedId == (string)fedId && c.IsInitialized))) != null);
+                    return found;
+                }
+                Session mine = null;
+                StartTests.Until(() => (mine = On(w => server.Server.Connections.Single().Session)) != null);
+                Profile(mine);
+                var device = Of<ClanComponent>(app.World, mine.FedId);
+                var owner = Of<ClanComponent>(server, mine.FedId);
+
+                Assert.Equal(ClanOperationResult.Success, await On(w => device.CreateClan(default, "Wolves")));
+                Assert.Equal("Wolves", On(w => owner.Clan?.Name));
+                StartTests.Until(() => On(w => owner.GetComponent<ChatComponent>().ChatRoomState == ChatRoomState.Listening));
+                Assert.Equal(ChatOperationResult.Success, await On(w => device.GetComponent<ChatComponent>().SendMessage(default, "hello wolves")));
+                var ben = await standIn.SignIn("ben");
+                Profile(ben);
+                var member = Of<ClanComponent>(server, ben.FedId);
+                Assert.Equal(ClanOperationResult.Success, await On(w => member.JoinClan(default, owner.Clan.Id)));
+                var requests = Of<SocialRequestComponent>(app.World, mine.FedId);
+                var pending = Assert.Single(await On(w => requests.GetPendingRequests()));
+                Assert.Equal("anonymous:ben", (string)pending.Requester.Credential);
+                await On(w => requests.MakeChoiceOnPendingRequest(SocialApi.RequestOperation.accept, pending.Id, default));
+                Assert.Equal(ClanOperationResult.Success, await On(w => device.KickMember(default, ben.FedId)));
+                Assert.Equal(ClanOperationResult.Success, await On(w => device.LeaveClan(default, true)));
+                Assert.Null(On(w => owner.Clan));
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+
+        // A program hosting its own game links its device to the account of another device's
+        // transfer code, once the game has saved, and signs in again as that account.
+        [Fact]
+        public async Task E17_ATransferCodeFromAnotherDeviceSignsThisProgramInAsThatAccount()
+        {
+            var (dir, level) = MatchLevel("link");
+            using var standIn = new StandIn();
+            var app = StartTests.Start("headless:clientMode=Embedded:level=" + level + ":environmentSwitcherUrl=" + standIn.Server.Url + ":superCredential=anonymous:game-server:superPassword=server-secret");
+            try
+            {
+                StartTests.Until(() => StartTests.OnAppThread(app, w => w.Client?.CurrentClientLink?.Connection?.State == Connection.ConnectionState.Opened));
+                var eve = await standIn.SignIn("eve");
+                var code = await eve.GetTransferCode(default);
+                var authentication = StartTests.OnAppThread(app, w => w.Authentication);
+                authentication.WillLinkAccount += (_, saved) => saved.SetResult(true);
+                Assert.True(await StartTests.OnAppThread(app, w => authentication.LinkAnonymousSession(code.Code, default)));
+                StartTests.Until(() => StartTests.OnAppThread(app, w => authentication.Session?.IsOpen == true && w.Client.CurrentClientLink.Connection?.State == Connection.ConnectionState.Opened));
+                Assert.Equal((string)eve.FedId, StartTests.OnAppThread(app, w => (string)authentication.Session.FedId));
             }
             finally
             {

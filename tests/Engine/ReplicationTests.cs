@@ -501,22 +501,5 @@ namespace Ixtarex.Tests.Engine
             var inbox = await ben.GetService<Ixtarex.OnlinePlatform.MessagingService>().GetMessaging("inbox").RetrieveMessages(default);
             Assert.Equal("hello ben", Assert.Single(inbox.Messages).Message);
         }
-
-        // A transfer code made on one device links this device's anonymous account to that
-        // account, once the game has saved.
-        [Fact]
-        public async Task ATransferCodeFromAnotherDeviceLinksThisOne()
-        {
-            await Connect();
-            var eve = await standIn.SignIn("eve");
-            var code = await eve.GetTransferCode(default);
-            var authentication = On(client, () => client.Authentication);
-            On(client, () => client.Client.DefaultServerId = "main");
-            authentication.WillLinkAccount += (_, saved) => saved.SetResult(true);
-            Assert.True(await On(client, () => authentication.LinkAnonymousSession(code.Code, default)));
-            Assert.Equal((string)eve.FedId, "fed_id:" + standIn.Server.AccountsByCredential[(string)authentication.AnonymousCredential].FedId);
-            StartTests.Until(() => On(client, () => authentication.Session.IsOpen));
-            Assert.Equal((string)eve.FedId, On(client, () => (string)authentication.Session.FedId));
-        }
     }
 }

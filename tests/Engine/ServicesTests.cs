@@ -100,7 +100,7 @@ namespace Ixtarex.Tests.Engine
             return found;
         }
 
-        static System.Collections.Generic.IEnumerable<T> Find<T>(GameObject o) where T : Component =>
+        internal static System.Collections.Generic.IEnumerable<T> Find<T>(GameObject o) where T : Component =>
             o.GetComponents<T>().Concat(o.Children.SelectMany(Find<T>));
 
         Task<R> Call<R>(Func<Task<R>> call) => OnServer(_ => call());

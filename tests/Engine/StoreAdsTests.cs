@@ -133,20 +133,8 @@ namespace Ixtarex.Tests.Engine
 namespace Ixtarex.Tests.Engine
 {
     // The store, ads and push on a device connected to its game server.
-    public partial class ConnectionTests : IAsyncLifetime
+    public partial class ConnectionTests
     {
-        // The player objects a test made, destroyed before the program stops (the services sit in
-        // the level's components here, which a world's unload drops before destroying the objects).
-        readonly List<(World World, GameObject Made)> made = new List<(World, GameObject)>();
-
-        Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
-
-        Task IAsyncLifetime.DisposeAsync()
-        {
-            made.AsEnumerable().Reverse().ToList().ForEach(x => On(x.World, () => { x.Made.Destroy(); return 0; }));
-            return Task.CompletedTask;
-        }
-
         [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
         static extern void IapStoreStandIn_SetPaid([MarshalAs(UnmanagedType.U1)] bool paid);
 
@@ -167,16 +155,11 @@ namespace Ixtarex.Tests.Engine
             File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(ServicesTests.GameProfile).FullName}\" }} }}");
             await Connect($"'TemporaryCacheComponent': {{ '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }}, 'GameProfiles': {{ '$type': '{typeof(ServicesTests.GameProfiles).FullName}' }}, " +
                 $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}");
-            T Made(World world, GameObject parent, string template, string name, Session session)
-            {
-                var user = ServicesTests.UserObject(parent, template, name, session);
-                made.Add((world, user));
-                return user.GetComponent<T>();
-            }
+            T Made(GameObject parent, string template, string name, Session session) => ServicesTests.UserObject(parent, template, name, session).GetComponent<T>();
             var device = On(client, () =>
             {
                 var components = client.Root.GetChildByName("Level Components");
-                var mine = Made(client, components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
+                var mine = Made(components.AddGameObject(null, "CRM"), crm, client.Authentication.FedId, client.Authentication.Session);
                 onDevice?.Invoke(mine);
                 return mine;
             });
@@ -184,7 +167,7 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => (session = On(server, () => server.Server.Connections.Single().Session)) != null);
             if (signedIn != null)
                 await signedIn(session);
-            On(server, () => Made(server, server.Root, profile, "profile", session));
+            On(server, () => Made(server.Root, profile, "profile", session));
             // The program's main world plays its own level, so the device sends its remote calls.
             var main = Path.Combine(dir, "Main.level");
             File.WriteAllText(main, @"{ ""$type"": ""Ixtarex.Engine.GameObject"" }");
@@ -192,7 +175,6 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(app.World, () => app.World.IsRunning));
             T onServer = null;
             StartTests.Until(() => (onServer = On(server, () => server.Root.GetChildByName("Level Components").GetChildByName("CRM")?.GetChildByName(session.FedId)?.GetComponent<T>())) != null && onServer.IsInitialized);
-            made.Add((server, onServer.GameObject));
             StartTests.Until(() => On(client, () => device.IsInitialized));
             return (device, onServer);
         }
@@ -266,12 +248,7 @@ namespace Ixtarex.Tests.Engine
                     section.JsonProfile["gems"] = 7;
                     await section.Save(default);
                     // The device keeps its own copy of the player's profile.
-                    On(client, () =>
-                    {
-                        var copy = ServicesTests.UserObject(client.Root, profile, "profile", client.Authentication.Session);
-                        made.Add((client, copy));
-                        return copy;
-                    });
+                    On(client, () => ServicesTests.UserObject(client.Root, profile, "profile", client.Authentication.Session));
                 },
                 device =>
                 {
