@@ -134,20 +134,8 @@ namespace Ixtarex.Tests.Engine
 namespace Ixtarex.Tests.Engine
 {
     // The store, ads and push on a device connected to its game server.
-    public partial class ConnectionTests : IAsyncLifetime
+    public partial class ConnectionTests
     {
-        // The player objects a test made, destroyed before the program stops (the services sit in
-        // the level's components here, which a world's unload drops before destroying the objects).
-        readonly List<(World World, GameObject Made)> made = new List<(World, GameObject)>();
-
-        Task IAsyncLifetime.InitializeAsync() => Task.CompletedTask;
-
-        Task IAsyncLifetime.DisposeAsync()
-        {
-            made.AsEnumerable().Reverse().ToList().ForEach(x => On(x.World, () => { x.Made.Destroy(); return 0; }));
-            return Task.CompletedTask;
-        }
-
         [DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
         static extern void IapStoreStandIn_SetPaid([MarshalAs(UnmanagedType.U1)] bool paid);
 
@@ -167,12 +155,7 @@ namespace Ixtarex.Tests.Engine
             var profile = Path.Combine(dir, "Profile.tx");
             File.WriteAllText(crm, "{ \"$type\": \"Ixtarex.Engine.GameObject\", " + userComponents + " }");
             File.WriteAllText(profile, $"{{ \"$type\": \"Ixtarex.Engine.GameObject\", \"Profile\": {{ \"$type\": \"{typeof(GameProfile).FullName}\" }} }}");
-            T Made(World world, GameObject parent, string template, string name, Session session)
-            {
-                var user = ServicesTests.UserObject(parent, template, name, session);
-                made.Add((world, user));
-                return user.GetComponent<T>();
-            }
+            T Made(GameObject parent, string template, string name, Session session) => ServicesTests.UserObject(parent, template, name, session).GetComponent<T>();
             T device = null;
             await Connect($"'TemporaryCacheComponent': {{ '$type': 'Ixtarex.Engine.TemporaryCacheComponent' }}, 'ProfileManager': {{ '$type': '{typeof(ProfileManager).FullName}', 'UserObjectTemplate': '{profile}' }}, " +
                 $"'CrmManager': {{ '$type': 'Ixtarex.Engine.CrmManager', 'UserObjectTemplate': '{crm}' }}", async me =>
@@ -182,7 +165,7 @@ namespace Ixtarex.Tests.Engine
                     device = On(client, () =>
                     {
                         var components = client.Root.GetChildByName("Level Components");
-                        var mine = Made(client, components.AddGameObject(null, "CRM"), crm, me.FedId, me);
+                        var mine = Made(components.AddGameObject(null, "CRM"), crm, me.FedId, me);
                         onDevice?.Invoke(mine);
                         return mine;
                     });
@@ -196,7 +179,6 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(app.World, () => app.World.IsRunning));
             T onServer = null;
             StartTests.Until(() => (onServer = On(server, () => server.Root.GetChildByName("Level Components").GetChildByName("CRM")?.GetChildByName(session.FedId)?.GetComponent<T>())) != null && onServer.IsInitialized);
-            made.Add((server, onServer.GameObject));
             StartTests.Until(() => On(client, () => device.IsInitialized));
             return (device, onServer);
         }
