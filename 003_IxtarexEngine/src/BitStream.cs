@@ -58,11 +58,11 @@ namespace Ixtarex.Engine
                 GameObject = FindGameObject_Quick(World, Path);
             }
 
-            public UnresolvedGameObject(World world, int id)
+            public UnresolvedGameObject(World world, int id, string path = null)
             {
                 this.id = id;
                 World = world;
-                Path = null;
+                Path = path;
                 GameObject = null;
             }
 
@@ -1654,14 +1654,16 @@ namespace Ixtarex.Engine
             {
                 var target = value is UnresolvedGameObject ? (UnresolvedGameObject)value : new UnresolvedGameObject((GameObject)value);
                 stream.WriteInt(target.Id, bits);
-                if (target.Id == -1) stream.Write(target.Path, typeof(string), 0);
+                // The path goes with the network id, so a world that never synchronized (a
+                // replay's) finds the object by it.
+                stream.Write(target.Path ?? (target.Resolve() as GameObject)?.Path, typeof(string), 0);
             }
 
             public override object Read(BitStream stream, Type type, int bits, WorkBuffer workBuffer)
             {
                 var id = stream.ReadInt(bits);
-                if (id != -1) return new UnresolvedGameObject(World, id);
                 var path = stream.Read<string>();
+                if (id != -1) return new UnresolvedGameObject(World, id, path);
                 return new UnresolvedGameObject(World, path);
             }
         }

@@ -118,6 +118,8 @@ namespace Ixtarex.Engine
         IEnetSocketOwner Owner;
 
         EnetSocket       EnetSocket                         { get { return Owner.EnetSocket; } }
+        // This connection's peer on the owner's ENet socket, which the owner's other links share.
+        int              enetPeerId                         = UdpSocket.InvalidPeerId;
         AuthenticationComponent Authentication;
 
         World World                                         {  get { return Authentication?.World; } }
@@ -1043,16 +1045,20 @@ namespace Ixtarex.Engine
 
         public async Task<IChannel> OpenChannel( TransportProtocol type, CancellationToken ct )
         {
-            // The ENet socket is created lazily on the first channel; a socket that is not yet
-            // connected makes the server start its end and report the port.
+            // The ENet socket is created lazily on the first channel; while this connection has
+            // no peer of its own on it, the server starts its end and reports the port.
             if( this.EnetSocket == null )
             {
                 Owner.CreateEnetSocket();
             }
 
-            if( !this.EnetSocket.IsConnected )
+            if( !this.EnetSocket.IsPeerConnected( enetPeerId ) )
             {
                 var request = new JObject();
+                // The peer that connects now is this connection's own.
+                var enetSocket = this.EnetSocket;
+                EventHandler<int> peerConnected = ( sender, peerId ) => enetPeerId = peerId;
+                enetSocket.Connected += peerConnected;
                 try
                 {
                     await SendControlRequest( RequestName.StartEnetSocket, request, ( reply, innerCt ) =>
@@ -1075,6 +1081,10 @@ namespace Ixtarex.Engine
                     {
                         throw;
                     }
+                }
+                finally
+                {
+                    enetSocket.Connected -= peerConnected;
                 }
             }
 
@@ -1102,7 +1112,7 @@ namespace Ixtarex.Engine
 
             // The server assigns the channel id and socket id; the identification message lets it
             // link this UDP socket to its own end.
-            var udpSocket = new UdpSocket( EnetSocket, type, channelId, 0, socketId );
+            var udpSocket = new UdpSocket( EnetSocket, type, channelId, enetPeerId, socketId );
             udpSocket.SendIdentificationMessage();
             Sockets.Add( udpSocket );
 

@@ -212,15 +212,15 @@ public partial class EnetSocket
 
     private void OnDisconnected(int peerId)
     {
-        // Only client states fall back to NotStarted. A server stays in Server after any peer
-        // leaves.
+        // Only client states fall back, to NotStarted once no peer is left (a client joins each
+        // server on a peer of its own). A server stays in Server after any peer leaves.
         if (State == StateType.ClientConnecting)
         {
-            State = StateType.NotStarted;
+            State = ConnectedPeers == 0 ? StateType.NotStarted : StateType.ClientConnected;
         }
         else if (State == StateType.ClientConnected)
         {
-            State = StateType.NotStarted;
+            State = ConnectedPeers == 0 ? StateType.NotStarted : StateType.ClientConnected;
         }
         // The host is shut down as soon as the last peer leaves, for both server and client, and
         // before Disconnected is raised.

@@ -149,6 +149,16 @@ namespace Ixtarex.Engine
             OnConnected();
         }
 
+        public override void Update()
+        {
+            // A failed send clears Socket.Connected and the base then skips its update, so a
+            // socket that was connected at the last update and no longer is, is closed here.
+            if(wasConnected && Socket != null && !Socket.Connected)
+                Close();
+            wasConnected = IsConnected;
+            base.Update();
+        }
+
         public override int Available
         {
             get
@@ -188,6 +198,9 @@ namespace Ixtarex.Engine
 
             if(Socket.Available == 0)
             {
+                // Readable with still nothing to read: the peer closed the connection.
+                if(Socket.Poll(0, SelectMode.SelectRead) && Socket.Available == 0)
+                    Close();
                 return 0;
             }
 
@@ -276,6 +289,7 @@ namespace Ixtarex.Engine
 
 
         private Socket socket = null;
+        private bool wasConnected;
         
 
         public void Dispose()

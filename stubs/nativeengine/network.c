@@ -81,8 +81,9 @@ bool8 EnetSocket_StartServer_private(enet_socket *self, unsigned connections, in
 bool8 EnetSocket_StartClient_private(enet_socket *self, const char *ip, int port, unsigned channelCount)
 {
 	ENetAddress address;
-	destroy_host(self);
-	self->host = enet_host_create(NULL, 1, channelCount, 0, 0);
+	/* A client that is up keeps its host: each server it joins is a peer of its own. */
+	if (!self->host)
+		self->host = enet_host_create(NULL, 16, channelCount, 0, 0);
 	if (!self->host)
 		return 0;
 	if (enet_address_set_host(&address, ip) != 0)
@@ -355,8 +356,8 @@ void ServerManager_private_Shutdown(void)
 	listener = -1;
 }
 
-/* The server runs on this machine, so each client goes through the local controller's handshake. */
-bool8 ServerManager_IsLocalServer(void) { return 1; }
+/* Whether the local server was started: its clients go through the local controller's handshake. */
+bool8 ServerManager_IsLocalServer(void) { return listener >= 0; }
 
 /* ---- RecordingComponent ---- */
 

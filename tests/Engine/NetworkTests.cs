@@ -137,6 +137,33 @@ namespace Ixtarex.Tests.Engine
             GC.KeepAlive(accepted);
             listener.Stop();
         }
+
+        // A socket whose peer is gone is closed at its next update, also when a failed send has
+        // marked it disconnected since the last one.
+        [Fact]
+        public void ASocketWhosePeerIsGoneCloses()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var peer = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            peer.Connect((IPEndPoint)listener.LocalEndpoint);
+            var socket = new TcpSocket(listener.AcceptSocket());
+            var disconnected = false;
+            socket.Disconnected += (s, e) => disconnected = true;
+            socket.Update();
+            peer.LingerState = new LingerOption(true, 0);
+            peer.Close();
+            var end = DateTime.UtcNow.AddSeconds(10);
+            while (socket.IsConnected)
+            {
+                Assert.True(DateTime.UtcNow < end, "timed out");
+                socket.Send(new ArraySegment<byte>(new byte[] { 1 }));
+                Thread.Sleep(5);
+            }
+            socket.Update();
+            Assert.True(disconnected);
+            listener.Stop();
+        }
     }
 
     public class UdpChannelTests

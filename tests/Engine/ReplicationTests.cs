@@ -269,7 +269,7 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(client, () => client.PlayMode == PlayMode.Playing));
         }
 
-        async Task Connect(string components = null)
+        async Task Connect(string components = null, bool udpChannels = false)
         {
             Load(components);
             var connected = On(client, () =>
@@ -277,6 +277,7 @@ namespace Ixtarex.Tests.Engine
                 var link = new ClientLink(client.Client, "main");
                 link.Settings.ClientMode = ClientComponent.ClientMode.Embedded;
                 link.Settings.MaxConnections = 4;
+                link.Settings.EnableReliableChannel = link.Settings.EnableUnreliableChannel = udpChannels;
                 // As the client does for the links of its template.
                 link.SaveSettings();
                 client.Client.Links.Add(link);
@@ -295,6 +296,115 @@ namespace Ixtarex.Tests.Engine
             StartTests.Until(() => On(server, () => connection.Session != null));
             Assert.Equal(On(client, () => (string)client.Authentication.Session.FedId), On(server, () => (string)connection.Session.FedId));
             Assert.True(On(client, () => client.Client.Links[0].Connection.State == Connection.ConnectionState.Opened));
+        }
+
+        // The player's connection, once closed, is dropped by its embedded server: the server's
+        // end of the socket sees the stream end.
+        [Fact]
+        public async Task AClosedConnectionIsDroppedByItsServer()
+        {
+            await Connect();
+            var dropped = false;
+            On(server, () => { server.Server.ConnectionClosed += (s, c) => dropped = true; return 0; });
+            Assert.True(await On(client, () => client.Client.CloseConnection(client.Client.Links[0], CancellationToken.None)));
+            StartTests.Until(() => dropped);
+            Assert.Empty(On(server, () => server.Server.Connections.ToArray()));
+        }
+
+        // Commands given on an object with synced members (its network id came from the server)
+        // are recorded; a new world of the level plays the saved recording and runs them there.
+        [Fact]
+        public async Task ARecordingPlaysBackIntoANewWorldOnItsSyncedObjects()
+        {
+            await Connect("'LevelReplayComponent': { '$type': 'Ixtarex.Engine.LevelReplayComponent' }");
+            var board = Board(client);
+            StartTests.Until(() => On(client, () => client.Synchronization.GetGameObjectNetworkId(board.GameObject)) != -1);
+            On(client, () =>
+            {
+                var init = new CommanderComponent.Frame(0);
+                init.AddCommand("SetState", client.Commander, CommanderComponent.StateType.Initialized);
+                client.Commander.AddFrame(init);
+                board.Add(5);
+                return 0;
+            });
+            StartTests.Until(() => On(client, () => board.Commands) != "");
+            var file = Path.Combine(dir, "Match.replay");
+            On(client, () => { client.LevelReplay.SaveReplayToFile(file); return 0; });
+
+            var replayed = On(client, () =>
+            {
+                var world = new World(true, true, false);
+                app.Worlds.Add(world);
+                world.LoadLevel(LevelArguments.FromFile(Path.Combine(dir, "Match.level")));
+                return world;
+            });
+            StartTests.Until(() => On(replayed, () => replayed.PlayMode == PlayMode.Playing));
+            var completed = false;
+            On(replayed, () =>
+            {
+                replayed.LevelReplay.OnReplayCompleted += sender => completed = true;
+                var replay = Replay.FromFile(file, replayed.SceneSerializersSettings);
+                replayed.Commander.AddFrame(replay.InitializationFrame);
+                replayed.LevelReplay.LoadReplay(replay);
+                return 0;
+            });
+            StartTests.Until(() => completed);
+            Assert.Equal(On(client, () => board.Commands), On(replayed, () => Board(replayed).Commands));
+        }
+
+        // A player whose embedded game has its UDP channels open discovers the rooms of this
+        // machine, those of the server worlds alone (a client world runs no server to advertise),
+        // and joins another host's on an ENet peer of its own; its game keeps its peer when it
+        // leaves that room.
+        [Fact]
+        public async Task APlayerInAGameJoinsAnotherDiscoveredHostOnAPeerOfItsOwn()
+        {
+            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+            P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
+            probe.Dispose();
+            await Connect("'P2PServerComponent': { '$type': 'Ixtarex.Engine.P2PServerComponent', 'RouteProbeHost': '127.0.0.1' }", true);
+            var host = On(client, () =>
+            {
+                var world = new World(true, true, true);
+                app.Worlds.Add(world);
+                world.LoadLevel(LevelArguments.FromFile(Path.Combine(dir, "Match.level")));
+                return world;
+            });
+            StartTests.Until(() => On(host, () => host.PlayMode == PlayMode.Playing));
+            var port = On(host, () => { host.Server.StartEmbeddedServer(0, 4); return host.Server.GetEmbededServerPort(); });
+            var ports = new[] { On(server, () => server.Server.GetEmbededServerPort()), port };
+
+            var rooms = new List<Room>();
+            Action<Room> discovered = room => { lock (rooms) rooms.Add(room); };
+            var stale = P2P.discoveredSocket;
+            P2P.OnRoomDiscovered += discovered;
+            try
+            {
+                StartTests.Until(() => P2P.discoveredSocket != stale);
+                P2P.Discover();
+                P2P.Discover();
+                StartTests.Until(() => { lock (rooms) return rooms.Count(r => r.ControllerPort == port) == 2; });
+            }
+            finally
+            {
+                P2P.OnRoomDiscovered -= discovered;
+            }
+            lock (rooms)
+                Assert.All(rooms, r => Assert.Contains(r.ControllerPort, ports));
+
+            var game = On(client, () => client.Client.Links[0]);
+            var room = rooms.First(r => r.ControllerPort == port);
+            On(client, () => { new P2PRoom(room, client).Connect(); return 0; });
+            StartTests.Until(() => On(client, () => client.Client.Links.Any(l => l.Id == room.Name && l.IsReady)));
+            var joined = On(client, () => client.Client.Links.Single(l => l.Id == room.Name));
+            UdpSocket Udp(ClientLink link) => (UdpSocket)link.Connection.GetChannel(TransportProtocol.Unreliable, false).Socket;
+            Assert.True(On(client, () => Udp(joined).IsConnected && Udp(game).IsConnected));
+            Assert.NotEqual(On(client, () => Udp(game).EnetPeerId), On(client, () => Udp(joined).EnetPeerId));
+            Assert.Single(On(host, () => host.Server.Connections.ToArray()));
+
+            On(client, () => { client.Client.Disconnect(joined); return 0; });
+            StartTests.Until(() => On(client, () => client.Client.EnetSocket.ConnectedPeers) == 1);
+            Assert.True(On(client, () => Udp(game).IsConnected));
         }
 
         // The engine's links make a room in the lobby (found through the federation), change and
