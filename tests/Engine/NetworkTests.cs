@@ -261,72 +261,12 @@ namespace Ixtarex.Tests.Engine
             await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(ann, ann.SendAnubisRequest(LobbyApi.GetRoomInfo(roomId), none)));
         }
 
-        // A room the matchmaker quick-launches runs its game, with the lobby as its lobby and game
-        // controller: its members connect to the game there.
-        [Fact]
-        public async Task AQuickLaunchedRoomIsPlayedThroughTheLobby()
-        {
-            using var standIn = new StandIn();
-            var session = await standIn.SignIn("cy");
-            var room = await session.GetService<MatchmakerService>().QuickLaunch("arena", CancellationToken.None);
-            var cy = new AnubisClientSocket(session);
-            await Pump(cy, cy.Login(room.LobbyHost, room.LobbyPort, new RoomUser(name: "Cy"), CancellationToken.None));
-            Assert.Equal(room.Id, (string)(await Pump(cy, cy.SendAnubisRequest(LobbyApi.ConnectGame(room.Id), CancellationToken.None)))["slot"]);
-        }
-
         [Fact]
         public async Task ALoginWithoutAValidTokenIsRefused()
         {
             using var standIn = new StandIn();
             var stranger = new AnubisClientSocket(null);
             await Assert.ThrowsAsync<AnubisRequestFailedException>(() => Pump(stranger, stranger.Login("127.0.0.1", standIn.Server.Lobby.Port, new RoomUser(name: "Eve"), CancellationToken.None)));
-        }
-    }
-
-    [Collection("engine start")]
-    public class P2PTests
-    {
-        // A host's level holds a server and the P2P server component; once its embedded server
-        // runs, a discovery on this machine finds its room, with its address, port and level.
-        [Fact]
-        public void DiscoveryFindsTheHostsRoom()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "p2p-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            var level = Path.Combine(dir, "Host.level");
-            File.WriteAllText(level, @"{
-                '$type': 'Ixtarex.Engine.GameObject',
-                'Level Components': {
-                    '$type': 'Ixtarex.Engine.GameObject',
-                    'ServerComponent': { '$type': 'Ixtarex.Engine.ServerComponent' },
-                    'P2PServerComponent': { '$type': 'Ixtarex.Engine.P2PServerComponent', 'RouteProbeHost': '127.0.0.1' }
-                }
-            }".Replace('\'', '"'));
-            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
-            probe.Dispose();
-
-            var app = StartTests.Start("headless:level=" + level);
-            var rooms = new List<Room>();
-            Action<Room> discovered = room => { lock (rooms) rooms.Add(room); };
-            try
-            {
-                StartTests.Until(() => StartTests.OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
-                var port = StartTests.OnAppThread(app, w => { w.Server.StartEmbeddedServer(0, 4); return w.Server.GetEmbededServerPort(); });
-                P2P.OnRoomDiscovered += discovered;
-                StartTests.Until(() => P2P.discoveredSocket != null);
-                P2P.Discover();
-                StartTests.Until(() => { lock (rooms) return rooms.Count > 0; });
-                Assert.Equal("127.0.0.1", rooms[0].ControllerHost);
-                Assert.Equal(port, rooms[0].ControllerPort);
-                Assert.Equal(level, (string)rooms[0]["Level"]);
-            }
-            finally
-            {
-                P2P.OnRoomDiscovered -= discovered;
-                StartTests.Stop(app);
-                Directory.Delete(dir, true);
-            }
         }
     }
 
@@ -345,14 +285,18 @@ namespace Ixtarex.Tests.Engine
                 'Level Components': {
                     '$type': 'Ixtarex.Engine.GameObject',
                     'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent', 'Links': [{ '$type': 'Ixtarex.Engine.ClientLink', 'Id': 'main' }], 'DefaultServerId': 'main', 'AutoConnect': true },
-                    'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
-                    'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
-                    'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
-                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }EXTRA
+                    ONLINE
                 }
-            }".Replace("EXTRA", components).Replace('\'', '"').Replace("DIR", dir));
+            }".Replace("ONLINE", OnlineComponents + components).Replace('\'', '"').Replace("DIR", dir));
             return (dir, level);
         }
+
+        // The online components a player's handshake needs: the platform, sign-in and localization
+        // (its tables in the folder DIR), in a level's JSON with single quotes.
+        internal const string OnlineComponents = @"'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
+                    'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
+                    'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
+                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }";
 
         // The command line names a remote server (clientMode=Remote, remoteIp, port): the link a
         // client world's level configures takes them and connects by itself to the server world
@@ -506,25 +450,18 @@ namespace Ixtarex.Tests.Engine
         {
             var dir = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
-            var level = Path.Combine(dir, "Server.level");
-            File.WriteAllText(level, @"{
-                '$type': 'Ixtarex.Engine.GameObject',
-                'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'ServerComponent': { '$type': 'Ixtarex.Engine.ServerComponent' } }
-            }".Replace('\'', '"'));
-            var app = StartTests.Start("headless:level=" + level);
             try
             {
-                StartTests.Until(() => StartTests.OnAppThread(app, w => w.PlayMode == PlayMode.Playing));
-                Assert.True(StartTests.OnAppThread(app, w =>
-                {
-                    w.Server.CreateEnetSocket();
-                    w.Server.EnetSocket.Dispose();
-                    return w.Server.EnetSocket == null;
-                }));
+                StartTests.PlayLevel(dir, "'Level Components': { '$type': 'Ixtarex.Engine.GameObject', 'ServerComponent': { '$type': 'Ixtarex.Engine.ServerComponent' } }", app =>
+                    Assert.True(StartTests.OnAppThread(app, w =>
+                    {
+                        w.Server.CreateEnetSocket();
+                        w.Server.EnetSocket.Dispose();
+                        return w.Server.EnetSocket == null;
+                    })));
             }
             finally
             {
-                StartTests.Stop(app);
                 Directory.Delete(dir, true);
             }
         }

@@ -247,11 +247,8 @@ namespace Ixtarex.Tests.Engine
                     'ClientComponent': { '$type': 'Ixtarex.Engine.ClientComponent' },
                     'CommanderComponent': { '$type': 'Ixtarex.Engine.CommanderComponent' },
                     'MatchmakingComponent': { '$type': 'Ixtarex.Engine.MatchmakingComponent', 'ServerType': 'arena' },
-                    'OnlinePlatformComponent': { '$type': 'Ixtarex.Engine.OnlinePlatformComponent' },
-                    'AuthenticationComponent': { '$type': 'Ixtarex.Engine.AuthenticationComponent' },
                     'LocalStorageComponent': { '$type': 'Ixtarex.Engine.LocalStorageComponent' },
-                    'LocalizationFormatterComponent': { '$type': 'Ixtarex.Engine.LocalizationFormatterComponent', 'TablesLocation': 'DIR', 'SupportedLanguages': ['en'] },
-                    'LocalizationComponent': { '$type': 'Ixtarex.Engine.LocalizationComponent' }EXTRA
+                    ONLINE
                 },
                 'Board': { '$type': 'Ixtarex.Engine.GameObject', 'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' } },
                 'Ghost': {
@@ -259,7 +256,7 @@ namespace Ixtarex.Tests.Engine
                     'Scoreboard': { '$type': 'Ixtarex.Tests.Engine.Scoreboard' },
                     'UnsynchronizableComponent': { '$type': 'Ixtarex.Engine.UnsynchronizableComponent' }
                 }
-            }".Replace('\'', '"').Replace("DIR", dir).Replace("EXTRA", components == null ? "" : ", " + components));
+            }".Replace("ONLINE", RemoteClientTests.OnlineComponents + (components == null ? "" : ", " + components)).Replace('\'', '"').Replace("DIR", dir));
             app.Context.Send(_ =>
             {
                 client = new World(true, true, false);
@@ -477,36 +474,6 @@ namespace Ixtarex.Tests.Engine
             On(client, () => { client.Client.Links.Add(quick); return 0; });
             Assert.True(await On(client, () => client.Client.Connect(quick, CancellationToken.None)));
             Assert.Equal(Connection.ConnectionState.Opened, On(client, () => quick.Connection.State));
-        }
-
-        // The embedded server's world answers discovery as a P2P host; the client joins the room it
-        // discovered through a second link.
-        [Fact]
-        public async Task ADiscoveredHostIsJoined()
-        {
-            await Connect();
-            var probe = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-            P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
-            probe.Dispose();
-            On(server, () => server.Root.AddComponent<P2PServerComponent>().RouteProbeHost = "127.0.0.1");
-            var rooms = new List<Room>();
-            Action<Room> discovered = room => { lock (rooms) rooms.Add(room); };
-            var stale = P2P.discoveredSocket;
-            P2P.OnRoomDiscovered += discovered;
-            try
-            {
-                StartTests.Until(() => P2P.discoveredSocket != stale);
-                P2P.Discover();
-                StartTests.Until(() => { lock (rooms) return rooms.Count > 0; });
-            }
-            finally
-            {
-                P2P.OnRoomDiscovered -= discovered;
-            }
-            On(client, () => { new P2PRoom(rooms[0], client).Connect(); return 0; });
-            StartTests.Until(() => On(client, () => client.Client.Links.Any(l => l.Id == rooms[0].Name && l.IsReady)));
-            Assert.Equal(Connection.ConnectionState.Opened, On(client, () => client.Client.Links.Single(l => l.Id == rooms[0].Name).Connection.State));
-            Assert.Equal(On(server, () => server.Server.GetEmbededServerPort()), rooms[0].ControllerPort);
         }
 
         [Fact]

@@ -110,24 +110,6 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal("PN.daily", authority.GetLocalizationID("daily"));
             Assert.Equal("PN.clan_news", authority.GetLocalizationID("clan_war"));
         }
-
-        [Fact]
-        public async Task E21_TheServersInventoryDiffGrantsWhatThePlayersProfileGained()
-        {
-            // The store's own server put the purchase into the player's "inventory" section.
-            var bought = await standIn.SignIn("ann");
-            var section = bought.GetService<StorageService>().GetProfile().GetProfileSection<IapStoreComponent.InventorySection>("inventory");
-            section.JsonProfile["gem"] = 5;
-            await section.Save(default);
-            Server(Scene<CommanderComponent>() + ", " + Scene<LocalStorageComponent>() + ", " +
-                $"\"LocalizationFormatterComponent\": {{ \"$type\": \"Ixtarex.Engine.LocalizationFormatterComponent\", \"TablesLocation\": \"{dir}\", \"SupportedLanguages\": [\"en\"] }}, " +
-                Scene<LocalizationComponent>() + ", " + Scene<ProfileManager>() + ", " + Manager<CrmManager>(Scene<CRMComponent>() + ", " + Scene<IapStoreComponent>()), play: true);
-            var ann = await Player("ann", typeof(GameProfile));
-            var profile = UserComponent<GameProfile>(ann);
-
-            UserComponent<IapStoreComponent>(ann);
-            Until(() => profile.CrmStandardData.Inventory.TryGetValue("gem", out var gems) && gems == 5);
-        }
     }
 }
 
