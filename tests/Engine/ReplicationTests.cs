@@ -257,13 +257,21 @@ namespace Ixtarex.Tests.Engine
                     'UnsynchronizableComponent': { '$type': 'Ixtarex.Engine.UnsynchronizableComponent' }
                 }
             }".Replace("ONLINE", RemoteClientTests.OnlineComponents + (components == null ? "" : ", " + components)).Replace('\'', '"').Replace("DIR", dir));
-            app.Context.Send(_ =>
+            client = Play(false);
+        }
+
+        // A world beside the program's (a server's, or a client's) that plays the level.
+        World Play(bool isServer)
+        {
+            var world = On(app.World, () =>
             {
-                client = new World(true, true, false);
-                app.Worlds.Add(client);
-                client.LoadLevel(LevelArguments.FromFile(level));
-            }, null);
-            StartTests.Until(() => On(client, () => client.PlayMode == PlayMode.Playing));
+                var made = new World(true, true, isServer);
+                app.Worlds.Add(made);
+                made.LoadLevel(LevelArguments.FromFile(Path.Combine(dir, "Match.level")));
+                return made;
+            });
+            StartTests.Until(() => On(world, () => world.PlayMode == PlayMode.Playing));
+            return world;
         }
 
         // signedIn: what a test does once the device is signed in and holds its link, before it connects.
@@ -335,14 +343,7 @@ namespace Ixtarex.Tests.Engine
             var file = Path.Combine(dir, "Match.replay");
             On(client, () => { client.LevelReplay.SaveReplayToFile(file); return 0; });
 
-            var replayed = On(client, () =>
-            {
-                var world = new World(true, true, false);
-                app.Worlds.Add(world);
-                world.LoadLevel(LevelArguments.FromFile(Path.Combine(dir, "Match.level")));
-                return world;
-            });
-            StartTests.Until(() => On(replayed, () => replayed.PlayMode == PlayMode.Playing));
+            var replayed = Play(false);
             var completed = false;
             On(replayed, () =>
             {
@@ -367,14 +368,7 @@ namespace Ixtarex.Tests.Engine
             P2P.DiscoveryEndPoint = (IPEndPoint)probe.Client.LocalEndPoint;
             probe.Dispose();
             await Connect("'P2PServerComponent': { '$type': 'Ixtarex.Engine.P2PServerComponent', 'RouteProbeHost': '127.0.0.1' }", udpChannels: true);
-            var host = On(client, () =>
-            {
-                var world = new World(true, true, true);
-                app.Worlds.Add(world);
-                world.LoadLevel(LevelArguments.FromFile(Path.Combine(dir, "Match.level")));
-                return world;
-            });
-            StartTests.Until(() => On(host, () => host.PlayMode == PlayMode.Playing));
+            var host = Play(true);
             var port = On(host, () => { host.Server.StartEmbeddedServer(0, 4); return host.Server.GetEmbededServerPort(); });
             var ports = new[] { On(server, () => server.Server.GetEmbededServerPort()), port };
 
