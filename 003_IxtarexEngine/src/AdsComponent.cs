@@ -809,10 +809,15 @@ namespace Ixtarex.Engine
         [MonoPInvokeCallback(typeof(OnAdEventCallback))]
         private static void OnAdEvent(int instance, BasicAdEventType_private eventType, string eventData)
         {
-            if (instances.ContainsKey(instance))
+            AdsComponent component;
+            lock (instances)
             {
-                instances[instance].QueueEvent(eventType, eventData);
+                if (!instances.TryGetValue(instance, out component))
+                {
+                    return;
+                }
             }
+            component.QueueEvent(eventType, eventData);
         }
 
         public override void OnUpdate()
@@ -823,11 +828,12 @@ namespace Ixtarex.Engine
             // events in the list for the next update.
             lock (this.queuedEvents)
             {
-                foreach (Tuple<BasicAdEventType_private, string> tuple in this.queuedEvents)
+                while (this.queuedEvents.Count > 0)
                 {
+                    Tuple<BasicAdEventType_private, string> tuple = this.queuedEvents[0];
+                    this.queuedEvents.RemoveAt(0);
                     this.DispatchEvent(tuple.Item1, tuple.Item2);
                 }
-                this.queuedEvents.Clear();
             }
         }
 
@@ -1263,13 +1269,19 @@ namespace Ixtarex.Engine
         /// </summary>
         private void AssignId()
         {
-            this.selfId = ++currentId;
-            instances[this.selfId] = this;
+            lock (instances)
+            {
+                this.selfId = ++currentId;
+                instances[this.selfId] = this;
+            }
         }
 
         private void UnassignId()
         {
-            instances.Remove(this.selfId);
+            lock (instances)
+            {
+                instances.Remove(this.selfId);
+            }
         }
 
         protected void InitAdsManager_private(string priorityOrder, string placementId, int age)
