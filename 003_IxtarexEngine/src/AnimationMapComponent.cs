@@ -30,7 +30,7 @@ namespace Ixtarex.Engine
         public void CreateAnimationBinder()
         {
             // With no files listed, nothing is created or changed.
-            if (Filenames.Count == 0)
+            if (Filenames == null || Filenames.Count == 0)
             {
                 return;
             }

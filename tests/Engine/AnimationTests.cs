@@ -111,6 +111,8 @@ namespace Ixtarex.Tests.Engine
                     Assert.Null(CutsceneRoleComponent.FindAvailableRole(w));
                     w.Root.GetChildByName("Role").GetChildByName("Arm").LocalRotation = turn;
                     w.Root.GetChildByName("Map").GetComponent<AnimationMapComponent>().CreateAnimationBinder();
+                    // A map with no file list binds nothing.
+                    w.Root.AddGameObject(null, "Empty map").AddComponent<AnimationMapComponent>().CreateAnimationBinder();
                     return 0;
                 });
                 Frames(app, 2);
