@@ -75,8 +75,11 @@ namespace Ixtarex.Engine
             set
             {
                 this.camera = value;
-                // Setting null throws here because Main is set unconditionally.
-                this.camera.Main = true;
+                // Main is set only when a camera is selected; null clears the selection.
+                if (this.camera != null)
+                {
+                    this.camera.Main = true;
+                }
             }
         }
         

@@ -124,6 +124,10 @@ namespace Ixtarex.Tests.Engine
                     var binder = actor.GetComponent<AnimationBinderComponent>();
                     Assert.True(binder.GenerateUniqueID);
                     Assert.Equal(2, binder.ClipCount);
+                    // A cut's camera can be cleared.
+                    var cut = w.Root.GetChildByName("Cut").GetComponent<CameraCutComponent>();
+                    cut.Camera = null;
+                    Assert.Null(cut.Camera);
                     return 0;
                 });
             }, "");
