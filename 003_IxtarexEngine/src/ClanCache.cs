@@ -133,8 +133,9 @@ namespace Ixtarex.Engine
                 return null;
 
             lastCall = ServerTime;
-            // Despite the name, the first entries in sorted id order are taken.
-            lastCallClans = cache.Values.ToList().Take(amount).Select(x => x.Clan).ToList();
+            // Entries are shuffled before the requested amount is taken.
+            var random = new Random();
+            lastCallClans = cache.Values.OrderBy(x => random.Next()).Take(amount).Select(x => x.Clan).ToList();
             return lastCallClans;
         }
     }
