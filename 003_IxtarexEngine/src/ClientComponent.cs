@@ -163,7 +163,7 @@ namespace Ixtarex.Engine
 
             // PostCreate must run before InitLinkSettings because it picks CurrentClientLink,
             // which the command-line overrides then write into. If DefaultServerId matches no
-            // link, those writes hit a null link.
+            // link, the overrides are skipped.
             PostCreate();
             InitLinkSettings();
 
@@ -175,6 +175,11 @@ namespace Ixtarex.Engine
         private void InitLinkSettings()
         {
             GameApplication.Arguments commandLineArgs = GameApplication.Instance.Args;
+
+            if (CurrentClientLink == null)
+            {
+                return;
+            }
 
             if (commandLineArgs.ClientMode != ClientMode.Undefined)
             {
@@ -478,9 +483,10 @@ namespace Ixtarex.Engine
                 tcs.TrySetResult(CurrentClientLink);
             }
 
-            // If currentClientLink is null here, this line throws, since WaitForLifesign returned
-            // false without a link.
-            originalLink.Connected += ConnectedHandler;
+            // If currentClientLink is null here, only the change of the current link is awaited,
+            // since WaitForLifesign returned false without a link.
+            if (originalLink != null)
+                originalLink.Connected += ConnectedHandler;
             PropertyChanged += LinkHandler;
 
             try
@@ -495,7 +501,8 @@ namespace Ixtarex.Engine
             }
             finally
             {
-                originalLink.Connected -= ConnectedHandler;
+                if (originalLink != null)
+                    originalLink.Connected -= ConnectedHandler;
                 PropertyChanged -= LinkHandler;
             }
         }
@@ -993,7 +1000,7 @@ namespace Ixtarex.Engine
             {
                 // Only a different, connected current link is paused. Errors are reported against
                 // the new link, and the connect continues.
-                if (IsConnected && CurrentClientLink != link)
+                if (CurrentClientLink != null && IsConnected && CurrentClientLink != link)
                 {
                     Stopwatch stopwatch2 = Stopwatch.StartNew();
                     await PauseServerInternal(CurrentClientLink, new JObject(), ct);

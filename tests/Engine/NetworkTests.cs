@@ -325,6 +325,29 @@ namespace Ixtarex.Tests.Engine
             }
         }
 
+        // A command line naming a server still lets a level whose client has no link of its
+        // default id load; that client has no current link and stays offline.
+        [Fact]
+        public void ALevelWithoutTheDefaultLinkLoadsUnderACommandLineServer()
+        {
+            var (dir, level) = MatchLevel("nolink");
+            File.WriteAllText(level, File.ReadAllText(level).Replace("\"DefaultServerId\": \"main\"", "\"DefaultServerId\": \"other\""));
+            using var standIn = new StandIn();
+            var app = StartTests.StartOnline(standIn, "headless:clientMode=Remote:remoteIp=127.0.0.1:port=" + StandIn.FreePort());
+            try
+            {
+                var client = StartTests.OnAppThread(app, w => new World(true, true, false));
+                var loading = StartTests.OnAppThread(app, w => { app.Worlds.Add(client); return client.LoadLevel(LevelArguments.FromFile(level)); });
+                Assert.True(loading.Wait(TimeSpan.FromSeconds(30)));
+                Assert.Equal(ClientComponent.ClientMode.Offline, StartTests.OnAppThread(app, w => client.Client.CurrentClientMode));
+            }
+            finally
+            {
+                StartTests.Stop(app);
+                Directory.Delete(dir, true);
+            }
+        }
+
         // A clan made from the device of a program hosting its own game (clientMode=Embedded) is
         // its game server's, whose chat starts; the server's own call on another player's clan
         // component runs there too, so the owner's device sees that player's request to join,
