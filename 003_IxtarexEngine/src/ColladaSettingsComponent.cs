@@ -26,7 +26,7 @@ namespace Ixtarex.Engine
                 nameRegEx = MoreReflection.CreateRegexNewInstance(NamePattern);
             }
 
-            if (nameRegEx.Matches(node.Name).Count == 0)
+            if (nameRegEx.Matches(node.Name ?? string.Empty).Count == 0)
             {
                 return false;
             }
