@@ -43,6 +43,7 @@ namespace Ixtarex.Engine {
                     }
                 }
                 synchronization.RequestServerCommand(new RPC(name, component, args));
+                return true;
             } else if (synchronization.IsServer) {
                 // Only sends a response when at least one argument is a real value or non-empty
                 // ServerData. All-null or all-empty arguments fall through and return false.
