@@ -222,9 +222,9 @@ public partial class EnetSocket
         {
             State = ConnectedPeers == 0 ? StateType.NotStarted : StateType.ClientConnected;
         }
-        // The host is shut down as soon as the last peer leaves, for both server and client, and
+        // The host is shut down as soon as the last peer leaves, for a client only, and
         // before Disconnected is raised.
-        if (ConnectedPeers == 0)
+        if (ConnectedPeers == 0 && State != StateType.Server)
         {
             Shutdown();
         }

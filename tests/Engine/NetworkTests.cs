@@ -215,6 +215,32 @@ namespace Ixtarex.Tests.Engine
             hostSocket.Dispose();
             clientSocket.Dispose();
         }
+
+        // A server whose only client leaves keeps listening: the next client connects.
+        [Fact]
+        public void ServerTakesANewClientAfterItsOnlyClientLeaves()
+        {
+            var hostSocket = new EnetSocket();
+            var first = new EnetSocket();
+            var second = new EnetSocket();
+            Assert.True(hostSocket.StartServer(20, 0, 0));
+            var port = hostSocket.Port;
+            var left = false;
+            hostSocket.Disconnected += (s, peerId) => left = true;
+            var connect = first.StartClientAsync("127.0.0.1", port, 2, CancellationToken.None);
+            Until(() => connect.IsCompleted, hostSocket, first);
+            Assert.True(connect.Result);
+            first.Close();
+            Until(() => left, hostSocket, first);
+
+            connect = second.StartClientAsync("127.0.0.1", port, 2, new CancellationTokenSource(3000).Token);
+            Until(() => connect.IsCompleted, hostSocket, second);
+            Assert.True(connect.Result);
+            Assert.True(hostSocket.IsServer);
+            hostSocket.Dispose();
+            first.Dispose();
+            second.Dispose();
+        }
     }
 
     [Collection("federation stand-in")]
