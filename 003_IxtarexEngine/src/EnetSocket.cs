@@ -333,7 +333,9 @@ public partial class EnetSocket : IDisposable, INativeReference
     /// These signatures must match the native callback types exactly, because native code calls
     /// through them with a Cdecl convention.
     /// </summary>
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void OnConnectionFunction([MarshalAs(UnmanagedType.I4)] int instance, [MarshalAs(UnmanagedType.I4)] int peerId);
+    [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     public delegate void OnPacketReceivedFunction([MarshalAs(UnmanagedType.I4)] int instance, [MarshalAs(UnmanagedType.I4)] int peerId, [MarshalAs(UnmanagedType.U4)] UInt32 channelId, IntPtr data, [MarshalAs(UnmanagedType.I4)] Int32 dataLength, [MarshalAs(UnmanagedType.I4)] Int32 roundTripTime);
 
     private int instanceId;

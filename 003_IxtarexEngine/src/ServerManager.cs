@@ -47,7 +47,9 @@ namespace Ixtarex.Engine
 		[return: MarshalAs(UnmanagedType.U1)]
 		private static extern bool ServerManager_IsLocalServer();
 
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		public delegate void OnAnubisMessageReceivedFunction(string clientData, int socket);
+		[UnmanagedFunctionPointer(CallingConvention.Cdecl)]
 		public delegate void OnConnectionClosedFunction();
 
 		// Store the slot information and world which need to update {clientSlot:world}
