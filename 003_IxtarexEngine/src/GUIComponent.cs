@@ -159,12 +159,12 @@ namespace Ixtarex.Engine
         }
 
         /// <summary>
-        /// The callback argument is not registered; the id keeps whatever was registered in
-        /// AddList.
+        /// The callback argument replaces whatever was registered for the id in AddList.
         /// </summary>
         [Scriptable]
         public int UpdateList(int id, string title, OnSelected onSelected, string[] values, int index)
         {
+            selects[id] = onSelected;
             DispatchEvent("SHOW_LIST", new { id, title, enabled = true, values, index });
             return id;
         }

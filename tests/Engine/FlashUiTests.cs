@@ -356,6 +356,18 @@ namespace Ixtarex.Tests.Engine
                 });
                 Assert.Equal(new[] { "toggled True", "selected 1", "clicked" }, got);
 
+                // A list updated with a new callback calls that one from then on.
+                var updated = OnAppThread(app, w =>
+                {
+                    var component = w.Root.GetChildByName("Debug").GetComponent<GUIComponent>();
+                    var seen = new List<string>();
+                    int list = component.AddList("Level", i => seen.Add("first " + i), new[] { "A", "B" }, 0);
+                    component.UpdateList(list, "Level", i => seen.Add("second " + i), new[] { "A", "B", "C" }, 0);
+                    CallScriptFunction(component, "", "Natives", "NativeOnListClick", typeof(bool), list, 2);
+                    return seen;
+                });
+                Assert.Equal(new[] { "second 2" }, updated);
+
                 OnAppThread(app, w =>
                 {
                     w.Localization.SetLanguage("de");
