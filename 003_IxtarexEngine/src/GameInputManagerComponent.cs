@@ -89,9 +89,8 @@ namespace Ixtarex.Engine
 				{
 					this.keyState[index] = false;
 				}
-				// Any key release, including one outside the combo, ends a fully held combo and
-				// raises ReleaseEvent.
-				if (isPressed)
+				// Releasing any key of the combo ends a fully held combo and raises ReleaseEvent.
+				if (isPressed && index >= 0)
 				{
 					IsPressed = false;
 					ReleaseEvent?.Invoke();

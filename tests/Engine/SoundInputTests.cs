@@ -189,7 +189,12 @@ namespace Ixtarex.Tests.Engine
                 Assert.False(input.Jump.IsPressed);
                 Assert.True(input.Jump.WasReleased);
                 Assert.Equal(-1f, input.Move.Value);
+                // Ctrl+S is held: releasing A, a key outside it, does not release the combo.
+                int comboReleases = 0;
+                manager.AddKeyReleaseListener(() => comboReleases++, Keyboard.Key.LeftControl, Keyboard.Key.S);
                 keyboard.SetKeyState(Keyboard.Key.A, false);
+                manager.DispatchInputs(Time.Zero);
+                Assert.Equal(0, comboReleases);
                 keyboard.SetKeyState(Keyboard.Key.S, false);
                 keyboard.SetKeyState(Keyboard.Key.LeftControl, false);
                 return 0;
