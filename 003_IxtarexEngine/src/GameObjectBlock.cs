@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Ixtarex.Sequences;
 
 namespace Ixtarex.Engine
@@ -12,7 +13,7 @@ namespace Ixtarex.Engine
 	{
 		private string path;
 		private Connection getConnection;
-		private GameObject obj;
+		private Dictionary<IScriptContext, GameObject> objs = new Dictionary<IScriptContext, GameObject>();
 
 		public GameObjectBlock()
 		{
@@ -35,9 +36,17 @@ namespace Ixtarex.Engine
         {
             base.Init(context);
             var owner = context.GetScriptOwner() as SequenceComponent;
-            obj = owner.GameObject.FindObject(path);
+            var obj = owner.GameObject.FindObject(path);
             if (obj == null)
                 throw new SequenceException(this, "Path " + this.Path + " does not exist");
+            objs[context] = obj;
+        }
+
+        public override void OnStop(IScriptContext context)
+        {
+            base.OnStop(context);
+            if (context != null)
+                objs.Remove(context);
         }
 
 		/// <summary>
@@ -75,6 +84,8 @@ namespace Ixtarex.Engine
 
 		public override object Get(IScriptContext context)
 		{
+			GameObject obj;
+			objs.TryGetValue(context, out obj);
 			return obj;
 		}
 
