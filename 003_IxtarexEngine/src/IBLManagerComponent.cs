@@ -397,7 +397,7 @@ namespace Ixtarex.Engine
                     // the first probe, and A = 0.8 and B = 0.8 for the second. After normalization
                     // these become about 0.06 and 0.94.
                     float entryInvWeightA = ( 1 - ( entryWeight / totalInfluence ) ) / ( numEntries - 1 );
-                    float entryInvWeightB = ( 1.0f - entryWeight ) / totalInvInfluence;
+                    float entryInvWeightB = totalInvInfluence > 0.0f ? ( 1.0f - entryWeight ) / totalInvInfluence : 0.0f;
                     float entryInvWeight  = entryInvWeightA * entryInvWeightB;
 
                     entries[ i ].BlendWeight = entryInvWeight;

@@ -688,6 +688,17 @@ namespace Ixtarex.Tests.Engine
                 Near(1 / 0.75f, factor.X);
                 Near(1 / 0.625f, factor.Y);
                 Near(1, factor.Z);
+
+                // Two probes on the camera with no transition hold it fully, influence 1 each; the
+                // blend's weights stay numbers.
+                program.Run(world =>
+                {
+                    foreach (var name in new[] { "Inner0", "Inner1" })
+                        world.Root.GetChildByName("Probes").AddGameObject(name: name, position: new Vector3(0, 0, 10)).AddComponent<IBLReflectionProbeComponent>();
+                    return 0;
+                });
+                factor = normalization();
+                Assert.False(float.IsNaN(factor.X) || float.IsNaN(factor.Y) || float.IsNaN(factor.Z));
             }
             finally
             {
