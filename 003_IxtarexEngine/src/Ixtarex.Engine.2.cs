@@ -68,9 +68,13 @@ public class TechniqueMapManagerComponent : Component, IDisposable, INativeRefer
 	public TechniqueMapManagerComponent()
 	{
 		ConstructNative();
+		foreach (TechniqueMapComponent existing in World.EnumerateActiveComponents<TechniqueMapComponent>())
+		{
+			existing.ModuleChanged += MaterialManagerComponent_ModuleChanged;
+		}
 		UpdateModule();
 		// Each map component added later gets its ModuleChanged hooked in ComponentAdded.
-		// Components that already exist when this runs are merged once but not subscribed.
+		// Components that already exist when this runs are subscribed above.
 		World.GroupEvents(ComponentGroup.FromType(typeof(TechniqueMapComponent))).ComponentAdded += MaterialManagerComponent_ComponentAdded;
 		World.GroupEvents(ComponentGroup.FromType(typeof(TechniqueMapComponent))).ComponentRemoved += MaterialManagerComponent_ComponentRemoved;
 	}
@@ -318,8 +322,9 @@ public class TechniqueMapComponent : Component
 			{
 				Module = null;
 				fileName = value;
-				// An empty name clears Module without raising ModuleChanged, so the manager is not
-				// told.
+				this.ModuleChanged?.Invoke(this);
+				// Clearing Module raises ModuleChanged, so the manager is told even for an empty
+				// name or a failed load.
 				if (!string.IsNullOrEmpty(fileName))
 				{
 					// A missing file throws after fileName has already been updated and Module

@@ -624,6 +624,30 @@ namespace Ixtarex.Tests.Engine
             });
         }
 
+        [Fact]
+        public void TechniqueMapManagerFollowsTheMapsThatCameBeforeIt()
+        {
+            var day = Path.Combine(program.Dir, "Day.xml");
+            var night = Path.Combine(program.Dir, "Night.xml");
+            File.WriteAllText(day, "<GLITCHTECHNIQUEMAPS version='0.0.1'><map id='Day'><rule from='Lit' to='Unlit'/></map></GLITCHTECHNIQUEMAPS>");
+            File.WriteAllText(night, "<GLITCHTECHNIQUEMAPS version='0.0.1'><map id='Night'><rule from='Lit' to='Unlit'/></map></GLITCHTECHNIQUEMAPS>");
+            program.Run(world =>
+            {
+                var maps = world.Root.AddGameObject(name: "Maps");
+                var map = maps.AddComponent<TechniqueMapComponent>();
+                map.FileName = day;
+                var manager = maps.AddComponent<TechniqueMapManagerComponent>();
+                Assert.Equal(new[] { "Day" }, manager.CurrentChoices.Keys);
+                // A map that was there first still tells the manager of a new file, and of none.
+                map.FileName = night;
+                Assert.Equal(new[] { "Night" }, manager.CurrentChoices.Keys);
+                map.FileName = "";
+                Assert.Empty(manager.CurrentChoices);
+                maps.Destroy();
+                return 0;
+            });
+        }
+
         // Notes the views it is rendered in.
         public class RenderRecorder : Component
         {
