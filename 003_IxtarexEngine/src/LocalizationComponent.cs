@@ -232,7 +232,7 @@ namespace Ixtarex.Engine
 			// The profile is written only when its stored language differs, avoiding a write per
 			// login.
 			var localProfile = await context.Session.GetService<StorageService>().GetProfile().GetStandardProfile(ct);
-			if (localProfile.Language != Language.LanguageCode)
+			if (localProfile.Language != languageCode)
 			{
 				await SetLanguageRequest(ct, languageCode, context);
 			}
