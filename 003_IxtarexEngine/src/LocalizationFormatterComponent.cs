@@ -427,19 +427,21 @@ namespace Ixtarex.Engine {
 
         // An already cached instance is refilled in place, so anyone holding a reference to it
         // sees the new strings.
-        table.TableId = tableId;
-        table.StringMap.Clear();
+        lock (mTables) {
+            table.TableId = tableId;
+            table.StringMap.Clear();
 
-        foreach (JToken item in stringsList) {
-            // Every item must have both "Id" and "Text"; a missing one throws here and stops the
-            // load.
-            string id = ((JObject)item).Property("Id").Value.ToString();
-            string text = ((JObject)item).Property("Text").Value.ToString();
-            text = ReplaceAutoLineFeed(lang, text);
+            foreach (JToken item in stringsList) {
+                // Every item must have both "Id" and "Text"; a missing one throws here and stops the
+                // load.
+                string id = ((JObject)item).Property("Id").Value.ToString();
+                string text = ((JObject)item).Property("Text").Value.ToString();
+                text = ReplaceAutoLineFeed(lang, text);
 
-            // When Ids repeat, the first occurrence wins.
-            if (!table.StringMap.ContainsKey(id)) {
-                table.StringMap.Add(id, text);
+                // When Ids repeat, the first occurrence wins.
+                if (!table.StringMap.ContainsKey(id)) {
+                    table.StringMap.Add(id, text);
+                }
             }
         }
 
@@ -525,8 +527,8 @@ namespace Ixtarex.Engine {
         var index = formatted.IndexOf('{');
 
         while (index >= 0) {
-            int iEndOfObj = formatted.IndexOf(NumberedStringSeparator, index + 2);
-            int iEndOfPar = formatted.IndexOf('}', index + 2);
+            int iEndOfObj = formatted.IndexOf(NumberedStringSeparator, Math.Min(index + 2, formatted.Length));
+            int iEndOfPar = formatted.IndexOf('}', Math.Min(index + 2, formatted.Length));
             string keyString = null;
 
             // An unclosed placeholder ends the search; the text stays as it is.
@@ -623,12 +625,17 @@ namespace Ixtarex.Engine {
         // global params are handled here.
         int parsed = 0;
         int opened = result.IndexOf('{', parsed);
-        // Counts placeholders seen. A separator placeholder at count i is paired with
-        // formatParams[i].
+        // Counts placeholders seen. A LocId placeholder at count i is paired with formatParams[i];
+        // a name placeholder with the argument its number names, else with formatParams[i].
         int i = 0;
 
         while (opened >= 0) {
             int closed = result.IndexOf('}', opened + 1);
+
+            if (closed < 0) {
+                break;
+            }
+
             int scened = result.IndexOf(NumberedStringSeparator, opened + 1);
 
             // Cover cases such as
@@ -645,8 +652,14 @@ namespace Ixtarex.Engine {
                 }
 
                 // Name placeholders rewrite the argument in place before string.Format runs.
-                if (locArgId.IsName && i < formatParams.Length) {
-                    formatParams[i] = FormatName(lang, lang.ApplyNameGrammaticalRules(formatParams[i]?.ToString()));
+                int argIndex;
+
+                if (!int.TryParse(result.Substring(opened + 1, scened - opened - 1), NumberStyles.Integer, CultureInfo.InvariantCulture, out argIndex)) {
+                    argIndex = i;
+                }
+
+                if (locArgId.IsName && argIndex >= 0 && argIndex < formatParams.Length) {
+                    formatParams[argIndex] = FormatName(lang, lang.ApplyNameGrammaticalRules(formatParams[argIndex]?.ToString()));
                 }
 
                 // Cuts from the separator up to the closing brace. For example, "{0:Item.Name}"
@@ -800,8 +813,10 @@ namespace Ixtarex.Engine {
             return locId.FullId;
         }
 
-        if (table.StringMap.ContainsKey(locId.StringId)) {
-            return table.StringMap[locId.StringId];
+        lock (mTables) {
+            if (table.StringMap.ContainsKey(locId.StringId)) {
+                return table.StringMap[locId.StringId];
+            }
         }
 
         return locId.FullId;

@@ -18,7 +18,7 @@ namespace Ixtarex.Tests.Engine
         public LocalizedEngine()
         {
             Directory.CreateDirectory(Tables);
-            Write("en_Menu.json", "[{'Id':'Hello','Text':'Hello {name}!'},{'Id':'Bye','Text':'Bye'},{'Id':'Items','Text':'{0} items'},{'Id':'Got','Text':'Got {0:Menu.Items}'},{'Id':'Open','Text':'Hi {name'}]");
+            Write("en_Menu.json", "[{'Id':'Hello','Text':'Hello {name}!'},{'Id':'Bye','Text':'Bye'},{'Id':'Items','Text':'{0} items'},{'Id':'Got','Text':'Got {0:Menu.Items}'},{'Id':'Open','Text':'Hi {name'},{'Id':'Tail','Text':'Open {'},{'Id':'Met','Text':'{1:name:who} met {0}'}]");
             Write("Menu_de.json", "[{'Id':'Hello','Text':'Hallo {name}!'},{'Id':'Items','Text':'{0} Dinge'},{'Id':'Got','Text':'{0:Menu.Items}|erhalten'}]");
             Write("fr_Menu.json", "[{'Id':'Price','Text':'Prix : 5 $ - 3 + 2 (x) & y ?'}]");
             Write("zt_Menu.json", "[{'Id':'Hello','Text':'你好 ！再見 ，'}]");
@@ -113,6 +113,9 @@ namespace Ixtarex.Tests.Engine
                 Assert.Equal("1.234.567 Dinge\u0011erhalten", format.FormatString(german, "Menu.Got", null, 1234567));
                 Assert.Equal("Got 2 items", format.FormatString(LanguageInfo.English, "Menu.Got", null, 2));
                 Assert.Equal("Hi {name", format.FormatString(LanguageInfo.English, "Menu.Open", null, new Dictionary<string, object> { { "name", "Ana" } }));
+                // A lone brace, last in the text or with no numbered arguments, stays as it is.
+                Assert.Equal("Open {", format.FormatString(LanguageInfo.English, "Menu.Tail", null, new Dictionary<string, object>()));
+                Assert.Equal("Hi {name", format.FormatString(LanguageInfo.English, "Menu.Open", null));
                 return 0;
             });
         }
@@ -138,6 +141,8 @@ namespace Ixtarex.Tests.Engine
                     // A name gets the Thai name rule (spaces around foreign words), is encoded for
                     // the text field and takes its script's font.
                     Assert.Equal("สวัสดี<font face='Sans'> Bo&amp;b </font>", format.FormatString(LanguageInfo.Thai, "Menu.Hello", null, "Bo&b"));
+                    // A name placeholder formats the argument its number names, wherever it stands.
+                    Assert.Equal("<font face='Sans'>Bo&amp;b</font> met you", format.FormatString(LanguageInfo.English, "Menu.Met", null, "you", "Bo&b"));
                 }
                 finally
                 {
