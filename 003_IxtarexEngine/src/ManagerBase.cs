@@ -32,8 +32,8 @@ namespace Ixtarex.Engine
 		public static readonly RoutedEvent<ManagerEventArgs> ManagerCreated = new RoutedEvent<ManagerEventArgs>(RoutingStrategy.Tunnel);
 
 		/// <summary>
-		/// Returns the global component if present, otherwise waits for the next ManagerCreated
-		/// event in the world.
+		/// Returns the global component if present, otherwise waits for a ManagerCreated event in
+		/// the world that brings a T.
 		/// </summary>
 		public static async Task<T> GetManagerAsync<T> (World world, CancellationToken ct) where T : Component
 		{
@@ -47,9 +47,13 @@ namespace Ixtarex.Engine
 				{
 					try
 					{
-						// If the created manager is not a T, the result is null rather than
-						// waiting longer.
-						ManagerCreatedHandler = (sender, args) => tcs.TrySetResult(args.Manager as T);
+						// If the created manager is not a T, the wait continues for a later one.
+						ManagerCreatedHandler = (sender, args) =>
+						{
+							var created = args.Manager as T;
+							if (created != null)
+								tcs.TrySetResult(created);
+						};
 
 						world.AddHandler(ManagerCreated, ManagerCreatedHandler);
 
@@ -117,13 +121,13 @@ namespace Ixtarex.Engine
 
 				userObject = await b.AddGameObjectFromFileAsync(UserObjectTemplate, session.FedId, null, null, CreateOptions.SuspendCreate, ct);
 
-				// The object is already added under the root at this point; cancelling here leaves
-				// it unfinished.
-				ct.ThrowIfCancellationRequested();
-
+				// The object is already added under the root at this point, so it is finished
+				// before cancellation is observed.
 				userObject.AllComponents.OfType<UserComponentBase>().ForEach(x => x.Session = session);
 
 				userObject.FinishCreate();
+
+				ct.ThrowIfCancellationRequested();
 			}
 			return userObject;
 		}
@@ -215,7 +219,7 @@ namespace Ixtarex.Engine
 			{
 				//ToList because we want to modify an collection that we iterate through
 
-				components.Where(x => x.Value.Task.IsCompleted && x.Value.Task.Result == component)
+				components.Where(x => x.Value.Task.Status == TaskStatus.RanToCompletion && x.Value.Task.Result == component)
 					.ToList().ForEach(x => { components.Remove(x.Key); });
 			}
 		}

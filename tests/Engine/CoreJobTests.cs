@@ -509,6 +509,24 @@ namespace Ixtarex.Tests.Engine
             Assert.Same(engine.App.GameApplicationThread, thread.Result);
         }
 
+        // A manager of another type made first does not end the wait for the one awaited.
+        [Fact]
+        public void AManagerOfAnotherTypeDoesNotEndTheWait()
+        {
+            var (early, task) = engine.Run(w =>
+            {
+                var waiting = ManagerBase.GetManagerAsync<SocialManager>(w, CancellationToken.None);
+                var holder = w.Root.AddGameObject(null, "Managers");
+                holder.AddComponent<ManagerBase>();
+                var done = waiting.IsCompleted;
+                holder.AddComponent<SocialManager>();
+                holder.Destroy();
+                return (done, waiting);
+            });
+            Assert.False(early);
+            Assert.IsType<SocialManager>(task.Result);
+        }
+
         [Fact]
         public void AwaitedPropertyMustHaveTheAwaitedTypeAndEndsTheWaitWhenItChanges()
         {
