@@ -803,7 +803,7 @@ namespace Ixtarex.Engine {
 		private void RemoveNativeEventOrFunction(Delegate del)
 		{
 			List<NativeEventOrFunction> nativeEventOrFunctionToRemove = new List<NativeEventOrFunction>();
-			foreach (var nativeEventOrFunction in allNativeEventOrFunctions.Values)
+			foreach (var nativeEventOrFunction in allNativeEventOrFunctions.Values.Union(nativeEventOrFunctions.Values))
 			{
 				nativeEventOrFunction.Delegates.Remove(del);
 				if (! nativeEventOrFunction.Delegates.Any())
