@@ -68,9 +68,9 @@ namespace Ixtarex.Engine
             /// </summary>
             public void Apply()
             {
-                // The font cache is cleared only once the font is fully defined with min < max.
-                // Edits to a half-filled entry, or to one left with Max 0, do not clear it.
-                if (ConcreteName != null && lang != null && min < max)
+                // The font cache is cleared only once the font is fully defined with min < max,
+                // or with Max 0 for any size. Edits to a half-filled entry do not clear it.
+                if (ConcreteName != null && lang != null && (min < max || max == 0))
                 {
                     // remove any cache artifacts and force a re-engineering of the fonts
                     MenuManager.ClearFonts();
@@ -394,9 +394,9 @@ namespace Ixtarex.Engine
                         foreach (string file in TalrolinStream.EnumerateFiles("Menus", "*.*tf"))//NOTE: Ths should always refer to the Menu directory.
                         {
                             string font = System.IO.Path.GetFileNameWithoutExtension(file);
-                            // Add throws ArgumentException if two files share a base name, for
-                            // example "Title.mtf" and "Title.dtf".
-                            names.Add(font, font);
+                            // Files sharing a base name, for example "Title.mtf" and
+                            // "Title.dtf", yield a single entry.
+                            names[font] = font;
                         }
                     }
                 }
