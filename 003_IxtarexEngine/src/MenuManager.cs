@@ -233,16 +233,16 @@ namespace Ixtarex.Engine
         /// ".swf" (an ordinal, case-sensitive test, so ".SWF" does not match), it pushes the
         /// archive at that path and returns just the file name. For example, "menus/main.swf"
         /// pushes "menus/main.swf" and returns "main.swf", which is then looked up inside the
-        /// archive just pushed. The return value of PushZip is ignored, so the count goes up even
-        /// when the push fails.
+        /// archive just pushed. The count goes up only when PushZip reports that the push
+        /// succeeded.
         /// </summary>
         [MonoTouch.MonoPInvokeCallback(typeof(OnGetFile))]
         static IntPtr GetFile(string path)
         {
             if (path.EndsWith(".swf", System.StringComparison.Ordinal))
             {
-                AssetStream.PushZip(path, true);
-                ++pushedZipCount;
+                if (AssetStream.PushZip(path, true))
+                    ++pushedZipCount;
                 path = Path.GetFileName(path);
 
                 // The string is allocated by MoreMarshal, so native code receives a new native
