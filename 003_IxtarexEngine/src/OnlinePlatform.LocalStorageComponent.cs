@@ -89,11 +89,14 @@ namespace Ixtarex.Engine
             }
 
             string str = SaveStream.ReadAllText(FileName);
-            // An empty file leaves mData as it was, so the result depends on whether data was
-            // loaded before.
+            // An empty file keeps any data loaded before, and gives an empty object otherwise.
             if(!string.IsNullOrEmpty(str))
             {
                 mData = JObject.Parse(str);
+            }
+            else if (mData == null)
+            {
+                mData = new JObject();
             }
             return mData != null;
         }

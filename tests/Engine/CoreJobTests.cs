@@ -408,6 +408,33 @@ namespace Ixtarex.Tests.Engine
         }
 
         [Fact]
+        public void LocalStorageStartsEmptyFromAnEmptyFile()
+        {
+            engine.Run(w =>
+            {
+                Directory.CreateDirectory(SaveStream.SavePath);
+                var file = Path.Combine(SaveStream.SavePath, "MyLocalStorage");
+                var before = File.Exists(file) ? File.ReadAllText(file) : null;
+                File.WriteAllText(file, "");
+                try
+                {
+                    var holder = w.Root.AddGameObject(null, "Storage");
+                    var storage = holder.AddComponent<LocalStorageComponent>();
+                    storage.Set("coins", 3);
+                    Assert.Equal(3, storage.Get<int>("coins"));
+                    holder.Destroy();
+                }
+                finally
+                {
+                    if (before == null)
+                        File.Delete(file);
+                    else
+                        File.WriteAllText(file, before);
+                }
+            });
+        }
+
+        [Fact]
         public void VersionsCompareByTheirPartsAndEqualOnesHashAlike()
         {
             Assert.True(new GameVersion("2.0.0") > new GameVersion("1.9.9"));
