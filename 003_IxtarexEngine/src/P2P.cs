@@ -145,10 +145,11 @@ namespace Ixtarex.Engine
 
 		private static async Task UpdateAsyncDiscovered(CancellationToken ct)
 		{
+			UdpClient socket = null;
 			try
 			{
 				// Port 0 lets the OS pick a free port, which is where room replies arrive.
-				using (discoveredSocket = new UdpClient(0))
+				using (discoveredSocket = socket = new UdpClient(0))
 				{
 					discoveredSocket.EnableBroadcast = true;
 					while (!ct.IsCancellationRequested)
@@ -182,6 +183,10 @@ namespace Ixtarex.Engine
 			}
 			catch (Exception)
 			{ }
+			finally
+			{
+				Interlocked.CompareExchange(ref discoveredSocket, null, socket);
+			}
 		}
 		#endregion
 
