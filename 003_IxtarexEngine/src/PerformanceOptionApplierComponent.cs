@@ -37,7 +37,7 @@ namespace Ixtarex.Engine
                     ColorTablePostProcessComponent.GlobalEnabled = !Convert.ToBoolean(value);
                     return true;
                 case "renderTargetSizeScale":
-                    PostProcessManager.RenderTargetSizeScale = Convert.ToSingle(value);
+                    PostProcessManager.RenderTargetSizeScale = Convert.ToSingle(value, CultureInfo.InvariantCulture);
                     return true;
                 case "renderTargetCount":
                     PostProcessManager.RenderTargetCount = Convert.ToInt32(value, CultureInfo.InvariantCulture);
@@ -167,7 +167,7 @@ namespace Ixtarex.Engine
                     ToneMap.BasicExposure = Convert.ToBoolean(value);
                     return true;
                 case "basicExposureValue":
-                    ToneMap.BasicExposureValue = Convert.ToSingle(value);
+                    ToneMap.BasicExposureValue = Convert.ToSingle(value, CultureInfo.InvariantCulture);
                     return true;
                 case "enableBloom":
                     BloomComponent.Enable = Convert.ToBoolean(value);
