@@ -186,8 +186,10 @@ namespace Ixtarex.Engine
 
             filtered.AddRange(activeProcesses);
 
-            // deferredComponent still holds the value from the previous frame here, because it is
-            // refreshed only further down.
+            // The deferred renderer is looked up before the check below, so it reflects this frame;
+            // BeginDeferred and EndDeferred use it during this frame.
+            deferredComponent = GameApplication.Instance.World.EnumerateActiveComponents<IDeferredRenderer>().FirstOrDefault();
+
             if(deferredComponent != null && filtered.Count == 0)
             {
                 // If we are using deferred, then we need at least one post process
@@ -207,10 +209,6 @@ namespace Ixtarex.Engine
                 targetsCount = Math.Max(targetsCount, p.PostProcessPassCount);
                 processQueue.Enqueue(Tuple.Create<int, IPostProcess>(GetProcesLayer(p), p));
             }
-
-            // The deferred renderer is looked up after the queue is built; BeginDeferred and
-            // EndDeferred use it during this frame.
-            deferredComponent = GameApplication.Instance.World.EnumerateActiveComponents<IDeferredRenderer>().FirstOrDefault();
 
             hasActiveProcess = filtered.Count > 0;
             
@@ -299,7 +297,7 @@ namespace Ixtarex.Engine
             if (processQueue.Count > 0 && processQueue.Peek().Item1 < renderLayer)
             {
                 PopRenderTarget_private();
-                ApplyLayerProcesses(renderLayer);
+                ApplyLayerProcesses(renderLayer - 1);
 
                 // After the last process the output is the screen target, whose handle may be
                 // zero; in that case nothing is pushed.
@@ -473,9 +471,12 @@ namespace Ixtarex.Engine
         /// </summary>
         public void Dispose()
         {
-            // Unsubscribes only from the World events; the MenuManager handlers stay attached.
+            // Unsubscribes from the World and MenuManager events.
             World.OnBeginRenderLayer -= World_OnBeginRenderLayer;
             World.OnEndRenderLayer -= World_OnEndRenderLayer;
+
+            MenuManager.AfterRender -= MenuManager_AfterRender;
+            MenuManager.BeforeRender -= MenuManager_BeforeRender;
 
             if (targets != null)
                 foreach (var t in targets)
