@@ -217,11 +217,14 @@ namespace Ixtarex.Engine {
         object Execute(MethodInfo methodInfo, IEnumerable<object> args) {
             var world = Component.World;
             var synchronization = world.Synchronization;
-            // The flag is left set if the invoked method throws.
+            // The flag is cleared even if the invoked method throws.
             synchronization.IsExecutingRPC = true;
-            var result = methodInfo.Invoke(Component, args.ToArray());
-            synchronization.IsExecutingRPC = false;
-            return result;
+            try {
+                return methodInfo.Invoke(Component, args.ToArray());
+            }
+            finally {
+                synchronization.IsExecutingRPC = false;
+            }
         }
     }
 }
