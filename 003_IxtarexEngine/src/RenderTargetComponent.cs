@@ -53,8 +53,8 @@ namespace Ixtarex.Engine
 
             target?.Dispose();
             target = null;
-            // A target is created when either dimension is nonzero.
-            if (Width != 0 || Height != 0)
+            // A target is created only when both dimensions are nonzero.
+            if (Width != 0 && Height != 0)
             {
                 target = new RenderTarget(Width, Height, PostProcessManager.RenderTargetPixelFormat, DepthFormat.Depth24Stencil8);
                 target.ColorTexture.Name = OutputTextureName;
