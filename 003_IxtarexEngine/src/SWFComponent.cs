@@ -185,9 +185,12 @@ namespace Ixtarex.Engine
 			{
 				RootDestroyed?.Invoke(this, null);
 
-				// Assumes a root exists whenever a stage does; a stage created without a root
-				// would fail here.
-				root.Stage = null;
+				// A stage may exist without a root when the file's first definition is not a
+				// movie clip.
+				if (root != null)
+				{
+					root.Stage = null;
+				}
 				stage.Dispose();
 				stage = null;
 			}
