@@ -180,11 +180,11 @@ namespace Ixtarex.Engine
 
 				World world;
 				// Slot Exist
-				if (slotInfos.Any(r => r.Slot.Equals(data.Slot)))
+				if (slotInfos.Any(r => r.Slot != null && r.Slot.Equals(data.Slot)))
 				{
 					// A known slot reuses its world as it stands; no slot entry is added and the
 					// world is not initialised again.
-					world = slotInfos.First(r => r.Slot.Equals(data.Slot)).World;
+					world = slotInfos.First(r => r.Slot != null && r.Slot.Equals(data.Slot)).World;
 				}
 				// Create Session for new user
 				else if(string.IsNullOrEmpty(data.Slot))
@@ -280,7 +280,7 @@ namespace Ixtarex.Engine
 		{
 			// Nothing is added when either the world or the slot id is already registered, so each
 			// keeps one entry.
-			if (!slotInfos.Any(x => x.World == world || x.Slot.Equals(slotId)))
+			if (!slotInfos.Any(x => x.World == world || (x.Slot != null && x.Slot.Equals(slotId))))
 				slotInfos.Add(new SlotInfo(slotId, world, null));
 		}
 
