@@ -241,7 +241,7 @@ namespace Ixtarex.Engine
                 return null;
             }
 
-            if (animatorEvent.Arguments.Count > 1)
+            if (animatorEvent.Arguments.Count > 1 && go != null)
             {
                 string goName = animatorEvent.Arguments[1];
                 var child     = go.FindObject(goName);
@@ -269,7 +269,7 @@ namespace Ixtarex.Engine
                 case "PlaySound":
                 {
                     string soundToPlay = this.GetSoundToPlayFromAnimatorEvent(ref go, animatorEvent);
-                    if (soundToPlay != null)
+                    if (soundToPlay != null && go != null)
                     {
                         this.World.Audio.PlaySound(go, animatorEvent.Arguments[0]);
                     }
