@@ -34,7 +34,7 @@ namespace Ixtarex.Engine
                 if (toneMapType != value)
                 {
                     toneMapType = value;
-                    UpdateToneMapMaterial();
+                    UpdateMaterials();
                 }
             }
         }
