@@ -681,8 +681,8 @@ namespace Ixtarex.Engine
                     if (args.Pointcut.Value != null)
                         conditionsStr = args.Pointcut.Value.Properties().Select(x => x.Name + "=" + x.Value);
                     else
-                        conditionsStr = action.Condition?.Conditions.Select(x => x.LValueName + x.Op + x.RValueStr);
-                    // With a null condition list, conditionsStr is null and string.Join throws.
+                        conditionsStr = action.Condition?.Conditions.Select(x => x.LValueName + x.Op + x.RValueStr) ?? Enumerable.Empty<string>();
+                    // With a null condition list, conditionsStr is empty.
                     Crm_GiftAwarded(action.Action.Id, args.Pointcut.Location, string.Join(",", conditionsStr), action.Action.Item,
                         action.Action.Quantity, action.Action.Description);
                 }
@@ -692,7 +692,7 @@ namespace Ixtarex.Engine
                     if (args.Pointcut.Value != null)
                         conditionsStr = args.Pointcut.Value.Properties().Select(x => x.Name + "=" + x.Value);
                     else
-                        conditionsStr = action.Condition?.Conditions.Select(x => x.LValueName + x.Op + x.RValueStr);
+                        conditionsStr = action.Condition?.Conditions.Select(x => x.LValueName + x.Op + x.RValueStr) ?? Enumerable.Empty<string>();
                     // A bundle is reported as reward "bundle" with quantity 1, and its items go in
                     // as compact JSON.
                     Crm_GiftAwarded(action.Action.Id, args.Pointcut.Location, string.Join(",", conditionsStr), "bundle", 1, action.Action.Description, JArray.FromObject(action.Action.Items).ToCompactString());
@@ -703,7 +703,7 @@ namespace Ixtarex.Engine
                     if (args.Pointcut.Value != null)
                         conditions = args.Pointcut.Value.Properties().ToDictionary(k => k.Name, v => v.Value.ToString());
                     else
-                        conditions = action.Condition.Conditions.ToDictionary(k => k.LValueName, v => v.RValueStr);
+                        conditions = action.Condition?.Conditions.ToDictionary(k => k.LValueName, v => v.RValueStr) ?? new Dictionary<string, string>();
                     Crm_PointcutLogFull(args.Pointcut.Location, conditions);
                 }
                 else if (action.Action.Type == "log_name") {
