@@ -613,10 +613,11 @@ namespace Ixtarex.Engine
             
             if (wasRequestSuccess)
             {
-                // Any successful hit, launch or resume, clears the whole offline log. The resume
+                // A successful resume hit clears the whole offline log. The resume
                 // message adds the offline launches before it is sent, so a success means they
                 // have been reported.
-                localStorage.Set("hitOfflineDateS", "");
+                if (!wasLaunch)
+                    localStorage.Set("hitOfflineDateS", "");
             }
             else
             {
