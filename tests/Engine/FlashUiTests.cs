@@ -530,6 +530,16 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(0f, clip.GetChildByName("a").X);
         }
 
+        // Completing a tween still in its delay sets the end values at once.
+        [Fact]
+        public void TweenCompletedDuringItsDelaySetsItsEndValues()
+        {
+            var sprite = new Sprite();
+            var tween = Ixtarex.Engine.UI.Animation.Tween.To(sprite, 300, new { X = 40f }, 10000);
+            tween.Kill(true);
+            Assert.Equal(40f, sprite.X);
+        }
+
         [Fact]
         public void VfxInstancesComeFromTheirTemplateFollowTheStageAndReturnToThePool()
         {

@@ -213,6 +213,8 @@ namespace Ixtarex.Engine.UI.Animation
                 {
                     // Completing forces the final values through the ease at ratio 1 before the
                     // delegate and Complete run.
+                    if (from == null)
+                        SetFromTo();
                     InterpolateValues(1);
                     if (target.GetType() == typeof(DelayedDelegate))
                     {
@@ -348,7 +350,8 @@ namespace Ixtarex.Engine.UI.Animation
             for (int i = 0, l = pifs.Length; i < l; i++)
             {
                 InterpolatorDelegate interpolatorDelegate = interpolatorDelegates[i];
-                interpolatorDelegate(targetPropertyInfos[i], te);
+                if (interpolatorDelegate != null)
+                    interpolatorDelegate(targetPropertyInfos[i], te);
             }
         }
 
