@@ -104,6 +104,10 @@ namespace Ixtarex.Engine.UI.Controls
             _imagePath = imgPath;
             BitmapData imgData = await BitmapData.FromFileAsync(BasePath + PrefixPath + imgPath);
 
+            // A newer path was requested while this one was loading
+            if (_imagePath != imgPath)
+                return new ImageLoadingResult(false);
+
             // Make sure we managed to load the asset
             if (imgData == null)
                 return new ImageLoadingResult(false);
