@@ -98,9 +98,9 @@ namespace Ixtarex.Engine.UI.Controls
             // Remember the new last position
             lastPos = e.StagePos;
 
-            // If this swipe is the continuation of a horizontal swipe, 
+            // If this swipe is the continuation of a swipe along our scroll axis, 
             // capture the parent's inputs to prevent it from scrolling too
-            if (!captureInputs && Math.Abs(posDiff.X) > Math.Abs(posDiff.Y))
+            if (!captureInputs && (YScroll ? Math.Abs(posDiff.Y) > Math.Abs(posDiff.X) : Math.Abs(posDiff.X) > Math.Abs(posDiff.Y)))
             {
                 Stage.TouchMove -= TouchMoveHandler;
                 Stage.CaptureTouchMove += TouchMoveHandler;
