@@ -213,6 +213,8 @@ namespace Ixtarex.Engine.UI.Controls
         /// <param name="e">Event's arguments</param>
         protected virtual void TouchBeginHandler(object sender, TouchEventArgs touchEvent)
         {
+            StopThrowEffect();
+            deltaPos = new Vector2(0, 0);
             SetBoundsRect();
             Content.GetBounds(Stage);
 
@@ -324,6 +326,19 @@ namespace Ixtarex.Engine.UI.Controls
                     hitBorders = true;
                 }
             }
+            else if (ScrollVertically)
+            {
+                if (contentBounds.Top < boundsRect.Top)
+                {
+                    Content.Y += boundsRect.Top - contentBounds.Top;
+                    hitBorders = true;
+                }
+                if (contentBounds.Bottom > boundsRect.Bottom)
+                {
+                    Content.Y -= contentBounds.Bottom - boundsRect.Bottom;
+                    hitBorders = true;
+                }
+            }
             if (ScrollHorizontally && contentBounds.Width > boundsRect.Width)
             {
                 // Horizontal
@@ -335,6 +350,19 @@ namespace Ixtarex.Engine.UI.Controls
                 if (contentBounds.Right < boundsRect.Right)
                 {
                     Content.X += boundsRect.Right - contentBounds.Right;
+                    hitBorders = true;
+                }
+            }
+            else if (ScrollHorizontally)
+            {
+                if (contentBounds.Left < boundsRect.Left)
+                {
+                    Content.X += boundsRect.Left - contentBounds.Left;
+                    hitBorders = true;
+                }
+                if (contentBounds.Right > boundsRect.Right)
+                {
+                    Content.X -= contentBounds.Right - boundsRect.Right;
                     hitBorders = true;
                 }
             }
