@@ -117,7 +117,7 @@ namespace Ixtarex.Engine.UI.Controls
             check.X = Math.Min(Math.Max(minPos, localPosition.X - touchOffset), maxPos);
 
             // checking vertical motion to stop evenement
-            Vector2 delta = e.LocalPos - touchPos;
+            Vector2 delta = localPosition - touchPos;
             if (!captureInputs && Math.Abs(delta.X) > Math.Abs(delta.Y))
             {
                 // Switching events
