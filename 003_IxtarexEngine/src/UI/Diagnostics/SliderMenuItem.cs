@@ -34,14 +34,14 @@ namespace Ixtarex.Engine.UI.Diagnostics
             this.maxValue = maxValue;
             this.interval = interval;
 
-            // The property is read through a float cast, so an int property would fail at this
-            // point even though Load accepts int.
-            DefaultValue = (float)propertyInfo.GetValue(null);
+            // The property is read through Convert.ToSingle, so float and int properties are both
+            // accepted here, as in Load.
+            DefaultValue = Convert.ToSingle(propertyInfo.GetValue(null));
         }
 
         public override Control CreateControl()
         {
-            Value = (float)propertyInfo.GetValue(null);
+            Value = Convert.ToSingle(propertyInfo.GetValue(null));
 
             Slider = new MySlider();
             Slider.Name = Label;
@@ -99,7 +99,7 @@ namespace Ixtarex.Engine.UI.Diagnostics
 
             // prevValue is snapped down to the interval and rounded to 4 places, the same way as
             // slider values. This keeps the red changed-colour comparison consistent.
-            prevValue = (float)propertyInfo.GetValue(null);
+            prevValue = Convert.ToSingle(propertyInfo.GetValue(null));
             prevValue -= (prevValue % interval);
             prevValue = (float)Math.Round(prevValue,4);
         }
