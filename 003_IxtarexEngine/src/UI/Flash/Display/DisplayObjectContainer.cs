@@ -181,15 +181,15 @@ namespace Ixtarex.Engine.UI.Flash.Display
         }
 
         /// <summary>
-        /// Returns the index of the first child with this depth, or Count when none has it; that is
-        /// also where a new child is inserted.
+        /// Returns the index of the first child with this depth or a greater one, or Count when none
+        /// has it; that is also where a new child is inserted.
         /// </summary>
         protected int GetDisplayIndex(int depth)
         {
             int index = 0;
             foreach (var child in children)
             {
-                if (child.Depth == depth)
+                if (child.Depth >= depth)
                 {
                     return index;
                 }
@@ -202,7 +202,7 @@ namespace Ixtarex.Engine.UI.Flash.Display
         protected DisplayObject GetDisplayObjectAtDepth(int depth)
         {
             int index = GetDisplayIndex(depth);
-            if (index < 0 || index >= children.Count)
+            if (index < 0 || index >= children.Count || children[index].Depth != depth)
             {
                 return null;
             }
@@ -297,7 +297,7 @@ namespace Ixtarex.Engine.UI.Flash.Display
             BlendMode blendMode, float ratio, int clipDepth)
         {
             int index = GetDisplayIndex(depth);
-            if (index < 0 || index >= children.Count)
+            if (index < 0 || index >= children.Count || children[index].Depth != depth)
             {
                 AddDisplayObject(child, depth, true, matrix, cxform, blendMode, ratio, clipDepth);
                 return;
@@ -447,7 +447,7 @@ namespace Ixtarex.Engine.UI.Flash.Display
                         // The mask is drawn with the parent's matrix and no color transform,
                         // between BeginSubmitMask and EndSubmitMask.
                         DisplayParams dpChild = new DisplayParams();
-                        if (child.Parent == this || child.Parent == null)
+                        if (child.Mask.Parent == this || child.Mask.Parent == null)
                         {
                             dpChild.matrix = displayParams.matrix;
                         }
