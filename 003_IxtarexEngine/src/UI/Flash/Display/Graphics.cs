@@ -193,7 +193,7 @@ namespace Ixtarex.Engine.UI.Flash.Display
                 y,
                 ellipseWidth, ellipseHeight,
                 270, 360, false);
-            LineTo(x + width, y + height - ellipseHeight);
+            LineTo(x + width, y + height - ellipseHeight / 2);
         }
 
         public void DrawRoundRect(Rectangle rect,
