@@ -530,6 +530,24 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(0f, clip.GetChildByName("a").X);
         }
 
+        // A frame script that jumps to another frame leaves that frame's script to run next.
+        [Fact]
+        public void FrameScriptThatGoesToAnotherFrameLetsThatFramesScriptRun()
+        {
+            var path = Path.Combine(dir, "Clip.swf");
+            WriteTimelineSwf(path);
+            FlashEngine.Instance.GetFile(path);
+
+            var clip = new Blinker();
+            var ran = new List<string>();
+            clip.AddFrameScript(1, m => { ran.Add("one"); m.GotoAndStop("end"); });
+            clip.AddFrameScript("end", m => ran.Add("end"));
+            var dt = TimeSpan.FromMilliseconds(33);
+            clip.Advance(ref dt);
+            clip.Advance(ref dt);
+            Assert.Equal(new[] { "one", "end" }, ran);
+        }
+
         // Completing a tween still in its delay sets the end values at once.
         [Fact]
         public void TweenCompletedDuringItsDelaySetsItsEndValues()

@@ -126,8 +126,7 @@ namespace Ixtarex.Engine.UI.Flash.Display
                 FrameScripts = new Dictionary<int, FrameScript>();
             }
 
-            // Replaces any existing script for the frame, so duplicates never throw here. The same
-            // frame is not protected this way in AddFrameScripts.
+            // Replaces any existing script for the frame, so duplicates never throw here.
             RemoveFrameScript(frame);
 
             FrameScripts.Add(frame, frameScript);
@@ -155,9 +154,9 @@ namespace Ixtarex.Engine.UI.Flash.Display
 
             foreach (var data in scripts)
             {
-                // Dictionary.Add throws on a duplicate key. That includes two labels that are both
-                // unknown, since each resolves to -1.
-                FrameScripts.Add(GetFrameIndex(data.Key), data.Value);
+                // A later script for the same frame replaces an earlier one. That includes two
+                // labels that are both unknown, since each resolves to -1.
+                AddFrameScript(GetFrameIndex(data.Key), data.Value);
             }
         }
 
@@ -371,12 +370,13 @@ namespace Ixtarex.Engine.UI.Flash.Display
                 }
             }
 
-            // Each frame script runs once, then is cleared, so a stopped clip does not repeat it
+            // Each frame script is cleared, then runs once, so a stopped clip does not repeat it
             // on every tick.
             if (currentFrameScript != null)
             {
-                currentFrameScript(this);
+                FrameScript script = currentFrameScript;
                 currentFrameScript = null;
+                script(this);
             }
 
             base.Advance(ref dt);
