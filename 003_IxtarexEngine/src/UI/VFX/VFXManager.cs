@@ -135,6 +135,10 @@ namespace Ixtarex.Engine.UI.VFX
         public void ReleaseInstance(VFX vfx)
         {
             var pool = GetPool(vfx.Filename);
+            if (vfx.GameObject != null && waitingForClipEnd.Remove(vfx.GameObject))
+            {
+                vfx.AnimatorComponent.EventHandlers -= AnimatorComponent_EventHandlers;
+            }
             // Contains keeps repeated releases from pooling one instance twice.
             if (!pool.Contains(vfx))
             {
