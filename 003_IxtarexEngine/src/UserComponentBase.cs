@@ -143,8 +143,11 @@ namespace Ixtarex.Engine
             if (propertyName == "Session")
             {
                 // Assigns the field directly, so no FedId change notification fires and the FedId
-                // branch below is not re-entered. Session is dereferenced without a null check.
-                fedId = Session.FedId;
+                // branch below is not re-entered. Nothing is copied while Session is null.
+                if (Session != null)
+                {
+                    fedId = Session.FedId;
+                }
             }
             else if (propertyName == "FedId")
             {
