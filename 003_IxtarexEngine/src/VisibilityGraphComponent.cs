@@ -768,6 +768,7 @@ namespace Ixtarex.Engine
 			int step = Math.Max(1, Environment.ProcessorCount - 1);
             //--------------------------------------------
 			visibilityStruct.visibilityArray.Clear();
+			visibilityStruct.aggregates.Clear();
 			List<VisibilityGenerationThread> listgenThread = new List<VisibilityGenerationThread>();
 			List<Task> tasks = new List<Task>();
             for (int i = 0; i < step; i++)

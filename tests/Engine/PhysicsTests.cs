@@ -325,6 +325,8 @@ namespace Ixtarex.Tests.Engine
                 part.SetIndices(new[] { 0, 2, 1, 1, 2, 3 });
                 var baker = world.Root.GetChildByName("Graph").GetComponent<VisibilityGraphComponent>();
                 baker.Bake();
+                // Baking again starts from a new graph; the file below is the second bake's.
+                baker.Bake();
                 Assert.False(baker.IsDirty);
                 return 0;
             }), "");
