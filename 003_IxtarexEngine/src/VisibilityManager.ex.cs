@@ -54,8 +54,8 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// Detaches first so a handler that reloads cannot subscribe twice; the finally re-attaches
-		/// on every path, including the early return and exceptions.
+		/// Detaches first so a handler that reloads cannot subscribe twice; while created, the finally
+		/// re-attaches on every path, including the early return and exceptions.
 		/// </summary>
 		private void Reload()
 		{
@@ -80,7 +80,8 @@ namespace Ixtarex.Engine
 			}
 			finally
 			{
-				GameApplication.Instance.DataChanged += this.GameApplication_DataChanged;
+				if (this.created)
+					GameApplication.Instance.DataChanged += this.GameApplication_DataChanged;
 			}
 		}
 
@@ -104,6 +105,7 @@ namespace Ixtarex.Engine
 
 		protected override void OnDestroy()
 		{
+			this.created = false;
 			GameApplication.Instance.DataChanged -= this.GameApplication_DataChanged;
 		}
 
