@@ -475,7 +475,14 @@ namespace Ixtarex.Engine {
                 PlayMode = Engine.PlayMode.Loading;
                 // The load itself runs on the loading thread pool with this world's Context as its
                 // synchronization context.
-                await RunTask(() => ExecuteLoadLevel(parameters));
+                try {
+                    await RunTask(() => ExecuteLoadLevel(parameters));
+                } catch {
+                    OnLoadedScene();
+                    PlayMode = parameters.Play ? Engine.PlayMode.Playing : Engine.PlayMode.Paused;
+                    CurrentLevelArguments = null;
+                    throw;
+                }
                 OnLoadedScene();
 
                 // The menu is hidden only when this load chose one. A loading screen that was

@@ -665,5 +665,15 @@ namespace Ixtarex.Tests.Engine
                 loader.GameObject.RemoveComponent(loader);
             });
         }
+
+        // A level that fails to load leaves the world out of loading, playing again.
+        [Fact]
+        public void ALevelThatFailsToLoadLeavesTheWorldPlaying()
+        {
+            var level = engine.Write("Broken.level", "{ '$type': 'Ixtarex.Engine.GameObject', ");
+            var loading = engine.Run(w => w.LoadLevelFromFile(level));
+            Assert.ThrowsAny<Exception>(() => loading.Wait(TimeSpan.FromSeconds(30)));
+            Assert.Equal(PlayMode.Playing, engine.Run(w => w.PlayMode));
+        }
     }
 }
