@@ -255,9 +255,14 @@ namespace Ixtarex.Engine
             }
             if (hexColor.Length == 3)
             {
-                int r = int.Parse(hexColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
-                int g = int.Parse(hexColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
-                int b = int.Parse(hexColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
+                int r, g, b;
+                if (!int.TryParse(hexColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out r) ||
+                    !int.TryParse(hexColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out g) ||
+                    !int.TryParse(hexColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out b))
+                {
+                    color = Black;
+                    return false;
+                }
                 // Multiplying by 17 widens a single nibble to a full byte: F gives 255, 8 gives
                 // 136, 0 gives 0.
                 color = new Color32((byte)(r * 17), (byte)(g * 17), (byte)(b * 17), 255);
@@ -265,18 +270,29 @@ namespace Ixtarex.Engine
             }
             else if (hexColor.Length == 6)
             {
-                color = new Color32(byte.Parse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber),
-                                    byte.Parse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber),
-                                    byte.Parse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber),
-                                    255);
+                byte r, g, b;
+                if (!byte.TryParse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out r) ||
+                    !byte.TryParse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out g) ||
+                    !byte.TryParse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out b))
+                {
+                    color = Black;
+                    return false;
+                }
+                color = new Color32(r, g, b, 255);
                 return true;
             }
             else if (hexColor.Length == 8)
             {
-                color = new Color32(byte.Parse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber),
-                                    byte.Parse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber),
-                                    byte.Parse(hexColor.Substring(6, 2), System.Globalization.NumberStyles.HexNumber),
-                                    byte.Parse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber));
+                byte a, r, g, b;
+                if (!byte.TryParse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out a) ||
+                    !byte.TryParse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out r) ||
+                    !byte.TryParse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out g) ||
+                    !byte.TryParse(hexColor.Substring(6, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out b))
+                {
+                    color = Black;
+                    return false;
+                }
+                color = new Color32(r, g, b, a);
                 return true;
             }
             else

@@ -49,6 +49,7 @@ namespace Ixtarex.Tests.EngineMath
         [InlineData("zz0000")]
         [InlineData("#12345")]
         [InlineData("")]
+        [InlineData(" f0")]
         public void BadHexIsRefusedWithoutThrowing(string text)
         {
             Assert.False(Color32.TryParseHex(text, out _));
