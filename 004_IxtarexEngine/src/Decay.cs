@@ -50,6 +50,11 @@ namespace Ixtarex.Engine
 
         private float GetDecay(Time time)
         {
+            if (time.Seconds == 0)
+            {
+                return 0;
+            }
+
             // k is ln 2 divided by the half-life. With a 1 s half-life and a 0.1 s step, one step
             // closes 6.93% of the gap.
             float k = 0.6931472f / this.HalfLife.Seconds; // Math.Log(2)
