@@ -373,6 +373,7 @@ namespace Ixtarex.Engine {
             // Limiting the offset to maxSpeed * smoothTime caps the speed the spring can reach
             // when starting far away.
             num4 = Clamp(num4, -num5, num5);
+            target = current - num4;
             float num6 = (currentVelocity + num * num4) * deltaTime.Seconds;
             currentVelocity = (currentVelocity - num * num6) * num3;
             // The result is expressed relative to target, so the clamped offset rather than the
@@ -409,6 +410,7 @@ namespace Ixtarex.Engine {
             float num5 = maxSpeed * smoothTime.Seconds;
             // The offset is limited by vector length rather than per axis, keeping its direction.
             num4 = Vector2.ClampLength(num4, num5);
+            target = current - num4;
             Vector2 num6 = (currentVelocity + num * num4) * deltaTime.Seconds;
             currentVelocity = (currentVelocity - num * num6) * num3;
             return target + (num4 + num6) * num3;
@@ -442,6 +444,7 @@ namespace Ixtarex.Engine {
             float num5 = maxSpeed * smoothTime.Seconds;
             // The offset is limited by vector length rather than per axis, keeping its direction.
             num4 = Vector3.ClampLength(num4, num5);
+            target = current - num4;
             Vector3 num6 = (currentVelocity + num * num4) * deltaTime.Seconds;
             currentVelocity = (currentVelocity - num * num6) * num3;
             return target + (num4 + num6) * num3;

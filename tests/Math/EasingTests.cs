@@ -23,6 +23,9 @@ namespace Ixtarex.Tests.EngineMath
             float value = GameMath.SmoothDamp(0, 10, ref velocity, Time.FromSeconds(1), Time.FromSeconds(0.1f), 100);
             Assert.InRange(value, 0.01f, 1f);
             Assert.True(velocity > 0);
+            velocity = 0;
+            value = GameMath.SmoothDamp(0, 100, ref velocity, Time.FromSeconds(1), Time.FromSeconds(0.1f), 1);
+            Assert.InRange(value, 0.01f, 0.1f);
 
             Assert.Equal(1f / 3, Numerics.SimpsonRule(x => x * x, 0, 1, 4), 4);
             Assert.Equal(0.25f, Numerics.VanDerCorput(2));
