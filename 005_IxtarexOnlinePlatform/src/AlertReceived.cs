@@ -132,8 +132,8 @@ namespace Ixtarex.OnlinePlatform
             {
                 try
                 {
-                    var response = await StartListen(targets, types, ct);
-                    var listeningStreamReader = new StreamReader(await response.Content.ReadAsStreamAsync(ct));
+                    using var response = await StartListen(targets, types, ct);
+                    using var listeningStreamReader = new StreamReader(await response.Content.ReadAsStreamAsync(ct));
                     while (!ct.IsCancellationRequested)
                     {
                         var alert = await Read(listeningStreamReader, ct);
