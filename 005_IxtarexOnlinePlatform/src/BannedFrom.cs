@@ -81,13 +81,19 @@ namespace Ixtarex.OnlinePlatform
             var jDescription = body;
 
             var strDescription = jDescription.SafeGetString("description", "");
-            // JObject.Parse throws if the string is not a JSON object.
+            // A string that is not a JSON object is skipped.
             if (!String.IsNullOrEmpty(strDescription))
-                jDescription = JObject.Parse(strDescription);
+            {
+                try { jDescription = JObject.Parse(strDescription); }
+                catch (JsonException) { }
+            }
 
             var strReason = jDescription?.SafeGetString("reason", "");
             if (!String.IsNullOrEmpty(strReason))
-                jDescription = JObject.Parse(strReason);
+            {
+                try { jDescription = JObject.Parse(strReason); }
+                catch (JsonException) { }
+            }
 
             if (jDescription != null)
             {

@@ -184,6 +184,13 @@ namespace Ixtarex.Tests.Online
             Assert.Equal("Banned for cheating", banned.BanInfo.GetLocalizedMessage("en"));
         }
 
+        [Fact]
+        public void ABanWhoseDescriptionIsPlainTextGetsTheDefaultNotice()
+        {
+            var ban = BannedFrom.FromForbiddenHttpRequest(new JObject { ["description"] = "account suspended" });
+            Assert.Equal(("default_ban_messages", "text_15"), (ban.AssetName, ban.TextId));
+        }
+
         class Recorder : ILogger
         {
             public readonly List<LogEntry> Entries = new List<LogEntry>();
