@@ -93,7 +93,7 @@ namespace Ixtarex.OnlinePlatform
         /// <exception cref="OnlineRequestFailedException">onlineRequestFailedException</exception>
         public async Task<Clan> GetClan(CancellationToken ct, string clanId, bool isMyClan, Type clanRankType)
         {
-            // Set when the clan is missing or the fetch failed, so the stale "clan" profile field
+            // Set when the clan is missing, so the stale "clan" profile field
             // is cleared after the request is disposed.
             bool deleteClanField = false;
             Clan clan = null;
@@ -126,8 +126,8 @@ namespace Ixtarex.OnlinePlatform
                     if (!clan.IsInClan(this.Session.Credential) & isMyClan)
                     {
                         // If StorageService is absent the conditional access yields a null task,
-                        // and awaiting it throws; that lands in the generic catch, which also sets
-                        // deleteClanField.
+                        // and awaiting it throws; that lands in the generic catch, which logs and
+                        // rethrows it.
                         await this.Session.GetService<StorageService>()?.SetProfileField("clan", null, ct);
                         return null;
                     }
@@ -142,11 +142,12 @@ namespace Ixtarex.OnlinePlatform
                         deleteClanField = true;
                     }
                 }
-                catch (Exception)
+                catch (Exception e)
                 {
-                    // Any other exception, including cancellation, is swallowed without logging
-                    // and clears the profile field.
-                    deleteClanField = true;
+                    // Any other exception, including cancellation, is logged and rethrown,
+                    // leaving the profile field untouched.
+                    Log.Error($"ClanService.GetClan(clanId:{clanId})", nameof(ClanService), null, e);
+                    throw;
                 }
             }
 
