@@ -111,7 +111,7 @@ namespace Ixtarex.OnlinePlatform
 
             if (type.IsEnum)
             {
-                string value = customProperties[key].ToString();
+                string value = customProperties[key]?.ToString();
 
                 if (!string.IsNullOrEmpty(value))
                 {
@@ -124,17 +124,22 @@ namespace Ixtarex.OnlinePlatform
 
             object result = customProperties[key];
 
+            if (result == null)
+            {
+                return default(T);
+            }
+
             if (type.IsValueType)
             {
                 if (result is string)
                 {
                     // Takes the first public TryParse found on the type; for int, "42" sets
                     // parameters[1] to 42.
-                    MethodInfo tryParseMethod = type.GetMethodInfos(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where(x => x.Name == "TryParse").FirstOrDefault();
+                    MethodInfo tryParseMethod = (Nullable.GetUnderlyingType(type) ?? type).GetMethodInfos(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public).Where(x => x.Name == "TryParse").FirstOrDefault();
                     object[] parameters = new object[2] { result.ToString(), null };
                     var ok = tryParseMethod?.Invoke(null, parameters);
 
-                    if ((bool)ok)
+                    if (ok is bool && (bool)ok)
                     {
                         return (T)parameters[1];
                     }

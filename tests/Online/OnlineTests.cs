@@ -191,6 +191,15 @@ namespace Ixtarex.Tests.Online
             Assert.Equal(("default_ban_messages", "text_15"), (ban.AssetName, ban.TextId));
         }
 
+        [Fact]
+        public void CustomPropertiesReadStoredNullsAndNumbersAsText()
+        {
+            CustomProperties properties = new Dictionary<string, object> { ["_rank"] = null, ["_score"] = null, ["_level"] = "3" };
+            Assert.Null(properties.Get("rank", ""));
+            Assert.Equal(0, properties.Get("score", 0));
+            Assert.Equal(3, properties.Get<int?>("level", null));
+        }
+
         class Recorder : ILogger
         {
             public readonly List<LogEntry> Entries = new List<LogEntry>();
