@@ -24,7 +24,10 @@ namespace Ixtarex.OnlinePlatform
             // Non-federation requests get no URI resolution and no per-request timeout.
             FedRequestMessage fedRequest = request as FedRequestMessage;
 
-            await (fedRequest?.ResolveUri(fed, ct));
+            if (fedRequest != null)
+            {
+                await fedRequest.ResolveUri(fed, ct);
+            }
 
             // Cancellation is checked again after resolution, because resolving the URI is itself
             // awaited and can outlast the caller's token.
