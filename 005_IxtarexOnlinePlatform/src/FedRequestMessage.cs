@@ -39,7 +39,7 @@ namespace Ixtarex.OnlinePlatform
         /// <param name="session">The user session or null if necessery tu use anonymous session.</param>
         /// <param name="scope">Space separated scopes of the requested service (can be null). </param>
         public FedRequestMessage(string path, Session session, string scope)
-            : this(default(OnlineService), path, session, new List<string>(scope?.Split(' ')))
+            : this(default(OnlineService), path, session, new List<string>(scope?.Split(' ') ?? new string[0]))
         {
         }
 
@@ -65,7 +65,7 @@ namespace Ixtarex.OnlinePlatform
         /// <param name="session">The user session.</param>
         /// <param name="scope">Space separated scopes of the requested service (can be null).</param>
         public FedRequestMessage(OnlineService service, string path, Session session, string scope)
-            : this(service, path, session, new List<string>(scope?.Split(' ')))
+            : this(service, path, session, new List<string>(scope?.Split(' ') ?? new string[0]))
         {
         }
 
@@ -78,9 +78,7 @@ namespace Ixtarex.OnlinePlatform
         {
         }
         /// <summary>
-        /// All public constructors end here. A null scope string reaching the string-scope
-        /// overloads makes the List constructor throw, so "can be null" holds only for the List
-        /// overload.
+        /// All public constructors end here.
         /// </summary>
         private FedRequestMessage(OnlineService service, string path, Session session,
              List<string> scopes, string datacenter, string clientId) : base()
@@ -128,14 +126,13 @@ namespace Ixtarex.OnlinePlatform
 
         /// <summary>
         /// Sets RequestUri and, for POST, Content from the current Parameters, so parameters must
-        /// be complete before this runs. When a token is needed, Scopes must not be null, because
-        /// Count is read on it.
+        /// be complete before this runs. A null Scopes is treated as having no scope.
         /// </summary>
         protected virtual async Task<Uri> PrepareToSend(Uri baseUri, string path, CancellationToken ct)
         {
             // A token is fetched only when there is a session, at least one scope, and no query
             // already present on the base address.
-            if (this.Session != null && this.Scopes.Count != 0 && string.IsNullOrEmpty(baseUri.Query))
+            if (this.Session != null && this.Scopes?.Count > 0 && string.IsNullOrEmpty(baseUri.Query))
             {
                 // Include the access_token params if not already present in the URL
                 string accessToken = await this.Session.GetAccessToken(this.Scopes, true, null, ct);
@@ -213,7 +210,7 @@ namespace Ixtarex.OnlinePlatform
             req.Append(", RequestUri: '"); req.Append(UnencodedRequestUri);
             req.Append(", Content: "); req.Append(Content);
             req.Append(", Service: "); req.Append(this.Service.ToString());
-            req.Append(", Scopes: "); req.Append(String.Join(",", this.Scopes));
+            req.Append(", Scopes: "); req.Append(String.Join(",", this.Scopes ?? new List<string>()));
             return req.ToString();
         }
 
