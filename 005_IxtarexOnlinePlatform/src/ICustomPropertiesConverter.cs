@@ -72,10 +72,17 @@ namespace Ixtarex.OnlinePlatform
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
             // Turning CanWrite off makes FromObject use the default serialization instead of
-            // calling this method again. If FromObject throws, the flag stays set on this thread.
+            // calling this method again. The flag is cleared even if FromObject throws.
             Disabled = true;
-            JToken jprop = JToken.FromObject(value);
-            Disabled = false;
+            JToken jprop;
+            try
+            {
+                jprop = JToken.FromObject(value);
+            }
+            finally
+            {
+                Disabled = false;
+            }
 
             if (jprop == null)
             {
