@@ -101,8 +101,7 @@ namespace Ixtarex.OnlinePlatform
         /// <returns>List with detailed information about each room</returns>
         public async Task<List<Room>> FindRooms(string serverType, Dictionary<string, object> filters, int limit, CancellationToken ct)
         {
-            // Every failure, including cancellation, is logged and turned into an empty list, so
-            // callers cannot tell "no rooms" apart from an error.
+            // Every failure, including cancellation, is logged and then rethrown to the caller.
             try
             {
                 using (FedRequestMessage request = MatchmakerApi.FindRooms(Session, serverType, filters, limit))
@@ -113,7 +112,7 @@ namespace Ixtarex.OnlinePlatform
                     var jArray = response.Token as JArray;
                     var rooms = new List<Room>();
                     // A response that is not an array makes jArray null, so the foreach throws.
-                    // The catch below then returns an empty list.
+                    // The catch below then logs and rethrows.
                     foreach (JToken roomData in jArray)
                     {
                         rooms.Add(new Room(roomData));
@@ -124,7 +123,7 @@ namespace Ixtarex.OnlinePlatform
             catch (Exception ex)
             {
                 Log.Error(string.Format("[{0}] FindRooms failed", Session?.Credential), "Online", null, ex);
-                return new List<Room>();
+                throw;
             }
         }
     }

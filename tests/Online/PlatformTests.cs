@@ -222,6 +222,7 @@ namespace Ixtarex.Tests.Online
             var arena = await ann.GetService<MatchmakerService>().Automatch("arena", "ranked", new RoomUser(ann.Credential, name: "ann"), filters: dunes, ct: Ct);
             Assert.Equal(arena.Id, (await ben.GetService<MatchmakerService>().FindRooms("arena", dunes, 10, Ct)).Single().Id);
             Assert.Empty(await ben.GetService<MatchmakerService>().FindRooms("arena", new Dictionary<string, object> { ["map"] = "swamp" }, 10, Ct));
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ben.GetService<MatchmakerService>().FindRooms("arena", dunes, 10, new CancellationToken(true)));
 
             var portal = await ann.GetService<GamePortalService>().SendRequest("getTime", new RequestParameters { ["zone"] = "utc" }, Ct);
             Assert.Equal("getTime", (string)portal.Token["request"]);
