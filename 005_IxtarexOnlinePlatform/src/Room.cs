@@ -39,7 +39,7 @@ namespace Ixtarex.OnlinePlatform
 		public string   Name                 { get { return json["name"]                ?.ToObject<String>(); }	protected set { json["name"]                  = value; } }
 
 		[Browsable(true)]
-		public List<RoomUser> Members        { get { return ((json["members"] as JArray).Select(x => new RoomUser(x))).ToList();              } }
+		public List<RoomUser> Members        { get { return ((json["members"] as JArray ?? new JArray()).Select(x => new RoomUser(x))).ToList();              } }
 
 		[Browsable(true)]
 		public RoomUser Owner                { get { return json["owner"] == null ? null : new RoomUser(json["owner"]); } protected set { if (value != null) { json["owner"] = value.ToJObject(); AddMember(value); } } }
