@@ -56,14 +56,14 @@ namespace Ixtarex.OnlinePlatform
                 if (!String.IsNullOrEmpty(silo))
                     return silo;
 
-                // Only completed, non-empty token tasks are looked at, so reading Silo never waits
-                // on an Authorize call still in flight. The first match is kept in the field, and
+                // Only successfully completed, non-empty token tasks are looked at, so reading Silo never
+                // waits on an Authorize call still in flight. The first match is kept in the field, and
                 // later reads return it without scanning again.
                 if (AccessTokens.Any())
                 {
                     foreach (var record in AccessTokens)
                     {
-                        if (record.AccessToken.IsCompleted && !String.IsNullOrEmpty(record.AccessToken.Result))
+                        if (record.AccessToken.Status == TaskStatus.RanToCompletion && !String.IsNullOrEmpty(record.AccessToken.Result))
                         {
 
                             // The token is scanned for a text fragment: the value runs from the
@@ -322,6 +322,10 @@ namespace Ixtarex.OnlinePlatform
                     };
                     
                     Federation.RequestEnded += requestEnded;
+                    if (Federation.PendingRequestCountForSession(this)==0)
+                    {
+                        tcs.TrySetResult(true);
+                    }
                     try
                     {
                         await tcs.Task;
