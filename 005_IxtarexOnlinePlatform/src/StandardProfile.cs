@@ -377,8 +377,11 @@ namespace Ixtarex.OnlinePlatform
         {
             get
             {
-                // This throws when "devices" is missing, because foreach then runs over null.
-                foreach (var device in JsonProfile["devices"])
+                // A missing "devices" key gives an empty sequence.
+                var devices = JsonProfile["devices"];
+                if (devices == null)
+                    yield break;
+                foreach (var device in devices)
                 {
                     yield return new Device(device);
                 }
