@@ -141,9 +141,9 @@ public class ObservableHashSet<T> : ISet<T>
 
     public bool IsProperSupersetOf(IEnumerable<T> other)
     {
-        // other.Count() counts duplicates, so {1,2} against {1,1} gives false although the set is
+        // Duplicates in other are counted once, so {1,2} against {1,1} gives true because the set is
         // strictly larger.
-        return IsSupersetOf(other) && Count > other.Count();
+        return IsSupersetOf(other) && Count > other.Distinct().Count();
     }
 
     public bool IsSubsetOf(IEnumerable<T> other)
@@ -165,8 +165,8 @@ public class ObservableHashSet<T> : ISet<T>
 
     public bool SetEquals(IEnumerable<T> other)
     {
-        // Duplicates in other make Count differ, so {1} compared with {1,1} gives false.
-        return IsSubsetOf(other) && Count == other.Count();
+        // Duplicates in other are counted once, so {1} compared with {1,1} gives true.
+        return IsSubsetOf(other) && Count == other.Distinct().Count();
     }
 
     public void SymmetricExceptWith(IEnumerable<T> other)
