@@ -913,16 +913,16 @@ namespace Ixtarex.Util
             if (!compiled)
             {
                 var instance = Expression.Parameter(typeof(object), "instance");
-                // A null instance fails at this cast when the field is read, so a static field
-                // cannot be reached through this class.
-                var instanceConverted = Expression.Convert(instance, Field.DeclaringType);
+                // A static field does not use the instance, so for such a field the instance may
+                // be null.
+                var instanceConverted = Field.DeclaringType.IsValueType ? Expression.Unbox(instance, Field.DeclaringType) : Expression.Convert(instance, Field.DeclaringType);
 
                 var value = Expression.Parameter(typeof(object), "value");
                 // Converting from object unboxes value types, so a boxed value of another type,
                 // such as an int given for a long field, throws InvalidCastException.
                 var valueConverted = Expression.Convert(value, Field.FieldType);
 
-                var field = Expression.Field(instanceConverted, Field);
+                var field = Expression.Field(Field.IsStatic ? null : instanceConverted, Field);
 
                 if (Settable)
                 {
