@@ -34,12 +34,12 @@ namespace Ixtarex.Util
 			if (!compiled)
 			{
 				var objectParameter = Expression.Parameter(typeof(object), "instance");
-				var instance = Expression.Convert(objectParameter, Property.DeclaringType);
+				var instance = Property.DeclaringType.IsValueType ? Expression.Unbox(objectParameter, Property.DeclaringType) : Expression.Convert(objectParameter, Property.DeclaringType);
 				var value = Expression.Parameter(typeof(object), "value");
 				// Unboxes or casts the incoming value, so a null value for a value-type property
 				// throws.
 				var convertedValue = Expression.Convert(value, Property.PropertyType);
-				var cast = Expression.Property(instance, Property);
+				var cast = Expression.Property(IsStatic ? null : instance, Property);
 
 				if (Settable)
 				{
