@@ -14,9 +14,17 @@ namespace Ixtarex.Util
         /// </summary>
         public IntPointer(T obj, bool isReference = false)
         {
-            int sizeOf = Marshal.SizeOf(typeof(T));
-            Handle = Marshal.AllocHGlobal(sizeOf);
-            Marshal.StructureToPtr(obj, Handle, false);
+            try
+            {
+                int sizeOf = Marshal.SizeOf(typeof(T));
+                Handle = Marshal.AllocHGlobal(sizeOf);
+                Marshal.StructureToPtr(obj, Handle, false);
+            }
+            catch
+            {
+                GC.SuppressFinalize(this);
+                throw;
+            }
         }
 
         public T GetValue()

@@ -29,7 +29,15 @@ namespace Ixtarex.Util
 		public PinnedPointer(object obj)
 		{
 			// Pinning throws ArgumentException for objects with non-blittable content.
-			handle = GCHandle.Alloc(obj, GCHandleType.Pinned);
+			try
+			{
+				handle = GCHandle.Alloc(obj, GCHandleType.Pinned);
+			}
+			catch
+			{
+				GC.SuppressFinalize(this);
+				throw;
+			}
 		}
 
 		public static implicit operator IntPtr(PinnedPointer pinnedPointer)
