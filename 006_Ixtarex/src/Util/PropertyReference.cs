@@ -473,7 +473,7 @@ namespace Ixtarex.Util
         {
             get
             {
-                if ( PropertyType.IsClass )
+                if ( PropertyType.IsClass || PropertyType.IsInterface )
                     return this.GetAttributes<AllowNullAttribute>( true ).FirstOrDefault()?.Allow ?? true;
 
                 return false;
