@@ -28,9 +28,8 @@ namespace Ixtarex.Util
         }
 
         /// <summary>
-        /// Despite the name this is a SortedSet, so T must be comparable or have a default
-        /// comparer, or Add throws.
+        /// Distinct requesters, compared by the default equality comparer of T.
         /// </summary>
-        SortedSet<T> hashSet = new SortedSet<T>();
+        HashSet<T> hashSet = new HashSet<T>();
     }
 }
