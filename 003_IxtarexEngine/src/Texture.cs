@@ -401,7 +401,7 @@ namespace Ixtarex.Engine
 
                 Texture2D this2D = (Texture2D)this;
 
-                using (BinaryWriter output = new BinaryWriter(File.OpenWrite(fileName)))
+                using (BinaryWriter output = new BinaryWriter(File.Create(fileName)))
                 {
                     output.Write(Width);
                     output.Write(Height);

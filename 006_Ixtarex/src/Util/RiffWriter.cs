@@ -31,7 +31,7 @@ namespace Ixtarex.Util
 
         public static RiffWriter FromFile( String fileName )
         {
-            return new RiffWriter( File.OpenWrite( fileName ) );
+            return new RiffWriter( File.Create( fileName ) );
         }
 
         /// <summary>
