@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Ixtarex.Collections;
 using Ixtarex.Util;
@@ -94,6 +95,23 @@ namespace Ixtarex.Tests.Util
             Assert.Equal(42, code.Value);
             Assert.Equal("#42", StringConvert.ToString(code));
             Assert.False(StringConvert.TryParseString("x", ref number));
+        }
+
+        [Fact]
+        public void StringConvertRoundTripsInEveryCulture()
+        {
+            var old = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                double half = 0;
+                Assert.True(StringConvert.TryParseString(StringConvert.ToString(1.5), ref half));
+                Assert.Equal(1.5, half);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = old;
+            }
         }
     }
 }

@@ -73,13 +73,12 @@ namespace Ixtarex.Util
         /// <returns>The resulting string.</returns>
         public static string ToString<T>(T value)
         {
-            // Primitives and enums use their plain ToString, which depends on the current culture.
-            // TryParseString parses with the invariant culture, so a round trip can fail for
-            // values such as decimals.
+            // Primitives and enums are formatted with the invariant culture, the same culture
+            // TryParseString parses with, so values such as decimals round trip.
             Type type = typeof(T);
             if (MoreReflection.IsPrimitive(type) || MoreReflection.IsEnum(type))
             {
-                return value.ToString();
+                return Convert.ToString(value, CultureInfo.InvariantCulture);
             }
             if (value is IStringConvertible<T>)
             {
