@@ -108,8 +108,8 @@ namespace Ixtarex.Aspects
 
         private static MethodInfo GetFastTokenMethodInternal(Type type)
         {
-            // The token map is found by its form, not its name (the generated maps carry names such
-            // as "av" or "eqo"): the one non-public static method declared on the type itself as
+            // The token map is found by its form, not its name (the generated maps carry several
+            // names): the one non-public static method declared on the type itself as
             // int Name(FastTokenKey fastTokenKey, int level). It returns the member index with the
             // level in the top byte, or hands an unknown key to its base type's map with level + 1.
             // An inherited map on a base type is not found.

@@ -478,7 +478,7 @@ namespace Ixtarex.Engine
 		/// caller at a time.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-		protected new static int __(FastTokenKey fastTokenKey, int level)
+		protected new static int GetFastToken(FastTokenKey fastTokenKey, int level)
 		{
 			// Tokens 1-26 must match the switch cases in SetFastValue and GetFastValue.
 			if (aspectFastTokens == null)
@@ -514,7 +514,7 @@ namespace Ixtarex.Engine
 			int token;
 			// Names not found here are resolved by the base class at the next level.
 			if (!aspectFastTokens.TryGetValue(fastTokenKey, out token))
-				token = BaseAnimatorComponent.__(fastTokenKey, level + 1);
+				token = BaseAnimatorComponent.GetFastToken(fastTokenKey, level + 1);
 			else
 				token |= level << 24;
 			return token;

@@ -704,7 +704,7 @@ namespace Ixtarex.Engine
 		void IFastAccess.SetFastValue(int token, int level, object value)
 		{
 			// A level above zero means the token belongs to a base class. The level is lowered by
-			// one on each step up, matching the shift in exm.
+			// one on each step up, matching the shift in GetFastToken.
 			if (level > 0)
 			{
 				base.Set_FastValue(token, level - 1, value);
@@ -754,18 +754,18 @@ namespace Ixtarex.Engine
 			}
 		}
 
-		static Dictionary<FastTokenKey, int> exk;
+		static Dictionary<FastTokenKey, int> fastTokens;
 
 		/// <summary>
 		/// Synchronized on a static method takes a lock on the type, so two threads cannot both
-		/// build exk the first time.
+		/// build fastTokens the first time.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		protected static new int exm(FastTokenKey fastTokenKey, int level)
+		protected static new int GetFastToken(FastTokenKey fastTokenKey, int level)
 		{
 			//This is generated: no change to do here
-			if (exk == null)
-				exk = new Dictionary<FastTokenKey, int>
+			if (fastTokens == null)
+				fastTokens = new Dictionary<FastTokenKey, int>
 				{
 					//<generated-code>
 					{ new FastTokenKey("[Ixtarex.Engine.dll]Ixtarex.Engine.AuthenticationComponent", "infos"), 1},
@@ -804,8 +804,8 @@ namespace Ixtarex.Engine
 				};
 
 			int ch;
-			if (!exk.TryGetValue(fastTokenKey, out ch))
-				ch = Ixtarex.Engine.Component.exm(fastTokenKey, level + 1);
+			if (!fastTokens.TryGetValue(fastTokenKey, out ch))
+				ch = Ixtarex.Engine.Component.GetFastToken(fastTokenKey, level + 1);
 			else
 				ch |= level << 24;
 			// The class level sits in the high byte and the token in the low 24 bits. For example,

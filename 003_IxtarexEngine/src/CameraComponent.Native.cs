@@ -896,7 +896,7 @@ namespace Ixtarex.Engine
         /// concurrent callers.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static int eqq(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             // Built with capacity 24, one entry per token.
             if (fastTokenIndices == null)
@@ -936,7 +936,7 @@ namespace Ixtarex.Engine
             // A local hit keeps the index in the low 24 bits and puts the level above them.
             // Example: FOV at level 2 gives 1 | (2 << 24) = 33554433.
             if (!fastTokenIndices.TryGetValue(fastTokenKey, out rv))
-                rv = SceneNodeComponent.ery(fastTokenKey, level + 1);
+                rv = SceneNodeComponent.GetFastToken(fastTokenKey, level + 1);
             else
                 rv |= level << 24;
 

@@ -1366,10 +1366,6 @@ namespace Ixtarex.Engine
         protected static int ResolveFastToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int FastTokenFactory_GetFieldToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int __NameToNum(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
-        protected static int bro(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
-        protected static int exm(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
-        protected static int ekl(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
-        protected static int fid(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
         protected static int GetFastAccessToken(FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
 
         /// <summary>
@@ -1392,13 +1388,11 @@ namespace Ixtarex.Engine
         protected void SetFastValueAtLevel(int token, int level, object value) => SetFastValueFrom(nameof(SetFastValueAtLevel), token, level, value);
         protected void SetFastValueInternal(int token, int level, object value) => SetFastValueFrom(nameof(SetFastValueInternal), token, level, value);
         protected void Set_FastValue(int token, int level, object value) => SetFastValueFrom(nameof(Set_FastValue), token, level, value);
-        protected void __n93c51a8a61f0a7dde6eca4fe(int token, int level, object value) => SetFastValueFrom(nameof(__n93c51a8a61f0a7dde6eca4fe), token, level, value);
-        protected void __n93c51a8a61f0a7dde6eca4fea1526aee(int token, int level, object value) => SetFastValueFrom(nameof(__n93c51a8a61f0a7dde6eca4fea1526aee), token, level, value);
+        protected void SetBaseFastValue(int token, int level, object value) => SetFastValueFrom(nameof(SetBaseFastValue), token, level, value);
         protected object GetFastValue(int token, int level) => GetFastValueFrom(nameof(GetFastValue), token, level);
         protected object GetFastValueAtLevel(int token, int level) => GetFastValueFrom(nameof(GetFastValueAtLevel), token, level);
         protected object GetFastValueInternal(int token, int level) => GetFastValueFrom(nameof(GetFastValueInternal), token, level);
-        protected object __n7e112281d370f3d69a0cd4d1(int token, int level) => GetFastValueFrom(nameof(__n7e112281d370f3d69a0cd4d1), token, level);
-        protected object __n7e112281d370f3d69a0cd4d194826927(int token, int level) => GetFastValueFrom(nameof(__n7e112281d370f3d69a0cd4d194826927), token, level);
+        protected object GetBaseFastValue(int token, int level) => GetFastValueFrom(nameof(GetBaseFastValue), token, level);
 
         /// <summary>
         /// The same base helpers reached as base.FastAccess.SetFastValue / GetFastValue.

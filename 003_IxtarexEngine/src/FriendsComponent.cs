@@ -161,12 +161,12 @@ namespace Ixtarex.Engine
         }
         #endregion
         #region Fast Access
-        static Dictionary<FastTokenKey, int> fir;        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected new static int fis (FastTokenKey fastTokenKey, int level) {
+        static Dictionary<FastTokenKey, int> fastTokens;        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
+        protected new static int GetFastToken (FastTokenKey fastTokenKey, int level) {
             // The token table is built on first use; the Synchronized attribute locks the type so
             // two threads cannot build it at once.
-            if (fir == null) {
-                fir = new Dictionary<FastTokenKey, int> {
+            if (fastTokens == null) {
+                fastTokens = new Dictionary<FastTokenKey, int> {
                     {new FastTokenKey ("[Ixtarex.Engine.dll]Ixtarex.Engine.FriendsComponent", "instanceId"), 1},
                     {new FastTokenKey ("[Ixtarex.Engine.dll]Ixtarex.Engine.FriendsComponent", "OnFriendListReadyEvent"), 2},
                     {new FastTokenKey ("[Ixtarex.Engine.dll]Ixtarex.Engine.FriendsComponent", "self"), 3},
@@ -179,18 +179,18 @@ namespace Ixtarex.Engine
             int token;
             // Unknown keys are passed to the base class with level one higher; known tokens carry
             // the level in the top byte, so token 3 found at level 1 becomes 0x01000003.
-            if (!fir.TryGetValue (fastTokenKey, out token)) {
-                token = SocialBaseComponent.ees (fastTokenKey, level + 1);
+            if (!fastTokens.TryGetValue (fastTokenKey, out token)) {
+                token = SocialBaseComponent.GetFastToken (fastTokenKey, level + 1);
             } else {
                 token |= (level << 24);
             }
             return token;
         }
-        protected new void __n93c51a8a61f0a7dde6eca4fe (int token, int level, object value) {
+        protected new void SetBaseFastValue (int token, int level, object value) {
             // A nonzero level means the field belongs to a base class, so the call walks down one
             // level per step.
             if (level != 0) {
-                base.__n93c51a8a61f0a7dde6eca4fe (token, level - 1, value);
+                base.SetBaseFastValue (token, level - 1, value);
             } else
             switch (token) {
             // Token 7 is a read-only property with no field, so setting it does nothing.
@@ -219,7 +219,7 @@ namespace Ixtarex.Engine
             }
         }
         void IFastAccess.SetFastValue (int token, int level, object value) {
-            __n93c51a8a61f0a7dde6eca4fe (token, level, value);
+            SetBaseFastValue (token, level, value);
         }
         #endregion
 

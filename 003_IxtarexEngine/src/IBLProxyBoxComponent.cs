@@ -18,7 +18,7 @@ namespace Ixtarex.Engine
 			// base decrements it, and level 0 means this class.
 			if (level != 0)
 			{
-				base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+				base.SetBaseFastValue(token, level - 1, value);
 				return;
 			}
 			switch (token)
@@ -29,7 +29,7 @@ namespace Ixtarex.Engine
 		{
 			if (level != 0)
 			{
-				return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+				return base.GetBaseFastValue(token, level - 1);
 			}
 			switch (token)
 			{
@@ -48,7 +48,7 @@ namespace Ixtarex.Engine
 			int value;
 			if (!fastTokens.TryGetValue(fastTokenKey, out value))
 			{
-				return VolumeBoxComponent.ell(fastTokenKey, level + 1);
+				return VolumeBoxComponent.GetFastToken(fastTokenKey, level + 1);
 			}
 			// The level is packed into the bits from 24 up, leaving the low 24 bits for the field
 			// index; for example index 5 at level 1 gives 0x01000005.

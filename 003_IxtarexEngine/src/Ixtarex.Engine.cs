@@ -218,7 +218,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
         // forwarded to the base implementation, so only level 0 reaches this switch.
         if (level != 0)
         {
-            base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+            base.SetBaseFastValue(token, level - 1, value);
             return;
         }
         switch (token)
@@ -258,7 +258,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
     {
         if (level != 0)
         {
-            return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+            return base.GetBaseFastValue(token, level - 1);
         }
         switch (token)
         {
@@ -282,7 +282,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
     }
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-    protected static new int eqo(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+    protected static new int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
     {
         // The table is built lazily on the first call. It is built only once because the method is
         // Synchronized, which locks on the type for static methods. The keys pair an
@@ -303,7 +303,7 @@ public class BillboardComponent : Ixtarex.Engine.SceneNodeComponent, Ixtarex.Asp
         int token;
         if (!fastTokenIds.TryGetValue(fastTokenKey, out token))
         {
-            token = Ixtarex.Engine.SceneNodeComponent.ery(fastTokenKey, level + 1);
+            token = Ixtarex.Engine.SceneNodeComponent.GetFastToken(fastTokenKey, level + 1);
         }
         else
         {

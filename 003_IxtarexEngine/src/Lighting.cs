@@ -129,12 +129,12 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token, int level, object value)
         {
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 switch (token)
                 {
-                    // Token numbers must match the ones registered in esy. Renumbering one side
+                    // Token numbers must match the ones registered in GetFastToken. Renumbering one side
                     // only would make the value land in the wrong property.
                     case 1:
                         LightUsage = (LightComponent.Usage)value;
@@ -158,7 +158,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token, int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -178,7 +178,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int esy(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             // The table is built lazily on first use. The Synchronized attribute serialises
             // callers so that two threads cannot both build it.
@@ -195,7 +195,7 @@ namespace Ixtarex.Engine
             // A property not found here is looked up in the base type with level + 1, so the final
             // token records how many types up the property lives.
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return DirectionalLightComponent.esv(fastTokenKey, level + 1);
+                return DirectionalLightComponent.GetFastToken(fastTokenKey, level + 1);
 
             // The level is packed above bit 24 of the token. For example, token 2 found one level
             // up becomes 2 | (1 << 24) = 16777218. Token numbers therefore have to stay below
@@ -248,7 +248,7 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token,int level, object value)
         {
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 switch (token)
@@ -272,7 +272,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token,int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -290,7 +290,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int eta(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             if (fastTokens == null)
             {
@@ -304,7 +304,7 @@ namespace Ixtarex.Engine
             }
 
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return LightComponent.est(fastTokenKey, level + 1);
+                return LightComponent.GetFastToken(fastTokenKey, level + 1);
 
             return remainingToken | (level << 24);
         }
@@ -370,7 +370,7 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token,int level, object value)
         {
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 switch (token)
@@ -399,7 +399,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token,int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -421,7 +421,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int etc(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             if (fastTokens == null)
             {
@@ -436,7 +436,7 @@ namespace Ixtarex.Engine
             }
 
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return LightComponent.est(fastTokenKey, level + 1);
+                return LightComponent.GetFastToken(fastTokenKey, level + 1);
 
             return remainingToken | (level << 24);
         }
@@ -504,7 +504,7 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token,int level, object value)
         {
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 switch (token)
@@ -536,7 +536,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token,int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -558,7 +558,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int ete(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             if (fastTokens == null)
             {
@@ -572,7 +572,7 @@ namespace Ixtarex.Engine
             }
 
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return LightComponent.est(fastTokenKey, level + 1);
+                return LightComponent.GetFastToken(fastTokenKey, level + 1);
 
             return remainingToken | (level << 24);
         }
@@ -691,7 +691,7 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token, int level, object value)
         {
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 switch (token)
@@ -718,7 +718,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token, int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -738,7 +738,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int etg(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             if (fastTokens == null)
             {
@@ -753,7 +753,7 @@ namespace Ixtarex.Engine
             }
 
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return Component.bro(fastTokenKey, level + 1);
+                return Component.GetFastToken(fastTokenKey, level + 1);
 
             return remainingToken | (level << 24);
         }

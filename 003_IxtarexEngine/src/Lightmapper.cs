@@ -35,7 +35,7 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token, int level, object value)
         {
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 // Each token writes straight to its auto-property. Unknown tokens throw.
@@ -60,7 +60,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token, int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -80,7 +80,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int etl(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             if (fastTokens == null)
             {
@@ -95,7 +95,7 @@ namespace Ixtarex.Engine
             }
 
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return Component.bro(fastTokenKey, level + 1);
+                return Component.GetFastToken(fastTokenKey, level + 1);
 
             return remainingToken | (level << 24);
         }
@@ -173,7 +173,7 @@ namespace Ixtarex.Engine
             // Writes at this level are ignored for every token, because MeshComponents is read
             // only.
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 switch (token)
@@ -190,7 +190,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token,int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -207,7 +207,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int etn(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             if (fastTokens == null)
             {
@@ -220,7 +220,7 @@ namespace Ixtarex.Engine
             }
 
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return TagComponent.frn(fastTokenKey, level + 1);
+                return TagComponent.GetFastToken(fastTokenKey, level + 1);
 
             return remainingToken | (level << 24);
         }
@@ -248,7 +248,7 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token,int level, object value)
         {
             if (level != 0)
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             else
             {
                 switch (token)
@@ -266,7 +266,7 @@ namespace Ixtarex.Engine
         object IFastAccess.GetFastValue(int token,int level)
         {
             if (level != 0)
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             else
             {
                 switch (token)
@@ -282,7 +282,7 @@ namespace Ixtarex.Engine
 
         [SuppressMessage("Microsoft.Performance", "CA1823:AvoidUnusedPrivateFields", Justification = "Used in reflection")]
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-        protected static int ets(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
         {
             if (fastTokens == null)
             {
@@ -294,7 +294,7 @@ namespace Ixtarex.Engine
             }
 
             if (!fastTokens.TryGetValue(fastTokenKey, out int remainingToken))
-                return BaseTagLightmapComponent.etn(fastTokenKey, level + 1);
+                return BaseTagLightmapComponent.GetFastToken(fastTokenKey, level + 1);
 
             return remainingToken | (level << 24);
         }

@@ -87,7 +87,7 @@ namespace Ixtarex.Engine
 
 		private bool disposed;
 
-		private static Dictionary<Ixtarex.Aspects.FastTokenKey, System.Int32> bed;
+		private static Dictionary<Ixtarex.Aspects.FastTokenKey, System.Int32> fastTokens;
 
 		[DllImport("nativeengine", CallingConvention = CallingConvention.Cdecl)]
 		private static extern void LocalizationComponent_Destruct(IntPtr self);
@@ -630,7 +630,7 @@ namespace Ixtarex.Engine
 			// the level reduced by one.
 			if (level != 0)
 			{
-				base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+				base.SetBaseFastValue(token, level - 1, value);
 				return;
 			}
 
@@ -674,16 +674,16 @@ namespace Ixtarex.Engine
 		}
 
 		/// <summary>
-		/// On a static method Synchronized locks on the type, so the lazy fill of bed runs at most
+		/// On a static method Synchronized locks on the type, so the lazy fill of fastTokens runs at most
 		/// once.
 		/// </summary>
 		[MethodImpl(MethodImplOptions.Synchronized)]
-		protected static int bee(FastTokenKey fastTokenKey, int level)
+		protected static int GetFastToken(FastTokenKey fastTokenKey, int level)
 		{
-			if (bed == null)
+			if (fastTokens == null)
 			{
 				const string typeKey = "[Ixtarex.Engine.dll]Ixtarex.Engine.LocalizationComponent";
-				bed = new Dictionary<FastTokenKey, int>(10)
+				fastTokens = new Dictionary<FastTokenKey, int>(10)
 				{
 					[new FastTokenKey(typeKey, "LanguageChanged")] = 1,
 					[new FastTokenKey(typeKey, "language")] = 2,
@@ -699,10 +699,10 @@ namespace Ixtarex.Engine
 			}
 
 			int token;
-			if (!bed.TryGetValue(fastTokenKey, out token))
+			if (!fastTokens.TryGetValue(fastTokenKey, out token))
 			{
 				// Unknown members are looked up on the base type one level deeper.
-				token = Component.bro(fastTokenKey, level + 1);
+				token = Component.GetFastToken(fastTokenKey, level + 1);
 			}
 			else
 			{

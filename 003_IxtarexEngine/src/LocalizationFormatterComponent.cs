@@ -1184,7 +1184,7 @@ namespace Ixtarex.Engine {
             }
         }
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static int beu(FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level)
         {
             if (fastTokenIds == null)
                 fastTokenIds = new Dictionary<FastTokenKey, int>(8){
@@ -1200,7 +1200,7 @@ namespace Ixtarex.Engine {
                 };
 
             if (!fastTokenIds.TryGetValue(fastTokenKey, out var id))
-                return Component.bro(fastTokenKey, level + 1);
+                return Component.GetFastToken(fastTokenKey, level + 1);
 
             // The level is packed into the upper bits. For example, id 3 at level 2 gives
             // 0x02000003.

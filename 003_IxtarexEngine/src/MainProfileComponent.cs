@@ -269,7 +269,7 @@ namespace Ixtarex.Engine
             // Found tokens carry the level in the top byte, e.g. token 3 at level 1 gives 3 | (1
             // << 24) = 16777219. Unknown keys go to the base encoder one level deeper.
             if (!__assemblyFastTokenEncodeMap.TryGetValue(fastTokenKey, out v))
-                v = ProfileComponent.fbc(fastTokenKey, level + 1);
+                v = ProfileComponent.GetFastToken(fastTokenKey, level + 1);
             else
                 v |= (level << 24);
             return v;
@@ -285,7 +285,7 @@ namespace Ixtarex.Engine
         void IFastAccess.SetFastValue(int token, int level, object value)
         {
             // A nonzero level is forwarded to the base class with one level removed.
-            if (level != 0) {base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);return;}
+            if (level != 0) {base.SetBaseFastValue(token, level - 1, value);return;}
             switch (token)
             {
                 // Tokens 10 and 11 are computed values, so writes to them are ignored.
@@ -308,7 +308,7 @@ namespace Ixtarex.Engine
         }
         object IFastAccess.GetFastValue(int token, int level)
         {
-            if (level != 0) return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+            if (level != 0) return base.GetBaseFastValue(token, level - 1);
             switch (token)
             {
                 case 1: return started;

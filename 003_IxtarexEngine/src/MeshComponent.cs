@@ -585,7 +585,7 @@ namespace Ixtarex.Engine
 			if (level != 0) {
 				// A non-zero level means the token belongs to a base class, so the call is passed
 				// up with the level lowered by one until it reaches the class that owns the token.
-				base.__n93c51a8a61f0a7dde6eca4fe (token, level - 1, value);
+				base.SetBaseFastValue (token, level - 1, value);
 				return;
 			}
 			
@@ -635,7 +635,7 @@ namespace Ixtarex.Engine
 			if (level != 0) {
 				// As in the setter, a non-zero level is passed to the base class with one less
 				// level.
-				return base.__n7e112281d370f3d69a0cd4d1 (token, level - 1);
+				return base.GetBaseFastValue (token, level - 1);
 			}
 			
 			switch (token) {
@@ -678,7 +678,7 @@ namespace Ixtarex.Engine
 		/// to the base class if it is not declared here.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-		protected static int era(FastTokenKey fastTokenKey, int level) {
+		protected static int GetFastToken(FastTokenKey fastTokenKey, int level) {
 			// The table is built once, on first use. The method is marked Synchronized, so two
 			// threads cannot both build it at the same time.
 			if (fastTokens == null) {
@@ -702,7 +702,7 @@ namespace Ixtarex.Engine
 			if (!fastTokens.TryGetValue(fastTokenKey, out token)) {
 				// A name not declared here is resolved by the base class with the level raised by
 				// one, so the returned token points the getter and setter at the right class.
-				token = SceneNodeComponent.ery(fastTokenKey, level + 1);
+				token = SceneNodeComponent.GetFastToken(fastTokenKey, level + 1);
 			} else {
 				// The level goes into bits 24 and up while the member number stays in the low
 				// bits. For example, "parts" looked up at level 2 gives 0x000003 | (2 << 24) =

@@ -169,7 +169,7 @@ namespace Ixtarex.Engine
 			}
 			else
 			{
-				base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+				base.SetBaseFastValue(token, level - 1, value);
 			}
 		}
 
@@ -193,14 +193,14 @@ namespace Ixtarex.Engine
 			}
 			else
 			{
-				return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+				return base.GetBaseFastValue(token, level - 1);
 			}
 		}
 
 		static Dictionary<FastTokenKey, int> __tokenDictionary;
 
 		/// <exclude />
-		protected static new int __n76b526ac65c67c2281dcb72b(FastTokenKey fastTokenKey, int level)
+		protected static new int GetFastToken(FastTokenKey fastTokenKey, int level)
 		{
 			if(__tokenDictionary == null)
 				InitializeTokens();

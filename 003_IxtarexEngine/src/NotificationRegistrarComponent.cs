@@ -151,7 +151,7 @@ namespace Ixtarex.Engine
 			{
 				// A nonzero level means the token belongs to an ancestor class, so it is passed to
 				// the base with one level stripped.
-				base.__n93c51a8a61f0a7dde6eca4fea1526aee(token, level - 1, value);
+				base.SetBaseFastValue(token, level - 1, value);
 			}
 		}
 
@@ -168,7 +168,7 @@ namespace Ixtarex.Engine
 				}
 			}
 
-			return base.__n7e112281d370f3d69a0cd4d194826927(token, level - 1);
+			return base.GetBaseFastValue(token, level - 1);
 		}
 
 		[MethodImpl(MethodImplOptions.Synchronized)]

@@ -230,9 +230,9 @@ namespace Ixtarex.Engine {
         
         void IFastAccess.SetFastValue(int token, int level, object value) {
             // A nonzero level means the token belongs to a base class. The level is reduced by one
-            // and the call forwarded, mirroring how fal raised it on lookup.
+            // and the call forwarded, mirroring how GetFastToken raised it on lookup.
             if ((level != 0)) {
-                base.__n93c51a8a61f0a7dde6eca4fe(token, (level - 1), value);
+                base.SetBaseFastValue(token, (level - 1), value);
                 return;
             }
             switch (token) {
@@ -275,7 +275,7 @@ namespace Ixtarex.Engine {
         }
         
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static int fal(FastTokenKey fastTokenKey, int level) {
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level) {
             if ((OnlinePlatformComponent.fastTokens == null)) {
                 OnlinePlatformComponent.fastTokens = new Dictionary<FastTokenKey, int>(11) {
                     {
@@ -316,7 +316,7 @@ namespace Ixtarex.Engine {
             if ((false == OnlinePlatformComponent.fastTokens.TryGetValue(fastTokenKey, out retVal))) {
                 // An unknown key is passed up to the base class with level + 1, so each level of
                 // inheritance adds one to the top byte of the token.
-                retVal = Component.bro(fastTokenKey, (level + 1));
+                retVal = Component.GetFastToken(fastTokenKey, (level + 1));
             }
             else {
                 // Found tokens carry the lookup depth in the top byte. For example, "self" reached
@@ -349,7 +349,7 @@ namespace Ixtarex.Engine {
         
         void IFastAccess.SetFastValue(int token, int level, object value) {
             if ((level != 0)) {
-                base.__n93c51a8a61f0a7dde6eca4fe(token, (level - 1), value);
+                base.SetBaseFastValue(token, (level - 1), value);
                 return;
             }
             switch (token) {
@@ -358,7 +358,7 @@ namespace Ixtarex.Engine {
         
         object IFastAccess.GetFastValue(int token, int level) {
             if ((level != 0)) {
-                return base.__n7e112281d370f3d69a0cd4d1(token, (level - 1));
+                return base.GetBaseFastValue(token, (level - 1));
             }
             switch (token) {
             }
@@ -367,7 +367,7 @@ namespace Ixtarex.Engine {
         }
         
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static int fay(FastTokenKey fastTokenKey, int level) {
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level) {
             if ((ProfilePropertyTableComponent.fastTokens == null)) {
                 // This class adds no tokens of its own, so every key is forwarded to the base
                 // lookup with level + 1.
@@ -375,7 +375,7 @@ namespace Ixtarex.Engine {
             }
             int retVal;
             if ((false == ProfilePropertyTableComponent.fastTokens.TryGetValue(fastTokenKey, out retVal))) {
-                retVal = PropertyTableComponent.fid(fastTokenKey, (level + 1));
+                retVal = PropertyTableComponent.GetFastToken(fastTokenKey, (level + 1));
             }
             else {
                 retVal = (retVal | (level << 24));
@@ -396,7 +396,7 @@ namespace Ixtarex.Engine {
         
         void IFastAccess.SetFastValue(int token, int level, object value) {
             if ((level != 0)) {
-                base.__n93c51a8a61f0a7dde6eca4fe(token, (level - 1), value);
+                base.SetBaseFastValue(token, (level - 1), value);
                 return;
             }
             switch (token) {
@@ -405,7 +405,7 @@ namespace Ixtarex.Engine {
         
         object IFastAccess.GetFastValue(int token, int level) {
             if ((level != 0)) {
-                return base.__n7e112281d370f3d69a0cd4d1(token, (level - 1));
+                return base.GetBaseFastValue(token, (level - 1));
             }
             switch (token) {
             }
@@ -414,13 +414,13 @@ namespace Ixtarex.Engine {
         }
         
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static int fba(FastTokenKey fastTokenKey, int level) {
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level) {
             if ((ProfileBaseComponent.fastTokens == null)) {
                 ProfileBaseComponent.fastTokens = new Dictionary<FastTokenKey, int>(0);
             }
             int retVal;
             if ((false == ProfileBaseComponent.fastTokens.TryGetValue(fastTokenKey, out retVal))) {
-                retVal = UserComponentBase.ekl(fastTokenKey, (level + 1));
+                retVal = UserComponentBase.GetFastToken(fastTokenKey, (level + 1));
             }
             else {
                 retVal = (retVal | (level << 24));
@@ -545,7 +545,7 @@ namespace Ixtarex.Engine {
         
         void IFastAccess.SetFastValue(int token, int level, object value) {
             if ((level != 0)) {
-                base.__n93c51a8a61f0a7dde6eca4fe(token, (level - 1), value);
+                base.SetBaseFastValue(token, (level - 1), value);
                 return;
             }
             switch (token) {
@@ -571,7 +571,7 @@ namespace Ixtarex.Engine {
         
         object IFastAccess.GetFastValue(int token, int level) {
             if ((level != 0)) {
-                return base.__n7e112281d370f3d69a0cd4d1(token, (level - 1));
+                return base.GetBaseFastValue(token, (level - 1));
             }
             switch (token) {
                 case 1:
@@ -592,7 +592,7 @@ namespace Ixtarex.Engine {
         }
         
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static int fbc(FastTokenKey fastTokenKey, int level) {
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level) {
             if ((ProfileComponent.fastTokens == null)) {
                 ProfileComponent.fastTokens = new Dictionary<FastTokenKey, int>(5) {
                     {
@@ -613,8 +613,8 @@ namespace Ixtarex.Engine {
             }
             int retVal;
             if ((false == ProfileComponent.fastTokens.TryGetValue(fastTokenKey, out retVal))) {
-                // Lookups that miss here go to ProfileBaseComponent.fba, one level deeper.
-                retVal = ProfileBaseComponent.fba(fastTokenKey, (level + 1));
+                // Lookups that miss here go to ProfileBaseComponent.GetFastToken, one level deeper.
+                retVal = ProfileBaseComponent.GetFastToken(fastTokenKey, (level + 1));
             }
             else {
                 retVal = (retVal | (level << 24));

@@ -436,7 +436,6 @@ namespace Ixtarex.Engine
         }
 
 
-        protected static int ery(Aspects.FastTokenKey fastTokenKey, int level) => ResolveFastToken(fastTokenKey, level);
         protected new static int GetFastToken(Aspects.FastTokenKey fastTokenKey, int level) => ResolveFastToken(fastTokenKey, level);
         #endregion
 

@@ -841,7 +841,7 @@ namespace Ixtarex.Engine
 		#region Fast access
 
 		/// <summary>
-		/// Shared across all instances and filled lazily by esc; stays null until the first lookup.
+		/// Shared across all instances and filled lazily by GetFastToken; stays null until the first lookup.
 		/// </summary>
 		private static Dictionary<FastTokenKey, int> fastTokens;
 
@@ -851,7 +851,7 @@ namespace Ixtarex.Engine
 			// forwarded with one level removed rather than matched here.
 			if (level != 0)
 			{
-				__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+				SetBaseFastValue(token, level - 1, value);
 				return;
 			}
 			switch (token)
@@ -969,7 +969,7 @@ namespace Ixtarex.Engine
 		/// wrong member.
 		/// </summary>
 		[System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Synchronized)]
-		protected static int esc(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
+		protected static int GetFastToken(Ixtarex.Aspects.FastTokenKey fastTokenKey, int level)
 		{
 			// Built once on first use; the method is synchronized so two threads cannot both see
 			// null and build the table twice.
@@ -1004,7 +1004,7 @@ namespace Ixtarex.Engine
 			// A key not owned by this class is passed to the base class with level raised by one,
 			// so the returned token says how many classes up the chain it belongs to.
 			if (!fastTokens.TryGetValue(fastTokenKey, out result))
-				return Component.bro(fastTokenKey, level + 1);
+				return Component.GetFastToken(fastTokenKey, level + 1);
 			// Packs the depth of the lookup into the top byte and the local token into the low 24
 			// bits. A token of 5 found after one step up the chain gives 5 | (1 << 24) = 16777221;
 			// SetFastValue peels one level per class until level is 0.

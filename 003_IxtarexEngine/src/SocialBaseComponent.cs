@@ -11,7 +11,7 @@ namespace Ixtarex.Engine
         /// This class declares no fast-access members, so its subclasses' unknown keys go on to
         /// the component's map.
         /// </summary>
-        protected static int ees(Aspects.FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
+        protected static int GetFastToken(Aspects.FastTokenKey fastTokenKey, int level) => GetComponentFastToken(fastTokenKey, level);
 
         protected override void OnCreate()
         {

@@ -86,8 +86,7 @@ namespace Ixtarex.Engine
         }
 
 		static new protected int ResolveFastToken(FastTokenKey fastTokenKey, int level) => FastGetTokenInternal(fastTokenKey, level);
-		static protected int frn(FastTokenKey fastTokenKey, int level) => FastGetTokenInternal(fastTokenKey, level);
-		static protected int agkFastAccessTokenKeyHashGet(FastTokenKey fastTokenKey, int level) => FastGetTokenInternal(fastTokenKey, level);
+		static protected int GetFastToken(FastTokenKey fastTokenKey, int level) => FastGetTokenInternal(fastTokenKey, level);
         #endregion
     }
 }

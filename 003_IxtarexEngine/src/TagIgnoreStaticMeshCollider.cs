@@ -46,7 +46,7 @@ namespace Ixtarex.Engine
         private static Dictionary<FastTokenKey, int> tokenMap;
         
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static new int agkFastAccessTokenKeyHashGet(FastTokenKey fastTokenKey, int level)
+        protected static new int GetFastToken(FastTokenKey fastTokenKey, int level)
         {
             if(tokenMap == null)
                 tokenMap = new Dictionary<FastTokenKey, int>(0);
@@ -55,7 +55,7 @@ namespace Ixtarex.Engine
             // Misses defer to TagStaticMeshCollider at level + 1, which may in turn defer to
             // TagComponent, so each class adds one level.
             if(!tokenMap.TryGetValue(fastTokenKey, out ret))
-                ret = TagStaticMeshCollider.agkFastAccessTokenKeyHashGet(fastTokenKey, level + 1);
+                ret = TagStaticMeshCollider.GetFastToken(fastTokenKey, level + 1);
             else
                 ret |= (level << 24);
 

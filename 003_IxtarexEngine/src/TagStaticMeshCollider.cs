@@ -38,7 +38,7 @@ namespace Ixtarex.Engine
         /// time.
         /// </summary>
         [MethodImpl(MethodImplOptions.Synchronized)]
-        protected static new int agkFastAccessTokenKeyHashGet(FastTokenKey fastTokenKey, int level)
+        protected static new int GetFastToken(FastTokenKey fastTokenKey, int level)
         {
             if(tokenMap == null)
                 tokenMap = new Dictionary<FastTokenKey, int>(0);
@@ -47,7 +47,7 @@ namespace Ixtarex.Engine
             // A key not found here goes to the base class with level raised by one. A hit stores
             // the level in bits 24 and up; level 2 adds 0x02000000.
             if(!tokenMap.TryGetValue(fastTokenKey, out ret))
-                ret = TagComponent.agkFastAccessTokenKeyHashGet(fastTokenKey, level + 1);
+                ret = TagComponent.GetFastToken(fastTokenKey, level + 1);
             else
                 ret |= (level << 24);
 

@@ -69,7 +69,7 @@ namespace Ixtarex.Engine
             }
             else
             {
-                base.__n93c51a8a61f0a7dde6eca4fe(token, level - 1, value);
+                base.SetBaseFastValue(token, level - 1, value);
             }
 
         }
@@ -120,7 +120,7 @@ namespace Ixtarex.Engine
             }
             else
             {
-                return base.__n7e112281d370f3d69a0cd4d1(token, level - 1);
+                return base.GetBaseFastValue(token, level - 1);
             }
         }
 
@@ -158,7 +158,7 @@ namespace Ixtarex.Engine
             // level.
             if (!fastTokenIndices.TryGetValue(fastTokenKey, out i))
             {
-                return Ixtarex.Engine.Component.bro(fastTokenKey, level + 1);
+                return Ixtarex.Engine.Component.GetFastToken(fastTokenKey, level + 1);
             }
             else
                 return i | ((level) << 24);

@@ -18,7 +18,7 @@ namespace Ixtarex.Engine {
 			
 			}
 			
-			private static int av(FastTokenKey fastTokenKey, int level) {
+			private static int GetFastToken(FastTokenKey fastTokenKey, int level) {
             // The map is built lazily on first lookup; the check is not synchronized.
             if (__FastAccessMap == null) {
                 __FastAccessMap = new Dictionary<FastTokenKey,int>(5) {

@@ -44,9 +44,9 @@ namespace Ixtarex.Engine
 
         // Token map of a class with no fast-access members of its own: keys pass to the base class
         // one level up.
-        protected static int __(FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level)
         {
-            return SceneNodeComponent.ery(fastTokenKey, level + 1);
+            return SceneNodeComponent.GetFastToken(fastTokenKey, level + 1);
         }
     }
 

@@ -46,9 +46,9 @@ namespace Ixtarex.Engine
 
         // Token map of a class with no fast-access members of its own: keys pass to the base class
         // one level up.
-        protected static int est(FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level)
         {
-            return SceneNodeComponent.ery(fastTokenKey, level + 1);
+            return SceneNodeComponent.GetFastToken(fastTokenKey, level + 1);
         }
     }
 
@@ -66,9 +66,9 @@ namespace Ixtarex.Engine
         /// </summary>
         public Vector3 Direction { get { return GameObject.Front; } }
 
-        protected static int esv(FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level)
         {
-            return LightComponent.est(fastTokenKey, level + 1);
+            return LightComponent.GetFastToken(fastTokenKey, level + 1);
         }
     }
 

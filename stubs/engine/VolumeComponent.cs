@@ -81,9 +81,9 @@ namespace Ixtarex.Engine
 
         // Token map of a class with no fast-access members of its own: keys pass to the base class
         // one level up.
-        protected static int ell(FastTokenKey fastTokenKey, int level)
+        protected static int GetFastToken(FastTokenKey fastTokenKey, int level)
         {
-            return Component.bro(fastTokenKey, level + 1);
+            return Component.GetFastToken(fastTokenKey, level + 1);
         }
     }
 }

@@ -1,4 +1,4 @@
-/* Stand-in for the native engine's GameView_* functions (GameView.2.cs): a view on the stand-in's
+/* Stand-in for the native engine's GameView_* functions (GameView.Rendering.cs): a view on the stand-in's
  * screen, 1280x720 until the host reports its surface at another size (Screen_SetSize). Rendering
  * draws nothing: it calls the camera's world back at the start and end of each rendering layer its
  * shown components use, lowest layer first. */

@@ -1,5 +1,5 @@
 /* Stand-in for the native engine's SceneNodeComponent_* functions (SceneNodeComponent.cs) and
- * CameraComponent_Construct (CameraComponent.3.cs): a component's own scene node under its game
+ * CameraComponent_Construct (CameraComponent.Native.cs): a component's own scene node under its game
  * object's node, its rendering layer, and whether it is active. */
 #include <stdlib.h>
 #include "nativeengine.h"
