@@ -168,24 +168,24 @@ namespace Ixtarex.OnlinePlatform
 			Quantity		= (int)Json["quantity"];
 			ItemType		= (string)Json["item"] ?? "";
 
-			JArray array1	= Json["category"] as JArray;
-			JArray array2	= Json["bundle"] as JArray;
-			JArray array3	= Json["billing_methods"] as JArray;
+			JArray categories	= Json["category"] as JArray;
+			JArray bundle	= Json["bundle"] as JArray;
+			JArray billingMethods	= Json["billing_methods"] as JArray;
 
-			if(array1 != null)
+			if(categories != null)
 			{
-				foreach(var token in array1)
+				foreach(var token in categories)
 				{ Categories.Add(new IapCategory(token)); }
 			}
-			if(array2 != null)
+			if(bundle != null)
 			{
 				// A non-object entry becomes null and makes the IapBundleItem constructor throw.
-				foreach(var token in array2)
+				foreach(var token in bundle)
 				{ BundleItems.Add(new IapBundleItem(token as JObject)); }
 			}
-			if(array3 != null)
+			if(billingMethods != null)
 			{
-				foreach(var token in array3)
+				foreach(var token in billingMethods)
 				{
 					BillingMethods.Add(new IapBillingMethod(token as JObject));
 				}
