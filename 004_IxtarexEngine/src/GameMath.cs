@@ -361,24 +361,24 @@ namespace Ixtarex.Engine {
                 currentVelocity = deltaTime.Seconds > GameMath.Epsilon ? (val2 - current) / deltaTime.Seconds : 0.0f;
                 return val2;
             }
-            // num is the spring's angular frequency, chosen so the system settles in roughly
+            // omega is the spring's angular frequency, chosen so the system settles in roughly
             // smoothTime.
-            float num = 2f / smoothTime.Seconds;
-            float num2 = num * deltaTime.Seconds;
-            // Polynomial approximation of exp(-num2) used as the per-step decay; num2 = 1 gives 1
+            float omega = 2f / smoothTime.Seconds;
+            float x = omega * deltaTime.Seconds;
+            // Polynomial approximation of exp(-x) used as the per-step decay; x = 1 gives 1
             // / 2.715, close to 1 / e.
-            float num3 = 1f / (1f + num2 + 0.48f * num2 * num2 + 0.235f * num2 * num2 * num2);
-            float num4 = current - target;
-            float num5 = maxSpeed * smoothTime.Seconds;
+            float decay = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            float offset = current - target;
+            float maxOffset = maxSpeed * smoothTime.Seconds;
             // Limiting the offset to maxSpeed * smoothTime caps the speed the spring can reach
             // when starting far away.
-            num4 = Clamp(num4, -num5, num5);
-            target = current - num4;
-            float num6 = (currentVelocity + num * num4) * deltaTime.Seconds;
-            currentVelocity = (currentVelocity - num * num6) * num3;
+            offset = Clamp(offset, -maxOffset, maxOffset);
+            target = current - offset;
+            float step = (currentVelocity + omega * offset) * deltaTime.Seconds;
+            currentVelocity = (currentVelocity - omega * step) * decay;
             // The result is expressed relative to target, so the clamped offset rather than the
             // raw current is what decays.
-            return target + (num4 + num6) * num3;
+            return target + (offset + step) * decay;
         }
 
         /// <summary>
@@ -403,17 +403,17 @@ namespace Ixtarex.Engine {
                 currentVelocity = deltaTime.Seconds > GameMath.Epsilon ? (val2 - current) / deltaTime.Seconds : Vector2.Zero;
                 return val2;
             }
-            float num = 2f / smoothTime.Seconds;
-            float num2 = num * deltaTime.Seconds;
-            float num3 = 1f / (1f + num2 + 0.48f * num2 * num2 + 0.235f * num2 * num2 * num2);
-            Vector2 num4 = current - target;
-            float num5 = maxSpeed * smoothTime.Seconds;
+            float omega = 2f / smoothTime.Seconds;
+            float x = omega * deltaTime.Seconds;
+            float decay = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            Vector2 offset = current - target;
+            float maxOffset = maxSpeed * smoothTime.Seconds;
             // The offset is limited by vector length rather than per axis, keeping its direction.
-            num4 = Vector2.ClampLength(num4, num5);
-            target = current - num4;
-            Vector2 num6 = (currentVelocity + num * num4) * deltaTime.Seconds;
-            currentVelocity = (currentVelocity - num * num6) * num3;
-            return target + (num4 + num6) * num3;
+            offset = Vector2.ClampLength(offset, maxOffset);
+            target = current - offset;
+            Vector2 step = (currentVelocity + omega * offset) * deltaTime.Seconds;
+            currentVelocity = (currentVelocity - omega * step) * decay;
+            return target + (offset + step) * decay;
         }
 
         /// <summary>
@@ -437,17 +437,17 @@ namespace Ixtarex.Engine {
                 currentVelocity = deltaTime.Seconds > GameMath.Epsilon ? (val2 - current) / deltaTime.Seconds : Vector3.Zero;
                 return val2;
             }
-            float num = 2f / smoothTime.Seconds;
-            float num2 = num * deltaTime.Seconds;
-            float num3 = 1f / (1f + num2 + 0.48f * num2 * num2 + 0.235f * num2 * num2 * num2);
-            Vector3 num4 = current - target;
-            float num5 = maxSpeed * smoothTime.Seconds;
+            float omega = 2f / smoothTime.Seconds;
+            float x = omega * deltaTime.Seconds;
+            float decay = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            Vector3 offset = current - target;
+            float maxOffset = maxSpeed * smoothTime.Seconds;
             // The offset is limited by vector length rather than per axis, keeping its direction.
-            num4 = Vector3.ClampLength(num4, num5);
-            target = current - num4;
-            Vector3 num6 = (currentVelocity + num * num4) * deltaTime.Seconds;
-            currentVelocity = (currentVelocity - num * num6) * num3;
-            return target + (num4 + num6) * num3;
+            offset = Vector3.ClampLength(offset, maxOffset);
+            target = current - offset;
+            Vector3 step = (currentVelocity + omega * offset) * deltaTime.Seconds;
+            currentVelocity = (currentVelocity - omega * step) * decay;
+            return target + (offset + step) * decay;
         }
     }
 }
