@@ -481,8 +481,7 @@ namespace Ixtarex.Engine
             // returned unchanged; nothing below runs locally in that case.
             if (ctx.ShouldInvoke)
             {
-                object obj2 = await ctx.InvokeAsync(new object[] { birthdate, gender, ct });
-                return (AgeSetResult) obj2;
+                return (AgeSetResult) await ctx.InvokeAsync(new object[] { birthdate, gender, ct });
             }
             // Rejects only birthdates more than 36500 days (about 100 years) before now; the
             // default DateTime is let through so a zero value can clear the age. Future dates are
@@ -733,12 +732,12 @@ namespace Ixtarex.Engine
                 // absent), giving the server time before the inventory is reloaded.
                 case BasicAdEventType_private.IncentivizedReward:
                 {
-                    JObject obj3 = Json.LoadObject(eventData);
-                    TimeSpan delay = TimeSpan.FromMilliseconds((double) obj3.SafeGetInt("delay", 0));
+                    JObject rewardData = Json.LoadObject(eventData);
+                    TimeSpan delay = TimeSpan.FromMilliseconds((double) rewardData.SafeGetInt("delay", 0));
                     this.NotifyAdRewardReceived(delay, eventType, base.CancellationToken).FireAndForgetTask("D:\\Trunk\\Engine\\Engine\\Component\\CRM\\AdsComponent.cs", "DispatchEvent", 0x30D);
                     if (this.AdReward != null)
                     {
-                        this.AdReward(this, new AdRewardEventData(obj3));
+                        this.AdReward(this, new AdRewardEventData(rewardData));
                     }
                     return;
                 }
