@@ -248,21 +248,16 @@ namespace Ixtarex.Engine
         {
             hexColor = hexColor.TrimStart('#');
             // Anything but hex digits is refused like a wrong length.
-            if (!uint.TryParse(hexColor, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out _))
+            if (!uint.TryParse(hexColor, System.Globalization.NumberStyles.AllowHexSpecifier, System.Globalization.CultureInfo.InvariantCulture, out _))
             {
                 color = Black;
                 return false;
             }
             if (hexColor.Length == 3)
             {
-                int r, g, b;
-                if (!int.TryParse(hexColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out r) ||
-                    !int.TryParse(hexColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out g) ||
-                    !int.TryParse(hexColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out b))
-                {
-                    color = Black;
-                    return false;
-                }
+                int r = int.Parse(hexColor.Substring(0, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
+                int g = int.Parse(hexColor.Substring(1, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
+                int b = int.Parse(hexColor.Substring(2, 1), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture);
                 // Multiplying by 17 widens a single nibble to a full byte: F gives 255, 8 gives
                 // 136, 0 gives 0.
                 color = new Color32((byte)(r * 17), (byte)(g * 17), (byte)(b * 17), 255);
@@ -270,29 +265,18 @@ namespace Ixtarex.Engine
             }
             else if (hexColor.Length == 6)
             {
-                byte r, g, b;
-                if (!byte.TryParse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out r) ||
-                    !byte.TryParse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out g) ||
-                    !byte.TryParse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out b))
-                {
-                    color = Black;
-                    return false;
-                }
-                color = new Color32(r, g, b, 255);
+                color = new Color32(byte.Parse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber),
+                                    byte.Parse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber),
+                                    byte.Parse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber),
+                                    255);
                 return true;
             }
             else if (hexColor.Length == 8)
             {
-                byte a, r, g, b;
-                if (!byte.TryParse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out a) ||
-                    !byte.TryParse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out r) ||
-                    !byte.TryParse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out g) ||
-                    !byte.TryParse(hexColor.Substring(6, 2), System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out b))
-                {
-                    color = Black;
-                    return false;
-                }
-                color = new Color32(r, g, b, a);
+                color = new Color32(byte.Parse(hexColor.Substring(2, 2), System.Globalization.NumberStyles.HexNumber),
+                                    byte.Parse(hexColor.Substring(4, 2), System.Globalization.NumberStyles.HexNumber),
+                                    byte.Parse(hexColor.Substring(6, 2), System.Globalization.NumberStyles.HexNumber),
+                                    byte.Parse(hexColor.Substring(0, 2), System.Globalization.NumberStyles.HexNumber));
                 return true;
             }
             else
