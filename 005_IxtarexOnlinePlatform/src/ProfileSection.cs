@@ -311,7 +311,7 @@ namespace Ixtarex.OnlinePlatform
 					// Stays null when the request failed with a create-worthy status or the
 					// selector is absent, which sends the section to CreateProfile instead of
 					// SetProfile.
-					string output = "";
+					string output = null;
 					if ((section.IncludeFields?.Count ?? 0) == 0)
 					{
 						output = rootObject?.SelectToken(selector)?.ToCompactString();

@@ -248,5 +248,19 @@ namespace Ixtarex.Tests.Online
             Assert.Equal("7", await storage.GetProfileField("game.coins", default));
             Assert.Equal("3", await storage.GetProfileField("game.rank", default));
         }
+
+        [Fact]
+        public async Task LoadSectionsCreatesTheProfileThatIsNotThereYet()
+        {
+            using var standIn = new StandIn();
+            var storage = (await standIn.SignIn("gus")).GetService<StorageService>();
+            var game = storage.GetProfile().GetProfileSection<GameSection>("game");
+            game.JsonProfile["coins"] = 5;
+
+            await ProfileSection.LoadSections(new List<ProfileSection> { game }, default);
+
+            Assert.Equal(5, (int)game.JsonProfile["coins"]);
+            Assert.Equal("5", await storage.GetProfileField("game.coins", default));
+        }
     }
 }
