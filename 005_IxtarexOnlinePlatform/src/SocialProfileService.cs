@@ -80,12 +80,16 @@ namespace Ixtarex.OnlinePlatform
         {
             
             var socialProfile = await GetSocialProfile(ct, credential);
-            // A null profile, whether from a failed request or a non-object response, skips
-            // leaving clans but still clears the stored Clan field.
+            // A null profile, whether from a failed request or a non-object response, names no
+            // clan to leave, so it throws like a failed LeaveClan and the Clan field is kept.
             if (socialProfile != null)
             {
                 foreach (var groupId in socialProfile.Groups)
                     await Session.GetService<ClanService>().LeaveClan(groupId, ct);
+            }
+            else
+            {
+                throw new OnlineRequestFailedException($"The social profile of {credential} could not be read, so its clans were not left");
             }
             // The standard profile is always that of Credential.Me, whatever credential was passed
             // in.

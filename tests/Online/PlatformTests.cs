@@ -280,6 +280,23 @@ namespace Ixtarex.Tests.Online
         }
 
         [Fact]
+        public async Task LeavingAllClansKeepsTheStoredClanWhenTheSocialProfileIsNotRead()
+        {
+            using var standIn = new StandIn();
+            var (owner, other, clan) = await ClanOfOwner(standIn);
+            await other.GetService<ClanService>().JoinClan(Ct, clan.Id, typeof(ClanRank), owner);
+            var member = await other.GetService<StorageService>().GetProfile().GetStandardProfile(Ct);
+            member.Clan = clan.Id;
+            await member.Save(StorageApi.Operation.Merge, Ct);
+            lock (standIn.Server)
+                standIn.Server.Route(call => call.Error(500, "social service down"), "accounts");
+
+            await Assert.ThrowsAsync<OnlineRequestFailedException>(() => other.GetService<SocialProfileService>().LeaveAllGroups(Ct, other.Credential));
+            Assert.Equal($"\"{clan.Id}\"", await other.GetService<StorageService>().GetProfileField("clan", Ct));
+            Assert.True((await owner.GetService<ClanService>().GetClan(Ct, clan.Id, false, typeof(ClanRank))).IsInClan(other.Credential));
+        }
+
+        [Fact]
         public async Task ANonMemberIsNotFoundAndCanStillNotifyTheClan()
         {
             using var standIn = new StandIn();
