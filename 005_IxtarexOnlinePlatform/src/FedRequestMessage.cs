@@ -147,7 +147,9 @@ namespace Ixtarex.OnlinePlatform
                 this.RequestUri = new System.Uri(baseUri, path);
                 this.Content = this.Parameters.Content;
 
-                Log.Info($"[{this.Session?.FedId}] Send POST request {this.RequestUri} with parameters {this.Parameters}");
+                // The parameters hold the access token, so they stay out of the log; SendRequest
+                // logged them before the token was added.
+                Log.Info($"[{this.Session?.FedId}] Send POST request {this.RequestUri}");
             }
             else
             {
@@ -159,7 +161,8 @@ namespace Ixtarex.OnlinePlatform
                 // the base address.
                 this.RequestUri = new System.Uri(baseUri, $"{path}{strQuest}{this.Parameters}");
 
-                Log.Info($"[{this.Session?.FedId}] Send {this.Method} request {this.RequestUri}");
+                // The query holds the access token, so only the address is logged.
+                Log.Info($"[{this.Session?.FedId}] Send {this.Method} request {this.RequestUri.GetLeftPart(UriPartial.Path)}");
             }
 
             return this.RequestUri;

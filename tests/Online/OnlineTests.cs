@@ -225,6 +225,29 @@ namespace Ixtarex.Tests.Online
         }
 
         [Fact]
+        public async Task RequestsAreLoggedWithoutTheAccessToken()
+        {
+            using var standIn = new StandIn();
+            var session = await standIn.SignIn("hal");
+            var recorder = new Recorder();
+            Log.Settings.AddLogger(recorder);
+            try
+            {
+                await session.GetService<SocialProfileService>().GetSocialProfile(default, session.Credential);
+                await session.GetService<SocialProfileService>().UpdateStatusLine(default, "away");
+            }
+            finally
+            {
+                Log.Settings.RemoveLogger(recorder);
+            }
+            List<string> tokens;
+            lock (standIn.Server)
+                tokens = standIn.Server.AccountsByToken.Keys.ToList();
+            lock (recorder.Entries)
+                Assert.DoesNotContain(recorder.Entries, e => e.Level == LogLevel.Info && tokens.Any(e.Message.Contains));
+        }
+
+        [Fact]
         public void NetworkFailuresAreRetried()
         {
             var federation = new Federation(StandIn.ClientId, "http://127.0.0.1:1/");
