@@ -44,6 +44,32 @@ namespace Ixtarex.Tests.Util
             Assert.Equal(1, most);
         }
 
+        // A caller whose token is cancelled once the slot is granted, before its work starts,
+        // gives the slot back.
+        [Fact]
+        public async Task NonConcurrentTaskCancelledAfterItsSlotIsGrantedReleasesIt()
+        {
+            var task = new NonConcurrentTask();
+            var gate = new TaskCompletionSource<bool>();
+            var first = task.RunTask(() => gate.Task, CancellationToken.None);
+            var cts = new CancellationTokenSource();
+            Task second;
+            using (var context = new Ixtarex.Engine.GameSynchronizationContext())
+            {
+                // The waiting caller resumes on the context, only when it is pumped.
+                using (context.Scope())
+                    second = task.RunTask(() => Task.CompletedTask, cts.Token);
+                gate.SetResult(true);
+                await first;
+                cts.Cancel();
+                var end = DateTime.UtcNow.AddSeconds(10);
+                while (!second.IsCompleted && DateTime.UtcNow < end)
+                    context.ExecuteItems();
+            }
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => second);
+            Assert.True(task.RunTask(() => Task.CompletedTask, CancellationToken.None).Wait(1000));
+        }
+
         [Fact]
         public async Task UniqueTaskCancelsTheRunBefore()
         {

@@ -22,9 +22,9 @@ namespace Ixtarex.Util
             // If cancelled while waiting, this throws without holding a slot, so there is nothing
             // to release.
             await semaphore.WaitAsync(ct);
-            ct.ThrowIfCancellationRequested();
             try
             {
+                ct.ThrowIfCancellationRequested();
                 await func();
             }
             finally
