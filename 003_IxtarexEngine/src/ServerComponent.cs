@@ -442,12 +442,12 @@ namespace Ixtarex.Engine
 
         protected void RemoveConnection( Connection connection )
         {
-            // The connection is closed before its handlers are detached, so the Closed state
-            // change it raises still reaches Connection_StateChanged.
+            // The state handler is detached before the connection is closed, so the Closed state
+            // change it raises does not remove the connection a second time.
+            connection.StateChanged -= this.Connection_StateChanged;
             connection.Close();
 
             connection.DataReceived -= this.Connection_DataReceived;
-            connection.StateChanged -= this.Connection_StateChanged;
 
             connection.UnRegisterControlMessageDelegate(Connection.RequestName.PauseServer, this.PauseServer);
             connection.UnRegisterControlMessageDelegate(Connection.RequestName.ResumeServer, this.ResumeServer);
@@ -598,8 +598,8 @@ namespace Ixtarex.Engine
         {
             var connection = connectionObj as Connection;
 
-            // RemoveConnection closes the connection, which can raise this event again; the
-            // Contains check stops a second removal.
+            // RemoveConnection detaches this handler before it closes the connection; the
+            // Contains check skips a connection that is no longer listed.
             if (newState == Connection.ConnectionState.Closed && this.Connections.Contains(connection!))
             {
                 this.RemoveConnection(connection!);

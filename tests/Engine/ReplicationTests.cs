@@ -323,6 +323,21 @@ namespace Ixtarex.Tests.Engine
             Assert.Empty(On(server, () => server.Server.Connections.ToArray()));
         }
 
+        // A server taken down closes the player's open connection and tells of it once.
+        [Fact]
+        public async Task AServerTakenDownClosesItsConnectionOnce()
+        {
+            await Connect();
+            var closed = 0;
+            On(server, () =>
+            {
+                server.Server.ConnectionClosed += (s, c) => closed++;
+                server.Server.GameObject.RemoveComponent(server.Server);
+                return 0;
+            });
+            Assert.Equal(1, closed);
+        }
+
         // Commands given on an object with synced members (its network id came from the server)
         // are recorded; a new world of the level plays the saved recording and runs them there.
         [Fact]
