@@ -676,6 +676,8 @@ namespace Ixtarex.Engine
 
                 if (!string.IsNullOrEmpty(clanId))
                 {
+                    // Read before the fetch, which already sets the clan when the player is listed in it.
+                    var newClanLoaded = Clan == null;
                     var clanResult = await GetClanServer(ct, Session, clanId, true);
                     ct.ThrowIfCancellationRequested();
 
@@ -692,7 +694,7 @@ namespace Ixtarex.Engine
                         return ClanOperationResult.Failed;
                     }
 
-                    var newClanLoaded = ResetClanServer(clan);
+                    ResetClanServer(clanResult.Clan);
                     result = ClanOperationResult.Success;
                     LastReloadClan = DateTime.UtcNow;
                     if (newClanLoaded)

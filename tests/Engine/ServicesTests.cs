@@ -230,6 +230,8 @@ namespace Ixtarex.Tests.Engine
             ben = UserComponent<ClanComponent>(await Player("ben"));
             Until(() => ben.Clan != null);
             Assert.Equal("we hunt at night", ben.Clan.Description);
+            // The clan hears that the member logged in.
+            Until(() => Call(() => ben.Clan.GetLastAlerts(default)).Result.Any(p => p.ExtraFields?.Type == ClanNotifictionType.LoggedIn && (string)p.ExtraFields.TriggeredBy?.Credential == (string)ben.Session.Credential));
 
             Assert.Equal(ClanOperationResult.Success, await Call(() => ann.KickMember(default, ben.Session.FedId)));
             Assert.Equal(ClanOperationResult.Success, await Call(() => ann.LeaveClan(default, true)));
