@@ -233,18 +233,18 @@ namespace Ixtarex.Engine
         [Remote(RemoteAttribute.Permission.Client, RemoteAttribute.Permission.Server, true)]
         private async Task<ChatOperationResult> RepairConnection(CancellationToken ct)
         {
-            // Checked before routing, against the local copy of the state. The state field has no
-            // sync attribute, so on a client it may not match the server's state.
-            if (chatRoomStateServer != ChatRoomState.DisconnectedIdleRoom)
-            {
-                return ChatOperationResult.Failed;
-            }
-
             RemoteRequestContext request = this.RemoteRequest();
             if (request.ShouldInvoke)
             {
                 // The call will be routed to server here:
                 return (ChatOperationResult)await request.InvokeAsync(ct);
+            }
+
+            // Checked after routing, against the state of the side that runs the call. The state
+            // field has no sync attribute, so on a client it may not match the server's state.
+            if (chatRoomStateServer != ChatRoomState.DisconnectedIdleRoom)
+            {
+                return ChatOperationResult.Failed;
             }
 
             ChatOperationResult result = await this.RepairConnectionServer(ct);

@@ -413,6 +413,16 @@ namespace Ixtarex.Tests.Engine
                 Assert.Equal("Wolves", On(w => owner.Clan?.Name));
                 StartTests.Until(() => On(w => owner.GetComponent<ChatComponent>().ChatRoomState == ChatRoomState.Listening));
                 Assert.Equal(ChatOperationResult.Success, await On(w => device.GetComponent<ChatComponent>().SendMessage(default, "hello wolves")));
+                // A chat whose listening was cancelled is idle on the server, and the device repairs it there.
+                var chat = owner.GetComponent<ChatComponent>();
+                var listening = new CancellationTokenSource();
+                On(w => { chat.StopServer(); chat.StartServer(listening.Token).FireAndForgetTask(); return 0; });
+                StartTests.Until(() => On(w => chat.ChatRoomState == ChatRoomState.Listening));
+                listening.Cancel();
+                StartTests.Until(() => On(w => chat.ChatRoomState == ChatRoomState.DisconnectedIdleRoom));
+                var repair = typeof(ChatComponent).GetMethod("RepairConnection", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                Assert.Equal(ChatOperationResult.Success, await On(w => (Task<ChatOperationResult>)repair.Invoke(device.GetComponent<ChatComponent>(), new object[] { CancellationToken.None })));
+                StartTests.Until(() => On(w => chat.ChatRoomState == ChatRoomState.Listening));
                 var ben = await standIn.SignIn("ben");
                 Profile(ben);
                 var member = Of<ClanComponent>(server, ben.FedId);
