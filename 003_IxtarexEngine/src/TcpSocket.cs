@@ -57,7 +57,7 @@ namespace Ixtarex.Engine
             {
                 try
                 {
-                    Socket?.EndDisconnect(iar);
+                    Socket?.EndDisconnect(c);
                     tcs.TrySetResult(true);
                 }
                 catch(Exception exp)
