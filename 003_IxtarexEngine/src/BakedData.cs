@@ -99,8 +99,12 @@ namespace Ixtarex.Engine
         public AssetStream Read()
         {
             // The header is two 32-bit ints, Version then Hash, and must match the order Write()
-            // emits them; any reader of the returned stream starts 8 bytes in.
-            var stream = AssetStream.OpenRead(filePath, false);
+            // emits them; any reader of the returned stream starts 8 bytes in. A file that Write()
+            // compressed starts with the gzip magic bytes and is opened decompressed.
+            bool compressed;
+            using (var probe = AssetStream.OpenRead(filePath, false))
+                compressed = probe.ReadByte() == 0x1f && probe.ReadByte() == 0x8b;
+            var stream = AssetStream.OpenRead(filePath, compressed);
             // leaveOpen keeps the stream usable after the reader is disposed, since the caller
             // owns and disposes the returned stream.
             using var reader = new BinaryReader(stream, System.Text.Encoding.UTF8, leaveOpen: true);
@@ -132,8 +136,8 @@ namespace Ixtarex.Engine
         /// </summary>
         public AssetStream Write(bool compressed = false)
         {
-            // Write() always emits an uncompressed-style header through the given stream; a
-            // compressed file must be read with matching settings by the caller.
+            // Write() emits the header through the given stream, so a compressed file holds it
+            // compressed too; Read() tells such a file by its gzip magic bytes.
             var stream = AssetStream.OpenWrite(filePath, compressed);
             using var writer = new BinaryWriter(stream, System.Text.Encoding.UTF8, leaveOpen: true);
 

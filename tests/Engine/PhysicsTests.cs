@@ -309,6 +309,22 @@ namespace Ixtarex.Tests.Engine
         }
     
         [Fact]
+        public void BakedFileWrittenCompressedIsReadBackWithItsHeader()
+        {
+            var path = Path.Combine(dir, "Graph.baked");
+            var baked = BakedData.Create(path);
+            baked.Version = 8;
+            baked.Hash = 1234;
+            using (var file = baked.Write(true))
+                file.WriteByte(42);
+
+            var read = BakedData.Create(path);
+            Assert.False(read.IsDirty(8, 1234));
+            using (var file = read.Read())
+                Assert.Equal(42, file.ReadByte());
+        }
+
+        [Fact]
         public void VisibilityGraphBakedFileIsLoadedAtTheNextStart()
         {
             // A wall 1.3 high: a crouching spot behind it is hidden, a standing one seen over it.
