@@ -37,8 +37,8 @@ namespace Ixtarex.Engine
 
             Quaternion rotation = Quaternion.FromYawPitch(yaw, pitch);
 
-            // A world-space direction is written as the local rotation, with no roll.
-            GameObject.LocalRotation = rotation;
+            // Built from a world-space direction, so it is set as the world rotation, with no roll.
+            GameObject.WorldRotation = rotation;
         }
     }
 }

@@ -173,6 +173,13 @@ namespace Ixtarex.Tests.Engine
                     Assert.True(toward.X * toward.X + toward.Y * toward.Y + toward.Z * toward.Z < 1e-6f, barrel.WorldPosition.ToString());
                     Assert.Equal(new Vector3(3, 4, 0), world.Root.GetChildByName("Target").WorldPosition);
                     Assert.NotNull(world.Synchronization);
+                    // Under a turned parent the barrel still points at the target.
+                    var mount = world.Root.AddGameObject(name: "Mount");
+                    mount.LocalRotation = Quaternion.FromAngleAxis(Angle.FromDegrees(90), Vector3.Up);
+                    turret.Parent = mount;
+                    controller.Update();
+                    var aim = turret.WorldPosition + (controller.Target.WorldPosition - turret.WorldPosition).GetNormalized();
+                    Assert.True(Vector3.Distance(aim, barrel.WorldPosition) < 1e-3f, barrel.WorldPosition.ToString());
                     return 0;
                 });
             }
