@@ -321,8 +321,6 @@ namespace Ixtarex.Engine
                     this.Stop(false);
                     if (this.Loop)
                     {
-                        // Replay is null after a clip Play ran with Loop off. If Loop is enabled
-                        // later, this call throws.
                         this.Replay();
                     }
                 }
@@ -349,7 +347,7 @@ namespace Ixtarex.Engine
                 this.timeEnd = clip.TimeEnd;
                 // The clip replay calls Play again, so isPlaying, the time range and the start
                 // event are all restored.
-                this.Replay = this.Loop ? (Action) (() => { this.Play(clipName); }) : null;
+                this.Replay = () => { this.Play(clipName); };
             }
             this.BeginPlay();
             EventHandler cinematicStart = this.CinematicStart;

@@ -219,6 +219,15 @@ namespace Ixtarex.Tests.Engine
                 });
                 Frames(app, 3);
                 Assert.Equal(1, stops);
+                // Played with Loop off, then looped before its end: the clip plays again.
+                OnAppThread(app, w =>
+                {
+                    var cinematic = w.Root.GetChildByName("Stage").GetComponent<SubCinematicComponent>();
+                    cinematic.Play("intro");
+                    cinematic.Loop = true;
+                    return 0;
+                });
+                Until(() => OnAppThread(app, w => stops >= 3));
             });
         }
 
