@@ -100,7 +100,7 @@ namespace Ixtarex.Engine
 			}
 
 			int textureCount = textures.Count;
-			if (textureCount == 0)
+			if (textureCount == 0 || Length == Time.Zero)
 			{
 				currentFrameIndex = 0;
 				nextFrameIndex = 0;

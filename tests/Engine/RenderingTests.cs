@@ -293,6 +293,15 @@ namespace Ixtarex.Tests.Engine
                 var quad = world.Root.GetChildByName("Loop");
                 var factor = quad.GetComponent<MeshComponent>().Materials.Single().GetParameter("factor").GetVector4().X;
                 Assert.True(factor > 0 && factor < 1, factor.ToString());
+                // With no length (the default) the loop holds its first frame.
+                quad.GetComponent<TextureLoopComponent>().Length = Time.Zero;
+                return 0;
+            });
+            program.Frames(3);
+            program.Run(world =>
+            {
+                var quad = world.Root.GetChildByName("Loop");
+                Assert.Equal(0f, quad.GetComponent<MeshComponent>().Materials.Single().GetParameter("factor").GetVector4().X);
                 quad.Destroy();
                 return 0;
             });
