@@ -177,7 +177,9 @@ namespace Ixtarex.Engine
             // All events whose start equals the earliest pending start are reported together, and
             // then the next earliest is searched for. Example: with two events starting at 10:00
             // and one at 11:00, one call reports two events at 10:00 and the next call reports the
-            // 11:00 event.
+            // 11:00 event. The pending end is read before the start refresh, which keeps only future
+            // ends, so an event that ends as another starts is still reported finished.
+            var endingEventTime = nextEndingEventTime;
             if (nextStartingEventTime <= DateTime.UtcNow)
             {
                 // The Where is lazy; handlers see the list as it is when they enumerate it, not a
@@ -186,11 +188,11 @@ namespace Ixtarex.Engine
                 RefreshNextEventTimers();
             }
 
-            if (nextEndingEventTime <= DateTime.UtcNow)
+            if (endingEventTime <= DateTime.UtcNow)
             {
-                // Equality with nextEndingEventTime matches only events whose EndDate is exactly
-                // the earliest pending end.
-                OnEventsFinished?.Invoke(this, eventsList.Where(x => x.EndDate == nextEndingEventTime));
+                // Equality with endingEventTime matches only events whose EndDate is exactly the
+                // earliest pending end.
+                OnEventsFinished?.Invoke(this, eventsList.Where(x => x.EndDate == endingEventTime));
                 RefreshNextEventTimers();
             }
         }

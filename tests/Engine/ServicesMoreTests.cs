@@ -49,11 +49,11 @@ namespace Ixtarex.Tests.Engine
         }
 
         // The CRM names the player's events; the social service describes them; each starts and
-        // finishes at its time (UTC, as the service gives it).
+        // finishes at its time (UTC, as the service gives it), also when one ends as the next starts.
         [Fact]
         public async Task E20_TimedEventsAreBuiltFromTheCrmAndTheSocialServiceAndStartAndFinishAtTheirTimes()
         {
-            standIn.Server.Configs.Configuration = JObject.Parse("{ 'groupware': { 'events': { 'participation': [ { 'id': 'xp' } ] } } }");
+            standIn.Server.Configs.Configuration = JObject.Parse("{ 'groupware': { 'events': { 'participation': [ { 'id': 'xp' }, { 'id': 'gold' } ] } } }");
             var start = DateTime.UtcNow.AddSeconds(2);
             standIn.Server.Social.Events["xp"] = new JObject
             {
@@ -63,16 +63,24 @@ namespace Ixtarex.Tests.Engine
                 ["_template"] = "{ 'event_tuning': { 'event_type': { 'type': 'text', 'value': { 'text_plain': '" + typeof(TimedEvent).FullName + "' } }, " +
                     "'title': { 'type': 'text', 'value': { 'en': 'Double XP weekend' } } } }",
             };
+            standIn.Server.Social.Events["gold"] = new JObject
+            {
+                ["name"] = "Double gold",
+                ["start_date"] = start.AddSeconds(1).ToString("o"),
+                ["end_date"] = start.AddSeconds(2).ToString("o"),
+                ["_template"] = "{ 'event_tuning': { 'event_type': { 'type': 'text', 'value': { 'text_plain': '" + typeof(TimedEvent).FullName + "' } }, " +
+                    "'title': { 'type': 'text', 'value': { 'en': 'Double gold' } } } }",
+            };
             Server(CrmScene(Scene<CRMComponent>() + ", " + Scene<TimeLimitedEventsComponent>()), play: true);
             var events = UserComponent<TimeLimitedEventsComponent>(await Player("ann", typeof(GameProfile)));
             var seen = new ConcurrentQueue<string>();
             events.OnEventsStarted += (_, e) => seen.Enqueue("started " + string.Join(",", e.Select(x => x.Id)));
             events.OnEventsFinished += (_, e) => seen.Enqueue("finished " + string.Join(",", e.Select(x => x.Id)));
 
-            Until(() => !events.IsLoadingEvents && events.GetEvents<TimedEvent>().Any());
-            Assert.Equal("Double XP weekend", events.GetEvents<TimedEvent>().Single().Title);
-            Until(() => seen.Count == 2);
-            Assert.Equal(new[] { "started xp", "finished xp" }, seen);
+            Until(() => !events.IsLoadingEvents && events.GetEvents<TimedEvent>().Count() == 2);
+            Assert.Equal("Double XP weekend", events.GetEventById<TimedEvent>("xp").Title);
+            Until(() => seen.Count == 4);
+            Assert.Equal(new[] { "started xp", "started gold", "finished xp", "finished gold" }, seen);
         }
 
         // The server's events leave in packages at the tracking component's pace, over HTTPS; a
