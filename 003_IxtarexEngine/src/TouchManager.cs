@@ -222,8 +222,9 @@ namespace Ixtarex.Engine
 					TouchEventArgs touchOver;
 					if (controller.topMost != null)
 					{
-						Matrix matrix = topMost.GetAbsoluteMatrix();
-						Vector2 prevStagePos = matrix * new Vector2(controller.topMost.X, controller.topMost.Y);
+						// The object left gets the touch point in its own space, as the new one gets it.
+						Matrix matrix = controller.topMost.GetAbsoluteMatrix();
+						Vector2 prevStagePos = stagePos;
 						Vector2 prevLocalPos = matrix.Inverse() * prevStagePos;
 
 						touchOut = new TouchEventArgs(TouchEventArgs.TouchType.OUT,

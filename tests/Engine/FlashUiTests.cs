@@ -178,6 +178,16 @@ namespace Ixtarex.Tests.Engine
                 Until(() => OnAppThread(app, w => root.Seen.Count > 1));
                 Assert.Equal(new[] { "added", "tap at 100,50", "tap bubbled to root" }, OnAppThread(app, w => root.Seen.ToArray()));
 
+                // A finger that slides off the button to stage (400, 150): the button's OUT holds
+                // that point, on the stage and in the button's own space.
+                var outs = new List<string>();
+                OnAppThread(app, w => { root.Button.TouchOut += (s, e) => outs.Add(e.LocalPos.X + "," + e.LocalPos.Y + " on stage " + e.StagePos.X + "," + e.StagePos.Y); return 0; });
+                touch.AddEvent(new TouchGamepad.TouchEvent { touchId = 2, position = new Vector2(200f / 1280, 150f / 720), eventType = 0 });
+                touch.AddEvent(new TouchGamepad.TouchEvent { touchId = 2, position = new Vector2(400f / 1280, 150f / 720), eventType = 1 });
+                touch.AddEvent(new TouchGamepad.TouchEvent { touchId = 2, position = new Vector2(400f / 1280, 150f / 720), eventType = 2 });
+                Until(() => OnAppThread(app, w => outs.Count > 0));
+                Assert.Equal(new[] { "300,50 on stage 400,150" }, OnAppThread(app, w => outs.ToArray()));
+
                 // Bounds follow the matrices: the root's own bounds hold its child where it sits.
                 var bounds = OnAppThread(app, w =>
                 {
