@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Ixtarex.Collections;
@@ -34,6 +35,11 @@ namespace Ixtarex.Tests.Util
             set.Remove(3);
             Assert.Equal(new[] { 0, 1, 4, 5 }, set.ToArray());
             Assert.Equal(new[] { 5, 4, 1, 0 }, set.Reverse().ToArray());
+
+            var names = new OrderedSet<string>(StringComparer.OrdinalIgnoreCase);
+            names.Add("a");
+            names.Add("A");
+            Assert.Equal(new[] { "a" }, names.ToArray());
         }
 
         [Fact]

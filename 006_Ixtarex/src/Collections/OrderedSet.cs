@@ -86,7 +86,7 @@ public class OrderedSet<T> : IEnumerable<T>
     /// <param name="item">The new element to add.</param>
     public void Add(T item)
     {
-        if (componentNodes.ContainsKey(item))
+        if (componentNodes.ContainsKey(item) || components.Contains(item))
             return;
 
         // Tracking must be on before SortedSet.Add so the comparisons it makes record the nearest
