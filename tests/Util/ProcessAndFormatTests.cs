@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Ixtarex.Util;
 using Xunit;
 
@@ -21,6 +22,12 @@ namespace Ixtarex.Tests.Util
             var watch = Stopwatch.StartNew();
             Assert.True(sleep.Run(false, false, false));
             sleep.Kill();
+            Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
+
+            // Cancelling a blocking run also ends the program's children, which hold its output open.
+            var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(300));
+            watch.Restart();
+            Assert.False(new RunProcess("sh", "-c \"sleep 20 & wait\"").Run(false, false, true, cancel.Token));
             Assert.True(watch.Elapsed < TimeSpan.FromSeconds(10));
         }
 

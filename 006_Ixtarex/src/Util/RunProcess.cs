@@ -172,8 +172,7 @@ namespace Ixtarex.Util
                 return;
             }
 
-            // Only the given id is pushed and nothing else is ever added, so this kills that one
-            // process and none of its children.
+            // Only the given id is pushed; killing it kills its whole process tree.
             Stack<int> ToKill = new Stack<int>();
 
             // Push the parent first, it will be pop later
@@ -187,7 +186,7 @@ namespace Ixtarex.Util
                     Process currentProcess = Process.GetProcessById(id);
                     // ArgumentException is caught because GetProcessById throws it when the
                     // process has already exited.
-                    currentProcess.Kill();
+                    currentProcess.Kill(true);
                 }
                 catch (ArgumentException)
                 {
