@@ -495,7 +495,7 @@ namespace Ixtarex.Engine
 			{
 				// The object is built on the world's task runner without a parent or transform,
 				// and both are applied afterwards on this side.
-				GameObject createdObject = await world.RunTask(() => Create(world, template, name: name, options: options));
+				GameObject createdObject = await world.RunTask(() => Create(world, template, name: name, options: options | CreateOptions.SuspendCreate));
 
 				// If the level or the caller cancels, or the intended parent was destroyed in the
 				// meantime, the new object is destroyed so it is not left behind. The linked token

@@ -57,6 +57,17 @@ namespace Ixtarex.Tests.Engine
         }
     }
 
+    // Where its object stands when the object is created.
+    public class CreatedAt : Component
+    {
+        public Vector3 Seen;
+
+        protected override void OnCreate()
+        {
+            Seen = GameObject.WorldPosition;
+        }
+    }
+
     // The legacy profiles as a platform that has them picks them (the Android host applies none).
     public class Generation6Profile : LegacyPerformanceProfileComponent
     {
@@ -223,12 +234,15 @@ namespace Ixtarex.Tests.Engine
                 TemplateManager.Default.ReleaseTemplate(loaded);
             }
 
-            // Read on the loading threads, built back on the running world's thread.
-            var made = engine.Run(w => w.Root.AddGameObjectFromFileAsync(derived, "Later", new Vector3(0, 0, 1)));
+            // Read on the loading threads, built back on the running world's thread, created
+            // where it is put.
+            var marked = engine.Write("Marked.tx", "{ '$base': '" + derived.Replace("\\", "/") + "', 'CreatedAt': { '$type': 'Ixtarex.Tests.Engine.CreatedAt' } }");
+            var made = engine.Run(w => w.Root.AddGameObjectFromFileAsync(marked, "Later", new Vector3(0, 0, 1)));
             Assert.True(made.Wait(TimeSpan.FromSeconds(20)));
             engine.Run(w =>
             {
                 Assert.Equal(new Vector3(0, 3, 1), w.Root.FindObject("Later/Lid").WorldPosition);
+                Assert.Equal(new Vector3(0, 0, 1), made.Result.GetComponent<CreatedAt>().Seen);
                 made.Result.Destroy();
             });
         }
