@@ -222,9 +222,8 @@ namespace Ixtarex.Engine
                 {
                     // Get event ids
                     var events = crm.TimeLimitedEvents;
-                    // The Participation list itself is extended in place by the adds below; it is
-                    // not a copy.
-                    var eventIds = events?.Participation ?? new List<string>();
+                    // A copy of the Participation list, so the adds below leave the CRM data as it is.
+                    var eventIds = events?.Participation?.ToList() ?? new List<string>();
 
                     if(events != null)
                     {
@@ -396,9 +395,7 @@ namespace Ixtarex.Engine
 
             lock (eventsList_access)
             {
-                // Cast<T> without filtering throws InvalidCastException if the list holds an event
-                // that is not a T.
-                foreach (var tle in eventsList.Cast<T>())
+                foreach (var tle in eventsList.OfType<T>())
                 {
                     action(tle);
                 }

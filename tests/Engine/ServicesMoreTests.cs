@@ -25,6 +25,11 @@ namespace Ixtarex.Tests.Engine
         protected override void RemoveLabel() => Shown.Enqueue((default, "remove " + label));
     }
 
+    // A timed event of a kind of its own.
+    public class GoldEvent : TimedEvent
+    {
+    }
+
     // CRM fallback, timed events and tracking on a server world of the started program.
     public partial class ServicesTests
     {
@@ -48,12 +53,13 @@ namespace Ixtarex.Tests.Engine
             Assert.Empty(crm.CrmConfig.PointCutActions);
         }
 
-        // The CRM names the player's events; the social service describes them; each starts and
-        // finishes at its time (UTC, as the service gives it), also when one ends as the next starts.
+        // The CRM names the player's events (one to take part in, one advertised); the social
+        // service describes them; each starts and finishes at its time (UTC, as the service gives
+        // it), also when one ends as the next starts.
         [Fact]
         public async Task E20_TimedEventsAreBuiltFromTheCrmAndTheSocialServiceAndStartAndFinishAtTheirTimes()
         {
-            standIn.Server.Configs.Configuration = JObject.Parse("{ 'groupware': { 'events': { 'participation': [ { 'id': 'xp' }, { 'id': 'gold' } ] } } }");
+            standIn.Server.Configs.Configuration = JObject.Parse("{ 'groupware': { 'events': { 'participation': [ { 'id': 'xp' } ], 'advertisement': [ { 'id': 'gold' } ] } } }");
             var start = DateTime.UtcNow.AddSeconds(2);
             standIn.Server.Social.Events["xp"] = new JObject
             {
@@ -68,17 +74,22 @@ namespace Ixtarex.Tests.Engine
                 ["name"] = "Double gold",
                 ["start_date"] = start.AddSeconds(1).ToString("o"),
                 ["end_date"] = start.AddSeconds(2).ToString("o"),
-                ["_template"] = "{ 'event_tuning': { 'event_type': { 'type': 'text', 'value': { 'text_plain': '" + typeof(TimedEvent).FullName + "' } }, " +
+                ["_template"] = "{ 'event_tuning': { 'event_type': { 'type': 'text', 'value': { 'text_plain': '" + typeof(GoldEvent).FullName + "' } }, " +
                     "'title': { 'type': 'text', 'value': { 'en': 'Double gold' } } } }",
             };
             Server(CrmScene(Scene<CRMComponent>() + ", " + Scene<TimeLimitedEventsComponent>()), play: true);
-            var events = UserComponent<TimeLimitedEventsComponent>(await Player("ann", typeof(GameProfile)));
+            var ann = await Player("ann", typeof(GameProfile));
+            var events = UserComponent<TimeLimitedEventsComponent>(ann);
             var seen = new ConcurrentQueue<string>();
             events.OnEventsStarted += (_, e) => seen.Enqueue("started " + string.Join(",", e.Select(x => x.Id)));
             events.OnEventsFinished += (_, e) => seen.Enqueue("finished " + string.Join(",", e.Select(x => x.Id)));
 
             Until(() => !events.IsLoadingEvents && events.GetEvents<TimedEvent>().Count() == 2);
             Assert.Equal("Double XP weekend", events.GetEventById<TimedEvent>("xp").Title);
+            var gold = new ConcurrentQueue<string>();
+            events.ForEach<GoldEvent>(e => gold.Enqueue(e.Id));
+            Assert.Equal(new[] { "gold" }, gold);
+            Assert.Equal(new[] { "xp" }, UserComponent<CRMComponent>(ann).CrmConfig.TimeLimitedEvents.Participation);
             Until(() => seen.Count == 4);
             Assert.Equal(new[] { "started xp", "started gold", "finished xp", "finished gold" }, seen);
         }
