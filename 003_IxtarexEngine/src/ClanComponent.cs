@@ -1018,7 +1018,8 @@ namespace Ixtarex.Engine
             {
                 var clan = await session.GetService<ClanService>().GetClan(ct, clanId, isMyClan, ClanRankType);
 
-                var status = await CheckIfIAmStillInClan(ct, clan);
+                // A clan that is not found tells of a kick only when it is the player's own clan.
+                var status = clan == null && clanId != Clan?.Id ? ClanOperationResult.Success : await CheckIfIAmStillInClan(ct, clan);
 
                 if (status == ClanOperationResult.KickedFromTheClan)
                 {

@@ -135,9 +135,10 @@ namespace Ixtarex.OnlinePlatform
                 catch (OnlineRequestFailedException e)
                 {
                     Log.Error($"ClanService.GetClan(clanId:{clanId})", nameof(ClanService), null, e);
-                    // Only a 404 clears the profile field; other request failures are logged and
-                    // leave it, returning whatever clan was built so far (usually null).
-                    if (e.Response?.StatusCode == HttpStatusCode.NotFound)
+                    // Only a 404 for the player's own clan clears the profile field; other request
+                    // failures are logged and leave it, returning whatever clan was built so far
+                    // (usually null).
+                    if (e.Response?.StatusCode == HttpStatusCode.NotFound && isMyClan)
                     {
                         deleteClanField = true;
                     }

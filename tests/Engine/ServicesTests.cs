@@ -215,6 +215,10 @@ namespace Ixtarex.Tests.Engine
 
             Assert.Equal(ClanOperationResult.Success, await Call(() => ann.CreateClan(default, "Wolves", description: "we hunt", membership: ClanMembership.Open)));
             Assert.Equal("Wolves", ann.Clan.Name);
+            // Looking up a clan that does not exist leaves the player's own clan and profile as they are.
+            await Call(() => ann.GetClan(default, "no-such-clan"));
+            Assert.NotNull(ann.Clan);
+            Assert.Equal($"\"{ann.Clan.Id}\"", await Call(() => ann.Session.GetService<StorageService>().GetProfileField("clan", default)));
 
             var found = await Call(() => ben.SearchClans(default, "Clan", "Wolves"));
             Assert.Equal(ann.Clan.Id, Assert.Single(found).Id);
