@@ -213,7 +213,7 @@ namespace Ixtarex.Tests.Engine
             var ann = UserComponent<ClanComponent>(await Player("ann"));
             var ben = UserComponent<ClanComponent>(await Player("ben"));
 
-            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.CreateClan(default, "Wolves", description: "we hunt", membership: ClanMembership.Open)));
+            Assert.Equal(ClanOperationResult.Success, await Call(() => ann.CreateClan(default, "Wolves", description: "we hunt", clanMaxSize: 30, membership: ClanMembership.Open)));
             Assert.Equal("Wolves", ann.Clan.Name);
             // Looking up a clan that does not exist leaves the player's own clan and profile as they are.
             await Call(() => ann.GetClan(default, "no-such-clan"));
@@ -228,6 +228,7 @@ namespace Ixtarex.Tests.Engine
 
             // The owner keeps the clan's name while changing the rest; a member's reload brings it.
             Assert.Equal(ClanOperationResult.Success, await Call(() => ann.UpdateClan(default, "Wolves", "we hunt at night")));
+            Assert.Equal(30, ann.Clan.MemberLimit);
             // The member signs in again: their profile's clan is loaded.
             OnServer(w => { ben.GameObject.Destroy(); return 0; });
             Until(() => OnServer(w => Find<ClanComponent>(w.Root).Count()) == 1);
