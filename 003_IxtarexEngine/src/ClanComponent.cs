@@ -383,7 +383,7 @@ namespace Ixtarex.Engine
         CancellationToken ct,
         string name = null,
         string description = null,
-        int clanMaxSize = 15,
+        int clanMaxSize = -1,
         ClanMembership membership = null,
         string avatarUrl = null,
         int? matchmakingScore = null,
@@ -400,7 +400,7 @@ namespace Ixtarex.Engine
             CancellationToken ct,
             string name = null,
             string description = null,
-            int clanMaxSize = 15,
+            int clanMaxSize = -1,
             ClanMembership membership = null,
             string avatarUrl = null,
             int? matchmakingScore = null,
@@ -800,7 +800,7 @@ namespace Ixtarex.Engine
             int clanMaxSize = -1,
             ClanMembership membership = null,
             string avatarUrl = null,
-            int? score = 0,
+            int? score = null,
             int? matchmakingScore = null,
             int? recommendationScore = null,
             string recommendationFilter = null,
@@ -1018,7 +1018,8 @@ namespace Ixtarex.Engine
             {
                 var clan = await session.GetService<ClanService>().GetClan(ct, clanId, isMyClan, ClanRankType);
 
-                var status = await CheckIfIAmStillInClan(ct, clan);
+                // A clan that is not found tells of a kick only when it is the player's own clan.
+                var status = clan == null && clanId != Clan?.Id ? ClanOperationResult.Success : await CheckIfIAmStillInClan(ct, clan);
 
                 if (status == ClanOperationResult.KickedFromTheClan)
                 {
