@@ -299,9 +299,9 @@ namespace Ixtarex.OnlinePlatform
                 // The timeout is counted from each call, not from when the shared load began.
                 cancellationToken.CancelAfter(new AsyncTimeout(DefaultTimeoutMS));
 
-                // Every caller shares one in-flight load; the timeout and ct only end this
-                // caller's wait.
-                var config = await loadConfig.RunTask(() => LoadConfig(cancellationToken.Token)).WithCancellation(true, cancellationToken.Token);
+                // Every caller shares one in-flight load, run on the instance-wide token; the
+                // timeout and ct only end this caller's wait.
+                var config = await loadConfig.RunTask(() => LoadConfig(cancellationTokenSource.Token)).WithCancellation(true, cancellationToken.Token);
 
                 return config;
             }
