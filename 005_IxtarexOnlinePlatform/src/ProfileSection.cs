@@ -337,6 +337,8 @@ namespace Ixtarex.OnlinePlatform
 					else
 					{
 						await section.CreateProfile(ct);
+						section.SavedProfileString = section.ProfileString;
+						section.IsLoaded = true;
 					}
 				})).ToList());
 			}
