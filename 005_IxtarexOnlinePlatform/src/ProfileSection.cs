@@ -353,14 +353,16 @@ namespace Ixtarex.OnlinePlatform
 			var credential = ExtractCredential(sections);
 			var scope = ExtractScopes(sections);
 
-			// This query is lazy and is enumerated again after the response, so a section edited
-			// during the request is counted as saved by its current string, not the one sent.
+			// The sections and the strings sent are taken once, so a section edited during the
+			// request is counted as saved by the string sent and keeps its later edits unsaved.
 			var sectionsToSave = sections
-				.Where(section => section.IsModified);
+				.Where(section => section.IsModified)
+				.Select(section => (section, sent: section.ProfileString))
+				.ToList();
 
 			// New data object to send
 			var data = new JObject();
-			foreach (var section in sectionsToSave)
+			foreach (var (section, _) in sectionsToSave)
 			{
 				var node = data;
 				var selector = section.Selector;
@@ -404,9 +406,9 @@ namespace Ixtarex.OnlinePlatform
 					response.EnsureSuccessStatusCode();
 
 					// Update saved objects
-					foreach (var section in sectionsToSave)
+					foreach (var (section, sent) in sectionsToSave)
 					{
-						section.SavedProfileString = section.ProfileString;
+						section.SavedProfileString = sent;
 					}
 				}
 				catch (OperationCanceledException)
