@@ -257,6 +257,25 @@ namespace Ixtarex.Tests.Online
         }
 
         [Fact]
+        public async Task AConfigurationLoadOutlivesTheFirstCallerGivingUp()
+        {
+            using var standIn = new StandIn();
+            var arrived = new TaskCompletionSource();
+            using var held = new ManualResetEventSlim();
+            standIn.Server.Answered += call => { if (call.Path[^1] == "urls" && arrived.TrySetResult()) held.Wait(); };
+            var federation = standIn.NewFederation();
+            using var givingUp = new CancellationTokenSource();
+
+            var first = federation.GetConfig(givingUp.Token);
+            await arrived.Task;
+            var second = federation.GetConfig(default);
+            givingUp.Cancel();
+            await Assert.ThrowsAnyAsync<Exception>(() => first);
+            held.Set();
+            Assert.NotNull(await second);
+        }
+
+        [Fact]
         public async Task SaveSectionsWritesOnlyWritableFields()
         {
             using var standIn = new StandIn();
@@ -284,6 +303,31 @@ namespace Ixtarex.Tests.Online
 
             Assert.Equal(5, (int)game.JsonProfile["coins"]);
             Assert.Equal("5", await storage.GetProfileField("game.coins", default));
+
+            game.JsonProfile["coins"] = 6;
+            await storage.GetProfile().GetProfileSection<GameSection>("game", default);
+            Assert.Equal(6, (int)game.JsonProfile["coins"]);
+        }
+
+        [Fact]
+        public async Task SaveSectionsKeepsAnEditMadeWhileItsRequestIsOnTheWay()
+        {
+            using var standIn = new StandIn();
+            var storage = (await standIn.SignIn("ida")).GetService<StorageService>();
+            var game = await storage.GetProfile().GetProfileSection<GameSection>("game", default);
+            var arrived = new TaskCompletionSource();
+            using var held = new ManualResetEventSlim();
+            standIn.Server.Answered += call => { if (call.Method == "POST" && arrived.TrySetResult()) held.Wait(); };
+
+            game.JsonProfile["coins"] = 1;
+            var saving = ProfileSection.SaveSections(new List<ProfileSection> { game }, default);
+            await arrived.Task;
+            game.JsonProfile["coins"] = 2;
+            held.Set();
+            await saving;
+
+            await ProfileSection.SaveSections(new List<ProfileSection> { game }, default);
+            Assert.Equal("2", await storage.GetProfileField("game.coins", default));
         }
     }
 }
