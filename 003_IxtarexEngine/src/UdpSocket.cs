@@ -69,6 +69,8 @@ namespace Ixtarex.Engine
 
         public async System.Threading.Tasks.Task CloseAsync(System.Threading.CancellationToken ct)
         {
+            // Close clears Socket, so the shared socket is kept here for the check below.
+            var socket = Socket;
             if(EnetPeerId != InvalidPeerId)
             {
                 var tcs = new System.Threading.Tasks.TaskCompletionSource<bool>();
@@ -80,24 +82,32 @@ namespace Ixtarex.Engine
                 }
                 ct.ThrowIfCancellationRequested();
                 // The shared socket is closed only once no peers remain on it.
-                if ( Socket != null && Socket.ConnectedPeers == 0 )
+                if ( socket != null && socket.ConnectedPeers == 0 )
                 {
-                    await Socket.CloseAsync(ct);
+                    await socket.CloseAsync(ct);
                 }
+            }
+            else
+            {
+                Close();
             }
         }
 
         public void Close()
         {
             // Events are detached before Disconnect so this instance does not react to its own
-            // disconnection; Close is a no-op once the peer id is invalid or the socket is gone.
-            if(EnetPeerId != InvalidPeerId && Socket != null)
+            // disconnection; an instance not yet identified only lets go of the socket, and Close
+            // is a no-op once the socket is gone.
+            if(Socket != null)
             {
                 Socket.PacketReceived -= PacketReceived;
                 Socket.Disconnected -= Socket_Disconnected;
-                Socket.Disconnect(EnetPeerId);
                 Socket.SocketDisposing -= Socket_SocketDisposing;
-                OnDisconnected();
+                if(EnetPeerId != InvalidPeerId)
+                {
+                    Socket.Disconnect(EnetPeerId);
+                    OnDisconnected();
+                }
                 Socket = null;
             }
         }

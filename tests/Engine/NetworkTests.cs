@@ -210,8 +210,33 @@ namespace Ixtarex.Tests.Engine
             Assert.Contains("host up", received);
             Assert.Contains("client down", received);
 
-            Assert.True(clientEnd.CloseAsync(CancellationToken.None).Wait(1000));
-            Until(() => ended, hostSocket, clientSocket);
+            var closed = clientEnd.CloseAsync(CancellationToken.None);
+            Until(() => ended && closed.IsCompleted, hostSocket, clientSocket);
+            hostSocket.Dispose();
+            clientSocket.Dispose();
+        }
+
+        // A channel closed before its client identifies it claims no peer later; closing the last
+        // channel that has a peer closes the shared socket too.
+        [Fact]
+        public void AClosedChannelLetsGoOfItsSocket()
+        {
+            var hostSocket = new EnetSocket();
+            var clientSocket = new EnetSocket();
+            Assert.True(hostSocket.StartServer(20, 0, 0));
+            var connect = clientSocket.StartClientAsync("127.0.0.1", hostSocket.Port, 2, CancellationToken.None);
+            Until(() => connect.IsCompleted, hostSocket, clientSocket);
+
+            var id = Guid.NewGuid();
+            var early = new UdpSocket(hostSocket, TransportProtocol.Reliable, 1, UdpSocket.InvalidPeerId, id);
+            early.Close();
+            var hostEnd = new UdpSocket(hostSocket, TransportProtocol.Reliable, 1, UdpSocket.InvalidPeerId, id);
+            Assert.True(new UdpSocket(clientSocket, TransportProtocol.Reliable, 1, (int)EnetSocket.PeerId.Server, id).SendIdentificationMessage());
+            Until(() => hostEnd.IsConnected, hostSocket, clientSocket);
+            Assert.Equal(UdpSocket.InvalidPeerId, early.EnetPeerId);
+
+            Assert.True(hostEnd.CloseAsync(CancellationToken.None).Wait(1000));
+            Assert.Equal(0, hostSocket.Port);
             hostSocket.Dispose();
             clientSocket.Dispose();
         }
