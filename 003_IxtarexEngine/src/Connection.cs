@@ -1205,6 +1205,13 @@ namespace Ixtarex.Engine
                 channel.DataReceived -= channel_DataReceived;
                 channel.Disconnected -= Channel_Disconnected;
                 Channels.Remove( channel );
+                // Its socket goes with it, unless another UDP channel of this connection still
+                // uses the ENet peer that closing a UDP socket disconnects.
+                if( !Channels.Exists( x => x.Socket is UdpSocket ) )
+                {
+                    Sockets.Remove( channel.Socket );
+                    channel.Socket?.Close();
+                }
             }
         }
 

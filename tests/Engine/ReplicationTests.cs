@@ -420,6 +420,20 @@ namespace Ixtarex.Tests.Engine
             Assert.True(On(client, () => Udp(game).IsConnected));
         }
 
+        // An unreliable channel opened on a player's connection and closed again takes its UDP
+        // socket with it.
+        [Fact]
+        public async Task AChannelClosedAgainClosesItsSocket()
+        {
+            await Connect();
+            var link = On(client, () => client.Client.Links[0]);
+            await On(client, () => link.ToggleUnreliableChannel(true, CancellationToken.None));
+            var udp = On(client, () => (UdpSocket)link.Connection.GetChannel(TransportProtocol.Unreliable, false).Socket);
+            Assert.True(On(client, () => udp.IsConnected));
+            await On(client, () => link.ToggleUnreliableChannel(false, CancellationToken.None));
+            Assert.False(On(client, () => udp.IsConnected));
+        }
+
         // The engine's links make a room in the lobby (found through the federation), change and
         // launch it; another link (the same player's) joins it and leaves; the owner deletes it.
         [Fact]
