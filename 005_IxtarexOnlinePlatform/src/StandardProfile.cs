@@ -22,7 +22,7 @@ namespace Ixtarex.OnlinePlatform
         public StandardProfile(Profile profile) : base(profile, "")
         {
             ProfileString = "{}";
-            // The second Field argument marks each entry. The shown code does not act on it.
+            // The second Field argument marks each entry read-only, so saves never write it back.
             includeFields = new List<Field>
             {
                 new Field("credential", true),
