@@ -180,10 +180,7 @@ namespace Ixtarex.Tests.Engine
             }
         }
 
-        // The client identifies its channel to the server's socket by id; packets then flow both
-        // ways on it, and closing the client's end disconnects the server's channel.
-        [Fact]
-        public void ChannelCarriesDataBothWaysAndReportsItsEnd()
+        static (EnetSocket host, EnetSocket client) ConnectedSockets()
         {
             var hostSocket = new EnetSocket();
             var clientSocket = new EnetSocket();
@@ -191,6 +188,15 @@ namespace Ixtarex.Tests.Engine
             var connect = clientSocket.StartClientAsync("127.0.0.1", hostSocket.Port, 2, CancellationToken.None);
             Until(() => connect.IsCompleted, hostSocket, clientSocket);
             Assert.True(connect.Result);
+            return (hostSocket, clientSocket);
+        }
+
+        // The client identifies its channel to the server's socket by id; packets then flow both
+        // ways on it, and closing the client's end disconnects the server's channel.
+        [Fact]
+        public void ChannelCarriesDataBothWaysAndReportsItsEnd()
+        {
+            var (hostSocket, clientSocket) = ConnectedSockets();
 
             var id = Guid.NewGuid();
             var hostEnd = new UdpSocket(hostSocket, TransportProtocol.Reliable, 1, UdpSocket.InvalidPeerId, id);
@@ -221,11 +227,7 @@ namespace Ixtarex.Tests.Engine
         [Fact]
         public void AClosedChannelLetsGoOfItsSocket()
         {
-            var hostSocket = new EnetSocket();
-            var clientSocket = new EnetSocket();
-            Assert.True(hostSocket.StartServer(20, 0, 0));
-            var connect = clientSocket.StartClientAsync("127.0.0.1", hostSocket.Port, 2, CancellationToken.None);
-            Until(() => connect.IsCompleted, hostSocket, clientSocket);
+            var (hostSocket, clientSocket) = ConnectedSockets();
 
             var id = Guid.NewGuid();
             var early = new UdpSocket(hostSocket, TransportProtocol.Reliable, 1, UdpSocket.InvalidPeerId, id);
