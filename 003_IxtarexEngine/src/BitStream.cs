@@ -2118,7 +2118,7 @@ namespace Ixtarex.Engine
         public BitStream(SerializerSettings serializerSettings, AccessMode mode = AccessMode.Write)
         {
             CustomSerializers = serializerSettings?.CustomSerializers;
-            ResolvedSerializersCache = serializerSettings?.ResolvedSerializersCache;
+            ResolvedSerializersCache = serializerSettings?.ResolvedSerializersCache ?? new Dictionary<Type, Serializer>();
             OpenStream(mode);
         }
 

@@ -1155,30 +1155,36 @@ namespace Ixtarex.Engine
             ct.ThrowIfCancellationRequested();
 
             var remainingAttempts = 3;
+            var eventsSaved = false;
             while (remainingAttempts-- > 0)
             {
                 try
                 {
-                    var ev = Clan.ClanEvents.FirstOrDefault(x => x.EventId == eventId);
-                    if (ev == null)
+                    var ev = events.Value.FirstOrDefault(x => x.EventId == eventId);
+                    // Once the events are saved, a conflict on the score retries only the score.
+                    if (!eventsSaved)
                     {
-                        ev = new ClanEvent(eventId, startDate, endDate);
-                        clan.ClanEvents.Add(ev);
-                        World.Synchronization.RequestSynchronization();
-                    }
-                    else
-                    {
-                        ev.StartDate = startDate;
-                        ev.EndDate = endDate;
-                    }
+                        if (ev == null)
+                        {
+                            ev = new ClanEvent(eventId, startDate, endDate);
+                            events.Value.Add(ev);
+                            World.Synchronization.RequestSynchronization();
+                        }
+                        else
+                        {
+                            ev.StartDate = startDate;
+                            ev.EndDate = endDate;
+                        }
 
-                    foreach (var s in scores)
-                    {
-                        ev.AddOrIncrement(s.Key, s.Value);
-                    }
+                        foreach (var s in scores)
+                        {
+                            ev.AddOrIncrement(s.Key, s.Value);
+                        }
 
-                    await Clan.SetField("_clanEvents", events.Value, ct, events.Etag);
-                    ct.ThrowIfCancellationRequested();
+                        await Clan.SetField("_clanEvents", events.Value, ct, events.Etag);
+                        ct.ThrowIfCancellationRequested();
+                        eventsSaved = true;
+                    }
 
                     var clanScore = await ComputeClanScoreServer(ct, ev);
                     ct.ThrowIfCancellationRequested();
@@ -1231,7 +1237,7 @@ namespace Ixtarex.Engine
             var keywordsArray = keywords?.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
 
             var recommendationFilter = "a";
-            if (AutomaticRandomRecommendationScore)
+            if (AutomaticRandomRecommendationScore && recommendationScore != int.MinValue)
             {
                 do
                 {

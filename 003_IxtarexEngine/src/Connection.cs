@@ -1031,8 +1031,8 @@ namespace Ixtarex.Engine
                     throw;
                 }
             }
-            // Opened is reached only after a successful handshake, or after a silent loading-time
-            // timeout; every other failure is rethrown before this line.
+            // Opened is reached only after a successful handshake; every failure is rethrown before
+            // this line.
             State = ConnectionState.Opened;
         }
 
@@ -1925,9 +1925,9 @@ namespace Ixtarex.Engine
                             null
                         );
                     }
-                    // Returning here skips processReply, so callers cannot tell a silent
-                    // loading-time timeout from success.
-                    return;
+                    // While loading, a missing reply is not taken as a timeout; the request still
+                    // fails, so callers do not take it for success.
+                    throw new ControlRequestFailedException( $"ControlRequest { request.ToCompactString() } not answered while loading. { ServerType }, { FedId }, { Credential }, in state { State.ToString() }", null, request, null );
 				}
                 catch( SocketException e )
                 {

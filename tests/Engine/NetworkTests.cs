@@ -54,6 +54,11 @@ namespace Ixtarex.Tests.Engine
             Assert.Equal(new Vector3(1, 2, 3), read.Read<Vector3>());
             Assert.Equal(new Quaternion(0, 0, 0.6f, 0.8f), read.Read<Quaternion>());
             Assert.Equal(Small.B, read.Read<Small>());
+
+            // A stream made with no serializer settings writes and reads as well.
+            var plain = new BitStream((BitStream.SerializerSettings)null);
+            plain.Write("x");
+            Assert.Equal("x", ReadBack(plain).Read<string>());
         }
 
         // A delta carries what changed since the previous value's stream; both null dictionaries

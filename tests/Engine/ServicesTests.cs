@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -222,6 +223,11 @@ namespace Ixtarex.Tests.Engine
 
             var found = await Call(() => ben.SearchClans(default, "Clan", "Wolves"));
             Assert.Equal(ann.Clan.Id, Assert.Single(found).Id);
+            // A search by matchmaking score asks the social service for that search.
+            var searches = new List<string>();
+            standIn.Server.Answered += call => { lock (searches) searches.Add(string.Join("/", call.Path)); };
+            Assert.Equal(ann.Clan.Id, Assert.Single(await Call(() => ben.SearchClans(default, "Clan", matchmakingScore: 10))).Id);
+            lock (searches) Assert.Contains(searches, path => path.EndsWith("find/matchmaking_score"));
             Assert.Equal(ClanOperationResult.ClanWithSameNameExists, await Call(() => ben.CreateClan(default, "wolves")));
             Assert.Equal(ClanOperationResult.Success, await Call(() => ben.JoinClan(default, found[0].Id)));
             Assert.Equal(ann.Clan.Id, ben.Clan.Id);
